@@ -147,7 +147,7 @@ namespace Elvatec.Content
         /// <summary>
         /// These are pairs of prefab name and count. The list is empty by default, never null.
         /// </summary>
-        public (string item, int amount)[] Ingredients = Array.Empty<(string, int)>();
+        public (string Item, int Amount)[] Ingredients = Array.Empty<(string, int)>();
 
         public int StationLevel = 1;
         public int Amount = 1;
@@ -276,7 +276,7 @@ namespace Elvatec.Content
         /// </summary>
         public string Station = "piece_preptable";
         public int StationLevel = 1;
-        public (string item, int amount)[] Ingredients = Array.Empty<(string, int)>();
+        public (string Item, int Amount)[] Ingredients = Array.Empty<(string, int)>();
 
     }
 }

@@ -196,7 +196,7 @@ namespace Elvatec.Content
             // The ornament lives on the prefab, so it stays while the hive is empty.
             GameObject ornament = def.Ornament == null ? null :
                 Models.Attach(prefab.transform, def.Ornament, new Vector3(0f, OrnamentHeight, 0f),
-                              Quaternion.Euler(0f, 35f, 0f), 1f, parented: true);
+                              Quaternion.Euler(0f, 35f, 0f), 1f);
             // Without this the ornament's renderers sit outside the LODGroup, which then leaves
             // them out of its LOD switching.
             if (ornament != null) AddToFirstLod(prefab, ornament);
@@ -297,7 +297,7 @@ namespace Elvatec.Content
                     NameEn = "Honeydew drops",
                     DescEn = "Honeydew honey and Ygg sap boiled until they set into dark amber drops. Suck one "
                         + "before a long spell.",
-                    Food = Make.Food(24f, 24f, health: 3f, duration: 40f, eitr: 72f), Station = "piece_cauldron", StationLevel = 5, Amount = 3,
+                    Food = Make.Food(24f, 24f, 3f, 40f, 72f), Station = "piece_cauldron", StationLevel = 5, Amount = 3,
                     Ingredients = Make.Use((HoneydewHoney, 2), ("Sap", 2)) },
             },
         };

@@ -167,6 +167,15 @@ namespace Elvatec.Content
             return forest;
         }
 
+        // Ren: das Rehbraun wird kühles Graubraun, die hellsten Stellen fast weiß.
+        public static Color Reindeer(Color color, float u, float v)
+        {
+            float shade = Mathf.Clamp01((Luminance(color) - 0.08f) / 0.5f);
+            var coat = Color.Lerp(new Color(0.2f, 0.18f, 0.16f), new Color(0.56f, 0.52f, 0.47f), shade);
+            // Shades above 0.7 fade towards the pale winter coat of neck and belly.
+            return Color.Lerp(coat, new Color(0.92f, 0.9f, 0.86f), Mathf.Clamp01((shade - 0.7f) / 0.3f));
+        }
+
         private static float Luminance(Color color) => 0.299f * color.r + 0.587f * color.g + 0.114f * color.b;
 
         // Feste Zufallsflecken: x, y, Radius, Streckung

@@ -9,10 +9,6 @@ using UnityEngine;
 
 namespace Elvatec.Content
 {
-    internal enum ForgeKind { Undead, Axe, Pickaxe }  //  Untoter, Axt, Spitzhacke
-
-    internal enum ForgeSlot { Metal, Wood, Rare }
-
     // Ein aufwertbares Werkzeug: Werte und Kosten je Stufe.
     internal sealed class ForgeTool
     {
@@ -25,7 +21,7 @@ namespace Elvatec.Content
         public float Damage, DamagePerLevel, SideDamage;
         public float Durability, Stamina;
         public float YieldBase, YieldTop, StaminaSaveTop;
-        public float ShatterBase;     //  Untote: Splittern (0 = nicht)
+        public float ShatterBase;     //  Spitzhacken: Splittern (0 = nicht)
         public string Metal, Wood, Rare;
         public int MetalCraft, WoodCraft, RareCraft;   //  Stufe 1
         public float MetalBase, MetalCurve, WoodBase, WoodCurve;  //  c·(ziel−1)² ab Stufe 2
@@ -45,7 +41,7 @@ namespace Elvatec.Content
         public float Yield(int level) => YieldBase + 0.1f * (Mathf.Clamp(level, 1, 50) - 1);
         public float StaminaSave(int level) => StaminaSaveTop * Progress(level);
         public float DamageAt(int level) => Damage + DamagePerLevel * (Mathf.Clamp(level, 1, 50) - 1);
-        public float Shatter(int level) => Kind == ForgeKind.Undead && ShatterBase > 0f
+        public float Shatter(int level) => Kind == ForgeKind.Pickaxe && ShatterBase > 0f
             ? ShatterBase * (1f + 0.1f * (Mathf.Clamp(level, 1, 50) - 1)) : 0f;
         public float TreeRadius(int level) => Kind == ForgeKind.Axe ? Forge.TreeRadius(level) : 0f;
         /// <summary>

@@ -1085,6 +1085,10 @@ namespace Elvatec.Content
             return (last.def, last.tier);
         }
 
+        /// <summary>One wish for the player, drawn at the home tier of where he stands; no stock counts.</summary>
+        public static (ItemDef item, LootTier tier)? Draw(Player player, System.Random rng)
+            => PickWish(player, Loot.HomeTier(player.transform.position), rng);
+
         /// <summary>The first way to make the dish, as inputs and station, for telling the player what to get.</summary>
         public static (string inputs, string station)? HowTo(string id, Player player)
         {

@@ -100,6 +100,10 @@ namespace Elvatec.Content
             return "<color=yellow>" + text + "</color>";
         }
 
+        /// <summary>string.Format für die englischen Rabentexte, Zahlen ohne Landesformat.</summary>
+        internal static string FormatWith(this string format, params object[] args) =>
+            string.Format(System.Globalization.CultureInfo.InvariantCulture, format, args);
+
         /// <summary>Englische Ordnungszahl für die Rabentexte.</summary>
         private static string Ordinal(int number)
         {

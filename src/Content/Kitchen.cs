@@ -193,7 +193,7 @@ static class Kitchen
         table.m_craftingSkill = Skills.SkillType.Cooking;
         DestroyChild(prefab, "GuidePoint");
         var model = Biomes.Make.Model("quern", 1.3f, ("stone", "8C8A84"), ("wood", "6B4A2E"), ("flour", "E8E0CC"));
-        if (Models.Attach(prefab.transform, model))
+        if (Models.Attach(prefab.transform, model, Vector3.zero, Quaternion.identity))
         {
             // The original workbench mesh is removed only when the new model was attached, so a
             // failed attach still leaves a visible piece.
@@ -282,7 +282,7 @@ static class Kitchen
         var attach = entity.ItemPrefab.transform.Find("attach") ?? entity.ItemPrefab.transform;
         var model = Biomes.Make.Model("seed_pouch", 1.3f,
             ("leather", "7A5232"), ("string", "C8B48A"), ("seed", "8B5A2B"));
-        if (Models.Attach(attach, model))
+        if (Models.Attach(attach, model, Vector3.zero, Quaternion.identity))
         {
             Models.RemoveOriginal(entity.ItemPrefab);
         }

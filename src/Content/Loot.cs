@@ -280,7 +280,7 @@ namespace Elvatec.Content
             return setTier;
         }
 
-        private static LootTier Later(LootTier a, LootTier b) => a > b ? a : b;
+        internal static LootTier Later(LootTier a, LootTier b) => a > b ? a : b;
 
         /// <summary>A biome's tier of the chests it holds (§19.2).</summary>
         public static LootTier TierOfBiome(Heightmap.Biome biome)
@@ -297,6 +297,28 @@ namespace Elvatec.Content
                 default: return LootTier.Meadows;
             }
         }
+
+        /// <summary>Boss keys in the game's order, each with the tier it opens.</summary>
+        private static readonly (string Key, LootTier Tier)[] BossTiers =
+        {
+            ("defeated_eikthyr", LootTier.BlackForest), ("defeated_gdking", LootTier.Swamp),
+            ("defeated_bonemass", LootTier.Mountain), ("defeated_dragon", LootTier.Plains),
+            ("defeated_goblinking", LootTier.Mistlands), ("defeated_queen", LootTier.Ashlands),
+            ("defeated_fader", LootTier.DeepNorth),
+        };
+
+        /// <summary>The world's progress: the tier of the latest boss whose global key is set, else Meadows.</summary>
+        public static LootTier ProgressTier()
+        {
+            var zones = ZoneSystem.instance;
+            for (int i = BossTiers.Length - 1; zones && i >= 0; i--)
+                if (zones.GetGlobalKey(BossTiers[i].Key)) return BossTiers[i].Tier;
+            return LootTier.Meadows;
+        }
+
+        /// <summary>A home's tier: its biome's, raised to the world's progress.</summary>
+        public static LootTier HomeTier(Vector3 position) =>
+            Later(TierOfBiome(Heightmap.FindBiome(position)), ProgressTier());
 
         /// <summary>Every pool of loot, chests and caches both (§19.6's report).</summary>
         public static IEnumerable<LootPool> Pools =>

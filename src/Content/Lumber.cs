@@ -145,7 +145,7 @@ namespace Elvatec.Content
                     RespawnMinutes = 8 * 60f,
                     Model = Make.Model("truffle", 3.2f, ("truffle", "8A4A2A")),
                     Spawn = Make.Spawn(Heightmap.Biome.Meadows | Heightmap.Biome.Swamp | Heightmap.Biome.BlackForest,
-                        0.35f, 1, 1, avoid: 1f),
+                        0.35f, 1, 1, minAltitude: 1f),
                 },
             },
             // Der Alte lässt sein Herzholz einmal je Spieler fallen.

@@ -328,7 +328,7 @@ internal static class Mysteries
     // The item is registered only if both head and handle were built; otherwise it never enters
     // the game.
     if (Models.Attach(hand, Make.Model("kuksa", 1.3f, ("wood", "8A6A3E"), ("liquid", "C9A24B")),
-          new Vector3(0f, 0f, 0.62f)) &&
+          new Vector3(0f, 0f, 0.62f), Quaternion.identity) &&
         OrchardBuild.Rod(hand,
           new Color(0.75f, 0.6f, 0.42f), new Vector3(0f, 0f, 0.26f), Vector3.forward, Vector3.up, 0.72f, 0.035f))
       Finish(item, null);
@@ -663,10 +663,10 @@ internal static class Mysteries
     {
       // An idea fires once per player: the unique key is set the first time every listed item is
       // carried together, and never cleared here.
-      if (!((Humanoid)player).HaveUniqueKey(idea.Key) && idea.Held.All(id => Holds(player, id)))
+      if (!player.HaveUniqueKey(idea.Key) && idea.Held.All(id => Holds(player, id)))
       {
-        ((Humanoid)player).AddUniqueKey(idea.Key);
-        ((Character)player).Message(MessageHud.MessageType.Center, "$km_myst_idea");
+        player.AddUniqueKey(idea.Key);
+        player.Message(MessageHud.MessageType.Center, "$km_myst_idea");
         added++;
       }
     }
@@ -689,7 +689,7 @@ internal static class Mysteries
 
     foreach (Idea idea in Ideas)
     {
-      if (!((Humanoid)player).HaveUniqueKey(idea.Key)) continue;
+      if (!player.HaveUniqueKey(idea.Key)) continue;
 
       Recipe recipe = RecipeOf(idea);
       if (!recipe || available.Contains(recipe)) continue;

@@ -61,7 +61,7 @@ internal static class NearbyCraftingPatches
         string other = null;
         if (Chainloader.PluginInfos.ContainsKey("Azumatt.AzuCraftyBoxes"))
             other = "AzuCraftyBoxes";
-        else if (Chainloader.PluginInfos.TryGetValue("dezzycode.valheim.betrvalheim", out PluginInfo info)
+        else if (Chainloader.PluginInfos.TryGetValue("dezzycode.valheim.betrvalheim", out BepInEx.PluginInfo info)
                  && info.Instance && info.Instance.Config.TryGetEntry("3 - Crafting", "Craft from containers", out ConfigEntry<bool> entry) && entry.Value)
             other = "BetrValheim (Craft from containers)";
         // Logs only when the answer changes, not on every recheck.

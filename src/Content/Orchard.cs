@@ -251,9 +251,9 @@ namespace Elvatec.Content
             Buffs = new[]
             {
                 Biomes.Make.Buff(IdunBuff, "Idunn's keeping", "Apple wood remembers Idunn's orchard. +15 % health regeneration.",
-                    configure: se => se.m_healthRegenMultiplier = 1.15f),
+                    0f, null, null, se => se.m_healthRegenMultiplier = 1.15f),
                 Biomes.Make.Buff(RowanBuff, "Rowan ward", "Rönn är Tors räddning. Resistant to lightning.",
-                    configure: se => se.m_mods.Add(Biomes.Make.Resist(HitData.DamageType.Lightning, HitData.DamageModifier.Resistant))),
+                    0f, null, null, se => se.m_mods.Add(Biomes.Make.Resist(HitData.DamageType.Lightning, HitData.DamageModifier.Resistant))),
             },
         };
 

@@ -165,7 +165,7 @@ namespace Elvatec.Content
             if (Weather.Table.TryGetValue(wood.Tree, out var wet) && !Weather.Table.ContainsKey(Id(wood)))
             {
                 Weather.Table[Id(wood)] = wet;
-                if (wet.Group != Weather.Group.None || wet.Night)
+                if (wet.Group != WeatherGroup.None || wet.Night)
                     if (!treePrefab.GetComponent<WeatherPlant>()) treePrefab.AddComponent<WeatherPlant>();
             }
             PrefabManager.Instance.AddPrefab(log);

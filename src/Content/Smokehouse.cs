@@ -110,7 +110,7 @@ static class Smokehouse
                 Weight = 0.3f, StackSize = 20,
                 Model = Biomes.Make.Herring("D9CBA6", "EFE6CC", "B9A77E"),
                 DescEn = "Fish split and hung on the hjell until it is hard as wood – the north's oldest travel food. Light to carry, and it keeps for years.",
-                Food = Biomes.Make.Food(health: 30f, stamina: 22f, eitr: 2f, burn: 50f, regen: 0f),
+                Food = Biomes.Make.Food(30f, 22f, 2f, 50f, 0f),
                 CookFrom = "FishRaw", CookStation = Rack, CookSeconds = DryMeatSeconds
             },
             new ItemDef
@@ -119,7 +119,7 @@ static class Smokehouse
                 Tint = Biomes.Make.Rgb(0.78f, 0.52f, 0.46f),
                 NameEn = "Dried meat",
                 DescEn = "Strips of boar or venison dried on the rack by wind and sun. Tough and plain, but it lasts for weeks on the trail.",
-                Food = Biomes.Make.Food(health: 24f, stamina: 12f, eitr: 1f, burn: 45f, regen: 0f),
+                Food = Biomes.Make.Food(24f, 12f, 1f, 45f, 0f),
                 CookFrom = "RawMeat", CookStation = Rack, CookSeconds = DryMeatSeconds
             },
             new ItemDef
@@ -128,7 +128,7 @@ static class Smokehouse
                 Tint = Biomes.Make.Rgb(0.62f, 0.42f, 0.34f),
                 NameEn = "Rökt korv",
                 DescEn = "Sausages hung in the smokehouse until the skin turns dark and tight. They keep far longer than fresh ones.",
-                Food = Biomes.Make.Food(health: 46f, stamina: 20f, eitr: 3f, burn: 40f, regen: 0f),
+                Food = Biomes.Make.Food(46f, 20f, 3f, 40f, 0f),
                 CookFrom = "Sausages", CookStation = House, CookSeconds = SmokeSeconds
             },
             new ItemDef
@@ -137,7 +137,7 @@ static class Smokehouse
                 Tint = Biomes.Make.Rgb(0.66f, 0.50f, 0.46f),
                 NameEn = "Smoked wolf haunch",
                 DescEn = "Wolf meat smoked slowly over a low fire. Dark, lean and strong – mountain food for long marches.",
-                Food = Biomes.Make.Food(health: 52f, stamina: 18f, eitr: 3f, burn: 45f, regen: 0f),
+                Food = Biomes.Make.Food(52f, 18f, 3f, 45f, 0f),
                 CookFrom = "WolfMeat", CookStation = House, CookSeconds = SmokeSeconds
             },
             new ItemDef
@@ -146,7 +146,7 @@ static class Smokehouse
                 Tint = Biomes.Make.Rgb(0.7f, 0.54f, 0.5f),
                 NameEn = "Smoked lox",
                 DescEn = "Lox meat left in the smoke for hours. Yes, smoked lox – the skalds never tire of the joke.",
-                Food = Biomes.Make.Food(health: 60f, stamina: 20f, eitr: 4f, burn: 45f, regen: 0f),
+                Food = Biomes.Make.Food(60f, 20f, 4f, 45f, 0f),
                 CookFrom = "LoxMeat", CookStation = House, CookSeconds = SmokeSeconds
             }
         }

@@ -12,7 +12,7 @@ namespace Elvatec.Content
         /// </summary>
         private static readonly Dictionary<string, Material> SharedTints = new Dictionary<string, Material>();
 
-        public static void Apply(GameObject prefab, Color? tint, IDictionary<string, MaterialPaint> paint)
+        public static void Apply(GameObject prefab, Color? tint, IDictionary<string, MaterialPaint> paint = null)
         {
             if (!tint.HasValue && paint == null)
             {

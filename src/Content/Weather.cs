@@ -416,7 +416,7 @@ namespace Elvatec.Content
                 UnityEngine.Random.InitState(seed);
                 var picked = man.SelectWeightedEnvironment(available);
                 bool ash = WorldGenerator.IsAshlands(position.x, position.z);
-                bool deep = WorldGenerator.IsDeepnorth(position.x, position.y);
+                bool deep = WorldGenerator.IsDeepnorth(position.x, position.z);
                 foreach (var entry in available)
                 {
                     // Later matching entries win, so the last override in the list decides.

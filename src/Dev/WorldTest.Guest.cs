@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Elvatec.Content;
 using UnityEngine;
+using Biomes = Elvatec.Content.Biomes;
 
 namespace Elvatec.Dev;
 
@@ -134,18 +135,18 @@ internal static partial class WorldTestGuest
         // The override forces the reward kind, so each of the three hand-overs is tested no matter
         // what the roll would give.
         Guest.RewardOverride = GuestReward.Gift;
-        var gifted = Guest.Reward(player, LootTier.Swamp, new System.Random(3));
+        (GuestReward Kind, string What) gifted = Guest.Reward(player, LootTier.Swamp, new System.Random(3), null);
         // Only the amounts gained since the snapshot are removed, so the scroll check that follows
         // starts from a clean inventory.
         var giftsGained = RemoveGains(player, before);
 
         Guest.RewardOverride = GuestReward.Scroll;
-        var rolled = Guest.Reward(player, LootTier.Swamp, new System.Random(3));
+        (GuestReward Kind, string What) rolled = Guest.Reward(player, LootTier.Swamp, new System.Random(3), null);
         var scrollGiven = rolled.Kind == GuestReward.Scroll && WorldTest.Count(player, rolled.What) == 1;
         WorldTest.RemoveAll(player, rolled.What);
 
         Guest.RewardOverride = GuestReward.Song;
-        var played = Guest.Reward(player, LootTier.Swamp, new System.Random(3));
+        (GuestReward Kind, string What) played = Guest.Reward(player, LootTier.Swamp, new System.Random(3), null);
         // Passing the index after the played song forces a different song to be applied, so a
         // single active song afterwards shows that the new one replaced the old.
         Guest.ApplySong(player, (Array.IndexOf(Guest.Songs, played.What) + 1) % Guest.Songs.Length);

@@ -100,8 +100,8 @@ internal static class WorldTestTraders
         {
             // Every visible base good is expected, but at most 4 of the visible rare goods.
             yield return Dvergr(player, kv.Key,
-                kv.Value.Item1.Count(d => Patches.OfferVisible(d, player)),
-                Mathf.Min(4, kv.Value.Item2.Count(d => Patches.OfferVisible(d, player))));
+                kv.Value.Item1.Count(d => Content.Patches.OfferVisible(d, player)),
+                Mathf.Min(4, kv.Value.Item2.Count(d => Content.Patches.OfferVisible(d, player))));
         }
 
         yield return Belts(player);

@@ -276,4 +276,50 @@ internal static partial class WorldTestAnim
       : "schlafen können " + string.Join(", ", sleepers)));
     RemoveDrops(stage, 70f);
   }
+
+  /// <summary>What the steps of Reel share: the float it follows and the cast it fills.</summary>
+  sealed class ReelScope
+  {
+    public Player player;
+    public Cast c;
+    public FishingFloat bobber;
+
+    public bool FloatOut()
+    {
+      bobber = FloatOf(player);
+      return bobber;
+    }
+
+    // While reeling, the animator's 'blocking' parameter must be seen at least once.
+    public bool Reeling(float t)
+    {
+      c.ReelParam = c.ReelParam || ((Character)player).m_animator.GetBool("blocking");
+      return false;
+    }
+
+    public bool LineIn()
+    {
+      return !bobber;
+    }
+  }
+
+  /// <summary>What RunFeeding's eating watch shares: the animal and its pictures.</summary>
+  sealed class FeedScope
+  {
+    public GameObject go;
+    public Shots shots;
+    public bool shotEat;
+
+    // One picture of the animal while it eats, framed like the one on its way to the food.
+    public bool Eating(float t)
+    {
+      if (!shotEat && t > 0.5f && go)
+      {
+        shotEat = true;
+        var p = go.transform.position;
+        shots.Add(p - fwd * 3.4f + right * 1.6f + Vector3.up * 1.3f, p + right * 0.8f + Vector3.up * 0.3f, 40f);
+      }
+      return false;
+    }
+  }
 }

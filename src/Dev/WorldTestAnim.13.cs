@@ -15,7 +15,7 @@ namespace Elvatec.Dev
         /// served and leaving. The second is struck mid-song. The third is watched leaving in the
         /// morning. Problems are collected and reported once at the end.
         /// </summary>
-        private static IEnumerator Guest(Player player)
+        private static IEnumerator Skald(Player player)
         {
             Scene scene = new Scene();
             scene.player = player;
@@ -392,12 +392,78 @@ namespace Elvatec.Dev
             public float clipLength;
             public GuestVisitor singer;
             public GuestVisitor hungry;
+
+            // Ankunft: Kopfhöhe im Stehen, Winken (Marke 'emote'), Hinsetzen; endet 2 s nach dem Sitzen.
+            public bool WatchArrival(float t)
+            {
+                if (!guest) return true;
+                if (!guest.Sitting && sitAt < 0f) standHead = Mathf.Max(standHead, HeadHeight(guest, animator));
+                if (waveAt < 0f && trace.SawTag("emote")) waveAt = t;
+                if (sitAt < 0f && guest.Sitting) sitAt = t;
+                if (shot == 0 && t > 0.5f || shot == 1 && waveAt >= 0f && t > waveAt + 0.6f || shot == 2 && sitAt >= 0f && t > sitAt + 1.5f)
+                {
+                    shot++;
+                    shots.Add(camFront, camAt, 45f);
+                }
+                return sitAt >= 0f && t > sitAt + 2f;
+            }
+
+            // Dank: Aufstehen, Verbeugen, das Lied (Aufnahme, räumlich, einmal am Stück) und der Abgang.
+            public bool WatchServe(float t)
+            {
+                if (upAt < 0f && guest && !guest.Sitting) upAt = t;
+                if (bowAt < 0f && trace.SawTag("emote")) bowAt = t;
+                if (!source && guest) source = guest.GetComponent<AudioSource>();
+                if (heard < 0f && source && source.isPlaying && source.clip)
+                {
+                    heard = t;
+                    songIndex = SongOf(player);
+                    clipName = source.clip.name;
+                    rightClip = songIndex >= 0 && source.clip == GuestSong.Clip(songIndex, Content.Guest.Looks[guest.LookIndex].Model) && clipName.EndsWith("_f", StringComparison.Ordinal);
+                    spatial = source.spatialBlend >= 0.99f && Mathf.Approximately(source.maxDistance, GuestSong.HearRange);
+                    looping = source.loop;
+                    clipLength = source.clip.length;
+                }
+                if (heard >= 0f && endedAt < 0f)
+                {
+                    if (source && source.isPlaying)
+                    {
+                        // Springt die Abspielzeit zurück, hat das Lied neu begonnen.
+                        if (lastTime >= 0f && source.time < lastTime - 0.5f) restarts++;
+                        else if (lastTime >= 0f) advanced += source.time - lastTime;
+                        lastTime = source.time;
+                    }
+                    else endedAt = t;
+                }
+                if (shot == 0 && bowAt >= 0f && t > bowAt + 0.4f || shot == 1 && heard >= 0f && t > heard + 2f)
+                {
+                    shot++;
+                    serve.Add(camFront, camAt, 45f);
+                }
+                if (goneAt < 0f && !guest)
+                {
+                    goneAt = t;
+                    audibleAfter = SongAudible();
+                }
+                return goneAt >= 0f;
+            }
+
+            public bool HungrySettled()
+            {
+                return !hungry || hungry.Sitting;
+            }
         }
 
         private sealed partial class SingerWatch
         {
             public Scene scene;
             public AudioSource voice;
+
+            public bool VoiceFound()
+            {
+                voice = scene.singer ? scene.singer.GetComponent<AudioSource>() : null;
+                return voice && voice.isPlaying;
+            }
         }
 
         private sealed partial class LeaveWatch
@@ -410,6 +476,24 @@ namespace Elvatec.Dev
             public float shrug;
             public float left;
             public int leaveShot;
+
+            // Abschied am Morgen: Aufstehen, Achselzucken (Klip 'shrug'), fort; endet, sobald er fort ist.
+            public bool WatchLeave(float t)
+            {
+                if (!scene.hungry)
+                {
+                    left = t;
+                    return true;
+                }
+                if (rose < 0f && !scene.hungry.Sitting) rose = t;
+                if (shrug < 0f && leaveTrace.SawClip("shrug")) shrug = t;
+                if (leaveShot == 0 && rose >= 0f && t > rose + 0.8f || leaveShot == 1 && shrug >= 0f && t > shrug + 0.5f)
+                {
+                    leaveShot++;
+                    leave.Add(scene.camFront, scene.camAt, 45f);
+                }
+                return false;
+            }
         }
     }
 }

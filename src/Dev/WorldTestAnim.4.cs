@@ -25,7 +25,7 @@ namespace Elvatec.Dev
             // Bows.
             var bow = new BowShot();
             yield return DoDraw(player, "BowFineWood", "ArrowWood", bow, null, -4f);
-            RemoveDrops(stage);
+            RemoveDrops(stage, 70f);
             // The mod bows are compared only when the vanilla bow both drew and fired in this run;
             // otherwise there is no reference.
             if (!bow.Got || !bow.Fired)
@@ -44,9 +44,9 @@ namespace Elvatec.Dev
                     // The pictures are saved after the draw so the file name can appear in the
                     // result line.
                     mine.File = shots.Save();
-                    RemoveDrops(stage);
+                    RemoveDrops(stage, 70f);
                     var problems = new List<string>();
-                    CompareDraw(mine, bow, problems);
+                    CompareDraw(mine, bow, problems, true);
                     if (problems.Count == 0)
                     {
                         WorldTest.Ok(
@@ -85,7 +85,7 @@ namespace Elvatec.Dev
                     }
                     else
                     {
-                        CompareHold(mine.Hold, guard.Hold, problems);
+                        CompareHold(mine.Hold, guard.Hold, problems, true);
                         // Blocking has to show both in the game state and in the animator's
                         // "blocking" parameter.
                         if (!mine.Blocking || !mine.Param)
@@ -313,9 +313,9 @@ namespace Elvatec.Dev
         private static IEnumerator Rod(Player player)
         {
             var vanilla = new Cast();
-            yield return DoCast(player, "FishingRod", vanilla, "vorlage_fishingrod");
+            yield return Reel(player, vanilla, "vorlage_fishingrod", "FishingRod");
             var njord = new Cast();
-            yield return DoCast(player, "KM_NjordsRod", njord, "njords_angel");
+            yield return Reel(player, njord, "njords_angel", "KM_NjordsRod");
             // Without a working vanilla cast there is nothing to compare against, so the test
             // reports both raw results and stops.
             if (!vanilla.Draw.Fired || !vanilla.Float)
@@ -327,7 +327,7 @@ namespace Elvatec.Dev
                 yield break;
             }
             var problems = new List<string>();
-            CompareDraw(njord.Draw, vanilla.Draw, problems);
+            CompareDraw(njord.Draw, vanilla.Draw, problems, true);
             if (!njord.Float || njord.FloatName != "KM_NjordFloat")
             {
                 problems.Add($"Schwimmer '{njord.FloatName}' statt KM_NjordFloat");

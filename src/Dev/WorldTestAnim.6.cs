@@ -355,7 +355,7 @@ namespace Elvatec.Dev
             foreach (var b in beasts) Remove(b.Go);
             RemoveDrops(stage, 70f);
             yield return new WaitForSeconds(0.3f);
-            yield return Feeding(player);
+            yield return RunFeeding();
             yield return Fleeing(player);
             // Ghost mode, turned on at the start, is restored only after all following sub-tests
             // are done.

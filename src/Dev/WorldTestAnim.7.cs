@@ -6,7 +6,6 @@ using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using Elvatec.Content;
-using Elvatec.Core;
 using Elvatec.Dev;
 using System;
 using System.Collections;

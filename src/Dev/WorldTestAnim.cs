@@ -125,7 +125,7 @@ namespace Elvatec.Dev
                 yield return Wear(player);
                 yield return Toast(player);
                 yield return Scroll(player);
-                yield return Ways(player);
+                yield return Stairs(player);
                 // The player is reset before the animal checks so earlier steps leave no equipment
                 // or motion behind.
                 Reset(player);
@@ -135,7 +135,7 @@ namespace Elvatec.Dev
                 yield return Stations(player);
                 yield return Picking(player);
                 yield return Felling(player);
-                yield return Caches(player);
+                yield return RunCaches(player);
 
                 if (Errors.Count == 0)
                 {

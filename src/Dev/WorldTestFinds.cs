@@ -193,7 +193,7 @@ namespace Elvatec.Dev
             MethodInfo target = arguments.Length == 0
                 ? AccessTools.Method(type, method)
                 : AccessTools.Method(type, method, arguments);
-            Patches patches = target != null ? Harmony.GetPatchInfo(target) : null;
+            HarmonyLib.Patches patches = target != null ? Harmony.GetPatchInfo(target) : null;
             // Only patches registered under this Harmony id count. Patches from other mods on the
             // same method do not.
             return patches != null && patches.Owners.Contains("elvatec.valheim");

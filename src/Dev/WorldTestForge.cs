@@ -257,9 +257,9 @@ internal static class WorldTestForge
         else WorldTest.Ok("Schmiede: normale Hacken zeigen den AOE-Radius ab Qualitätsstufe 2");
 
         WorldTest.Info("Schmiede Tooltip Stufe 50: " + Localization.instance
-            .Localize(Forge.Tooltip(Forge.Get("KM_PickaxeBloodgold"), 50)).Replace("\n", " | "));
+            .Localize(Forge.Tooltip(Forge.Get("KM_PickaxeBloodgold"), 50, false)).Replace("\n", " | "));
         WorldTest.Info("Schmiede Tooltip Stufe 1: " + Localization.instance
-            .Localize(Forge.Tooltip(Forge.Get("KM_PickaxeFlametal"), 1)).Replace("\n", " | "));
+            .Localize(Forge.Tooltip(Forge.Get("KM_PickaxeFlametal"), 1, false)).Replace("\n", " | "));
     }
 
     /// <summary>Level of the black forge with every extension the game knows for it.</summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Elvatec.Content;
+using Biomes = Elvatec.Content.Biomes;
 namespace Elvatec.Dev
 {
     internal static partial class WorldTestGuest
@@ -74,8 +75,8 @@ namespace Elvatec.Dev
             var rootWish = Guest.Reachable(player, "KM_RoastedBurdock");
             Teach(player, new[] { "KM_Burdock" });
             var withRoot = Guest.Allowed(player, LootTier.BlackForest);
-            if (missing.Count == 0 && !rootWish && Offers(withRoot, "KM_RoastedBurdock")
-                && Offers(withRoot, "KM_BurdockHash") && withRoot.Count > blackNoRoot.Count)
+            if (missing.Count == 0 && !rootWish && Listed(withRoot, "KM_RoastedBurdock")
+                && Listed(withRoot, "KM_BurdockHash") && withRoot.Count > blackNoRoot.Count)
             {
                 WorldTest.Ok("Skalde, Wunsch: ohne " + Guest.ItemName("KM_Burdock") + " kein " + Guest.ItemName("KM_RoastedBurdock")
                     + " und nichts daraus " + $"({blackNoRoot.Count} Gerichte bis Black Forest); einmal aufgehoben, kommen {Guest.ItemName("KM_RoastedBurdock")} und "
@@ -84,7 +85,7 @@ namespace Elvatec.Dev
             else
             {
                 WorldTest.Fail("Skalde, Wunsch ohne KM_Burdock: trotzdem erlaubt " + string.Join(", ", missing.Take(6)) + ", Braten erreichbar "
-                    + $"{rootWish}; danach Braten {Offers(withRoot, "KM_RoastedBurdock")}, Hash {Offers(withRoot, "KM_BurdockHash")} ({blackNoRoot.Count} → {withRoot.Count})");
+                    + $"{rootWish}; danach Braten {Listed(withRoot, "KM_RoastedBurdock")}, Hash {Listed(withRoot, "KM_BurdockHash")} ({blackNoRoot.Count} → {withRoot.Count})");
             }
             // Gerichtstipps gehen über Tisch und Grill: Hash aus dem Braten, Braten aus der Wurzel, mit Zutatenliste.
             var burdockHash = Guest.Dishes.First(d => d.Id == "KM_BurdockHash");
@@ -148,7 +149,7 @@ namespace Elvatec.Dev
             // damped by its own share of draws. Example: zero = 400 gives uniform 0.05 and
             // expected 3 / 1.1 ≈ 2.7.
             float expected = 3f / (1f + 2f * uniform);
-            if (wrongStock.Count == 0 && Offers(meadows, "KM_RoastedBurdock") && zero > 0
+            if (wrongStock.Count == 0 && Listed(meadows, "KM_RoastedBurdock") && zero > 0
                 && Mathf.Abs(measured - expected) < 0.3f)
             {
                 WorldTest.Ok($"Skalde, Vorrat: {stocked.Length} Fälle richtig (Rohware, Zwischenstufen, Mengen, fertiges Gericht); mit einer Wurzel "
@@ -157,7 +158,7 @@ namespace Elvatec.Dev
             }
             else
             {
-                WorldTest.Fail($"Skalde, Vorrat: falsch gerechnet {string.Join(", ", wrongStock)}; {"KM_RoastedBurdock"} erlaubt {Offers(meadows, "KM_RoastedBurdock")}, "
+                WorldTest.Fail($"Skalde, Vorrat: falsch gerechnet {string.Join(", ", wrongStock)}; {"KM_RoastedBurdock"} erlaubt {Listed(meadows, "KM_RoastedBurdock")}, "
                     + $"ohne Vorrat {zero}, mit {one} von 8000 (Faktor {measured:0.00}, erwartet {expected:0.00})");
             }
             // Resets to a fresh character so the three examples below depend only on what is
@@ -165,10 +166,10 @@ namespace Elvatec.Dev
             player.m_knownRecipes.Clear();
             player.m_knownMaterial.Clear();
             // Ein Rezeptgericht, ein Braten und ein Gericht aus einer Rolle.
-            var crafted = Guest.Dishes.FirstOrDefault(d => !string.IsNullOrEmpty(d.CraftItem) && !secret.Contains(d.Id));
+            var crafted = Guest.Dishes.FirstOrDefault(d => !string.IsNullOrEmpty(d.Station) && !secret.Contains(d.Id));
             // A roast is a dish with no crafting recipe but a raw item to cook; secret dishes are
             // left out of both picks.
-            var roast = Guest.Dishes.FirstOrDefault(d => d.CraftItem == null && !string.IsNullOrEmpty(d.CookFrom) && !secret.Contains(d.Id));
+            var roast = Guest.Dishes.FirstOrDefault(d => d.Station == null && !string.IsNullOrEmpty(d.CookFrom) && !secret.Contains(d.Id));
             var scroll = SecretRecipes.FindScroll("Saehrimnir");
             // Without all three examples the rest cannot run, so the check fails and returns
             // early.
@@ -202,9 +203,9 @@ namespace Elvatec.Dev
             // A fixed seed keeps the 400 draws repeatable between runs.
             var rng = new System.Random(11);
             var draws = Enumerable.Range(0, 400).Select(_ => Guest.Draw(player, rng)).ToList();
-            int outside = draws.Count(d => d.HasValue && !Offers(allowed, d.Value.Item1.Id));
+            int outside = draws.Count(d => d.HasValue && !Listed(allowed, d.Value.Item1.Id));
             // At least one draw must come from the mastered bucket, so that path is exercised.
-            int mastered = draws.Count(d => d.HasValue && d.Value.Item2 == LootTier.Auto);
+            int mastered = draws.Count(d => d.HasValue && Guest.Knows(player, d.Value.Item1));
             if (!lockedUp && Guest.Reachable(player, crafted.Id) && Guest.Reachable(player, roast.Id)
                 && (oven == null || !raw) && gated && learned
                 && Guest.Reachable(player, scroll.Product) && wrongRecipe.Count == 0
@@ -225,6 +226,17 @@ namespace Elvatec.Dev
             SecretRecipes.Forget(player, scroll);
             player.m_knownRecipes.Clear();
             player.m_knownMaterial.Clear();
+        }
+
+        /// <summary>
+        /// Wie oft der Braten (KM_RoastedBurdock) unter 8000 Wünschen aus <paramref name="allowed"/> gezogen wird,
+        /// mit <paramref name="stock"/> als Vorrat am Hof (null: nichts vorrätig) und dem Zufall aus <paramref name="seed"/>.
+        /// </summary>
+        private static int CountWishes(Player player, List<(ItemDef def, bool known, LootTier tier)> allowed,
+            Dictionary<string, int> stock, int seed)
+        {
+            var rng = new System.Random(seed);
+            return Enumerable.Range(0, 8000).Count(_ => Guest.PickWish(allowed, stock, rng)?.item.Id == "KM_RoastedBurdock");
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Elvatec.Dev
             // Forty spread-out seeds (7919, 15838, ... 316760) sample the seeded pricing; every
             // rule below must hold for all of them.
             List<int> seeds = Enumerable.Range(1, 40).Select(i => i * 7919).ToList();
-            var cost = seeds.Select(s => HerbTrade.Price("KM_WildLeek", s)).Distinct().ToList();
+            var cost = seeds.Select(s => HerbTrade.Price("KM_WildLeek", s, false)).Distinct().ToList();
             // Wild leek must cost exactly 1 on every seed, so the daily factor must never move it.
             if (cost.Count != 1 || cost[0] != 1)
                 problems.Add("Wild leek kostet " + string.Join("/", cost) + " statt immer 1");
@@ -32,12 +32,12 @@ namespace Elvatec.Dev
             string filler = wares.Where(w => Loot.TierOf(w.Key).GetValueOrDefault() == LootTier.DeepNorth).Select(w => w.Key).FirstOrDefault();
             // A DeepNorth ware, if any exists, must cost more than hazelnuts at seed 1.
             if (priciest.Value < 8f || filler != null &&
-                HerbTrade.Price(filler, 1) <= HerbTrade.Price("KM_Hazelnuts", 1))
+                HerbTrade.Price(filler, 1, false) <= HerbTrade.Price("KM_Hazelnuts", 1, false))
                 problems.Add($"Teuerste Ware {priciest.Key} nur {priciest.Value:0.0}, " +
                              $"Deep North {filler} nicht teurer als Haselnüsse");
             // Favourite prices must be exactly double the normal price for the first twelve wares
             // on every seed.
-            bool doubled = seeds.All(s => wares.Keys.Take(12).All(w => HerbTrade.Price(w, s, true) == 2 * HerbTrade.Price(w, s)));
+            bool doubled = seeds.All(s => wares.Keys.Take(12).All(w => HerbTrade.Price(w, s, true) == 2 * HerbTrade.Price(w, s, false)));
             List<float> factors = seeds.Select(s => HerbTrade.DayFactor("KM_Cep", s)).ToList();
             // The daily factor must stay within 0.8 to 1.3, with a small tolerance for float
             // error, and must spread at least 0.2 across the seeds so it actually varies.
@@ -217,10 +217,10 @@ namespace Elvatec.Dev
             float remedyShare = gifts.Count(r => HerbTrade.Remedies.Contains(r.Item1)) / (float)gifts.Count;
             float rareShare = gifts.Count(r => LootTables.RareFinds.Any(f => f.Item == r.Item1)) / (float)gifts.Count;
             var plant = gifts.Where(r => HerbTrade.Buys(r.Item1)).ToList();
-            var bigStack = plant.Where(p => Loot.TierOf(p.Item1).GetValueOrDefault(LootTier.Meadows) > LootTier.StickyMud).Select(p => p.Item1).Distinct().ToList();
+            var bigStack = plant.Where(p => Loot.TierOf(p.Item1).GetValueOrDefault(LootTier.Meadows) > LootTier.Meadows + HerbTrade.GiftTiersAhead).Select(p => p.Item1).Distinct().ToList();
             var known = plant.Select(p => p.Item1).Distinct().Where(i => player.IsMaterialKnown(MaterialName(i))).ToList();
             // Over 2000 rolls remedies must come near 25 % (within 4 points) and rare finds near 5
-            // % (within 2); every other roll must be plant goods, no further than StickyMud, at
+            // % (within 2); every other roll must be plant goods, no further than GiftTiersAhead tiers ahead, at
             // least one per stack and from at least five kinds.
             if (Mathf.Abs(remedyShare - 0.25f) > 0.04f || Mathf.Abs(rareShare - 0.05f) > 0.02f ||
                 plant.Count + gifts.Count(r => HerbTrade.Remedies.Contains(r.Item1)) +

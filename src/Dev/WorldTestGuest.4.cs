@@ -354,7 +354,7 @@ namespace Elvatec.Dev
             float fireDistance = toFire.magnitude;
             string wish = guest.Wish;
             string dish = Guest.ItemName(wish);
-            var allowedWish = allowed.FirstOrDefault(a => a.Item1.Prefab == wish);
+            var allowedWish = allowed.FirstOrDefault(a => a.Item1.Id == wish);
             // The seat must be 1.5 to 3.5 m from the fire, within 1 m of its height, and facing
             // it; a dot product above 0.9 means about 25 degrees or less off the line to the fire.
             if (guest.IsOwner && allowedWish.Item1 != null && guest.Tier == allowedWish.Item3 && fireDistance > 1.5f && fireDistance < 3.5f
@@ -667,7 +667,7 @@ namespace Elvatec.Dev
                 WorldTest.RemoveAll(player, wish);
                 yield return null;
             }
-            yield return HerbVisit(player, fire);
+            yield return CheckHerbalist(player, fire);
 
             // The benches are removed so the homestead is gone before the looks line is built
             // behind the fire.

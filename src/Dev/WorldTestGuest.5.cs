@@ -4,6 +4,7 @@ using System.Linq;
 using Jotunn.Managers;
 using Elvatec.Content;
 using UnityEngine;
+using Biomes = Elvatec.Content.Biomes;
 
 namespace Elvatec.Dev
 {
@@ -51,7 +52,7 @@ namespace Elvatec.Dev
                 CheckRewards(player);
                 CheckHerbPrices();
                 CheckRemedies(player);
-                yield return Encounter(player, spawned);
+                yield return VisitAtFire(player, spawned);
                 if (errors.Count == 0)
                     WorldTest.Ok("Skalde: keine Ausnahme und kein Animations-Ereignis ohne Empfänger während des Tests");
                 else
@@ -147,7 +148,7 @@ namespace Elvatec.Dev
             var piles = 0;
             // The loop stops once she no longer idles, which an empty purse should cause, and at
             // most after six stacks of 40.
-            while (piles < 6 && product != null && herb != null && herb.State == GuestState.Idle)
+            while (piles < 6 && product != null && herb != null && herb.State == GuestVisitor.Waiting)
             {
                 var stack = inventory.AddItem(product, 40, 1, 0, 0, "", false);
                 if (stack == null) break;
@@ -160,7 +161,7 @@ namespace Elvatec.Dev
             var held = WorldTest.Count(player, product);
             // After the leek sale, purse - paidTips coins are left, so that many of the product
             // should be gone; all coins paid since the start must equal the starting purse.
-            var emptyPurse = herb != null && herb.Purse == 0 && herb.State == GuestState.Leaving
+            var emptyPurse = herb != null && herb.Purse == 0 && herb.State == GuestVisitor.Served
                 && WorldTest.Count(player, "Coins") - coinsBefore == purse
                 && held >= heldIn - (purse - paidTips) && held <= heldIn - (purse - paidTips) + 5 * giftsGiven
                 && giftsGiven == HerbTrade.GiftsBetween(0, purse);

@@ -21,16 +21,6 @@ namespace Elvatec.Dev
         const string Fire = "fire_pit", Bench = "piece_workbench", BedPiece = "bed";
         const string WrongDish = "CookedMeat", NoDish = "Wood";
 
-        /// <summary>Runs the guest's checks.</summary>
-        public static IEnumerator Run(Player player)
-        {
-            CheckPrefab();
-            CheckTexts();
-            CheckClock();
-            CheckChance();
-            yield break;
-        }
-
         /// <summary>Puts the player's learnings and read scrolls back as they were.</summary>
         static void Restore(Player player, List<string> recipes, List<string> materials,
                             List<ScrollDef> readScrolls)
@@ -250,7 +240,7 @@ namespace Elvatec.Dev
             List<string> into = new List<string>();
             // The station counts as a step as well as the ingredients, so a gate on a crafting
             // station marks every dish made there.
-            if (def.Station != null) into.AddRange(new[] { def.Station }.Concat(def.Ingredients.Select(i => i.id)));
+            if (def.Station != null) into.AddRange(new[] { def.Station }.Concat(def.Ingredients.Select(i => i.Item)));
             // Cooking, fermenting and milling each add their station and their source, so a gate
             // on either one propagates to the product.
             if (def.CookFrom != null) into.AddRange(new[] { def.CookStation, def.CookFrom });
@@ -273,7 +263,7 @@ namespace Elvatec.Dev
             {
                 // Ingredients count only when the item has a station, matching how Needs reads the
                 // definition.
-                if (def.Station != null) below.AddRange(def.Ingredients.Select(i => i.id));
+                if (def.Station != null) below.AddRange(def.Ingredients.Select(i => i.Item));
                 below.AddRange(new[] { def.CookFrom, def.FermentFrom, def.MillFrom }.Where(i => i != null));
             }
             // Anything with nothing below it is a raw material, including ids that have no

@@ -42,7 +42,7 @@ namespace Elvatec.Dev
                 if (piece.m_comfort != def.Comfort || piece.m_comfortGroup != def.Group)
                     problems.Add(string.Format("Komfort {0}/{1}", piece.m_comfort, (int)piece.m_comfortGroup));
                 if (!piece.m_enabled) problems.Add("deaktiviert");
-                if ((piece.m_usage & Piece.Usage.Build) == 0 || (piece.m_usage & Piece.Usage.Hoe) != 0)
+                if ((piece.m_usage & Piece.UsageTagFlags.Building) == 0 || (piece.m_usage & Piece.UsageTagFlags.Hoe) != 0)
                     problems.Add(string.Format("Reiter {0}", piece.m_usage));
                 // A hanging piece must be ceiling-only and may go on the floor; a wall piece must
                 // be the opposite on both flags.

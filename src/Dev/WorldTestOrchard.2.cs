@@ -5,9 +5,7 @@ using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Managers;
-using Elvatec.Config;
 using Elvatec.Content;
-using Elvatec.UI;
 using UnityEngine;
 using static Elvatec.Dev.WorldTest;
 
@@ -59,7 +57,7 @@ internal static partial class WorldTestOrchard
             // sway speed, sway distance and height, no ripple, and a UV2 height of at least 0.5.
             // Any material named like bark or leaf counts as wrong.
             List<string> wrong = renderer.sharedMaterials.Where(m => !m || m.shader != template.shader
-                || !Matches(m, template, "_SwaySpeed") || !Matches(m, template, "_SwayDistance") || !Matches(m, template, "_Height")
+                || !SameFloat(m, template, "_SwaySpeed") || !SameFloat(m, template, "_SwayDistance") || !SameFloat(m, template, "_Height")
                 || m.GetFloat("_RippleDistance") != 0f || m.GetFloat("_UV2Height") < .5f
                 || m.name.IndexOf("bark", StringComparison.OrdinalIgnoreCase) >= 0
                 || m.name.IndexOf("leaf", StringComparison.OrdinalIgnoreCase) >= 0).Select(m => m ? m.name : "null").ToList();
@@ -101,7 +99,7 @@ internal static partial class WorldTestOrchard
             built.Add(PutF(OrchardGiants.Id(Orchard.Woods[i]), new Vector3(-15f + i * 6f, 0f, -6f)));
         // The wait lets the placed pieces finish loading before the photos are taken.
         yield return new WaitForSeconds(1.5f);
-        PhotoF("obstholz_altbaeume", new Vector3(0f, 6f, 16f), new Vector3(0f, 6f, -6f));
+        PhotoF("obstholz_altbaeume", new Vector3(0f, 6f, 16f), new Vector3(0f, 6f, -6f), 50f);
         PhotoF("obstholz_altbaum_nah", new Vector3(-12f, 7f, 2f), new Vector3(-15f, 8f, -6f), 55f);
         Remove(built);
         yield return new WaitForSeconds(.4f);

@@ -62,6 +62,52 @@ internal static partial class WorldTestOrchard
         yield return new WaitForSeconds(0.5f);
     }
 
+    // Die Bauteile aus Obstholz: jedes im Hammer unter seinem Holz; die Abbilder der Vanilla-Teile
+    // eingefärbt, mit den Snap-Punkten, der Kollision und der Oberfläche ihrer Vorlage.
+    static void CheckPieces()
+    {
+        List<string> problems = new();
+        List<Piece> hammer = WorldTest.TablePieces("Hammer");
+        int count = 0;
+        foreach (OrchardWood wood in Orchard.Woods)
+        {
+            IEnumerable<string> ids = OrchardBuild.Clones.Select(c => OrchardBuild.Id(wood, c.Key))
+                .Concat(OrchardBuild.Ways.Select(w => OrchardBuild.Id(wood, w.Key)))
+                .Concat(OrchardBuild.Stores.Where(s => s.In.Contains(wood)).Select(s => OrchardBuild.Id(wood, s.Key)))
+                .Concat(OrchardBuild.Hall.Where(h => h.Wood == wood.Key).Select(h => h.Id));
+            foreach (string id in ids)
+            {
+                count++;
+                string listed = Listed(hammer, id, wood);
+                if (listed != null) problems.Add(listed);
+            }
+            foreach (OrchardBuild.CloneDef def in OrchardBuild.Clones)
+            {
+                string id = OrchardBuild.Id(wood, def.Key);
+                GameObject prefab = ZNetScene.instance.GetPrefab(id);
+                GameObject template = ZNetScene.instance.GetPrefab(def.Template);
+                if (!prefab || !template || !prefab.GetComponent<Piece>() || !template.GetComponent<Piece>())
+                {
+                    problems.Add($"{id}: Prefab {(bool)prefab}, Vorlage {def.Template} {(bool)template}");
+                    continue;
+                }
+                if (!Recoloured(prefab)) problems.Add(id + ": nicht eingefärbt");
+                if (!SnapsOf(prefab).SequenceEqual(SnapsOf(template))) problems.Add($"{id}: Snap-Punkte anders als {def.Template}");
+                if (Solids(prefab) != Solids(template)) problems.Add($"{id}: Kollision anders als {def.Template}");
+                // Umgefärbt wird nur die Farbe: Glanz und Relief bleiben die der Vorlage.
+                List<Material> mine = prefab.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials).ToList();
+                List<Material> theirs = template.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials).ToList();
+                if (mine.Count != theirs.Count || mine.Zip(theirs, (m, t) => !m || !t
+                        || SameFloat(m, t, "_Glossiness") && SameFloat(m, t, "_BumpScale")).Contains(false))
+                    problems.Add($"{id}: Oberfläche anders als {def.Template}");
+            }
+        }
+        if (problems.Count == 0)
+            WorldTest.Ok($"Obstholz Bauteile: {count} im Hammer unter ihrem Holz (Kosten, Reiter, Icon, Station, Name); "
+                + $"{OrchardBuild.Clones.Length} Abbilder je Holz eingefärbt, mit Snap-Punkten, Kollision und Oberfläche der Vorlage");
+        else WorldTest.Fail("Obstholz Bauteile: " + string.Join("; ", problems));
+    }
+
     // Die Snap-Positionen des Piece-Prefabs (GetSnapPoints), sortiert nach Ordinal.
     static List<string> SnapsOf(GameObject prefab)
     {

@@ -108,6 +108,10 @@ namespace Elvatec.Dev
             }
         }
 
+        /// <summary>Stärke einer Waffe: die Blockkraft bei Schilden, sonst der Gesamtschaden.</summary>
+        private static float Power(ItemDrop.ItemData.SharedData shared) =>
+            shared.m_skillType == Skills.SkillType.Blocking ? shared.m_blockPower : shared.m_damages.GetTotalDamage();
+
         /// <summary>
         /// Builds the vanilla stair plus one stair per fruit-wood way, each with a floor at its
         /// top, and a ladder. The real player then walks each one, and the measured height is
@@ -300,7 +304,7 @@ namespace Elvatec.Dev
             // glass-and-fire set, which has its own check.
             var known = player.m_buildPieces
                 ? player.m_buildPieces.m_availablePieces.Count(p => p && p.name.StartsWith("KM_piece_", StringComparison.Ordinal) &&
-                                                                    p.m_usage == Piece.PieceUsage.Building &&
+                                                                    p.m_usage == Piece.UsageTagFlags.Building &&
                                                                     !GlassAndFire.Ids.Contains(p.name))
                 : 0;
             var dump = Path.Combine(Paths.BepInExRootPath, "Elvatec_Dump", "welt", "obstholz_baumenue.png");
@@ -354,7 +358,7 @@ namespace Elvatec.Dev
                 var homeTab = new List<Piece>();
                 list.GetAvailablePiecesWithTag(list.GetTagIdByIndex(0), player.m_buildPieces, homeTab);
                 // The first tab must not contain any building pieces. Null entries are ignored.
-                tabsRight &= homeTab.All(p => !p || p.m_usage != Piece.PieceUsage.Building);
+                tabsRight &= homeTab.All(p => !p || p.m_usage != Piece.UsageTagFlags.Building);
 
                 if (tags.TryGetValue(OrchardBuild.Category(Orchard.Wood("Cherry")), out var first))
                 {

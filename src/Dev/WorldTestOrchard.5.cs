@@ -67,68 +67,12 @@ namespace Elvatec.Dev
             => !b.HasProperty(property) || (a.HasProperty(property)
                 && Mathf.Approximately(a.GetFloat(property), b.GetFloat(property)));
 
-        /// <summary>Kennung eines Bauteils der Holzart, aus <see cref="OrchardBuild"/>.</summary>
-        private static string PieceId(string key, ref lq a) => OrchardBuild.Id(a.wood, key);
-
         /// <summary>Zeitpunkt vor <paramref name="seconds"/> Sekunden Spielzeit, in Ticks.</summary>
         internal static long TicksAgo(double seconds)
         {
             // Goes by the server's game time, not the local clock, so the ticks fit timestamps
             // kept in ZDOs.
             return ZNet.instance.GetTime().AddSeconds(-seconds).Ticks;
-        }
-
-        private static string PieceId(string key, ref mh a) => OrchardBuild.Id(a.wood, key);
-
-        private static void Check(int number, bool ok, string detail, ref mj a)
-        {
-            // Good entries are stored by number in invariant culture so the list reads the same on
-            // any system locale.
-            if (ok) a.good.Add(number.ToString(CultureInfo.InvariantCulture));
-            else a.problems.Add($"Nr. {number}: {detail}");
-        }
-
-        /// <summary>
-        /// Hebt die Kochkunst an und liefert, um wie viel der Zähler <c>km_myst_2n</c> dabei gestiegen ist.
-        /// </summary>
-        private static int RaiseCooking(float value, ref mj a)
-        {
-            int before = Mysteries.Counter(a.player, "km_myst_2n");
-            a.player.RaiseSkill(Skills.SkillType.Cooking, value);
-            // The difference counts only what changed during this one skill raise, independent of
-            // the counter's earlier value.
-            return Mysteries.Counter(a.player, "km_myst_2n") - before;
-        }
-
-        /// <summary>Summe aller Tropf-Einträge zu einem Gegenstand aus 40 Würfen.</summary>
-        private static int DropCount(string prefab, ref mk a)
-        {
-            int total = 0;
-            // 40 rolls smooth out chance drops; entries with a null prefab are skipped and stack
-            // sizes are summed, so the result is total items, not hits.
-            for (int i = 0; i < 40; i++)
-                total += a.drops.GenerateDropList().Where(p => p.Key && p.Key.name == prefab).Sum(p => p.Value);
-            return total;
-        }
-
-        /// <summary>
-        /// Wie viele Holzpfeile <paramref name="shots"/> Schüsse mit <paramref name="weapon"/> verbrauchen.
-        /// </summary>
-        private static int ArrowsUsed(ItemDrop.ItemData weapon, int shots, ref mj a)
-        {
-            int before = WorldTest.Count(a.player, "ArrowWood");
-            // The attack is cloned so the shots never change the weapon's shared attack data.
-            Attack attack = weapon.m_shared.m_attack.Clone();
-            attack.m_character = a.player;
-            attack.m_weapon = weapon;
-            for (int i = 0; i < shots; i++)
-            {
-                ItemDrop.ItemData ammo = default;
-                // ammo starts as default on every shot, so UseAmmo picks the ammunition itself;
-                // the result is the drop in the player's "ArrowWood" count.
-                attack.UseAmmo(ref ammo);
-            }
-            return before - WorldTest.Count(a.player, "ArrowWood");
         }
 
         private static IEnumerator BuildingPhotos(Player player)

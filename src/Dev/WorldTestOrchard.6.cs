@@ -226,16 +226,16 @@ namespace Elvatec.Dev
 
             // wild tree, too early
             zdo.Set(Orchard.FateKey, 2, false);
-            // Ticks(8940) should still fall short of the lifespan. Ticks(27000) at line 200 lies
+            // TicksAgo(8940) should still fall short of the lifespan. TicksAgo(27000) at line 200 lies
             // well past it, so only the fate can stop growth there.
-            zdo.Set(Orchard.WildSinceKey, WorldTestOrchard.Ticks(8940.0));
+            zdo.Set(Orchard.WildSinceKey, WorldTestOrchard.TicksAgo(8940.0));
             logic.Apply();
             yield return null;
             bool early = !tree || OldTree(centre);
 
             // small fate, late enough
             zdo.Set(Orchard.FateKey, 1, false);
-            zdo.Set(Orchard.WildSinceKey, WorldTestOrchard.Ticks(27000.0));
+            zdo.Set(Orchard.WildSinceKey, WorldTestOrchard.TicksAgo(27000.0));
             logic.Apply();
             yield return null;
             bool smallFate = !tree || OldTree(centre);
@@ -280,13 +280,13 @@ namespace Elvatec.Dev
             var plantedLogic = planted.GetComponent<Elvatec.Content.OrchardTree>();
             var plantedZdo = planted.GetComponent<ZNetView>().GetZDO();
             plantedZdo.Set(Orchard.FateKey, 2, false);
-            // Ticks(12540) and Ticks(12660) sit on either side of the threshold for planted trees.
+            // TicksAgo(12540) and TicksAgo(12660) sit on either side of the threshold for planted trees.
             // Growth must happen only after the second one.
-            plantedZdo.Set(Orchard.PlantedKey, WorldTestOrchard.Ticks(12540.0));
+            plantedZdo.Set(Orchard.PlantedKey, WorldTestOrchard.TicksAgo(12540.0));
             plantedLogic.Apply();
             yield return null;
             bool plantedEarly = !planted || OldTree(plantedCentre);
-            plantedZdo.Set(Orchard.PlantedKey, WorldTestOrchard.Ticks(12660.0));
+            plantedZdo.Set(Orchard.PlantedKey, WorldTestOrchard.TicksAgo(12660.0));
             if (planted)
                 plantedLogic.Apply();
             yield return null;

@@ -85,12 +85,12 @@ namespace Elvatec.Dev
 
                 if (felling)
                 {
-                    yield return CheckFelling(player);
+                    yield return Chopping(player);
                     yield return FellingPhotos(player);
                 }
 
                 if (all || WorldTest.Wanted(new[] { "Altbäume" }))
-                    yield return CheckGrowOld();
+                    yield return Lifespan(player);
 
                 if (all)
                 {
@@ -106,7 +106,7 @@ namespace Elvatec.Dev
 
                     StageFree("vor den Fotos");
                     yield return new WaitForSeconds(0.3f);
-                    yield return BuildPhotos(player);
+                    yield return BuildingPhotos(player);
                     yield return GiantPhotos(player);
 
                     Step("Torfdach und Teppiche", CheckDyed);
@@ -156,7 +156,7 @@ namespace Elvatec.Dev
 
             foreach (OrchardWood wood in Orchard.Woods)
             {
-                string Piece(string shape) => wood.Prefab(shape);
+                string Piece(string shape) => OrchardBuild.Id(wood, shape);
 
                 var built = new List<GameObject>();
                 string[] bays = { "HalfTimber", "Portal", "Lattice2", "WallCarved" };

@@ -12,12 +12,59 @@ namespace Elvatec.Dev
     internal static partial class WorldTestOrchard
     {
         // Verborgene Sondergegenstände: Vollständigkeit, Fundweg und Wirkung.
-        private static IEnumerator Mysteries(Player player)
+        private static IEnumerator CheckMysteries(Player player)
         {
             Inventory hochsitz = player.GetInventory();
             SEMan sEMan = player.GetSEMan();
             var problems = new List<string>();
             var good = new List<string>();
+
+            void Ok(int number, bool ok, string detail, ref List<string> problems)
+            {
+                // Good entries are stored by number in invariant culture so the list reads the same on
+                // any system locale.
+                if (ok) good.Add(number.ToString(CultureInfo.InvariantCulture));
+                else problems.Add($"Nr. {number}: {detail}");
+            }
+
+            // Hebt die Kochkunst an und liefert, um wie viel der Zähler km_myst_2n dabei gestiegen ist.
+            int CookCount(float value, ref List<string> problems)
+            {
+                int before = Content.Mysteries.Counter(player, "km_myst_2n");
+                player.RaiseSkill(Skills.SkillType.Cooking, value);
+                // The difference counts only what changed during this one skill raise, independent of
+                // the counter's earlier value.
+                return Content.Mysteries.Counter(player, "km_myst_2n") - before;
+            }
+
+            // Summe aller Tropf-Einträge zu einem Gegenstand aus 40 Würfen.
+            int DropCount(string prefab, ref CharacterDrop drops)
+            {
+                int total = 0;
+                // 40 rolls smooth out chance drops; entries with a null prefab are skipped and stack
+                // sizes are summed, so the result is total items, not hits.
+                for (int i = 0; i < 40; i++)
+                    total += drops.GenerateDropList().Where(p => p.Key && p.Key.name == prefab).Sum(p => p.Value);
+                return total;
+            }
+
+            // Wie viele Holzpfeile shots Schüsse mit weapon verbrauchen.
+            int ArrowsUsed(ItemDrop.ItemData weapon, int shots, ref List<string> problems)
+            {
+                int before = WorldTest.Count(player, "ArrowWood");
+                // The attack is cloned so the shots never change the weapon's shared attack data.
+                Attack attack = weapon.m_shared.m_attack.Clone();
+                attack.m_character = player;
+                attack.m_weapon = weapon;
+                for (int i = 0; i < shots; i++)
+                {
+                    ItemDrop.ItemData ammo = default;
+                    // ammo starts as default on every shot, so UseAmmo picks the ammunition itself;
+                    // the result is the drop in the player's "ArrowWood" count.
+                    attack.UseAmmo(out ammo);
+                }
+                return before - WorldTest.Count(player, "ArrowWood");
+            }
 
             // An entry counts as incomplete when its shared data is missing, it has no first icon,
             // or its localized name or description still starts with "[", which is the form a

@@ -364,7 +364,7 @@ namespace Elvatec.Dev
                     fells.Add(string.Join(" + ", orchard));
                     ForgeYield.Tally yield = ForgeYield.Simulate(
                         ForgeKind.Axe, 5f, 20, () => table.GetDropList());
-                    int wood5 = yield.RolledOf(wood.Item);
+                    int wood5 = yield.RolledOf(new[] { wood.Item });
                     int bonus = yield.Bonus.Values.Sum();
                     // Five simulated axe hits over 20 runs, at 10 wood each, should give 200 wood.
                     // The exact count is only checked when the resource rate is 1, because other

@@ -270,7 +270,7 @@ namespace Elvatec.Dev
                                  "CanBePicked", "RPC_Pick" };
             List<string> missing = methods.Where(name =>
             {
-                Patches info = Harmony.GetPatchInfo(AccessTools.Method(typeof(Pickable), name));
+                HarmonyLib.Patches info = Harmony.GetPatchInfo(AccessTools.Method(typeof(Pickable), name));
                 // With no patch info the method counts as unpatched. Any prefix, postfix or
                 // finalizer from WeatherPatches is enough.
                 return !(info == null ? Enumerable.Empty<Patch>() : info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers))

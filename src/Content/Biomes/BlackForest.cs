@@ -1,4 +1,3 @@
-using Elvatec.Tools;
 using Jotunn.Managers;
 using UnityEngine;
 using static Heightmap;

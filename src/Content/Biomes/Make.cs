@@ -46,7 +46,7 @@ namespace Elvatec.Content.Biomes
         /// Durations are given in minutes and stored in seconds, so minutes 25 becomes
         /// DurationSeconds 1500; eitr defaults to zero for foods that grant none.
         /// </summary>
-        public static FoodStats Food(float health, float stamina, float regen, float minutes, float eitr = 0f) =>
+        public static FoodStats Food(float health, float stamina, float regen = 1f, float minutes = 30f, float eitr = 0f) =>
             new FoodStats { Health = health, Stamina = stamina, Regen = regen, DurationSeconds = minutes * 60f, Eitr = eitr };
 
         /// <summary>

@@ -18,7 +18,7 @@ internal static class Ocean
         Name = "Ocean & fish",
         Buffs = new[]
         {
-            Make.Buff("KM_SE_PufferPoison", "Puffer poison", "The cook missed the poison gland. You will live. Probably.", 0.4f, "KM_Fugu", runtimeSetup: se =>
+            Make.Buff("KM_SE_PufferPoison", "Puffer poison", "The cook missed the poison gland. You will live. Probably.", 0.4f, "KM_Fugu", null, se =>
             {
                 // The tick interval sets how often the health change above applies. Changing it
                 // rescales the total damage. For example, 2 would halve the drain to 2 health a
@@ -49,8 +49,8 @@ internal static class Ocean
                 // health regeneration, and neither description mentions it.
                 se.m_healthRegenMultiplier = 1.1f;
             }),
-            Make.Buff("KM_SE_SaltOfTheSea", "Salt of the sea", "A Leviathan bake in the belly. +20 % stamina regeneration.", 30, "KM_ShellBake", runtimeSetup: se => se.m_staminaRegenMultiplier = 1.2f),
-            Make.Buff("KM_SE_SeaKing", "Sea king", "You ate like a king of the sea. +25 % swim speed, −40 % swimming stamina.", 50, "KM_FeastSeaKing_Material", runtimeSetup: se =>
+            Make.Buff("KM_SE_SaltOfTheSea", "Salt of the sea", "A Leviathan bake in the belly. +20 % stamina regeneration.", 30, "KM_ShellBake", null, se => se.m_staminaRegenMultiplier = 1.2f),
+            Make.Buff("KM_SE_SeaKing", "Sea king", "You ate like a king of the sea. +25 % swim speed, −40 % swimming stamina.", 50, "KM_FeastSeaKing_Material", null, se =>
             {
                 // 0.25 is the "+25 % swim speed" quoted in this buff's text and in the feast
                 // description. Change the text together with the value.

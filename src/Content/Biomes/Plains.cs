@@ -1,4 +1,3 @@
-using Elvatec.BiomeFramework;
 using UnityEngine;
 
 namespace Elvatec.Content.Biomes;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using static Elvatec.Content.FaunaLook;
-using static Elvatec.Content.Make;
+using static Elvatec.Content.Biomes.Make;
 
 namespace Elvatec.Content.Biomes;
 

@@ -1,0 +1,217 @@
+// Stand-in for the game's creature AI (BaseAI, MonsterAI, AnimalAI): only what the plug-in calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>What every creature AI shares: senses, alert and anger state, who is an enemy.</summary>
+public partial class BaseAI : MonoBehaviour
+{
+    public enum AggravatedReason { Damage }
+
+    public float m_viewRange = 50f;
+    public float m_viewAngle = 90f;
+    public float m_hearRange = 9999f;
+    public bool m_aggravatable;
+    public bool m_avoidWater = true;
+    public EffectList m_alertedEffects = new EffectList();
+    public EffectList m_idleSound = new EffectList();
+
+    [NonSerialized]
+    public Character m_character;
+    [NonSerialized]
+    public ZNetView m_nview;
+    [NonSerialized]
+    public bool m_alerted;
+    [NonSerialized]
+    public bool m_aggravated;
+    [NonSerialized]
+    public bool m_huntPlayer;
+    [NonSerialized]
+    public float m_timeSinceHurt = 99999f;
+    [NonSerialized]
+    public Vector3 m_moveDir = Vector3.zero;
+    [NonSerialized]
+    public bool m_run;
+
+    public virtual void Awake()
+    {
+        m_character = GetComponent<Character>();
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public virtual void Update()
+    {
+        m_timeSinceHurt += Time.deltaTime;
+    }
+
+    /// <summary>Different factions are enemies; tame creatures side with the players.</summary>
+    public static bool IsEnemy(Character a, Character b)
+    {
+        if (a == null || b == null || a == b)
+        {
+            return false;
+        }
+        Character.Faction fa = a.IsTamed() ? Character.Faction.Players : a.m_faction;
+        Character.Faction fb = b.IsTamed() ? Character.Faction.Players : b.m_faction;
+        return fa != fb;
+    }
+
+    public bool IsAlerted() => m_alerted;
+
+    public virtual void SetAlerted(bool alert)
+    {
+        m_alerted = alert;
+    }
+
+    public bool IsAggravated() => m_aggravatable && m_aggravated;
+
+    public void SetAggravated(bool aggro, AggravatedReason reason)
+    {
+        if (m_aggravatable)
+        {
+            m_aggravated = aggro;
+        }
+    }
+
+    public bool HuntPlayer() => m_huntPlayer;
+
+    public void SetHuntPlayer(bool hunt)
+    {
+        m_huntPlayer = hunt;
+    }
+
+    /// <summary>A hit: the creature is alerted, and an aggravatable one becomes angry at a player.</summary>
+    public virtual void OnDamaged(float damage, Character attacker)
+    {
+        m_timeSinceHurt = 0f;
+        SetAlerted(true);
+        if (attacker != null && attacker.IsPlayer())
+        {
+            SetAggravated(true, AggravatedReason.Damage);
+        }
+    }
+
+    /// <summary>Sees the target when it is within view range and view angle.</summary>
+    public bool CanSeeTarget(Character target)
+    {
+        if (target == null)
+        {
+            return false;
+        }
+        Vector3 to = target.transform.position - transform.position;
+        if (to.magnitude > m_viewRange)
+        {
+            return false;
+        }
+        return Vector3.Angle(transform.forward, to) <= m_viewAngle / 2f;
+    }
+
+    /// <summary>Hears the target when it is within hearing range.</summary>
+    public bool CanHearTarget(Character target)
+    {
+        return target != null && Vector3.Distance(target.transform.position, transform.position) <= m_hearRange;
+    }
+
+    public bool CanSenseTarget(Character target)
+    {
+        return CanHearTarget(target) || CanSeeTarget(target);
+    }
+
+    public void MoveTowards(Vector3 dir, bool run)
+    {
+        m_moveDir = dir;
+        m_run = run;
+        if (m_character)
+        {
+            m_character.SetMoveDir(dir);
+            m_character.SetRun(run);
+        }
+    }
+
+    public void StopMoving()
+    {
+        MoveTowards(Vector3.zero, false);
+    }
+}
+
+/// <summary>The AI of hostile and wild creatures: targets, fleeing, food.</summary>
+public partial class MonsterAI : BaseAI
+{
+    public bool m_attackPlayerObjects = true;
+    public bool m_fleeIfNotAlerted;
+    public float m_fleeIfLowHealth;
+    public float m_fleeTimeSinceHurt = 20f;
+    public float m_fallAsleepDistance;
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    public float m_consumeSearchInterval = 10f;
+
+    [NonSerialized]
+    public Character m_targetCreature;
+    [NonSerialized]
+    public float m_timeSinceSensedTargetCreature;
+    [NonSerialized]
+    public ItemDrop m_consumeTarget;
+    [NonSerialized]
+    public float m_consumeSearchTimer;
+    [NonSerialized]
+    public bool m_sleeping;
+
+    public override void Update()
+    {
+        base.Update();
+        float dt = Time.deltaTime;
+        m_timeSinceSensedTargetCreature += dt;
+        m_consumeSearchTimer += dt;
+        if (m_targetCreature && CanSenseTarget(m_targetCreature))
+        {
+            m_timeSinceSensedTargetCreature = 0f;
+        }
+    }
+
+    /// <summary>Eats items whose shared name matches one of its consume items.</summary>
+    public bool CanConsume(ItemDrop.ItemData item)
+    {
+        if (item == null)
+        {
+            return false;
+        }
+        foreach (ItemDrop food in m_consumeItems)
+        {
+            if (food != null && food.m_itemData.m_shared.m_name == item.m_shared.m_name)
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    public override void OnDamaged(float damage, Character attacker)
+    {
+        base.OnDamaged(damage, attacker);
+        if (attacker != null && IsEnemy(m_character, attacker))
+        {
+            m_targetCreature = attacker;
+            m_timeSinceSensedTargetCreature = 0f;
+        }
+    }
+}
+
+/// <summary>The AI of shy animals: they flee from what they sense.</summary>
+public partial class AnimalAI : BaseAI
+{
+    public float m_fleeRange = 25f;
+    public float m_fleeAngle = 45f;
+    public float m_fleeInterval = 2f;
+
+    [NonSerialized]
+    public Character m_target;
+
+    public override void OnDamaged(float damage, Character attacker)
+    {
+        base.OnDamaged(damage, attacker);
+        if (attacker != null)
+        {
+            m_target = attacker;
+        }
+    }
+}

@@ -1,0 +1,358 @@
+// Stand-in for the game's combat parts (HitData and its damage types, Attack, Projectile): only what the
+// plug-in calls.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using UnityEngine;
+
+/// <summary>One hit: damage per type, where and how, and who struck.</summary>
+public partial class HitData
+{
+    public enum DamageType { Blunt, Slash, Pierce, Fire, Frost, Lightning, Poison, Spirit }
+
+    public enum DamageModifier { Normal, Resistant, SlightlyResistant, VeryResistant, Immune, Ignore, VeryWeak }
+
+    public enum HitType { Undefined, PlayerHit }
+
+    /// <summary>Damage per damage type.</summary>
+    [Serializable]
+    public struct DamageTypes
+    {
+        public float m_damage;
+        public float m_blunt;
+        public float m_slash;
+        public float m_pierce;
+        public float m_chop;
+        public float m_pickaxe;
+        public float m_fire;
+        public float m_frost;
+        public float m_lightning;
+        public float m_poison;
+        public float m_spirit;
+
+        /// <summary>Adds another set of damages, multiplied.</summary>
+        public void Add(DamageTypes other, int multiplier = 1)
+        {
+            m_damage += other.m_damage * multiplier;
+            m_blunt += other.m_blunt * multiplier;
+            m_slash += other.m_slash * multiplier;
+            m_pierce += other.m_pierce * multiplier;
+            m_chop += other.m_chop * multiplier;
+            m_pickaxe += other.m_pickaxe * multiplier;
+            m_fire += other.m_fire * multiplier;
+            m_frost += other.m_frost * multiplier;
+            m_lightning += other.m_lightning * multiplier;
+            m_poison += other.m_poison * multiplier;
+            m_spirit += other.m_spirit * multiplier;
+        }
+
+        /// <summary>Scales every damage.</summary>
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier;
+            m_blunt *= multiplier;
+            m_slash *= multiplier;
+            m_pierce *= multiplier;
+            m_chop *= multiplier;
+            m_pickaxe *= multiplier;
+            m_fire *= multiplier;
+            m_frost *= multiplier;
+            m_lightning *= multiplier;
+            m_poison *= multiplier;
+            m_spirit *= multiplier;
+        }
+
+        /// <summary>The damage a character takes: all types except chop and pickaxe (those hit trees and rocks).</summary>
+        public float GetTotalDamage()
+        {
+            return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        }
+
+        /// <summary>Applies resistances: immune/ignore drop a type, resistant halves, weak raises it.</summary>
+        public void ApplyResistance(DamageModifiers modifiers)
+        {
+            m_blunt = Apply(m_blunt, modifiers.m_blunt);
+            m_slash = Apply(m_slash, modifiers.m_slash);
+            m_pierce = Apply(m_pierce, modifiers.m_pierce);
+            m_chop = Apply(m_chop, modifiers.m_chop);
+            m_pickaxe = Apply(m_pickaxe, modifiers.m_pickaxe);
+            m_fire = Apply(m_fire, modifiers.m_fire);
+            m_frost = Apply(m_frost, modifiers.m_frost);
+            m_lightning = Apply(m_lightning, modifiers.m_lightning);
+            m_poison = Apply(m_poison, modifiers.m_poison);
+            m_spirit = Apply(m_spirit, modifiers.m_spirit);
+        }
+
+        private static float Apply(float damage, DamageModifier modifier)
+        {
+            switch (modifier)
+            {
+                case DamageModifier.Immune:
+                case DamageModifier.Ignore:
+                    return 0f;
+                case DamageModifier.VeryResistant:
+                    return damage * 0.25f;
+                case DamageModifier.Resistant:
+                    return damage * 0.5f;
+                case DamageModifier.SlightlyResistant:
+                    return damage * 0.75f;
+                case DamageModifier.VeryWeak:
+                    return damage * 2f;
+                default:
+                    return damage;
+            }
+        }
+
+        /// <summary>One line per damage type that is not zero.</summary>
+        public string GetTooltipString()
+        {
+            StringBuilder text = new StringBuilder();
+            void Line(string token, float value)
+            {
+                if (value != 0f)
+                {
+                    text.AppendFormat("\n{0}: {1:0.#}", token, value);
+                }
+            }
+            Line("$inventory_damage", m_damage);
+            Line("$inventory_blunt", m_blunt);
+            Line("$inventory_slash", m_slash);
+            Line("$inventory_pierce", m_pierce);
+            Line("$inventory_chop", m_chop);
+            Line("$inventory_pickaxe", m_pickaxe);
+            Line("$inventory_fire", m_fire);
+            Line("$inventory_frost", m_frost);
+            Line("$inventory_lightning", m_lightning);
+            Line("$inventory_poison", m_poison);
+            Line("$inventory_spirit", m_spirit);
+            return text.ToString();
+        }
+    }
+
+    /// <summary>A resistance per damage type.</summary>
+    [Serializable]
+    public struct DamageModifiers
+    {
+        public DamageModifier m_blunt;
+        public DamageModifier m_slash;
+        public DamageModifier m_pierce;
+        public DamageModifier m_chop;
+        public DamageModifier m_pickaxe;
+        public DamageModifier m_fire;
+        public DamageModifier m_frost;
+        public DamageModifier m_lightning;
+        public DamageModifier m_poison;
+        public DamageModifier m_spirit;
+
+        public DamageModifier GetModifier(DamageType type)
+        {
+            switch (type)
+            {
+                case DamageType.Blunt: return m_blunt;
+                case DamageType.Slash: return m_slash;
+                case DamageType.Pierce: return m_pierce;
+                case DamageType.Fire: return m_fire;
+                case DamageType.Frost: return m_frost;
+                case DamageType.Lightning: return m_lightning;
+                case DamageType.Poison: return m_poison;
+                case DamageType.Spirit: return m_spirit;
+                default: return DamageModifier.Normal;
+            }
+        }
+
+        /// <summary>Takes over each pair's resistance for its type (Normal leaves the type as it is).</summary>
+        public void Apply(List<DamageModPair> modifiers)
+        {
+            if (modifiers == null)
+            {
+                return;
+            }
+            foreach (DamageModPair pair in modifiers)
+            {
+                if (pair.m_modifier == DamageModifier.Normal)
+                {
+                    continue;
+                }
+                switch (pair.m_type)
+                {
+                    case DamageType.Blunt: m_blunt = pair.m_modifier; break;
+                    case DamageType.Slash: m_slash = pair.m_modifier; break;
+                    case DamageType.Pierce: m_pierce = pair.m_modifier; break;
+                    case DamageType.Fire: m_fire = pair.m_modifier; break;
+                    case DamageType.Frost: m_frost = pair.m_modifier; break;
+                    case DamageType.Lightning: m_lightning = pair.m_modifier; break;
+                    case DamageType.Poison: m_poison = pair.m_modifier; break;
+                    case DamageType.Spirit: m_spirit = pair.m_modifier; break;
+                }
+            }
+        }
+    }
+
+    /// <summary>A resistance for one damage type.</summary>
+    [Serializable]
+    public struct DamageModPair
+    {
+        public DamageType m_type;
+        public DamageModifier m_modifier;
+    }
+
+    public DamageTypes m_damage;
+    public bool m_ranged;
+    public short m_toolTier;
+    public short m_itemLevel;
+    public Vector3 m_point = Vector3.zero;
+    public Vector3 m_dir = Vector3.zero;
+    public ZDOID m_attacker = ZDOID.None;
+    public Skills.SkillType m_skill;
+    public float m_skillLevel;
+    public Collider m_hitCollider;
+    public float m_radius;
+    public HitType m_hitType;
+
+    // The attacker itself, for characters without a networked id.
+    private Character m_attackerCharacter;
+
+    public void SetAttacker(Character attacker)
+    {
+        m_attacker = attacker ? attacker.GetZDOID() : ZDOID.None;
+        m_attackerCharacter = attacker;
+    }
+
+    /// <summary>The character whose ZDO id struck, if it is still here.</summary>
+    public Character GetAttacker()
+    {
+        if (m_attacker == ZDOID.None)
+        {
+            return m_attackerCharacter ? m_attackerCharacter : null;
+        }
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            if (character && character.GetZDOID() == m_attacker)
+            {
+                return character;
+            }
+        }
+        return null;
+    }
+
+    public float GetTotalDamage()
+    {
+        return m_damage.GetTotalDamage();
+    }
+
+    /// <summary>Whether the tool of this hit is good enough for a target that needs the given tier.</summary>
+    public bool CheckToolTier(int minToolTier, bool alwaysAllowTierZero = false)
+    {
+        if (alwaysAllowTierZero && minToolTier == 0)
+        {
+            return true;
+        }
+        return m_toolTier >= minToolTier;
+    }
+
+}
+
+/// <summary>A weapon's attack: its animation, kind and stamina cost.</summary>
+[Serializable]
+public partial class Attack
+{
+    public enum AttackType { Horizontal, Projectile }
+
+    public AttackType m_attackType;
+    public string m_attackAnimation = string.Empty;
+    public int m_attackRandomAnimations;
+    public int m_attackChainLevels;
+    public float m_attackStamina = 20f;
+    public bool m_bowDraw;
+    public float m_drawDurationMin;
+    public float m_drawStaminaDrain;
+    public string m_drawAnimationState = string.Empty;
+    public GameObject m_attackProjectile;
+    public float m_projectileVel = 10f;
+    public float m_projectileVelMin = 2f;
+    public float m_projectileAccuracy = 10f;
+    public string m_ammoType = string.Empty;
+
+    [NonSerialized]
+    public Humanoid m_character;
+    [NonSerialized]
+    public ItemDrop.ItemData m_weapon;
+    [NonSerialized]
+    public ItemDrop.ItemData m_ammoItem;
+
+    public Attack Clone()
+    {
+        return (Attack)MemberwiseClone();
+    }
+
+    /// <summary>The stamina one swing costs.</summary>
+    public float GetAttackStamina()
+    {
+        return m_attackStamina;
+    }
+
+    /// <summary>Finds the ammunition for this weapon in the character's inventory and uses one; false when there is none.</summary>
+    public bool UseAmmo(out ItemDrop.ItemData ammoItem)
+    {
+        ammoItem = null;
+        if (string.IsNullOrEmpty(m_ammoType) || m_character == null)
+        {
+            return true;
+        }
+        Inventory inventory = m_character.GetInventory();
+        if (inventory == null)
+        {
+            return false;
+        }
+        foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+        {
+            if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && item.m_shared.m_name == m_ammoType)
+            {
+                ammoItem = item;
+                break;
+            }
+        }
+        if (ammoItem == null)
+        {
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+            {
+                if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && item.m_shared.m_ammoType == m_ammoType)
+                {
+                    ammoItem = item;
+                    break;
+                }
+            }
+        }
+        if (ammoItem == null)
+        {
+            return false;
+        }
+        m_ammoItem = ammoItem;
+        inventory.RemoveItem(ammoItem, 1);
+        return true;
+    }
+
+    /// <summary>The moment the swing lands (animation event); nothing to simulate without animation.</summary>
+    public void OnAttackTrigger()
+    {
+    }
+
+    public void Stop()
+    {
+        if (m_character != null && m_character.m_currentAttack == this)
+        {
+            m_character.m_currentAttack = null;
+        }
+    }
+}
+
+/// <summary>A flying projectile.</summary>
+public partial class Projectile : MonoBehaviour
+{
+    public GameObject m_spawnOnHit;
+
+    [NonSerialized]
+    public Vector3 m_vel = Vector3.zero;
+    [NonSerialized]
+    public Character m_owner;
+}

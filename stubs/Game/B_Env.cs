@@ -1,0 +1,358 @@
+// Stand-in for the game's environment: day cycle and weather (EnvMan, EnvSetup), effect areas, cover, raids and
+// smoke: only what the plug-in calls. Light, sky and sound are not simulated.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>A weather setting.</summary>
+[Serializable]
+public class EnvSetup
+{
+    public string m_name = string.Empty;
+    public bool m_default;
+    public bool m_isWet;
+    public bool m_isFreezing;
+    public bool m_isFreezingAtNight;
+    public bool m_alwaysDark;
+    public float m_windMin;
+    public float m_windMax = 1f;
+
+    public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
+}
+
+/// <summary>A weather setting with its weight in a biome's list.</summary>
+[Serializable]
+public class EnvEntry
+{
+    public string m_environment = string.Empty;
+    public float m_weight = 1f;
+    public bool m_ashlandsOverride;
+    public bool m_deepnorthOverride;
+    public EnvSetup m_env;
+}
+
+/// <summary>Day cycle and weather.</summary>
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+
+    /// <summary>Length of a day in game seconds.</summary>
+    public long m_dayLengthSec = 1200L;
+
+    /// <summary>How long one weather lasts in game seconds.</summary>
+    public long m_environmentDuration = 666L;
+
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+    public string m_debugEnv = string.Empty;
+
+    public List<EnvSetup> m_environments = new List<EnvSetup>();
+    public List<BiomeEnvSetup> m_biomes = new List<BiomeEnvSetup>();
+
+    public EnvSetup m_currentEnv;
+    public EnvSetup m_nextEnv;
+    public BiomeSector m_currentBiome;
+
+    private long m_lastMorningDay = -1L;
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    /// <summary>Follows the game clock: the weather of the player's sector, and the morning.</summary>
+    public virtual void Update()
+    {
+        if (ZNet.instance == null)
+        {
+            return;
+        }
+        Player player = Player.m_localPlayer;
+        if (player != null && WorldGenerator.instance != null)
+        {
+            m_currentBiome = WorldGenerator.instance.GetBiomeSector(player.transform.position, true);
+        }
+        EnvSetup env = !string.IsNullOrEmpty(m_debugEnv) ? GetEnv(m_debugEnv) : null;
+        if (env == null && m_currentBiome != null)
+        {
+            List<EnvEntry> available = GetAvailableEnvironments(m_currentBiome);
+            if (available != null && available.Count > 0)
+            {
+                long slot = (long)ZNet.instance.GetTimeSeconds() / Math.Max(1L, m_environmentDuration);
+                UnityEngine.Random.State saved = UnityEngine.Random.state;
+                UnityEngine.Random.InitState((int)slot);
+                env = SelectWeightedEnvironment(available);
+                UnityEngine.Random.state = saved;
+            }
+        }
+        if (env == null)
+        {
+            env = m_environments.Find(e => e != null && e.m_default) ?? (m_environments.Count > 0 ? m_environments[0] : null);
+        }
+        m_currentEnv = env;
+
+        long day = GetDay(ZNet.instance.GetTimeSeconds());
+        float fraction = GetDayFraction();
+        if (fraction >= 0.25f && day != m_lastMorningDay)
+        {
+            bool first = m_lastMorningDay < 0L;
+            m_lastMorningDay = day;
+            if (!first)
+            {
+                OnMorning();
+            }
+        }
+    }
+
+    /// <summary>Runs once when a new day starts.</summary>
+    public void OnMorning()
+    {
+    }
+
+    public long GetDay(double time) => (long)(time / Math.Max(1L, m_dayLengthSec));
+
+    /// <summary>Time of day from 0 (midnight) over 0.5 (noon) to 1.</summary>
+    public float GetDayFraction()
+    {
+        if (m_debugTimeOfDay)
+        {
+            return m_debugTime;
+        }
+        if (ZNet.instance == null)
+        {
+            return 0.5f;
+        }
+        double length = Math.Max(1L, m_dayLengthSec);
+        return (float)(ZNet.instance.GetTimeSeconds() % length / length);
+    }
+
+    /// <summary>Day from a quarter to three quarters of the day.</summary>
+    public static bool IsDay()
+    {
+        if (instance == null)
+        {
+            return true;
+        }
+        float f = instance.GetDayFraction();
+        return f >= 0.25f && f <= 0.75f;
+    }
+
+    public static bool IsNight() => !IsDay();
+
+    /// <summary>Direction the sunlight travels (the sun goes round from east over south to west).</summary>
+    public Vector3 GetSunDirection()
+    {
+        float angle = (GetDayFraction() - 0.25f) * Mathf.PI * 2f;
+        Vector3 toSun = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), -0.3f).normalized;
+        return -toSun;
+    }
+
+    public EnvSetup GetEnv(string name)
+    {
+        return m_environments.Find(e => e != null && e.m_name == name);
+    }
+
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+
+    /// <summary>Wind strength 0..1: the middle of the current weather's wind range.</summary>
+    public float GetWindIntensity()
+    {
+        return m_currentEnv != null ? Mathf.Clamp01((m_currentEnv.m_windMin + m_currentEnv.m_windMax) * 0.5f) : 0f;
+    }
+
+    /// <summary>A forced weather (the debug environment), or blank.</summary>
+    public string GetEnvironmentOverride()
+    {
+        return m_debugEnv;
+    }
+
+    public BiomeEnvSetup GetBiomeEnvSetup(Heightmap.Biome biome)
+    {
+        return m_biomes.Find(b => b != null && b.m_biome == biome);
+    }
+
+    /// <summary>The weathers of a sector's biome, each pointing at its setting.</summary>
+    public List<EnvEntry> GetAvailableEnvironments(BiomeSector sector)
+    {
+        BiomeEnvSetup setup = sector?.Biome ?? (sector != null ? GetBiomeEnvSetup(sector.m_biome) : null);
+        if (setup == null)
+        {
+            return null;
+        }
+        foreach (EnvEntry entry in setup.m_environments)
+        {
+            if (entry != null && entry.m_env == null)
+            {
+                entry.m_env = GetEnv(entry.m_environment);
+            }
+        }
+        return setup.m_environments;
+    }
+
+    /// <summary>Picks one weather by weight (with Unity's random numbers).</summary>
+    public EnvSetup SelectWeightedEnvironment(List<EnvEntry> environments)
+    {
+        if (environments == null || environments.Count == 0)
+        {
+            return null;
+        }
+        float total = 0f;
+        foreach (EnvEntry entry in environments)
+        {
+            total += entry?.m_weight ?? 0f;
+        }
+        float roll = UnityEngine.Random.Range(0f, total);
+        foreach (EnvEntry entry in environments)
+        {
+            if (entry == null)
+            {
+                continue;
+            }
+            roll -= entry.m_weight;
+            if (roll <= 0f)
+            {
+                return entry.m_env;
+            }
+        }
+        return environments[environments.Count - 1]?.m_env;
+    }
+}
+
+/// <summary>An area with an effect (warmth, fire, player base ...) around an object.</summary>
+public class EffectArea : MonoBehaviour
+{
+    [Flags]
+    public enum Type
+    {
+        None = 0,
+        Heat = 1 << 0,
+        Fire = 1 << 1,
+        Burning = 1 << 2,
+        WarmCozyArea = 1 << 3,
+        PlayerBase = 1 << 4
+    }
+
+    private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
+
+    public Type m_type = Type.None;
+
+    /// <summary>Radius of the area (the stand-in has no trigger colliders).</summary>
+    public float m_radius = 3f;
+
+    public virtual void Awake()
+    {
+        s_allAreas.Add(this);
+    }
+
+    public virtual void OnDestroy()
+    {
+        s_allAreas.Remove(this);
+    }
+
+    private bool Reaches(Vector3 point, float radius)
+    {
+        return isActiveAndEnabled && Vector3.Distance(transform.position, point) <= m_radius + radius;
+    }
+
+    /// <summary>An area of the given type that holds the point (grown by radius), or null.</summary>
+    public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
+    {
+        foreach (EffectArea area in s_allAreas)
+        {
+            if (area != null && (area.m_type & type) != 0 && area.Reaches(p, radius))
+            {
+                return area;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>How many player-base areas reach within range of the point.</summary>
+    public static int GetBaseValue(Vector3 p, float radius)
+    {
+        int count = 0;
+        foreach (EffectArea area in s_allAreas)
+        {
+            if (area != null && (area.m_type & Type.PlayerBase) != 0 && area.Reaches(p, radius))
+            {
+                count++;
+            }
+        }
+        return count;
+    }
+}
+
+/// <summary>Roof and wall cover of a point (from ray casts; the stand-in has no solid geometry).</summary>
+public static class Cover
+{
+    public static bool IsUnderRoof(Vector3 startPos)
+    {
+        return Physics.Raycast(startPos, Vector3.up, 100f);
+    }
+
+    public static void GetCoverForPoint(Vector3 startPos, out float coverPercentage, out bool underRoof, float offset = 0.5f)
+    {
+        underRoof = IsUnderRoof(startPos);
+        coverPercentage = underRoof ? 1f : 0f;
+    }
+}
+
+/// <summary>A raid or other world event.</summary>
+public class RandomEvent
+{
+    public string m_name = string.Empty;
+    public bool m_enabled = true;
+    public Vector3 m_pos;
+    public float m_time;
+}
+
+/// <summary>Runs raids.</summary>
+public class RandEventSystem : MonoBehaviour
+{
+    public static RandEventSystem instance;
+
+    private RandomEvent m_activeEvent;
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    public static bool InEvent() => instance != null && instance.m_activeEvent != null;
+
+    public RandomEvent GetCurrentRandomEvent() => m_activeEvent;
+}
+
+/// <summary>A puff of smoke (fires and chimneys); all live ones are listed.</summary>
+public class Smoke : MonoBehaviour
+{
+    public static List<Smoke> s_smoke = new List<Smoke>();
+
+    public float m_ttl = 10f;
+
+    public virtual void Awake()
+    {
+        s_smoke.Add(this);
+    }
+
+    public virtual void OnDestroy()
+    {
+        s_smoke.Remove(this);
+    }
+}

@@ -1,0 +1,744 @@
+// Stand-in for the game's screens and messages (InventoryGui with crafting, Hud, MessageHud, Minimap, the raven
+// guide Raven/GuidePoint/Tutorial, AudioMan): only what the plug-in calls. Nothing is drawn; the screens keep
+// their state (open container, recipe list, selected recipe, message texts, pins, raven texts).
+using System;
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Splatform
+{
+    /// <summary>Id of a user on a platform.</summary>
+    public struct PlatformUserID : IEquatable<PlatformUserID>
+    {
+        public string m_platform;
+        public string m_id;
+
+        public PlatformUserID(string platform, string id)
+        {
+            m_platform = platform;
+            m_id = id;
+        }
+
+        public bool IsValid => !string.IsNullOrEmpty(m_id);
+
+        public bool Equals(PlatformUserID other) => m_platform == other.m_platform && m_id == other.m_id;
+        public override bool Equals(object obj) => obj is PlatformUserID other && Equals(other);
+        public override int GetHashCode() => (m_platform ?? string.Empty).GetHashCode() ^ (m_id ?? string.Empty).GetHashCode();
+        public override string ToString() => m_platform + "_" + m_id;
+    }
+}
+
+/// <summary>The inventory and crafting screen.</summary>
+public partial class InventoryGui : MonoBehaviour
+{
+    /// <summary>A recipe in the crafting list (with the item it upgrades, if any).</summary>
+    public class RecipeDataPair
+    {
+        public Recipe Recipe { get; set; }
+        public ItemDrop.ItemData ItemData { get; set; }
+        public GameObject InterfaceElement { get; set; }
+        public bool CanCraft { get; set; }
+        public int Amount { get; set; } = 1;
+
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData data, GameObject element, bool canCraft)
+        {
+            Recipe = recipe;
+            ItemData = data;
+            InterfaceElement = element;
+            CanCraft = canCraft;
+        }
+    }
+
+    public static InventoryGui instance;
+
+    public RectTransform m_player;
+    public float m_playerHeight;
+    public float m_invGridHeight;
+
+    public TMP_Text m_recipeDecription;
+    public TMP_Text m_recipeName;
+    public Button m_craftButton;
+
+    public Container m_currentContainer;
+    public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+    public RecipeDataPair m_selectedRecipe;
+    public int m_selectedVariant;
+
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
+    public int m_craftVariant;
+    public bool m_multiCrafting;
+
+    private bool m_visible;
+
+    public virtual void Awake()
+    {
+        instance = this;
+        if (m_recipeDecription == null)
+        {
+            m_recipeDecription = new GameObject("RecipeDescription").AddComponent<TextMeshProUGUI>();
+            m_recipeDecription.transform.SetParent(transform, false);
+        }
+        if (m_recipeName == null)
+        {
+            m_recipeName = new GameObject("RecipeName").AddComponent<TextMeshProUGUI>();
+            m_recipeName.transform.SetParent(transform, false);
+        }
+        if (m_craftButton == null)
+        {
+            m_craftButton = new GameObject("CraftButton").AddComponent<Button>();
+            m_craftButton.transform.SetParent(transform, false);
+        }
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+
+    /// <summary>Opens the screen (with a container when given) and fills the crafting list.</summary>
+    public void Show(Container container, int activeGroup = 1)
+    {
+        m_visible = true;
+        m_currentContainer = container;
+        UpdateCraftingPanel(false);
+    }
+
+    public void Hide()
+    {
+        if (m_currentContainer != null)
+        {
+            m_currentContainer.SetInUse(false);
+        }
+        m_visible = false;
+        m_currentContainer = null;
+    }
+
+    /// <summary>Rebuilds the recipe list from the player's available recipes.</summary>
+    public void UpdateCraftingPanel(bool focusView = false)
+    {
+        Player player = Player.m_localPlayer;
+        m_availableRecipes.Clear();
+        if (player == null)
+        {
+            return;
+        }
+        var recipes = new List<Recipe>();
+        player.GetAvailableRecipes(ref recipes);
+        foreach (Recipe recipe in recipes)
+        {
+            if (recipe == null)
+            {
+                continue;
+            }
+            bool canCraft = player.HaveRequirements(recipe, false, 1, 1);
+            m_availableRecipes.Add(new RecipeDataPair(recipe, null, null, canCraft));
+        }
+        if (m_selectedRecipe != null && !m_availableRecipes.Exists(p => p.Recipe == m_selectedRecipe.Recipe))
+        {
+            m_selectedRecipe = null;
+        }
+        UpdateRecipe(player, 0f);
+    }
+
+    /// <summary>Selects the recipe at the list index.</summary>
+    public void SetRecipe(int index, bool center)
+    {
+        m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : null;
+        m_selectedVariant = 0;
+        if (Player.m_localPlayer != null)
+        {
+            UpdateRecipe(Player.m_localPlayer, 0f);
+        }
+    }
+
+    /// <summary>Shows the selected recipe: name, tooltip text, and whether the craft button works.</summary>
+    public void UpdateRecipe(Player player, float dt)
+    {
+        Recipe recipe = m_selectedRecipe != null ? m_selectedRecipe.Recipe : null;
+        if (recipe == null || recipe.m_item == null)
+        {
+            m_recipeName.text = string.Empty;
+            m_recipeDecription.text = string.Empty;
+            m_craftButton.interactable = false;
+            return;
+        }
+        ItemDrop.ItemData upgrade = m_selectedRecipe.ItemData;
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        ItemDrop.ItemData data = recipe.m_item.m_itemData;
+        m_recipeName.text = Localization.instance.Localize(data.m_shared.m_name);
+        m_recipeDecription.text = Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(data, quality, true, 0f, -1, false));
+        m_craftButton.interactable = player != null && (player.HaveRequirements(recipe, false, quality, 1) || player.NoCostCheat());
+    }
+
+    /// <summary>Sets up one requirement row; false when the row stays empty.</summary>
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1)
+    {
+        if (req == null || req.m_resItem == null)
+        {
+            return false;
+        }
+        int amount = req.GetAmount(quality) * craftMultiplier;
+        if (amount <= 0)
+        {
+            return false;
+        }
+        if (elementRoot != null)
+        {
+            TMP_Text text = elementRoot.GetComponentInChildren<TMP_Text>();
+            if (text != null)
+            {
+                text.text = amount.ToString();
+            }
+        }
+        return true;
+    }
+
+    /// <summary>Crafts (or upgrades) the chosen recipe when the player has what it needs.</summary>
+    public void DoCrafting(Player player)
+    {
+        Recipe recipe = m_craftRecipe;
+        if (player == null || recipe == null || recipe.m_item == null)
+        {
+            return;
+        }
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        if (quality > recipe.m_item.m_itemData.m_shared.m_maxQuality)
+        {
+            return;
+        }
+        if (!player.HaveRequirements(recipe, false, quality, 1) && !player.NoCostCheat())
+        {
+            return;
+        }
+        Inventory inventory = player.GetInventory();
+        if (m_craftUpgradeItem != null)
+        {
+            if (!inventory.ContainsItem(m_craftUpgradeItem))
+            {
+                return;
+            }
+            m_craftUpgradeItem.m_quality = quality;
+            m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
+        }
+        else
+        {
+            if (!inventory.CanAddItem(recipe.m_item.gameObject, recipe.m_amount))
+            {
+                return;
+            }
+            inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        }
+        if (!player.NoCostCheat())
+        {
+            player.ConsumeResources(recipe.m_resources, quality, -1, 1);
+        }
+        m_craftRecipe = null;
+        m_craftUpgradeItem = null;
+        UpdateCraftingPanel(false);
+    }
+
+    /// <summary>Whether the item can be repaired at the player's current station.</summary>
+    public bool CanRepair(ItemDrop.ItemData item)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || item == null || !item.m_shared.m_canBeReparied)
+        {
+            return false;
+        }
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (station == null || ObjectDB.instance == null)
+        {
+            return false;
+        }
+        Recipe recipe = ObjectDB.instance.GetRecipe(item);
+        if (recipe == null)
+        {
+            return false;
+        }
+        CraftingStation needed = recipe.m_craftingStation != null ? recipe.m_craftingStation : recipe.m_repairStation;
+        return needed != null && needed.m_name == station.m_name && station.GetLevel() >= recipe.GetRequiredStationLevel(item.m_quality);
+    }
+}
+
+/// <summary>The in-game overlay: build menu and hiding.</summary>
+public partial class Hud : MonoBehaviour
+{
+    public static Hud instance;
+
+    /// <summary>The build menu (its lists follow the local player's build tool).</summary>
+    public BuildMenu m_buildUi = new BuildMenu();
+
+    private bool m_userHidden;
+    private bool m_pieceSelectionVisible;
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionVisible;
+
+    public static void HidePieceSelection()
+    {
+        if (instance != null)
+        {
+            instance.m_pieceSelectionVisible = false;
+        }
+    }
+
+    /// <summary>Opens or closes the build menu; opening fills it from the local player's build tool.</summary>
+    public void TogglePieceSelection()
+    {
+        m_pieceSelectionVisible = !m_pieceSelectionVisible;
+        if (m_pieceSelectionVisible && Player.m_localPlayer != null)
+        {
+            m_buildUi.Fill(Player.m_localPlayer.m_buildPieces);
+        }
+    }
+}
+
+/// <summary>The build menu: one piece list per build tool, with a tab (tag) per category.</summary>
+public class BuildMenu
+{
+    public List<PieceList> m_pieceLists = new List<PieceList>();
+    public int m_currentPieceList;
+    public int m_selectedTag;
+
+    /// <summary>Shows the pieces of the table.</summary>
+    public void Fill(PieceTable table)
+    {
+        m_pieceLists.Clear();
+        m_currentPieceList = 0;
+        m_pieceLists.Add(new PieceList(table));
+    }
+
+    public void OnSelectTag(int tag) => m_selectedTag = tag;
+}
+
+/// <summary>The pieces of one build tool, grouped by category.</summary>
+public class PieceList
+{
+    private readonly PieceTable m_table;
+    private readonly List<Piece.PieceCategory> m_tags = new List<Piece.PieceCategory>();
+
+    public PieceList(PieceTable table)
+    {
+        m_table = table;
+        if (table == null)
+        {
+            return;
+        }
+        foreach (Piece piece in table.m_availablePieces)
+        {
+            if (piece != null && !piece.m_repairPiece && !piece.m_removePiece && !m_tags.Contains(piece.m_category))
+            {
+                m_tags.Add(piece.m_category);
+            }
+        }
+        m_tags.Sort();
+    }
+
+    public int TagCount => m_tags.Count;
+
+    public int GetTagIdByIndex(int index) => index >= 0 && index < m_tags.Count ? (int)m_tags[index] : -1;
+
+    public string GetTagDisplayName(int index)
+    {
+        if (index < 0 || index >= m_tags.Count)
+        {
+            return string.Empty;
+        }
+        return m_table != null ? m_table.GetCategoryLabel(m_tags[index]) : m_tags[index].ToString();
+    }
+
+    /// <summary>The available pieces of the tag's category; repair and remove tools are in every tab.</summary>
+    public void GetAvailablePiecesWithTag(int tag, PieceTable table, List<Piece> pieces)
+    {
+        PieceTable source = table ?? m_table;
+        if (source == null)
+        {
+            return;
+        }
+        foreach (Piece piece in source.m_availablePieces)
+        {
+            if (piece != null && (piece.m_repairPiece || piece.m_removePiece || (int)piece.m_category == tag))
+            {
+                pieces.Add(piece);
+            }
+        }
+    }
+}
+
+/// <summary>Messages on screen (centre and top left).</summary>
+public partial class MessageHud : MonoBehaviour
+{
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2
+    }
+
+    public static MessageHud instance;
+
+    public TMP_Text m_messageText;
+    public TMP_Text m_messageCenterText;
+
+    /// <summary>Every message shown, oldest first (type and text).</summary>
+    public List<KeyValuePair<MessageType, string>> m_shownMessages = new List<KeyValuePair<MessageType, string>>();
+
+    public virtual void Awake()
+    {
+        instance = this;
+        if (m_messageText == null)
+        {
+            m_messageText = new GameObject("MessageText").AddComponent<TextMeshProUGUI>();
+            m_messageText.transform.SetParent(transform, false);
+        }
+        if (m_messageCenterText == null)
+        {
+            m_messageCenterText = new GameObject("MessageCenterText").AddComponent<TextMeshProUGUI>();
+            m_messageCenterText.transform.SetParent(transform, false);
+        }
+    }
+
+    public virtual void Start()
+    {
+        RegisterRoutedRpc();
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    /// <summary>Lets other machines show a message here (routed RPC "ShowMessage": type, text).</summary>
+    public void RegisterRoutedRpc()
+    {
+        ZRoutedRpc.instance?.Register<int, string>("ShowMessage", RPC_ShowMessage);
+    }
+
+    public void RPC_ShowMessage(long sender, int type, string text)
+    {
+        ShowMessage((MessageType)type, text);
+    }
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    {
+        string shown = Localization.instance.Localize(text ?? string.Empty);
+        if (amount > 1)
+        {
+            shown += " x" + amount;
+        }
+        m_shownMessages.Add(new KeyValuePair<MessageType, string>(type, shown));
+        if (type == MessageType.Center)
+        {
+            m_messageCenterText.text = shown;
+        }
+        else
+        {
+            m_messageText.text = shown;
+        }
+    }
+}
+
+/// <summary>The map with its pins.</summary>
+public partial class Minimap : MonoBehaviour
+{
+    public enum PinType
+    {
+        Icon3,
+        Death,
+        Bed,
+        None,
+        Boss,
+        Player,
+        RandomEvent,
+    }
+
+    public class PinData
+    {
+        public string m_name = string.Empty;
+        public PinType m_type;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+        public Splatform.PlatformUserID m_author;
+    }
+
+    public static Minimap instance;
+
+    public List<PinData> m_pins = new List<PinData>();
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)
+    {
+        var pin = new PinData
+        {
+            m_name = name ?? string.Empty,
+            m_type = type,
+            m_pos = pos,
+            m_save = save,
+            m_checked = isChecked,
+            m_ownerID = ownerID,
+            m_author = author
+        };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+}
+
+/// <summary>The raven guide: texts queued for the raven, perches (guide points) with their texts.</summary>
+public partial class Raven : MonoBehaviour, Hoverable, Interactable
+{
+    [Serializable]
+    public class RavenText
+    {
+        public bool m_alwaysSpawn = true;
+        public bool m_munin;
+        public int m_priority;
+        public string m_key = string.Empty;
+        public string m_topic = string.Empty;
+        public string m_label = string.Empty;
+        public string m_text = string.Empty;
+        public bool m_isTutorial;
+        public bool m_static;
+        public GuidePoint m_guidePoint;
+    }
+
+    public static List<RavenText> m_tempTexts = new List<RavenText>();
+    public static List<RavenText> m_staticTexts = new List<RavenText>();
+    public static bool m_tutorialsEnabled = true;
+
+    private static Raven s_instance;
+
+    public bool m_isMunin;
+    public GameObject m_visual;
+    [NonSerialized]
+    public Animator m_animator;
+    [NonSerialized]
+    public RavenText m_currentText;
+    [NonSerialized]
+    public bool m_hasTalked;
+    [NonSerialized]
+    public bool m_dialogShown;
+
+    [NonSerialized]
+    private bool m_spawned;
+    [NonSerialized]
+    private bool m_flying;
+
+    public virtual void Awake()
+    {
+        if (!m_isMunin)
+        {
+            s_instance = this;
+        }
+        m_animator = GetComponentInChildren<Animator>();
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (s_instance == this)
+        {
+            s_instance = null;
+        }
+    }
+
+    public static bool IsInstantiated() => s_instance != null;
+
+    /// <summary>Queues a text for the raven (once per key).</summary>
+    public static void AddTempText(string key, string topic, string text, string label, bool munin)
+    {
+        if (key == null || m_tempTexts.Exists(t => t.m_key == key))
+        {
+            return;
+        }
+        m_tempTexts.Add(new RavenText
+        {
+            m_key = key,
+            m_topic = topic,
+            m_text = text,
+            m_label = label,
+            m_munin = munin,
+            m_static = false
+        });
+    }
+
+    public static void RegisterStaticText(RavenText text)
+    {
+        if (text != null && !m_staticTexts.Contains(text))
+        {
+            m_staticTexts.Add(text);
+        }
+    }
+
+    public static void UnregisterStaticText(RavenText text) => m_staticTexts.Remove(text);
+
+    public bool IsSpawned() => m_spawned;
+
+    public bool IsFlying() => m_flying;
+
+    public bool IsAway() => !m_spawned && !m_flying;
+
+    /// <summary>Lands at a point (shows the bird there).</summary>
+    public void Spawn(Vector3 point)
+    {
+        transform.position = point;
+        m_spawned = true;
+        m_flying = false;
+        if (m_visual != null)
+        {
+            m_visual.SetActive(true);
+        }
+    }
+
+    public void FlyAway(bool forceTeleport = false)
+    {
+        m_spawned = false;
+        m_flying = false;
+        if (m_visual != null)
+        {
+            m_visual.SetActive(false);
+        }
+    }
+
+    public string GetHoverText() => m_currentText != null ? Localization.instance.Localize(m_currentText.m_topic) : string.Empty;
+
+    public string GetHoverName() => m_currentText != null ? Localization.instance.Localize(m_currentText.m_topic) : string.Empty;
+
+    /// <summary>Reads out the current text: it counts as seen and known, and leaves the queue.</summary>
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_currentText == null)
+        {
+            return false;
+        }
+        m_hasTalked = true;
+        m_dialogShown = true;
+        if (character is Player player)
+        {
+            if (!string.IsNullOrEmpty(m_currentText.m_label))
+            {
+                player.AddKnownText(m_currentText.m_label, m_currentText.m_text);
+            }
+            if (m_currentText.m_isTutorial)
+            {
+                player.SetSeenTutorial(m_currentText.m_key);
+            }
+        }
+        if (m_animator != null)
+        {
+            m_animator.SetTrigger("talk");
+        }
+        if (!m_currentText.m_static)
+        {
+            m_tempTexts.Remove(m_currentText);
+        }
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+}
+
+/// <summary>A perch for the raven with its text.</summary>
+public partial class GuidePoint : MonoBehaviour
+{
+    public GameObject m_ravenPrefab;
+    public Raven.RavenText m_text = new Raven.RavenText();
+
+    public virtual void Start()
+    {
+        if (m_text != null && !string.IsNullOrEmpty(m_text.m_key))
+        {
+            m_text.m_static = true;
+            m_text.m_guidePoint = this;
+            Raven.RegisterStaticText(m_text);
+        }
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (m_text != null)
+        {
+            Raven.UnregisterStaticText(m_text);
+        }
+    }
+}
+
+/// <summary>The tutorial texts and the raven prefab.</summary>
+public partial class Tutorial : MonoBehaviour
+{
+    public static Tutorial instance;
+
+    public GameObject m_ravenPrefab;
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+}
+
+/// <summary>Sound mixing (nothing is played).</summary>
+public partial class AudioMan : MonoBehaviour
+{
+    public static AudioMan instance;
+
+    public UnityEngine.Audio.AudioMixerGroup m_ambientMixer;
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+}
