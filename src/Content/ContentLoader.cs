@@ -37,6 +37,9 @@ namespace Elvatec.Content
             Loot.Set,
             EasterEggs.Set,
             Fauna.Set,
+            Fauna.FrostSet,
+            Fauna.PenguinSet,
+            NorthLantern.Set,
             Smokehouse.Set,
             Guest.Set,
             Biomes.Pantry.Set,
@@ -44,6 +47,7 @@ namespace Elvatec.Content
             Orchard.Set,
             Mysteries.Set,
             Pockets.Set,
+            Belts.Set,
             Seasoning.Set,
             HerbTrade.Set,
             Refining.Set
@@ -170,6 +174,7 @@ namespace Elvatec.Content
             Loot.AddTranslations(english);
             EasterEggs.AddTranslations(english);
             Fauna.AddTranslations(english);
+            NorthLantern.AddTranslations(english);
             Forge.AddTranslations(english);
             Weather.AddTranslations(english);
             Smokehouse.AddTranslations(english);
@@ -207,6 +212,8 @@ namespace Elvatec.Content
             // erst hier, wenn alle Vorlagen und damit Farben eingetragen sind
             foreach (var def in Items)
                 SetIcon(def);
+            // Met-Wappen vor den Buff-Icons, damit die Met-Buffs das neue Met-Icon zeigen.
+            MeadBadges.Apply(Items);
             foreach (var def in Buffs)
                 SetBuffIcon(def);
             Kitchen.RegisterTools();
@@ -218,6 +225,7 @@ namespace Elvatec.Content
             Habitat.Register();
             Loot.Register();
             Fauna.Register();
+            NorthLantern.Register();
             Forge.Register();
             Refining.Register();
             Weather.Register();
@@ -257,6 +265,9 @@ namespace Elvatec.Content
                 Patches.AddMineDrop(def);
             foreach (var def in Feasts)
                 AddFeast(def);
+            // Festmahl-Buffs nehmen ihr Icon vom "<Id>_Material", das erst AddFeast anlegt.
+            foreach (var def in Buffs.Where(b => Feasts.Any(f => b.IconFrom == f.Id + "_Material")))
+                SetBuffIcon(def);
 
             // Category is set only where the vanilla mead's effect has none, so a category already
             // set is kept.

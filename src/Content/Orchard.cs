@@ -432,6 +432,9 @@ namespace Elvatec.Content
             uprootedLogComponent.m_subLogPrefab = uprootedHalf;
             tree.m_logPrefab = uprootedLog;
             tree.m_stubPrefab = uprootedStump;
+            PrefabManager.Instance.AddPrefab(uprootedLog);
+            PrefabManager.Instance.AddPrefab(uprootedHalf);
+            PrefabManager.Instance.AddPrefab(uprootedStump);
             PaintFelling(wood, wood.Tree + "_felling", uprootedLog, uprootedHalf, uprootedStump);
 
             // The pieces are scaled against the birch: the stump by the tree's height, the log so it

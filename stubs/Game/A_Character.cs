@@ -494,7 +494,8 @@ public partial class Humanoid : Character
         return item != null && item.m_dropPrefab ? item.m_dropPrefab.name.GetStableHashCode() : 0;
     }
 
-    /// <summary>Using an item from an inventory: consumables are consumed, equipment is put on or taken off.</summary>
+    /// <summary>Using an item from an inventory: offered to what is hovered (unless used from the inventory screen),
+    /// else consumables are consumed and equipment is put on or taken off.</summary>
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (item == null)
@@ -508,6 +509,15 @@ public partial class Humanoid : Character
         if (!inventory.ContainsItem(item))
         {
             return;
+        }
+        if (!fromInventoryGui)
+        {
+            GameObject hover = GetHoverObject();
+            Interactable target = hover ? hover.GetComponentInParent<Interactable>() : null;
+            if (target != null && target.UseItem(this, item))
+            {
+                return;
+            }
         }
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
@@ -695,8 +705,8 @@ public partial class CharacterAnimEvent : MonoBehaviour
     public bool m_femaleHack;
     public Transform m_leftShoulder;
     public Transform m_rightShoulder;
-    public float m_femaleOffset = 0.0004f;
-    public float m_maleOffset = 0.0007651657f;
+    public float m_femaleOffset;
+    public float m_maleOffset;
 
     [NonSerialized]
     public Character m_character;

@@ -467,11 +467,34 @@ public partial class Player : Humanoid
         return true;
     }
 
-    /// <summary>Takes the resources out of the inventory.</summary>
+    /// <summary>Takes the resources out of the inventory; for a recipe that needs only one of its ingredients, only
+    /// the first ingredient the inventory holds enough of.</summary>
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
     {
+        bool onlyOne = false;
+        if (ObjectDB.instance)
+        {
+            foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            {
+                if (recipe != null && recipe.m_resources == requirements && recipe.m_requireOnlyOneIngredient)
+                {
+                    onlyOne = true;
+                    break;
+                }
+            }
+        }
         foreach (Piece.Requirement resource in requirements)
         {
+            if (onlyOne && resource != null && resource.m_resItem != null)
+            {
+                int need = resource.GetAmount(qualityLevel) * multiplier;
+                if (need <= 0 || m_inventory.CountItems(resource.m_resItem.m_itemData.m_shared.m_name, itemQuality) < need)
+                {
+                    continue;
+                }
+                m_inventory.RemoveItem(resource.m_resItem.m_itemData.m_shared.m_name, need, itemQuality);
+                return;
+            }
             if (resource == null || resource.m_resItem == null)
             {
                 continue;
@@ -579,6 +602,12 @@ public partial class Player : Humanoid
             health += food.m_health;
         }
         return health;
+    }
+
+    /// <summary>A player who dies stays in the world (dead) instead of being removed.</summary>
+    public override void OnDeath()
+    {
+        m_dead = true;
     }
 
     public float GetMaxStamina()

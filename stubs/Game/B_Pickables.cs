@@ -163,7 +163,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
             return false;
         }
         long pickedTime = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime, m_pickedTime) : m_pickedTime;
-        TimeSpan since = ZNet.instance.GetTime() - new DateTime(pickedTime);
+        TimeSpan since = TimeSpan.FromTicks(ZNet.instance.GetTime().Ticks - pickedTime);
         return since.TotalMinutes > m_respawnTimeMinutes;
     }
 
@@ -230,7 +230,7 @@ public partial class Plant : MonoBehaviour, Hoverable
             return 0d;
         }
         long planted = m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, ZNet.instance.GetTime().Ticks);
-        return (ZNet.instance.GetTime() - new DateTime(planted)).TotalSeconds;
+        return TimeSpan.FromTicks(ZNet.instance.GetTime().Ticks - planted).TotalSeconds;
     }
 
     /// <summary>Growth time of this plant, drawn from its seed between the minimum and maximum.</summary>

@@ -10,20 +10,15 @@ public partial class Piece : MonoBehaviour
     public enum PieceCategory
     {
         Misc = 0,
-        Crafting = 1,
-        Building = 2,
-        Furniture = 3,
-        Max = 4,
+        Building = 1,
+        Furniture = 2,
+        Max = 3,
         All = 100
     }
 
     public enum ComfortGroup
     {
-        None = 0,
-        Fire = 1,
-        Bed = 2,
-        Chair = 4,
-        Table = 5,
+        None = 0
     }
 
     [Flags]
@@ -193,9 +188,7 @@ public partial class WearNTear : MonoBehaviour
     public enum MaterialType
     {
         Wood,
-        Stone,
-        Iron,
-        Marble,
+        Iron
     }
 
     public GameObject m_new;
@@ -540,6 +533,5 @@ public enum DestructibleType
 {
     None = 0,
     Default = 1 << 0,
-    Tree = 1 << 1,
-    Character = 1 << 2
+    Tree = 1 << 1
 }

@@ -672,7 +672,7 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
         {
             return -1d;
         }
-        return (ZNet.instance.GetTime() - new DateTime(start)).TotalSeconds;
+        return TimeSpan.FromTicks(ZNet.instance.GetTime().Ticks - start).TotalSeconds;
     }
 
     public Status GetStatus()

@@ -36,14 +36,12 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
 
     public enum KeyCheck
     {
-        AllSet,
+        AllSet
     }
 
     public enum TextPlacement
     {
-        First,
-        Last,
-        Only
+        Last
     }
 
     /// <summary>Lines the trader says only when keys are (not) set.</summary>

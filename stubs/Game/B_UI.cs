@@ -467,13 +467,7 @@ public partial class Minimap : MonoBehaviour
 {
     public enum PinType
     {
-        Icon3,
-        Death,
-        Bed,
-        None,
-        Boss,
-        Player,
-        RandomEvent,
+        Icon3
     }
 
     public class PinData

@@ -35,7 +35,7 @@ public static class Utils
 {
     public enum IterativeSearchType
     {
-        DepthFirst,
+        DepthFirst
     }
 
     /// <summary>Name of the prefab an object was made from: the object's name without "(Clone)" and any " (n)" suffix.</summary>
@@ -71,49 +71,28 @@ public static class Utils
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
 
-    /// <summary>Finds a child (at any depth) by name.</summary>
+    /// <summary>Finds a child (at any depth, depth first) by name.</summary>
     public static Transform FindChild(Transform aParent, string aName, IterativeSearchType searchType = IterativeSearchType.DepthFirst)
     {
         if (aParent == null || aName == null)
         {
             return null;
         }
-        if (searchType == IterativeSearchType.DepthFirst)
+        var stack = new Stack<Transform>();
+        for (int i = aParent.childCount - 1; i >= 0; i--)
         {
-            var stack = new Stack<Transform>();
-            for (int i = aParent.childCount - 1; i >= 0; i--)
-            {
-                stack.Push(aParent.GetChild(i));
-            }
-            while (stack.Count > 0)
-            {
-                Transform t = stack.Pop();
-                if (t.name == aName)
-                {
-                    return t;
-                }
-                for (int i = t.childCount - 1; i >= 0; i--)
-                {
-                    stack.Push(t.GetChild(i));
-                }
-            }
-            return null;
+            stack.Push(aParent.GetChild(i));
         }
-        var queue = new Queue<Transform>();
-        for (int i = 0; i < aParent.childCount; i++)
+        while (stack.Count > 0)
         {
-            queue.Enqueue(aParent.GetChild(i));
-        }
-        while (queue.Count > 0)
-        {
-            Transform t = queue.Dequeue();
+            Transform t = stack.Pop();
             if (t.name == aName)
             {
                 return t;
             }
-            for (int i = 0; i < t.childCount; i++)
+            for (int i = t.childCount - 1; i >= 0; i--)
             {
-                queue.Enqueue(t.GetChild(i));
+                stack.Push(t.GetChild(i));
             }
         }
         return null;
@@ -322,7 +301,7 @@ public class Localization
 /// <summary>The game's named world keys.</summary>
 public enum GlobalKeys
 {
-    NoWorkbench,
+    NoWorkbench
 }
 
 /// <summary>Where a save file lives.</summary>
@@ -330,15 +309,13 @@ public static class FileHelpers
 {
     public enum FileSource
     {
-        Auto,
         Local,
-        Legacy,
+        Legacy
     }
 }
 
 /// <summary>The online back end a game session uses.</summary>
 public enum OnlineBackendType
 {
-    None,
-    Steamworks,
+    Steamworks
 }

@@ -49,8 +49,7 @@ public class ZDO
 {
     public enum ObjectType
     {
-        Default,
-        Solid,
+        Default
     }
 
     public ZDOID m_uid;

@@ -8,8 +8,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand }
+    public enum AnimatorControllerParameterType { Float, Int, Bool, Trigger }
+    public enum HumanBodyBones { Head, LeftUpperArm, RightUpperArm, LeftHand, RightHand }
 
     public class AnimatorControllerParameter
     {
@@ -75,7 +75,7 @@ namespace UnityEngine
         public int layerCount => runtimeAnimatorController ? runtimeAnimatorController.layerNames.Length : 0;
         public string GetLayerName(int layerIndex) => runtimeAnimatorController ? runtimeAnimatorController.layerNames[layerIndex] : null;
 
-        /// <summary>The engine's hash of a state or parameter name (CRC-32 of the UTF-8 bytes).</summary>
+        /// <summary>A hash of a state or parameter name (CRC-32 of the UTF-8 bytes).</summary>
         public static int StringToHash(string name)
         {
             var bytes = System.Text.Encoding.UTF8.GetBytes(name ?? "");

@@ -52,20 +52,15 @@ namespace UnityEngine
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.OpenGLCore;
     }
 
-    /// <summary>Layers: the engine's built-in layers and the project's named layers (the names the code asks for).</summary>
+    /// <summary>Layers: the project's named layers (the names the code asks for; layer 0 is "Default").</summary>
     public struct LayerMask
     {
         private static readonly string[] s_names = new string[32];
 
         static LayerMask()
         {
-            s_names[0] = "Default";
-            s_names[1] = "TransparentFX";
-            s_names[2] = "Ignore Raycast";
-            s_names[4] = "Water";
-            s_names[5] = "UI";
-            int slot = 8;
-            foreach (var n in new[] { "item", "piece", "piece_nonsolid", "static_solid", "Default_small", "terrain", "viewblock", "vehicle", "WaterVolume" })
+            int slot = 0;
+            foreach (var n in new[] { "Default", "item", "piece", "piece_nonsolid", "static_solid", "Default_small", "terrain", "viewblock", "vehicle", "WaterVolume" })
                 s_names[slot++] = n;
         }
 
@@ -91,7 +86,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4, OpenGLCore = 17 }
+    public enum GraphicsDeviceType { Null, OpenGLCore }
 }
 
 namespace UnityEngine.SceneManagement

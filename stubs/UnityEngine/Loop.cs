@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's player loop, Time, coroutines and Invoke: the frame loop a host program drives.
 //
 // HOST HOOK: UnityEngine.PlayerLoop.Step(float deltaTime) runs one frame of the stand-in engine:
-//   game clock advances by deltaTime (× Time.timeScale) → pending Start() → FixedUpdate steps (Time.fixedDeltaTime,
+//   game clock (Time.time) advances by deltaTime → pending Start() → FixedUpdate steps (Time.fixedDeltaTime,
 //   resuming WaitForFixedUpdate coroutines) → Update → coroutines (null, WaitForSeconds against Time.time,
 //   WaitForSecondsRealtime, nested IEnumerator/Coroutine) and Invoke/InvokeRepeating → LateUpdate →
 //   WaitForEndOfFrame coroutines → Object.Destroy calls that are due.
@@ -54,7 +54,7 @@ namespace UnityEngine
         internal static void BeginFrame(float dt)
         {
             frameCount++;
-            m_deltaTime = dt * timeScale;
+            m_deltaTime = dt;
             m_time += m_deltaTime;
         }
 
@@ -62,7 +62,6 @@ namespace UnityEngine
         public static float deltaTime => m_inFixedStep ? fixedDeltaTime : m_deltaTime;
                 public static float fixedDeltaTime { get; set; } = 0.02f;
         internal static float maximumDeltaTime = 1f / 3f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
     }
@@ -259,7 +258,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             if (owner.m_destroyed || !owner.m_gameObject.activeInHierarchy)
             {
-                Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.name}' is inactive!");
+                Debug.LogError($"StartCoroutine: the game object '{owner.name}' is inactive (or destroyed), so the coroutine does not start.");
                 return null;
             }
             var co = new Coroutine { m_owner = owner, m_routine = routine };
@@ -388,7 +387,7 @@ namespace UnityEngine
                 var m = Lifecycle.Find(e.Owner.GetType(), e.Method);
                 if (m == null)
                 {
-                    Debug.LogError($"Trying to Invoke method: {e.Owner.GetType().Name}.{e.Method} couldn't be called.");
+                    Debug.LogError($"Invoke: {e.Owner.GetType().Name} has no method {e.Method}.");
                     e.Cancelled = true;
                     continue;
                 }

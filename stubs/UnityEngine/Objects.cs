@@ -10,7 +10,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    [Flags]
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 1 }
     public enum FindObjectsSortMode { None, InstanceID }
 
     public class MissingReferenceException : Exception
@@ -53,7 +54,7 @@ namespace UnityEngine
         internal void ThrowIfDestroyed()
         {
             if (m_destroyed)
-                throw new MissingReferenceException($"The object of type '{GetType().Name}' has been destroyed but you are still trying to access it.");
+                throw new MissingReferenceException($"{GetType().Name} '{GetName()}' was destroyed and is used again.");
         }
 
         // --- null semantics of the engine ---
@@ -77,7 +78,7 @@ namespace UnityEngine
             if (obj is null || obj.m_destroyed) return;
             if (obj is Transform)
             {
-                Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
+                Debug.LogError($"Destroy: the Transform of '{obj.name}' cannot be destroyed on its own; destroy its GameObject.");
                 return;
             }
             s_pendingDestroy.Add((obj, Time.time + Math.Max(0f, t)));
@@ -88,7 +89,7 @@ namespace UnityEngine
             if (obj is null || obj.m_destroyed) return;
             if (obj is Transform)
             {
-                Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
+                Debug.LogError($"Destroy: the Transform of '{obj.name}' cannot be destroyed on its own; destroy its GameObject.");
                 return;
             }
             obj.DestroyNow();

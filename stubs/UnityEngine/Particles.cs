@@ -5,7 +5,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients }
 
     public class ParticleSystemRenderer : Renderer { }
 

@@ -6,8 +6,8 @@ using System;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic }
 
     public struct RaycastHit
     {
@@ -23,7 +23,7 @@ namespace UnityEngine
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool queriesHitBackfaces { get; set; }
 
-        private const int DefaultRaycastLayers = -5;
+        private const int DefaultRaycastLayers = -1;
         public static void SyncTransforms() { }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;

@@ -11,14 +11,14 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, RGBAHalf = 17, RGBAFloat = 20, BGRA32 = 14 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }
+    public enum TextureFormat { RGB24, RGBA32, ARGB32 }
+    public enum RenderTextureFormat { Default, ARGB32 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum LightType { Point, Spot, Directional }
     public enum LightShadows { None, Hard, Soft }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox, SolidColor }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextAlignment { Left, Center, Right }
 
@@ -309,21 +309,20 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
         public override bool isReadable => m_readable;
-        private bool HasAlpha => format != TextureFormat.RGB24 && format != TextureFormat.RGB565;
-        private bool Is8Bit => format != TextureFormat.RGBAHalf && format != TextureFormat.RGBAFloat;
+        private bool HasAlpha => format != TextureFormat.RGB24;
 
         internal override Color[] PixelData() => m_pixels;
 
         private void CheckReadable()
         {
-            if (!m_readable) throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts.");
+            if (!m_readable) throw new UnityException($"Texture '{name}' is not readable (Apply made it so).");
         }
 
         private Color Store(Color c)
         {
+            // 8 bits per channel
             if (!HasAlpha) c.a = 1f;
-            if (Is8Bit) c = (Color)(Color32)c;
-            return c;
+            return (Color32)c;
         }
 
         public Color GetPixel(int x, int y)
@@ -716,7 +715,7 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new(0.19215687f, 0.3019608f, 0.4745098f, 0f);
+        public Color backgroundColor { get; set; } = Color.clear;
         public RenderTexture targetTexture { get; set; }
 
         /// <summary>Draws nothing: the target is cleared to the background colour (solid colour) or left as it is.</summary>
@@ -786,7 +785,7 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
-    public enum GradientMode { Blend, Fixed, PerceptualBlend }
+    public enum GradientMode { Blend, Fixed }
 
     [Serializable]
     public class Gradient
@@ -807,9 +806,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 4, CustomProvided = 8 }
+    public enum ShadowCastingMode { Off, On }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum LightProbeUsage { Off, BlendProbes }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShaderPropertyType { Color, Vector, Float, Texture }
 }

@@ -303,6 +303,23 @@ namespace Elvatec.Content.Biomes
                  "Frigg watches over your hearth. Comfort +4, Rested lasts 50 % longer.", 30, "km_comfort", Tasty, Make.Rgb(1f, 0.62f, 0.55f), 4,
                  Make.Use(("KM_MeadFireside", 2), ("KM_YggSpice", 2), ("KM_Prunes", 4), ("Honey", 10)), se => { }, buff => { buff.ComfortBonus = 4; buff.RestedFactor = 1.5f; });
 
+            // --- Hunt, peace and hoard -------------------------------------------------------
+            // SpawnRate is read by HuntMeads: 2 halves the spawn interval near the drinker and
+            // doubles the cap, 0.25 makes the interval four times as long. Both share km_spawn,
+            // so one replaces the other. CoinLuck and NetCatch are read by HuntMeads and Patches.
+            Mead("WildHunt", "Mead of the wild hunt", "Wolf meat, crowberries and a wolf's head on dark honey. Odin's wild hunt rides with you: creatures come twice as often around you for 10 minutes.",
+                 "The wild hunt rides with you. Creatures spawn twice as often near you.", 10, "km_spawn", Bzerker, Make.Rgb(0.75f, 0.7f, 0.85f), 6,
+                 Make.Use(("TrophyWolf", 1), ("WolfMeat", 2), ("KM_Crowberries", 4), ("Honey", 10)), se => { }, b => b.SpawnRate = 2f);
+            Mead("Peace", "Mead of peace", "Dandelion, chamomile and meadowsweet in mild honey. The land grows quiet around you: creatures come four times as seldom for 20 minutes.",
+                 "Frith on the land. Creatures spawn four times as seldom near you.", 20, "km_spawn", Tasty, Make.Rgb(1f, 1f, 0.75f), 6,
+                 Make.Use(("Dandelion", 6), ("KM_Chamomile", 4), ("KM_Meadowsweet", 2), ("Honey", 6)), se => { }, b => b.SpawnRate = 0.25f);
+            Mead("Andvari", "Mead of Andvari's hoard", "Andvari the dwarf hoarded gold under a waterfall. Amber and silver in the brew: for 10 minutes about every second kill pays in coins, and the coins in a found chest double the first time it is opened.",
+                 "Andvari's luck. Kills often drop coins, coins in found chests double.", 10, "km_coins", Tasty, Make.Rgb(1f, 0.85f, 0.45f), 6,
+                 Make.Use(("Amber", 2), ("Coins", 25), ("Honey", 10)), se => { }, b => b.CoinLuck = true);
+            Mead("NetCatch", "Rán's net mead", "Rán casts her net over the sea and keeps what she catches. Kelp and mussels in briny honey: for 10 minutes every catch brings 2 fish, one more for every 20 fishing skill, up to 5.",
+                 "Rán's net. Every catch brings extra fish, more with fishing skill.", 10, "km_netcatch", Swimmer, Make.Rgb(0.55f, 0.75f, 0.8f), 6,
+                 Make.Use(("KM_Kelp", 6), ("KM_BlueMussels", 4), ("Fish1", 1), ("Honey", 6)), se => { }, b => b.NetCatch = true);
+
             // --- Raw buffs ------------------------------------------------------------------
             c.Buffs.Add(Make.Buff("KM_SE_GoldenRoot", "Golden root", "Roseroot steadies the arm. −15 % attack and block stamina.", 10f,
                  "KM_RoserootBrew", "km_stamina_use",
