@@ -248,6 +248,10 @@ namespace Elvatec.Dev
             yield return Part("WorldTestNearbyCrafting", () => WorldTestNearbyCrafting.Run(player), "Kisten", "Crafting");
             yield return Part("WorldTestOrchard", () => WorldTestOrchard.Run(player), "Obstholz", "Altbäume", "Feuer", "Fällen", "Orchard");
             yield return Part("WorldTestPockets", () => WorldTestPockets.Run(player), "Taschen", "Pockets");
+            yield return Part("WorldTestTraders", () => WorldTestTraders.Run(player), "Händler", "Traders");
+            yield return Part("WorldTestFrost", () => WorldTestFrost.Run(player), "Tiere", "Frost");
+            yield return Part("WorldTestHarvest", () => WorldTestHarvest.Run(player), "Funde", "Harvest");
+            yield return Part("WorldTestWishes", () => WorldTestWishes.Run(player), "Skalde", "Wishes");
 
             // The motion test only runs in an unfiltered run with WeltTestBewegung set. A filtered
             // run always reports it as skipped.

@@ -67,7 +67,7 @@ namespace UnityEngine
             CopyPropertiesFromMaterial(source);
             m_renderQueue = source.m_renderQueue;
         }
-        public void CopyPropertiesFromMaterial(Material mat)
+        private void CopyPropertiesFromMaterial(Material mat)
         {
             foreach (var kv in mat.m_colors) m_colors[kv.Key] = kv.Value;
             foreach (var kv in mat.m_floats) m_floats[kv.Key] = kv.Value;
@@ -118,13 +118,13 @@ namespace UnityEngine
             var st = TextureST(name);
             m_vectors[name + "_ST"] = new Vector4(value.x, value.y, st.z, st.w);
         }
-        public Vector2 GetTextureScale(string name) { var st = TextureST(name); return new Vector2(st.x, st.y); }
+        private Vector2 GetTextureScale(string name) { var st = TextureST(name); return new Vector2(st.x, st.y); }
         public void SetTextureOffset(string name, Vector2 value)
         {
             var st = TextureST(name);
             m_vectors[name + "_ST"] = new Vector4(st.x, st.y, value.x, value.y);
         }
-        public Vector2 GetTextureOffset(string name) { var st = TextureST(name); return new Vector2(st.z, st.w); }
+        private Vector2 GetTextureOffset(string name) { var st = TextureST(name); return new Vector2(st.z, st.w); }
         private Vector4 TextureST(string name) => m_vectors.TryGetValue(name + "_ST", out var st) ? st : new Vector4(1f, 1f, 0f, 0f);
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
