@@ -57,6 +57,10 @@ namespace Elvatec.Content
             AddLantern(RimeLantern, "KM_RimeEmber", EmberSeconds, 4, new Color(0.55f, 0.78f, 1f),
                 ("Frostwood", 4), ("Gold", 2), ("Crystal", 1), ("FrostCore", 1));
             AddHoodedRecipe();
+            // Speck von Robbe und Pingvin wird im Lehmofen zu Öl ausgelassen.
+            foreach (string blubber in new[] { "SealBlubber", "KM_PenguinBlubber" })
+                ItemManager.Instance.AddItemConversion(new CustomItemConversion(new CookingConversionConfig
+                { Station = "KM_piece_ClayOven", FromItem = blubber, ToItem = Oil, CookTime = Set.Items[0].CookSeconds }));
         }
 
         // Vorlage entschärfen (keine Drops, nicht zerstörbar), Licht und Partikel
