@@ -1,0 +1,93 @@
+// Stand-in for the game's start (its boot scene and world load): the stand-in's host hook.
+//
+// HOST HOOK, three entries, called by the host program (the example, the tests) in this order:
+//   1. GameStart.Prefabs(): the game's own prefabs (GamePrefabs, B_Prefabs.cs) are made under an inactive holder; then
+//      one object "_GameMain" wakes with ZNet, ZNetScene (m_prefabs: every prefab with a ZNetView, the others in
+//      m_nonNetViewPrefabs), ObjectDB (m_items: every prefab with an ItemDrop, m_StatusEffects: the game's status
+//      effects) and the console (Terminal).
+//   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
+//      ZoneSystem, EnvMan, RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance).
+//   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
+//      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
+//   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
+//      Inventory, SEMan and Skills, standing on the ground at the world's origin.
+// Game.Start and the Start of every object run on the first UnityEngine.PlayerLoop.Step(...) the host makes.
+// Each entry runs once; a second call returns what the first made.
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>The start of the stand-in game (see the top of this file).</summary>
+public static class GameStart
+{
+    /// <summary>The object with ZNet, ZNetScene, ObjectDB and the Terminal.</summary>
+    public static GameObject Main { get; private set; }
+
+    /// <summary>The object with the world's systems and Game.</summary>
+    public static GameObject WorldObject { get; private set; }
+
+    /// <summary>The console that typed lines go to.</summary>
+    public static Terminal Console => Main ? Main.GetComponent<Terminal>() : null;
+
+    /// <summary>Makes the game's prefabs and wakes ZNet, ZNetScene, ObjectDB and the Terminal.</summary>
+    public static GameObject Prefabs()
+    {
+        if (Main)
+        {
+            return Main;
+        }
+        List<GameObject> prefabs = GamePrefabs.Make();
+        Main = new GameObject("_GameMain");
+        Main.SetActive(false);
+        Object.DontDestroyOnLoad(Main);
+        Main.AddComponent<ZNet>();
+        ZNetScene scene = Main.AddComponent<ZNetScene>();
+        ObjectDB db = Main.AddComponent<ObjectDB>();
+        Main.AddComponent<Terminal>();
+        foreach (GameObject prefab in prefabs)
+        {
+            (prefab.GetComponent<ZNetView>() ? scene.m_prefabs : scene.m_nonNetViewPrefabs).Add(prefab);
+            if (prefab.GetComponent<ItemDrop>())
+            {
+                db.m_items.Add(prefab);
+            }
+        }
+        db.m_StatusEffects.AddRange(GamePrefabs.StatusEffects);
+        Main.SetActive(true);
+        return Main;
+    }
+
+    /// <summary>Makes the world's systems and Game.</summary>
+    public static GameObject World()
+    {
+        if (WorldObject)
+        {
+            return WorldObject;
+        }
+        var world = new World("StandIn", "StandIn");
+        ZNet.SetServer(true, false, false, world.m_name, string.Empty, world);
+        WorldGenerator.instance = new WorldGenerator(world);
+        WorldObject = new GameObject("_World");
+        WorldObject.SetActive(false);
+        WorldObject.AddComponent<ZoneSystem>();
+        WorldObject.AddComponent<EnvMan>();
+        WorldObject.AddComponent<RandEventSystem>();
+        WorldObject.AddComponent<SpawnSystem>();
+        WorldObject.AddComponent<MessageHud>();
+        WorldObject.AddComponent<Game>();
+        WorldObject.SetActive(true);
+        return WorldObject;
+    }
+
+    /// <summary>Makes the local player (after the modding library's start).</summary>
+    public static Player LocalPlayer()
+    {
+        if (Player.m_localPlayer)
+        {
+            return Player.m_localPlayer;
+        }
+        GameObject prefab = ZNetScene.instance.GetPrefab("Player");
+        GameObject go = Object.Instantiate(prefab, new Vector3(0f, ZoneSystem.instance.m_groundLevel, 0f), Quaternion.identity);
+        Player.m_localPlayer = go.GetComponent<Player>();
+        return Player.m_localPlayer;
+    }
+}

@@ -1,0 +1,2 @@
+// The game's state (instances, keys, Harmony patches) is global: tests run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
