@@ -21,7 +21,8 @@ public static class GamePrefabs
         ("tool", "Hammer:_HammerPieceTable Cultivator:_CultivatorPieceTable Feaster:_FeastPieceTable Hoe Torch FishingRod "
             + "Lantern_hooded"),
         ("weapon", "Club Knife KnifeSilver Sword SwordIron SwordBlackmetal THSwordKrom Axe AxeIron Atgeir AtgeirIron Mace MaceIron "
-            + "Spear SpearFlint SpearBronze SpearWolfFang SpearChitin SpearCarapace SpearElderbark SpearGold PickaxeIron PickaxeBlackMetal"),
+            + "Spear SpearFlint SpearBronze SpearWolfFang SpearChitin SpearCarapace SpearElderbark SpearGold PickaxeIron "
+            + "PickaxeBlackMetal"),
         ("bow", "Bow BowFineWood"),
         ("shield", "ShieldBanded ShieldBronzeBuckler ShieldSilver Shieldwall"),
         ("ammo", "ArrowFlint ArrowObsidian ArrowFrost ArrowPoison ArrowNeedle ArrowCarapace ArrowCharred BoltIron BoltBlackmetal "
@@ -39,12 +40,12 @@ public static class GamePrefabs
             + "WolfFang WolfClaw WolfHairBundle ElakingHairBundle MoleClaws Mandible Carapace Chitin Needle FreezeGland Bilebag "
             + "Bloodbag Guck Ooze OozeMork Entrails Softtissue AskBladder MorgenHeart MorgenSinew AsksvinCarrionNeck "
             + "AsksvinCarrionPelvic AsksvinCarrionRibcage AsksvinCarrionSkull MechanicalSpring BarrelRings CeramicPlate CharcoalResin "
-            + "Ice LinenThread JuteRed JuteBlue BronzeNails GiantBloodSack NeckTail SerpentMeat SerpentScale MushroomYellow CuredSquirrelHamstring Acorn BeechSeeds BirchSeeds FirCone FirConeFrost PineCone AncientSeed Barley Flax "
+            + "Ice LinenThread JuteRed JuteBlue BronzeNails GiantBloodSack NeckTail SerpentMeat SerpentScale MushroomYellow "
+            + "CuredSquirrelHamstring Acorn BeechSeeds BirchSeeds FirCone FirConeFrost PineCone AncientSeed Barley Flax "
             + "Turnip Onion Carrot Kale Poteitr Dandelion Thistle Root Fiddleheadfern GlowWorm QueenBee RoyalJelly BarleyFlour "
             + "OatFlour OatMilk BreadDough RawMeat DeerMeat WolfMeat LoxMeat MooseMeat HareMeat ChickenMeat BjornMeat BjornPaw "
             + "AsksvinMeat VoltureMeat BugMeat BoneMawSerpentMeat RottenMeat SealBlubber ChickenEgg AsksvinEgg VoltureEgg FishRaw "
-            + "FishingBait FishingBaitPlains "
-            + "HoneyGlazedChickenUncooked LoxPieUncooked MisthareSupremeUncooked Upgrader0Armor Upgrader1Armor Upgrader2Armor "
+            + "FishingBait FishingBaitPlains HoneyGlazedChickenUncooked LoxPieUncooked MisthareSupremeUncooked Upgrader0Armor Upgrader1Armor Upgrader2Armor "
             + "Upgrader3Armor Upgrader4Armor Upgrader5Armor Upgrader6Armor Upgrader7Armor Upgrader0Weapon Upgrader1Weapon "
             + "Upgrader2Weapon Upgrader3Weapon Upgrader4Weapon Upgrader5Weapon Upgrader6Weapon Upgrader7Weapon"),
         ("fish", "Fish1 Fish2 Fish3 Fish4_cave Fish5 Fish6 Fish7 Fish8 Fish9 Fish10 Fish11 Fish12"),
@@ -62,7 +63,8 @@ public static class GamePrefabs
         ("drink", "MeadTasty MeadLightfoot MeadStrength MeadHasty MeadSwimmer MeadTamer MeadBzerker MeadFrostResist MeadPoisonResist "
             + "MeadBugRepellent MeadHealthMinor MeadHealthMajor MeadHealthLingering MeadStaminaMinor MeadEitrMinor MeadEitrLingering "
             + "BarleyWine"),
-        ("feast", "FeastMeadows FeastBlackforest FeastSwamps FeastMountains FeastPlains FeastOceans FeastMistlands FeastAshlands FeastDeepNorth"),
+        ("feast", "FeastMeadows FeastBlackforest FeastSwamps FeastMountains FeastPlains FeastOceans FeastMistlands FeastAshlands "
+            + "FeastDeepNorth"),
         ("trophy", "TrophyEikthyr TrophyBoar TrophyDeer TrophyNeck TrophyGreydwarf TrophyGreydwarfBrute TrophyGreydwarfShaman "
             + "TrophyWolf TrophyLox TrophySerpent TrophyHare TrophySeal TrophyAbomination TrophyAsksvin TrophyBarka TrophyBjorn "
             + "TrophyBjornUndead TrophyBlob TrophyBlob_Lava TrophyBlob_Morkhalla TrophyBonemawSerpent TrophyCharredArcher "
@@ -78,33 +80,35 @@ public static class GamePrefabs
         ("cooker", "piece_cookingstation piece_cookingstation_iron piece_oven"),
         ("fermenter", "fermenter"),
         ("smelter", "windmill smelter charcoal_kiln"),
-        ("fire", "fire_pit hearth bonfire piece_walltorch piece_groundtorch piece_groundtorch_wood piece_brazierfloor01 piece_brazierceiling01"),
+        ("fire", "fire_pit hearth bonfire piece_walltorch piece_groundtorch piece_groundtorch_wood piece_brazierfloor01 "
+            + "piece_brazierceiling01"),
         ("hive", "piece_beehive"),
         ("piece", "piece_mistletoe stone_pile wood_beam wood_pole_log wood_roof_top piece_bench01 piece_table crystal_wall_1x1 "
-            + "Piece_grausten_stone_ladder deepnorth_lantern_standing darkwood_gate rug_straw rug_deer rug_wolf bed piece_bed02 piece_chair piece_chair_runed "
-            + "piece_bench_runed piece_table_oak piece_table_round piece_table_runed woodwall wood_window wood_door wood_gate "
+            + "Piece_grausten_stone_ladder deepnorth_lantern_standing darkwood_gate rug_straw rug_deer rug_wolf bed piece_bed02 "
+            + "piece_chair piece_chair_runed piece_bench_runed piece_table_oak piece_table_round piece_table_runed woodwall wood_window wood_door wood_gate "
             + "wood_fence wood_fence_gate wood_floor wood_floor_1x1 wood_stair wood_pole wood_pole2 wood_pole_log_4 wood_beam_1 "
-            + "wood_beam_26 wood_beam_45 wood_log_26 wood_log_45 wood_dragon1 wood_wall_half wood_wall_quarter wood_wall_log wood_wall_log_4x0.5 "
-            + "wood_wall_roof_45 wood_wall_roof_45_upsidedown wood_wall_roof_a wood_wall_roof_top wood_wall_roof_top_45 "
+            + "wood_beam_26 wood_beam_45 wood_log_26 wood_log_45 wood_dragon1 wood_wall_half wood_wall_quarter wood_wall_log "
+            + "wood_wall_log_4x0.5 wood_wall_roof_45 wood_wall_roof_45_upsidedown wood_wall_roof_a wood_wall_roof_top wood_wall_roof_top_45 "
             + "wood_wall_roof_upsidedown wood_roof wood_roof_45 wood_roof_top_45 wood_roof_icorner wood_roof_icorner_45 "
             + "wood_roof_ocorner wood_roof_ocorner_45 darkwood_roof darkwood_roof_45 darkwood_roof_top darkwood_roof_top_45 "
             + "darkwood_roof_icorner darkwood_roof_icorner_45 darkwood_roof_ocorner darkwood_roof_ocorner_45"),
         ("chest", "piece_chest piece_chest_wood piece_chest_barrel piece_chest_blackmetal"),
         ("sign", "sign"),
-        ("creature", "Neck Wolf Lox Serpent Seeker SeekerBrood Troll TrollFrost Greydwarf Frysling Bjorn Elaking Moose Seal "
+        ("creature", "Neck Wolf Lox Serpent Seeker SeekerBrood TrollFrost Greydwarf Frysling Bjorn Elaking Moose Seal "
             + "Greyling Greydwarf_Shaman Draugr Skeleton Ghost Wraith"),
-        ("boss", "Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader"),
+        ("boss", "gd_king Bonemass Dragon GoblinKing SeekerQueen Fader"),
         ("animal", "Boar Boar_piggy Deer Hare Hen Chicken"),
         ("humanoid", "Dverger DvergerMage DvergerMageFire DvergerMageIce DvergerMageSupport DvergerArbalest"),
         ("trader", "Haldor Hildir BogWitch"),
         ("player", "Player"),
         ("pickable", "Pickable_Dandelion Pickable_Branch Pickable_Mushroom Pickable_Barley_Wild Pickable_SeedOnion RaspberryBush "
-            + "BlueberryBush CloudberryBush LingonberryBush"),
-        ("crop", "Pickable_Barley Pickable_Carrot Pickable_Kale Pickable_Onion Pickable_Turnip"),
+            + "BlueberryBush CloudberryBush LingonberryBush Pickable_Barley Pickable_Carrot Pickable_Kale Pickable_Onion "
+            + "Pickable_Turnip"),
         ("sapling", "Beech_Sapling sapling_barley sapling_carrot sapling_Kale sapling_onion sapling_turnip"),
         ("tree", "Beech1 Birch1 Birch2 Oak1 SwampTree1 FirTree Pinetree"),
         ("smalltree", "Beech_small1 Beech_small2"),
-        ("effect", "fx_crystal_destruction sfx_dverger_vo_idle odin"),
+        ("effect", "fx_crystal_destruction sfx_dverger_vo_idle"),
+        ("odin", "odin"),
         ("raven", "Ravens"),
         ("float", "FishingRodFloat"),
         ("projectile", "FishingRodFloatProjectile"),
@@ -143,6 +147,7 @@ public static class GamePrefabs
     /// <summary>Every prefab made, in list order.</summary>
     public static readonly List<GameObject> All = new List<GameObject>();
 
+    /// <summary>One factory per kind: the components a prefab of that kind gets (its visual parts come after).</summary>
     private static readonly Dictionary<string, Action<GameObject, string>> s_factories = new Dictionary<string, Action<GameObject, string>>
     {
         ["piecetable"] = (go, arg) => go.AddComponent<PieceTable>(),
@@ -158,7 +163,7 @@ public static class GamePrefabs
         ["utility"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Utility, 1, arg),
         ["material"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Material, 50, arg),
         ["trophy"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Misc, 20, arg),
-        ["fish"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Material, 1, arg).m_useDurability = !go.AddComponent<Fish>(),
+        ["fish"] = (go, arg) => { Item(go, ItemDrop.ItemData.ItemType.Material, 1, arg); go.AddComponent<Fish>(); },
         ["meadbase"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Material, 50, arg),
         ["food"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg),
         ["drink"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg).m_isDrink = true,
@@ -181,10 +186,10 @@ public static class GamePrefabs
         ["trader"] = (go, arg) => Net(go).AddComponent<Trader>().m_name = Token("npc_", go.name),
         ["player"] = Player,
         ["pickable"] = (go, arg) => Pickable(go),
-        ["crop"] = (go, arg) => Pickable(go),
         ["sapling"] = Sapling,
         ["tree"] = Tree,
         ["smalltree"] = (go, arg) => Crown(Destructible(go)),
+        ["odin"] = (go, arg) => Net(go).AddComponent<Odin>(),
         ["raven"] = (go, arg) => go.AddComponent<Raven>(),
         ["float"] = (go, arg) => Net(go).AddComponent<FishingFloat>(),
         ["projectile"] = (go, arg) => Net(go).AddComponent<Projectile>(),
@@ -278,7 +283,9 @@ public static class GamePrefabs
         shared.m_itemType = type;
         shared.m_maxStackSize = stack;
         shared.m_icons = new[] { BlankIcon(go.name) };
-        shared.m_useDurability = stack == 1;
+        // Equipment (tools, weapons, armour: one to a stack) wears down; materials, food and fish do not.
+        shared.m_useDurability = stack == 1 && type != ItemDrop.ItemData.ItemType.Material
+            && type != ItemDrop.ItemData.ItemType.Consumable;
         if (pieceTable != null)
         {
             GameObject table = Find(pieceTable);
