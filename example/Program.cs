@@ -10,22 +10,14 @@ using UnityEngine;
 
 namespace Elvatec.Example
 {
-    internal static class Program
+    public static class Program
     {
         private const float Frame = 1f / 30f;
 
         private static void Main()
         {
-            // The loader's folder (configs) lives in the temp folder, so the repository stays clean.
-            Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "Elvatec.Example", "BepInEx");
             Terminal.OnLineAdded += line => Console.WriteLine("> " + line);
-
-            Chainloader.LoadPlugin(typeof(ElvatecPlugin));   // Awake: config, content hooks, patches
-            GameStart.Prefabs();                              // the game's prefabs, ZNetScene, ObjectDB, Terminal
-            GameStart.World();                                // ZoneSystem, EnvMan, spawn system, Game
-            Jotunn.Main.GameStarted();                        // the mod's content goes into the game
-            GameStart.LocalPlayer();                          // the local player
-            Steps(10);
+            Start(Path.Combine(Path.GetTempPath(), "Elvatec.Example", "BepInEx"));
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -37,7 +29,20 @@ namespace Elvatec.Example
             }
         }
 
-        private static void Steps(int frames)
+        /// <summary>The host's start, also used by the tests: loader, game, world, content, local player.</summary>
+        public static void Start(string bepInExRoot)
+        {
+            // The loader's folder (configs) lives outside the repository, so it stays clean.
+            Paths.BepInExRootPath = bepInExRoot;
+            Chainloader.LoadPlugin(typeof(ElvatecPlugin));   // Awake: config, content hooks, patches
+            GameStart.Prefabs();                              // the game's prefabs, ZNetScene, ObjectDB, Terminal
+            GameStart.World();                                // ZoneSystem, EnvMan, spawn system, Game
+            Jotunn.Main.GameStarted();                        // the mod's content goes into the game
+            GameStart.LocalPlayer();                          // the local player
+            Steps(10);
+        }
+
+        public static void Steps(int frames)
         {
             for (int i = 0; i < frames; i++) PlayerLoop.Step(Frame);
         }

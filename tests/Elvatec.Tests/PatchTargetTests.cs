@@ -9,7 +9,7 @@ namespace Elvatec.Tests
     // Applies every patch class that ElvatecPlugin.Awake applies, the way Awake does, under its own Harmony id.
     public class PatchTargetTests
     {
-        static readonly Type[] AwakePatchClasses =
+        internal static readonly Type[] AwakePatchClasses =
         {
             typeof(Content.Patches), typeof(Content.HerbShopPatches), typeof(Content.NearbyCraftingPatches),
             typeof(Content.RodPatches), typeof(Content.SecretPatches), typeof(Content.HuginPatches),

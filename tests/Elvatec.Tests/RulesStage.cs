@@ -14,6 +14,8 @@ namespace Elvatec.Tests
     {
         private readonly List<Action> undo = new List<Action>();
 
+        public RulesStage() => Host.Start();
+
         /// <summary>Runs <paramref name="action"/> when the stage is torn down.</summary>
         public void Later(Action action) => undo.Add(action);
 
