@@ -13,7 +13,8 @@ public static class GamePrefabs
 {
     /// <summary>
     /// Kind, then the names of that kind (blank-separated). A kind names one factory below; item kinds also fix the
-    /// item type and stack size. A tool entry may carry its piece table after a colon (`Hammer:_HammerPieceTable`).
+    /// item type and stack size. A tool entry may carry its piece table after a colon (`Hammer:_HammerPieceTable`), a chest
+    /// entry its width and height (`name:8x4`).
     /// </summary>
     public static readonly (string Kind, string Names)[] List =
     {
@@ -92,7 +93,7 @@ public static class GamePrefabs
             + "wood_wall_roof_upsidedown wood_roof wood_roof_45 wood_roof_top_45 wood_roof_icorner wood_roof_icorner_45 "
             + "wood_roof_ocorner wood_roof_ocorner_45 darkwood_roof darkwood_roof_45 darkwood_roof_top darkwood_roof_top_45 "
             + "darkwood_roof_icorner darkwood_roof_icorner_45 darkwood_roof_ocorner darkwood_roof_ocorner_45"),
-        ("chest", "piece_chest piece_chest_wood piece_chest_barrel piece_chest_blackmetal"),
+        ("chest", "piece_chest piece_chest_wood piece_chest_barrel piece_chest_blackmetal:8x4"),
         ("sign", "sign"),
         ("creature", "Neck Wolf Lox Serpent Seeker SeekerBrood TrollFrost Greydwarf Frysling Bjorn Elaking Moose Seal "
             + "Greyling Greydwarf_Shaman Draugr Skeleton Ghost Wraith"),
@@ -176,7 +177,7 @@ public static class GamePrefabs
         ["fire"] = (go, arg) => Piece(go).gameObject.AddComponent<Fireplace>().m_name = Token("piece_", go.name),
         ["hive"] = (go, arg) => Piece(go).gameObject.AddComponent<Beehive>().m_name = Token("piece_", go.name),
         ["piece"] = (go, arg) => Piece(go),
-        ["chest"] = (go, arg) => Container(Piece(go).gameObject),
+        ["chest"] = (go, arg) => Container(Piece(go).gameObject, arg),
         ["sign"] = (go, arg) => Piece(go).gameObject.AddComponent<Sign>(),
         ["container"] = (go, arg) => Container(Net(go)),
         ["creature"] = (go, arg) => Creature<Character, MonsterAI>(go),
@@ -256,7 +257,9 @@ public static class GamePrefabs
         return renderer;
     }
 
-    private static string Token(string prefix, string name) => "$" + prefix + name.ToLowerInvariant();
+    /// <summary>The token of a name; a name that already starts with the prefix (piece_cauldron) does not get it twice.</summary>
+    private static string Token(string prefix, string name) =>
+        "$" + (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? string.Empty : prefix) + name.ToLowerInvariant();
 
     private static GameObject Net(GameObject go)
     {
@@ -340,9 +343,17 @@ public static class GamePrefabs
         return child;
     }
 
-    private static void Container(GameObject go)
+    /// <summary>A container; a size after the colon (`8x4`) sets its width and height (the showcase fills 32 stacks a chest).</summary>
+    private static void Container(GameObject go, string size = null)
     {
-        go.AddComponent<Container>().m_name = Token("piece_", go.name);
+        Container container = go.AddComponent<Container>();
+        container.m_name = Token("piece_", go.name);
+        if (size != null)
+        {
+            string[] wh = size.Split('x');
+            container.m_width = int.Parse(wh[0]);
+            container.m_height = int.Parse(wh[1]);
+        }
     }
 
     /// <summary>A feast: an item that is also a piece, and its "_Material" item (made here too).</summary>

@@ -6,7 +6,8 @@ using Xunit;
 
 namespace Elvatec.Tests
 {
-    // Applies every patch class that ElvatecPlugin.Awake applies, the way Awake does, under its own Harmony id.
+    // Applies every patch class that ElvatecPlugin.Awake applies, the way Awake does, under its own Harmony id, and
+    // takes away only its own patches afterwards (UnpatchAll would take the started plug-in's too).
     public class PatchTargetTests
     {
         internal static readonly Type[] AwakePatchClasses =
@@ -50,7 +51,8 @@ namespace Elvatec.Tests
             }
             finally
             {
-                harmony.UnpatchAll(harmony.Id);
+                foreach (var method in harmony.GetPatchedMethods().ToList())
+                    harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id);
             }
         }
     }
