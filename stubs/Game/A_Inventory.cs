@@ -238,17 +238,7 @@ public partial class Inventory
             {
                 return null;
             }
-            int left = item.m_stack;
-            ItemDrop.ItemData last = null;
-            while (left > 0)
-            {
-                ItemDrop.ItemData part = item.Clone();
-                part.m_stack = Mathf.Min(left, maxStack);
-                left -= part.m_stack;
-                AddItem(part);
-                last = FindLastAdded(part);
-            }
-            return last;
+            return AddInStacks(item);
         }
         if (!AddItem(item))
         {
@@ -290,6 +280,12 @@ public partial class Inventory
         {
             return null;
         }
+        return AddInStacks(item);
+    }
+
+    /// <summary>Adds the item split into stacks of its maximum size (the caller checked that they fit).</summary>
+    private ItemDrop.ItemData AddInStacks(ItemDrop.ItemData item)
+    {
         int left = item.m_stack;
         int maxStack = Mathf.Max(1, item.m_shared.m_maxStackSize);
         ItemDrop.ItemData last = null;

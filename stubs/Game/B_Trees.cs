@@ -18,6 +18,28 @@ internal static class DestructionHelper
         return hit.m_damage.GetTotalDamage();
     }
 
+    /// <summary>
+    /// The owner's part of a hit on a thing with one health pool: the tool tier check, the hit effect and the damage
+    /// stored in the ZDO. False when the hit does nothing; <paramref name="health"/> is what is left.
+    /// </summary>
+    public static bool TakeHit(ZNetView nview, HitData hit, int minToolTier, float maxHealth, EffectList hitEffect,
+        Transform at, out float health)
+    {
+        health = maxHealth;
+        if (nview == null || !nview.IsValid() || !nview.IsOwner())
+        {
+            return false;
+        }
+        float damage = DamageOf(hit, minToolTier);
+        if (damage <= 0f)
+        {
+            return false;
+        }
+        hitEffect?.Create(hit.m_point, Quaternion.identity, at);
+        health = ApplyDamage(nview, maxHealth, damage);
+        return true;
+    }
+
     /// <summary>Health left in the object's ZDO after the damage (stored back).</summary>
     public static float ApplyDamage(ZNetView nview, float maxHealth, float damage)
     {
@@ -107,17 +129,10 @@ public partial class TreeBase : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
+        if (!DestructionHelper.TakeHit(m_nview, hit, m_minToolTier, m_health, m_hitEffect, transform, out float health))
         {
             return;
         }
-        float damage = DestructionHelper.DamageOf(hit, m_minToolTier);
-        if (damage <= 0f)
-        {
-            return;
-        }
-        m_hitEffect?.Create(hit.m_point, Quaternion.identity, transform);
-        float health = DestructionHelper.ApplyDamage(m_nview, m_health, damage);
         if (health <= 0f)
         {
             m_destroyedEffect?.Create(transform.position, transform.rotation, transform);
@@ -197,17 +212,7 @@ public partial class TreeLog : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
-        {
-            return;
-        }
-        float damage = DestructionHelper.DamageOf(hit, m_minToolTier);
-        if (damage <= 0f)
-        {
-            return;
-        }
-        m_hitEffect?.Create(hit.m_point, Quaternion.identity, transform);
-        if (DestructionHelper.ApplyDamage(m_nview, m_health, damage) <= 0f)
+        if (DestructionHelper.TakeHit(m_nview, hit, m_minToolTier, m_health, m_hitEffect, transform, out float health) && health <= 0f)
         {
             Destroy(hit);
         }
@@ -274,17 +279,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_destroyed)
-        {
-            return;
-        }
-        float damage = DestructionHelper.DamageOf(hit, m_minToolTier);
-        if (damage <= 0f)
-        {
-            return;
-        }
-        m_hitEffect?.Create(hit.m_point, Quaternion.identity, transform);
-        if (DestructionHelper.ApplyDamage(m_nview, m_health, damage) <= 0f)
+        if (!m_destroyed && DestructionHelper.TakeHit(m_nview, hit, m_minToolTier, m_health, m_hitEffect, transform, out float health) && health <= 0f)
         {
             Destroy(hit);
         }
