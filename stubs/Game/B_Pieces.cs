@@ -16,9 +16,15 @@ public partial class Piece : MonoBehaviour
         All = 100
     }
 
+    /// <summary>Kinds of comfort: of the pieces of one group near a player only the best counts.</summary>
     public enum ComfortGroup
     {
-        None = 0
+        None = 0,
+        Fire = 1,
+        Bed = 2,
+        Seat = 3,
+        Table = 4,
+        Rug = 5
     }
 
     [Flags]

@@ -1,5 +1,6 @@
 // Stand-in for the game's own prefabs: the plain list of the game's objects that the plug-in clones or looks up by
 // name, and one small factory per kind that gives a prefab the components the plug-in reads, with default values.
+// Small tables then give pieces the plain values the plug-in reads from them: fuel, effect areas, comfort, regrow time.
 //
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
 // game instantiates a copy) and returns them. GameStart.Prefabs() (B_Start.cs) calls it and hands them to ZNetScene and
@@ -7,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using ComfortGroup = Piece.ComfortGroup;
 
 /// <summary>The game's own prefabs, made from a plain list at the start of the stand-in game.</summary>
 public static class GamePrefabs
@@ -14,7 +16,7 @@ public static class GamePrefabs
     /// <summary>
     /// Kind, then the names of that kind (blank-separated). A kind names one factory below; item kinds also fix the
     /// item type and stack size. A tool entry may carry its piece table after a colon (`Hammer:_HammerPieceTable`), a chest
-    /// entry its width and height (`name:8x4`).
+    /// entry its width and height (`name:8x4`), a station extension the station it extends (`name:piece_cauldron`).
     /// </summary>
     public static readonly (string Kind, string Names)[] List =
     {
@@ -76,8 +78,10 @@ public static class GamePrefabs
             + "TrophyMorgen TrophySGolem TrophySeeker TrophySeekerBrute TrophySkeleton TrophySkeletonHildir TrophySkeletonPoison "
             + "TrophySurtling TrophyTick TrophyUlv TrophyVolture TrophyWraith TrophyWrithan"),
         ("station", "piece_workbench forge blackforge piece_cauldron piece_MeadCauldron piece_preptable UpgradeStation"),
-        ("extension", "cauldron_ext1_spice cauldron_ext3_butchertable cauldron_ext4_pots cauldron_ext5_mortarandpestle "
-            + "cauldron_ext6_rollingpins cauldron_ext7_smoker"),
+        ("extension", "cauldron_ext1_spice:piece_cauldron cauldron_ext3_butchertable:piece_cauldron cauldron_ext4_pots:piece_cauldron "
+            + "cauldron_ext5_mortarandpestle:piece_cauldron cauldron_ext6_rollingpins:piece_cauldron cauldron_ext7_smoker:piece_cauldron "
+            + "blackforge_ext1:blackforge blackforge_ext2:blackforge blackforge_ext3:blackforge blackforge_ext4:blackforge "
+            + "blackforge_ext5:blackforge"),
         ("cooker", "piece_cookingstation piece_cookingstation_iron piece_oven"),
         ("fermenter", "fermenter"),
         ("smelter", "windmill smelter charcoal_kiln"),
@@ -139,6 +143,52 @@ public static class GamePrefabs
         (typeof(SE_Poison), "Poison"),
     };
 
+    /// <summary>
+    /// What fires and ovens burn: prefabs, their fuel item, the most fuel they hold and the seconds one fuel burns. A
+    /// cooking station with a fuel burns it itself (an oven); one without needs a fire beneath (a spit).
+    /// </summary>
+    public static readonly (string Prefabs, string Fuel, int MaxFuel, int SecPerFuel)[] FuelList =
+    {
+        ("fire_pit piece_oven", "Wood", 10, 300),
+        ("hearth bonfire", "Wood", 20, 300),
+        ("piece_walltorch piece_groundtorch piece_groundtorch_wood", "Resin", 4, 1200),
+        ("piece_brazierfloor01 piece_brazierceiling01", "Coal", 5, 1200),
+    };
+
+    /// <summary>What the cooking stations turn into when food is left on them too long.</summary>
+    public const string OvercookedItem = "Coal";
+
+    /// <summary>
+    /// Effect areas on pieces: prefabs, area type and radius. On a fire the warm areas (heat, fire) sit under the part
+    /// that shows while it burns, so they go out with it; a player base area stays.
+    /// </summary>
+    public static readonly (string Prefabs, EffectArea.Type Type, float Radius)[] AreaList =
+    {
+        ("piece_workbench fire_pit hearth bonfire bed piece_bed02", EffectArea.Type.PlayerBase, 10f),
+        ("fire_pit hearth bonfire", EffectArea.Type.Heat, 3f),
+        ("fire_pit hearth bonfire piece_brazierfloor01 piece_brazierceiling01", EffectArea.Type.Fire | EffectArea.Type.Burning, 0.5f),
+    };
+
+    /// <summary>Comfort of pieces: prefabs, comfort, group (only the best of a group near a player counts).</summary>
+    public static readonly (string Prefabs, int Comfort, ComfortGroup Group)[] ComfortList =
+    {
+        ("fire_pit bonfire", 1, ComfortGroup.Fire),
+        ("hearth", 2, ComfortGroup.Fire),
+        ("bed", 1, ComfortGroup.Bed),
+        ("piece_bed02", 2, ComfortGroup.Bed),
+        ("piece_chair piece_bench01", 1, ComfortGroup.Seat),
+        ("piece_chair_runed piece_bench_runed", 2, ComfortGroup.Seat),
+        ("piece_table piece_table_round", 1, ComfortGroup.Table),
+        ("piece_table_oak piece_table_runed", 2, ComfortGroup.Table),
+        ("rug_straw rug_deer rug_wolf", 1, ComfortGroup.Rug),
+    };
+
+    /// <summary>Pickables that bear again after picking: prefabs, minutes until they do.</summary>
+    public static readonly (string Prefabs, float Minutes)[] RegrowList =
+    {
+        ("RaspberryBush BlueberryBush CloudberryBush LingonberryBush", 300f),
+    };
+
     /// <summary>The status effects made by <see cref="Make"/>.</summary>
     public static readonly List<StatusEffect> StatusEffects = new List<StatusEffect>();
 
@@ -170,11 +220,11 @@ public static class GamePrefabs
         ["drink"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg).m_isDrink = true,
         ["feast"] = Feast,
         ["station"] = (go, arg) => Station(go),
-        ["extension"] = (go, arg) => Piece(go).gameObject.AddComponent<StationExtension>(),
+        ["extension"] = Extension,
         ["cooker"] = (go, arg) => Cooker(go),
         ["fermenter"] = (go, arg) => Piece(go).gameObject.AddComponent<Fermenter>().m_name = Token("piece_", go.name),
         ["smelter"] = (go, arg) => Piece(go).gameObject.AddComponent<Smelter>().m_name = Token("piece_", go.name),
-        ["fire"] = (go, arg) => Piece(go).gameObject.AddComponent<Fireplace>().m_name = Token("piece_", go.name),
+        ["fire"] = (go, arg) => Fire(go),
         ["hive"] = (go, arg) => Piece(go).gameObject.AddComponent<Beehive>().m_name = Token("piece_", go.name),
         ["piece"] = (go, arg) => Piece(go),
         ["chest"] = (go, arg) => Container(Piece(go).gameObject, arg),
@@ -229,6 +279,7 @@ public static class GamePrefabs
                 All.Add(go);
             }
         }
+        PieceData();
         foreach ((Type type, string names) in StatusList)
         {
             foreach (string name in names.Split(' '))
@@ -241,6 +292,80 @@ public static class GamePrefabs
             }
         }
         return All;
+    }
+
+    /// <summary>Gives the made pieces what the data tables hold: fuel, effect areas, comfort, regrow time.</summary>
+    private static void PieceData()
+    {
+        ItemDrop Drop(string name) => Find(name)?.GetComponent<ItemDrop>();
+        foreach ((string prefabs, string fuel, int maxFuel, int secPerFuel) in FuelList)
+        {
+            foreach (GameObject go in Named(prefabs))
+            {
+                if (go.GetComponent<Fireplace>() is Fireplace fire)
+                {
+                    fire.m_fuelItem = Drop(fuel);
+                    fire.m_maxFuel = maxFuel;
+                    fire.m_secPerFuel = secPerFuel;
+                }
+                if (go.GetComponent<CookingStation>() is CookingStation oven)
+                {
+                    oven.m_fuelItem = Drop(fuel);
+                    oven.m_maxFuel = maxFuel;
+                    oven.m_secPerFuel = secPerFuel;
+                    oven.m_useFuel = true;
+                    oven.m_requireFire = false;
+                }
+            }
+        }
+        foreach (GameObject go in All)
+        {
+            if (go.GetComponent<CookingStation>() is CookingStation cooker)
+            {
+                cooker.m_overCookedItem = Drop(OvercookedItem);
+            }
+        }
+        foreach ((string prefabs, EffectArea.Type type, float radius) in AreaList)
+        {
+            foreach (GameObject go in Named(prefabs))
+            {
+                GameObject flames = go.GetComponent<Fireplace>()?.m_enabledObject;
+                bool warm = (type & ~EffectArea.Type.PlayerBase) != 0;
+                EffectArea area = Child(warm && flames ? flames : go, "area_" + type.ToString().Replace(", ", "_").ToLowerInvariant())
+                    .AddComponent<EffectArea>();
+                area.m_type = type;
+                area.m_radius = radius;
+            }
+        }
+        foreach ((string prefabs, int comfort, ComfortGroup group) in ComfortList)
+        {
+            foreach (GameObject go in Named(prefabs))
+            {
+                Piece piece = go.GetComponent<Piece>();
+                piece.m_comfort = comfort;
+                piece.m_comfortGroup = group;
+            }
+        }
+        foreach ((string prefabs, float minutes) in RegrowList)
+        {
+            foreach (GameObject go in Named(prefabs))
+            {
+                go.GetComponent<Pickable>().m_respawnTimeMinutes = minutes;
+            }
+        }
+    }
+
+    /// <summary>The made prefabs of the blank-separated names.</summary>
+    private static IEnumerable<GameObject> Named(string names)
+    {
+        foreach (string name in names.Split(' '))
+        {
+            GameObject go = Find(name);
+            if (go)
+            {
+                yield return go;
+            }
+        }
     }
 
     /// <summary>The prefab of that name among the made ones (null if none).</summary>
@@ -322,7 +447,23 @@ public static class GamePrefabs
         return station;
     }
 
-    /// <summary>A cooking station: slots, the two switches (food, fuel), fire and fuel objects and a spawn point.</summary>
+    /// <summary>A station extension: points at the station it extends (named after the colon).</summary>
+    private static void Extension(GameObject go, string station)
+    {
+        Piece(go).gameObject.AddComponent<StationExtension>().m_craftingStation =
+            station != null ? Find(station)?.GetComponent<CraftingStation>() : null;
+    }
+
+    /// <summary>A fire: a Fireplace and the part that shows while it burns.</summary>
+    private static void Fire(GameObject go)
+    {
+        Fireplace fire = Piece(go).gameObject.AddComponent<Fireplace>();
+        fire.m_name = Token("piece_", go.name);
+        fire.m_enabledObject = Child(go, "burning");
+    }
+
+    /// <summary>A cooking station: slots, the two switches (food, fuel), fire and fuel objects, a spawn point and the point
+    /// where it looks for a fire beneath.</summary>
     private static void Cooker(GameObject go)
     {
         Piece(go);
@@ -334,6 +475,7 @@ public static class GamePrefabs
         station.m_haveFireObject = Child(go, "fire");
         station.m_haveFuelObject = Child(go, "fuel");
         station.m_spawnPoint = Child(go, "spawnpoint").transform;
+        station.m_fireCheckPoints = new[] { Child(go, "firecheck").transform };
     }
 
     private static GameObject Child(GameObject go, string name)

@@ -570,6 +570,10 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
             return false;
         }
         string fuelName = m_fuelItem.m_itemData.m_shared.m_name;
+        if (item != null && item.m_shared.m_name != fuelName)
+        {
+            return false;
+        }
         Inventory inventory = user.GetInventory();
         if (inventory == null || !inventory.HaveItem(fuelName) || GetFuel() > m_maxFuel - 1)
         {

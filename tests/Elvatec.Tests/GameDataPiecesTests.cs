@@ -1,0 +1,145 @@
+using System.Collections.Generic;
+using System.Linq;
+using Elvatec.Content;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Elvatec.Tests
+{
+    /// <summary>
+    /// Jobs that rest on what the game's pieces carry (fuel, station extensions), played as a player does: pieces placed
+    /// from ZNetScene, items used on what the player looks at, frames passing.
+    /// </summary>
+    public class GameDataPiecesTests
+    {
+        private static Player Me => Player.m_localPlayer;
+
+        /// <summary>Moves the local player to an empty spot of the test's own (back afterwards).</summary>
+        private static Vector3 Spot(RulesStage stage, float x)
+        {
+            Vector3 before = Me.transform.position;
+            stage.Later(() => Me.transform.position = before);
+            var spot = new Vector3(x, before.y, 9000f);
+            Me.transform.position = spot;
+            return spot;
+        }
+
+        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
+        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
+        {
+            GameObject template = ZNetScene.instance.GetPrefab(prefab);
+            Assert.True(template, prefab + " is not in ZNetScene");
+            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
+            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
+            return go;
+        }
+
+        private static ItemDrop GameItem(string id)
+        {
+            ItemDrop drop = ObjectDB.instance.GetItemPrefab(id)?.GetComponent<ItemDrop>();
+            Assert.True(drop, id + " is not in ObjectDB");
+            return drop;
+        }
+
+        /// <summary>Gives the player exactly this many of the item for the test; what they had comes back after.</summary>
+        private static void Give(RulesStage stage, string id, int amount)
+        {
+            Inventory inventory = Me.GetInventory();
+            ItemDrop drop = GameItem(id);
+            string name = drop.m_itemData.m_shared.m_name;
+            int had = inventory.CountItems(name);
+            inventory.RemoveItem(name, had);
+            stage.Later(() =>
+            {
+                inventory.RemoveItem(name, inventory.CountItems(name));
+                if (had > 0) inventory.AddItem(drop.gameObject, had);
+            });
+            inventory.AddItem(drop.gameObject, amount);
+        }
+
+        /// <summary>The player's stack of the item.</summary>
+        private static ItemDrop.ItemData Held(string id)
+        {
+            string name = GameItem(id).m_itemData.m_shared.m_name;
+            return Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == name);
+        }
+
+        /// <summary>The player looks at the object (and away again when the stage ends).</summary>
+        private static void LookAt(RulesStage stage, GameObject go)
+        {
+            GameObject before = Me.m_hovering;
+            stage.Later(() => Me.m_hovering = before);
+            Me.m_hovering = go;
+        }
+
+        private static void Seconds(int seconds)
+        {
+            for (int i = 0; i < seconds; i++) PlayerLoop.Step(1f);
+        }
+
+        [Fact]
+        public void AmberBurntAtAFedFirePitGivesTheFrith()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 9600f);
+            SEMan seman = Me.GetSEMan();
+            int frith = Rites.FrithId(LootTier.Meadows).GetStableHashCode();
+            seman.RemoveStatusEffect(frith, true);
+            stage.Later(() => seman.RemoveStatusEffect(frith, true));
+
+            Fireplace fire = Place(stage, "fire_pit", spot + Vector3.forward * 3f).GetComponent<Fireplace>();
+            Give(stage, "Wood", 2);
+            Give(stage, "Amber", Rites.GiftOf("Amber").Amount);
+            LookAt(stage, fire.gameObject);
+            Me.UseItem(null, Held("Wood"), false);
+            Me.UseItem(null, Held("Wood"), false);
+            // A minute on, the fed fire still burns.
+            Seconds(60);
+            Assert.True(fire.IsBurning());
+
+            Me.UseItem(null, Held("Amber"), false);
+            Assert.True(seman.HaveStatusEffect(frith));
+            Assert.Equal(0, Me.GetInventory().CountItems(GameItem("Amber").m_itemData.m_shared.m_name));
+        }
+
+        [Fact]
+        public void AHunterCauldronBesideACauldronWithOneExtensionIsLevelTwo()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 9700f);
+            CraftingStation hunter = Place(stage, "KM_piece_HunterCauldron", spot).GetComponent<CraftingStation>();
+            Vector3 cauldron = spot + new Vector3(4f, 0f, 0f);
+            Place(stage, "piece_cauldron", cauldron);
+            Place(stage, "cauldron_ext1_spice", cauldron + Vector3.forward * 2f);
+            Assert.Equal(2, hunter.GetLevel());
+        }
+
+        [Fact]
+        public void WoodFedToTheSmokehouseSmokesABoarBellyIntoBacon()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 9800f);
+            Smokehouse.Way way = Smokehouse.Ways.First(w => w.Station == Smokehouse.House && w.From == "KM_BoarBelly");
+            CookingStation house = Place(stage, Smokehouse.House, spot + Vector3.forward * 3f).GetComponent<CookingStation>();
+            // Wood for a little longer than the smoking takes.
+            int wood = Mathf.CeilToInt(way.Seconds / Smokehouse.SecondsPerWood) + 1;
+            Give(stage, "Wood", wood);
+            Give(stage, way.From, 1);
+
+            LookAt(stage, house.m_addFuelSwitch.gameObject);
+            for (int i = 0; i < wood; i++) Me.UseItem(null, Held("Wood"), false);
+            LookAt(stage, house.m_addFoodSwitch.gameObject);
+            Me.UseItem(null, Held(way.From), false);
+            Assert.Equal(0, Me.GetInventory().CountItems(GameItem(way.From).m_itemData.m_shared.m_name));
+
+            Seconds(Mathf.CeilToInt(way.Seconds) + 5);
+            var seen = new HashSet<ItemDrop>(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
+            Me.Interact(house.m_addFoodSwitch.gameObject, false, false);
+            List<ItemDrop> made = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+                .Where(d => !seen.Contains(d) && Utils.GetPrefabName(d.gameObject) == way.To).ToList();
+            made.ForEach(d => stage.Later(() => { if (d) Object.DestroyImmediate(d.gameObject); }));
+            Assert.Equal(way.Yield, made.Sum(d => d.m_itemData.m_stack));
+        }
+    }
+}
