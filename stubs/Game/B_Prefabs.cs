@@ -81,7 +81,9 @@ public static class GamePrefabs
         ("extension", "cauldron_ext1_spice:piece_cauldron cauldron_ext3_butchertable:piece_cauldron cauldron_ext4_pots:piece_cauldron "
             + "cauldron_ext5_mortarandpestle:piece_cauldron cauldron_ext6_rollingpins:piece_cauldron cauldron_ext7_smoker:piece_cauldron "
             + "blackforge_ext1:blackforge blackforge_ext2:blackforge blackforge_ext3:blackforge blackforge_ext4:blackforge "
-            + "blackforge_ext5:blackforge"),
+            + "blackforge_ext5:blackforge piece_workbench_ext1:piece_workbench piece_workbench_ext2:piece_workbench "
+            + "piece_workbench_ext3:piece_workbench piece_workbench_ext4:piece_workbench forge_ext1:forge forge_ext2:forge "
+            + "forge_ext3:forge forge_ext4:forge forge_ext5:forge forge_ext6:forge"),
         ("cooker", "piece_cookingstation piece_cookingstation_iron piece_oven"),
         ("fermenter", "fermenter"),
         ("smelter", "windmill smelter charcoal_kiln"),
