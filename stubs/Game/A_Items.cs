@@ -127,7 +127,7 @@ public partial class ItemDrop : MonoBehaviour
     [Serializable]
     public partial class ItemData
     {
-        public enum ItemType { None, Material, Consumable, Misc, Ammo, Helmet, Chest, Legs, Shoulder, Utility, TwoHandedWeapon }
+        public enum ItemType { None, Material, Consumable, Misc, Ammo, Helmet, Chest, Legs, Shoulder, Utility, TwoHandedWeapon, OneHandedWeapon }
 
         public enum AnimationState { Unarmed, OneHanded, Atgeir }
 
@@ -168,7 +168,7 @@ public partial class ItemDrop : MonoBehaviour
 
         public bool IsWeapon()
         {
-            return m_shared.m_itemType == ItemType.TwoHandedWeapon
+            return m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.OneHandedWeapon
                 || (m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation)
                     && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Material);
         }
@@ -371,7 +371,7 @@ public partial class ItemDrop : MonoBehaviour
             public bool m_canBeReparied = true;
             public bool m_destroyBroken = true;
 
-            public Skills.SkillType m_skillType = Skills.SkillType.Swords;
+            public Skills.SkillType m_skillType = Skills.SkillType.None;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;

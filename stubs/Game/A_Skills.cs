@@ -9,7 +9,7 @@ public partial class Skills : MonoBehaviour
     public enum SkillType
     {
         None, Swords, Axes, Clubs, Bows, Crossbows, Blocking, Sneak, Run, Ride, Fishing, Cooking, Farming,
-        WoodCutting, Pickaxes, ElementalMagic, BloodMagic,
+        WoodCutting, Pickaxes, ElementalMagic, BloodMagic, Knives, Spears, Polearms,
         All = 999
     }
 

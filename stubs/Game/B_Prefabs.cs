@@ -14,20 +14,26 @@ public static class GamePrefabs
     /// <summary>
     /// Kind, then the names of that kind (blank-separated). A kind names one factory below; item kinds also fix the
     /// item type and stack size. A tool entry may carry its piece table after a colon (`Hammer:_HammerPieceTable`), a chest
-    /// entry its width and height (`name:8x4`).
+    /// entry its width and height (`name:8x4`), a weapon or ammo entry its tier (`AxeIron:3`), a rock entry the ore it gives
+    /// and the tool tier it needs (`rock4_copper_frac:CopperOre,1`).
     /// </summary>
     public static readonly (string Kind, string Names)[] List =
     {
         ("piecetable", "_HammerPieceTable _CultivatorPieceTable _FeastPieceTable"),
-        ("tool", "Hammer:_HammerPieceTable Cultivator:_CultivatorPieceTable Feaster:_FeastPieceTable Hoe Torch FishingRod "
+        ("tool", "Hammer:_HammerPieceTable Cultivator:_CultivatorPieceTable Feaster:_FeastPieceTable Hoe Torch "
             + "Lantern_hooded"),
-        ("weapon", "Club Knife KnifeSilver Sword SwordIron SwordBlackmetal THSwordKrom Axe AxeIron Atgeir AtgeirIron Mace MaceIron "
-            + "Spear SpearFlint SpearBronze SpearWolfFang SpearChitin SpearCarapace SpearElderbark SpearGold PickaxeIron "
-            + "PickaxeBlackMetal"),
-        ("bow", "Bow BowFineWood"),
+        ("axe", "AxeStone:0 Axe:1 AxeIron:3 AxeBlackMetal:4 AxeJotunBane:4 AxeBerzerkr:4 AxeGold:5"),
+        ("pickaxe", "PickaxeIron:3 PickaxeBlackMetal:4"),
+        ("sword", "Sword:2 SwordIron:3 SwordSilver:4 SwordBlackmetal:4"),
+        ("greatsword", "THSwordKrom:5"),
+        ("club", "Club:0 Mace:2 MaceBronze:2 MaceIron:3"),
+        ("knife", "Knife:1 KnifeSilver:4"),
+        ("spear", "SpearFlint:1 Spear:2 SpearBronze:2 SpearElderbark:3 SpearChitin:3 SpearWolfFang:4 SpearGold:5 SpearCarapace:6"),
+        ("atgeir", "Atgeir:2 AtgeirIron:3"),
+        ("bow", "Bow:1 BowFineWood:2"),
         ("shield", "ShieldBanded ShieldBronzeBuckler ShieldSilver Shieldwall"),
-        ("ammo", "ArrowFlint ArrowObsidian ArrowFrost ArrowPoison ArrowNeedle ArrowCarapace ArrowCharred BoltIron BoltBlackmetal "
-            + "BoltCarapace"),
+        ("arrow", "ArrowWood:0 ArrowFlint:1 ArrowObsidian:3 ArrowFrost:4 ArrowPoison:4 ArrowNeedle:4 ArrowCarapace:6 ArrowCharred:7"),
+        ("bolt", "BoltIron:3 BoltBlackmetal:4 BoltCarapace:6"),
         ("helmet", "HelmetYule HelmetPointyHat HelmetHat1 HelmetHat3 HelmetHat5 HelmetHat6 HelmetMidsummerCrown HelmetTrollLeather"),
         ("body", "ArmorDress1 ArmorDress2 ArmorDress3 ArmorDress5 ArmorDress6 ArmorDress9 ArmorDress10 ArmorTunic1 ArmorTunic5 "
             + "ArmorTunic6 ArmorTunic7 ArmorTunic10 ArmorLeatherChest ArmorRagsChest"),
@@ -108,11 +114,16 @@ public static class GamePrefabs
         ("sapling", "Beech_Sapling sapling_barley sapling_carrot sapling_Kale sapling_onion sapling_turnip"),
         ("tree", "Beech1 Birch1 Birch2 Oak1 SwampTree1 FirTree Pinetree"),
         ("smalltree", "Beech_small1 Beech_small2"),
+        ("ore", "CopperOre TinOre IronOre IronScrap CopperScrap BronzeScrap SilverOre FlametalOreNew GoldOre"),
+        ("minerock", "Leviathan:Chitin,2 LeviathanLava:Chitin,5"),
+        ("vein", "rock4_copper_frac:CopperOre,1 mudpile2_frac:IronScrap,2 goldvein_frac:GoldOre,5"),
+        ("boulder", "MineRock_Tin:TinOre,1 Rock_3 Rock_4 Rock_7"),
         ("effect", "fx_crystal_destruction sfx_dverger_vo_idle"),
         ("odin", "odin"),
         ("raven", "Ravens"),
         ("float", "FishingRodFloat"),
         ("projectile", "FishingRodFloatProjectile"),
+        ("rod", "FishingRod"),
         ("container", "TreasureChest_meadows TreasureChest_meadows_buried TreasureChest_blackforest TreasureChest_forestcrypt "
             + "TreasureChest_trollcave TreasureChest_swamp TreasureChest_sunkencrypt TreasureChest_mountains TreasureChest_mountaincave "
             + "TreasureChest_heath TreasureChest_plains_stone TreasureChest_dvergrtown TreasureChest_dvergrtower "
@@ -153,10 +164,20 @@ public static class GamePrefabs
     {
         ["piecetable"] = (go, arg) => go.AddComponent<PieceTable>(),
         ["tool"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Misc, 1, arg),
-        ["weapon"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, arg),
-        ["bow"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, arg),
+        ["axe"] = (go, arg) => Weapon(go, arg, "axe", OneHanded, Skills.SkillType.Axes, v => new HitData.DamageTypes { m_chop = v, m_slash = v }),
+        ["pickaxe"] = (go, arg) => Weapon(go, arg, "pickaxe", OneHanded, Skills.SkillType.Pickaxes,
+            v => new HitData.DamageTypes { m_pickaxe = v, m_pierce = v }),
+        ["sword"] = (go, arg) => Weapon(go, arg, "sword", OneHanded, Skills.SkillType.Swords, v => new HitData.DamageTypes { m_slash = v }),
+        ["greatsword"] = (go, arg) => Weapon(go, arg, "greatsword", TwoHanded, Skills.SkillType.Swords, v => new HitData.DamageTypes { m_slash = v }),
+        ["club"] = (go, arg) => Weapon(go, arg, "club", OneHanded, Skills.SkillType.Clubs, v => new HitData.DamageTypes { m_blunt = v }),
+        ["knife"] = (go, arg) => Weapon(go, arg, "knife", OneHanded, Skills.SkillType.Knives, v => new HitData.DamageTypes { m_slash = v }),
+        ["spear"] = (go, arg) => Weapon(go, arg, "spear", OneHanded, Skills.SkillType.Spears, v => new HitData.DamageTypes { m_pierce = v }),
+        ["atgeir"] = (go, arg) => Weapon(go, arg, "atgeir", TwoHanded, Skills.SkillType.Polearms, v => new HitData.DamageTypes { m_pierce = v })
+            .m_animationState = ItemDrop.ItemData.AnimationState.Atgeir,
+        ["bow"] = Bow,
         ["shield"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Misc, 1, arg),
-        ["ammo"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Ammo, 100, arg),
+        ["arrow"] = (go, arg) => Ammo(go, arg, ArrowAmmo),
+        ["bolt"] = (go, arg) => Ammo(go, arg, BoltAmmo),
         ["helmet"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Helmet, 1, arg),
         ["body"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Chest, 1, arg),
         ["legs"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Legs, 1, arg),
@@ -164,7 +185,11 @@ public static class GamePrefabs
         ["utility"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Utility, 1, arg),
         ["material"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Material, 50, arg),
         ["trophy"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Misc, 20, arg),
-        ["fish"] = (go, arg) => { Item(go, ItemDrop.ItemData.ItemType.Material, 1, arg); go.AddComponent<Fish>(); },
+        ["fish"] = (go, arg) => { Item(go, ItemDrop.ItemData.ItemType.Material, 1, arg).m_maxQuality = MaxQuality; go.AddComponent<Fish>(); },
+        ["ore"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Material, 50, null),
+        ["minerock"] = (go, arg) => MineRock(Net(go), arg),
+        ["vein"] = (go, arg) => Vein(Net(go), arg),
+        ["boulder"] = Boulder,
         ["meadbase"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Material, 50, arg),
         ["food"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg),
         ["drink"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg).m_isDrink = true,
@@ -194,6 +219,7 @@ public static class GamePrefabs
         ["raven"] = (go, arg) => go.AddComponent<Raven>(),
         ["float"] = (go, arg) => Net(go).AddComponent<FishingFloat>(),
         ["projectile"] = (go, arg) => Net(go).AddComponent<Projectile>(),
+        ["rod"] = Rod,
         ["effect"] = (go, arg) => { },
     };
 
@@ -295,6 +321,88 @@ public static class GamePrefabs
             shared.m_buildPieces = table ? table.GetComponent<PieceTable>() : null;
         }
         return shared;
+    }
+
+    private const ItemDrop.ItemData.ItemType OneHanded = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+    private const ItemDrop.ItemData.ItemType TwoHanded = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+
+    /// <summary>The highest quality a tool, weapon or fish reaches.</summary>
+    public const int MaxQuality = 4;
+
+    /// <summary>Damage of a tool or weapon: this much per tier step (tier 0 has one step), and more per quality level.</summary>
+    public const float DamagePerTier = 10f;
+    public const float DamagePerLevel = 5f;
+
+    /// <summary>The ammo types: what a bow shoots and arrows are, what bolts are.</summary>
+    public const string ArrowAmmo = "$ammo_arrows";
+    public const string BoltAmmo = "$ammo_bolts";
+
+    /// <summary>
+    /// A tool or weapon of one kind: its hands, skill and damage of its kind (<paramref name="damage"/> puts a value into the
+    /// kind's damage types), tool tier from the entry, durability that wears by use, and a swing attack named after the kind.
+    /// </summary>
+    private static ItemDrop.ItemData.SharedData Weapon(GameObject go, string tier, string kind, ItemDrop.ItemData.ItemType type,
+        Skills.SkillType skill, Func<float, HitData.DamageTypes> damage)
+    {
+        int level = tier != null ? int.Parse(tier) : 0;
+        ItemDrop.ItemData.SharedData shared = Item(go, type, 1, null);
+        shared.m_skillType = skill;
+        shared.m_toolTier = level;
+        shared.m_damages = damage(DamagePerTier * (level + 1));
+        shared.m_damagesPerLevel = damage(DamagePerLevel);
+        shared.m_maxQuality = MaxQuality;
+        shared.m_maxDurability = 100f + 50f * level;
+        shared.m_useDurabilityDrain = 1f;
+        shared.m_durabilityDrain = 0f;
+        go.GetComponent<ItemDrop>().m_itemData.m_durability = shared.m_maxDurability;
+        shared.m_attack = new Attack
+        {
+            m_attackType = Attack.AttackType.Horizontal,
+            m_attackAnimation = "swing_" + kind,
+            m_attackStamina = type == TwoHanded ? 15f : 10f,
+        };
+        return shared;
+    }
+
+    /// <summary>A drawn attack that lets go of a projectile (a bow's shot, a rod's cast).</summary>
+    private static void Drawn(Attack attack, string animation)
+    {
+        attack.m_attackType = Attack.AttackType.Projectile;
+        attack.m_attackAnimation = animation;
+        attack.m_bowDraw = true;
+        attack.m_drawDurationMin = 1f;
+        attack.m_drawStaminaDrain = 5f;
+        attack.m_drawAnimationState = animation + "_draw";
+    }
+
+    /// <summary>A bow: two hands, pierce damage, a drawn shot that uses arrows.</summary>
+    private static void Bow(GameObject go, string tier)
+    {
+        ItemDrop.ItemData.SharedData shared = Weapon(go, tier, "bow", TwoHanded, Skills.SkillType.Bows, v => new HitData.DamageTypes { m_pierce = v });
+        Drawn(shared.m_attack, "bow_fire");
+        shared.m_ammoType = ArrowAmmo;
+        shared.m_attack.m_ammoType = ArrowAmmo;
+    }
+
+    /// <summary>Ammo of its type, with pierce damage by its tier.</summary>
+    private static void Ammo(GameObject go, string tier, string ammoType)
+    {
+        ItemDrop.ItemData.SharedData shared = Item(go, ItemDrop.ItemData.ItemType.Ammo, 100, null);
+        shared.m_ammoType = ammoType;
+        shared.m_damages = new HitData.DamageTypes { m_pierce = DamagePerTier * (int.Parse(tier) + 1) };
+    }
+
+    /// <summary>The fishing rod: held in two hands; its cast throws the float projectile, which leaves the float where it lands.</summary>
+    private static void Rod(GameObject go, string arg)
+    {
+        ItemDrop.ItemData.SharedData shared = Weapon(go, null, "rod", TwoHanded, Skills.SkillType.Fishing, v => default);
+        Drawn(shared.m_attack, "fishing_cast");
+        Projectile projectile = Find("FishingRodFloatProjectile")?.GetComponent<Projectile>();
+        shared.m_attack.m_attackProjectile = projectile ? projectile.gameObject : null;
+        if (projectile)
+        {
+            projectile.m_spawnOnHit = Find("FishingRodFloat");
+        }
     }
 
     /// <summary>What every listed piece costs to build (one of this item).</summary>
@@ -410,6 +518,114 @@ public static class GamePrefabs
         Net(go).AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
         go.AddComponent<DropOnDestroyed>();
         return go;
+    }
+
+    /// <summary>The layer rocks lie on (MineRock5.m_rayMask looks at it).</summary>
+    private static int RockLayer => LayerMask.NameToLayer("static_solid");
+
+    /// <summary>A rock entry's ore and needed tool tier (`CopperOre,1`); no entry: stone only, any tier.</summary>
+    private static (GameObject Ore, int Tier) RockArg(string arg)
+    {
+        if (arg == null)
+        {
+            return (null, 0);
+        }
+        string[] parts = arg.Split(',');
+        return (Find(parts[0]), parts.Length > 1 ? int.Parse(parts[1]) : 0);
+    }
+
+    /// <summary>A drop table of one stack of each item, in the given stack range.</summary>
+    private static DropTable EachOnce(int stackMin, int stackMax, params GameObject[] items)
+    {
+        var table = new DropTable { m_oneOfEach = true };
+        foreach (GameObject item in items)
+        {
+            if (item)
+            {
+                table.m_drops.Add(new DropTable.DropData { m_item = item, m_stackMin = stackMin, m_stackMax = stackMax, m_weight = 1f });
+            }
+        }
+        table.m_dropMin = table.m_dropMax = table.m_drops.Count;
+        return table;
+    }
+
+    /// <summary>A part of a rock: a child on the rock layer with a box collider of the given size.</summary>
+    private static Collider RockPart(GameObject rock, string name, Vector3 at, float size)
+    {
+        GameObject part = Child(rock, name);
+        part.layer = RockLayer;
+        part.transform.localPosition = at;
+        BoxCollider box = part.AddComponent<BoxCollider>();
+        box.size = Vector3.one * size;
+        return box;
+    }
+
+    /// <summary>A networked creature's back to mine (MineRock): a row of hit areas along it, each dropping its ore (chitin).</summary>
+    private static void MineRock(GameObject go, string arg)
+    {
+        (GameObject ore, int tier) = RockArg(arg);
+        MineRock rock = go.AddComponent<MineRock>();
+        rock.m_name = Token("piece_", go.name);
+        rock.m_health = 50f;
+        rock.m_minToolTier = tier;
+        rock.m_dropItems = EachOnce(1, 2, ore);
+        GameObject areas = Child(go, "areas");
+        rock.m_areaRoot = areas;
+        for (int i = 0; i < 5; i++)
+        {
+            RockPart(areas, "area" + i, new Vector3(0f, 1f, (i - 2) * 1.5f), 1.5f);
+        }
+    }
+
+    /// <summary>A networked vein or broken boulder (MineRock5): a 3×3×3 block of one-metre parts, each giving its ore and a stone.</summary>
+    private static MineRock5 Vein(GameObject go, string arg)
+    {
+        (GameObject ore, int tier) = RockArg(arg);
+        MineRock5 rock = go.AddComponent<MineRock5>();
+        rock.m_name = Token("piece_", go.name);
+        rock.m_health = 30f;
+        rock.m_minToolTier = tier;
+        rock.m_dropItems = EachOnce(1, 1, ore, Find("Stone"));
+        for (int x = 0; x < 3; x++)
+        {
+            for (int y = 0; y < 3; y++)
+            {
+                for (int z = 0; z < 3; z++)
+                {
+                    RockPart(go, $"piece{x}{y}{z}", new Vector3(x - 1f, y + 0.5f, z - 1f), 1f);
+                }
+            }
+        }
+        return rock;
+    }
+
+    /// <summary>
+    /// A boulder (Destructible): only pickaxe damage bites. With an ore it breaks into its ore; without, into a broken
+    /// rock of its own (`name_frac`) to mine for stone.
+    /// </summary>
+    private static void Boulder(GameObject go, string arg)
+    {
+        (GameObject ore, int tier) = RockArg(arg);
+        Destructible destructible = Net(go).AddComponent<Destructible>();
+        destructible.m_health = 50f;
+        destructible.m_minToolTier = tier;
+        destructible.m_damages = new HitData.DamageModifiers
+        {
+            m_blunt = HitData.DamageModifier.Immune, m_slash = HitData.DamageModifier.Immune,
+            m_pierce = HitData.DamageModifier.Immune, m_chop = HitData.DamageModifier.Immune,
+            m_fire = HitData.DamageModifier.Immune, m_frost = HitData.DamageModifier.Immune,
+            m_lightning = HitData.DamageModifier.Immune, m_poison = HitData.DamageModifier.Immune,
+            m_spirit = HitData.DamageModifier.Immune,
+        };
+        RockPart(go, "collider", new Vector3(0f, 1f, 0f), 2f);
+        if (ore)
+        {
+            go.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = EachOnce(3, 4, ore);
+        }
+        else
+        {
+            destructible.m_spawnWhenDestroyed = Vein(Part(go.name + "_frac"), null).gameObject;
+        }
     }
 
     /// <summary>A made part of another prefab (log, stub), kept and registered like the listed ones.</summary>

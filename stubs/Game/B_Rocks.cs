@@ -1,5 +1,6 @@
 // Stand-in for the game's mineable rocks (MineRock with hit areas, MineRock5 with its parts): only what the
-// plug-in calls. Hits go through RPCs; every area keeps its health in the ZDO and drops its table when it breaks.
+// plug-in calls. Hits go through RPCs; only pickaxe damage bites rock; every area keeps its health in the ZDO and drops its
+// table when it breaks.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -54,7 +55,7 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
-        float damage = DestructionHelper.DamageOf(hit, m_minToolTier);
+        float damage = RockDamage.Of(hit, m_minToolTier);
         if (damage <= 0f)
         {
             return;
@@ -103,8 +104,8 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         public float m_health;
     }
 
-    /// <summary>Layers the support check looks at.</summary>
-    public static int m_rayMask;
+    /// <summary>Layers the support check looks at: where rock parts lie and what they rest on.</summary>
+    public static int m_rayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "terrain");
 
     public string m_name = string.Empty;
     public float m_health = 2f;
@@ -207,7 +208,7 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         {
             return false;
         }
-        float damage = DestructionHelper.DamageOf(hit, m_minToolTier);
+        float damage = RockDamage.Of(hit, m_minToolTier);
         if (damage <= 0f)
         {
             return false;
@@ -245,6 +246,15 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     /// <summary>Checks which parts still rest on something (the stand-in has no solid geometry: every part stays).</summary>
     public void CheckSupport()
     {
+    }
+}
+
+/// <summary>What a hit does to rock: its pickaxe damage, when the tool's tier is high enough.</summary>
+internal static class RockDamage
+{
+    public static float Of(HitData hit, int minToolTier)
+    {
+        return hit == null || hit.m_toolTier < minToolTier ? 0f : hit.m_damage.m_pickaxe;
     }
 }
 
