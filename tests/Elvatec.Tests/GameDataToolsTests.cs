@@ -1,0 +1,190 @@
+using System.Collections.Generic;
+using System.Linq;
+using Elvatec.Content;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace Elvatec.Tests
+{
+    /// <summary>
+    /// The game's tools, weapons and rocks carry what the plug-in reads: a pickaxe's hit mines a Leviathan, a forge tool
+    /// cloned from a game axe is an axe, Njord's rod (cloned from the game's rod) is held and blesses a catch.
+    /// </summary>
+    public class GameDataToolsTests
+    {
+        private static Player Me => Player.m_localPlayer;
+
+        /// <summary>Moves the local player to an empty spot of the test's own (back afterwards).</summary>
+        private static Vector3 Spot(RulesStage stage, float x)
+        {
+            Vector3 before = Me.transform.position;
+            stage.Later(() => Me.transform.position = before);
+            var spot = new Vector3(x, before.y, 9000f);
+            Me.transform.position = spot;
+            return spot;
+        }
+
+        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
+        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
+        {
+            GameObject template = ZNetScene.instance.GetPrefab(prefab);
+            Assert.True(template, prefab + " is not in ZNetScene");
+            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
+            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
+            return go;
+        }
+
+        /// <summary>One of the item into the player's inventory, taken off and out again when the stage ends.</summary>
+        private static ItemDrop.ItemData Give(RulesStage stage, string id)
+        {
+            ItemDrop.ItemData item = Me.GetInventory().AddItem(id, 1, 1, 0, 0L, string.Empty);
+            Assert.NotNull(item);
+            stage.Later(() =>
+            {
+                Me.UnequipItem(item, false);
+                Me.GetInventory().RemoveItem(item);
+            });
+            return item;
+        }
+
+        /// <summary>Takes up the item and holds it, as a player does from the inventory.</summary>
+        private static void Hold(ItemDrop.ItemData item)
+        {
+            Me.UseItem(null, item, true);
+            Assert.Same(item, Me.GetCurrentWeapon());
+        }
+
+        /// <summary>Items the test's own actions left in the world go again when the stage ends.</summary>
+        private static void SweepLater(RulesStage stage)
+        {
+            var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
+            stage.Later(() =>
+            {
+                foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d && !before.Contains(d)).ToList())
+                    Object.DestroyImmediate(drop.gameObject);
+            });
+        }
+
+        /// <summary>A blow of the held item on a collider, as a swing makes it: the item's damage, tier and skill.</summary>
+        private static HitData Blow(ItemDrop.ItemData item, Collider at)
+        {
+            var hit = new HitData
+            {
+                m_point = at.bounds.center,
+                m_dir = Vector3.down,
+                m_toolTier = (short)item.m_shared.m_toolTier,
+                m_itemLevel = (short)item.m_quality,
+                m_hitType = HitData.HitType.PlayerHit,
+                m_skill = item.m_shared.m_skillType,
+                m_hitCollider = at,
+            };
+            hit.m_damage.Add(item.GetDamage());
+            hit.SetAttacker(Me);
+            return hit;
+        }
+
+        [Fact]
+        public void MiningALeviathanWithAPickaxeTurnsUpItsFinds()
+        {
+            using var stage = new RulesStage();
+            Random.State state = Random.state;
+            stage.Later(() => Random.state = state);
+            Vector3 spot = Spot(stage, 9400f);
+            SweepLater(stage);
+            ItemDrop.ItemData pickaxe = Give(stage, "PickaxeIron");
+            Hold(pickaxe);
+            var finds = new HashSet<string>(ContentLoader.MineDrops.Where(d => d.Source == "Leviathan").Select(d => d.Item));
+            Assert.NotEmpty(finds);
+
+            // Each Leviathan is mined out blow by blow; the finds roll with every broken area, so a few beasts are enough.
+            var found = new List<string>();
+            var chitin = 0;
+            for (int seed = 1; seed <= 5 && found.Count == 0; seed++)
+            {
+                Random.InitState(seed);
+                Vector3 at = spot + Vector3.forward * 6f;
+                MineRock rock = Place(stage, "Leviathan", at).GetComponent<MineRock>();
+                Assert.NotEmpty(rock.m_hitAreas);
+                foreach (Collider area in rock.m_hitAreas)
+                    for (int blow = 0; blow < 50 && area.gameObject.activeInHierarchy; blow++)
+                        rock.Damage(Blow(pickaxe, area));
+                Assert.True(rock.m_hitAreas.All(a => !a.gameObject.activeInHierarchy), "the Leviathan is not mined out");
+
+                List<ItemDrop> near = ItemDrop.s_instances.Where(d => d && Vector3.Distance(d.transform.position, at) < 8f).ToList();
+                found.AddRange(near.Select(d => Utils.GetPrefabName(d.gameObject)).Where(finds.Contains));
+                chitin += near.Count(d => Utils.GetPrefabName(d.gameObject) == "Chitin");
+                foreach (ItemDrop drop in near)
+                    Object.DestroyImmediate(drop.gameObject);
+            }
+            Assert.True(chitin > 0, "the Leviathan gave none of its own drops");
+            Assert.NotEmpty(found);
+        }
+
+        [Fact]
+        public void TheFlametalFellingAxeIsHeldAsAnAxeStrongEnoughForAPlumTree()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 9450f);
+            ItemDrop.ItemData axe = Give(stage, Forge.AxeFlametal);
+            Hold(axe);
+            // Held in the right hand, the player's data names it, as the forge's yield reads it.
+            Assert.Equal(Forge.AxeFlametal.GetStableHashCode(), Me.m_nview.GetZDO().GetInt(ZDOVars.s_rightItem, 0));
+
+            // A grown plum tree tells an axe of high enough tier that it can be felled (an axe that does not chop, or a
+            // tool of another skill, gets no line; one of too low a tier is told the wood is too hard).
+            OrchardWood plum = Orchard.Woods.Single(w => w.Key == "Plum");
+            Assert.True(Forge.Get(Forge.AxeFlametal).ToolTier >= plum.ToolTier);
+            Pickable tree = Place(stage, plum.Tree, spot + Vector3.forward * 4f).GetComponent<Pickable>();
+            string hover = tree.GetHoverText();
+            Assert.Contains(Localization.instance.Localize("$km_orchard_fell"), hover);
+            Assert.DoesNotContain(Localization.instance.Localize("$km_orchard_toohard"), hover);
+        }
+
+        [Fact]
+        public void NjordsRodIsHeldAndBlessesSomeOfItsCatches()
+        {
+            using var stage = new RulesStage();
+            Random.State state = Random.state;
+            stage.Later(() => Random.state = state);
+            Vector3 spot = Spot(stage, 9500f);
+            SweepLater(stage);
+            Skills.Skill fishing = Me.GetSkills().GetSkill(Skills.SkillType.Fishing);
+            (float level, float practice) = (fishing.m_level, fishing.m_accumulator);
+            stage.Later(() => (fishing.m_level, fishing.m_accumulator) = (level, practice));
+            Inventory inventory = Me.GetInventory();
+            string fishName = ObjectDB.instance.GetItemPrefab("Fish1").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            List<ItemDrop.ItemData> Caught() => inventory.GetAllItems().Where(i => i.m_shared.m_name == fishName).ToList();
+            List<ItemDrop.ItemData> had = Caught();
+            stage.Later(() =>
+            {
+                foreach (ItemDrop.ItemData extra in Caught().Where(i => !had.Contains(i)).ToList())
+                    inventory.RemoveItem(extra);
+            });
+
+            ItemDrop.ItemData rod = Give(stage, NjordsRod.Rod);
+            Hold(rod);
+            Assert.True(Me.GetSEMan().HaveStatusEffect(NjordsRod.RodEffect.GetStableHashCode()), "Njord's favour while held");
+
+            // The fish is landed (the cast, the float and the bite are not there yet). A roll below the blessing chance
+            // raises the catch one quality level; a roll above the storm chance never does, whatever the weather.
+            int blessed = 0, plain = 0;
+            for (int seed = 1; seed <= 40; seed++)
+            {
+                Random.InitState(seed);
+                float roll = Random.value;
+                if (roll >= NjordsRod.BlessingChance && roll < NjordsRod.StormBlessingChance)
+                    continue;
+                Fish fish = Place(stage, "Fish1", spot + Vector3.forward * 5f).GetComponent<Fish>();
+                Random.InitState(seed);
+                FishingFloat.Catch(fish, Me);
+                ItemDrop.ItemData caught = Assert.Single(Caught(), i => !had.Contains(i));
+                Assert.Equal(roll < NjordsRod.BlessingChance ? 2 : 1, caught.m_quality);
+                if (caught.m_quality > 1) blessed++; else plain++;
+                inventory.RemoveItem(caught);
+            }
+            Assert.True(blessed > 0 && plain > 0, $"{blessed} blessed, {plain} plain");
+        }
+    }
+}
