@@ -290,17 +290,24 @@ public class EffectArea : MonoBehaviour
     }
 }
 
-/// <summary>Roof and wall cover of a point (from ray casts; the stand-in has no solid geometry).</summary>
+/// <summary>Roof cover of a point: a ray straight up that meets something solid (built pieces, trees, rocks).</summary>
 public static class Cover
 {
+    private static int s_rayMask;
+
     public static bool IsUnderRoof(Vector3 startPos)
     {
-        return Physics.Raycast(startPos, Vector3.up, 100f);
+        if (s_rayMask == 0)
+        {
+            s_rayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
+        }
+        return Physics.Raycast(startPos, Vector3.up, 100f, s_rayMask);
     }
 
+    /// <summary>The rays start <paramref name="offset"/> above the point; a roof covers it fully.</summary>
     public static void GetCoverForPoint(Vector3 startPos, out float coverPercentage, out bool underRoof, float offset = 0.5f)
     {
-        underRoof = IsUnderRoof(startPos);
+        underRoof = IsUnderRoof(startPos + Vector3.up * offset);
         coverPercentage = underRoof ? 1f : 0f;
     }
 }

@@ -6,7 +6,8 @@
 //      m_nonNetViewPrefabs), ObjectDB (m_items: every prefab with an ItemDrop, m_StatusEffects: the game's status
 //      effects) and the console (Terminal).
 //   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
-//      ZoneSystem, EnvMan, RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance).
+//      ZoneSystem, EnvMan, RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance); its child "_Ground" is the
+//      flat ground as physics queries meet it (a wide box on the "terrain" layer, its top at the ground level).
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
 //      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
 //   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
@@ -56,7 +57,10 @@ public static class GameStart
         return Main;
     }
 
-    /// <summary>Makes the world's systems and Game.</summary>
+    /// <summary>How far the ground reaches (across, and down from its top).</summary>
+    public const float GroundWidth = 100000f, GroundDepth = 100f;
+
+    /// <summary>Makes the world's systems, the ground and Game.</summary>
     public static GameObject World()
     {
         if (WorldObject)
@@ -68,7 +72,13 @@ public static class GameStart
         WorldGenerator.instance = new WorldGenerator(world);
         WorldObject = new GameObject("_World");
         WorldObject.SetActive(false);
-        WorldObject.AddComponent<ZoneSystem>();
+        ZoneSystem zones = WorldObject.AddComponent<ZoneSystem>();
+        var ground = new GameObject("_Ground") { layer = LayerMask.NameToLayer("terrain") };
+        ground.transform.SetParent(WorldObject.transform, false);
+        ground.AddComponent<Heightmap>();
+        BoxCollider box = ground.AddComponent<BoxCollider>();
+        box.size = new Vector3(GroundWidth, GroundDepth, GroundWidth);
+        box.center = new Vector3(0f, zones.m_groundLevel - GroundDepth / 2f, 0f);
         WorldObject.AddComponent<EnvMan>();
         WorldObject.AddComponent<RandEventSystem>();
         WorldObject.AddComponent<SpawnSystem>();

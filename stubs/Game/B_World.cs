@@ -1,6 +1,7 @@
 // Stand-in for the game's world: zones and their vegetation and locations, global keys, biomes (Heightmap,
 // WorldGenerator, BiomeSector), dungeons (Room, RoomConnection, DungeonGenerator), Location and the spawn system:
-// only what the plug-in calls. The world is flat; terrain and generation are not simulated.
+// only what the plug-in calls. The world is flat (its ground is one collider, made at the start, B_Start.cs); zones
+// generate nothing; a dungeon places its rooms in a row.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -151,6 +152,8 @@ public class ZoneSystem : MonoBehaviour
     public virtual void Awake()
     {
         instance = this;
+        // What rays for solid ground meet: the ground, built pieces, trees and rocks.
+        m_solidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
     }
 
     public virtual void OnDestroy()
@@ -265,7 +268,7 @@ public class ZoneSystem : MonoBehaviour
     public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
 }
 
-/// <summary>The terrain of a zone; here only the biome types and the biome lookup.</summary>
+/// <summary>The terrain of a zone; here the biome types, the biome lookup, and the mark of the ground's collider.</summary>
 public class Heightmap : MonoBehaviour
 {
     [Flags]
@@ -461,24 +464,44 @@ public class DungeonGenerator : MonoBehaviour
     /// <summary>Rooms placed by the generation running now.</summary>
     public static List<Room> m_placedRooms = new List<Room>();
 
-    /// <summary>Rooms the generator may place.</summary>
+    /// <summary>Rooms the generator may place (room prefabs: the entrance ones and the others).</summary>
     public List<Room> m_rooms = new List<Room>();
+
+    /// <summary>How many rooms a generation places.</summary>
+    public int m_maxRooms = 30;
 
     public void Generate(ZoneSystem.SpawnMode mode)
     {
         Generate(ZoneSystem.GetZone(transform.position).GetHashCode(), mode);
     }
 
-    /// <summary>Places this dungeon's rooms (those given in <see cref="m_rooms"/>, in order) and saves them.</summary>
+    /// <summary>
+    /// Places copies of this dungeon's rooms (those of its themes in <see cref="m_rooms"/>) under it, in a row along its
+    /// forward axis, doorway to doorway, on its level: an entrance room first, then the others in turn, up to
+    /// <see cref="m_maxRooms"/>; then saves them.
+    /// </summary>
     public void Generate(int seed, ZoneSystem.SpawnMode mode)
     {
         m_placedRooms.Clear();
-        foreach (Room room in m_rooms)
+        List<Room> fitting = m_rooms.FindAll(room => room != null && room.m_enabled && (room.m_theme & m_themes) != 0);
+        List<Room> others = fitting.FindAll(room => !room.m_entrance);
+        var order = new List<Room>();
+        Room entrance = fitting.Find(room => room.m_entrance);
+        if (entrance != null)
         {
-            if (room != null && room.m_enabled && (room.m_theme & m_themes) != 0)
-            {
-                m_placedRooms.Add(room);
-            }
+            order.Add(entrance);
+        }
+        for (int i = 0; others.Count > 0 && order.Count < m_maxRooms; i++)
+        {
+            order.Add(others[i % others.Count]);
+        }
+        float along = 0f;
+        foreach (Room template in order)
+        {
+            Vector3 size = template.m_size;
+            Vector3 middle = transform.TransformPoint(new Vector3(0f, size.y / 2f, along + size.z / 2f));
+            m_placedRooms.Add(Instantiate(template, middle, transform.rotation, transform));
+            along += size.z;
         }
         Save();
     }

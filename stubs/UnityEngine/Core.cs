@@ -52,7 +52,10 @@ namespace UnityEngine
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.OpenGLCore;
     }
 
-    /// <summary>Layers: the project's named layers (the names the code asks for; layer 0 is "Default").</summary>
+    /// <summary>
+    /// Layers: the project's named layers (the names the code asks for, and "character" for the bodies of creatures and
+    /// players, which the code's solid masks leave out; layer 0 is "Default").
+    /// </summary>
     public struct LayerMask
     {
         private static readonly string[] s_names = new string[32];
@@ -60,7 +63,7 @@ namespace UnityEngine
         static LayerMask()
         {
             int slot = 0;
-            foreach (var n in new[] { "Default", "item", "piece", "piece_nonsolid", "static_solid", "Default_small", "terrain", "viewblock", "vehicle", "WaterVolume" })
+            foreach (var n in new[] { "Default", "item", "piece", "piece_nonsolid", "static_solid", "Default_small", "terrain", "viewblock", "vehicle", "WaterVolume", "blocker", "character" })
                 s_names[slot++] = n;
         }
 
