@@ -1,6 +1,11 @@
 // Stand-in for the game's own prefabs: the plain list of the game's objects that the plug-in clones or looks up by
 // name, and one small factory per kind that gives a prefab the components the plug-in reads, with default values.
 //
+// Colliders, where the game's queries look for them: pieces a box on the "piece" layer, trees a trunk, creatures and
+// players a body on the "character" layer, items a small box on the "item" layer. The dungeons (one for each room
+// theme that the plug-in's dungeon finds name; the plug-in hooks their generator, not their names) place rooms with
+// floors.
+//
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
 // game instantiates a copy) and returns them. GameStart.Prefabs() (B_Start.cs) calls it and hands them to ZNetScene and
 // ObjectDB. Names: `$item_<name>`, `$piece_<name>`, `$enemy_<name>` tokens (lower case). Icons are blank sprites.
@@ -113,6 +118,7 @@ public static class GamePrefabs
         ("raven", "Ravens"),
         ("float", "FishingRodFloat"),
         ("projectile", "FishingRodFloatProjectile"),
+        ("dungeon", "Dungeon_ForestCrypt Dungeon_SunkenCrypt Dungeon_Cave Dungeon_DvergerTown"),
         ("container", "TreasureChest_meadows TreasureChest_meadows_buried TreasureChest_blackforest TreasureChest_forestcrypt "
             + "TreasureChest_trollcave TreasureChest_swamp TreasureChest_sunkencrypt TreasureChest_mountains TreasureChest_mountaincave "
             + "TreasureChest_heath TreasureChest_plains_stone TreasureChest_dvergrtown TreasureChest_dvergrtower "
@@ -195,6 +201,7 @@ public static class GamePrefabs
         ["float"] = (go, arg) => Net(go).AddComponent<FishingFloat>(),
         ["projectile"] = (go, arg) => Net(go).AddComponent<Projectile>(),
         ["effect"] = (go, arg) => { },
+        ["dungeon"] = (go, arg) => Dungeon(go),
     };
 
     /// <summary>Makes every listed prefab once (later calls return the same list).</summary>
@@ -257,6 +264,64 @@ public static class GamePrefabs
         return renderer;
     }
 
+    /// <summary>A collider on the prefab, or on a new child of that name; the object it sits on goes to the layer.</summary>
+    private static T Body<T>(GameObject go, string child, string layer) where T : Collider
+    {
+        GameObject holder = child == null ? go : Child(go, child);
+        holder.layer = LayerMask.NameToLayer(layer);
+        return holder.AddComponent<T>();
+    }
+
+    /// <summary>The body of a creature or player: an upright capsule from the feet up, on the "character" layer.</summary>
+    private static void Standing(GameObject go)
+    {
+        CapsuleCollider body = Body<CapsuleCollider>(go, null, "character");
+        body.radius = 0.4f;
+        body.height = 1.8f;
+        body.center = new Vector3(0f, 0.9f, 0f);
+    }
+
+    /// <summary>The trunk of a tree: an upright capsule from the foot up, on the "static_solid" layer.</summary>
+    private static void Trunk(GameObject go, float radius, float height)
+    {
+        CapsuleCollider trunk = Body<CapsuleCollider>(go, "trunk", "static_solid");
+        trunk.radius = radius;
+        trunk.height = height;
+        trunk.center = new Vector3(0f, height / 2f, 0f);
+    }
+
+    /// <summary>A dungeon: its generator with the rooms of the theme its name ends in (an entrance and a hall).</summary>
+    private static void Dungeon(GameObject go)
+    {
+        var theme = (Room.Theme)Enum.Parse(typeof(Room.Theme), go.name.Substring(go.name.IndexOf('_') + 1));
+        DungeonGenerator generator = Net(go).AddComponent<DungeonGenerator>();
+        generator.m_themes = theme;
+        generator.m_rooms.Add(DungeonRoom(go.name + "_entrance", theme, true));
+        generator.m_rooms.Add(DungeonRoom(go.name + "_hall", theme, false));
+    }
+
+    /// <summary>
+    /// A room that a dungeon places: its floor (a box on the "static_solid" layer, its top at the bottom of the room; the
+    /// room's position is its middle) and a doorway on the floor at each end.
+    /// </summary>
+    private static Room DungeonRoom(string name, Room.Theme theme, bool entrance)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(Holder.transform, false);
+        Room room = go.AddComponent<Room>();
+        room.m_theme = theme;
+        room.m_entrance = entrance;
+        Vector3 size = room.m_size;
+        BoxCollider floor = Body<BoxCollider>(go, "floor", "static_solid");
+        floor.size = new Vector3(size.x, 0.2f, size.z);
+        floor.center = new Vector3(0f, -size.y / 2f - 0.1f, 0f);
+        foreach (float end in new[] { -0.5f, 0.5f })
+        {
+            Child(go, "doorway").AddComponent<RoomConnection>().transform.localPosition = new Vector3(0f, -size.y / 2f, end * size.z);
+        }
+        return room;
+    }
+
     /// <summary>The token of a name; a name that already starts with the prefix (piece_cauldron) does not get it twice.</summary>
     private static string Token(string prefix, string name) =>
         "$" + (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? string.Empty : prefix) + name.ToLowerInvariant();
@@ -279,6 +344,7 @@ public static class GamePrefabs
     private static ItemDrop.ItemData.SharedData Item(GameObject go, ItemDrop.ItemData.ItemType type, int stack, string pieceTable)
     {
         ItemDrop drop = Net(go).AddComponent<ItemDrop>();
+        Body<BoxCollider>(go, null, "item").size = Vector3.one * 0.2f;
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
         drop.m_itemData.m_dropPrefab = go;
         shared.m_name = Token("item_", go.name);
@@ -303,6 +369,8 @@ public static class GamePrefabs
     private static Piece Piece(GameObject go)
     {
         Piece piece = Net(go).AddComponent<Piece>();
+        go.layer = LayerMask.NameToLayer("piece");
+        Body<BoxCollider>(go, "collider", "piece").center = new Vector3(0f, 0.5f, 0f); // a 1 m block on the spot
         piece.m_name = Token("piece_", go.name);
         piece.m_icon = BlankIcon(go.name);
         ItemDrop cost = Find(PieceCost)?.GetComponent<ItemDrop>();
@@ -374,6 +442,7 @@ public static class GamePrefabs
     private static TCharacter Creature<TCharacter, TAI>(GameObject go) where TCharacter : Character where TAI : BaseAI
     {
         TCharacter character = Net(go).AddComponent<TCharacter>();
+        Standing(go);
         character.m_name = Token("enemy_", go.name);
         go.AddComponent<Rigidbody>();
         go.AddComponent<ZSyncAnimation>();
@@ -385,6 +454,7 @@ public static class GamePrefabs
     private static void Player(GameObject go, string arg)
     {
         Net(go).AddComponent<Player>().m_name = "Player";
+        Standing(go);
         go.AddComponent<Rigidbody>();
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<VisEquipment>();
@@ -409,6 +479,7 @@ public static class GamePrefabs
     {
         Net(go).AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
         go.AddComponent<DropOnDestroyed>();
+        Trunk(go, 0.15f, 3f);
         return go;
     }
 
@@ -432,6 +503,7 @@ public static class GamePrefabs
         tree.m_logPrefab = log.gameObject;
         tree.m_stubPrefab = Part(go.name + "_stub");
         tree.m_stubPrefab.AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
+        Trunk(go, 0.4f, 10f);
         Crown(go);
     }
 
