@@ -1,0 +1,175 @@
+using System.Collections.Generic;
+using System.Linq;
+using Elvatec.Content;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Elvatec.Tests
+{
+    /// <summary>
+    /// The jobs that rest on the game's physics queries (rays and spheres against the colliders that stand in the world):
+    /// roofs, the axe's sweep, finds on dungeon floors, the skald's seat.
+    /// </summary>
+    public class GameDataPhysicsTests
+    {
+        private static Player Me => Player.m_localPlayer;
+
+        /// <summary>Moves the local player to an empty spot of the test's own (back afterwards).</summary>
+        private static Vector3 Spot(RulesStage stage, float x)
+        {
+            Vector3 before = Me.transform.position;
+            stage.Later(() => Me.transform.position = before);
+            var spot = new Vector3(x, before.y, 8500f);
+            Me.transform.position = spot;
+            return spot;
+        }
+
+        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
+        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
+        {
+            GameObject template = ZNetScene.instance.GetPrefab(prefab);
+            Assert.True(template, prefab + " is not in ZNetScene");
+            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
+            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
+            return go;
+        }
+
+        /// <summary>Whatever networked object the test leaves around the point (logs, stumps, finds) goes when the stage ends.</summary>
+        private static void CleanUpAround(RulesStage stage, Vector3 center, float radius)
+        {
+            var before = new HashSet<ZNetView>(Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None));
+            stage.Later(() =>
+            {
+                foreach (ZNetView view in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
+                    if (!before.Contains(view) && Vector3.Distance(view.transform.position, center) < radius)
+                        Object.DestroyImmediate(view.gameObject);
+            });
+        }
+
+        [Fact]
+        public void APlayerUnderABuiltRoofIsUnderRoofAndOneInTheOpenIsNot()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 8100f);
+            Assert.False(Cover.IsUnderRoof(Me.transform.position));
+
+            Place(stage, "wood_roof", spot + Vector3.up * 2.5f);
+            Assert.True(Cover.IsUnderRoof(Me.transform.position));
+            // Three steps aside the sky is open again.
+            Me.transform.position = spot + Vector3.right * 3f;
+            Assert.False(Cover.IsUnderRoof(Me.transform.position));
+        }
+
+        [Fact]
+        public void OneBlowOfAForgedAxeAtItsSweepLevelHurtsTheTreesAroundItAndNoneFurther()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 8200f);
+            CleanUpAround(stage, spot, 30f);
+            // From level 21 the sweep reaches its full 4 m and takes two trees besides the one struck.
+            const int level = 21;
+            ForgeTool tool = Forge.Get(Forge.AxeBloodgold);
+            Assert.Equal(4f, tool.TreeRadius(level));
+            Assert.Equal(3, tool.TreeLimit(level));
+            ItemDrop.ItemData axe = Me.GetInventory().AddItem(Forge.AxeBloodgold, 1, level, 0, 0L, "");
+            Assert.NotNull(axe);
+            stage.Later(() =>
+            {
+                Me.UnequipItem(axe, false);
+                Me.GetInventory().RemoveItem(axe);
+            });
+            Assert.True(Me.EquipItem(axe));
+
+            Vector3 foot = spot + Vector3.forward * 6f;
+            TreeBase struck = Place(stage, "Beech1", foot).GetComponent<TreeBase>();
+            TreeBase[] near =
+            {
+                Place(stage, "Oak1", foot + new Vector3(2.5f, 0f, 0f)).GetComponent<TreeBase>(),
+                Place(stage, "Birch1", foot + new Vector3(0f, 0f, 3.5f)).GetComponent<TreeBase>(),
+            };
+            // Within the query's reach but beyond the sweep's 4 m.
+            TreeBase far = Place(stage, "Beech1", foot + new Vector3(-5f, 0f, 0f)).GetComponent<TreeBase>();
+
+            // The blow as the swing deals it: the axe's damage, tier and level, on the struck trunk.
+            Collider trunk = struck.GetComponentInChildren<Collider>();
+            var hit = new HitData
+            {
+                m_damage = axe.GetDamage(),
+                m_toolTier = (short)axe.m_shared.m_toolTier,
+                m_itemLevel = (short)axe.m_quality,
+                m_point = trunk.bounds.center,
+                m_dir = Vector3.forward,
+                m_hitCollider = trunk,
+                m_hitType = HitData.HitType.PlayerHit,
+                m_skill = axe.m_shared.m_skillType,
+            };
+            hit.SetAttacker(Me);
+            struck.Damage(hit);
+
+            // Felled (its data gone) or with less health than a whole tree.
+            bool Hurt(TreeBase tree)
+            {
+                ZDO zdo = tree.m_nview.GetZDO();
+                return zdo == null || zdo.GetFloat(ZDOVars.s_health, tree.m_health) < tree.m_health;
+            }
+            Assert.True(Hurt(struck));
+            Assert.All(near, tree => Assert.True(Hurt(tree), tree.name));
+            Assert.False(Hurt(far));
+        }
+
+        [Fact]
+        public void ADungeonMadeByItsGeneratorGetsItsFindsOnTheFloorsOfItsRooms()
+        {
+            using var stage = new RulesStage();
+            // Dungeons lie far above the world's ground.
+            var at = new Vector3(8300f, 5000f, 8500f);
+            CleanUpAround(stage, at, 500f);
+            HabitatFinds.FindDef find = HabitatFinds.FindFor(Room.Theme.ForestCrypt);
+            Assert.True(find.Prefab);
+
+            DungeonGenerator dungeon = Place(stage, "Dungeon_ForestCrypt", at).GetComponent<DungeonGenerator>();
+            dungeon.Generate(ZoneSystem.SpawnMode.Full);
+            List<Room> rooms = DungeonGenerator.m_placedRooms.ToList();
+            Assert.True(rooms.Count >= find.RoomsPerFind, "rooms: " + rooms.Count);
+
+            List<Pickable> finds = Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None)
+                .Where(p => Utils.GetPrefabName(p.gameObject) == find.Id && Vector3.Distance(p.transform.position, at) < 500f)
+                .ToList();
+            Assert.InRange(finds.Count, 1, find.Max);
+            foreach (Pickable found in finds)
+            {
+                // Each lies on the floor of a room (the room's bottom), inside its walls.
+                Room room = rooms.Find(r =>
+                {
+                    Vector3 local = r.transform.InverseTransformPoint(found.transform.position);
+                    return Mathf.Abs(local.x) <= r.m_size.x / 2f && Mathf.Abs(local.z) <= r.m_size.z / 2f;
+                });
+                Assert.NotNull(room);
+                Assert.False(room.m_entrance);
+                Assert.Equal(room.transform.position.y - room.m_size.y / 2f, found.transform.position.y, 2);
+            }
+        }
+
+        [Fact]
+        public void TheSkaldFindsASeatAtAFireWithABench()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 8400f);
+            Me.transform.position = spot + Vector3.back * 8f;
+            Vector3 fire = Place(stage, "fire_pit", spot).transform.position;
+            Collider bench = Place(stage, "piece_bench01", spot + Vector3.forward * 2.4f).GetComponentInChildren<Collider>();
+
+            Assert.True(Guest.FindSeat(fire, out Vector3 seat, out Quaternion facing));
+            // On the ring around the fire, facing it.
+            Assert.InRange(Utils.DistanceXZ(seat, fire), 1.85f, 3.05f);
+            Vector3 toFire = fire - seat;
+            toFire.y = 0f;
+            Assert.True(Vector3.Dot(facing * Vector3.forward, toFire.normalized) > 0.99f);
+            // On the ground, or on top of the bench where the seat is over it.
+            Bounds box = bench.bounds;
+            bool overBench = seat.x >= box.min.x && seat.x <= box.max.x && seat.z >= box.min.z && seat.z <= box.max.z;
+            Assert.Equal(overBench ? box.max.y : ZoneSystem.instance.m_groundLevel, seat.y, 3);
+        }
+    }
+}
