@@ -1,5 +1,6 @@
 // Stand-in for the game's environment: day cycle and weather (EnvMan, EnvSetup), effect areas, cover, raids and
-// smoke: only what the plug-in calls. Light, sky and sound are not simulated.
+// smoke: only what the plug-in calls. Light, sky and sound are not simulated. The game's weathers and each biome's
+// weather list come from a plain list (GameEnvironments), under the names the plug-in uses.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -174,6 +175,13 @@ public class EnvMan : MonoBehaviour
         return m_debugEnv;
     }
 
+    /// <summary>Forces a weather by name everywhere (the console's `env`); blank gives the weather back to the game.</summary>
+    public void SetForceEnvironment(string env)
+    {
+        m_debugEnv = env ?? string.Empty;
+        Update();
+    }
+
     public BiomeEnvSetup GetBiomeEnvSetup(Heightmap.Biome biome)
     {
         return m_biomes.Find(b => b != null && b.m_biome == biome);
@@ -223,6 +231,70 @@ public class EnvMan : MonoBehaviour
             }
         }
         return environments[environments.Count - 1]?.m_env;
+    }
+}
+
+/// <summary>The game's weathers and the weathers of each biome, made into EnvMan at the start of the world.</summary>
+public static class GameEnvironments
+{
+    /// <summary>Each weather: name, wet, freezing, freezing at night, always dark, wind from/to (0..1).</summary>
+    public static readonly (string Name, bool Wet, bool Freezing, bool FreezingAtNight, bool Dark, float WindMin, float WindMax)[] List =
+    {
+        ("Clear", false, false, false, false, 0.1f, 0.5f),
+        ("Heath clear", false, false, false, false, 0.2f, 0.6f),
+        ("Twilight_Clear", false, false, true, false, 0.1f, 0.5f),
+        ("Misty", false, false, false, false, 0f, 0.3f),
+        ("DeepForest Mist", false, false, false, false, 0f, 0.3f),
+        ("LightRain", true, false, false, false, 0.2f, 0.6f),
+        ("Rain", true, false, false, false, 0.3f, 0.7f),
+        ("SwampRain", true, false, false, false, 0.2f, 0.6f),
+        ("ThunderStorm", true, false, false, false, 0.8f, 1f),
+        ("Snow", false, true, false, false, 0.2f, 0.6f),
+        ("SnowStorm", false, true, false, false, 0.8f, 1f),
+        ("Mistlands_clear", false, false, false, false, 0.1f, 0.5f),
+        ("Mistlands_rain", true, false, false, false, 0.2f, 0.6f),
+        ("Crypt", false, false, false, true, 0f, 0f),
+    };
+
+    /// <summary>Each biome's weathers with their weights (`name:weight`).</summary>
+    public static readonly (Heightmap.Biome Biome, string[] Weathers)[] Biomes =
+    {
+        (Heightmap.Biome.Meadows, new[] { "Clear:5", "LightRain:1", "Rain:1", "Misty:1", "ThunderStorm:0.5" }),
+        (Heightmap.Biome.BlackForest, new[] { "Clear:2", "DeepForest Mist:3", "LightRain:1", "Rain:1", "ThunderStorm:0.5" }),
+        (Heightmap.Biome.Swamp, new[] { "SwampRain:3", "Misty:1", "ThunderStorm:0.5" }),
+        (Heightmap.Biome.Mountain, new[] { "Snow:4", "SnowStorm:1", "Twilight_Clear:1" }),
+        (Heightmap.Biome.Plains, new[] { "Heath clear:4", "LightRain:1", "Misty:1", "ThunderStorm:0.5" }),
+        (Heightmap.Biome.Ocean, new[] { "Clear:3", "Rain:1", "Misty:1", "ThunderStorm:1" }),
+        (Heightmap.Biome.Mistlands, new[] { "Mistlands_clear:3", "Mistlands_rain:1" }),
+        (Heightmap.Biome.AshLands, new[] { "Clear:3", "Misty:1" }),
+        (Heightmap.Biome.DeepNorth, new[] { "Twilight_Clear:3", "Snow:1", "SnowStorm:1" }),
+    };
+
+    /// <summary>Fills EnvMan's weathers (Clear is the default) and biome lists.</summary>
+    public static void Fill(EnvMan man)
+    {
+        foreach (var env in List)
+        {
+            man.m_environments.Add(new EnvSetup
+            {
+                m_name = env.Name, m_default = env.Name == "Clear", m_isWet = env.Wet, m_isFreezing = env.Freezing,
+                m_isFreezingAtNight = env.FreezingAtNight, m_alwaysDark = env.Dark, m_windMin = env.WindMin, m_windMax = env.WindMax,
+            });
+        }
+        foreach ((Heightmap.Biome biome, string[] weathers) in Biomes)
+        {
+            var setup = new BiomeEnvSetup { m_name = biome.ToString(), m_biome = biome };
+            foreach (string weather in weathers)
+            {
+                int colon = weather.LastIndexOf(':');
+                setup.m_environments.Add(new EnvEntry
+                {
+                    m_environment = weather.Substring(0, colon),
+                    m_weight = float.Parse(weather.Substring(colon + 1), System.Globalization.CultureInfo.InvariantCulture),
+                });
+            }
+            man.m_biomes.Add(setup);
+        }
     }
 }
 

@@ -1,5 +1,7 @@
 // Stand-in for the game's own prefabs: the plain list of the game's objects that the plug-in clones or looks up by
 // name, and one small factory per kind that gives a prefab the components the plug-in reads, with default values.
+// What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
+// halves that give wood, stumps give wood, treasure chests hold coins and valuables; the game's status effects.
 //
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
 // game instantiates a copy) and returns them. GameStart.Prefabs() (B_Start.cs) calls it and hands them to ZNetScene and
@@ -117,7 +119,9 @@ public static class GamePrefabs
             + "TreasureChest_trollcave TreasureChest_swamp TreasureChest_sunkencrypt TreasureChest_mountains TreasureChest_mountaincave "
             + "TreasureChest_heath TreasureChest_plains_stone TreasureChest_dvergrtown TreasureChest_dvergrtower "
             + "TreasureChest_charredfortress TreasureChest_ashland_stone TreasureChest_morkhalla TreasureChest_deepnorth_village "
-            + "TreasureChest_memorial_buried loot_chest_stone"),
+            + "TreasureChest_memorial_buried loot_chest_stone TreasureChest_meadows_01 TreasureChest_meadows_02 "
+            + "TreasureChest_meadows_combat TreasureChest_fCrypt TreasureChest_dvergr_loose_stone Morkhalla_ChestAncient "
+            + "loot_deepNorth_Granary loot_deepNorth_TimberHall shipwreck_karve_chest shipwreck_vikingship_chest"),
     };
 
     /// <summary>
@@ -134,9 +138,40 @@ public static class GamePrefabs
     /// <summary>The game's status effects the plug-in looks up (type, then names); into ObjectDB.m_StatusEffects.</summary>
     public static readonly (Type Type, string Names)[] StatusList =
     {
-        (typeof(SE_Stats), "CampFire Warm"),
+        (typeof(SE_Stats), "CampFire Warm Wet Cold Freezing Burning"),
+        (typeof(SE_Cozy), "Cozy"),
         (typeof(SE_Rested), "Rested"),
         (typeof(SE_Poison), "Poison"),
+    };
+
+    /// <summary>
+    /// What a tree's log halves and stump give (trees, then their woods, the main one first); a tree not named here
+    /// gives Wood. The felled trunk itself gives nothing: its log breaks into halves, and the halves give the wood.
+    /// </summary>
+    public static readonly (string Trees, string Woods)[] WoodList =
+    {
+        ("Birch1 Birch2 Oak1", "Wood FineWood"),
+        ("SwampTree1", "ElderBark"),
+        ("Pinetree", "Wood RoundLog"),
+    };
+
+    /// <summary>The parts of a creature that it drops where the item list has them: its name and one of these words
+    /// (WolfPelt, DeerMeat, NeckTail).</summary>
+    public const string CreatureParts = "Meat Hide Pelt Scale Blubber Tail Eye Fang Claw Paw HairBundle";
+
+    /// <summary>The meat of an animal that has none of its own in the item list.</summary>
+    public const string PlainMeat = "RawMeat";
+
+    /// <summary>The chance that a creature drops its trophy ("Trophy" and its name); a boss always drops its own.</summary>
+    public const float TrophyChance = 0.1f;
+
+    /// <summary>What a treasure chest (the `container` kind) holds at first: one or two of these (item, stack, weight).</summary>
+    public static readonly (string Item, int Min, int Max, float Weight)[] TreasureList =
+    {
+        ("Coins", 5, 15, 3f),
+        ("Amber", 1, 2, 1f),
+        ("AmberPearl", 1, 1, 1f),
+        ("Ruby", 1, 1, 0.5f),
     };
 
     /// <summary>The status effects made by <see cref="Make"/>.</summary>
@@ -179,9 +214,9 @@ public static class GamePrefabs
         ["piece"] = (go, arg) => Piece(go),
         ["chest"] = (go, arg) => Container(Piece(go).gameObject, arg),
         ["sign"] = (go, arg) => Piece(go).gameObject.AddComponent<Sign>(),
-        ["container"] = (go, arg) => Container(Net(go)),
+        ["container"] = (go, arg) => TreasureChest(go),
         ["creature"] = (go, arg) => Creature<Character, MonsterAI>(go),
-        ["boss"] = (go, arg) => Creature<Character, MonsterAI>(go).m_boss = true,
+        ["boss"] = (go, arg) => Creature<Character, MonsterAI>(go, 1f).m_boss = true,
         ["animal"] = (go, arg) => Creature<Character, AnimalAI>(go),
         ["humanoid"] = (go, arg) => Creature<Humanoid, MonsterAI>(go).gameObject.AddComponent<VisEquipment>(),
         ["trader"] = (go, arg) => Net(go).AddComponent<Trader>().m_name = Token("npc_", go.name),
@@ -356,6 +391,22 @@ public static class GamePrefabs
         }
     }
 
+    /// <summary>A treasure chest of a location: a container whose default items (TreasureList) are rolled once.</summary>
+    private static void TreasureChest(GameObject go)
+    {
+        Container(Net(go));
+        DropTable table = new DropTable { m_dropMin = 1, m_dropMax = 2, m_oneOfEach = true };
+        foreach ((string item, int min, int max, float weight) in TreasureList)
+        {
+            GameObject prefab = Find(item);
+            if (prefab)
+            {
+                table.m_drops.Add(new DropTable.DropData { m_item = prefab, m_stackMin = min, m_stackMax = max, m_weight = weight });
+            }
+        }
+        go.GetComponent<Container>().m_defaultItems = table;
+    }
+
     /// <summary>A feast: an item that is also a piece, and its "_Material" item (made here too).</summary>
     private static void Feast(GameObject go, string arg)
     {
@@ -371,15 +422,43 @@ public static class GamePrefabs
         All.Add(material);
     }
 
-    private static TCharacter Creature<TCharacter, TAI>(GameObject go) where TCharacter : Character where TAI : BaseAI
+    private static TCharacter Creature<TCharacter, TAI>(GameObject go, float trophyChance = TrophyChance)
+        where TCharacter : Character where TAI : BaseAI
     {
         TCharacter character = Net(go).AddComponent<TCharacter>();
         character.m_name = Token("enemy_", go.name);
         go.AddComponent<Rigidbody>();
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<TAI>();
-        go.AddComponent<CharacterDrop>();
+        Drops(go.AddComponent<CharacterDrop>(), go.name, trophyChance, typeof(TAI) == typeof(AnimalAI));
         return character;
+    }
+
+    /// <summary>
+    /// A creature's drops: its trophy ("Trophy" and its name without underscores) at the chance, one whatever its
+    /// level; each part of it the item list has (CreatureParts), one or two a level; an animal without meat of its
+    /// own gives the plain meat.
+    /// </summary>
+    private static void Drops(CharacterDrop drop, string name, float trophyChance, bool animal)
+    {
+        GameObject trophy = Find("Trophy" + name.Replace("_", string.Empty));
+        if (trophy)
+        {
+            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy, m_chance = trophyChance, m_levelMultiplier = false });
+        }
+        foreach (string part in CreatureParts.Split(' '))
+        {
+            GameObject item = Find(name + part);
+            if (item)
+            {
+                drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = item, m_amountMin = 1, m_amountMax = 3 });
+            }
+        }
+        GameObject meat = Find(PlainMeat);
+        if (animal && !Find(name + "Meat") && meat)
+        {
+            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = meat, m_amountMin = 1, m_amountMax = 3 });
+        }
     }
 
     private static void Player(GameObject go, string arg)
@@ -404,12 +483,31 @@ public static class GamePrefabs
         go.AddComponent<Plant>().m_name = Token("piece_", go.name);
     }
 
-    /// <summary>A small tree or bush: Destructible with a drop table.</summary>
+    /// <summary>A small tree or bush: Destructible with a drop table (its wood).</summary>
     private static GameObject Destructible(GameObject go)
     {
         Net(go).AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
-        go.AddComponent<DropOnDestroyed>();
+        go.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = WoodTable(go.name, 1, 2, true);
         return go;
+    }
+
+    /// <summary>A tree's woods (WoodList, else Wood), each once with a stack between min and max; the main one only
+    /// when asked.</summary>
+    private static DropTable WoodTable(string tree, int min, int max, bool mainOnly = false)
+    {
+        (string, string) named = Array.Find(WoodList, w => Array.IndexOf(w.Trees.Split(' '), tree) >= 0);
+        string[] woods = (named.Item2 ?? "Wood").Split(' ');
+        var table = new DropTable { m_oneOfEach = true };
+        foreach (string wood in mainOnly ? new[] { woods[0] } : woods)
+        {
+            GameObject item = Find(wood);
+            if (item)
+            {
+                table.m_drops.Add(new DropTable.DropData { m_item = item, m_stackMin = min, m_stackMax = max, m_weight = 1f });
+            }
+        }
+        table.m_dropMin = table.m_dropMax = table.m_drops.Count;
+        return table;
     }
 
     /// <summary>A made part of another prefab (log, stub), kept and registered like the listed ones.</summary>
@@ -422,16 +520,25 @@ public static class GamePrefabs
         return Net(go);
     }
 
-    /// <summary>A tree: TreeBase with its log (that splits in half logs) and stub, and a crown.</summary>
+    /// <summary>
+    /// A tree: TreeBase with its log, which breaks into two half logs at its ends (the halves give the wood), and its
+    /// stub (which gives a little of the main wood), and a crown.
+    /// </summary>
     private static void Tree(GameObject go, string arg)
     {
         TreeBase tree = Net(go).AddComponent<TreeBase>();
         TreeLog half = Part(go.name + "_log_half").AddComponent<TreeLog>();
+        half.m_dropWhenDestroyed = WoodTable(go.name, 2, 3);
         TreeLog log = Part(go.name + "_log").AddComponent<TreeLog>();
         log.m_subLogPrefab = half.gameObject;
+        Transform front = Child(log.gameObject, "half_front").transform, back = Child(log.gameObject, "half_back").transform;
+        front.localPosition = Vector3.forward * log.m_spawnDistance * 0.5f;
+        back.localPosition = Vector3.back * log.m_spawnDistance * 0.5f;
+        log.m_subLogPoints = new[] { front, back };
         tree.m_logPrefab = log.gameObject;
         tree.m_stubPrefab = Part(go.name + "_stub");
         tree.m_stubPrefab.AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
+        tree.m_stubPrefab.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = WoodTable(go.name, 1, 2, true);
         Crown(go);
     }
 

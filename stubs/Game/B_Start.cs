@@ -6,7 +6,8 @@
 //      m_nonNetViewPrefabs), ObjectDB (m_items: every prefab with an ItemDrop, m_StatusEffects: the game's status
 //      effects) and the console (Terminal).
 //   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
-//      ZoneSystem, EnvMan, RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance).
+//      ZoneSystem, EnvMan (with the game's weathers, GameEnvironments in B_Env.cs), RandEventSystem, SpawnSystem,
+//      MessageHud and Game (Game.instance).
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
 //      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
 //   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
@@ -69,7 +70,7 @@ public static class GameStart
         WorldObject = new GameObject("_World");
         WorldObject.SetActive(false);
         WorldObject.AddComponent<ZoneSystem>();
-        WorldObject.AddComponent<EnvMan>();
+        GameEnvironments.Fill(WorldObject.AddComponent<EnvMan>());
         WorldObject.AddComponent<RandEventSystem>();
         WorldObject.AddComponent<SpawnSystem>();
         WorldObject.AddComponent<MessageHud>();

@@ -204,6 +204,14 @@ public partial class Terminal : MonoBehaviour
         });
         new ConsoleCommand("spawn", "[name] [amount] [level] [p] - spawns an object; with p an item goes straight into the inventory",
             (ConsoleEventFailable)RunSpawn, isCheat: true);
+        new ConsoleCommand("env", "[env] - forces a weather; without a name the game chooses again", args =>
+        {
+            if (EnvMan.instance != null)
+            {
+                EnvMan.instance.SetForceEnvironment(args.Length > 1 ? args.FullLine.Substring(args.FullLine.IndexOf(' ') + 1).Trim() : string.Empty);
+                args.Context.AddString("Setting debug environment: " + EnvMan.instance.m_debugEnv);
+            }
+        }, isCheat: true);
     }
 
     private static object RunSpawn(ConsoleEventArgs args)

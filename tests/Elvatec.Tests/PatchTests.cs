@@ -420,14 +420,17 @@ namespace Elvatec.Tests
             ChestFindDef rule = LootTables.Chests.First(r => ZNetScene.instance.GetPrefab(r.Chest));
             Assert.Same(rule, Loot.ChestRule(rule.Chest));
 
+            // What the chest's own default table put in is not a find.
+            List<ItemDrop.ItemData> Finds(GameObject chest) => chest.GetComponent<Container>().GetInventory().GetAllItems()
+                .Where(item => !chest.GetComponent<Container>().m_defaultItems.m_drops.Any(d => d.m_item == item.m_dropPrefab)).ToList();
+
             Loot.ChestChanceOverride = 0f;
-            Assert.Equal(0, Place(stage, rule.Chest, spot).GetComponent<Container>().GetInventory().NrOfItems());
+            Assert.Empty(Finds(Place(stage, rule.Chest, spot)));
 
             Loot.ChestChanceOverride = 1f;
             for (int i = 0; i < 10; i++)
             {
-                List<ItemDrop.ItemData> found = Place(stage, rule.Chest, spot + Vector3.right * (i + 1)).GetComponent<Container>()
-                    .GetInventory().GetAllItems();
+                List<ItemDrop.ItemData> found = Finds(Place(stage, rule.Chest, spot + Vector3.right * (i + 1)));
                 Assert.InRange(found.Count, 1, 2);
                 foreach (ItemDrop.ItemData item in found)
                 {
