@@ -6,8 +6,9 @@
 //      m_nonNetViewPrefabs), ObjectDB (m_items: every prefab with an ItemDrop, m_StatusEffects: the game's status
 //      effects) and the console (Terminal).
 //   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
-//      ZoneSystem, EnvMan, RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance); its child "_Ground" is the
-//      flat ground as physics queries meet it (a wide box on the "terrain" layer, its top at the ground level).
+//      ZoneSystem, EnvMan (with the game's weathers, GameEnvironments in B_Env.cs), RandEventSystem, SpawnSystem,
+//      MessageHud and Game (Game.instance); its child "_Ground" is the flat ground as physics queries meet it (a wide
+//      box on the "terrain" layer, its top at the ground level).
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
 //      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
 //   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
@@ -79,7 +80,7 @@ public static class GameStart
         BoxCollider box = ground.AddComponent<BoxCollider>();
         box.size = new Vector3(GroundWidth, GroundDepth, GroundWidth);
         box.center = new Vector3(0f, zones.m_groundLevel - GroundDepth / 2f, 0f);
-        WorldObject.AddComponent<EnvMan>();
+        GameEnvironments.Fill(WorldObject.AddComponent<EnvMan>());
         WorldObject.AddComponent<RandEventSystem>();
         WorldObject.AddComponent<SpawnSystem>();
         WorldObject.AddComponent<MessageHud>();
