@@ -276,6 +276,8 @@ public partial class Inventory
         item.m_dropPrefab = ObjectDB.instance && ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(prefab)) is GameObject known
             ? known : prefab;
         item.m_stack = Mathf.Max(1, amount);
+        // A new item is whole: its durability is its maximum, not what the prefab's own data holds.
+        item.m_durability = item.GetMaxDurability();
         if (!CanAddItem(item, item.m_stack))
         {
             return null;

@@ -144,6 +144,11 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
             return false;
         }
         player.SetCraftingStation(this);
+        // The station's crafting screen opens for the local player.
+        if (player == Player.m_localPlayer && InventoryGui.instance != null)
+        {
+            InventoryGui.instance.Show(null);
+        }
         return true;
     }
 

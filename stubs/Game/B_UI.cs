@@ -33,8 +33,9 @@ namespace Splatform
 /// <summary>The inventory and crafting screen.</summary>
 public partial class InventoryGui : MonoBehaviour
 {
-    /// <summary>A recipe in the crafting list (with the item it upgrades, if any).</summary>
-    public class RecipeDataPair
+    /// <summary>A recipe in the crafting list (with the item it upgrades, if any). A value: "nothing selected" is the
+    /// blank pair, whose recipe is null.</summary>
+    public struct RecipeDataPair
     {
         public Recipe Recipe { get; set; }
         public ItemDrop.ItemData ItemData { get; set; }
@@ -103,6 +104,15 @@ public partial class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    /// <summary>While the screen is open, the selected recipe is shown anew every frame.</summary>
+    public virtual void Update()
+    {
+        if (m_visible && Player.m_localPlayer != null)
+        {
+            UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
+        }
+    }
+
     /// <summary>Opens the screen (with a container when given) and fills the crafting list.</summary>
     public void Show(Container container, int activeGroup = 1)
     {
@@ -141,9 +151,10 @@ public partial class InventoryGui : MonoBehaviour
             bool canCraft = player.HaveRequirements(recipe, false, 1, 1);
             m_availableRecipes.Add(new RecipeDataPair(recipe, null, null, canCraft));
         }
-        if (m_selectedRecipe != null && !m_availableRecipes.Exists(p => p.Recipe == m_selectedRecipe.Recipe))
+        Recipe selected = m_selectedRecipe.Recipe;
+        if (selected != null && !m_availableRecipes.Exists(p => p.Recipe == selected))
         {
-            m_selectedRecipe = null;
+            m_selectedRecipe = default;
         }
         UpdateRecipe(player, 0f);
     }
@@ -151,7 +162,7 @@ public partial class InventoryGui : MonoBehaviour
     /// <summary>Selects the recipe at the list index.</summary>
     public void SetRecipe(int index, bool center)
     {
-        m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : null;
+        m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : default;
         m_selectedVariant = 0;
         if (Player.m_localPlayer != null)
         {
@@ -162,7 +173,7 @@ public partial class InventoryGui : MonoBehaviour
     /// <summary>Shows the selected recipe: name, tooltip text, and whether the craft button works.</summary>
     public void UpdateRecipe(Player player, float dt)
     {
-        Recipe recipe = m_selectedRecipe != null ? m_selectedRecipe.Recipe : null;
+        Recipe recipe = m_selectedRecipe.Recipe;
         if (recipe == null || recipe.m_item == null)
         {
             m_recipeName.text = string.Empty;

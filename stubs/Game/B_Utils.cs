@@ -240,23 +240,26 @@ public class Localization
     /// A translation may hold tokens itself; they are replaced too (up to a fixed depth).</summary>
     public string Localize(string text)
     {
-        return Localize(text, 0);
+        return Localize(text, 0, null);
     }
 
+    /// <summary>As <see cref="Localize(string)"/>, with words for the places $1, $2, … that the text or its
+    /// translations hold: each place gets its word (itself localized) before unknown tokens are marked.</summary>
     public string Localize(string text, params string[] words)
     {
-        string result = Localize(text, 0);
+        string[] localized = null;
         if (words != null)
         {
+            localized = new string[words.Length];
             for (int i = 0; i < words.Length; i++)
             {
-                result = result.Replace("$" + (i + 1), Localize(words[i], 0));
+                localized[i] = Localize(words[i], 0, null);
             }
         }
-        return result;
+        return Localize(text, 0, localized);
     }
 
-    private string Localize(string text, int depth)
+    private string Localize(string text, int depth, string[] words)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0)
         {
@@ -276,9 +279,13 @@ public class Localization
                     end++;
                 }
                 string key = text.Substring(start, end - start);
-                if (m_translations.TryGetValue(key, out string word))
+                if (words != null && int.TryParse(key, out int place) && place >= 1 && place <= words.Length)
                 {
-                    sb.Append(depth < 8 ? Localize(word, depth + 1) : word);
+                    sb.Append(words[place - 1]);
+                }
+                else if (m_translations.TryGetValue(key, out string word))
+                {
+                    sb.Append(depth < 8 ? Localize(word, depth + 1, words) : word);
                 }
                 else
                 {
