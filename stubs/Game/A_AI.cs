@@ -144,6 +144,7 @@ public partial class MonsterAI : BaseAI
     public float m_fallAsleepDistance;
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public float m_consumeSearchInterval = 10f;
+    public float m_consumeSearchRange = 5f;
 
     [NonSerialized]
     public Character m_targetCreature;
@@ -166,6 +167,68 @@ public partial class MonsterAI : BaseAI
         {
             m_timeSinceSensedTargetCreature = 0f;
         }
+        if (m_consumeItems.Count > 0 && m_consumeSearchTimer >= m_consumeSearchInterval)
+        {
+            m_consumeSearchTimer = 0f;
+            UpdateConsumeItem();
+        }
+    }
+
+    /// <summary>A hungry creature eats one of the items it likes from the nearest of them that lie within its search
+    /// range (walking there is movement, which stays out); a tameable one is fed by it.</summary>
+    public void UpdateConsumeItem()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
+        {
+            return;
+        }
+        Tameable tameable = GetComponent<Tameable>();
+        if (tameable && !tameable.IsHungry())
+        {
+            return;
+        }
+        ItemDrop food = FindClosestConsumableItem(m_consumeSearchRange);
+        if (!food)
+        {
+            return;
+        }
+        if (food.m_itemData.m_stack > 1)
+        {
+            food.SetStack(food.m_itemData.m_stack - 1);
+        }
+        else if (ZNetScene.instance)
+        {
+            ZNetScene.instance.Destroy(food.gameObject);
+        }
+        else
+        {
+            Destroy(food.gameObject);
+        }
+        if (tameable)
+        {
+            tameable.OnConsumedItem(food);
+        }
+    }
+
+    /// <summary>The nearest item in the world within the range that this creature eats.</summary>
+    public ItemDrop FindClosestConsumableItem(float maxRange)
+    {
+        ItemDrop closest = null;
+        float best = maxRange;
+        foreach (ItemDrop drop in ItemDrop.s_instances)
+        {
+            if (!drop || !drop.gameObject.activeInHierarchy || !CanConsume(drop.m_itemData))
+            {
+                continue;
+            }
+            float distance = Vector3.Distance(drop.transform.position, transform.position);
+            if (distance <= best)
+            {
+                best = distance;
+                closest = drop;
+            }
+        }
+        return closest;
     }
 
     /// <summary>Eats items whose shared name matches one of its consume items.</summary>

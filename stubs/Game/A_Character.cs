@@ -928,11 +928,16 @@ public partial class CharacterDrop : MonoBehaviour
     }
 }
 
-/// <summary>Taming by feeding.</summary>
-public partial class Tameable : MonoBehaviour
+/// <summary>Taming by feeding: a fed creature grows tame over its taming time; a tame one stays fed for its fed
+/// duration after eating. Hovering it shows its name and state.</summary>
+public partial class Tameable : MonoBehaviour, Hoverable
 {
     public float m_fedDuration = 30f;
+    public float m_tamingTime = 1800f;
     public bool m_startsTamed;
+
+    /// <summary>When set, gives the hover text of the tame creature (null: the game's own text).</summary>
+    [NonSerialized]
     public Func<string> m_tameTextGetter;
 
     [NonSerialized]
@@ -950,13 +955,53 @@ public partial class Tameable : MonoBehaviour
         }
     }
 
-    public string GetHoverName()
+    /// <summary>While fed and not yet tame, the taming time runs down; at its end the creature is tame.</summary>
+    public virtual void Update()
     {
-        if (m_tameTextGetter != null)
+        if (m_character == null || m_character.IsTamed() || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()
+            || IsHungry())
         {
-            return m_tameTextGetter();
+            return;
         }
-        return m_character ? m_character.GetHoverName() : string.Empty;
+        float left = GetRemainingTime() - Time.deltaTime;
+        m_nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, Mathf.Max(0f, left));
+        if (left <= 0f)
+        {
+            Tame();
+        }
+    }
+
+    /// <summary>Seconds of feeding still needed to tame it.</summary>
+    public float GetRemainingTime()
+    {
+        ZDO zdo = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
+        return zdo != null ? zdo.GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime) : m_tamingTime;
+    }
+
+    /// <summary>How far taming has come (0 to 1).</summary>
+    public float GetTameness()
+    {
+        return m_tamingTime > 0f ? Mathf.Clamp01(1f - GetRemainingTime() / m_tamingTime) : 1f;
+    }
+
+    public string GetHoverName() => m_character ? m_character.GetHoverName() : string.Empty;
+
+    /// <summary>The name with the state: a tame creature's text comes from the text getter when it gives one,
+    /// else tame and fed or hungry; a wild one shows how tame it is and whether it is hungry.</summary>
+    public string GetHoverText()
+    {
+        if (m_character == null)
+        {
+            return string.Empty;
+        }
+        string hunger = IsHungry() ? "$hud_tamehungry" : "$hud_tamehappy";
+        if (m_character.IsTamed())
+        {
+            string text = m_tameTextGetter?.Invoke();
+            return text ?? Localization.instance.Localize(GetHoverName() + " ( $hud_tame, " + hunger + " )");
+        }
+        int tameness = Mathf.RoundToInt(GetTameness() * 100f);
+        return Localization.instance.Localize(GetHoverName() + " ( $hud_tameness " + tameness + "%, " + hunger + " )");
     }
 
     /// <summary>Hungry when the last feeding is longer ago than the fed duration.</summary>
@@ -979,11 +1024,22 @@ public partial class Tameable : MonoBehaviour
         }
     }
 
+    /// <summary>The creature ate: it is fed again.</summary>
+    public void OnConsumedItem(ItemDrop item)
+    {
+        ResetFeedingTimer();
+    }
+
     public void Tame()
     {
         if (m_character && !m_character.IsTamed())
         {
             m_character.SetTamed(true);
+            BaseAI ai = m_character.GetBaseAI();
+            if (ai)
+            {
+                ai.SetAlerted(false);
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's own prefabs: the plain list of the game's objects that the plug-in clones or looks up by
-// name, and one small factory per kind that gives a prefab the components the plug-in reads, with default values.
+// name, and one small factory per kind that gives a prefab the components the plug-in reads, with default values;
+// also the game's recipes for its equipment and its locations, made from plain lists too.
 //
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
 // game instantiates a copy) and returns them. GameStart.Prefabs() (B_Start.cs) calls it and hands them to ZNetScene and
@@ -14,7 +15,7 @@ public static class GamePrefabs
     /// <summary>
     /// Kind, then the names of that kind (blank-separated). A kind names one factory below; item kinds also fix the
     /// item type and stack size. A tool entry may carry its piece table after a colon (`Hammer:_HammerPieceTable`), a chest
-    /// entry its width and height (`name:8x4`).
+    /// entry its width and height (`name:8x4`), a livestock or poultry entry its offspring, a young one its grown form.
     /// </summary>
     public static readonly (string Kind, string Names)[] List =
     {
@@ -23,7 +24,7 @@ public static class GamePrefabs
             + "Lantern_hooded"),
         ("weapon", "Club Knife KnifeSilver Sword SwordIron SwordBlackmetal THSwordKrom Axe AxeIron Atgeir AtgeirIron Mace MaceIron "
             + "Spear SpearFlint SpearBronze SpearWolfFang SpearChitin SpearCarapace SpearElderbark SpearGold PickaxeIron "
-            + "PickaxeBlackMetal"),
+            + "PickaxeBlackMetal StaffFireball"),
         ("bow", "Bow BowFineWood"),
         ("shield", "ShieldBanded ShieldBronzeBuckler ShieldSilver Shieldwall"),
         ("ammo", "ArrowFlint ArrowObsidian ArrowFrost ArrowPoison ArrowNeedle ArrowCarapace ArrowCharred BoltIron BoltBlackmetal "
@@ -92,21 +93,26 @@ public static class GamePrefabs
             + "wood_wall_log_4x0.5 wood_wall_roof_45 wood_wall_roof_45_upsidedown wood_wall_roof_a wood_wall_roof_top wood_wall_roof_top_45 "
             + "wood_wall_roof_upsidedown wood_roof wood_roof_45 wood_roof_top_45 wood_roof_icorner wood_roof_icorner_45 "
             + "wood_roof_ocorner wood_roof_ocorner_45 darkwood_roof darkwood_roof_45 darkwood_roof_top darkwood_roof_top_45 "
-            + "darkwood_roof_icorner darkwood_roof_icorner_45 darkwood_roof_ocorner darkwood_roof_ocorner_45"),
+            + "darkwood_roof_icorner darkwood_roof_icorner_45 darkwood_roof_ocorner darkwood_roof_ocorner_45 stone_floor_2x2"),
         ("chest", "piece_chest piece_chest_wood piece_chest_barrel piece_chest_blackmetal:8x4"),
         ("sign", "sign"),
         ("creature", "Neck Wolf Lox Serpent Seeker SeekerBrood TrollFrost Greydwarf Frysling Bjorn Elaking Moose Seal "
-            + "Greyling Greydwarf_Shaman Draugr Skeleton Ghost Wraith"),
+            + "Greyling Greydwarf_Shaman Greydwarf_Elite Draugr Skeleton Ghost Wraith"),
         ("boss", "gd_king Bonemass Dragon GoblinKing SeekerQueen Fader"),
-        ("animal", "Boar Boar_piggy Deer Hare Hen Chicken"),
-        ("humanoid", "Dverger DvergerMage DvergerMageFire DvergerMageIce DvergerMageSupport DvergerArbalest"),
+        ("animal", "Deer Hare"),
+        ("livestock", "Boar:Boar_piggy"),
+        ("poultry", "Hen:ChickenEgg"),
+        ("young", "Boar_piggy:Boar Chicken:Hen"),
+        ("humanoid", "Dverger DvergerMage DvergerMageFire DvergerMageIce DvergerMageSupport DvergerArbalest DvergerAshlands "
+            + "DvergerDeepNorth"),
         ("trader", "Haldor Hildir BogWitch"),
         ("player", "Player"),
         ("pickable", "Pickable_Dandelion Pickable_Branch Pickable_Mushroom Pickable_Barley_Wild Pickable_SeedOnion RaspberryBush "
             + "BlueberryBush CloudberryBush LingonberryBush Pickable_Barley Pickable_Carrot Pickable_Kale Pickable_Onion "
             + "Pickable_Turnip"),
         ("sapling", "Beech_Sapling sapling_barley sapling_carrot sapling_Kale sapling_onion sapling_turnip"),
-        ("tree", "Beech1 Birch1 Birch2 Oak1 SwampTree1 FirTree Pinetree"),
+        ("tree", "Beech1 Birch1 Birch2 Oak1 SwampTree1 FirTree Pinetree Pinetree_01 Birch1_aut Birch2_aut FirTree_big SnowFirTree "
+            + "YggaShoot1 YggaShoot2 YggaShoot3 AshlandsTree1 AshlandsTree3 AshlandsTree4 AshlandsTree5 AshlandsTree6 AshlandsTree6_big"),
         ("smalltree", "Beech_small1 Beech_small2"),
         ("effect", "fx_crystal_destruction sfx_dverger_vo_idle"),
         ("odin", "odin"),
@@ -130,6 +136,56 @@ public static class GamePrefabs
         ("crystal_wall_1x1", "crystal_window"),
         ("piece_beehive", "beehive beehive_worn beehive_broken"),
     };
+
+    /// <summary>
+    /// The game's recipes for its equipment: item kind (every item of that kind in <see cref="List"/>), the station, the
+    /// material with its amount for the first quality and per upgrade, and the idol that each upgrade also takes (an
+    /// upgrade resource, one a level). These items reach quality <see cref="EquipmentQuality"/>; an idol succeeds
+    /// with <see cref="IdolChance"/>.
+    /// </summary>
+    public static readonly (string Kind, string Station, string Material, int Amount, int PerLevel, string Idol)[] RecipeList =
+    {
+        ("weapon", "forge", "Iron", 10, 5, "Upgrader0Weapon"),
+        ("bow", "piece_workbench", "FineWood", 10, 5, "Upgrader0Weapon"),
+        ("shield", "forge", "Iron", 8, 4, "Upgrader0Armor"),
+        ("helmet", "piece_workbench", "LeatherScraps", 6, 3, "Upgrader0Armor"),
+        ("body", "piece_workbench", "LeatherScraps", 10, 5, "Upgrader0Armor"),
+        ("legs", "piece_workbench", "LeatherScraps", 8, 4, "Upgrader0Armor"),
+        ("shoulder", "piece_workbench", "LeatherScraps", 6, 3, "Upgrader0Armor"),
+    };
+
+    public const int EquipmentQuality = 4;
+    public const float IdolChance = 0.5f;
+
+    /// <summary>The station where items are upgraded with idols.</summary>
+    public const string UpgradeStation = "UpgradeStation";
+
+    /// <summary>The recipes made by <see cref="Make"/> (ObjectDB.m_recipes at the start).</summary>
+    public static readonly List<Recipe> Recipes = new List<Recipe>();
+
+    /// <summary>Creatures whose death leaves a body (a prefab with a Ragdoll, made here too): the creature, then its body.</summary>
+    public static readonly (string Prefab, string Ragdoll)[] RagdollList =
+    {
+        ("Boar", "boar_ragdoll"),
+        ("Deer", "Deer_ragdoll"),
+        ("Hare", "Hare_ragdoll"),
+    };
+
+    /// <summary>What the tameable creatures eat (item names).</summary>
+    public const string LivestockFood = "Raspberry Blueberries Mushroom Carrot Turnip Onion";
+    public const string PoultryFood = "Barley Flax BeechSeeds BirchSeeds";
+
+    /// <summary>
+    /// The game's locations the plug-in looks for: name, biome, and the prefabs that stand inside it as its loot
+    /// markers (placed a few metres apart). Made into <see cref="Locations"/>, the world's location list.
+    /// </summary>
+    public static readonly (string Name, Heightmap.Biome Biome, string Markers)[] LocationList =
+    {
+        ("TrollCave", Heightmap.Biome.BlackForest, "TreasureChest_trollcave TreasureChest_trollcave"),
+    };
+
+    /// <summary>The locations made by <see cref="Make"/> (ZoneSystem.m_locations at the world's start).</summary>
+    public static readonly List<ZoneSystem.ZoneLocation> Locations = new List<ZoneSystem.ZoneLocation>();
 
     /// <summary>The game's status effects the plug-in looks up (type, then names); into ObjectDB.m_StatusEffects.</summary>
     public static readonly (Type Type, string Names)[] StatusList =
@@ -183,8 +239,11 @@ public static class GamePrefabs
         ["creature"] = (go, arg) => Creature<Character, MonsterAI>(go),
         ["boss"] = (go, arg) => Creature<Character, MonsterAI>(go).m_boss = true,
         ["animal"] = (go, arg) => Creature<Character, AnimalAI>(go),
-        ["humanoid"] = (go, arg) => Creature<Humanoid, MonsterAI>(go).gameObject.AddComponent<VisEquipment>(),
-        ["trader"] = (go, arg) => Net(go).AddComponent<Trader>().m_name = Token("npc_", go.name),
+        ["livestock"] = (go, arg) => Livestock(go, arg, Character.Faction.ForestMonsters, LivestockFood, 600f, 1200f),
+        ["poultry"] = Poultry,
+        ["young"] = Young,
+        ["humanoid"] = (go, arg) => Humanoid(go),
+        ["trader"] = Trader,
         ["player"] = Player,
         ["pickable"] = (go, arg) => Pickable(go),
         ["sapling"] = Sapling,
@@ -228,6 +287,25 @@ public static class GamePrefabs
                 }
                 All.Add(go);
             }
+        }
+        // Links between prefabs (offspring, grown forms) once every prefab is made.
+        foreach (Action link in s_links)
+        {
+            link();
+        }
+        s_links.Clear();
+        foreach ((string kind, string station, string material, int amount, int perLevel, string idol) in RecipeList)
+        {
+            string names = Array.Find(List, e => e.Kind == kind).Names;
+            foreach (string entry in names.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                Recipes.Add(Recipe(entry.Split(':')[0], station, material, amount, perLevel, idol));
+            }
+        }
+        Find(UpgradeStation).GetComponent<CraftingStation>().m_upgrader = true;
+        foreach ((string name, Heightmap.Biome biome, string markers) in LocationList)
+        {
+            Locations.Add(Location(name, biome, markers));
         }
         foreach ((Type type, string names) in StatusList)
         {
@@ -371,15 +449,147 @@ public static class GamePrefabs
         All.Add(material);
     }
 
+    /// <summary>Links made after every prefab exists (see <see cref="Make"/>).</summary>
+    private static readonly List<Action> s_links = new List<Action>();
+
+    /// <summary>A creature: character, body, animated visual (an Animator on a child), AI, drops, and the body its death
+    /// leaves when it has one (<see cref="RagdollList"/>).</summary>
     private static TCharacter Creature<TCharacter, TAI>(GameObject go) where TCharacter : Character where TAI : BaseAI
     {
         TCharacter character = Net(go).AddComponent<TCharacter>();
         character.m_name = Token("enemy_", go.name);
         go.AddComponent<Rigidbody>();
         go.AddComponent<ZSyncAnimation>();
+        Child(go, "visual").AddComponent<Animator>();
         go.AddComponent<TAI>();
         go.AddComponent<CharacterDrop>();
+        (string, string) body = Array.Find(RagdollList, r => r.Prefab == go.name);
+        if (body.Item2 != null)
+        {
+            GameObject ragdoll = Part(body.Item2);
+            ragdoll.AddComponent<Ragdoll>();
+            character.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } };
+        }
         return character;
+    }
+
+    /// <summary>A humanoid: equipment, and a head that turns (LookAt) on its visual.</summary>
+    private static void Humanoid(GameObject go)
+    {
+        Creature<Humanoid, MonsterAI>(go).gameObject.AddComponent<VisEquipment>();
+        go.GetComponentInChildren<Animator>(true).gameObject.AddComponent<LookAt>();
+    }
+
+    /// <summary>A trader: Trader, and a visual with its Animator and LookAt (the trader greets and talks with both).</summary>
+    private static void Trader(GameObject go, string arg)
+    {
+        Net(go).AddComponent<Trader>().m_name = Token("npc_", go.name);
+        GameObject visual = Child(go, "visual");
+        visual.AddComponent<Animator>();
+        visual.AddComponent<LookAt>();
+    }
+
+    /// <summary>
+    /// A creature that is tamed by feeding and breeds: a humanoid of the faction with an attack, MonsterAI that eats the
+    /// foods, Tameable (fed duration, taming time), Procreation with its offspring (after the colon in the list).
+    /// </summary>
+    private static Tameable Livestock(GameObject go, string offspring, Character.Faction faction, string food, float fedSeconds,
+        float tamingSeconds)
+    {
+        Humanoid humanoid = Creature<Humanoid, MonsterAI>(go);
+        humanoid.m_faction = faction;
+        humanoid.m_defaultItems = new[] { Attack(go.name) };
+        go.GetComponent<MonsterAI>().m_consumeItems = Items(food);
+        Tameable tameable = go.AddComponent<Tameable>();
+        tameable.m_fedDuration = fedSeconds;
+        tameable.m_tamingTime = tamingSeconds;
+        Procreation procreation = go.AddComponent<Procreation>();
+        s_links.Add(() => procreation.m_offspring = Find(offspring));
+        return tameable;
+    }
+
+    /// <summary>Poultry: livestock of the animals' faction that is tame from the start and flees while not alerted.</summary>
+    private static void Poultry(GameObject go, string offspring)
+    {
+        Livestock(go, offspring, Character.Faction.AnimalsVeg, PoultryFood, 300f, 600f).m_startsTamed = true;
+        go.GetComponent<MonsterAI>().m_fleeIfNotAlerted = true;
+    }
+
+    /// <summary>A young creature: it grows into its grown prefab (after the colon in the list).</summary>
+    private static void Young(GameObject go, string grown)
+    {
+        Creature<Character, MonsterAI>(go);
+        Growup growup = go.AddComponent<Growup>();
+        s_links.Add(() => growup.m_grownPrefab = Find(grown));
+    }
+
+    /// <summary>A creature's own attack: a weapon item kept with the prefabs, not registered (no one picks it up).</summary>
+    private static GameObject Attack(string creature)
+    {
+        var go = new GameObject(creature.ToLowerInvariant() + "_attack");
+        go.transform.SetParent(Holder.transform, false);
+        Item(go, ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, null);
+        return go;
+    }
+
+    /// <summary>The item prefabs of the names (blank-separated; names not made are left out).</summary>
+    private static List<ItemDrop> Items(string names)
+    {
+        var items = new List<ItemDrop>();
+        foreach (string name in names.Split(' '))
+        {
+            ItemDrop item = Find(name)?.GetComponent<ItemDrop>();
+            if (item)
+            {
+                items.Add(item);
+            }
+        }
+        return items;
+    }
+
+    /// <summary>A recipe for the item: the material at the station, and an idol for each upgrade; the item reaches the
+    /// equipment quality, and the idol carries its chance.</summary>
+    private static Recipe Recipe(string item, string station, string material, int amount, int perLevel, string idol)
+    {
+        ItemDrop made = Find(item).GetComponent<ItemDrop>();
+        made.m_itemData.m_shared.m_maxQuality = EquipmentQuality;
+        ItemDrop idolItem = Find(idol).GetComponent<ItemDrop>();
+        idolItem.m_itemData.m_shared.m_upgradeChance = IdolChance;
+        Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+        recipe.name = "Recipe_" + item;
+        recipe.m_item = made;
+        recipe.m_craftingStation = Find(station).GetComponent<CraftingStation>();
+        recipe.m_resources = new[]
+        {
+            new Piece.Requirement { m_resItem = Find(material).GetComponent<ItemDrop>(), m_amount = amount, m_amountPerLevel = perLevel },
+            new Piece.Requirement { m_resItem = idolItem, m_amount = 1, m_amountPerLevel = 1, m_upgraderResource = true },
+        };
+        return recipe;
+    }
+
+    /// <summary>A location: its prefab (a Location with copies of the marker prefabs inside, 4 m apart) and its entry.</summary>
+    private static ZoneSystem.ZoneLocation Location(string name, Heightmap.Biome biome, string markers)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(Holder.transform, false);
+        go.AddComponent<Location>();
+        int i = 0;
+        foreach (string marker in markers.Split(' '))
+        {
+            GameObject prefab = Find(marker);
+            if (prefab)
+            {
+                GameObject inside = UnityEngine.Object.Instantiate(prefab, go.transform);
+                inside.name = marker;
+                inside.transform.localPosition = new Vector3(4f * i++, 0f, 4f);
+            }
+        }
+        return new ZoneSystem.ZoneLocation
+        {
+            m_prefabName = name,
+            m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(go),
+            m_biome = biome,
+        };
     }
 
     private static void Player(GameObject go, string arg)

@@ -4,9 +4,10 @@
 //   1. GameStart.Prefabs(): the game's own prefabs (GamePrefabs, B_Prefabs.cs) are made under an inactive holder; then
 //      one object "_GameMain" wakes with ZNet, ZNetScene (m_prefabs: every prefab with a ZNetView, the others in
 //      m_nonNetViewPrefabs), ObjectDB (m_items: every prefab with an ItemDrop, m_StatusEffects: the game's status
-//      effects) and the console (Terminal).
+//      effects, m_recipes: the game's recipes) and the console (Terminal).
 //   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
-//      ZoneSystem, EnvMan, RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance).
+//      ZoneSystem (m_locations: the game's locations), EnvMan, RandEventSystem, SpawnSystem, MessageHud and Game
+//      (Game.instance).
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
 //      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
 //   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
@@ -52,6 +53,7 @@ public static class GameStart
             }
         }
         db.m_StatusEffects.AddRange(GamePrefabs.StatusEffects);
+        db.m_recipes.AddRange(GamePrefabs.Recipes);
         Main.SetActive(true);
         return Main;
     }
@@ -68,7 +70,7 @@ public static class GameStart
         WorldGenerator.instance = new WorldGenerator(world);
         WorldObject = new GameObject("_World");
         WorldObject.SetActive(false);
-        WorldObject.AddComponent<ZoneSystem>();
+        WorldObject.AddComponent<ZoneSystem>().m_locations.AddRange(GamePrefabs.Locations);
         WorldObject.AddComponent<EnvMan>();
         WorldObject.AddComponent<RandEventSystem>();
         WorldObject.AddComponent<SpawnSystem>();

@@ -173,6 +173,11 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
     public void Say(string text, string trigger)
     {
         m_lastSaid = Localization.instance.Localize(text ?? string.Empty);
+        // The line shows in a bubble over the trader.
+        if (Chat.instance != null)
+        {
+            Chat.instance.SetNpcText(gameObject, Vector3.up * m_dialogHeight, 20f, m_hideDialogDelay, m_name, m_lastSaid, false);
+        }
         if (m_animator != null && !string.IsNullOrEmpty(trigger))
         {
             m_animator.SetTrigger(trigger);

@@ -271,6 +271,7 @@ public static partial class ZDOVars
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
     public static readonly int s_value = "value".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
+    public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     public static readonly int s_scaleHash = "scale".GetStableHashCode();
     public static readonly int s_product = "product".GetStableHashCode();
     public static readonly int s_lastTime = "lastTime".GetStableHashCode();
