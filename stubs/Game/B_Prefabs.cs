@@ -632,7 +632,7 @@ public static class GamePrefabs
         return Net(go);
     }
 
-    /// <summary>A tree: TreeBase with its log (that splits in half logs) and stub, and a crown.</summary>
+    /// <summary>A tree: TreeBase with its log (that splits in half logs) and stub, a crown and a trunk.</summary>
     private static void Tree(GameObject go, string arg)
     {
         TreeBase tree = Net(go).AddComponent<TreeBase>();
@@ -643,6 +643,16 @@ public static class GamePrefabs
         tree.m_stubPrefab = Part(go.name + "_stub");
         tree.m_stubPrefab.AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
         Crown(go);
+        Trunk(go);
+    }
+
+    /// <summary>A trunk: the tree's collider, an upright capsule on the default layer (what looks for trees finds).</summary>
+    private static void Trunk(GameObject go)
+    {
+        CapsuleCollider trunk = go.AddComponent<CapsuleCollider>();
+        trunk.radius = 0.5f;
+        trunk.height = 8f;
+        trunk.center = new Vector3(0f, 4f, 0f);
     }
 
     /// <summary>A crown: a leaf part in the first detail level.</summary>
