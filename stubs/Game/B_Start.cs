@@ -4,11 +4,11 @@
 //   1. GameStart.Prefabs(): the game's own prefabs (GamePrefabs, B_Prefabs.cs) are made under an inactive holder; then
 //      one object "_GameMain" wakes with ZNet, ZNetScene (m_prefabs: every prefab with a ZNetView, the others in
 //      m_nonNetViewPrefabs), ObjectDB (m_items: every prefab with an ItemDrop, m_StatusEffects: the game's status
-//      effects) and the console (Terminal).
+//      effects, m_recipes: the game's recipes) and the console (Terminal).
 //   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
-//      ZoneSystem, EnvMan (with the game's weathers, GameEnvironments in B_Env.cs), RandEventSystem, SpawnSystem,
-//      MessageHud and Game (Game.instance); its child "_Ground" is the flat ground as physics queries meet it (a wide
-//      box on the "terrain" layer, its top at the ground level).
+//      ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers, GameEnvironments in B_Env.cs),
+//      RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance); its child "_Ground" is the flat ground as
+//      physics queries meet it (a wide box on the "terrain" layer, its top at the ground level).
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
 //      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
 //   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
@@ -54,6 +54,7 @@ public static class GameStart
             }
         }
         db.m_StatusEffects.AddRange(GamePrefabs.StatusEffects);
+        db.m_recipes.AddRange(GamePrefabs.Recipes);
         Main.SetActive(true);
         return Main;
     }
@@ -74,6 +75,7 @@ public static class GameStart
         WorldObject = new GameObject("_World");
         WorldObject.SetActive(false);
         ZoneSystem zones = WorldObject.AddComponent<ZoneSystem>();
+        zones.m_locations.AddRange(GamePrefabs.Locations);
         var ground = new GameObject("_Ground") { layer = LayerMask.NameToLayer("terrain") };
         ground.transform.SetParent(WorldObject.transform, false);
         ground.AddComponent<Heightmap>();
