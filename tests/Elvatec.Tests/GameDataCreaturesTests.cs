@@ -51,7 +51,7 @@ namespace Elvatec.Tests
         // ---- Fauna: the truffle hog ----
 
         [Fact]
-        public void AWildHogFedWithDroppedFoodGrowsTameAndWhenHungryItsHoverSaysSo()
+        public void AWildHogFedWithDroppedFoodGrowsTameRootsUpTrufflesAndWhenHungryItsHoverSaysSo()
         {
             using var stage = new RulesStage();
             Vector3 spot = Spot(stage, 9600f);
@@ -70,6 +70,16 @@ namespace Elvatec.Tests
             Assert.True(character.IsTamed());
             Assert.False(tameable.IsHungry());
             Assert.True(berries.m_itemData.m_stack < 10);
+
+            // Tame and fed beside a tree, it roots up a truffle.
+            Seconds(rule.MaxSeconds + 3f * FaunaAnimal.Interval,
+                () => Fauna.CountNearby(Fauna.SummerTruffle, hog.transform.position, rule.CapRange) > 0);
+            stage.Later(() =>
+            {
+                foreach (ItemDrop truffle in ItemDrop.s_instances.ToList())
+                    if (truffle && Utils.GetPrefabName(truffle.gameObject) == Fauna.SummerTruffle) Object.DestroyImmediate(truffle.gameObject);
+            });
+            Assert.Equal(1, Fauna.CountNearby(Fauna.SummerTruffle, hog.transform.position, rule.CapRange));
 
             // The food is gone; once the fed time is over, hovering the tame hog tells that it is too hungry to dig.
             Object.DestroyImmediate(berries.gameObject);
