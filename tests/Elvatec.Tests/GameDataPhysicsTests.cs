@@ -9,7 +9,7 @@ namespace Elvatec.Tests
 {
     /// <summary>
     /// The jobs that rest on the game's physics queries (rays and spheres against the colliders that stand in the world):
-    /// roofs, the axe's sweep, finds on dungeon floors, the skald's seat.
+    /// roofs, the axe's sweep, finds on dungeon floors, the skald's seat, the drying rack's roof, the pickaxe's shatter.
     /// </summary>
     public class GameDataPhysicsTests
     {
@@ -170,6 +170,80 @@ namespace Elvatec.Tests
             Bounds box = bench.bounds;
             bool overBench = seat.x >= box.min.x && seat.x <= box.max.x && seat.z >= box.min.z && seat.z <= box.max.z;
             Assert.Equal(overBench ? box.max.y : ZoneSystem.instance.m_groundLevel, seat.y, 3);
+        }
+
+        [Fact]
+        public void ADryingRackUnderARoofKeepsDryingInTheRainAndOneInTheOpenDoesNot()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 8500f);
+            EnvMan env = EnvMan.instance;
+            string forced = env.GetEnvironmentOverride();
+            stage.Later(() => env.SetForceEnvironment(forced));
+            env.SetForceEnvironment("Rain");
+            Assert.True(env.GetCurrentEnvironment().m_isWet);
+
+            Vector3 at = spot + Vector3.forward * 4f;
+            GameObject rack = Place(stage, Smokehouse.Rack, at);
+            GameObject roof = Place(stage, "wood_roof", at + Vector3.up * 2.5f);
+            CookingStation station = rack.GetComponent<CookingStation>();
+            ZDO zdo = rack.GetComponent<ZNetView>().GetZDO();
+            // The rack looks at the sky every 2 s: under the roof its one unit of fuel (the weather) is on.
+            for (int i = 0; i < 6; i++) PlayerLoop.Step(0.5f);
+            Assert.Equal(1f, zdo.GetFloat(ZDOVars.s_fuel, 0f));
+            Assert.Equal(Smokehouse.RackName, station.m_name);
+
+            // The roof taken away, the rain falls on it: no fuel, and its name tells it is too wet.
+            Object.DestroyImmediate(roof);
+            for (int i = 0; i < 6; i++) PlayerLoop.Step(0.5f);
+            Assert.Equal(0f, zdo.GetFloat(ZDOVars.s_fuel, 0f));
+            Assert.Equal(Smokehouse.RackWetName, station.m_name);
+        }
+
+        [Fact]
+        public void OneBlowOfAForgedPickaxeShattersTheVeinPartsWithinItsRadiusAndNoneFurther()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 8600f);
+            CleanUpAround(stage, spot, 30f);
+            // At level 11 the bloodgold pick shatters twice its base radius.
+            const int level = 11;
+            float radius = Forge.Get(Forge.PickaxeBloodgold).Shatter(level);
+            Assert.Equal(1.2f, radius, 3);
+            ItemDrop.ItemData pick = Me.GetInventory().AddItem(Forge.PickaxeBloodgold, 1, level, 0, 0L, "");
+            Assert.NotNull(pick);
+            stage.Later(() =>
+            {
+                Me.UnequipItem(pick, false);
+                Me.GetInventory().RemoveItem(pick);
+            });
+            Me.UseItem(null, pick, true);
+            Assert.Same(pick, Me.GetCurrentWeapon());
+
+            MineRock5 rock = Place(stage, "rock4_copper_frac", spot + Vector3.forward * 6f).GetComponent<MineRock5>();
+            // The blow as the swing deals it: the pick's damage, tier and level, on the middle of a corner part.
+            Collider struck = rock.m_hitAreas.OrderBy(a => a.m_collider.bounds.center.x + a.m_collider.bounds.center.y
+                                                                + a.m_collider.bounds.center.z).First().m_collider;
+            var hit = new HitData
+            {
+                m_point = struck.bounds.center,
+                m_dir = Vector3.forward,
+                m_toolTier = (short)pick.m_shared.m_toolTier,
+                m_itemLevel = (short)pick.m_quality,
+                m_hitType = HitData.HitType.PlayerHit,
+                m_skill = pick.m_shared.m_skillType,
+                m_hitCollider = struck,
+            };
+            hit.m_damage.Add(pick.GetDamage());
+            hit.SetAttacker(Me);
+            // The parts whose bounds come within the radius of the blow (the struck one among them), before it falls.
+            bool[] within = rock.m_hitAreas.Select(a => a.m_collider.bounds.SqrDistance(hit.m_point) <= radius * radius).ToArray();
+            Assert.InRange(within.Count(w => w), 2, within.Length - 1);
+            rock.Damage(hit);
+
+            ZDO zdo = rock.m_nview.GetZDO();
+            for (int i = 0; i < within.Length; i++)
+                Assert.True(within[i] == (zdo.GetFloat("Health" + i, rock.m_health) < rock.m_health), "part " + i);
         }
     }
 }
