@@ -88,6 +88,9 @@ public class ZNet : MonoBehaviour
     public static void ResetServerHost()
     {
     }
+
+    /// <summary>The world chosen for the server (SetServer), if any: the world load uses it.</summary>
+    internal static World ChosenWorld => s_world;
 }
 
 /// <summary>The network face of one object: its ZDO and its RPCs (delivered on this machine).</summary>

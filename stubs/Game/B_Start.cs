@@ -1,17 +1,21 @@
 // Stand-in for the game's start (its boot scene and world load): the stand-in's host hook.
 //
-// HOST HOOK, three entries, called by the host program (the example, the tests) in this order:
+// HOST HOOK, four entries, called by the host program (the example, the tests) in this order:
 //   1. GameStart.Prefabs(): the game's own prefabs (GamePrefabs, B_Prefabs.cs) are made under an inactive holder; then
 //      one object "_GameMain" wakes with ZNet, ZNetScene (m_prefabs: every prefab with a ZNetView, the others in
 //      m_nonNetViewPrefabs), ObjectDB (m_items: every prefab with an ItemDrop, m_StatusEffects: the game's status
 //      effects, m_recipes: the game's recipes) and the console (Terminal).
-//   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
-//      ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers, GameEnvironments in B_Env.cs),
-//      RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance); its child "_Ground" is the flat ground as
-//      physics queries meet it (a wide box on the "terrain" layer, its top at the ground level).
-//   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
-//      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
-//   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
+//   2. GameStart.Menu(): the main menu as the game shows it at boot ("_Menu" with FejdStartup).
+//   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it) --
+//   3. GameStart.World(), when the menu asks for the main scene (FejdStartup.OnLoadMainScene, the host loads it): the
+//      world the menu chose (ZNet.SetServer), else one named "StandIn"; WorldGenerator.instance for it; the menu goes;
+//      "_World" wakes with ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers,
+//      GameEnvironments in B_Env.cs), RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance); its child
+//      "_Ground" is the flat ground as physics queries meet it (a wide box on the "terrain" layer, its top at the
+//      ground level).
+//   -- the host then calls Jotunn.Main.GameStarted() again, so the mod's vegetation and spawns find the live
+//      ZoneSystem and SpawnSystem --
+//   4. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
 //      Inventory, SEMan and Skills, standing on the ground at the world's origin.
 // Game.Start and the Start of every object run on the first UnityEngine.PlayerLoop.Step(...) the host makes.
 // Each entry runs once; a second call returns what the first made.
@@ -59,6 +63,12 @@ public static class GameStart
         return Main;
     }
 
+    /// <summary>The main menu (FejdStartup) as the game shows it at boot, before any world.</summary>
+    public static FejdStartup Menu()
+    {
+        return FejdStartup.instance ? FejdStartup.instance : new GameObject("_Menu").AddComponent<FejdStartup>();
+    }
+
     /// <summary>How far the ground reaches (across, and down from its top).</summary>
     public const float GroundWidth = 100000f, GroundDepth = 100f;
 
@@ -69,8 +79,13 @@ public static class GameStart
         {
             return WorldObject;
         }
-        var world = new World("StandIn", "StandIn");
+        // The world the menu chose (SetServer), else the stand-in's own; the menu scene goes.
+        World world = ZNet.ChosenWorld ?? new World("StandIn", "StandIn");
         ZNet.SetServer(true, false, false, world.m_name, string.Empty, world);
+        if (FejdStartup.instance)
+        {
+            Object.Destroy(FejdStartup.instance.gameObject);
+        }
         WorldGenerator.instance = new WorldGenerator(world);
         WorldObject = new GameObject("_World");
         WorldObject.SetActive(false);

@@ -5,7 +5,8 @@
 //   resuming WaitForFixedUpdate coroutines) → Update → coroutines (null, WaitForSeconds against Time.time,
 //   WaitForSecondsRealtime, nested IEnumerator/Coroutine) and Invoke/InvokeRepeating → LateUpdate →
 //   WaitForEndOfFrame coroutines → Object.Destroy calls that are due.
-// Call it repeatedly from the host (e.g. `while (running) PlayerLoop.Step(1f / 60f);`).
+// Call it repeatedly from the host (e.g. `while (running) PlayerLoop.Step(1f / 60f);`); PlayerLoop.Busy tells whether a
+// coroutine still runs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -43,6 +44,9 @@ namespace UnityEngine
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             Object.FlushDestroyed();
         }
+
+        /// <summary>True while a coroutine is still running (the host ends when nothing runs any more).</summary>
+        public static bool Busy => Coroutines.Any;
     }
 
     public static class Time
@@ -252,6 +256,8 @@ namespace UnityEngine
         internal enum Phase { Fixed, Update, EndOfFrame }
         private static readonly List<Coroutine> s_running = new();
         private static int s_fixedSteps;
+
+        internal static bool Any => s_running.Exists(c => !c.m_done);
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {

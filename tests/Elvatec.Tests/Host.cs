@@ -13,7 +13,7 @@ namespace Elvatec.Tests
             TextWriter console = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
-            try { Example.Program.Start(Root); }
+            try { Example.Program.Start(Root); Example.Program.Play(); }
             finally { Console.SetOut(console); }
             return log.ToString();
         });
