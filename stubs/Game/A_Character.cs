@@ -1,5 +1,10 @@
 // Stand-in for the game's characters (creature parts: Character, Humanoid, drops, levels, taming, breeding,
-// animation sync): only what the plug-in calls.
+// animation sync): only what the plug-in calls. A humanoid runs its attack in its Update (see Attack, A_Combat.cs) and
+// wears the items in its hands each frame.
+// Patch targets reached here:
+//   Humanoid.DrainEquipedItemDurability (GlassPatches) <- each frame for the items in hand (Humanoid.UpdateEquipment)
+//   Character.Damage (RitesPatches) <- a swing or shot that hits a character (Attack, A_Combat.cs)
+//   CharacterDrop.GenerateDropList (Patches, MysteryPatches, HuntMeads) <- a character killed by a hit dies (OnDeath)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -202,6 +207,10 @@ public partial class Character : MonoBehaviour
         {
             ai.OnDamaged(total, hit.GetAttacker());
         }
+        if (hit.m_statusEffectHash != 0 && m_seman != null)
+        {
+            m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel);
+        }
         if (InGodMode() || total <= 0f)
         {
             return;
@@ -267,6 +276,13 @@ public partial class Character : MonoBehaviour
 
     public virtual bool InAttack() => false;
 
+    /// <summary>Whether the character has the stamina for an action; only players run out of it.</summary>
+    public virtual bool HaveStamina(float amount = 0f) => true;
+
+    public virtual void UseStamina(float v)
+    {
+    }
+
     /// <summary>A message to the character; only players show it.</summary>
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false)
     {
@@ -317,6 +333,28 @@ public partial class Humanoid : Character
         m_inventory = new Inventory("Inventory", null, 8, 4);
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
+    }
+
+    /// <summary>Each frame: status effects, the running attack (its hit lands a few frames after it started), and the
+    /// wear of what is held.</summary>
+    public override void Update()
+    {
+        base.Update();
+        m_currentAttack?.Update(Time.deltaTime);
+        UpdateEquipment(Time.deltaTime);
+    }
+
+    /// <summary>The items in hand that wear go through <see cref="DrainEquipedItemDurability"/> each frame.</summary>
+    public void UpdateEquipment(float dt)
+    {
+        if (m_rightItem != null && m_rightItem.m_shared.m_useDurability)
+        {
+            DrainEquipedItemDurability(m_rightItem, dt);
+        }
+        if (m_leftItem != null && m_leftItem.m_shared.m_useDurability)
+        {
+            DrainEquipedItemDurability(m_leftItem, dt);
+        }
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -568,10 +606,29 @@ public partial class Humanoid : Character
         Message(MessageHud.MessageType.TopLeft, "$msg_removed " + item.m_shared.m_name, amount, item.GetIcon());
     }
 
-    /// <summary>Starting an attack needs the animation system; nothing starts here.</summary>
+    /// <summary>
+    /// Starts the attack (primary or secondary) of the weapon in hand; see <see cref="Attack"/>. False while another attack
+    /// runs, without such an attack, with a worn-out weapon, or when the attack cannot start (stamina, ammo).
+    /// </summary>
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        return false;
+        if (InAttack() || IsDead())
+        {
+            return false;
+        }
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || !(secondaryAttack ? weapon.HaveSecondaryAttack() : weapon.HavePrimaryAttack())
+            || (weapon.m_shared.m_useDurability && weapon.m_durability <= 0f))
+        {
+            return false;
+        }
+        Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
+        if (!attack.Start(this, weapon))
+        {
+            return false;
+        }
+        m_currentAttack = attack;
+        return true;
     }
 
     public override bool InAttack() => m_currentAttack != null;

@@ -1,5 +1,12 @@
 // Stand-in for the game's combat parts (HitData and its damage types, Attack, Projectile): only what the
-// plug-in calls.
+// plug-in calls. An attack (Humanoid.StartAttack) pays its stamina and ammo, and lands a frame later without animation:
+// a swing hits what stands within reach in front, a shot lets go of its projectile or hits the first thing on its way.
+// Patch targets reached here:
+//   Attack.GetAttackStamina (ForgePatches), Player.UseStamina (Patches) <- Humanoid.StartAttack (Attack.Start)
+//   Attack.UseAmmo (MysteryPatches) <- Humanoid.StartAttack with a bow (Attack.Start)
+//   Player.RaiseSkill (MysteryPatches) <- an attack that hits (Attack.OnAttackTrigger)
+//   Character.Damage (RitesPatches), TreeBase.Damage (ForgePatches), Destructible.Damage (OrchardPatches),
+//   MineRock5.Damage (ForgePatches) and what they lead to (B_Trees.cs, B_Rocks.cs) <- an attack's hit (Attack.Hit)
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -208,6 +215,8 @@ public partial class HitData
     public Collider m_hitCollider;
     public float m_radius;
     public HitType m_hitType;
+    /// <summary>The status effect the hit puts on a character it hurts (the weapon's attack effect; 0: none).</summary>
+    public int m_statusEffectHash;
 
     // The attacker itself, for characters without a networked id.
     private Character m_attackerCharacter;
@@ -252,17 +261,32 @@ public partial class HitData
 
 }
 
-/// <summary>A weapon's attack: its animation, kind and stamina cost.</summary>
+/// <summary>
+/// A weapon's attack: its animation, kind, reach and stamina cost. Started by <see cref="Humanoid.StartAttack"/> (stamina
+/// and ammo paid), it lands <see cref="TriggerFrames"/> frames later without animation (<see cref="OnAttackTrigger"/>): a
+/// swing hits what stands within reach in front of the attacker, a shot lets go of its projectile or, without one, hits
+/// the first thing along the aim.
+/// </summary>
 [Serializable]
 public partial class Attack
 {
     public enum AttackType { Horizontal, Projectile }
+
+    /// <summary>Frames from the start of an attack to its hit (there is no animation to wait for).</summary>
+    public const int TriggerFrames = 1;
+
+    /// <summary>How far a shot without a projectile flies before it is spent.</summary>
+    public const float ShotRange = 50f;
 
     public AttackType m_attackType;
     public string m_attackAnimation = string.Empty;
     public int m_attackRandomAnimations;
     public int m_attackChainLevels;
     public float m_attackStamina = 20f;
+    /// <summary>Reach of a swing from the attacker's hit height, the height, and the width of the arc in front (degrees).</summary>
+    public float m_attackRange = 1.5f;
+    public float m_attackHeight = 1f;
+    public float m_attackAngle = 90f;
     public bool m_bowDraw;
     public float m_drawDurationMin;
     public float m_drawStaminaDrain;
@@ -279,6 +303,10 @@ public partial class Attack
     public ItemDrop.ItemData m_weapon;
     [NonSerialized]
     public ItemDrop.ItemData m_ammoItem;
+    [NonSerialized]
+    public int m_frames;
+    [NonSerialized]
+    public bool m_triggered;
 
     public Attack Clone()
     {
@@ -289,6 +317,38 @@ public partial class Attack
     public float GetAttackStamina()
     {
         return m_attackStamina;
+    }
+
+    /// <summary>Starts the attack of the weapon: refused without the stamina it costs or without its ammo; else the ammo
+    /// is used and the stamina paid.</summary>
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        m_character = character;
+        m_weapon = weapon;
+        m_frames = 0;
+        m_triggered = false;
+        float stamina = GetAttackStamina();
+        if (!character.HaveStamina(stamina))
+        {
+            return false;
+        }
+        if (!string.IsNullOrEmpty(m_ammoType) && !UseAmmo(out _))
+        {
+            return false;
+        }
+        character.UseStamina(stamina);
+        return true;
+    }
+
+    /// <summary>A frame of the running attack: its hit lands once <see cref="TriggerFrames"/> frames have passed, and it ends.</summary>
+    public void Update(float dt)
+    {
+        m_frames++;
+        if (m_frames >= TriggerFrames)
+        {
+            OnAttackTrigger();
+            Stop();
+        }
     }
 
     /// <summary>Finds the ammunition for this weapon in the character's inventory and uses one; false when there is none.</summary>
@@ -332,9 +392,25 @@ public partial class Attack
         return true;
     }
 
-    /// <summary>The moment the swing lands (animation event); nothing to simulate without animation.</summary>
+    /// <summary>The moment the attack lands (once): the weapon wears by its use, then the swing or the shot; a hit
+    /// trains the weapon's skill.</summary>
     public void OnAttackTrigger()
     {
+        if (m_triggered || m_character == null || m_weapon == null)
+        {
+            return;
+        }
+        m_triggered = true;
+        ItemDrop.ItemData.SharedData shared = m_weapon.m_shared;
+        if (shared.m_useDurability && m_character.IsPlayer())
+        {
+            m_weapon.m_durability = Mathf.Max(0f, m_weapon.m_durability - shared.m_useDurabilityDrain);
+        }
+        bool hit = m_attackType == AttackType.Projectile ? Shoot() : Swing();
+        if (hit)
+        {
+            m_character.RaiseSkill(shared.m_skillType, 1f);
+        }
     }
 
     public void Stop()
@@ -342,6 +418,149 @@ public partial class Attack
         if (m_character != null && m_character.m_currentAttack == this)
         {
             m_character.m_currentAttack = null;
+        }
+    }
+
+    /// <summary>The layers a blow or shot meets: the world's solid things and the characters (not items lying about).</summary>
+    private static int HitMask => LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid",
+        "terrain", "vehicle", "character");
+
+    /// <summary>The level direction the attacker looks in.</summary>
+    private Vector3 Aim()
+    {
+        Vector3 dir = m_character.m_lookDir;
+        dir.y = 0f;
+        if (dir.sqrMagnitude < 0.0001f)
+        {
+            dir = m_character.transform.forward;
+            dir.y = 0f;
+        }
+        return dir.normalized;
+    }
+
+    /// <summary>What a collider belongs to that a hit can hurt: another character, else something destructible; null
+    /// for the attacker itself and for things that take no hits.</summary>
+    private Component Target(Collider collider)
+    {
+        Character character = collider.GetComponentInParent<Character>();
+        if (character != null)
+        {
+            return character == m_character ? null : character;
+        }
+        return collider.GetComponentInParent<IDestructible>() as Component;
+    }
+
+    /// <summary>
+    /// The swing: everything that reaches into the sphere of the attack's range around the hit height, within the arc in
+    /// front, is hit once, on its collider nearest to the attacker. True when anything was hit.
+    /// </summary>
+    private bool Swing()
+    {
+        Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight;
+        Vector3 forward = Aim();
+        var nearest = new Dictionary<Component, (Collider Collider, Vector3 Point, float Distance)>();
+        foreach (Collider collider in Physics.OverlapSphere(origin, m_attackRange, HitMask, QueryTriggerInteraction.Ignore))
+        {
+            Component target = Target(collider);
+            if (target == null)
+            {
+                continue;
+            }
+            Bounds box = collider.bounds;
+            Vector3 point = Vector3.Max(box.min, Vector3.Min(box.max, origin));
+            Vector3 side = point - origin;
+            side.y = 0f;
+            if (side.sqrMagnitude > 0.0001f && Vector3.Angle(forward, side) > m_attackAngle / 2f)
+            {
+                continue;
+            }
+            float distance = (point - origin).sqrMagnitude;
+            if (!nearest.TryGetValue(target, out var best) || distance < best.Distance)
+            {
+                nearest[target] = (collider, point, distance);
+            }
+        }
+        foreach (KeyValuePair<Component, (Collider Collider, Vector3 Point, float Distance)> entry in nearest)
+        {
+            Hit(entry.Key, entry.Value.Collider, entry.Value.Point, forward, false);
+        }
+        return nearest.Count > 0;
+    }
+
+    /// <summary>
+    /// The shot: the attack's projectile (else the ammo's) is let go from the eye along the aim with the attack's speed;
+    /// without one the shot flies straight and the first thing it meets takes the hit. True when it hit something.
+    /// </summary>
+    private bool Shoot()
+    {
+        Vector3 dir = Aim();
+        Vector3 origin = m_character.GetEyePoint();
+        GameObject prefab = m_attackProjectile != null ? m_attackProjectile
+            : m_ammoItem?.m_shared.m_attack?.m_attackProjectile;
+        if (prefab != null)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(prefab, origin + dir * 0.5f, Quaternion.LookRotation(dir));
+            Projectile projectile = go.GetComponent<Projectile>();
+            if (projectile != null)
+            {
+                projectile.m_owner = m_character;
+                projectile.m_vel = dir * m_projectileVel;
+            }
+            return false;
+        }
+        foreach (RaycastHit ray in Physics.RaycastAll(origin, dir, ShotRange, HitMask, QueryTriggerInteraction.Ignore))
+        {
+            if (ray.collider.GetComponentInParent<Character>() == m_character)
+            {
+                continue;
+            }
+            Component target = Target(ray.collider);
+            if (target != null)
+            {
+                Hit(target, ray.collider, ray.point, dir, true);
+            }
+            return target != null;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// One hit of the weapon (with its ammo's damage) on a target: its damage at its quality, tool tier, level and skill,
+    /// struck by the attacker; on a character also the weapon's attack effect by its chance.
+    /// </summary>
+    private void Hit(Component target, Collider collider, Vector3 point, Vector3 dir, bool ranged)
+    {
+        ItemDrop.ItemData.SharedData shared = m_weapon.m_shared;
+        var hit = new HitData
+        {
+            m_damage = m_weapon.GetDamage(),
+            m_point = point,
+            m_dir = dir,
+            m_hitCollider = collider,
+            m_toolTier = (short)shared.m_toolTier,
+            m_itemLevel = (short)m_weapon.m_quality,
+            m_skill = shared.m_skillType,
+            m_skillLevel = m_character.GetSkillLevel(shared.m_skillType),
+            m_ranged = ranged,
+            m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.Undefined,
+        };
+        if (m_ammoItem != null)
+        {
+            hit.m_damage.Add(m_ammoItem.GetDamage());
+        }
+        hit.SetAttacker(m_character);
+        if (target is Character character)
+        {
+            if (shared.m_attackStatusEffect != null && shared.m_attackStatusEffectChance > 0f
+                && UnityEngine.Random.value <= shared.m_attackStatusEffectChance)
+            {
+                hit.m_statusEffectHash = shared.m_attackStatusEffect.NameHash();
+            }
+            character.Damage(hit);
+        }
+        else if (target is IDestructible destructible)
+        {
+            destructible.Damage(hit);
         }
     }
 }

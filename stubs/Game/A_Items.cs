@@ -12,6 +12,8 @@ public partial class ItemDrop : MonoBehaviour
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     public ItemData m_itemData = new ItemData();
+    /// <summary>Whether a player who comes near picks it up by itself.</summary>
+    public bool m_autoPickup = true;
 
     [NonSerialized]
     public ZNetView m_nview;

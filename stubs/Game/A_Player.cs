@@ -1,5 +1,7 @@
 // Stand-in for the game's Player (the local player's data: foods, keys, known recipes, skills, messages) and
 // the chat and profile: only what the plug-in calls.
+// Each frame the player's stamina comes back and it picks up the items lying within reach (AutoPickup).
+// Patch targets reached by picking up: Player.OnInventoryChanged (MysteryPatches) <- AutoPickup (Inventory.AddItem)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -160,6 +162,8 @@ public partial class Player : Humanoid
     {
         base.Update();
         UpdateFood(Time.deltaTime, false);
+        UpdateStamina(Time.deltaTime);
+        AutoPickup(Time.deltaTime);
     }
 
     public override bool IsPlayer() => true;
@@ -625,13 +629,75 @@ public partial class Player : Humanoid
         m_stamina = Mathf.Clamp(m_stamina + v, 0f, GetMaxStamina());
     }
 
-    public void UseStamina(float v)
+    public override void UseStamina(float v)
     {
         if (v <= 0f || m_godMode)
         {
             return;
         }
         m_stamina = Mathf.Max(0f, m_stamina - v);
+        m_staminaRegenTimer = m_staminaRegenDelay;
+    }
+
+    // ---- stamina coming back, picking up what lies near ----
+
+    /// <summary>Stamina per second that comes back, once this many seconds have passed since it was last used.</summary>
+    public float m_staminaRegen = 6f;
+    public float m_staminaRegenDelay = 1f;
+    /// <summary>How near (from the middle of the body) an item lying about must be to be picked up.</summary>
+    public float m_autoPickupRange = 2f;
+
+    [NonSerialized]
+    public float m_staminaRegenTimer;
+
+    public override bool HaveStamina(float amount = 0f) => m_godMode || m_stamina >= amount;
+
+    /// <summary>Each frame: after the delay since its last use, stamina comes back.</summary>
+    public void UpdateStamina(float dt)
+    {
+        m_staminaRegenTimer -= dt;
+        if (m_staminaRegenTimer <= 0f)
+        {
+            AddStamina(m_staminaRegen * dt);
+        }
+    }
+
+    /// <summary>Each frame (when auto pickup is on): the items lying within reach are picked up, as far as they fit.</summary>
+    public void AutoPickup(float dt)
+    {
+        if (!m_enableAutoPickup || IsDead())
+        {
+            return;
+        }
+        Vector3 center = transform.position + Vector3.up;
+        foreach (Collider collider in Physics.OverlapSphere(center, m_autoPickupRange, LayerMask.GetMask("item")))
+        {
+            ItemDrop item = collider.GetComponentInParent<ItemDrop>();
+            if (item != null && item.m_autoPickup && item.m_nview != null && item.m_nview.IsValid())
+            {
+                Pickup(item.gameObject);
+            }
+        }
+    }
+
+    /// <summary>Takes an item lying in the world into the inventory (the whole stack, if it fits) and removes it from the
+    /// world; false when it does not fit.</summary>
+    public bool Pickup(GameObject go)
+    {
+        ItemDrop item = go != null ? go.GetComponent<ItemDrop>() : null;
+        if (item == null || !m_inventory.CanAddItem(item.m_itemData))
+        {
+            return false;
+        }
+        ItemDrop.ItemData data = item.m_itemData.Clone();
+        int stack = data.m_stack;
+        if (!m_inventory.AddItem(data))
+        {
+            return false;
+        }
+        ShowPickupMessage(data, stack);
+        DestructionHelper.Remove(go, item.m_nview);
+        return true;
     }
 
     public float GetMaxCarryWeight()

@@ -3,8 +3,8 @@
 // also the game's recipes for its equipment and its locations, made from plain lists too.
 // Small tables then give pieces the plain values the plug-in reads from them: fuel, effect areas, comfort, regrow time.
 //
-// Colliders, where the game's queries look for them: pieces a box on the "piece" layer, trees a trunk, creatures and
-// players a body on the "character" layer, items a small box on the "item" layer. The dungeons (one for each room
+// Colliders, where the game's queries look for them: pieces a box on the "piece" layer, trees a trunk (their stumps a
+// short one, their logs a body lying along them), creatures and players a body on the "character" layer, items a small box on the "item" layer. The dungeons (one for each room
 // theme that the plug-in's dungeon finds name; the plug-in hooks their generator, not their names) place rooms with
 // floors.
 // What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
@@ -665,6 +665,8 @@ public static class GamePrefabs
         shared.m_maxDurability = 100f + 50f * level;
         shared.m_useDurabilityDrain = 1f;
         shared.m_durabilityDrain = 0f;
+        // Worn out, it stays (to be repaired).
+        shared.m_destroyBroken = false;
         go.GetComponent<ItemDrop>().m_itemData.m_durability = shared.m_maxDurability;
         shared.m_attack = new Attack
         {
@@ -1176,7 +1178,20 @@ public static class GamePrefabs
         tree.m_stubPrefab.AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
         tree.m_stubPrefab.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = WoodTable(go.name, 1, 2, true);
         Trunk(go, 0.4f, 10f);
+        Trunk(tree.m_stubPrefab, 0.4f, 0.5f);
+        Lying(log.gameObject, 0.4f, log.m_spawnDistance * 2f);
+        Lying(half.gameObject, 0.4f, log.m_spawnDistance);
         Crown(go);
+    }
+
+    /// <summary>The body of a log: a capsule lying along its length (forward) on the ground, on the "Default" layer.</summary>
+    private static void Lying(GameObject go, float radius, float length)
+    {
+        CapsuleCollider body = Body<CapsuleCollider>(go, "log", "Default");
+        body.radius = radius;
+        body.height = length;
+        body.direction = 2;
+        body.center = new Vector3(0f, radius, 0f);
     }
 
     /// <summary>A crown: a leaf part in the first detail level.</summary>

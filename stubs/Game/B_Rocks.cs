@@ -1,6 +1,11 @@
 // Stand-in for the game's mineable rocks (MineRock with hit areas, MineRock5 with its parts): only what the
 // plug-in calls. Hits go through RPCs; only pickaxe damage bites rock; every area keeps its health in the ZDO and drops its
 // table when it breaks.
+// Patch targets reached here (a player's swing, Attack.Hit in A_Combat.cs, calls Damage):
+//   MineRock5.Damage (ForgePatches) <- a swing at a vein or broken boulder
+//   MineRock5.RPC_Damage (ForgePatches) <- MineRock5.Damage, and the pickaxe's shatter (ForgeYield)
+//   MineRock5.CheckSupport (ForgePatches) <- a part broken by MineRock5.RPC_Damage
+//   MineRock.RPC_Hit (Patches, ForgePatches) <- a swing at a MineRock's hit area (MineRock.Damage)
 using System;
 using System.Collections.Generic;
 using UnityEngine;

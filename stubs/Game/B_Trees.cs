@@ -1,6 +1,15 @@
 // Stand-in for the game's trees and destructibles (TreeBase, TreeLog, Destructible, DropOnDestroyed): only what
 // the plug-in calls. Hits go through the "RPC_Damage" RPC; health lives in the ZDO; at zero health the object
-// drops its table, leaves its stub/log and is destroyed.
+// drops its table, leaves its stub/log and is destroyed. Trees, logs and stumps take chop damage (and the other kinds
+// through their resistances), other destructibles pickaxe damage too.
+// Patch targets reached here (a player's swing, Attack.Hit in A_Combat.cs, calls Damage):
+//   TreeBase.Damage (ForgePatches) <- a swing at a tree
+//   TreeBase.RPC_Damage (Patches, ForgePatches), TreeBase.SpawnLog (OrchardPatches) <- TreeBase.Damage
+//   TreeLog.RPC_Damage (ForgePatches) <- a swing at a log
+//   Destructible.Damage (OrchardPatches) <- a swing at a stump, small tree, boulder or orchard tree
+//   Destructible.RPC_Damage (Patches, ForgePatches) <- Destructible.Damage
+//   DropOnDestroyed.OnDestroyed (OrchardPatches) <- a destructible broken (Destructible.Destroy)
+//   DropTable.GetDropList() (Patches, ForgePatches) <- what a broken tree, log, stump or rock drops (SpawnDrops)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -8,29 +17,34 @@ using UnityEngine;
 /// <summary>Shared steps of the destructible stand-ins.</summary>
 internal static class DestructionHelper
 {
-    /// <summary>Damage of a hit after the tool tier check (0 when the tool is too weak).</summary>
-    public static float DamageOf(HitData hit, int minToolTier)
+    /// <summary>
+    /// Damage of a hit after the tool tier check (0 when the tool is too weak): every damage type through the thing's
+    /// resistances, with chop damage; trees, logs and stumps (tree type) take no pickaxe damage, other things take it too.
+    /// </summary>
+    public static float DamageOf(HitData hit, int minToolTier, HitData.DamageModifiers modifiers, bool tree)
     {
         if (hit == null || hit.m_toolTier < minToolTier)
         {
             return 0f;
         }
-        return hit.m_damage.GetTotalDamage();
+        HitData.DamageTypes damage = hit.m_damage;
+        damage.ApplyResistance(modifiers);
+        return damage.GetTotalDamage() + damage.m_chop + (tree ? 0f : damage.m_pickaxe);
     }
 
     /// <summary>
     /// The owner's part of a hit on a thing with one health pool: the tool tier check, the hit effect and the damage
     /// stored in the ZDO. False when the hit does nothing; <paramref name="health"/> is what is left.
     /// </summary>
-    public static bool TakeHit(ZNetView nview, HitData hit, int minToolTier, float maxHealth, EffectList hitEffect,
-        Transform at, out float health)
+    public static bool TakeHit(ZNetView nview, HitData hit, int minToolTier, HitData.DamageModifiers modifiers, bool tree,
+        float maxHealth, EffectList hitEffect, Transform at, out float health)
     {
         health = maxHealth;
         if (nview == null || !nview.IsValid() || !nview.IsOwner())
         {
             return false;
         }
-        float damage = DamageOf(hit, minToolTier);
+        float damage = DamageOf(hit, minToolTier, modifiers, tree);
         if (damage <= 0f)
         {
             return false;
@@ -129,7 +143,8 @@ public partial class TreeBase : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (!DestructionHelper.TakeHit(m_nview, hit, m_minToolTier, m_health, m_hitEffect, transform, out float health))
+        if (!DestructionHelper.TakeHit(m_nview, hit, m_minToolTier, m_damageModifiers, true, m_health, m_hitEffect, transform,
+            out float health))
         {
             return;
         }
@@ -212,7 +227,8 @@ public partial class TreeLog : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (DestructionHelper.TakeHit(m_nview, hit, m_minToolTier, m_health, m_hitEffect, transform, out float health) && health <= 0f)
+        if (DestructionHelper.TakeHit(m_nview, hit, m_minToolTier, m_damages, true, m_health, m_hitEffect, transform, out float health)
+            && health <= 0f)
         {
             Destroy(hit);
         }
@@ -279,7 +295,8 @@ public partial class Destructible : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_destroyed && DestructionHelper.TakeHit(m_nview, hit, m_minToolTier, m_health, m_hitEffect, transform, out float health) && health <= 0f)
+        if (!m_destroyed && DestructionHelper.TakeHit(m_nview, hit, m_minToolTier, m_damages,
+            (m_destructibleType & DestructibleType.Tree) != 0, m_health, m_hitEffect, transform, out float health) && health <= 0f)
         {
             Destroy(hit);
         }
