@@ -171,6 +171,7 @@ namespace Elvatec.Tests
                 .Where(d => d && d.m_itemData.m_shared.m_name == wood && Vector3.Distance(d.transform.position, at) < 8f).ToList();
             foreach (ItemDrop drop in lying())
             {
+                if (!drop) continue;   // picked up on the way to another
                 Me.transform.position = new Vector3(drop.transform.position.x, spot.y, drop.transform.position.z);
                 Example.Program.Steps(1);
             }
