@@ -7,8 +7,10 @@
 //      effects, m_recipes: the game's recipes) and the console (Terminal).
 //   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
 //      ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers, GameEnvironments in B_Env.cs),
-//      RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance); its child "_Ground" is the flat ground as
-//      physics queries meet it (a wide box on the "terrain" layer, its top at the ground level).
+//      RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance), and the game's screens: InventoryGui (crafting),
+//      StoreGui (the shop), Minimap (pins), Chat (speech bubbles), Hud (build menu) and Tutorial (with the raven prefab
+//      "Ravens"); its child "_Ground" is the flat ground as physics queries meet it (a wide box on the "terrain" layer,
+//      its top at the ground level).
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
 //      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
 //   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
@@ -86,6 +88,12 @@ public static class GameStart
         WorldObject.AddComponent<RandEventSystem>();
         WorldObject.AddComponent<SpawnSystem>();
         WorldObject.AddComponent<MessageHud>();
+        WorldObject.AddComponent<InventoryGui>();
+        WorldObject.AddComponent<StoreGui>();
+        WorldObject.AddComponent<Minimap>();
+        WorldObject.AddComponent<Chat>();
+        WorldObject.AddComponent<Hud>();
+        WorldObject.AddComponent<Tutorial>().m_ravenPrefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("Ravens") : null;
         WorldObject.AddComponent<Game>();
         WorldObject.SetActive(true);
         return WorldObject;

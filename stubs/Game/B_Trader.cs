@@ -2,6 +2,7 @@
 // LookAt, the head turn): only what the plug-in calls. Buying pays coins from the player's inventory.
 using System;
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
 
 /// <summary>A merchant: sells items, takes wanted items, talks.</summary>
@@ -319,6 +320,7 @@ public partial class StoreGui : MonoBehaviour
             row.name = Localization.instance.Localize(name ?? string.Empty);
             var price = new GameObject("price");
             price.transform.SetParent(row.transform, false);
+            price.AddComponent<TextMeshProUGUI>().text = item.m_price.ToString();
             m_itemList.Add(row);
         }
         if (m_selectedItem == null && m_itemList.Count > 0)

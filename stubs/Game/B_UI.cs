@@ -77,6 +77,12 @@ public partial class InventoryGui : MonoBehaviour
     public virtual void Awake()
     {
         instance = this;
+        if (m_player == null)
+        {
+            m_player = new GameObject("Player").AddComponent<RectTransform>();
+            m_player.transform.SetParent(transform, false);
+            m_player.sizeDelta = new Vector2(m_player.sizeDelta.x, m_playerHeight + m_invGridHeight);
+        }
         if (m_recipeDecription == null)
         {
             m_recipeDecription = new GameObject("RecipeDescription").AddComponent<TextMeshProUGUI>();
