@@ -1,5 +1,26 @@
 // Stand-in for the game's Player (the local player's data: foods, keys, known recipes, skills, messages) and
 // the chat and profile: only what the plug-in calls.
+//
+// The local player's own flows, each frame: it aims along its look direction (SetLookDir; turning its body turns the
+// look too) and hovers the nearest collider on its interact layers within its interact distance (FindHoverObject),
+// which Interact and UseItem act on; each second the crafting stations within their discover range become known.
+// What it carries becomes known when the inventory changes; a newly known material or station makes the recipes and
+// pieces whose requirements are now known known (UpdateKnownRecipesList). Crafting needs the recipe's station (an
+// upgrade station refines the items of every recipe that takes an upgrade resource) and the resources that count there
+// (upgrade resources at an upgrade station only, the others elsewhere). Placing a piece needs its biome, its station in
+// range and its resources.
+// Patch targets reached here:
+//   Player.Update (Patches, HuntMeads) <- the frame loop
+//   Player.OnInventoryChanged (MysteryPatches) <- any change of the player's inventory
+//   Player.HaveRequirements(Recipe,bool,int,int) (SecretPatches, NearbyCraftingPatches) <- discovery
+//     (UpdateKnownRecipesList), the crafting screen (B_UI.cs)
+//   Player.HaveRequirementItems (NearbyCraftingPatches), Recipe.GetRequiredStationLevel (ForgePatches),
+//     CraftingStation.GetLevel (KitchenPatches), Piece.Requirement.GetAmount (ForgePatches, RefiningPatches)
+//     <- HaveRequirements, ConsumeResources
+//   Player.HaveRequirements(Piece,RequirementMode) (NearbyCraftingPatches) <- discovery, PlacePiece
+//   Player.ConsumeResources (NearbyCraftingPatches) <- PlacePiece, crafting (B_UI.cs)
+//   Player.GetAvailableRecipes (CookbookPatches, MysteryPatches) <- the crafting screen (B_UI.cs)
+//   Player.RaiseSkill (MysteryPatches) <- crafting at a station with a crafting skill (B_UI.cs)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -39,6 +60,8 @@ public partial class Player : Humanoid
     private const string InventoryRowsKey = "invrows";
 
     public float m_maxInteractDistance = 5f;
+    /// <summary>How often (seconds) the stations in discover range are looked for.</summary>
+    public float m_stationDiscoverInterval = 1f;
     public float m_maxCarryWeight = 300f;
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
@@ -111,6 +134,10 @@ public partial class Player : Humanoid
     public string m_emote = string.Empty;
     [NonSerialized]
     public long m_playerID;
+    [NonSerialized]
+    public Quaternion m_bodyRotation = Quaternion.identity;
+    [NonSerialized]
+    public float m_stationDiscoverTimer;
 
     public override void Awake()
     {
@@ -125,6 +152,7 @@ public partial class Player : Humanoid
         m_customData = new Dictionary<string, string>();
         m_messageLog = new List<KeyValuePair<MessageHud.MessageType, string>>();
         base.Awake();
+        m_bodyRotation = transform.rotation;
         m_faction = Faction.Players;
         if (m_playerID == 0L)
         {
@@ -155,11 +183,47 @@ public partial class Player : Humanoid
         }
     }
 
-    /// <summary>Each frame: status effects run and foods burn down.</summary>
+    /// <summary>Each frame: status effects run and foods burn down; the local player finds what it aims at and the
+    /// stations near it.</summary>
     public override void Update()
     {
         base.Update();
         UpdateFood(Time.deltaTime, false);
+        if (this != m_localPlayer)
+        {
+            return;
+        }
+        // A turned body turns the look with it.
+        if (transform.rotation != m_bodyRotation)
+        {
+            m_bodyRotation = transform.rotation;
+            m_lookDir = transform.forward;
+        }
+        FindHoverObject(out m_hovering, out _);
+        m_stationDiscoverTimer += Time.deltaTime;
+        if (m_stationDiscoverTimer >= m_stationDiscoverInterval)
+        {
+            m_stationDiscoverTimer = 0f;
+            CraftingStation.UpdateKnownStationsInRange(this);
+        }
+    }
+
+    /// <summary>What the player aims at: the nearest collider on the interact layers along the look direction from the
+    /// eye, within the interact distance (the player's own body does not count), and the creature it belongs to.</summary>
+    public void FindHoverObject(out GameObject hover, out Character hoverCreature)
+    {
+        hover = null;
+        hoverCreature = null;
+        foreach (RaycastHit hit in Physics.RaycastAll(GetEyePoint(), m_lookDir, m_maxInteractDistance, m_interactMask))
+        {
+            if (hit.collider.transform.IsChildOf(transform))
+            {
+                continue;
+            }
+            hover = hit.collider.gameObject;
+            hoverCreature = hover.GetComponentInParent<Character>();
+            return;
+        }
     }
 
     public override bool IsPlayer() => true;
@@ -297,6 +361,7 @@ public partial class Player : Humanoid
         }
     }
 
+    /// <summary>Knows the station at its level; a new station or level may make recipes known.</summary>
     public void AddKnownStation(CraftingStation station)
     {
         if (station == null)
@@ -307,6 +372,7 @@ public partial class Player : Humanoid
         if (!m_knownStations.TryGetValue(station.m_name, out int known) || known < level)
         {
             m_knownStations[station.m_name] = level;
+            UpdateKnownRecipesList();
         }
     }
 
@@ -359,9 +425,14 @@ public partial class Player : Humanoid
         }
     }
 
-    /// <summary>Whether the recipe's station is the current one (and, when asked, at the level the quality needs).</summary>
+    /// <summary>Whether the recipe's station is the current one (and, when asked, at the level the quality needs). An
+    /// upgrade station serves every recipe that takes an upgrade resource, at any level.</summary>
     public bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
     {
+        if (m_currentStation != null && m_currentStation.m_upgrader)
+        {
+            return Array.Exists(recipe.m_resources, r => r != null && r.m_upgraderResource);
+        }
         CraftingStation required = recipe.m_craftingStation;
         if (required == null)
         {
@@ -376,13 +447,22 @@ public partial class Player : Humanoid
 
     public bool NoCostCheat() => m_noPlacementCost;
 
-    /// <summary>Whether the player has the recipe's resources: in the inventory, or known when discovering.</summary>
+    /// <summary>Whether a requirement counts at the station: upgrade resources at an upgrade station only, the other
+    /// resources everywhere else (with no station too).</summary>
+    internal static bool CountsAt(Piece.Requirement requirement, CraftingStation station)
+    {
+        return station != null ? station.m_upgrader == requirement.m_upgraderResource : !requirement.m_upgraderResource;
+    }
+
+    /// <summary>Whether the player has the recipe's resources that count at the current station (discovering: with no
+    /// station): in the inventory, or known when discovering.</summary>
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)
     {
         bool any = false;
+        CraftingStation station = discover ? null : m_currentStation;
         foreach (Piece.Requirement resource in piece.m_resources)
         {
-            if (resource == null || resource.m_resItem == null)
+            if (resource == null || resource.m_resItem == null || !CountsAt(resource, station))
             {
                 continue;
             }
@@ -467,8 +547,8 @@ public partial class Player : Humanoid
         return true;
     }
 
-    /// <summary>Takes the resources out of the inventory; for a recipe that needs only one of its ingredients, only
-    /// the first ingredient the inventory holds enough of.</summary>
+    /// <summary>Takes the resources that count at the current station out of the inventory; for a recipe that needs
+    /// only one of its ingredients, only the first ingredient the inventory holds enough of.</summary>
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
     {
         bool onlyOne = false;
@@ -485,6 +565,10 @@ public partial class Player : Humanoid
         }
         foreach (Piece.Requirement resource in requirements)
         {
+            if (resource != null && !CountsAt(resource, m_currentStation))
+            {
+                continue;
+            }
             if (onlyOne && resource != null && resource.m_resItem != null)
             {
                 int need = resource.GetAmount(qualityLevel) * multiplier;
@@ -536,11 +620,29 @@ public partial class Player : Humanoid
         }
     }
 
-    /// <summary>Puts the piece into the world; the resources are paid unless placing is free.</summary>
+    /// <summary>Puts the piece into the world: only in its biome (when it has one), with its station in build range of
+    /// the spot (unless the world needs none) and, unless placing is free, with its resources, which are then paid.</summary>
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool freePlacement = false)
     {
         if (piece == null)
         {
+            return false;
+        }
+        bool free = m_noPlacementCost || freePlacement;
+        if (piece.m_onlyInBiome != Heightmap.Biome.None && (Heightmap.FindBiome(pos) & piece.m_onlyInBiome) == 0)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_wrongbiome");
+            return false;
+        }
+        if (piece.m_craftingStation != null && !CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, pos)
+            && !(ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench)))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingstation");
+            return false;
+        }
+        if (!free && !HaveRequirements(piece, RequirementMode.CanBuild))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return false;
         }
         GameObject placed = Instantiate(piece.gameObject, pos, rot);
@@ -549,7 +651,7 @@ public partial class Player : Humanoid
         {
             placedPiece.SetCreator(GetPlayerID());
         }
-        if (!m_noPlacementCost && !freePlacement)
+        if (!free)
         {
             ConsumeResources(piece.m_resources, 0, -1, 1);
         }
@@ -861,12 +963,19 @@ public partial class Player : Humanoid
         return true;
     }
 
-    /// <summary>Called when the inventory changes: what is carried becomes known.</summary>
+    /// <summary>Called when the inventory changes: what is carried becomes known; a new material may make recipes
+    /// known.</summary>
     public void OnInventoryChanged()
     {
+        bool learned = false;
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
         {
+            learned |= !m_knownMaterial.Contains(item.m_shared.m_name);
             AddKnownItem(item);
+        }
+        if (learned)
+        {
+            UpdateKnownRecipesList();
         }
     }
 }

@@ -3,10 +3,11 @@
 // also the game's recipes for its equipment and its locations, made from plain lists too.
 // Small tables then give pieces the plain values the plug-in reads from them: fuel, effect areas, comfort, regrow time.
 //
-// Colliders, where the game's queries look for them: pieces a box on the "piece" layer, trees a trunk, creatures and
-// players a body on the "character" layer, items a small box on the "item" layer. The dungeons (one for each room
-// theme that the plug-in's dungeon finds name; the plug-in hooks their generator, not their names) place rooms with
-// floors.
+// Colliders, where the game's queries look for them: pieces a box on the "piece" layer, trees a trunk, creatures,
+// traders and players a body on the "character" layer, items a small box on the "item" layer, the switches of cooking stations a box
+// to aim at on the "piece_nonsolid" layer (the player aims on the layers of its interact mask). The dungeons (one for
+// each room theme that the plug-in's dungeon finds name; the plug-in hooks their generator, not their names) place
+// rooms with floors.
 // What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
 // halves that give wood, stumps give wood, treasure chests hold coins and valuables; the game's status effects.
 //
@@ -429,6 +430,7 @@ public static class GamePrefabs
             }
         }
         Find(UpgradeStation).GetComponent<CraftingStation>().m_upgrader = true;
+        Find("piece_cauldron").GetComponent<CraftingStation>().m_craftingSkill = Skills.SkillType.Cooking;
         foreach ((string name, Heightmap.Biome biome, string markers) in LocationList)
         {
             Locations.Add(Location(name, biome, markers));
@@ -766,12 +768,22 @@ public static class GamePrefabs
         CookingStation station = go.AddComponent<CookingStation>();
         station.m_name = Token("piece_", go.name);
         station.m_slots = new[] { Child(go, "slot0").transform, Child(go, "slot1").transform, Child(go, "slot2").transform };
-        station.m_addFoodSwitch = Child(go, "addfood").AddComponent<Switch>();
-        station.m_addFuelSwitch = Child(go, "addfuel").AddComponent<Switch>();
+        // The switches to aim at: the food one over the top, the fuel one round the foot (the fire box).
+        station.m_addFoodSwitch = Handle(go, "addfood", new Vector3(0f, 1.15f, 0f), new Vector3(0.8f, 0.3f, 0.8f));
+        station.m_addFuelSwitch = Handle(go, "addfuel", new Vector3(0f, 0.15f, 0f), new Vector3(1.4f, 0.3f, 1.4f));
         station.m_haveFireObject = Child(go, "fire");
         station.m_haveFuelObject = Child(go, "fuel");
         station.m_spawnPoint = Child(go, "spawnpoint").transform;
         station.m_fireCheckPoints = new[] { Child(go, "firecheck").transform };
+    }
+
+    /// <summary>A switch with a box to aim at (not solid: it keeps no rain off).</summary>
+    private static Switch Handle(GameObject go, string name, Vector3 center, Vector3 size)
+    {
+        BoxCollider box = Body<BoxCollider>(go, name, "piece_nonsolid");
+        box.center = center;
+        box.size = size;
+        return box.gameObject.AddComponent<Switch>();
     }
 
     private static GameObject Child(GameObject go, string name)
@@ -885,10 +897,12 @@ public static class GamePrefabs
         go.GetComponentInChildren<Animator>(true).gameObject.AddComponent<LookAt>();
     }
 
-    /// <summary>A trader: Trader, and a visual with its Animator and LookAt (the trader greets and talks with both).</summary>
+    /// <summary>A trader: Trader with a body, and a visual with its Animator and LookAt (the trader greets and talks with
+    /// both).</summary>
     private static void Trader(GameObject go, string arg)
     {
         Net(go).AddComponent<Trader>().m_name = Token("npc_", go.name);
+        Standing(go);
         GameObject visual = Child(go, "visual");
         visual.AddComponent<Animator>();
         visual.AddComponent<LookAt>();
@@ -999,7 +1013,11 @@ public static class GamePrefabs
 
     private static void Player(GameObject go, string arg)
     {
-        Net(go).AddComponent<Player>().m_name = "Player";
+        Player player = Net(go).AddComponent<Player>();
+        player.m_name = "Player";
+        // What the player aims at: the layers where things to use stand, and the ground that hides what lies under it.
+        player.m_interactMask = LayerMask.GetMask("Default", "item", "piece", "piece_nonsolid", "static_solid", "Default_small",
+            "terrain", "vehicle", "character");
         Standing(go);
         go.AddComponent<Rigidbody>();
         go.AddComponent<ZSyncAnimation>();

@@ -133,6 +133,20 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return null;
     }
 
+    /// <summary>The player comes to know every station whose discover range holds it.</summary>
+    public static void UpdateKnownStationsInRange(Player player)
+    {
+        Vector3 point = player.transform.position;
+        foreach (CraftingStation station in s_allStations.ToArray())
+        {
+            if (station != null && station.gameObject.activeInHierarchy
+                && Vector3.Distance(station.transform.position, point) < station.m_discoverRange)
+            {
+                player.AddKnownStation(station);
+            }
+        }
+    }
+
     public string GetHoverText() => Localization.instance.Localize(m_name);
 
     public string GetHoverName() => m_name;

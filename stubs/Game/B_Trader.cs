@@ -1,5 +1,15 @@
 // Stand-in for the game's traders (Trader with its offers, wanted items and dialog; StoreGui, the shop screen;
 // LookAt, the head turn): only what the plug-in calls. Buying pays coins from the player's inventory.
+//
+// The shop (StoreGui): a trader's Interact opens it (Show); it lists the offers that Trader.GetAvailableItems gives, one
+// row each with its price; a row is picked (SelectItem) and bought (BuySelectedItem). Selling (SellItem) sells the
+// first of the player's valuables (Inventory.GetValuableItems), the whole stack, for its value in coins.
+// Patch targets reached here:
+//   Trader.Interact (HuginPatches) <- the player interacts with the trader (Player.Interact on what it aims at)
+//   Trader.GetAvailableItems (Patches, HerbShopPatches) <- the shop's list (Show, after each purchase)
+//   Trader.UseItem (Patches, RitesPatches) <- the player uses an item on the trader it aims at (Humanoid.UseItem)
+//   Trader.Start (Patches, SecretPatches), Trader.Update (Patches) <- the frame loop
+//   Inventory.GetValuableItems (SecretPatches: unread scrolls are not sold) <- the shop's sell button (SellItem)
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -244,6 +254,13 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
         Say(m_randomBuy, "Buy");
         m_randomBuyFX?.Create(transform.position, Quaternion.identity);
     }
+
+    /// <summary>Called by the shop after the player sold something.</summary>
+    public void OnSold()
+    {
+        Say(m_randomSell, "Sell");
+        m_randomSellFX?.Create(transform.position, Quaternion.identity);
+    }
 }
 
 /// <summary>Turns a head towards a target (visual only).</summary>
@@ -268,6 +285,10 @@ public partial class StoreGui : MonoBehaviour
 
     public Trader m_trader;
     public List<GameObject> m_itemList = new List<GameObject>();
+
+    /// <summary>The offers the rows show, in the same order.</summary>
+    [NonSerialized]
+    public List<Trader.TradeItem> m_shownItems = new List<Trader.TradeItem>();
 
     public virtual void Awake()
     {
@@ -309,11 +330,13 @@ public partial class StoreGui : MonoBehaviour
             UnityEngine.Object.Destroy(row);
         }
         m_itemList.Clear();
+        m_shownItems.Clear();
         if (m_trader == null)
         {
             return;
         }
-        foreach (Trader.TradeItem item in m_trader.GetAvailableItems())
+        m_shownItems.AddRange(m_trader.GetAvailableItems());
+        foreach (Trader.TradeItem item in m_shownItems)
         {
             string name = item.m_prefab != null ? item.m_prefab.m_itemData.m_shared.m_name : item.m_name;
             GameObject row = m_listElement != null ? UnityEngine.Object.Instantiate(m_listElement) : new GameObject("ItemElement");
@@ -325,8 +348,44 @@ public partial class StoreGui : MonoBehaviour
         }
         if (m_selectedItem == null && m_itemList.Count > 0)
         {
-            m_selectedItem = m_trader.GetAvailableItems()[0];
+            m_selectedItem = m_shownItems[0];
         }
+    }
+
+    /// <summary>Picks the offer of the row at the index (nothing when there is no such row).</summary>
+    public void SelectItem(int index, bool center)
+    {
+        m_selectedItem = index >= 0 && index < m_shownItems.Count ? m_shownItems[index] : null;
+    }
+
+    /// <summary>What the sell button sells: the first of the player's valuables (null when there is none).</summary>
+    public ItemDrop.ItemData GetSellableItem()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return null;
+        }
+        var valuables = new List<ItemDrop.ItemData>();
+        player.GetInventory().GetValuableItems(valuables);
+        return valuables.Count > 0 ? valuables[0] : null;
+    }
+
+    /// <summary>The sell button: the sellable stack goes, its value in coins comes into the inventory.</summary>
+    public void SellItem()
+    {
+        Player player = Player.m_localPlayer;
+        ItemDrop.ItemData item = GetSellableItem();
+        GameObject coins = ObjectDB.instance?.m_items.Find(p => p && p.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name == m_coinName);
+        if (player == null || item == null || coins == null)
+        {
+            return;
+        }
+        int value = item.m_shared.m_value * item.m_stack;
+        Inventory inventory = player.GetInventory();
+        inventory.RemoveItem(item);
+        inventory.AddItem(coins, value);
+        m_trader?.OnSold();
     }
 
     public int GetPlayerCoins()

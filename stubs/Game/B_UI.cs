@@ -1,6 +1,26 @@
 // Stand-in for the game's screens and messages (InventoryGui with crafting, Hud, MessageHud, Minimap, the raven
 // guide Raven/GuidePoint/Tutorial, AudioMan): only what the plug-in calls. Nothing is drawn; the screens keep
-// their state (open container, recipe list, selected recipe, message texts, pins, raven texts).
+// their state (open container, recipe list, selected recipe, requirement rows, message texts, pins, raven texts).
+//
+// Crafting (InventoryGui): a station's Interact opens the screen (Show); its list holds the player's available recipes
+// to make new, and the recipes of the items the player carries to upgrade (at an upgrade station: the items at their top
+// quality, to refine past it; elsewhere: the items below it). Picking one (SetRecipe) shows it: name, tooltip, one
+// requirement row per resource that counts at the station ("res_name", "res_amount"; SetupRequirement) and whether the
+// craft button works. The craft button (OnCraftPressed) crafts: DoCrafting pays the resources, then makes the item or
+// raises the held item's quality; refining past the top succeeds at the upgrade resource's chance (a failure may break
+// the item) and a made item raises the station's crafting skill. Closing the screen (Hide) leaves the station.
+// Patch targets reached here:
+//   InventoryGui.UpdateRecipe (CookbookPatches) <- SetRecipe, opening the screen, each frame while it is open
+//   InventoryGui.SetupRequirement (NearbyCraftingPatches) <- UpdateRecipe, one call per requirement row
+//   InventoryGui.DoCrafting (CookbookPatches) <- the craft button (OnCraftPressed)
+//   ItemDrop.ItemData.GetTooltip (SecretPatches, ForgePatches) <- UpdateRecipe (the recipe's tooltip)
+//   Player.GetAvailableRecipes (CookbookPatches, MysteryPatches) <- the recipe list (UpdateCraftingPanel)
+//   Player.HaveRequirements(Recipe,bool,int,int) (NearbyCraftingPatches, SecretPatches), Player.HaveRequirementItems
+//     (NearbyCraftingPatches), Recipe.GetRequiredStationLevel (ForgePatches), CraftingStation.GetLevel (KitchenPatches)
+//     <- the recipe list, UpdateRecipe, DoCrafting
+//   Piece.Requirement.GetAmount (ForgePatches, RefiningPatches) <- SetupRequirement, DoCrafting's checks and payment
+//   Player.ConsumeResources (NearbyCraftingPatches) <- DoCrafting
+//   Player.RaiseSkill (MysteryPatches: the ladle by practice at a cauldron) <- DoCrafting
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -62,6 +82,13 @@ public partial class InventoryGui : MonoBehaviour
     public TMP_Text m_recipeName;
     public Button m_craftButton;
 
+    /// <summary>The rows that show the selected recipe's requirements, one per resource, each with the texts
+    /// "res_name" and "res_amount".</summary>
+    public GameObject[] m_recipeRequirementList = new GameObject[0];
+
+    /// <summary>How many requirement rows the screen has.</summary>
+    public const int RequirementRows = 6;
+
     public Container m_currentContainer;
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     public RecipeDataPair m_selectedRecipe;
@@ -98,6 +125,23 @@ public partial class InventoryGui : MonoBehaviour
             m_craftButton = new GameObject("CraftButton").AddComponent<Button>();
             m_craftButton.transform.SetParent(transform, false);
         }
+        if (m_recipeRequirementList == null || m_recipeRequirementList.Length == 0)
+        {
+            m_recipeRequirementList = new GameObject[RequirementRows];
+            for (int i = 0; i < RequirementRows; i++)
+            {
+                var row = new GameObject("Requirement" + i);
+                row.transform.SetParent(transform, false);
+                foreach (string text in new[] { "res_name", "res_amount" })
+                {
+                    var part = new GameObject(text);
+                    part.transform.SetParent(row.transform, false);
+                    part.AddComponent<TextMeshProUGUI>();
+                }
+                row.SetActive(false);
+                m_recipeRequirementList[i] = row;
+            }
+        }
     }
 
     public virtual void OnDestroy()
@@ -127,17 +171,23 @@ public partial class InventoryGui : MonoBehaviour
         UpdateCraftingPanel(false);
     }
 
+    /// <summary>Closes the screen; the local player leaves the station it crafted at.</summary>
     public void Hide()
     {
         if (m_currentContainer != null)
         {
             m_currentContainer.SetInUse(false);
         }
+        if (m_visible && Player.m_localPlayer != null)
+        {
+            Player.m_localPlayer.SetCraftingStation(null);
+        }
         m_visible = false;
         m_currentContainer = null;
     }
 
-    /// <summary>Rebuilds the recipe list from the player's available recipes.</summary>
+    /// <summary>Rebuilds the recipe list: the player's available recipes to make new (not at an upgrade station), and
+    /// for each the items of it the player carries that can be upgraded here.</summary>
     public void UpdateCraftingPanel(bool focusView = false)
     {
         Player player = Player.m_localPlayer;
@@ -150,12 +200,22 @@ public partial class InventoryGui : MonoBehaviour
         player.GetAvailableRecipes(ref recipes);
         foreach (Recipe recipe in recipes)
         {
-            if (recipe == null)
+            if (recipe == null || recipe.m_item == null)
             {
                 continue;
             }
-            bool canCraft = player.HaveRequirements(recipe, false, 1, 1);
-            m_availableRecipes.Add(new RecipeDataPair(recipe, null, null, canCraft));
+            if (FitsStation(player, recipe, 1))
+            {
+                m_availableRecipes.Add(new RecipeDataPair(recipe, null, null, player.HaveRequirements(recipe, false, 1, 1)));
+            }
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+            {
+                if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && FitsStation(player, recipe, item.m_quality + 1))
+                {
+                    bool canUpgrade = player.HaveRequirements(recipe, false, item.m_quality + 1, 1);
+                    m_availableRecipes.Add(new RecipeDataPair(recipe, item, null, canUpgrade));
+                }
+            }
         }
         Recipe selected = m_selectedRecipe.Recipe;
         if (selected != null && !m_availableRecipes.Exists(p => p.Recipe == selected))
@@ -176,7 +236,8 @@ public partial class InventoryGui : MonoBehaviour
         }
     }
 
-    /// <summary>Shows the selected recipe: name, tooltip text, and whether the craft button works.</summary>
+    /// <summary>Shows the selected recipe: name, tooltip text, its requirement rows, and whether the craft button
+    /// works.</summary>
     public void UpdateRecipe(Player player, float dt)
     {
         Recipe recipe = m_selectedRecipe.Recipe;
@@ -185,6 +246,10 @@ public partial class InventoryGui : MonoBehaviour
             m_recipeName.text = string.Empty;
             m_recipeDecription.text = string.Empty;
             m_craftButton.interactable = false;
+            foreach (GameObject row in m_recipeRequirementList)
+            {
+                row.SetActive(false);
+            }
             return;
         }
         ItemDrop.ItemData upgrade = m_selectedRecipe.ItemData;
@@ -192,13 +257,25 @@ public partial class InventoryGui : MonoBehaviour
         ItemDrop.ItemData data = recipe.m_item.m_itemData;
         m_recipeName.text = Localization.instance.Localize(data.m_shared.m_name);
         m_recipeDecription.text = Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(data, quality, true, 0f, -1, false));
-        m_craftButton.interactable = player != null && (player.HaveRequirements(recipe, false, quality, 1) || player.NoCostCheat());
+        for (int i = 0; i < m_recipeRequirementList.Length; i++)
+        {
+            Transform row = m_recipeRequirementList[i].transform;
+            if (i >= recipe.m_resources.Length || !SetupRequirement(row, recipe.m_resources[i], player, true, quality, 1))
+            {
+                row.gameObject.SetActive(false);
+            }
+        }
+        m_craftButton.interactable = player != null && FitsStation(player, recipe, quality)
+            && (player.HaveRequirements(recipe, false, quality, 1) || player.NoCostCheat());
     }
 
-    /// <summary>Sets up one requirement row; false when the row stays empty.</summary>
+    /// <summary>Sets up one requirement row (the resource's name and the amount needed, red when the inventory holds
+    /// less); false, and the row stays hidden, for no resource, no amount or a resource that does not count at the
+    /// player's station.</summary>
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1)
     {
-        if (req == null || req.m_resItem == null)
+        if (req == null || req.m_resItem == null
+            || (player != null && !Player.CountsAt(req, craft ? player.GetCurrentCraftingStation() : null)))
         {
             return false;
         }
@@ -209,16 +286,56 @@ public partial class InventoryGui : MonoBehaviour
         }
         if (elementRoot != null)
         {
-            TMP_Text text = elementRoot.GetComponentInChildren<TMP_Text>();
+            elementRoot.gameObject.SetActive(true);
+            string name = req.m_resItem.m_itemData.m_shared.m_name;
+            TMP_Text label = elementRoot.Find("res_name")?.GetComponent<TMP_Text>();
+            if (label != null)
+            {
+                label.text = Localization.instance.Localize(name);
+            }
+            TMP_Text text = elementRoot.Find("res_amount")?.GetComponent<TMP_Text>();
             if (text != null)
             {
                 text.text = amount.ToString();
+                text.color = player == null || player.GetInventory().CountItems(name) >= amount ? Color.white : Color.red;
             }
         }
         return true;
     }
 
-    /// <summary>Crafts (or upgrades) the chosen recipe when the player has what it needs.</summary>
+    /// <summary>Whether the quality can be made at the player's station: refining past the item's top quality at an
+    /// upgrade station only, everything up to the top elsewhere.</summary>
+    private static bool FitsStation(Player player, Recipe recipe, int quality)
+    {
+        CraftingStation station = player.GetCurrentCraftingStation();
+        bool pastTop = quality > recipe.m_item.m_itemData.m_shared.m_maxQuality;
+        return station != null && station.m_upgrader ? pastTop : !pastTop;
+    }
+
+    /// <summary>The craft button: crafts (or upgrades) the selected recipe when the button works.</summary>
+    public void OnCraftPressed()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || m_selectedRecipe.Recipe == null)
+        {
+            return;
+        }
+        UpdateRecipe(player, 0f);
+        if (!m_craftButton.interactable)
+        {
+            return;
+        }
+        m_craftRecipe = m_selectedRecipe.Recipe;
+        m_craftUpgradeItem = m_selectedRecipe.ItemData;
+        m_craftVariant = m_selectedVariant;
+        m_multiCrafting = false;
+        DoCrafting(player);
+    }
+
+    /// <summary>Crafts (or upgrades) the chosen recipe when the player has what it needs at the station: pays first,
+    /// then makes the item or raises the held item's quality. Refining past the top quality succeeds at the upgrade
+    /// resource's chance; a failed try may break the item (its break chance). A made item raises the station's
+    /// crafting skill.</summary>
     public void DoCrafting(Player player)
     {
         Recipe recipe = m_craftRecipe;
@@ -226,8 +343,9 @@ public partial class InventoryGui : MonoBehaviour
         {
             return;
         }
-        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
-        if (quality > recipe.m_item.m_itemData.m_shared.m_maxQuality)
+        ItemDrop.ItemData upgrade = m_craftUpgradeItem;
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        if (!FitsStation(player, recipe, quality))
         {
             return;
         }
@@ -236,22 +354,9 @@ public partial class InventoryGui : MonoBehaviour
             return;
         }
         Inventory inventory = player.GetInventory();
-        if (m_craftUpgradeItem != null)
+        if (upgrade != null ? !inventory.ContainsItem(upgrade) : !inventory.CanAddItem(recipe.m_item.gameObject, recipe.m_amount))
         {
-            if (!inventory.ContainsItem(m_craftUpgradeItem))
-            {
-                return;
-            }
-            m_craftUpgradeItem.m_quality = quality;
-            m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
-        }
-        else
-        {
-            if (!inventory.CanAddItem(recipe.m_item.gameObject, recipe.m_amount))
-            {
-                return;
-            }
-            inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
+            return;
         }
         if (!player.NoCostCheat())
         {
@@ -259,6 +364,40 @@ public partial class InventoryGui : MonoBehaviour
         }
         m_craftRecipe = null;
         m_craftUpgradeItem = null;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        Piece.Requirement refiner = station != null && station.m_upgrader
+            ? Array.Find(recipe.m_resources, r => r != null && r.m_upgraderResource && r.m_resItem != null)
+            : null;
+        if (refiner != null && UnityEngine.Random.value >= refiner.m_resItem.m_itemData.m_shared.m_upgradeChance)
+        {
+            if (UnityEngine.Random.value < refiner.m_resItem.m_itemData.m_shared.m_breakChance)
+            {
+                inventory.RemoveItem(upgrade);
+            }
+            player.Message(MessageHud.MessageType.Center, "$msg_upgrader_fail");
+            UpdateCraftingPanel(false);
+            return;
+        }
+        if (upgrade != null)
+        {
+            upgrade.m_quality = quality;
+            upgrade.m_durability = upgrade.GetMaxDurability();
+            inventory.Changed();
+            if (refiner != null)
+            {
+                player.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$msg_upgrader_success",
+                    Localization.instance.Localize(upgrade.m_shared.m_name), quality.ToString()));
+            }
+        }
+        else
+        {
+            inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        }
+        if (station != null)
+        {
+            station.m_craftItemDoneEffects?.Create(player.transform.position, Quaternion.identity);
+            player.RaiseSkill(station.m_craftingSkill, 1f);
+        }
         UpdateCraftingPanel(false);
     }
 

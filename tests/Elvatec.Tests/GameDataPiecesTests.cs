@@ -65,12 +65,17 @@ namespace Elvatec.Tests
             return Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == name);
         }
 
-        /// <summary>The player looks at the object (and away again when the stage ends).</summary>
+        /// <summary>The player turns to look at the object (at the near side of its body) and a frame passes, so it
+        /// aims at it; it looks back again when the stage ends.</summary>
         private static void LookAt(RulesStage stage, GameObject go)
         {
-            GameObject before = Me.m_hovering;
-            stage.Later(() => Me.m_hovering = before);
-            Me.m_hovering = go;
+            Vector3 before = Me.m_lookDir;
+            stage.Later(() => Me.SetLookDir(before));
+            Vector3 eye = Me.GetEyePoint();
+            Bounds body = go.GetComponentsInChildren<Collider>().First(c => !c.isTrigger).bounds;
+            Vector3 near = Vector3.Max(body.min, Vector3.Min(body.max, eye));
+            Me.SetLookDir(Vector3.MoveTowards(near, body.center, 0.05f) - eye);
+            PlayerLoop.Step(0.02f);
         }
 
         private static void Seconds(int seconds)
@@ -121,7 +126,8 @@ namespace Elvatec.Tests
             using var stage = new RulesStage();
             Vector3 spot = Spot(stage, 9800f);
             Smokehouse.Way way = Smokehouse.Ways.First(w => w.Station == Smokehouse.House && w.From == "KM_BoarBelly");
-            CookingStation house = Place(stage, Smokehouse.House, spot + Vector3.forward * 3f).GetComponent<CookingStation>();
+            // Its front, with the handles, faces the player.
+            CookingStation house = Place(stage, Smokehouse.House, spot - Vector3.forward * 3f).GetComponent<CookingStation>();
             // Wood for a little longer than the smoking takes.
             int wood = Mathf.CeilToInt(way.Seconds / Smokehouse.SecondsPerWood) + 1;
             Give(stage, "Wood", wood);
