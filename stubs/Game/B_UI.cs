@@ -8,7 +8,8 @@
 // requirement row per resource that counts at the station ("res_name", "res_amount"; SetupRequirement) and whether the
 // craft button works. The craft button (OnCraftPressed) crafts: DoCrafting pays the resources, then makes the item or
 // raises the held item's quality; refining past the top succeeds at the upgrade resource's chance (a failure may break
-// the item) and a made item raises the station's crafting skill. Closing the screen (Hide) leaves the station.
+// the item) and a made item raises the station's crafting skill. Closing the screen (Hide) leaves the station. While the
+// screen is open, a right click on an item of the player's inventory uses it (OnRightClickItem).
 // Patch targets reached here:
 //   InventoryGui.UpdateRecipe (CookbookPatches) <- SetRecipe, opening the screen, each frame while it is open
 //   InventoryGui.SetupRequirement (NearbyCraftingPatches) <- UpdateRecipe, one call per requirement row
@@ -21,6 +22,7 @@
 //   Piece.Requirement.GetAmount (ForgePatches, RefiningPatches) <- SetupRequirement, DoCrafting's checks and payment
 //   Player.ConsumeResources (NearbyCraftingPatches) <- DoCrafting
 //   Player.RaiseSkill (MysteryPatches: the ladle by practice at a cauldron) <- DoCrafting
+//   Humanoid.UseItem (SecretPatches: reading a scroll, RitesPatches) <- a right click on an item (OnRightClickItem)
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -184,6 +186,16 @@ public partial class InventoryGui : MonoBehaviour
         }
         m_visible = false;
         m_currentContainer = null;
+    }
+
+    /// <summary>A right click on an item of the player's inventory while the screen is open: the player uses it.</summary>
+    public void OnRightClickItem(ItemDrop.ItemData item)
+    {
+        Player player = Player.m_localPlayer;
+        if (m_visible && player != null && item != null)
+        {
+            player.UseItem(player.GetInventory(), item, true);
+        }
     }
 
     /// <summary>Rebuilds the recipe list: the player's available recipes to make new (not at an upgrade station), and

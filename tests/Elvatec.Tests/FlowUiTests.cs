@@ -190,8 +190,11 @@ namespace Elvatec.Tests
             Assert.True(Me.IsRecipeKnown(openName));
             Assert.False(Me.IsRecipeKnown(secretName));
 
+            // Read from the inventory screen.
             Give(stage, scroll.Id, 1);
-            Me.UseItem(null, Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == Name(scroll.Id)), true);
+            stage.Later(() => InventoryGui.instance.Hide());
+            InventoryGui.instance.Show(null);
+            InventoryGui.instance.OnRightClickItem(Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == Name(scroll.Id)));
             Assert.True(Me.IsRecipeKnown(secretName));
         }
 
