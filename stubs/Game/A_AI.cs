@@ -1,4 +1,10 @@
 // Stand-in for the game's creature AI (BaseAI, MonsterAI, AnimalAI): only what the plug-in calls.
+// A monster looks for targets every few seconds: the nearest enemy (BaseAI.IsEnemy) within its view range becomes its
+// target and it is alerted; a target that is dead or no enemy any more is dropped. It eats liked food lying near it.
+//
+// Patch targets reached here:
+//   BaseAI.IsEnemy (FaunaPatches PeacefulUnlessHurt, RitesPatches Disguise) <- MonsterAI.UpdateTarget (every
+//     m_updateTargetInterval seconds) and MonsterAI.OnDamaged (a hit, Character.Damage)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -145,6 +151,7 @@ public partial class MonsterAI : BaseAI
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public float m_consumeSearchInterval = 10f;
     public float m_consumeSearchRange = 5f;
+    public float m_updateTargetInterval = 2f;
 
     [NonSerialized]
     public Character m_targetCreature;
@@ -156,6 +163,8 @@ public partial class MonsterAI : BaseAI
     public float m_consumeSearchTimer;
     [NonSerialized]
     public bool m_sleeping;
+    [NonSerialized]
+    public float m_updateTargetTimer;
 
     public override void Update()
     {
@@ -163,6 +172,12 @@ public partial class MonsterAI : BaseAI
         float dt = Time.deltaTime;
         m_timeSinceSensedTargetCreature += dt;
         m_consumeSearchTimer += dt;
+        m_updateTargetTimer += dt;
+        if (m_updateTargetTimer >= m_updateTargetInterval)
+        {
+            m_updateTargetTimer = 0f;
+            UpdateTarget();
+        }
         if (m_targetCreature && CanSenseTarget(m_targetCreature))
         {
             m_timeSinceSensedTargetCreature = 0f;
@@ -172,6 +187,48 @@ public partial class MonsterAI : BaseAI
             m_consumeSearchTimer = 0f;
             UpdateConsumeItem();
         }
+    }
+
+    /// <summary>The target search: a target that is dead or no enemy any more is dropped; the nearest enemy in view
+    /// range becomes the target, and the creature is alerted.</summary>
+    public void UpdateTarget()
+    {
+        if (m_character == null || m_character.IsDead() || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()))
+        {
+            return;
+        }
+        if (m_targetCreature && (m_targetCreature.IsDead() || !IsEnemy(m_character, m_targetCreature)))
+        {
+            m_targetCreature = null;
+        }
+        Character enemy = FindEnemy();
+        if (enemy)
+        {
+            m_targetCreature = enemy;
+            m_timeSinceSensedTargetCreature = 0f;
+            SetAlerted(true);
+        }
+    }
+
+    /// <summary>The nearest living enemy within view range.</summary>
+    public Character FindEnemy()
+    {
+        Character best = null;
+        float bestDistance = m_viewRange;
+        foreach (Character other in Character.GetAllCharacters())
+        {
+            if (!other || other == m_character || other.IsDead() || !other.gameObject.activeInHierarchy)
+            {
+                continue;
+            }
+            float distance = Vector3.Distance(other.transform.position, transform.position);
+            if (distance <= bestDistance && IsEnemy(m_character, other))
+            {
+                best = other;
+                bestDistance = distance;
+            }
+        }
+        return best;
     }
 
     /// <summary>A hungry creature eats one of the items it likes from the nearest of them that lie within its search

@@ -346,13 +346,133 @@ public partial class Attack
     }
 }
 
-/// <summary>A flying projectile.</summary>
-public partial class Projectile : MonoBehaviour
+/// <summary>What an attack lets go, and what a projectile leaves where it lands: set up by whoever let it go.</summary>
+public interface IProjectile
+{
+    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
+}
+
+/// <summary>
+/// A flying projectile: once let go (Setup) it flies each fixed step, falling as it goes, until it meets something
+/// solid (the ground, a piece, a tree, a rock, a character other than its owner) or the water (where the ground lies
+/// below the water level); there it leaves what it spawns on a hit (a rod's float, set up with the same owner, weapon
+/// and ammo) and goes. One that meets nothing within its time to live goes too.
+/// </summary>
+public partial class Projectile : MonoBehaviour, IProjectile
 {
     public GameObject m_spawnOnHit;
+    public float m_gravity = 10f;
+    public float m_ttl = 10f;
 
     [NonSerialized]
     public Vector3 m_vel = Vector3.zero;
     [NonSerialized]
     public Character m_owner;
+    [NonSerialized]
+    public HitData m_originalHitData;
+    [NonSerialized]
+    public ItemDrop.ItemData m_weapon;
+    [NonSerialized]
+    public ItemDrop.ItemData m_ammo;
+    [NonSerialized]
+    public float m_hitNoise;
+    [NonSerialized]
+    public bool m_didHit;
+    [NonSerialized]
+    public bool m_launched;
+    [NonSerialized]
+    public float m_flightTime;
+
+    private static int s_rayMask;
+
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        m_hitNoise = hitNoise;
+        m_originalHitData = hitData;
+        m_weapon = item;
+        m_ammo = ammo;
+        m_launched = true;
+        if (velocity.sqrMagnitude > 0f)
+        {
+            transform.rotation = Quaternion.LookRotation(velocity);
+        }
+    }
+
+    public virtual void FixedUpdate()
+    {
+        if (!m_launched || m_didHit)
+        {
+            return;
+        }
+        float dt = Time.fixedDeltaTime;
+        m_flightTime += dt;
+        m_vel += Vector3.down * (m_gravity * dt);
+        Vector3 from = transform.position;
+        Vector3 to = from + m_vel * dt;
+        if (s_rayMask == 0)
+        {
+            s_rayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "character", "vehicle");
+        }
+        Collider struck = null;
+        Vector3 point = to;
+        float nearest = float.MaxValue;
+        foreach (RaycastHit hit in Physics.RaycastAll(from, to - from, Vector3.Distance(from, to), s_rayMask, QueryTriggerInteraction.Ignore))
+        {
+            if (hit.distance < nearest && (!m_owner || !hit.collider.transform.IsChildOf(m_owner.transform))
+                && !hit.collider.transform.IsChildOf(transform))
+            {
+                nearest = hit.distance;
+                struck = hit.collider;
+                point = hit.point;
+            }
+        }
+        ZoneSystem zones = ZoneSystem.instance;
+        if (!struck && zones && to.y <= zones.m_waterLevel && zones.GetGroundHeight(to) < zones.m_waterLevel)
+        {
+            // Into the water: it lands on the surface.
+            float share = from.y > to.y ? (from.y - zones.m_waterLevel) / (from.y - to.y) : 1f;
+            point = Vector3.Lerp(from, to, Mathf.Clamp01(share));
+            OnHit(point);
+            return;
+        }
+        if (struck)
+        {
+            OnHit(point);
+            return;
+        }
+        transform.position = to;
+        if (m_flightTime > m_ttl)
+        {
+            m_didHit = true;
+            Remove();
+        }
+    }
+
+    /// <summary>Lands at the point: what it spawns on a hit is left there.</summary>
+    private void OnHit(Vector3 point)
+    {
+        m_didHit = true;
+        transform.position = point;
+        if (m_spawnOnHit)
+        {
+            GameObject spawned = Instantiate(m_spawnOnHit, point, Quaternion.identity);
+            spawned.GetComponent<IProjectile>()?.Setup(m_owner, m_vel, m_hitNoise, m_originalHitData, m_weapon, m_ammo);
+        }
+        Remove();
+    }
+
+    private void Remove()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (view != null && view.IsValid())
+        {
+            view.Destroy();
+        }
+        else
+        {
+            Destroy(gameObject);
+        }
+    }
 }

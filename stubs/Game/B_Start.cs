@@ -8,7 +8,9 @@
 //   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
 //      ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers, GameEnvironments in B_Env.cs),
 //      RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance); its child "_Ground" is the flat ground as
-//      physics queries meet it (a wide box on the "terrain" layer, its top at the ground level).
+//      physics queries meet it (a wide box on the "terrain" layer, its top at the ground level), east of the coast
+//      (ZoneSystem.m_coastX); west of it "_SeaFloor" (its top below the water level) is the floor of the sea, whose
+//      biome is Ocean; FishSpawner (A_Fishing.cs) keeps fish in the water near the players.
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
 //      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
 //   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
@@ -76,19 +78,32 @@ public static class GameStart
         WorldObject.SetActive(false);
         ZoneSystem zones = WorldObject.AddComponent<ZoneSystem>();
         zones.m_locations.AddRange(GamePrefabs.Locations);
-        var ground = new GameObject("_Ground") { layer = LayerMask.NameToLayer("terrain") };
-        ground.transform.SetParent(WorldObject.transform, false);
-        ground.AddComponent<Heightmap>();
-        BoxCollider box = ground.AddComponent<BoxCollider>();
-        box.size = new Vector3(GroundWidth, GroundDepth, GroundWidth);
-        box.center = new Vector3(0f, zones.m_groundLevel - GroundDepth / 2f, 0f);
+        Ground("_Ground", zones.m_coastX, GroundWidth / 2f, zones.m_groundLevel);
+        Ground("_SeaFloor", -GroundWidth / 2f, zones.m_coastX, zones.m_seaFloor);
+        WorldGenerator.instance.m_areas.Add(new WorldGenerator.BiomeArea
+        {
+            m_biome = Heightmap.Biome.Ocean, m_minX = -GroundWidth / 2f, m_maxX = zones.m_coastX,
+            m_minZ = -GroundWidth / 2f, m_maxZ = GroundWidth / 2f
+        });
         GameEnvironments.Fill(WorldObject.AddComponent<EnvMan>());
         WorldObject.AddComponent<RandEventSystem>();
         WorldObject.AddComponent<SpawnSystem>();
         WorldObject.AddComponent<MessageHud>();
         WorldObject.AddComponent<Game>();
+        WorldObject.AddComponent<FishSpawner>();
         WorldObject.SetActive(true);
         return WorldObject;
+    }
+
+    /// <summary>A stretch of ground from west to east (x), as wide as the world north to south, its top at the height.</summary>
+    private static void Ground(string name, float fromX, float toX, float top)
+    {
+        var ground = new GameObject(name) { layer = LayerMask.NameToLayer("terrain") };
+        ground.transform.SetParent(WorldObject.transform, false);
+        ground.AddComponent<Heightmap>();
+        BoxCollider box = ground.AddComponent<BoxCollider>();
+        box.size = new Vector3(toX - fromX, GroundDepth, GroundWidth);
+        box.center = new Vector3((fromX + toX) / 2f, top - GroundDepth / 2f, 0f);
     }
 
     /// <summary>Makes the local player (after the modding library's start).</summary>

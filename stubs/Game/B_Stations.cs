@@ -1,6 +1,12 @@
 // Stand-in for the game's stations (CraftingStation, Fireplace, CookingStation, Fermenter, Smelter, Beehive,
 // SmokeSpawner): only what the plug-in calls. Fuel, slots and contents live in the ZDO and advance on the game
-// clock.
+// clock. A cooking station shows what lies in each slot: the item's visual parts under the slot's transform (where the
+// plug-in's HangingGoods turns and scales them).
+//
+// Patch targets reached here:
+//   CookingStation.GetDeltaTime (SmokehousePatches OnlyWhileItSmokes) <- CookingStation.Update -> UpdateCooking
+//   CookingStation.RPC_RemoveDoneItem (SmokehousePatches MoreFromTheSmoke) <- CookingStation.Interact / the add-food
+//     switch with nothing in hand (Player.Interact)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -329,6 +335,10 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
 
     [NonSerialized]
     public ZNetView m_nview;
+    [NonSerialized]
+    public GameObject[] m_slotVisuals;
+    [NonSerialized]
+    public string[] m_slotVisualItems;
 
     public virtual void Awake()
     {
@@ -354,6 +364,57 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     public virtual void Update()
     {
         UpdateCooking();
+        UpdateVisual();
+    }
+
+    /// <summary>Each slot shows the item that lies in it (a new visual when the item changes, none when empty).</summary>
+    public void UpdateVisual()
+    {
+        if (m_nview == null || !m_nview.IsValid())
+        {
+            return;
+        }
+        for (int i = 0; i < m_slots.Length; i++)
+        {
+            string item = m_nview.GetZDO().GetString("slot" + i, "");
+            if (m_slotVisualItems == null || m_slotVisualItems.Length != m_slots.Length || m_slotVisualItems[i] != item)
+            {
+                SetSlotVisual(i, item);
+            }
+        }
+    }
+
+    /// <summary>Puts the item's visual parts (the children of its prefab that show) under the slot, in place of
+    /// what the slot showed before.</summary>
+    public void SetSlotVisual(int slot, string itemName)
+    {
+        if (m_slotVisualItems == null || m_slotVisualItems.Length != m_slots.Length)
+        {
+            m_slotVisuals = new GameObject[m_slots.Length];
+            m_slotVisualItems = new string[m_slots.Length];
+        }
+        if (m_slotVisuals[slot] != null)
+        {
+            Destroy(m_slotVisuals[slot]);
+        }
+        m_slotVisuals[slot] = null;
+        m_slotVisualItems[slot] = itemName;
+        GameObject prefab = itemName != "" && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemName) : null;
+        if (prefab == null || m_slots[slot] == null)
+        {
+            return;
+        }
+        var visual = new GameObject(itemName);
+        visual.transform.SetParent(m_slots[slot], false);
+        for (int i = 0; i < prefab.transform.childCount; i++)
+        {
+            Transform part = prefab.transform.GetChild(i);
+            if (part.GetComponentInChildren<Renderer>(true) != null)
+            {
+                Instantiate(part.gameObject, visual.transform, false);
+            }
+        }
+        m_slotVisuals[slot] = visual;
     }
 
     /// <summary>Seconds since the last cooking step (game clock).</summary>
@@ -506,6 +567,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         zdo.Set("slot" + slot, itemName);
         zdo.Set("slot" + slot, 0f);
         zdo.Set("slotstatus" + slot, StatusCooking);
+        SetSlotVisual(slot, itemName);
     }
 
     public void RPC_AddFuel(long sender)

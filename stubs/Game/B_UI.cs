@@ -1,6 +1,12 @@
 // Stand-in for the game's screens and messages (InventoryGui with crafting, Hud, MessageHud, Minimap, the raven
 // guide Raven/GuidePoint/Tutorial, AudioMan): only what the plug-in calls. Nothing is drawn; the screens keep
 // their state (open container, recipe list, selected recipe, message texts, pins, raven texts).
+//
+// The raven (Raven.Update each frame) lands with a text it has not told: a queued one (Raven.AddTempText) in front of
+// the local player, a guide point's one on the point when the player comes near; interacting with it tells the text
+// (its key counts as seen, its label as known). The plug-in's Hugin queues its tips through Hugin.Show (from its
+// HuginTicker every 2 s, and from HuginPatches: Player.ConsumeItem <- Humanoid.UseItem, A_Player.cs; Trader.Interact
+// <- Player.Interact, B_Trader.cs) and puts guide points on its stations (HuginPerch).
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -528,7 +534,14 @@ public partial class Minimap : MonoBehaviour
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
 }
 
-/// <summary>The raven guide: texts queued for the raven, perches (guide points) with their texts.</summary>
+/// <summary>
+/// The raven guide: texts queued for the raven (temp texts), perches (guide points) with their texts (static texts).
+/// While tutorials are on, a raven that is away takes the best text it has not told (highest priority; queued texts
+/// first, then the nearest perch) and lands with it: a queued text a few metres in front of the local player, a perch's
+/// text on its guide point once the player comes within <see cref="m_spawnDistance"/>. The player reads it by
+/// interacting: the text's key counts as seen (Player.SetSeenTutorial), its label as known, and a queued text leaves
+/// the queue; then the raven flies off. It also flies off when its text is gone or the player went far away.
+/// </summary>
 public partial class Raven : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
@@ -554,6 +567,8 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
 
     public bool m_isMunin;
     public GameObject m_visual;
+    public float m_spawnDistance = 20f;
+    public float m_landAhead = 3f;
     [NonSerialized]
     public Animator m_animator;
     [NonSerialized]
@@ -621,6 +636,92 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
 
     public bool IsAway() => !m_spawned && !m_flying;
 
+    /// <summary>Each frame: a raven with a text stays until it is read, gone or left behind; one that is away lands
+    /// with the next text.</summary>
+    public virtual void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (m_currentText != null)
+        {
+            if (m_hasTalked || !player || !IsAvailable(m_currentText, player)
+                || Vector3.Distance(player.transform.position, transform.position) > m_spawnDistance * 1.5f)
+            {
+                m_currentText = null;
+                m_hasTalked = false;
+                m_dialogShown = false;
+                FlyAway();
+            }
+            return;
+        }
+        if (!player || !m_tutorialsEnabled)
+        {
+            return;
+        }
+        RavenText text = GetBestText(player);
+        if (text == null)
+        {
+            return;
+        }
+        m_currentText = text;
+        Vector3 point;
+        if (text.m_static)
+        {
+            point = text.m_guidePoint.transform.position;
+        }
+        else
+        {
+            Vector3 ahead = player.transform.forward;
+            ahead.y = 0f;
+            point = player.transform.position + (ahead.sqrMagnitude > 0f ? ahead.normalized : Vector3.forward) * m_landAhead;
+            point.y = ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(point) : player.transform.position.y;
+        }
+        Spawn(point);
+    }
+
+    /// <summary>A text this raven tells and the player has not had: queued, or on a working perch near the player.</summary>
+    public bool IsAvailable(RavenText text, Player player)
+    {
+        if (text == null || text.m_munin != m_isMunin || (!text.m_alwaysSpawn && player.HaveSeenTutorial(text.m_key)))
+        {
+            return false;
+        }
+        if (!text.m_static)
+        {
+            return m_tempTexts.Contains(text);
+        }
+        return m_staticTexts.Contains(text) && text.m_guidePoint && text.m_guidePoint.isActiveAndEnabled
+            && Vector3.Distance(player.transform.position, text.m_guidePoint.transform.position) <= m_spawnDistance;
+    }
+
+    /// <summary>The text to land with: the highest priority; queued texts before perches, the nearest perch first.</summary>
+    public RavenText GetBestText(Player player)
+    {
+        RavenText best = null;
+        float bestDistance = float.MaxValue;
+        foreach (RavenText text in m_tempTexts)
+        {
+            if (IsAvailable(text, player) && (best == null || text.m_priority > best.m_priority))
+            {
+                best = text;
+                bestDistance = 0f;
+            }
+        }
+        foreach (RavenText text in m_staticTexts)
+        {
+            if (!IsAvailable(text, player))
+            {
+                continue;
+            }
+            float distance = Vector3.Distance(player.transform.position, text.m_guidePoint.transform.position);
+            if (best == null || text.m_priority > best.m_priority || (text.m_priority == best.m_priority && distance < bestDistance))
+            {
+                best = text;
+                bestDistance = distance;
+            }
+        }
+        return best;
+    }
+
     /// <summary>Lands at a point (shows the bird there).</summary>
     public void Spawn(Vector3 point)
     {
@@ -650,7 +751,7 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
     /// <summary>Reads out the current text: it counts as seen and known, and leaves the queue.</summary>
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        if (hold || m_currentText == null)
+        if (hold || m_currentText == null || m_hasTalked)
         {
             return false;
         }
@@ -662,7 +763,7 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
             {
                 player.AddKnownText(m_currentText.m_label, m_currentText.m_text);
             }
-            if (m_currentText.m_isTutorial)
+            if (!string.IsNullOrEmpty(m_currentText.m_key))
             {
                 player.SetSeenTutorial(m_currentText.m_key);
             }
@@ -681,7 +782,7 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-/// <summary>A perch for the raven with its text.</summary>
+/// <summary>A perch for the raven with its text; the first perch brings the raven into the world.</summary>
 public partial class GuidePoint : MonoBehaviour
 {
     public GameObject m_ravenPrefab;
@@ -694,6 +795,10 @@ public partial class GuidePoint : MonoBehaviour
             m_text.m_static = true;
             m_text.m_guidePoint = this;
             Raven.RegisterStaticText(m_text);
+            if (!Raven.IsInstantiated() && m_ravenPrefab != null)
+            {
+                Instantiate(m_ravenPrefab, transform.position, Quaternion.identity);
+            }
         }
     }
 

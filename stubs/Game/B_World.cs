@@ -1,7 +1,8 @@
 // Stand-in for the game's world: zones and their vegetation and locations, global keys, biomes (Heightmap,
 // WorldGenerator, BiomeSector), dungeons (Room, RoomConnection, DungeonGenerator), Location and the spawn system:
 // only what the plug-in calls. The world is flat (its ground is one collider, made at the start, B_Start.cs); zones
-// generate nothing; a dungeon places its rooms in a row.
+// generate nothing; a dungeon places its rooms in a row. West of the coast (ZoneSystem.m_coastX) lies the sea: there
+// the ground is the sea floor, below the water level (its own collider).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -145,6 +146,11 @@ public class ZoneSystem : MonoBehaviour
     /// <summary>Height of the flat stand-in ground.</summary>
     public float m_groundLevel = 32f;
 
+    /// <summary>The stand-in world's coast: west of this x lies the sea, whose floor (at <see cref="m_seaFloor"/>) is
+    /// below the water level; there the ground height is the sea floor.</summary>
+    public float m_coastX = -10000f;
+    public float m_seaFloor = 20f;
+
     public int m_solidRayMask;
 
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -175,23 +181,24 @@ public class ZoneSystem : MonoBehaviour
 
     // --- ground ---
 
-    public float GetGroundHeight(Vector3 p) => m_groundLevel;
+    /// <summary>The flat ground, or the sea floor west of the coast.</summary>
+    public float GetGroundHeight(Vector3 p) => p.x < m_coastX ? m_seaFloor : m_groundLevel;
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {
-        height = m_groundLevel;
+        height = GetGroundHeight(p);
         return true;
     }
 
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
-        height = m_groundLevel;
+        height = GetGroundHeight(p);
         return true;
     }
 
     public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal, out GameObject go)
     {
-        height = m_groundLevel;
+        height = GetGroundHeight(p);
         normal = Vector3.up;
         go = null;
         return true;
