@@ -227,8 +227,9 @@ namespace Elvatec.Tests
                 var guest = Assert.Single(GuestVisitor.Instances);
                 Assert.True(guest.Herbalist, came[0]);
                 Assert.Equal($"{guest.DisplayName} buys herbs ({guest.Purse} coins in her purse).", came[0]);
-                // He sits 3 m ahead of the player (no seat at the hearth) and may walk in from up to 24 m off.
-                Assert.True(Vector3.Distance(guest.transform.position, Me.transform.position) <= 28f);
+                // He sits at the hearth 3 m ahead of the player (on a seat up to 3 m from it) and may walk in from up
+                // to 24 m off.
+                Assert.True(Vector3.Distance(guest.transform.position, Me.transform.position) <= 30f);
                 Example.Program.Steps(2);
 
                 Assert.Equal(new[] { "1 skald(s) sent on their way." }, Type("km_guest away"));

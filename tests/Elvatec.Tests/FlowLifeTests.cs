@@ -123,17 +123,22 @@ namespace Elvatec.Tests
                 .Setup(Me, Me.m_lookDir * cast.m_projectileVel, 0f, null, rod, null);
 
             FishingFloat line = null;
-            bool floated = false;
+            bool floated = false, njords = false, done = false;
             string bitten = null;
-            for (int frame = 0; frame < 1200 && (line == null || line); frame++)
+            for (int frame = 0; frame < 1200 && !done; frame++)
             {
                 PlayerLoop.Step(0.1f);
-                line = line ? line : FishingFloat.GetAllInstances().FirstOrDefault(f => f && f.GetOwner() == Me);
-                if (!line) continue;
+                if (ReferenceEquals(line, null))
+                    line = FishingFloat.GetAllInstances().FirstOrDefault(f => f && f.GetOwner() == Me);
+                if (ReferenceEquals(line, null)) continue;
+                done = !line;
+                if (done) continue;
                 floated |= line.IsInWater();
+                njords |= NjordsRod.IsNjordFloat(line);
                 if (line.GetCatch()) bitten = Utils.GetPrefabName(line.GetCatch().gameObject);
             }
-            Assert.False(line, "the float is still out");
+            Assert.True(done, "the float is still out");
+            Assert.True(njords, "Njord's rod casts its own float");
             Assert.True(floated, "the float never lay in the water");
             Assert.NotNull(bitten);
 
