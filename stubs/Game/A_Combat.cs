@@ -353,7 +353,7 @@ public interface IProjectile
 }
 
 /// <summary>
-/// A flying projectile: once let go (Setup) it flies each fixed step, falling as it goes, until it meets something
+/// A flying projectile: once let go (Setup, or a velocity given) it flies each fixed step, falling as it goes, until it meets something
 /// solid (the ground, a piece, a tree, a rock, a character other than its owner) or the water (where the ground lies
 /// below the water level); there it leaves what it spawns on a hit (a rod's float, set up with the same owner, weapon
 /// and ammo) and goes. One that meets nothing within its time to live goes too.
@@ -379,8 +379,6 @@ public partial class Projectile : MonoBehaviour, IProjectile
     [NonSerialized]
     public bool m_didHit;
     [NonSerialized]
-    public bool m_launched;
-    [NonSerialized]
     public float m_flightTime;
 
     private static int s_rayMask;
@@ -393,7 +391,6 @@ public partial class Projectile : MonoBehaviour, IProjectile
         m_originalHitData = hitData;
         m_weapon = item;
         m_ammo = ammo;
-        m_launched = true;
         if (velocity.sqrMagnitude > 0f)
         {
             transform.rotation = Quaternion.LookRotation(velocity);
@@ -402,7 +399,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
 
     public virtual void FixedUpdate()
     {
-        if (!m_launched || m_didHit)
+        if (m_didHit || m_vel.sqrMagnitude == 0f)
         {
             return;
         }

@@ -8,13 +8,14 @@
 //   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
 //      ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers, GameEnvironments in B_Env.cs),
 //      RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance); its child "_Ground" is the flat ground as
-//      physics queries meet it (a wide box on the "terrain" layer, its top at the ground level), east of the coast
-//      (ZoneSystem.m_coastX); west of it "_SeaFloor" (its top below the water level) is the floor of the sea, whose
-//      biome is Ocean; FishSpawner (A_Fishing.cs) keeps fish in the water near the players.
+//      physics queries meet it (a wide box on the "terrain" layer, its top at the ground level).
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
 //      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
 //   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
 //      Inventory, SEMan and Skills, standing on the ground at the world's origin.
+// The sea: "_Ground" reaches east from the coast (ZoneSystem.m_coastX); west of it lies the sea, its floor "_SeaFloor" (a
+// box like the ground, its top below the water level), its biome Ocean; FishSpawner (A_Fishing.cs) on "_World" keeps
+// fish in the water near the players.
 // Game.Start and the Start of every object run on the first UnityEngine.PlayerLoop.Step(...) the host makes.
 // Each entry runs once; a second call returns what the first made.
 using System.Collections.Generic;
@@ -85,12 +86,12 @@ public static class GameStart
             m_biome = Heightmap.Biome.Ocean, m_minX = -GroundWidth / 2f, m_maxX = zones.m_coastX,
             m_minZ = -GroundWidth / 2f, m_maxZ = GroundWidth / 2f
         });
+        WorldObject.AddComponent<FishSpawner>();
         GameEnvironments.Fill(WorldObject.AddComponent<EnvMan>());
         WorldObject.AddComponent<RandEventSystem>();
         WorldObject.AddComponent<SpawnSystem>();
         WorldObject.AddComponent<MessageHud>();
         WorldObject.AddComponent<Game>();
-        WorldObject.AddComponent<FishSpawner>();
         WorldObject.SetActive(true);
         return WorldObject;
     }
