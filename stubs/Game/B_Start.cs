@@ -18,6 +18,9 @@
 //      ZoneSystem and SpawnSystem --
 //   4. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
 //      Inventory, SEMan and Skills, standing on the ground at the world's origin.
+// The sea: "_Ground" reaches east from the coast (ZoneSystem.m_coastX); west of it lies the sea, its floor "_SeaFloor" (a
+// box like the ground, its top below the water level), its biome Ocean; FishSpawner (A_Fishing.cs) on "_World" keeps
+// fish in the water near the players.
 // Game.Start and the Start of every object run on the first UnityEngine.PlayerLoop.Step(...) the host makes.
 // Each entry runs once; a second call returns what the first made.
 using System.Collections.Generic;
@@ -92,12 +95,14 @@ public static class GameStart
         WorldObject.SetActive(false);
         ZoneSystem zones = WorldObject.AddComponent<ZoneSystem>();
         zones.m_locations.AddRange(GamePrefabs.Locations);
-        var ground = new GameObject("_Ground") { layer = LayerMask.NameToLayer("terrain") };
-        ground.transform.SetParent(WorldObject.transform, false);
-        ground.AddComponent<Heightmap>();
-        BoxCollider box = ground.AddComponent<BoxCollider>();
-        box.size = new Vector3(GroundWidth, GroundDepth, GroundWidth);
-        box.center = new Vector3(0f, zones.m_groundLevel - GroundDepth / 2f, 0f);
+        Ground("_Ground", zones.m_coastX, GroundWidth / 2f, zones.m_groundLevel);
+        Ground("_SeaFloor", -GroundWidth / 2f, zones.m_coastX, zones.m_seaFloor);
+        WorldGenerator.instance.m_areas.Add(new WorldGenerator.BiomeArea
+        {
+            m_biome = Heightmap.Biome.Ocean, m_minX = -GroundWidth / 2f, m_maxX = zones.m_coastX,
+            m_minZ = -GroundWidth / 2f, m_maxZ = GroundWidth / 2f
+        });
+        WorldObject.AddComponent<FishSpawner>();
         GameEnvironments.Fill(WorldObject.AddComponent<EnvMan>());
         WorldObject.AddComponent<RandEventSystem>();
         WorldObject.AddComponent<SpawnSystem>();
@@ -111,6 +116,17 @@ public static class GameStart
         WorldObject.AddComponent<Game>();
         WorldObject.SetActive(true);
         return WorldObject;
+    }
+
+    /// <summary>A stretch of ground from west to east (x), as wide as the world north to south, its top at the height.</summary>
+    private static void Ground(string name, float fromX, float toX, float top)
+    {
+        var ground = new GameObject(name) { layer = LayerMask.NameToLayer("terrain") };
+        ground.transform.SetParent(WorldObject.transform, false);
+        ground.AddComponent<Heightmap>();
+        BoxCollider box = ground.AddComponent<BoxCollider>();
+        box.size = new Vector3(toX - fromX, GroundDepth, GroundWidth);
+        box.center = new Vector3((fromX + toX) / 2f, top - GroundDepth / 2f, 0f);
     }
 
     /// <summary>Makes the local player (after the modding library's start).</summary>
