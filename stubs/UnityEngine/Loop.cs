@@ -96,11 +96,26 @@ namespace UnityEngine
 
         internal static bool Runs(MonoBehaviour mb) => !mb.m_destroyed && mb.m_enabled && mb.m_gameObject != null && mb.m_gameObject.activeInHierarchy;
 
+        /// <summary>How many behaviours left the list so far; with its length it tells whether the list changed (new ones are
+        /// only appended).</summary>
+        private static long s_removed;
+
+        /// <summary>Per message, the behaviours whose type has that method, in list order, and the list state they were
+        /// taken from; a frame whose list did not change sends without walking every behaviour.</summary>
+        private static readonly Dictionary<string, (long Removed, int Count, List<MonoBehaviour> Listeners)> s_listeners = new();
+
         internal static void SendAll(string message)
         {
-            Behaviours.RemoveAll(b => b.m_destroyed);
-            foreach (var mb in Behaviours.ToArray())
-                if (mb.m_started && Runs(mb) && Find(mb.GetType(), message) != null)
+            s_removed += Behaviours.RemoveAll(b => b.m_destroyed);
+            if (!s_listeners.TryGetValue(message, out var entry) || entry.Removed != s_removed || entry.Count != Behaviours.Count)
+            {
+                var listeners = new List<MonoBehaviour>();
+                foreach (var mb in Behaviours)
+                    if (Find(mb.GetType(), message) != null) listeners.Add(mb);
+                s_listeners[message] = entry = (s_removed, Behaviours.Count, listeners);
+            }
+            foreach (var mb in entry.Listeners.ToArray())
+                if (mb.m_started && Runs(mb))
                     Send(mb, message);
         }
 
