@@ -1,5 +1,9 @@
 // Stand-in for the game's characters (creature parts: Character, Humanoid, drops, levels, taming, breeding,
 // animation sync): only what the plug-in calls.
+//
+// Patch targets reached here:
+//   CharacterDrop.GenerateDropList (HuntMeads, Patches, MysteryPatches) <- a creature's death (Character.OnDeath,
+//     CharacterDrop.OnDeath)
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,5 +1,12 @@
 // Stand-in for the game's Player (the local player's data: foods, keys, known recipes, skills, messages) and
-// the chat and profile: only what the plug-in calls.
+// the chat and profile: only what the plug-in calls. Each frame the player's statuses run and its foods burn down;
+// about each second its shelter (Cover) and the statuses of its surroundings are looked at.
+//
+// Patch targets reached here:
+//   Player.Update (HuntMeads, Patches, HerbRemedyPatches) <- the frame loop
+//   Player.UpdateFood (SeasoningPatches) <- Player.Update, each frame
+//   SEMan.AddStatusEffect (Patches) <- the statuses of the surroundings (UpdateEnvStatusEffects), drinking (ConsumeItem)
+//   SE_Rested.Setup, SE_Rested.UpdateTTL (Patches) <- resting in a shelter by a fire (UpdateEnvStatusEffects)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -155,11 +162,13 @@ public partial class Player : Humanoid
         }
     }
 
-    /// <summary>Each frame: status effects run and foods burn down.</summary>
+    /// <summary>Each frame: status effects run, foods burn down, and about each second the shelter and the statuses of
+    /// the surroundings are looked at.</summary>
     public override void Update()
     {
         base.Update();
         UpdateFood(Time.deltaTime, false);
+        UpdateEnvStatusEffects(Time.deltaTime);
     }
 
     public override bool IsPlayer() => true;
@@ -563,6 +572,72 @@ public partial class Player : Humanoid
     public bool InShelter() => m_underRoof && m_coverPercentage >= 0.8f;
 
     public int GetComfortLevel() => SE_Rested.CalculateComfortLevel(InShelter(), transform.position);
+
+    // ---- shelter and the surroundings ----
+
+    /// <summary>Seconds between two looks at the shelter and the surroundings.</summary>
+    public const float EnvUpdateInterval = 1f;
+
+    /// <summary>Seconds of rest by a fire in a shelter before the player is rested.</summary>
+    public const float RestDelay = 20f;
+
+    [NonSerialized]
+    public float m_envTimer;
+    [NonSerialized]
+    public float m_restTimer;
+
+    /// <summary>
+    /// About once a second (the local player): the shelter from Cover (the roof over the player's middle), then the
+    /// statuses of the surroundings: CampFire by a fire's heat; Wet in a wet weather without a roof; Freezing in a
+    /// freezing weather outside a shelter and away from warmth, Cold in a freezing weather (or a night that freezes)
+    /// otherwise away from warmth; Cozy in a shelter by warmth, and Rested after resting there RestDelay seconds.
+    /// </summary>
+    public void UpdateEnvStatusEffects(float dt)
+    {
+        if (this != m_localPlayer || m_seman == null)
+        {
+            return;
+        }
+        m_envTimer += dt;
+        if (m_envTimer < EnvUpdateInterval)
+        {
+            return;
+        }
+        float elapsed = m_envTimer;
+        m_envTimer = 0f;
+        Cover.GetCoverForPoint(GetCenterPoint(), out m_coverPercentage, out m_underRoof);
+        bool shelter = InShelter();
+        bool fire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 1f) != null;
+        bool warm = fire || EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.WarmCozyArea, 1f) != null;
+        EnvSetup env = EnvMan.instance != null ? EnvMan.instance.GetCurrentEnvironment() : null;
+        bool freezing = env != null && env.m_isFreezing;
+        bool cold = freezing || (env != null && env.m_isFreezingAtNight && EnvMan.IsNight());
+        SetEnvStatus("CampFire", fire);
+        SetEnvStatus("Wet", env != null && env.m_isWet && !m_underRoof);
+        SetEnvStatus("Freezing", freezing && !shelter && !warm);
+        SetEnvStatus("Cold", cold && !warm && !(freezing && !shelter));
+        bool cozy = shelter && warm;
+        SetEnvStatus("Cozy", cozy);
+        m_restTimer = cozy ? m_restTimer + elapsed : 0f;
+        if (m_restTimer >= RestDelay)
+        {
+            m_seman.AddStatusEffect(SEMan.s_statusEffectRested, true);
+        }
+    }
+
+    /// <summary>Starts (or keeps) the game's status of that name, or ends it.</summary>
+    private void SetEnvStatus(string name, bool on)
+    {
+        int hash = name.GetStableHashCode();
+        if (on)
+        {
+            m_seman.AddStatusEffect(hash, true);
+        }
+        else if (m_seman.HaveStatusEffect(hash))
+        {
+            m_seman.RemoveStatusEffect(hash, true);
+        }
+    }
 
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
 

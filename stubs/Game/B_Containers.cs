@@ -1,5 +1,8 @@
 // Stand-in for the game's Container (chests): only what the plug-in calls. The inventory lives in memory with
 // the object; default items are added once (marked in the ZDO).
+//
+// Patch targets reached here:
+//   Container.RPC_OpenResponse (HuntMeads) <- opening a chest (Container.Interact, RPC_RequestOpen)
 using System;
 using System.Collections.Generic;
 using UnityEngine;

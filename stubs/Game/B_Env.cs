@@ -1,6 +1,11 @@
 // Stand-in for the game's environment: day cycle and weather (EnvMan, EnvSetup), effect areas, cover, raids and
 // smoke: only what the plug-in calls. Light, sky and sound are not simulated. The game's weathers and each biome's
-// weather list come from a plain list (GameEnvironments), under the names the plug-in uses.
+// weather list come from a plain list (GameEnvironments), under the names the plug-in uses. EnvMan follows the game
+// clock each frame: the weather of the player's biome is drawn by weight for each period of m_environmentDuration
+// (a forced weather wins), and each morning (the first after the start too) OnMorning runs.
+//
+// Patch targets reached here:
+//   EnvMan.OnMorning (MysteryPatches) <- each morning on the game clock (EnvMan.Update)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -54,7 +59,8 @@ public class EnvMan : MonoBehaviour
     public EnvSetup m_nextEnv;
     public BiomeSector m_currentBiome;
 
-    private long m_lastMorningDay = -1L;
+    private long m_lastMorningDay;
+    private bool m_morningKnown;
 
     public virtual void Awake()
     {
@@ -102,16 +108,21 @@ public class EnvMan : MonoBehaviour
 
         long day = GetDay(ZNet.instance.GetTimeSeconds());
         float fraction = GetDayFraction();
-        if (fraction >= 0.25f && day != m_lastMorningDay)
+        if (!m_morningKnown)
         {
-            bool first = m_lastMorningDay < 0L;
+            m_morningKnown = true;
+            // The first look: a morning already past today does not come again; today's is still to come.
+            m_lastMorningDay = fraction >= MorningFraction ? day : day - 1L;
+        }
+        if (fraction >= MorningFraction && day != m_lastMorningDay)
+        {
             m_lastMorningDay = day;
-            if (!first)
-            {
-                OnMorning();
-            }
+            OnMorning();
         }
     }
+
+    /// <summary>The time of day the morning comes (the day begins).</summary>
+    public const float MorningFraction = 0.25f;
 
     /// <summary>Runs once when a new day starts.</summary>
     public void OnMorning()

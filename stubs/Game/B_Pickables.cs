@@ -1,5 +1,12 @@
 // Stand-in for the game's pickables and plants (Pickable, PickableItem, Plant): only what the plug-in calls.
-// Picking drops the item next to the pickable and regrows after the respawn time on the game clock.
+// Picking drops the item next to the pickable and regrows after the respawn time on the game clock; a plant grows
+// into one of its grown prefabs on its timer (a grown tree plays its grow-in, TreeBase.Grow).
+//
+// Patch targets reached here (by time):
+//   Pickable.Awake, Pickable.SetPicked (WeatherPatches) <- a pickable is made (a zone's vegetation, a grown plant)
+//   Pickable.ShouldRespawn (WeatherPatches) <- the respawn timer (UpdateRespawn)
+//   Plant.TimeSincePlanted (RitesPatches) <- the plant's timer (SUpdate)
+//   Plant.Grow (OrchardPatches, LootPatches) <- the plant's timer once its grow time has passed (SUpdate)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -253,7 +260,7 @@ public partial class Plant : MonoBehaviour, Hoverable
         }
     }
 
-    /// <summary>Replaces the plant with one of its grown prefabs and returns the new object.</summary>
+    /// <summary>Replaces the plant with one of its grown prefabs (a tree plays its grow-in) and returns the new object.</summary>
     public GameObject Grow()
     {
         if (m_grownPrefabs == null || m_grownPrefabs.Length == 0)
@@ -278,6 +285,11 @@ public partial class Plant : MonoBehaviour, Hoverable
             grown.transform.localScale = new Vector3(scale, scale, scale);
         }
         m_growEffect?.Create(transform.position, rotation);
+        TreeBase tree = grown.GetComponent<TreeBase>();
+        if (tree != null)
+        {
+            tree.Grow();
+        }
         if (m_nview != null && ZNetScene.instance != null)
         {
             ZNetScene.instance.Destroy(gameObject);

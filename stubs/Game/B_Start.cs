@@ -6,9 +6,11 @@
 //      m_nonNetViewPrefabs), ObjectDB (m_items: every prefab with an ItemDrop, m_StatusEffects: the game's status
 //      effects, m_recipes: the game's recipes) and the console (Terminal).
 //   2. GameStart.World(): the world: WorldGenerator.instance for a world named "StandIn"; "_World" wakes with
-//      ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers, GameEnvironments in B_Env.cs),
-//      RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance); its child "_Ground" is the flat ground as
-//      physics queries meet it (a wide box on the "terrain" layer, its top at the ground level).
+//      ZoneSystem (m_locations: the game's locations; m_vegetation: the game's trees and rocks, GameVegetation in
+//      B_World.cs), EnvMan (with the game's weathers, GameEnvironments in B_Env.cs), RandEventSystem, MessageHud and
+//      Game (Game.instance); its child "_Ground" is the flat ground as physics queries meet it (a wide box on the
+//      "terrain" layer, its top at the ground level); its child "_Spawns" holds the SpawnSystem with the world's spawn
+//      list (the game's creatures in their biomes, GameSpawns in B_World.cs).
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it), so the
 //      mod's vegetation and spawns find the live ZoneSystem and SpawnSystem --
 //   3. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
@@ -76,6 +78,7 @@ public static class GameStart
         WorldObject.SetActive(false);
         ZoneSystem zones = WorldObject.AddComponent<ZoneSystem>();
         zones.m_locations.AddRange(GamePrefabs.Locations);
+        GameVegetation.Fill(zones);
         var ground = new GameObject("_Ground") { layer = LayerMask.NameToLayer("terrain") };
         ground.transform.SetParent(WorldObject.transform, false);
         ground.AddComponent<Heightmap>();
@@ -84,7 +87,9 @@ public static class GameStart
         box.center = new Vector3(0f, zones.m_groundLevel - GroundDepth / 2f, 0f);
         GameEnvironments.Fill(WorldObject.AddComponent<EnvMan>());
         WorldObject.AddComponent<RandEventSystem>();
-        WorldObject.AddComponent<SpawnSystem>();
+        var spawns = new GameObject("_Spawns");
+        spawns.transform.SetParent(WorldObject.transform, false);
+        spawns.AddComponent<SpawnSystem>().m_spawnLists.Add(GameSpawns.Make(spawns));
         WorldObject.AddComponent<MessageHud>();
         WorldObject.AddComponent<Game>();
         WorldObject.SetActive(true);

@@ -1,6 +1,10 @@
 // Stand-in for the game's stations (CraftingStation, Fireplace, CookingStation, Fermenter, Smelter, Beehive,
 // SmokeSpawner): only what the plug-in calls. Fuel, slots and contents live in the ZDO and advance on the game
-// clock.
+// clock; a beehive looks at its bees on its timer (UpdateBees) and gathers honey where its biome and cover allow.
+//
+// Patch targets reached here:
+//   Fireplace.UpdateFireplace (GuestPatches) <- each frame (Fireplace.Update)
+//   CookingStation.GetDeltaTime (ElvatecPlugin) <- each frame (CookingStation.Update, UpdateCooking)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -829,8 +833,12 @@ public partial class Beehive : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_nview.Register("RPC_Extract", RPC_Extract);
+            InvokeRepeating(nameof(UpdateBees), 0f, UpdateInterval);
         }
     }
+
+    /// <summary>Seconds of game time between two looks at the bees (UpdateBees).</summary>
+    public const float UpdateInterval = 10f;
 
     public int GetHoneyLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 0) : 0;
 

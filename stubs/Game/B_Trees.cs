@@ -1,6 +1,9 @@
 // Stand-in for the game's trees and destructibles (TreeBase, TreeLog, Destructible, DropOnDestroyed): only what
 // the plug-in calls. Hits go through the "RPC_Damage" RPC; health lives in the ZDO; at zero health the object
 // drops its table, leaves its stub/log and is destroyed.
+//
+// Patch targets reached here (by time):
+//   TreeBase.Grow (OrchardPatches) <- a plant grown into a tree (Plant.Grow, B_Pickables.cs)
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,6 +1,9 @@
 // Stand-in for the game's screens and messages (InventoryGui with crafting, Hud, MessageHud, Minimap, the raven
 // guide Raven/GuidePoint/Tutorial, AudioMan): only what the plug-in calls. Nothing is drawn; the screens keep
 // their state (open container, recipe list, selected recipe, message texts, pins, raven texts).
+//
+// Patch targets reached here:
+//   SE_Cozy.GetIconText (Patches) <- the Hud's status icons of the local player, each frame (Hud.Update)
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -322,6 +325,32 @@ public partial class Hud : MonoBehaviour
         if (m_pieceSelectionVisible && Player.m_localPlayer != null)
         {
             m_buildUi.Fill(Player.m_localPlayer.m_buildPieces);
+        }
+    }
+
+    /// <summary>The local player's status icons as shown: each status's name token and its icon text.</summary>
+    public List<KeyValuePair<string, string>> m_statusTexts = new List<KeyValuePair<string, string>>();
+
+    /// <summary>Each frame: the status icons of the local player.</summary>
+    public virtual void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null && player.GetSEMan() != null)
+        {
+            UpdateStatusEffects(player.GetSEMan().GetStatusEffects());
+        }
+    }
+
+    /// <summary>Shows one icon per status with its text (time left, comfort ...).</summary>
+    public void UpdateStatusEffects(List<StatusEffect> statusEffects)
+    {
+        m_statusTexts.Clear();
+        foreach (StatusEffect effect in statusEffects)
+        {
+            if (effect != null)
+            {
+                m_statusTexts.Add(new KeyValuePair<string, string>(effect.m_name, effect.GetIconText()));
+            }
         }
     }
 }

@@ -1,7 +1,17 @@
 // Stand-in for the game's world: zones and their vegetation and locations, global keys, biomes (Heightmap,
 // WorldGenerator, BiomeSector), dungeons (Room, RoomConnection, DungeonGenerator), Location and the spawn system:
-// only what the plug-in calls. The world is flat (its ground is one collider, made at the start, B_Start.cs); zones
-// generate nothing; a dungeon places its rooms in a row.
+// only what the plug-in calls. The world is flat (its ground is one collider, made at the start, B_Start.cs); the
+// zones within the active area around the local player are made as it stands in the world, each once: its location
+// (at most one, by chance in the location's biome) and its vegetation (the game's trees and rocks, GameVegetation,
+// then what mods added), seeded by world, zone and rule; a dungeon places its rooms in a row. The spawn system
+// spawns the game's creatures (GameSpawns) and the mods' on a ring around the local player, on its timer.
+//
+// Patch targets reached here:
+//   ZoneSystem.PlaceVegetation (HabitatPatches) <- a zone around the player is made (ZoneSystem.Update, SpawnZone)
+//   ZoneSystem.SpawnLocation (HabitatPatches) <- a zone of a location's biome gets the location (SpawnZone)
+//   DungeonGenerator.Generate(int, SpawnMode), DungeonGenerator.Save (HabitatPatches) <- a spawned location's dungeons
+//     (SpawnLocation)
+//   SpawnSystem.UpdateSpawnList (HuntMeads) <- the spawn system's timer in the frame loop (SpawnSystem.Update)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -203,15 +213,238 @@ public class ZoneSystem : MonoBehaviour
         return height;
     }
 
-    // --- generation hooks (the stand-in world generates nothing by itself) ---
+    // --- making the zones around the player ---
 
-    /// <summary>Places the zone's vegetation; the spawned objects go to <paramref name="spawnedObjects"/>.</summary>
+    /// <summary>How many zones out from the local player's zone the world is made (1: its zone and the eight around).</summary>
+    public int m_activeArea = 1;
+
+    /// <summary>The chance that a zone of a location's biome holds that location (at most one location a zone).</summary>
+    public float m_locationChance = 0.1f;
+
+    /// <summary>How often a group looks for a spot that fits its rule before it gives up.</summary>
+    private const int PlacementTries = 10;
+
+    private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
+
+    /// <summary>Each frame: every zone within the active area around the local player that is not made yet is made now.</summary>
+    public virtual void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return;
+        }
+        Vector2s center = GetZone(player.transform.position);
+        for (int y = -m_activeArea; y <= m_activeArea; y++)
+        {
+            for (int x = -m_activeArea; x <= m_activeArea; x++)
+            {
+                var zone = new Vector2s(center.x + x, center.y + y);
+                if (!m_generatedZones.Contains(zone))
+                {
+                    SpawnZone(zone);
+                }
+            }
+        }
+    }
+
+    public bool IsZoneGenerated(Vector2s zoneID) => m_generatedZones.Contains(zoneID);
+
+    /// <summary>The middle of a zone on the ground.</summary>
+    public Vector3 GetZonePos(Vector2s zoneID) => new Vector3(zoneID.x * c_ZoneSize, m_groundLevel, zoneID.y * c_ZoneSize);
+
+    /// <summary>Makes a zone once: its location (which keeps its area clear), then its vegetation.</summary>
+    public void SpawnZone(Vector2s zoneID)
+    {
+        if (!m_generatedZones.Add(zoneID))
+        {
+            return;
+        }
+        Vector3 center = GetZonePos(zoneID);
+        var clearAreas = new List<ClearArea>();
+        var spawned = new List<GameObject>();
+        PlaceLocations(zoneID, center, clearAreas, spawned);
+        PlaceVegetation(zoneID, center, null, null, clearAreas, SpawnMode.Full, spawned);
+    }
+
+    /// <summary>The seed of one rule in one zone: the same world, zone and rule always give the same result.</summary>
+    private static int ZoneSeed(Vector2s zoneID, int rule)
+    {
+        int world = WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() : 0;
+        return world + zoneID.x * 4099 + zoneID.y * 7919 + rule;
+    }
+
+    /// <summary>Whether a rule of this biome, area, altitude and forest factor may place something at the point (the
+    /// flat ground has no tilt and no terrain delta).</summary>
+    private bool Fits(Heightmap.Biome biome, Heightmap.BiomeArea area, float minAltitude, float maxAltitude, float minTilt,
+        float minTerrainDelta, bool inForest, float forestMin, float forestMax, Vector3 point, List<ClearArea> clearAreas)
+    {
+        if ((Heightmap.FindBiome(point) & biome) == 0 || (Heightmap.FindBiomeArea(point) & area) == 0)
+        {
+            return false;
+        }
+        float altitude = GetGroundHeight(point) - m_waterLevel;
+        if (altitude < minAltitude || altitude > maxAltitude || minTilt > 0f || minTerrainDelta > 0f)
+        {
+            return false;
+        }
+        if (inForest)
+        {
+            float forest = WorldGenerator.GetForestFactor(point);
+            if (forest < forestMin || forest > forestMax)
+            {
+                return false;
+            }
+        }
+        if (clearAreas != null)
+        {
+            foreach (ClearArea clear in clearAreas)
+            {
+                if (Utils.DistanceXZ(clear.m_center, point) < clear.m_radius)
+                {
+                    return false;
+                }
+            }
+        }
+        return true;
+    }
+
+    /// <summary>How many groups a rule places in a zone: a maximum below one is the chance of one group; else between
+    /// the minimum and the maximum.</summary>
+    private static int GroupCount(float min, float max)
+    {
+        if (max < 1f)
+        {
+            return UnityEngine.Random.value < max ? 1 : 0;
+        }
+        return Mathf.RoundToInt(UnityEngine.Random.Range(min, max));
+    }
+
+    /// <summary>A random point of the zone.</summary>
+    private static Vector3 PointIn(Vector3 zoneCenterPos)
+    {
+        float half = c_ZoneSize / 2f;
+        return zoneCenterPos + new Vector3(UnityEngine.Random.Range(-half, half), 0f, UnityEngine.Random.Range(-half, half));
+    }
+
+    /// <summary>
+    /// Places the zone's vegetation, rule after rule in list order (the game's trees and rocks first, then what mods
+    /// added): each rule its number of groups, each group at a spot of the zone that fits the rule, its members within
+    /// the group radius, standing on the ground, turned and scaled at random. The spawned objects go to
+    /// <paramref name="spawnedObjects"/>.
+    /// </summary>
     public void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap,
         List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects)
     {
+        UnityEngine.Random.State saved = UnityEngine.Random.state;
+        try
+        {
+            foreach (ZoneVegetation veg in m_vegetation)
+            {
+                if (veg == null || !veg.m_enable || veg.m_prefab == null)
+                {
+                    continue;
+                }
+                UnityEngine.Random.InitState(ZoneSeed(zoneID, veg.m_prefab.name.GetStableHashCode()));
+                int groups = GroupCount(veg.m_min, veg.m_max);
+                for (int group = 0; group < groups; group++)
+                {
+                    for (int attempt = 0; attempt < PlacementTries; attempt++)
+                    {
+                        Vector3 spot = PointIn(zoneCenterPos);
+                        if (!FitsVegetation(veg, spot, clearAreas))
+                        {
+                            continue;
+                        }
+                        int size = UnityEngine.Random.Range(veg.m_groupSizeMin, veg.m_groupSizeMax + 1);
+                        for (int i = 0; i < size; i++)
+                        {
+                            Vector2 offset = i == 0 ? Vector2.zero : UnityEngine.Random.insideUnitCircle * veg.m_groupRadius;
+                            Vector3 at = spot + new Vector3(offset.x, 0f, offset.y);
+                            if (i > 0 && !FitsVegetation(veg, at, clearAreas))
+                            {
+                                continue;
+                            }
+                            at.y = GetGroundHeight(at) + veg.m_groundOffset;
+                            Quaternion rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
+                            float scale = UnityEngine.Random.Range(veg.m_scaleMin, veg.m_scaleMax);
+                            GameObject go = UnityEngine.Object.Instantiate(veg.m_prefab, at, rotation, parent);
+                            ZNetView view = go.GetComponent<ZNetView>();
+                            if (view != null)
+                            {
+                                view.SetLocalScale(Vector3.one * scale);
+                            }
+                            else
+                            {
+                                go.transform.localScale = Vector3.one * scale;
+                            }
+                            spawnedObjects?.Add(go);
+                        }
+                        break;
+                    }
+                }
+            }
+        }
+        finally
+        {
+            UnityEngine.Random.state = saved;
+        }
     }
 
-    /// <summary>Spawns a location at the given place and returns its root object.</summary>
+    private bool FitsVegetation(ZoneVegetation veg, Vector3 point, List<ClearArea> clearAreas) =>
+        Fits(veg.m_biome, veg.m_biomeArea, veg.m_minAltitude, veg.m_maxAltitude, veg.m_minTilt, veg.m_minTerrainDelta,
+            veg.m_inForest, veg.m_forestTresholdMin, veg.m_forestTresholdMax, point, clearAreas);
+
+    /// <summary>
+    /// Places at most one location in the zone: each location of the list whose biome the zone's middle has gets a
+    /// roll at <see cref="m_locationChance"/> (seeded by zone and location); the first that wins stands at a spot of the
+    /// zone that fits it and keeps its exterior clear of vegetation.
+    /// </summary>
+    private void PlaceLocations(Vector2s zoneID, Vector3 zoneCenterPos, List<ClearArea> clearAreas, List<GameObject> spawned)
+    {
+        UnityEngine.Random.State saved = UnityEngine.Random.state;
+        try
+        {
+            foreach (ZoneLocation location in m_locations)
+            {
+                if (location == null || !location.m_enable || !location.m_prefab.IsValid
+                    || (Heightmap.FindBiome(zoneCenterPos) & location.m_biome) == 0)
+                {
+                    continue;
+                }
+                int seed = ZoneSeed(zoneID, location.Hash);
+                UnityEngine.Random.InitState(seed);
+                if (UnityEngine.Random.value >= m_locationChance)
+                {
+                    continue;
+                }
+                for (int attempt = 0; attempt < PlacementTries; attempt++)
+                {
+                    Vector3 spot = PointIn(zoneCenterPos);
+                    if (!Fits(location.m_biome, location.m_biomeArea, location.m_minAltitude, location.m_maxAltitude, 0f,
+                        location.m_minTerrainDelta, location.m_inForest, location.m_forestTresholdMin, location.m_forestTresholdMax,
+                        spot, null))
+                    {
+                        continue;
+                    }
+                    spot.y = GetGroundHeight(spot);
+                    Quaternion rotation = location.m_randomRotation
+                        ? Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) : Quaternion.identity;
+                    GameObject root = SpawnLocation(location, seed, spot, rotation, SpawnMode.Full, spawned);
+                    Location placed = root != null ? root.GetComponent<Location>() : null;
+                    clearAreas.Add(new ClearArea(spot, placed != null ? placed.m_exteriorRadius : c_ZoneSize / 4f));
+                    return;
+                }
+            }
+        }
+        finally
+        {
+            UnityEngine.Random.state = saved;
+        }
+    }
+
+    /// <summary>Spawns a location at the given place and returns its root object; the dungeons inside it are
+    /// generated from the location's seed.</summary>
     public GameObject SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode,
         List<GameObject> spawnedGhostObjects)
     {
@@ -224,6 +457,13 @@ public class ZoneSystem : MonoBehaviour
         if (mode == SpawnMode.Ghost)
         {
             spawnedGhostObjects?.Add(go);
+        }
+        else
+        {
+            foreach (DungeonGenerator dungeon in go.GetComponentsInChildren<DungeonGenerator>())
+            {
+                dungeon.Generate(seed, mode);
+            }
         }
         return go;
     }
@@ -268,6 +508,59 @@ public class ZoneSystem : MonoBehaviour
     public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
 }
 
+/// <summary>The game's trees and rocks, made into ZoneSystem's vegetation list at the start of the world.</summary>
+public static class GameVegetation
+{
+    /// <summary>
+    /// Each rule: prefabs (blank-separated, one entry each), biome, groups a zone (from, to; a maximum below one is the
+    /// chance of one group), group size (from, to) and radius, and the forest factor it needs (both 0: anywhere). All
+    /// stand above the water.
+    /// </summary>
+    public static readonly (string Prefabs, Heightmap.Biome Biome, float Min, float Max, int GroupMin, int GroupMax, float Radius,
+        float ForestMin, float ForestMax)[] List =
+    {
+        ("Beech1", Heightmap.Biome.Meadows, 3f, 6f, 1, 3, 6f, 0f, 1.15f),
+        ("Oak1 Birch1 Birch2", Heightmap.Biome.Meadows, 1f, 3f, 1, 1, 0f, 0f, 0f),
+        ("Rock_3", Heightmap.Biome.Meadows, 1f, 3f, 1, 2, 4f, 0f, 0f),
+        ("FirTree Pinetree", Heightmap.Biome.BlackForest, 2f, 4f, 1, 3, 6f, 0f, 1.15f),
+        ("Rock_4 MineRock_Tin rock4_copper_frac", Heightmap.Biome.BlackForest, 0f, 2f, 1, 1, 0f, 0f, 0f),
+        ("SwampTree1", Heightmap.Biome.Swamp, 3f, 6f, 1, 2, 6f, 0f, 0f),
+        ("mudpile2_frac", Heightmap.Biome.Swamp, 0f, 2f, 1, 1, 0f, 0f, 0f),
+        ("SnowFirTree FirTree_big", Heightmap.Biome.Mountain, 2f, 4f, 1, 3, 6f, 0f, 1.15f),
+        ("Rock_7", Heightmap.Biome.Mountain, 1f, 3f, 1, 2, 4f, 0f, 0f),
+        ("Birch1_aut Birch2_aut", Heightmap.Biome.Plains, 1f, 3f, 1, 2, 6f, 0f, 0f),
+        ("Rock_4", Heightmap.Biome.Plains, 8f, 16f, 1, 3, 5f, 0f, 0f),
+        ("YggaShoot1 YggaShoot2 YggaShoot3", Heightmap.Biome.Mistlands, 3f, 6f, 1, 2, 8f, 0f, 0f),
+        ("AshlandsTree1 AshlandsTree3 AshlandsTree4 AshlandsTree5 AshlandsTree6 AshlandsTree6_big", Heightmap.Biome.AshLands,
+            1f, 3f, 1, 2, 6f, 0f, 0f),
+        ("goldvein_frac", Heightmap.Biome.AshLands, 0f, 0.5f, 1, 1, 0f, 0f, 0f),
+        ("Pinetree_01 SnowFirTree", Heightmap.Biome.DeepNorth, 1f, 3f, 1, 3, 6f, 0f, 0f),
+    };
+
+    /// <summary>Adds the rules of the prefabs the game has (ZNetScene) to the zone system's vegetation.</summary>
+    public static void Fill(ZoneSystem zones)
+    {
+        foreach (var rule in List)
+        {
+            foreach (string name in rule.Prefabs.Split(' '))
+            {
+                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
+                if (prefab == null)
+                {
+                    continue;
+                }
+                zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation
+                {
+                    m_name = name, m_prefab = prefab, m_biome = rule.Biome, m_min = rule.Min, m_max = rule.Max,
+                    m_groupSizeMin = rule.GroupMin, m_groupSizeMax = rule.GroupMax, m_groupRadius = rule.Radius,
+                    m_minAltitude = 0.5f, m_inForest = rule.ForestMax > 0f, m_forestTresholdMin = rule.ForestMin,
+                    m_forestTresholdMax = rule.ForestMax,
+                });
+            }
+        }
+    }
+}
+
 /// <summary>The terrain of a zone; here the biome types, the biome lookup, and the mark of the ground's collider.</summary>
 public class Heightmap : MonoBehaviour
 {
@@ -299,6 +592,21 @@ public class Heightmap : MonoBehaviour
     public static Biome FindBiome(Vector3 point)
     {
         return WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.Meadows;
+    }
+
+    /// <summary>The edge of a biome within a quarter zone of another biome; its median further in.</summary>
+    public static BiomeArea FindBiomeArea(Vector3 point)
+    {
+        Biome biome = FindBiome(point);
+        float reach = ZoneSystem.c_ZoneSize / 4f;
+        foreach (Vector3 step in new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back })
+        {
+            if (FindBiome(point + step * reach) != biome)
+            {
+                return BiomeArea.Edge;
+            }
+        }
+        return BiomeArea.Median;
     }
 }
 
@@ -554,7 +862,10 @@ public class SpawnSystemList : MonoBehaviour
     public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>();
 }
 
-/// <summary>Spawns creatures in the zones around the player from its lists.</summary>
+/// <summary>
+/// Spawns creatures near the local player from its lists. It stands in the zone of the local player (it moves there
+/// with each pass); every few seconds of game time it passes over each of its lists (UpdateSpawnList).
+/// </summary>
 public class SpawnSystem : MonoBehaviour
 {
     [Serializable]
@@ -594,6 +905,18 @@ public class SpawnSystem : MonoBehaviour
     public static List<SpawnSystem> m_instances = new List<SpawnSystem>();
 
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
+
+    /// <summary>Seconds of game time between two passes over the lists.</summary>
+    public float m_updateInterval = 4f;
+
+    /// <summary>Creatures appear on a ring around the player, this near and this far.</summary>
+    public float m_spawnRadiusMin = 45f;
+    public float m_spawnRadiusMax = 100f;
+
+    private double m_nextPass;
+
+    /// <summary>When each rule last spawned (or was first seen) in each zone.</summary>
+    private readonly Dictionary<(Vector2s Zone, SpawnData Rule), DateTime> m_lastSpawned = new Dictionary<(Vector2s, SpawnData), DateTime>();
 
     public virtual void Awake()
     {
@@ -635,9 +958,206 @@ public class SpawnSystem : MonoBehaviour
         return true;
     }
 
-    /// <summary>One pass over a spawn list (the stand-in spawns nothing by itself).</summary>
+    /// <summary>Each frame: on its timer, moves to the local player's zone and passes over its lists.</summary>
+    public virtual void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (ZNet.instance == null || player == null)
+        {
+            return;
+        }
+        double now = ZNet.instance.GetTimeSeconds();
+        if (now < m_nextPass)
+        {
+            return;
+        }
+        m_nextPass = now + m_updateInterval;
+        Vector2s zone = ZoneSystem.GetZone(player.transform.position);
+        transform.position = new Vector3(zone.x * ZoneSystem.c_ZoneSize, player.transform.position.y, zone.y * ZoneSystem.c_ZoneSize);
+        DateTime time = ZNet.instance.GetTime();
+        foreach (SpawnSystemList list in m_spawnLists)
+        {
+            if (list != null)
+            {
+                UpdateSpawnList(list.m_spawners, time, false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// One pass over a spawn list for the zone this system stands in, around the local player. A rule spawns when its
+    /// interval has passed since it last spawned in the zone (the first pass in a zone starts its clock), its chance
+    /// comes up, its time of day, global key and weather hold, and fewer than its most of its creature are within the
+    /// ring's outer radius: a group (as many as the cap leaves room for) on the ring around the player, where the rule
+    /// fits (IsSpawnPointGood), outside player bases and at least its spawn distance from another of its creature,
+    /// within its group radius.
+    /// </summary>
     public void UpdateSpawnList(List<SpawnData> spawners, DateTime currentTime, bool eventSpawners)
     {
+        Player player = Player.m_localPlayer;
+        if (spawners == null || player == null)
+        {
+            return;
+        }
+        Vector2s zone = ZoneSystem.GetZone(transform.position);
+        foreach (SpawnData spawn in spawners)
+        {
+            if (spawn == null || !spawn.m_enabled || spawn.m_prefab == null)
+            {
+                continue;
+            }
+            var key = (zone, spawn);
+            if (!m_lastSpawned.TryGetValue(key, out DateTime last))
+            {
+                m_lastSpawned[key] = currentTime;
+                continue;
+            }
+            if ((currentTime - last).TotalSeconds < spawn.m_spawnInterval)
+            {
+                continue;
+            }
+            m_lastSpawned[key] = currentTime;
+            if (UnityEngine.Random.Range(0f, 100f) > spawn.m_spawnChance || !TimeAndPlaceAllow(spawn))
+            {
+                continue;
+            }
+            int room = spawn.m_maxSpawned - CountNear(spawn.m_prefab, player.transform.position);
+            if (room <= 0)
+            {
+                continue;
+            }
+            SpawnGroup(spawn, player.transform.position, room);
+        }
+    }
+
+    /// <summary>The rule's time of day, global key and weather.</summary>
+    private static bool TimeAndPlaceAllow(SpawnData spawn)
+    {
+        bool day = EnvMan.IsDay();
+        if ((day && !spawn.m_spawnAtDay) || (!day && !spawn.m_spawnAtNight))
+        {
+            return false;
+        }
+        if (!string.IsNullOrEmpty(spawn.m_requiredGlobalKey)
+            && (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(spawn.m_requiredGlobalKey)))
+        {
+            return false;
+        }
+        if (spawn.m_requiredEnvironments != null && spawn.m_requiredEnvironments.Count > 0)
+        {
+            EnvSetup env = EnvMan.instance != null ? EnvMan.instance.GetCurrentEnvironment() : null;
+            return env != null && spawn.m_requiredEnvironments.Contains(env.m_name);
+        }
+        return true;
+    }
+
+    /// <summary>The creatures of the prefab within the ring's outer radius of the point.</summary>
+    private int CountNear(GameObject prefab, Vector3 point)
+    {
+        int count = 0;
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            if (character != null && Utils.GetPrefabName(character.gameObject) == prefab.name
+                && Utils.DistanceXZ(character.transform.position, point) <= m_spawnRadiusMax)
+            {
+                count++;
+            }
+        }
+        return count;
+    }
+
+    /// <summary>Whether another creature of the prefab stands within the distance of the point.</summary>
+    private static bool OtherWithin(GameObject prefab, Vector3 point, float distance)
+    {
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            if (character != null && Utils.GetPrefabName(character.gameObject) == prefab.name
+                && Utils.DistanceXZ(character.transform.position, point) < distance)
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>Spawns one group of the rule (at most <paramref name="room"/>) on the ring around the point.</summary>
+    private void SpawnGroup(SpawnData spawn, Vector3 around, int room)
+    {
+        for (int attempt = 0; attempt < 10; attempt++)
+        {
+            Vector2 direction = UnityEngine.Random.insideUnitCircle.normalized;
+            float distance = UnityEngine.Random.Range(m_spawnRadiusMin, m_spawnRadiusMax);
+            Vector3 spot = around + new Vector3(direction.x, 0f, direction.y) * distance;
+            if (!IsSpawnPointGood(spawn, ref spot) || EffectArea.IsPointInsideArea(spot, EffectArea.Type.PlayerBase) != null
+                || OtherWithin(spawn.m_prefab, spot, spawn.m_spawnDistance))
+            {
+                continue;
+            }
+            int size = Mathf.Min(room, UnityEngine.Random.Range(spawn.m_groupSizeMin, spawn.m_groupSizeMax + 1));
+            for (int i = 0; i < size; i++)
+            {
+                Vector2 offset = i == 0 ? Vector2.zero : UnityEngine.Random.insideUnitCircle * spawn.m_groupRadius;
+                Vector3 at = spot + new Vector3(offset.x, 0f, offset.y);
+                if (i > 0 && !IsSpawnPointGood(spawn, ref at))
+                {
+                    continue;
+                }
+                Instantiate(spawn.m_prefab, at + Vector3.up * spawn.m_groundOffset,
+                    Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+            }
+            return;
+        }
+    }
+}
+
+/// <summary>The game's creatures in their biomes, made into the world's spawn list at the start of the world.</summary>
+public static class GameSpawns
+{
+    /// <summary>
+    /// Each rule: creatures (blank-separated, one rule each), biome, the most in the zones around a player, seconds
+    /// between spawns, chance in percent, the least distance to another of its kind, group size (from, to), by day,
+    /// by night.
+    /// </summary>
+    public static readonly (string Prefabs, Heightmap.Biome Biome, int Max, float Interval, float Chance, float Distance,
+        int GroupMin, int GroupMax, bool Day, bool Night)[] List =
+    {
+        ("Deer", Heightmap.Biome.Meadows, 2, 90f, 100f, 20f, 1, 1, true, true),
+        ("Greyling", Heightmap.Biome.Meadows, 2, 120f, 100f, 20f, 1, 2, true, true),
+        ("Neck", Heightmap.Biome.Meadows, 1, 150f, 100f, 20f, 1, 1, true, true),
+        ("Greydwarf", Heightmap.Biome.BlackForest, 3, 100f, 100f, 20f, 1, 3, true, true),
+        ("Greydwarf_Shaman Greydwarf_Elite", Heightmap.Biome.BlackForest, 1, 300f, 30f, 20f, 1, 1, true, true),
+        ("Skeleton Ghost", Heightmap.Biome.BlackForest, 2, 300f, 30f, 20f, 1, 1, false, true),
+        ("Draugr", Heightmap.Biome.Swamp, 3, 120f, 100f, 20f, 1, 2, true, true),
+        ("Wraith", Heightmap.Biome.Swamp, 1, 300f, 30f, 20f, 1, 1, false, true),
+        ("Wolf", Heightmap.Biome.Mountain, 3, 200f, 50f, 20f, 2, 3, true, true),
+        ("Lox", Heightmap.Biome.Plains, 2, 300f, 50f, 20f, 1, 2, true, true),
+        ("Seeker Hare", Heightmap.Biome.Mistlands, 2, 200f, 50f, 20f, 1, 2, true, true),
+        ("Moose Seal", Heightmap.Biome.DeepNorth, 2, 300f, 50f, 20f, 1, 2, true, true),
+    };
+
+    /// <summary>The world's spawn list: a rule for each listed creature the game has (ZNetScene).</summary>
+    public static SpawnSystemList Make(GameObject holder)
+    {
+        SpawnSystemList list = holder.AddComponent<SpawnSystemList>();
+        foreach (var rule in List)
+        {
+            foreach (string name in rule.Prefabs.Split(' '))
+            {
+                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
+                if (prefab == null)
+                {
+                    continue;
+                }
+                list.m_spawners.Add(new SpawnSystem.SpawnData
+                {
+                    m_name = name, m_prefab = prefab, m_biome = rule.Biome, m_maxSpawned = rule.Max,
+                    m_spawnInterval = rule.Interval, m_spawnChance = rule.Chance, m_spawnDistance = rule.Distance,
+                    m_groupSizeMin = rule.GroupMin, m_groupSizeMax = rule.GroupMax, m_spawnAtDay = rule.Day,
+                    m_spawnAtNight = rule.Night, m_minAltitude = 0.5f,
+                });
+            }
+        }
+        return list;
     }
 }
 
