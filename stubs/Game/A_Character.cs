@@ -2,9 +2,8 @@
 // animation sync): only what the plug-in calls. A humanoid runs its attack in its Update (see Attack, A_Combat.cs) and
 // wears the items in its hands each frame.
 // Patch targets reached here:
-//   Humanoid.DrainEquipedItemDurability (GlassPatches) <- each frame for the items in hand (Humanoid.UpdateEquipment)
-//   Character.Damage (RitesPatches) <- a swing or shot that hits a character (Attack, A_Combat.cs)
-//   CharacterDrop.GenerateDropList (Patches, MysteryPatches, HuntMeads) <- a character killed by a hit dies (OnDeath)
+//   CharacterDrop.GenerateDropList (Patches, MysteryPatches, HuntMeads) <- a creature's death (Character.OnDeath,
+//     CharacterDrop.OnDeath), e.g. killed by a hit
 using System;
 using System.Collections.Generic;
 using UnityEngine;

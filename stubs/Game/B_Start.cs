@@ -11,10 +11,13 @@
 //      world the menu chose (ZNet.SetServer), else one named "StandIn"; WorldGenerator.instance for it; the menu goes;
 //      "_World" wakes with ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers,
 //      GameEnvironments in B_Env.cs), RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance), and the game's
-//      screens: InventoryGui (crafting), StoreGui (the shop), Minimap (pins), Chat (speech bubbles), Hud (build menu)
-//      and Tutorial (with the raven prefab "Ravens"); its child "_Ground" is the flat ground as physics queries meet it
-//      (a wide box on the "terrain" layer, its top at the ground level).
-//   -- the host then calls Jotunn.Main.GameStarted() again, so the mod's vegetation and spawns find the live
+//      GameEnvironments in B_Env.cs), RandEventSystem, MessageHud and Game (Game.instance), and the game's screens:
+//      InventoryGui (crafting), StoreGui (the shop), Minimap (pins), Chat (speech bubbles), Hud (build menu) and
+//      Tutorial (with the raven prefab "Ravens"); ZoneSystem's m_vegetation holds the game's trees and rocks
+//      (GameVegetation in B_World.cs); its child "_Ground" is the flat ground as physics queries meet it (a wide box on
+//      the "terrain" layer, its top at the ground level), west of the coast "_SeaFloor" below the water level; its
+//      child "_Spawns" holds the SpawnSystem with the world's spawn list (the game's creatures in their biomes,
+//      GameSpawns in B_World.cs).
 //      ZoneSystem and SpawnSystem --
 //   4. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
 //      Inventory, SEMan and Skills, standing on the ground at the world's origin.
@@ -95,6 +98,7 @@ public static class GameStart
         WorldObject.SetActive(false);
         ZoneSystem zones = WorldObject.AddComponent<ZoneSystem>();
         zones.m_locations.AddRange(GamePrefabs.Locations);
+        GameVegetation.Fill(zones);
         Ground("_Ground", zones.m_coastX, GroundWidth / 2f, zones.m_groundLevel);
         Ground("_SeaFloor", -GroundWidth / 2f, zones.m_coastX, zones.m_seaFloor);
         WorldGenerator.instance.m_areas.Add(new WorldGenerator.BiomeArea
@@ -105,7 +109,9 @@ public static class GameStart
         WorldObject.AddComponent<FishSpawner>();
         GameEnvironments.Fill(WorldObject.AddComponent<EnvMan>());
         WorldObject.AddComponent<RandEventSystem>();
-        WorldObject.AddComponent<SpawnSystem>();
+        var spawns = new GameObject("_Spawns");
+        spawns.transform.SetParent(WorldObject.transform, false);
+        spawns.AddComponent<SpawnSystem>().m_spawnLists.Add(GameSpawns.Make(spawns));
         WorldObject.AddComponent<MessageHud>();
         WorldObject.AddComponent<InventoryGui>();
         WorldObject.AddComponent<StoreGui>();

@@ -1,9 +1,11 @@
 // Stand-in for the game's stations (CraftingStation, Fireplace, CookingStation, Fermenter, Smelter, Beehive,
 // SmokeSpawner): only what the plug-in calls. Fuel, slots and contents live in the ZDO and advance on the game
-// clock. A cooking station shows what lies in each slot: the item's visual parts under the slot's transform (where the
+// clock; a beehive looks at its bees on its timer (UpdateBees) and gathers honey where its biome and cover allow. A
+// cooking station shows what lies in each slot: the item's visual parts under the slot's transform (where the
 // plug-in's HangingGoods turns and scales them).
 //
 // Patch targets reached here:
+//   Fireplace.UpdateFireplace (GuestPatches) <- each frame (Fireplace.Update)
 //   CookingStation.GetDeltaTime (SmokehousePatches OnlyWhileItSmokes) <- CookingStation.Update -> UpdateCooking
 //   CookingStation.RPC_RemoveDoneItem (SmokehousePatches MoreFromTheSmoke) <- CookingStation.Interact / the add-food
 //     switch with nothing in hand (Player.Interact)
@@ -905,8 +907,12 @@ public partial class Beehive : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_nview.Register("RPC_Extract", RPC_Extract);
+            InvokeRepeating(nameof(UpdateBees), 0f, UpdateInterval);
         }
     }
+
+    /// <summary>Seconds of game time between two looks at the bees (UpdateBees).</summary>
+    public const float UpdateInterval = 10f;
 
     public int GetHoneyLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 0) : 0;
 

@@ -10,6 +10,8 @@
 //   Destructible.RPC_Damage (Patches, ForgePatches) <- Destructible.Damage
 //   DropOnDestroyed.OnDestroyed (OrchardPatches) <- a destructible broken (Destructible.Destroy)
 //   DropTable.GetDropList() (Patches, ForgePatches) <- what a broken tree, log, stump or rock drops (SpawnDrops)
+// Patch targets reached here (by time):
+//   TreeBase.Grow (OrchardPatches) <- a plant grown into a tree (Plant.Grow, B_Pickables.cs)
 using System;
 using System.Collections.Generic;
 using UnityEngine;

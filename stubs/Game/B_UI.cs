@@ -29,6 +29,9 @@
 // (its key counts as seen, its label as known). The plug-in's Hugin queues its tips through Hugin.Show (from its
 // HuginTicker every 2 s, and from HuginPatches: Player.ConsumeItem <- Humanoid.UseItem, A_Player.cs; Trader.Interact
 // <- Player.Interact, B_Trader.cs) and puts guide points on its stations (HuginPerch).
+//
+// Patch targets reached here:
+//   SE_Cozy.GetIconText (Patches) <- the Hud's status icons of the local player, each frame (Hud.Update)
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -485,6 +488,32 @@ public partial class Hud : MonoBehaviour
         if (m_pieceSelectionVisible && Player.m_localPlayer != null)
         {
             m_buildUi.Fill(Player.m_localPlayer.m_buildPieces);
+        }
+    }
+
+    /// <summary>The local player's status icons as shown: each status's name token and its icon text.</summary>
+    public List<KeyValuePair<string, string>> m_statusTexts = new List<KeyValuePair<string, string>>();
+
+    /// <summary>Each frame: the status icons of the local player.</summary>
+    public virtual void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null && player.GetSEMan() != null)
+        {
+            UpdateStatusEffects(player.GetSEMan().GetStatusEffects());
+        }
+    }
+
+    /// <summary>Shows one icon per status with its text (time left, comfort ...).</summary>
+    public void UpdateStatusEffects(List<StatusEffect> statusEffects)
+    {
+        m_statusTexts.Clear();
+        foreach (StatusEffect effect in statusEffects)
+        {
+            if (effect != null)
+            {
+                m_statusTexts.Add(new KeyValuePair<string, string>(effect.m_name, effect.GetIconText()));
+            }
         }
     }
 }
