@@ -55,7 +55,9 @@ namespace Elvatec.Tests
         {
             using var stage = new RulesStage();
             Vector3 spot = Spot(stage, 9600f);
-            GameObject hog = Place(stage, Fauna.Hog, spot + Vector3.forward * 4f);
+            // In the Ashlands, where nothing spawns: no creature comes into the hog's view and alerts it.
+            stage.World(RulesStage.Area(Heightmap.Biome.AshLands, spot.x - 200f, spot.z - 200f, spot.x + 200f, spot.z + 200f));
+            GameObject hog = Place(stage, Fauna.Hog, spot + Vector3.forward * 8f);   // its finds lie beyond the player's pickup reach
             Place(stage, "Beech1", hog.transform.position + Vector3.right * 5f);
             Character character = hog.GetComponent<Character>();
             Tameable tameable = hog.GetComponent<Tameable>();
