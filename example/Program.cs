@@ -31,6 +31,7 @@ namespace Elvatec.Example
                 Steps(5);
             }
             while (!Application.isQuitting && PlayerLoop.Busy) Steps(1);
+            if (Application.isQuitting) Console.WriteLine("The game quit.");
         }
 
         /// <summary>The host's start, also used by the tests: loader, game, the main menu, content.</summary>

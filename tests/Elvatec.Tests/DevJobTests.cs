@@ -1,0 +1,58 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Elvatec.Tests
+{
+    /// <summary>
+    /// The Dev jobs of the plug-in's settings (section Entwicklung), run as their users run them: the example host in a
+    /// process of its own, the settings in its .cfg, no input. It ends by itself when the job quits the game.
+    /// </summary>
+    public class DevJobTests
+    {
+        /// <summary>Runs the example host with the settings; its BepInEx folder, and whether the game quit in time.</summary>
+        private static (string BepInEx, bool Quit) RunExample(string temp, string settings, int seconds)
+        {
+            string bepInEx = Path.Combine(temp, "Elvatec.Example", "BepInEx");
+            Directory.CreateDirectory(Path.Combine(bepInEx, "config"));
+            File.WriteAllText(Path.Combine(bepInEx, "config", ElvatecPlugin.PluginGUID + ".cfg"), "[Entwicklung]\n" + settings);
+            var start = new ProcessStartInfo("dotnet", "Elvatec.Example.dll")
+            {
+                WorkingDirectory = AppContext.BaseDirectory,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.Environment["TMPDIR"] = temp;   // the host keeps its BepInEx folder under the temp folder
+            using Process host = Process.Start(start);
+            bool quit = false;
+            host.OutputDataReceived += (_, line) => quit |= line.Data == "The game quit.";
+            host.ErrorDataReceived += (_, _) => { };
+            host.BeginOutputReadLine();
+            host.BeginErrorReadLine();
+            host.StandardInput.Close();
+            bool ended = host.WaitForExit(seconds * 1000);
+            if (!ended) host.Kill(true);
+            else host.WaitForExit();   // the last lines of output
+            return (bepInEx, quit);
+        }
+
+        private static string NewTemp() => Path.Combine(Path.GetTempPath(), "Elvatec.DevJob." + Guid.NewGuid().ToString("N"));
+
+        [Fact]
+        public void TheMainMenuDumpWritesItsReportsAndEndsTheGame()
+        {
+            string temp = NewTemp();
+            try
+            {
+                (string bepInEx, bool quit) = RunExample(temp, "DumpBeimStart = true\nDanachBeenden = true\n", 600);
+                Assert.True(quit, "the game did not quit");
+                string dump = Path.Combine(bepInEx, "Elvatec_Dump");
+                foreach (string report in new[] { "selfcheck.txt", "foods.csv", "recipes.csv", "stations.txt", "Inhalte.md" })
+                    Assert.True(File.Exists(Path.Combine(dump, report)), report + " missing");
+            }
+            finally { Directory.Delete(temp, true); }
+        }
+    }
+}
