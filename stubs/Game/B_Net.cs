@@ -101,6 +101,9 @@ public class ZNetView : MonoBehaviour
     /// <summary>While true, new views get their data but the object is only a ghost (it goes again).</summary>
     public static bool m_ghostInit;
 
+    /// <summary>The data the next view takes instead of making its own (ZNetScene sets it while it loads an object).</summary>
+    public static ZDO m_initZDO;
+
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
@@ -121,6 +124,16 @@ public class ZNetView : MonoBehaviour
     public virtual void Awake()
     {
         m_ghost = m_ghostInit;
+        if (m_zdo == null && m_initZDO != null)
+        {
+            // Loaded from its data: it takes the data (and its scale) as they are.
+            m_zdo = m_initZDO;
+            m_initZDO = null;
+            if (m_syncInitialScale)
+            {
+                transform.localScale = m_zdo.GetVec3(ZDOVars.s_scaleHash, transform.localScale);
+            }
+        }
         if (m_zdo == null)
         {
             int prefab = Utils.GetPrefabName(gameObject).GetStableHashCode();
@@ -145,6 +158,11 @@ public class ZNetView : MonoBehaviour
         if (ZNetScene.instance != null && m_zdo != null)
         {
             ZNetScene.instance.RemoveInstance(m_zdo, this);
+            // A ghost goes again once its data is made; the scene then loads the object from that data.
+            if (m_ghost)
+            {
+                ZNetScene.instance.Load(m_zdo);
+            }
         }
     }
 

@@ -1,13 +1,15 @@
 // Stand-in for the game's own prefabs: the plain list of the game's objects that the plug-in clones or looks up by
 // name, and one small factory per kind that gives a prefab the components the plug-in reads, with default values;
 // also the game's recipes for its equipment and its locations, made from plain lists too.
-// Small tables then give pieces the plain values the plug-in reads from them: fuel, effect areas, comfort, regrow time.
+// Small tables then give pieces the plain values the plug-in reads from them: fuel, effect areas, comfort, regrow time;
+// and traders the inventory rows they sell.
 //
 // Colliders, where the game's queries look for them: pieces a box on the "piece" layer, trees a trunk (their stumps a
 // short one, their logs a body lying along them), creatures, traders and players a body on the "character" layer,
-// items a small box on the "item" layer, the switches of cooking stations a box to aim at on the "piece_nonsolid"
-// layer (the player aims on the layers of its interact mask). The dungeons (one for each room theme that the plug-in's
-// dungeon finds name; the plug-in hooks their generator, not their names) place rooms with floors.
+// items a small box on the "item" layer (pickables a small capsule there), the switches of cooking stations a box to
+// aim at on the "piece_nonsolid" layer (the player aims on the layers of its interact mask). The dungeons (one for
+// each room theme that the plug-in's dungeon finds name; the plug-in hooks their generator, not their names) place
+// rooms with floors.
 // What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
 // halves that give wood, stumps give wood, treasure chests hold coins and valuables; the game's status effects.
 //
@@ -27,7 +29,8 @@ public static class GamePrefabs
     /// item type and stack size. A tool entry may carry its piece table after a colon (`Hammer:_HammerPieceTable`), a chest
     /// entry its width and height (`name:8x4`), a station extension the station it extends (`name:piece_cauldron`), a
     /// weapon or ammo entry its tier (`AxeIron:3`), a rock entry the ore it gives and the tool tier it needs
-    /// (`rock4_copper_frac:CopperOre,1`), a livestock or poultry entry its offspring, a young one its grown form.
+    /// (`rock4_copper_frac:CopperOre,1`), a livestock or poultry entry its offspring, a young one its grown form, a
+    /// pickable entry the item it gives.
     /// </summary>
     public static readonly (string Kind, string Names)[] List =
     {
@@ -129,9 +132,10 @@ public static class GamePrefabs
             + "DvergerDeepNorth"),
         ("trader", "Haldor Hildir BogWitch"),
         ("player", "Player"),
-        ("pickable", "Pickable_Dandelion Pickable_Branch Pickable_Mushroom Pickable_Barley_Wild Pickable_SeedOnion RaspberryBush "
-            + "BlueberryBush CloudberryBush LingonberryBush Pickable_Barley Pickable_Carrot Pickable_Kale Pickable_Onion "
-            + "Pickable_Turnip"),
+        ("pickable", "Pickable_Dandelion:Dandelion Pickable_Branch:Wood Pickable_Mushroom:Mushroom Pickable_Barley_Wild:Barley "
+            + "Pickable_SeedOnion:Onion RaspberryBush:Raspberry BlueberryBush:Blueberries CloudberryBush:Cloudberry "
+            + "LingonberryBush:Lingonberry Pickable_Barley:Barley Pickable_Carrot:Carrot Pickable_Kale:Kale Pickable_Onion:Onion "
+            + "Pickable_Turnip:Turnip"),
         ("sapling", "Beech_Sapling sapling_barley sapling_carrot sapling_Kale sapling_onion sapling_turnip"),
         ("tree", "Beech1 Birch1 Birch2 Oak1 SwampTree1 FirTree Pinetree Pinetree_01 Birch1_aut Birch2_aut FirTree_big SnowFirTree "
             + "YggaShoot1 YggaShoot2 YggaShoot3 AshlandsTree1 AshlandsTree3 AshlandsTree4 AshlandsTree5 AshlandsTree6 AshlandsTree6_big"),
@@ -293,6 +297,9 @@ public static class GamePrefabs
     /// <summary>The chance that a creature drops its trophy ("Trophy" and its name); a boss always drops its own.</summary>
     public const float TrophyChance = 0.1f;
 
+    /// <summary>How high above its feet the player's eyes are (metres).</summary>
+    public const float EyeHeight = 1.6f;
+
     /// <summary>What a treasure chest (the `container` kind) holds at first: one or two of these (item, stack, weight).</summary>
     public static readonly (string Item, int Min, int Max, float Weight)[] TreasureList =
     {
@@ -300,6 +307,24 @@ public static class GamePrefabs
         ("Amber", 1, 2, 1f),
         ("AmberPearl", 1, 1, 1f),
         ("Ruby", 1, 1, 0.5f),
+    };
+
+    /// <summary>Items that stack higher than the others of their kind: names, stack size (coins to 999, as the code
+    /// counts them).</summary>
+    public static readonly (string Items, int Stack)[] StackList =
+    {
+        ("Coins", 999),
+    };
+
+    /// <summary>
+    /// The inventory rows that traders sell (bought once each): the trader, the buy key, the world key the row waits for
+    /// (bosses the code names). Each adds one row to the player's row count ("invrows"), at the offer's default price,
+    /// with a blank icon.
+    /// </summary>
+    public static readonly (string Trader, string BuyKey, string RequiredKey)[] RowOfferList =
+    {
+        ("Haldor", "invslot1", "defeated_dragon"),
+        ("Haldor", "invslot2", "defeated_queen"),
     };
 
     /// <summary>The status effects made by <see cref="Make"/>.</summary>
@@ -367,7 +392,7 @@ public static class GamePrefabs
         ["humanoid"] = (go, arg) => Humanoid(go),
         ["trader"] = Trader,
         ["player"] = Player,
-        ["pickable"] = (go, arg) => Pickable(go),
+        ["pickable"] = (go, arg) => Pickable(go, arg),
         ["sapling"] = Sapling,
         ["tree"] = Tree,
         ["smalltree"] = (go, arg) => Crown(Destructible(go)),
@@ -413,6 +438,26 @@ public static class GamePrefabs
             }
         }
         PieceData();
+        foreach ((string items, int stack) in StackList)
+        {
+            foreach (GameObject go in Named(items))
+            {
+                go.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = stack;
+            }
+        }
+        foreach ((string trader, string buyKey, string requiredKey) in RowOfferList)
+        {
+            Find(trader)?.GetComponent<Trader>().m_items.Add(new Trader.TradeItem
+            {
+                m_buyKey = buyKey,
+                m_requiredGlobalKey = requiredKey,
+                m_name = Token("item_", buyKey),
+                m_tooltip = Token("item_", buyKey) + "_description",
+                m_icon = BlankIcon(buyKey),
+                m_incrementKey = "invrows",
+                m_incrementAmount = 1,
+            });
+        }
         // Links between prefabs (offspring, grown forms) once every prefab is made.
         foreach (Action link in s_links)
         {
@@ -1025,12 +1070,23 @@ public static class GamePrefabs
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<VisEquipment>();
         go.AddComponent<Skills>();
+        // Its animated visual (an Animator on a child) and its eyes, where it looks from.
+        Child(go, "visual").AddComponent<Animator>();
+        player.m_eye = Child(go, "EyePos").transform;
+        player.m_eye.localPosition = Vector3.up * EyeHeight;
     }
 
-    private static Pickable Pickable(GameObject go)
+    /// <summary>A pickable that gives its item (after the colon in the list), with a small body to aim at (on the
+    /// "item" layer).</summary>
+    private static Pickable Pickable(GameObject go, string item)
     {
+        CapsuleCollider body = Body<CapsuleCollider>(go, null, "item");
+        body.radius = 0.2f;
+        body.height = 0.5f;
+        body.center = new Vector3(0f, 0.25f, 0f);
         Pickable pickable = Net(go).AddComponent<Pickable>();
         pickable.m_overrideName = Token("pickable_", go.name);
+        s_links.Add(() => pickable.m_itemPrefab = Find(item));
         return pickable;
     }
 

@@ -184,10 +184,10 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
     public void Say(string text, string trigger)
     {
         m_lastSaid = Localization.instance.Localize(text ?? string.Empty);
-        // The line shows in a bubble over the trader.
+        // The line shows in a bubble over the trader (the bubble holds the line as given and translates it to show it).
         if (Chat.instance != null)
         {
-            Chat.instance.SetNpcText(gameObject, Vector3.up * m_dialogHeight, 20f, m_hideDialogDelay, m_name, m_lastSaid, false);
+            Chat.instance.SetNpcText(gameObject, Vector3.up * m_dialogHeight, 20f, m_hideDialogDelay, m_name, text ?? string.Empty, false);
         }
         if (m_animator != null && !string.IsNullOrEmpty(trigger))
         {

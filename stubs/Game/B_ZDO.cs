@@ -118,6 +118,8 @@ public class ZDO
 
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
+    public Quaternion GetRotation() => m_rotation;
+
     public long GetOwner() => m_owner;
 
     public void SetOwner(long uid) => m_owner = uid;

@@ -1,5 +1,7 @@
 // Stand-in for the game's ZNetScene (registry of networked prefabs and of the live instances): only what the
-// plug-in calls.
+// plug-in calls. Every object is loaded on this machine as long as it exists; the data of an object that was made as a
+// ghost (ZNetView.m_ghostInit: a zone or room made without being loaded) is loaded into a new object in the next frame,
+// at the place and turn its data holds.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -19,6 +21,10 @@ public class ZNetScene : MonoBehaviour
 
     /// <summary>Live objects by their data.</summary>
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    /// <summary>Data without an object that is loaded in the next frame.</summary>
+    [System.NonSerialized]
+    private readonly List<ZDO> m_toLoad = new List<ZDO>();
 
     public virtual void Awake()
     {
@@ -100,6 +106,52 @@ public class ZNetScene : MonoBehaviour
         ZDO zdo = ZDOMan.instance.GetZDO(id);
         ZNetView view = FindInstance(zdo);
         return view != null ? view.gameObject : null;
+    }
+
+    /// <summary>Loads the object of this data in the next frame (if the data is still there and has no object).</summary>
+    public void Load(ZDO zdo)
+    {
+        if (zdo != null && !m_toLoad.Contains(zdo))
+        {
+            m_toLoad.Add(zdo);
+        }
+    }
+
+    /// <summary>Each frame: the objects of the data waiting to load are made.</summary>
+    public virtual void Update()
+    {
+        if (m_toLoad.Count == 0)
+        {
+            return;
+        }
+        var waiting = new List<ZDO>(m_toLoad);
+        m_toLoad.Clear();
+        foreach (ZDO zdo in waiting)
+        {
+            if (zdo.IsValid() && FindInstance(zdo) == null)
+            {
+                CreateObject(zdo);
+            }
+        }
+    }
+
+    /// <summary>Makes the object of the data: its prefab at the data's place and turn, with that data.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null)
+        {
+            return null;
+        }
+        ZNetView.m_initZDO = zdo;
+        try
+        {
+            return UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        }
+        finally
+        {
+            ZNetView.m_initZDO = null;
+        }
     }
 
     /// <summary>Everything is loaded on this machine.</summary>
