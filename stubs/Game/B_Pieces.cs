@@ -117,14 +117,8 @@ public partial class Piece : MonoBehaviour
 
     public static List<Piece> GetAllPieces() => s_allPieces;
 
-    public long GetCreator()
-    {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            return m_nview.GetZDO().GetLong(ZDOVars.s_creator, m_creator);
-        }
-        return m_creator;
-    }
+    /// <summary>Who built it: read from the ZDO when the piece wakes, set by SetCreator.</summary>
+    public long GetCreator() => m_creator;
 
     public void SetCreator(long uid)
     {

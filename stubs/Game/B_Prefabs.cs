@@ -9,7 +9,9 @@
 // layer (the player aims on the layers of its interact mask). The dungeons (one for each room theme that the plug-in's
 // dungeon finds name; the plug-in hooks their generator, not their names) place rooms with floors.
 // What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
-// halves that give wood, stumps give wood, treasure chests hold coins and valuables; the game's status effects.
+// halves that give wood, stumps give wood, treasure chests hold coins and valuables; the game's status effects (and the
+// one a food starts); foods fill health and stamina for a while; the kiln burns wood to coal; effects remove themselves
+// after a while; the player has an animated body.
 //
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
 // game instantiates a copy) and returns them. GameStart.Prefabs() (B_Start.cs) calls it and hands them to ZNetScene and
@@ -33,7 +35,7 @@ public static class GamePrefabs
     {
         ("piecetable", "_HammerPieceTable _CultivatorPieceTable _FeastPieceTable"),
         ("tool", "Hammer:_HammerPieceTable Cultivator:_CultivatorPieceTable Feaster:_FeastPieceTable Hoe Torch "
-            + "Lantern_hooded"),
+            + "Lantern_hooded Tankard"),
         ("axe", "AxeStone:0 Axe:1 AxeIron:3 AxeBlackMetal:4 AxeJotunBane:4 AxeBerzerkr:4 AxeGold:5"),
         ("pickaxe", "PickaxeIron:3 PickaxeBlackMetal:4"),
         ("sword", "Sword:2 SwordIron:3 SwordSilver:4 SwordBlackmetal:4"),
@@ -53,6 +55,7 @@ public static class GamePrefabs
         ("legs", "ArmorLeatherLegs ArmorRagsLegs"),
         ("shoulder", "CapeDeerHide CapeLinen CapeTrollHide"),
         ("utility", "BeltStrength"),
+        ("customization", "Hair1 Hair3 Hair5 Hair7 Hair10 Hair12 Beard2 Beard5 Beard7 Beard10"),
         ("material", "Wood FineWood RoundLog ElderBark YggdrasilWood Blackwood Frostwood Stone Flint Grausten BlackMarble Resin Sap "
             + "Coal Tar Coins Amber AmberPearl Ruby SilverNecklace Copper Tin Iron Silver BlackMetal FlametalNew Gold Obsidian Crystal "
             + "Thunderstone Eitr BlackCore MoltenCore FrostCore SurtlingCore DragonTear CelestialFeather Ectoplasm Wisp GreydwarfEye "
@@ -140,7 +143,7 @@ public static class GamePrefabs
         ("minerock", "Leviathan:Chitin,2 LeviathanLava:Chitin,5"),
         ("vein", "rock4_copper_frac:CopperOre,1 mudpile2_frac:IronScrap,2 goldvein_frac:GoldOre,5"),
         ("boulder", "MineRock_Tin:TinOre,1 Rock_3 Rock_4 Rock_7"),
-        ("effect", "fx_crystal_destruction sfx_dverger_vo_idle"),
+        ("effect", "fx_crystal_destruction sfx_dverger_vo_idle fx_odin_despawn"),
         ("odin", "odin"),
         ("raven", "Ravens"),
         ("float", "FishingRodFloat"),
@@ -224,7 +227,26 @@ public static class GamePrefabs
         (typeof(SE_Cozy), "Cozy"),
         (typeof(SE_Rested), "Rested"),
         (typeof(SE_Poison), "Poison"),
+        (typeof(SE_Stats), "Pukeberries"),
     };
+
+    /// <summary>Foods that start a status effect when eaten (food, then the status from <see cref="StatusList"/>).</summary>
+    public static readonly (string Food, string Status)[] ConsumeList =
+    {
+        ("Pukeberries", "Pukeberries"),
+    };
+
+    /// <summary>What a food of the game fills (health, stamina, regeneration) and how many seconds it lasts.</summary>
+    public const float FoodHealth = 20f, FoodStamina = 20f, FoodRegen = 1f, FoodSeconds = 1200f;
+
+    /// <summary>What the game's smelters turn into what (station, from, to), before any the plug-in adds.</summary>
+    public static readonly (string Station, string From, string To)[] SmeltList =
+    {
+        ("charcoal_kiln", "Wood", "Coal"),
+    };
+
+    /// <summary>Seconds an effect stays in the world before it removes itself.</summary>
+    public const float EffectSeconds = 5f;
 
     /// <summary>
     /// What fires and ovens burn: prefabs, their fuel item, the most fuel they hold and the seconds one fuel burns. A
@@ -316,6 +338,7 @@ public static class GamePrefabs
     {
         ["piecetable"] = (go, arg) => go.AddComponent<PieceTable>(),
         ["tool"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Misc, 1, arg),
+        ["customization"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Misc, 1, arg),
         ["axe"] = (go, arg) => Weapon(go, arg, "axe", OneHanded, Skills.SkillType.Axes, v => new HitData.DamageTypes { m_chop = v, m_slash = v }),
         ["pickaxe"] = (go, arg) => Weapon(go, arg, "pickaxe", OneHanded, Skills.SkillType.Pickaxes,
             v => new HitData.DamageTypes { m_pickaxe = v, m_pierce = v }),
@@ -344,7 +367,7 @@ public static class GamePrefabs
         ["vein"] = (go, arg) => Vein(Net(go), arg),
         ["boulder"] = Boulder,
         ["meadbase"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Material, 50, arg),
-        ["food"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg),
+        ["food"] = (go, arg) => Food(Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg)),
         ["drink"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg).m_isDrink = true,
         ["feast"] = Feast,
         ["station"] = (go, arg) => Station(go),
@@ -371,12 +394,12 @@ public static class GamePrefabs
         ["sapling"] = Sapling,
         ["tree"] = Tree,
         ["smalltree"] = (go, arg) => Crown(Destructible(go)),
-        ["odin"] = (go, arg) => Net(go).AddComponent<Odin>(),
+        ["odin"] = (go, arg) => Odin(go),
         ["raven"] = (go, arg) => go.AddComponent<Raven>(),
         ["float"] = (go, arg) => Net(go).AddComponent<FishingFloat>(),
         ["projectile"] = (go, arg) => Net(go).AddComponent<Projectile>(),
         ["rod"] = Rod,
-        ["effect"] = (go, arg) => { },
+        ["effect"] = (go, arg) => Effect(go),
         ["dungeon"] = (go, arg) => Dungeon(go),
     };
 
@@ -446,6 +469,10 @@ public static class GamePrefabs
                 StatusEffects.Add(effect);
             }
         }
+        foreach ((string food, string status) in ConsumeList)
+        {
+            Find(food).GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect = StatusEffects.Find(s => s.name == status);
+        }
         return All;
     }
 
@@ -470,6 +497,8 @@ public static class GamePrefabs
                     oven.m_secPerFuel = secPerFuel;
                     oven.m_useFuel = true;
                     oven.m_requireFire = false;
+                    // An oven's own fire smokes.
+                    Child(oven.m_haveFireObject, "smoke").AddComponent<SmokeSpawner>();
                 }
             }
         }
@@ -479,6 +508,10 @@ public static class GamePrefabs
             {
                 cooker.m_overCookedItem = Drop(OvercookedItem);
             }
+        }
+        foreach ((string station, string from, string to) in SmeltList)
+        {
+            Find(station).GetComponent<Smelter>().m_conversion.Add(new Smelter.ItemConversion { m_from = Drop(from), m_to = Drop(to) });
         }
         foreach ((string prefabs, EffectArea.Type type, float radius) in AreaList)
         {
@@ -769,14 +802,27 @@ public static class GamePrefabs
         Piece(go);
         CookingStation station = go.AddComponent<CookingStation>();
         station.m_name = Token("piece_", go.name);
-        station.m_slots = new[] { Child(go, "slot0").transform, Child(go, "slot1").transform, Child(go, "slot2").transform };
+        station.m_slots = new[] { Slot(go, "slot0"), Slot(go, "slot1"), Slot(go, "slot2") };
         // The switches to aim at: the food one over the top, the fuel one round the foot (the fire box).
         station.m_addFoodSwitch = Handle(go, "addfood", new Vector3(0f, 1.15f, 0f), new Vector3(0.8f, 0.3f, 0.8f));
         station.m_addFuelSwitch = Handle(go, "addfuel", new Vector3(0f, 0.15f, 0f), new Vector3(1.4f, 0.3f, 1.4f));
+        // Fire and fuel show only while the station burns and holds fuel (CookingStation.UpdateVisual).
         station.m_haveFireObject = Child(go, "fire");
+        station.m_haveFireObject.SetActive(false);
         station.m_haveFuelObject = Child(go, "fuel");
+        station.m_haveFuelObject.SetActive(false);
         station.m_spawnPoint = Child(go, "spawnpoint").transform;
         station.m_fireCheckPoints = new[] { Child(go, "firecheck").transform };
+    }
+
+    /// <summary>A slot of a cooking station: where the food lies, with the steam and the sizzle of what cooks there.</summary>
+    private static Transform Slot(GameObject go, string name)
+    {
+        GameObject slot = Child(go, name);
+        slot.AddComponent<ParticleSystem>();
+        slot.AddComponent<ParticleSystemRenderer>();
+        slot.AddComponent<AudioSource>();
+        return slot.transform;
     }
 
     /// <summary>A switch with a box to aim at (not solid: it keeps no rain off).</summary>
@@ -1025,6 +1071,34 @@ public static class GamePrefabs
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<VisEquipment>();
         go.AddComponent<Skills>();
+        // The animated body, with the receiver of its animation events.
+        GameObject visual = Child(go, "visual");
+        visual.AddComponent<Animator>();
+        visual.AddComponent<CharacterAnimEvent>();
+    }
+
+    /// <summary>Odin: when he leaves, a puff of smoke (an effect of the list) is left where he stood.</summary>
+    private static void Odin(GameObject go)
+    {
+        Odin odin = Net(go).AddComponent<Odin>();
+        odin.m_despawn.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Find("fx_odin_despawn") } };
+    }
+
+    /// <summary>An effect: it removes itself a while after it appears.</summary>
+    private static void Effect(GameObject go)
+    {
+        TimedDestruction timed = go.AddComponent<TimedDestruction>();
+        timed.m_timeout = EffectSeconds;
+        timed.m_triggerOnAwake = true;
+    }
+
+    /// <summary>A food: what it fills and how long it lasts.</summary>
+    private static void Food(ItemDrop.ItemData.SharedData shared)
+    {
+        shared.m_food = FoodHealth;
+        shared.m_foodStamina = FoodStamina;
+        shared.m_foodRegen = FoodRegen;
+        shared.m_foodBurnTime = FoodSeconds;
     }
 
     private static Pickable Pickable(GameObject go)

@@ -2,7 +2,7 @@
 // SmokeSpawner): only what the plug-in calls. Fuel, slots and contents live in the ZDO and advance on the game
 // clock; a beehive looks at its bees on its timer (UpdateBees) and gathers honey where its biome and cover allow. A
 // cooking station shows what lies in each slot: the item's visual parts under the slot's transform (where the
-// plug-in's HangingGoods turns and scales them).
+// plug-in's HangingGoods turns and scales them), and its fire while it burns.
 //
 // Patch targets reached here:
 //   Fireplace.UpdateFireplace (GuestPatches) <- each frame (Fireplace.Update)
@@ -374,6 +374,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         if (m_addFuelSwitch != null)
         {
             m_addFuelSwitch.m_onUse = OnAddFuelSwitch;
+            m_addFuelSwitch.m_onHover = GetFuelHoverText;
         }
     }
 
@@ -383,12 +384,23 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         UpdateVisual();
     }
 
-    /// <summary>Each slot shows the item that lies in it (a new visual when the item changes, none when empty).</summary>
+    /// <summary>Each slot shows the item that lies in it (a new visual when the item changes, none when empty); the
+    /// fuel shows while there is fuel, the fire while the station burns (fuel and something cooking, or a fire beneath).</summary>
     public void UpdateVisual()
     {
         if (m_nview == null || !m_nview.IsValid())
         {
             return;
+        }
+        bool fuel = m_useFuel && GetFuel() > 0f;
+        bool burning = m_useFuel ? fuel && (m_useFueldWhileEmpty || IsCooking()) : IsFireLit();
+        if (m_haveFuelObject != null && m_haveFuelObject.activeSelf != fuel)
+        {
+            m_haveFuelObject.SetActive(fuel);
+        }
+        if (m_haveFireObject != null && m_haveFireObject.activeSelf != burning)
+        {
+            m_haveFireObject.SetActive(burning);
         }
         for (int i = 0; i < m_slots.Length; i++)
         {
@@ -433,10 +445,28 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         m_slotVisuals[slot] = visual;
     }
 
-    /// <summary>Seconds since the last cooking step (game clock).</summary>
+    /// <summary>Seconds since the last cooking step (game clock); the time of the step is kept in the ZDO (ticks).</summary>
     public float GetDeltaTime()
     {
-        return StationHelper.TakeDeltaTime(m_nview.GetZDO(), "StartTime");
+        long now = ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 0L;
+        long last = m_nview.GetZDO().GetLong(ZDOVars.s_startTime, now);
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, now);
+        return Mathf.Max(0f, (float)((double)(now - last) / TimeSpan.TicksPerSecond));
+    }
+
+    /// <summary>Whether a slot holds something that still cooks here.</summary>
+    private bool IsCooking()
+    {
+        for (int i = 0; i < m_slots.Length; i++)
+        {
+            string item = m_nview.GetZDO().GetString("slot" + i, "");
+            ItemConversion conversion = item != "" ? GetItemConversion(item) : null;
+            if (conversion != null && StationHelper.PrefabName(conversion.m_from) == item)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     public bool IsFireLit()
@@ -668,6 +698,10 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     }
 
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>1-8</b></color>] " + m_addItemTooltip);
+
+    /// <summary>What the fuel switch shows: the fuel held (a piece that burns counts whole) and the most it holds.</summary>
+    public string GetFuelHoverText() => Localization.instance.Localize(m_name + " ( " + (m_fuelItem != null ? m_fuelItem.m_itemData.m_shared.m_name : "")
+        + " " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + " )");
 
     public string GetHoverName() => m_name;
 

@@ -430,6 +430,11 @@ public partial class InventoryGui : MonoBehaviour
         {
             return false;
         }
+        // Without building costs (the cheat) anything that can be repaired is, station or not.
+        if (player.NoCostCheat())
+        {
+            return true;
+        }
         CraftingStation station = player.GetCurrentCraftingStation();
         if (station == null || ObjectDB.instance == null)
         {

@@ -1123,7 +1123,7 @@ public static class GameSpawns
     /// <summary>
     /// Each rule: creatures (blank-separated, one rule each), biome, the most in the zones around a player, seconds
     /// between spawns, chance in percent, the least distance to another of its kind, group size (from, to), by day,
-    /// by night.
+    /// by night. The creatures of the Ocean come up under water (<see cref="SeaDepth"/>), the others above it.
     /// </summary>
     public static readonly (string Prefabs, Heightmap.Biome Biome, int Max, float Interval, float Chance, float Distance,
         int GroupMin, int GroupMax, bool Day, bool Night)[] List =
@@ -1140,7 +1140,11 @@ public static class GameSpawns
         ("Lox", Heightmap.Biome.Plains, 2, 300f, 50f, 20f, 1, 2, true, true),
         ("Seeker Hare", Heightmap.Biome.Mistlands, 2, 200f, 50f, 20f, 1, 2, true, true),
         ("Moose Seal", Heightmap.Biome.DeepNorth, 2, 300f, 50f, 20f, 1, 2, true, true),
+        ("Serpent", Heightmap.Biome.Ocean, 1, 600f, 30f, 50f, 1, 1, true, true),
     };
+
+    /// <summary>Where the creatures of the sea come up: under water, at least this deep (metres below the water level).</summary>
+    public const float SeaDepth = 4f;
 
     /// <summary>The world's spawn list: a rule for each listed creature the game has (ZNetScene).</summary>
     public static SpawnSystemList Make(GameObject holder)
@@ -1160,7 +1164,9 @@ public static class GameSpawns
                     m_name = name, m_prefab = prefab, m_biome = rule.Biome, m_maxSpawned = rule.Max,
                     m_spawnInterval = rule.Interval, m_spawnChance = rule.Chance, m_spawnDistance = rule.Distance,
                     m_groupSizeMin = rule.GroupMin, m_groupSizeMax = rule.GroupMax, m_spawnAtDay = rule.Day,
-                    m_spawnAtNight = rule.Night, m_minAltitude = 0.5f,
+                    m_spawnAtNight = rule.Night,
+                    m_minAltitude = rule.Biome == Heightmap.Biome.Ocean ? -1000f : 0.5f,
+                    m_maxAltitude = rule.Biome == Heightmap.Biome.Ocean ? -SeaDepth : 1000f,
                 });
             }
         }
