@@ -79,6 +79,7 @@ namespace Elvatec.Content
             ["KM_Pickable_WildStrawberries"] = Sunny(),
             ["KM_Pickable_SpruceTips"] = Damp(),
             ["KM_Pickable_PineBark"] = Indifferent(),
+            ["KM_Pickable_RootKnot"] = Indifferent(),
             ["KM_WildCherryTree"] = Sunny(),
             ["KM_WhitebeamTree"] = Sunny(),
             // ---- Sumpfgrün ---------------------------------------------

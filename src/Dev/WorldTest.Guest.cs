@@ -90,9 +90,9 @@ internal static partial class WorldTestGuest
         var metSummary = new List<string>();
         foreach (var tier in tiers)
         {
-            // Coin stack bounds grow with the tier: tier 0 allows 10 to 15, tier 3 allows 46 to 69
+            // Coin stack bounds grow with the tier: Meadows allows 30 to 45, Swamp 100 to 150
             // (integer division on the upper bound).
-            var coins = 10 + 12 * (int)tier;
+            var coins = Guest.CoinsLeast(tier);
             var stocked = new HashSet<string>();
             for (var i = 0; i < 150; i++)
             {

@@ -528,7 +528,8 @@ namespace Elvatec.Dev
             string farewell = morning ? morning.LastSaid : string.Empty;
             yield return WaitGone(morning, 12f);
 
-            bool fitting = Guest.Lines["leave"].Any(line => farewell.Contains(line));
+            // A line with an insert ($1) is said with the dish in its place.
+            bool fitting = Guest.Lines["leave"].Any(line => farewell.Contains(line.Replace("$1", dish)));
             if (waitsAtNight && waitsBeforeLeave && leaves && fitting && !morning
                 && inventory.GetAllItems().Sum(i => i.m_stack) == itemsBefore && !Guest.Songs.Any(s => seman.HaveStatusEffect(s.GetStableHashCode())))
             {
