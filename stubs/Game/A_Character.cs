@@ -1,6 +1,7 @@
 // Stand-in for the game's characters (creature parts: Character, Humanoid, drops, levels, taming, breeding,
 // animation sync): only what the plug-in calls. A humanoid runs its attack in its Update (see Attack, A_Combat.cs) and
-// wears the items in its hands each frame.
+// wears the items in its hands each frame; a set worn in full (as many items of one set name as its size) runs its
+// set effect.
 // Patch targets reached here:
 //   CharacterDrop.GenerateDropList (Patches, MysteryPatches, HuntMeads) <- a creature's death (Character.OnDeath,
 //     CharacterDrop.OnDeath), e.g. killed by a hit
@@ -326,6 +327,9 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData m_hiddenLeftItem;
     [NonSerialized]
     public Attack m_currentAttack;
+    /// <summary>The set effects running because a set is worn in full (see <see cref="UpdateEquipmentStatusEffects"/>).</summary>
+    [NonSerialized]
+    public List<StatusEffect> m_setEffects = new List<StatusEffect>();
 
     public override void Awake()
     {
@@ -436,6 +440,7 @@ public partial class Humanoid : Character
         {
             m_seman?.AddStatusEffect(item.m_shared.m_equipStatusEffect);
         }
+        UpdateEquipmentStatusEffects();
         SetupEquipment();
         return true;
     }
@@ -460,7 +465,48 @@ public partial class Humanoid : Character
         {
             m_seman?.RemoveStatusEffect(item.m_shared.m_equipStatusEffect, true);
         }
+        UpdateEquipmentStatusEffects();
         SetupEquipment();
+    }
+
+    /// <summary>A worn item's set effect runs while as many items of its set (same set name) are worn as its set size.</summary>
+    public void UpdateEquipmentStatusEffects()
+    {
+        var worn = new List<ItemDrop.ItemData>();
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem,
+            m_shoulderItem, m_utilityItem, m_ammoItem })
+        {
+            if (item != null)
+            {
+                worn.Add(item);
+            }
+        }
+        var sets = new List<StatusEffect>();
+        foreach (ItemDrop.ItemData item in worn)
+        {
+            ItemDrop.ItemData.SharedData shared = item.m_shared;
+            if (shared.m_setStatusEffect != null && shared.m_setSize > 0 && !string.IsNullOrEmpty(shared.m_setName)
+                && worn.FindAll(i => i.m_shared.m_setName == shared.m_setName).Count >= shared.m_setSize
+                && !sets.Contains(shared.m_setStatusEffect))
+            {
+                sets.Add(shared.m_setStatusEffect);
+            }
+        }
+        foreach (StatusEffect effect in m_setEffects)
+        {
+            if (!sets.Contains(effect))
+            {
+                m_seman?.RemoveStatusEffect(effect, true);
+            }
+        }
+        foreach (StatusEffect effect in sets)
+        {
+            if (!m_setEffects.Contains(effect))
+            {
+                m_seman?.AddStatusEffect(effect);
+            }
+        }
+        m_setEffects = sets;
     }
 
     public void UnequipAllItems()

@@ -15,12 +15,19 @@ public partial class ItemDrop : MonoBehaviour
     /// <summary>Whether a player who comes near picks it up by itself.</summary>
     public bool m_autoPickup = true;
 
+    /// <summary>Seconds an item lies in the world before a player near it picks it up by itself.</summary>
+    public const float AutoPickupDelay = 0.5f;
+
     [NonSerialized]
     public ZNetView m_nview;
+    /// <summary>The game time when the item came into the world.</summary>
+    [NonSerialized]
+    public float m_spawnTime;
 
     public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_spawnTime = Time.time;
         if (m_itemData == null)
         {
             m_itemData = new ItemData();
@@ -259,6 +266,10 @@ public partial class ItemDrop : MonoBehaviour
             {
                 text.Append(shared.m_description);
                 text.Append("\n");
+                if (!string.IsNullOrEmpty(shared.m_subtitle))
+                {
+                    text.Append("\n" + shared.m_subtitle);
+                }
             }
             if (shared.m_dlc != null && shared.m_dlc.Length > 0)
             {

@@ -835,7 +835,8 @@ public partial class Player : Humanoid
         }
     }
 
-    /// <summary>Each frame (when auto pickup is on): the items lying within reach are picked up, as far as they fit.</summary>
+    /// <summary>Each frame (when auto pickup is on): the items lying within reach are picked up, as far as they fit; an
+    /// item that has only just come into the world lies a moment first.</summary>
     public void AutoPickup(float dt)
     {
         if (!m_enableAutoPickup || IsDead())
@@ -846,7 +847,8 @@ public partial class Player : Humanoid
         foreach (Collider collider in Physics.OverlapSphere(center, m_autoPickupRange, LayerMask.GetMask("item")))
         {
             ItemDrop item = collider.GetComponentInParent<ItemDrop>();
-            if (item != null && item.m_autoPickup && item.m_nview != null && item.m_nview.IsValid())
+            if (item != null && item.m_autoPickup && item.m_nview != null && item.m_nview.IsValid()
+                && Time.time - item.m_spawnTime >= ItemDrop.AutoPickupDelay)
             {
                 Pickup(item.gameObject);
             }

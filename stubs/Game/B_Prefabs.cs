@@ -9,7 +9,8 @@
 // layer (the player aims on the layers of its interact mask). The dungeons (one for each room theme that the plug-in's
 // dungeon finds name; the plug-in hooks their generator, not their names) place rooms with floors.
 // What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
-// halves that give wood, stumps give wood, treasure chests hold coins and valuables; the game's status effects.
+// halves that give wood, stumps give wood, treasure chests hold coins and valuables; the game's status effects, and the
+// one each drink starts. Pieces are built with the hammer (usage Building), saplings planted with the cultivator.
 //
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
 // game instantiates a copy) and returns them. GameStart.Prefabs() (B_Start.cs) calls it and hands them to ZNetScene and
@@ -62,7 +63,7 @@ public static class GamePrefabs
             + "AsksvinCarrionPelvic AsksvinCarrionRibcage AsksvinCarrionSkull MechanicalSpring BarrelRings CeramicPlate CharcoalResin "
             + "Ice LinenThread JuteRed JuteBlue BronzeNails GiantBloodSack NeckTail SerpentMeat SerpentScale MushroomYellow "
             + "CuredSquirrelHamstring Acorn BeechSeeds BirchSeeds FirCone FirConeFrost PineCone AncientSeed Barley Flax "
-            + "Turnip Onion Carrot Kale Poteitr Dandelion Thistle Root Fiddleheadfern GlowWorm QueenBee RoyalJelly BarleyFlour "
+            + "Turnip Onion Carrot CarrotSeeds Kale Poteitr Dandelion Thistle Root Fiddleheadfern GlowWorm QueenBee RoyalJelly BarleyFlour "
             + "OatFlour OatMilk BreadDough RawMeat DeerMeat WolfMeat LoxMeat MooseMeat HareMeat ChickenMeat BjornMeat BjornPaw "
             + "AsksvinMeat VoltureMeat BugMeat BoneMawSerpentMeat RottenMeat SealBlubber ChickenEgg AsksvinEgg VoltureEgg FishRaw "
             + "FishingBait FishingBaitPlains HoneyGlazedChickenUncooked LoxPieUncooked MisthareSupremeUncooked Upgrader0Armor Upgrader1Armor Upgrader2Armor "
@@ -238,6 +239,13 @@ public static class GamePrefabs
         ("piece_brazierfloor01 piece_brazierceiling01", "Coal", 5, 1200),
     };
 
+    /// <summary>How long the status effect of a drink runs (seconds).</summary>
+    public const float DrinkSeconds = 600f;
+
+    /// <summary>What the game's beehive gives (an item listed before it) and the biome where its bees work.</summary>
+    public const string HiveHoney = "Honey";
+    public const Heightmap.Biome HiveBiome = Heightmap.Biome.Meadows;
+
     /// <summary>What the cooking stations turn into when food is left on them too long.</summary>
     public const string OvercookedItem = "Coal";
 
@@ -345,7 +353,7 @@ public static class GamePrefabs
         ["boulder"] = Boulder,
         ["meadbase"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Material, 50, arg),
         ["food"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg),
-        ["drink"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, arg).m_isDrink = true,
+        ["drink"] = (go, arg) => Drink(go),
         ["feast"] = Feast,
         ["station"] = (go, arg) => Station(go),
         ["extension"] = Extension,
@@ -353,7 +361,7 @@ public static class GamePrefabs
         ["fermenter"] = (go, arg) => Piece(go).gameObject.AddComponent<Fermenter>().m_name = Token("piece_", go.name),
         ["smelter"] = (go, arg) => Piece(go).gameObject.AddComponent<Smelter>().m_name = Token("piece_", go.name),
         ["fire"] = (go, arg) => Fire(go),
-        ["hive"] = (go, arg) => Piece(go).gameObject.AddComponent<Beehive>().m_name = Token("piece_", go.name),
+        ["hive"] = (go, arg) => Hive(go),
         ["piece"] = (go, arg) => Piece(go),
         ["chest"] = (go, arg) => Container(Piece(go).gameObject, arg),
         ["sign"] = (go, arg) => Piece(go).gameObject.AddComponent<Sign>(),
@@ -729,6 +737,7 @@ public static class GamePrefabs
         go.layer = LayerMask.NameToLayer("piece");
         Body<BoxCollider>(go, "collider", "piece").center = new Vector3(0f, 0.5f, 0f); // a 1 m block on the spot
         piece.m_name = Token("piece_", go.name);
+        piece.m_usage = global::Piece.UsageTagFlags.Building; // built with the hammer
         piece.m_icon = BlankIcon(go.name);
         ItemDrop cost = Find(PieceCost)?.GetComponent<ItemDrop>();
         piece.m_resources = cost ? new[] { new Piece.Requirement { m_resItem = cost, m_amount = 1 } } : new Piece.Requirement[0];
@@ -760,6 +769,35 @@ public static class GamePrefabs
         Fireplace fire = Piece(go).gameObject.AddComponent<Fireplace>();
         fire.m_name = Token("piece_", go.name);
         fire.m_enabledObject = Child(go, "burning");
+    }
+
+    /// <summary>A drink: drinking it starts a status effect of its own (named after it, with no category), which runs
+    /// <see cref="DrinkSeconds"/>.</summary>
+    private static void Drink(GameObject go)
+    {
+        ItemDrop.ItemData.SharedData shared = Item(go, ItemDrop.ItemData.ItemType.Consumable, 10, null);
+        shared.m_isDrink = true;
+        var effect = ScriptableObject.CreateInstance<SE_Stats>();
+        effect.name = "SE_" + go.name;
+        effect.m_name = Token("se_", go.name) + "_name";
+        effect.m_icon = shared.m_icons[0];
+        effect.m_ttl = DrinkSeconds;
+        shared.m_consumeStatusEffect = effect;
+        StatusEffects.Add(effect);
+    }
+
+    /// <summary>A beehive: it works in the <see cref="HiveBiome"/> and gives <see cref="HiveHoney"/>; it looks for cover
+    /// over its top and lets its honey out beside it.</summary>
+    private static void Hive(GameObject go)
+    {
+        Beehive hive = Piece(go).gameObject.AddComponent<Beehive>();
+        hive.m_name = Token("piece_", go.name);
+        hive.m_biome = HiveBiome;
+        hive.m_honeyItem = Find(HiveHoney)?.GetComponent<ItemDrop>();
+        hive.m_coverPoint = Child(go, "coverpoint").transform;
+        hive.m_coverPoint.localPosition = new Vector3(0f, 1f, 0f);
+        hive.m_spawnPoint = Child(go, "spawnpoint").transform;
+        hive.m_spawnPoint.localPosition = new Vector3(0f, 0.5f, 0.8f);
     }
 
     /// <summary>A cooking station: slots, the two switches (food, fuel), fire and fuel objects, a spawn point and the point
@@ -1036,7 +1074,7 @@ public static class GamePrefabs
 
     private static void Sapling(GameObject go, string arg)
     {
-        Piece(go);
+        Piece(go).m_usage = global::Piece.UsageTagFlags.None; // planted with the cultivator, not a building
         go.AddComponent<Plant>().m_name = Token("piece_", go.name);
     }
 

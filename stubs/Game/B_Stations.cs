@@ -1,6 +1,7 @@
 // Stand-in for the game's stations (CraftingStation, Fireplace, CookingStation, Fermenter, Smelter, Beehive,
 // SmokeSpawner): only what the plug-in calls. Fuel, slots and contents live in the ZDO and advance on the game
-// clock; a beehive looks at its bees on its timer (UpdateBees) and gathers honey where its biome and cover allow. A
+// clock; a beehive looks at its bees on its timer (UpdateBees; the time of its last look in the ZDO's lastTime) and
+// gathers honey where its biome and cover allow. A
 // cooking station shows what lies in each slot: the item's visual parts under the slot's transform (where the
 // plug-in's HangingGoods turns and scales them).
 //
@@ -932,7 +933,11 @@ public partial class Beehive : MonoBehaviour, Hoverable, Interactable
             return;
         }
         ZDO zdo = m_nview.GetZDO();
-        float dt = StationHelper.TakeDeltaTime(zdo, "km_stand_in_bee_time");
+        // The time of the last look, kept in the ZDO as ticks of the network time.
+        long now = ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 0L;
+        long last = zdo.GetLong(ZDOVars.s_lastTime, 0L);
+        zdo.Set(ZDOVars.s_lastTime, now);
+        float dt = last == 0L ? 0f : Mathf.Max(0f, (float)TimeSpan.FromTicks(now - last).TotalSeconds);
         bool working = CheckBiome() && HaveFreeSpace();
         if (m_beeEffect != null)
         {

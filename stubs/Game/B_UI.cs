@@ -25,7 +25,8 @@
 //   Humanoid.UseItem (SecretPatches: reading a scroll, RitesPatches) <- a right click on an item (OnRightClickItem)
 //
 // The raven (Raven.Update each frame) lands with a text it has not told: a queued one (Raven.AddTempText) in front of
-// the local player, a guide point's one on the point when the player comes near; interacting with it tells the text
+// the local player, a guide point's one on the point when the player comes near (a near perch before a queued text of
+// the same priority); interacting with it tells the text
 // (its key counts as seen, its label as known). The plug-in's Hugin queues its tips through Hugin.Show (from its
 // HuginTicker every 2 s, and from HuginPatches: Player.ConsumeItem <- Humanoid.UseItem, A_Player.cs; Trader.Interact
 // <- Player.Interact, B_Trader.cs) and puts guide points on its stations (HuginPerch).
@@ -879,19 +880,12 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
             && Vector3.Distance(player.transform.position, text.m_guidePoint.transform.position) <= m_spawnDistance;
     }
 
-    /// <summary>The text to land with: the highest priority; queued texts before perches, the nearest perch first.</summary>
+    /// <summary>The text to land with: the highest priority; perches near the player before queued texts, the nearest
+    /// perch first.</summary>
     public RavenText GetBestText(Player player)
     {
         RavenText best = null;
         float bestDistance = float.MaxValue;
-        foreach (RavenText text in m_tempTexts)
-        {
-            if (IsAvailable(text, player) && (best == null || text.m_priority > best.m_priority))
-            {
-                best = text;
-                bestDistance = 0f;
-            }
-        }
         foreach (RavenText text in m_staticTexts)
         {
             if (!IsAvailable(text, player))
@@ -903,6 +897,13 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
             {
                 best = text;
                 bestDistance = distance;
+            }
+        }
+        foreach (RavenText text in m_tempTexts)
+        {
+            if (IsAvailable(text, player) && (best == null || text.m_priority > best.m_priority))
+            {
+                best = text;
             }
         }
         return best;

@@ -166,7 +166,8 @@ namespace Elvatec.Tests
             }
             Assert.False(Stands());
 
-            // The player walks over the wood that lies about: it goes into the inventory.
+            // The player walks over the wood that lies about (once it has lain a moment): it goes into the inventory.
+            PlayerLoop.Step(1f);
             List<ItemDrop> lying() => ItemDrop.s_instances
                 .Where(d => d && d.m_itemData.m_shared.m_name == wood && Vector3.Distance(d.transform.position, at) < 8f).ToList();
             foreach (ItemDrop drop in lying())
