@@ -300,11 +300,11 @@ namespace Elvatec.Dev
             player.EquipItem(hammer, false);
             yield return new WaitForSeconds(0.6f);
 
-            // Counts only own building pieces that the player currently knows, leaving out the
-            // glass-and-fire set, which has its own check.
+            // Counts only own pieces of the wood tabs (usage OrchardBuild.OwnTabOnly) that the player
+            // currently knows, leaving out the glass-and-fire set, which has its own check.
             var known = player.m_buildPieces
                 ? player.m_buildPieces.m_availablePieces.Count(p => p && p.name.StartsWith("KM_piece_", StringComparison.Ordinal) &&
-                                                                    p.m_usage == Piece.UsageTagFlags.Building &&
+                                                                    p.m_usage == OrchardBuild.OwnTabOnly &&
                                                                     !GlassAndFire.Ids.Contains(p.name))
                 : 0;
             var dump = Path.Combine(Paths.BepInExRootPath, "Elvatec_Dump", "welt", "obstholz_baumenue.png");
@@ -357,8 +357,8 @@ namespace Elvatec.Dev
                 }
                 var homeTab = new List<Piece>();
                 list.GetAvailablePiecesWithTag(list.GetTagIdByIndex(0), player.m_buildPieces, homeTab);
-                // The first tab must not contain any building pieces. Null entries are ignored.
-                tabsRight &= homeTab.All(p => !p || p.m_usage != Piece.UsageTagFlags.Building);
+                // The first tab must not contain any pieces of the wood tabs. Null entries are ignored.
+                tabsRight &= homeTab.All(p => !p || p.m_usage != OrchardBuild.OwnTabOnly);
 
                 if (tags.TryGetValue(OrchardBuild.Category(Orchard.Wood("Cherry")), out var first))
                 {

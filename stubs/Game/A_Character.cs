@@ -422,6 +422,14 @@ public partial class Humanoid : Character
                 UnequipItem(m_leftItem, false);
                 m_rightItem = item;
                 break;
+            case ItemDrop.ItemData.ItemType.Shield:
+                if (m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon)
+                {
+                    UnequipItem(m_rightItem, false);
+                }
+                UnequipItem(m_leftItem, false);
+                m_leftItem = item;
+                break;
             default:
                 UnequipItem(m_rightItem, false);
                 m_rightItem = item;
@@ -435,6 +443,10 @@ public partial class Humanoid : Character
         if (item.m_shared.m_equipStatusEffect != null)
         {
             m_seman?.AddStatusEffect(item.m_shared.m_equipStatusEffect);
+        }
+        if (item.m_shared.m_buildPieces != null && this is Player builder)
+        {
+            builder.SetPlaceMode(item.m_shared.m_buildPieces);
         }
         SetupEquipment();
         return true;
@@ -459,6 +471,10 @@ public partial class Humanoid : Character
         if (item.m_shared.m_equipStatusEffect != null)
         {
             m_seman?.RemoveStatusEffect(item.m_shared.m_equipStatusEffect, true);
+        }
+        if (item.m_shared.m_buildPieces != null && this is Player builder && builder.m_buildPieces == item.m_shared.m_buildPieces)
+        {
+            builder.SetPlaceMode(null);
         }
         SetupEquipment();
     }

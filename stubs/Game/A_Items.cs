@@ -129,7 +129,7 @@ public partial class ItemDrop : MonoBehaviour
     [Serializable]
     public partial class ItemData
     {
-        public enum ItemType { None, Material, Consumable, Misc, Ammo, Helmet, Chest, Legs, Shoulder, Utility, TwoHandedWeapon, OneHandedWeapon }
+        public enum ItemType { None, Material, Consumable, Misc, Ammo, Helmet, Chest, Legs, Shoulder, Utility, TwoHandedWeapon, OneHandedWeapon, Tool, Shield }
 
         public enum AnimationState { Unarmed, OneHanded, Atgeir }
 
@@ -165,7 +165,7 @@ public partial class ItemDrop : MonoBehaviour
             ItemType type = m_shared.m_itemType;
             return type == ItemType.Helmet || type == ItemType.Chest || type == ItemType.Legs
                 || type == ItemType.Shoulder || type == ItemType.Utility || type == ItemType.TwoHandedWeapon
-                || type == ItemType.Ammo || IsWeapon();
+                || type == ItemType.Ammo || type == ItemType.Tool || type == ItemType.Shield || IsWeapon();
         }
 
         public bool IsWeapon()

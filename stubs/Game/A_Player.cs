@@ -10,7 +10,8 @@
 // pieces whose requirements are now known known (UpdateKnownRecipesList). Crafting needs the recipe's station (an
 // upgrade station refines the items of every recipe that takes an upgrade resource) and the resources that count there
 // (upgrade resources at an upgrade station only, the others elsewhere). Placing a piece needs its biome, its station in
-// range and its resources.
+// range and its resources. Equipping a build tool (hammer, cultivator) puts its piece table in the player's hands, with
+// the pieces it can build now (SetPlaceMode); putting it away takes it out again.
 // Patch targets reached here:
 //   Player.Update (Patches, HuntMeads, HerbRemedyPatches) <- the frame loop
 //   Player.UpdateFood (SeasoningPatches) <- Player.Update, each frame
@@ -367,6 +368,23 @@ public partial class Player : Humanoid
         if (piece != null && m_knownRecipes.Add(piece.m_name))
         {
             Message(MessageHud.MessageType.TopLeft, "$msg_newpiece", 0, piece.m_icon);
+            UpdateAvailablePiecesList();
+        }
+    }
+
+    /// <summary>Holding a build tool (or none: null): its piece table is what the player builds from.</summary>
+    public void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        UpdateAvailablePiecesList();
+    }
+
+    /// <summary>The pieces of the held build tool that the player can build now: the known ones (all without placement cost).</summary>
+    public void UpdateAvailablePiecesList()
+    {
+        if (m_buildPieces != null)
+        {
+            m_buildPieces.UpdateAvailable(m_knownRecipes, this, true, m_noPlacementCost);
         }
     }
 
@@ -600,13 +618,14 @@ public partial class Player : Humanoid
         }
     }
 
-    /// <summary>The recipes that can be made here: known, enabled and for the current station (or none).</summary>
+    /// <summary>The recipes that can be made here (the list is filled afresh): known, enabled and for the current station (or none).</summary>
     public void GetAvailableRecipes(ref List<Recipe> available)
     {
         if (available == null)
         {
             available = new List<Recipe>();
         }
+        available.Clear();
         if (!ObjectDB.instance)
         {
             return;

@@ -1,7 +1,8 @@
 // Stand-in for the game's own prefabs: the plain list of the game's objects that the plug-in clones or looks up by
 // name, and one small factory per kind that gives a prefab the components the plug-in reads, with default values;
 // also the game's recipes for its equipment and its locations, made from plain lists too.
-// Small tables then give pieces the plain values the plug-in reads from them: fuel, effect areas, comfort, regrow time.
+// Small tables then give pieces the plain values the plug-in reads from them: fuel, what the cooking stations cook,
+// effect areas, comfort, regrow time.
 //
 // Colliders, where the game's queries look for them: pieces a box on the "piece" layer, trees a trunk (their stumps a
 // short one, their logs a body lying along them), creatures, traders and players a body on the "character" layer,
@@ -9,7 +10,8 @@
 // layer (the player aims on the layers of its interact mask). The dungeons (one for each room theme that the plug-in's
 // dungeon finds name; the plug-in hooks their generator, not their names) place rooms with floors.
 // What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
-// halves that give wood, stumps give wood, treasure chests hold coins and valuables; the game's status effects.
+// halves that give wood, stumps give wood, wood takes only an axe's chop, treasure chests hold coins and valuables;
+// the game's status effects.
 //
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
 // game instantiates a copy) and returns them. GameStart.Prefabs() (B_Start.cs) calls it and hands them to ZNetScene and
@@ -44,7 +46,7 @@ public static class GamePrefabs
         ("atgeir", "Atgeir:2 AtgeirIron:3"),
         ("bow", "Bow:1 BowFineWood:2"),
         ("staff", "StaffFireball"),
-        ("shield", "ShieldBanded ShieldBronzeBuckler ShieldSilver Shieldwall"),
+        ("shield", "ShieldBanded:3 ShieldBronzeBuckler:2 ShieldSilver:4 Shieldwall:4"),
         ("arrow", "ArrowWood:0 ArrowFlint:1 ArrowObsidian:3 ArrowFrost:4 ArrowPoison:4 ArrowNeedle:4 ArrowCarapace:6 ArrowCharred:7"),
         ("bolt", "BoltIron:3 BoltBlackmetal:4 BoltCarapace:6"),
         ("helmet", "HelmetYule HelmetPointyHat HelmetHat1 HelmetHat3 HelmetHat5 HelmetHat6 HelmetMidsummerCrown HelmetTrollLeather"),
@@ -241,6 +243,15 @@ public static class GamePrefabs
     /// <summary>What the cooking stations turn into when food is left on them too long.</summary>
     public const string OvercookedItem = "Coal";
 
+    /// <summary>What the cooking stations over a fire cook: prefabs, raw:cooked pairs of the item list, seconds it takes.</summary>
+    public static readonly (string Prefabs, string Pairs, float Seconds)[] CookList =
+    {
+        ("piece_cookingstation piece_cookingstation_iron", "RawMeat:CookedMeat DeerMeat:CookedDeerMeat WolfMeat:CookedWolfMeat "
+            + "LoxMeat:CookedLoxMeat MooseMeat:CookedMooseMeat HareMeat:CookedHareMeat ChickenMeat:CookedChickenMeat "
+            + "AsksvinMeat:CookedAsksvinMeat BoneMawSerpentMeat:CookedBoneMawSerpentMeat SerpentMeat:SerpentMeatCooked FishRaw:FishCooked",
+            25f),
+    };
+
     /// <summary>
     /// Effect areas on pieces: prefabs, area type and radius. On a fire the warm areas (heat, fire) sit under the part
     /// that shows while it burns, so they go out with it; a player base area stays.
@@ -315,7 +326,8 @@ public static class GamePrefabs
     private static readonly Dictionary<string, Action<GameObject, string>> s_factories = new Dictionary<string, Action<GameObject, string>>
     {
         ["piecetable"] = (go, arg) => go.AddComponent<PieceTable>(),
-        ["tool"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Misc, 1, arg),
+        // A build tool (one with its piece table) is held in the hand; the other tools are carried.
+        ["tool"] = (go, arg) => Item(go, arg != null ? ItemDrop.ItemData.ItemType.Tool : ItemDrop.ItemData.ItemType.Misc, 1, arg),
         ["axe"] = (go, arg) => Weapon(go, arg, "axe", OneHanded, Skills.SkillType.Axes, v => new HitData.DamageTypes { m_chop = v, m_slash = v }),
         ["pickaxe"] = (go, arg) => Weapon(go, arg, "pickaxe", OneHanded, Skills.SkillType.Pickaxes,
             v => new HitData.DamageTypes { m_pickaxe = v, m_pierce = v }),
@@ -328,7 +340,7 @@ public static class GamePrefabs
             .m_animationState = ItemDrop.ItemData.AnimationState.Atgeir,
         ["staff"] = (go, arg) => Weapon(go, arg, "staff", TwoHanded, Skills.SkillType.ElementalMagic, v => new HitData.DamageTypes { m_fire = v }),
         ["bow"] = Bow,
-        ["shield"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Misc, 1, arg),
+        ["shield"] = Shield,
         ["arrow"] = (go, arg) => Ammo(go, arg, ArrowAmmo),
         ["bolt"] = (go, arg) => Ammo(go, arg, BoltAmmo),
         ["helmet"] = (go, arg) => Item(go, ItemDrop.ItemData.ItemType.Helmet, 1, arg),
@@ -361,7 +373,7 @@ public static class GamePrefabs
         ["creature"] = (go, arg) => Creature<Character, MonsterAI>(go),
         ["boss"] = (go, arg) => Creature<Character, MonsterAI>(go, 1f).m_boss = true,
         ["animal"] = (go, arg) => Creature<Character, AnimalAI>(go),
-        ["livestock"] = (go, arg) => Livestock(go, arg, Character.Faction.ForestMonsters, LivestockFood, 600f, 1200f),
+        ["livestock"] = (go, arg) => Meat(Livestock(go, arg, Character.Faction.ForestMonsters, LivestockFood, 600f, 1200f)),
         ["poultry"] = Poultry,
         ["young"] = Young,
         ["humanoid"] = (go, arg) => Humanoid(go),
@@ -449,7 +461,7 @@ public static class GamePrefabs
         return All;
     }
 
-    /// <summary>Gives the made pieces what the data tables hold: fuel, effect areas, comfort, regrow time.</summary>
+    /// <summary>Gives the made pieces what the data tables hold: fuel, what they cook, effect areas, comfort, regrow time.</summary>
     private static void PieceData()
     {
         ItemDrop Drop(string name) => Find(name)?.GetComponent<ItemDrop>();
@@ -478,6 +490,20 @@ public static class GamePrefabs
             if (go.GetComponent<CookingStation>() is CookingStation cooker)
             {
                 cooker.m_overCookedItem = Drop(OvercookedItem);
+            }
+        }
+        foreach ((string prefabs, string pairs, float seconds) in CookList)
+        {
+            foreach (GameObject go in Named(prefabs))
+            {
+                foreach (string pair in pairs.Split(' '))
+                {
+                    string[] names = pair.Split(':');
+                    go.GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion
+                    {
+                        m_from = Drop(names[0]), m_to = Drop(names[1]), m_cookTime = seconds,
+                    });
+                }
             }
         }
         foreach ((string prefabs, EffectArea.Type type, float radius) in AreaList)
@@ -677,6 +703,21 @@ public static class GamePrefabs
             m_attackStamina = type == TwoHanded ? 15f : 10f,
         };
         return shared;
+    }
+
+    /// <summary>A shield: held in the left hand, it blocks (Blocking skill) with a block power by its tier, as a weapon's
+    /// damage goes, and more per quality level; it wears by use.</summary>
+    private static void Shield(GameObject go, string tier)
+    {
+        int level = tier != null ? int.Parse(tier) : 0;
+        ItemDrop.ItemData.SharedData shared = Item(go, ItemDrop.ItemData.ItemType.Shield, 1, null);
+        shared.m_skillType = Skills.SkillType.Blocking;
+        shared.m_blockPower = DamagePerTier * (level + 1);
+        shared.m_blockPowerPerLevel = DamagePerLevel;
+        shared.m_maxQuality = MaxQuality;
+        shared.m_maxDurability = 100f + 50f * level;
+        shared.m_useDurabilityDrain = 1f;
+        go.GetComponent<ItemDrop>().m_itemData.m_durability = shared.m_maxDurability;
     }
 
     /// <summary>A drawn attack that lets go of a projectile (a bow's shot, a rod's cast).</summary>
@@ -892,6 +933,17 @@ public static class GamePrefabs
         }
     }
 
+    /// <summary>Livestock is kept for its meat: without meat of its own in the item list it gives the plain meat, as an
+    /// animal does.</summary>
+    private static void Meat(Tameable livestock)
+    {
+        GameObject meat = Find(PlainMeat);
+        if (meat && !Find(livestock.gameObject.name + "Meat"))
+        {
+            livestock.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = meat, m_amountMin = 1, m_amountMax = 3 });
+        }
+    }
+
     /// <summary>A humanoid: equipment, and a head that turns (LookAt) on its visual.</summary>
     private static void Humanoid(GameObject go)
     {
@@ -1040,10 +1092,22 @@ public static class GamePrefabs
         go.AddComponent<Plant>().m_name = Token("piece_", go.name);
     }
 
+    /// <summary>What wood takes (trees, their logs and stumps, small trees): only an axe's chop bites, the rest glances off.</summary>
+    private static HitData.DamageModifiers ChopOnly => new HitData.DamageModifiers
+    {
+        m_blunt = HitData.DamageModifier.Immune, m_slash = HitData.DamageModifier.Immune,
+        m_pierce = HitData.DamageModifier.Immune, m_pickaxe = HitData.DamageModifier.Immune,
+        m_fire = HitData.DamageModifier.Immune, m_frost = HitData.DamageModifier.Immune,
+        m_lightning = HitData.DamageModifier.Immune, m_poison = HitData.DamageModifier.Immune,
+        m_spirit = HitData.DamageModifier.Immune,
+    };
+
     /// <summary>A small tree or bush: Destructible with a drop table (its wood).</summary>
     private static GameObject Destructible(GameObject go)
     {
-        Net(go).AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
+        Destructible destructible = Net(go).AddComponent<Destructible>();
+        destructible.m_destructibleType = DestructibleType.Tree;
+        destructible.m_damages = ChopOnly;
         go.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = WoodTable(go.name, 1, 2, true);
         Trunk(go, 0.15f, 3f);
         return go;
@@ -1183,9 +1247,12 @@ public static class GamePrefabs
     private static void Tree(GameObject go, string arg)
     {
         TreeBase tree = Net(go).AddComponent<TreeBase>();
+        tree.m_damageModifiers = ChopOnly;
         TreeLog half = Part(go.name + "_log_half").AddComponent<TreeLog>();
+        half.m_damages = ChopOnly;
         half.m_dropWhenDestroyed = WoodTable(go.name, 2, 3);
         TreeLog log = Part(go.name + "_log").AddComponent<TreeLog>();
+        log.m_damages = ChopOnly;
         log.m_subLogPrefab = half.gameObject;
         Transform front = Child(log.gameObject, "half_front").transform, back = Child(log.gameObject, "half_back").transform;
         front.localPosition = Vector3.forward * log.m_spawnDistance * 0.5f;
@@ -1193,7 +1260,9 @@ public static class GamePrefabs
         log.m_subLogPoints = new[] { front, back };
         tree.m_logPrefab = log.gameObject;
         tree.m_stubPrefab = Part(go.name + "_stub");
-        tree.m_stubPrefab.AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
+        Destructible stub = tree.m_stubPrefab.AddComponent<Destructible>();
+        stub.m_destructibleType = DestructibleType.Tree;
+        stub.m_damages = ChopOnly;
         tree.m_stubPrefab.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = WoodTable(go.name, 1, 2, true);
         Trunk(go, 0.4f, 10f);
         Trunk(tree.m_stubPrefab, 0.4f, 0.5f);

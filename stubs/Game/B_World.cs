@@ -1138,6 +1138,7 @@ public static class GameSpawns
         ("Wraith", Heightmap.Biome.Swamp, 1, 300f, 30f, 20f, 1, 1, false, true),
         ("Wolf", Heightmap.Biome.Mountain, 3, 200f, 50f, 20f, 2, 3, true, true),
         ("Lox", Heightmap.Biome.Plains, 2, 300f, 50f, 20f, 1, 2, true, true),
+        ("Serpent", Heightmap.Biome.Ocean, 1, 300f, 30f, 20f, 1, 1, true, true),
         ("Seeker Hare", Heightmap.Biome.Mistlands, 2, 200f, 50f, 20f, 1, 2, true, true),
         ("Moose Seal", Heightmap.Biome.DeepNorth, 2, 300f, 50f, 20f, 1, 2, true, true),
     };
@@ -1160,7 +1161,10 @@ public static class GameSpawns
                     m_name = name, m_prefab = prefab, m_biome = rule.Biome, m_maxSpawned = rule.Max,
                     m_spawnInterval = rule.Interval, m_spawnChance = rule.Chance, m_spawnDistance = rule.Distance,
                     m_groupSizeMin = rule.GroupMin, m_groupSizeMax = rule.GroupMax, m_spawnAtDay = rule.Day,
-                    m_spawnAtNight = rule.Night, m_minAltitude = 0.5f,
+                    m_spawnAtNight = rule.Night,
+                    // The ocean's creatures spawn in the water, the others on land.
+                    m_minAltitude = rule.Biome == Heightmap.Biome.Ocean ? -1000f : 0.5f,
+                    m_maxAltitude = rule.Biome == Heightmap.Biome.Ocean ? -0.5f : 1000f,
                 });
             }
         }

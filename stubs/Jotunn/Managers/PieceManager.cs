@@ -10,7 +10,7 @@ namespace Jotunn.Managers
     /// <summary>
     /// Keeps the mod's pieces, piece tables and piece categories. At the game's start each piece gets its station and
     /// ingredients and goes into its piece table (found by name: the mod's own tables, then the tables that the game's
-    /// build tools carry); its prefab goes into ZNetScene.
+    /// build tools carry), where a category of the mod's own becomes a tab; its prefab goes into ZNetScene.
     /// </summary>
     public class PieceManager
     {
@@ -144,9 +144,19 @@ namespace Jotunn.Managers
                         continue;
                     }
                     if (!table.m_pieces.Contains(piece.PiecePrefab)) table.m_pieces.Add(piece.PiecePrefab);
+                    AddCategoryTab(table, piece.Piece.m_category);
                 }
                 catch (Exception e) { Logger.LogError($"PieceManager: piece {piece}: {e}"); }
             }
+        }
+
+        /// <summary>A category of the mod's own becomes a tab of the table its pieces go into, labelled with its name.</summary>
+        private void AddCategoryTab(PieceTable table, Piece.PieceCategory category)
+        {
+            string name = customCategories.FirstOrDefault(c => c.Value == category).Key;
+            if (name == null || table.m_categories.Contains(category)) return;
+            table.m_categories.Add(category);
+            table.m_categoryLabels.Add(name);
         }
     }
 }
