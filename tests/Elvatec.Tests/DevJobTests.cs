@@ -54,5 +54,21 @@ namespace Elvatec.Tests
             }
             finally { Directory.Delete(temp, true); }
         }
+
+        [Fact]
+        public void TheWorldTestRunsFromTheMenuToItsReportAndEndsTheGame()
+        {
+            string temp = NewTemp();
+            try
+            {
+                (string bepInEx, bool quit) = RunExample(temp, "WeltTest = true\n", 1500);
+                Assert.True(quit, "the game did not quit");
+                string report = File.ReadAllText(Path.Combine(bepInEx, "Elvatec_Dump", "welt", "weltcheck.txt"));
+                Assert.StartsWith("Welttest: ", report);
+                Assert.Contains("Welt 'ElvatecTest'", report);
+                Assert.DoesNotContain("abgestürzt", report);
+            }
+            finally { Directory.Delete(temp, true); }
+        }
     }
 }
