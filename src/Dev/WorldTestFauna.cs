@@ -1189,9 +1189,9 @@ namespace Elvatec.Dev
             if (piglets.Count == 1)
             {
                 Spawned.Add(piglets[0].gameObject);
-                // The piglet's spawn time is set 5000 s in the past, so its GrowUpdate replaces it
-                // with an adult at once.
-                piglets[0].GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().AddSeconds(-5000.0).Ticks);
+                // The piglet's spawn time is set 5000 s in the past (no earlier than the world's
+                // start), so its GrowUpdate replaces it with an adult at once.
+                piglets[0].GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, Math.Max(1L, ZNet.instance.GetTime().Ticks - TimeSpan.FromSeconds(5000.0).Ticks));
                 piglets[0].GetComponent<Growup>().GrowUpdate();
             }
             yield return new WaitForSeconds(0.6f);
@@ -1297,7 +1297,7 @@ namespace Elvatec.Dev
             if (chicks.Count == 1)
             {
                 Spawned.Add(chicks[0].gameObject);
-                chicks[0].GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().AddSeconds(-5000.0).Ticks);
+                chicks[0].GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnTime, Math.Max(1L, ZNet.instance.GetTime().Ticks - TimeSpan.FromSeconds(5000.0).Ticks));
                 chicks[0].GetComponent<Growup>().GrowUpdate();
             }
             yield return new WaitForSeconds(0.6f);

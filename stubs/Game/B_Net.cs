@@ -68,7 +68,8 @@ public class ZNet : MonoBehaviour
 
     public double GetTimeSeconds() => m_netTime;
 
-    public DateTime GetTime() => new DateTime(TimeSpan.FromSeconds(m_netTime).Ticks);
+    /// <summary>The game clock as a date: its ticks are the clock's seconds (0 is the first day of the year 1).</summary>
+    public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
 
     public void SetNetTime(double time) => m_netTime = time;
 

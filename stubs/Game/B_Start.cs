@@ -9,6 +9,7 @@
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it) --
 //   3. GameStart.World(), when the menu asks for the main scene (FejdStartup.OnLoadMainScene, the host loads it): the
 //      world the menu chose (ZNet.SetServer), else one named "StandIn"; WorldGenerator.instance for it; the menu goes;
+//      the world's clock (ZNet) starts at the beginning of day 1, as a new world's;
 //      "_World" wakes with ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers,
 //      GameEnvironments in B_Env.cs), RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance), and the game's
 //      GameEnvironments in B_Env.cs), RandEventSystem, MessageHud and Game (Game.instance), and the game's screens:
@@ -107,7 +108,10 @@ public static class GameStart
             m_minZ = -GroundWidth / 2f, m_maxZ = GroundWidth / 2f
         });
         WorldObject.AddComponent<FishSpawner>();
-        GameEnvironments.Fill(WorldObject.AddComponent<EnvMan>());
+        EnvMan env = WorldObject.AddComponent<EnvMan>();
+        GameEnvironments.Fill(env);
+        // The world's clock: a new world begins with its day 1 (the days count from 0), whatever time the menu took.
+        ZNet.instance.SetNetTime(env.m_dayLengthSec);
         WorldObject.AddComponent<RandEventSystem>();
         var spawns = new GameObject("_Spawns");
         spawns.transform.SetParent(WorldObject.transform, false);
