@@ -1,5 +1,6 @@
 // Stand-in for the game's building pieces (Piece with its requirements, PieceTable, WearNTear, doors, ladders,
-// chairs, switches, signs, station extensions, wards): only what the plug-in calls.
+// chairs, switches, signs, station extensions, wards): only what the plug-in calls. A piece destroyed by damage leaves
+// part of what it was built from.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -48,14 +49,19 @@ public partial class Piece : MonoBehaviour
         /// <summary>Whether the resource is one an upgrade needs (shown at the upgrade station).</summary>
         public bool m_upgraderResource;
 
-        /// <summary>Amount needed to make quality 1, or to upgrade to the given quality.</summary>
+        /// <summary>
+        /// Amount needed to make quality 1, or to upgrade to the given quality: the amount per level for each level up
+        /// to quality 4 (quality 3 counts 2 levels, quality 4 counts 4), half of it for each level above (rounded
+        /// down); an upgrade resource adds its base amount on top.
+        /// </summary>
         public int GetAmount(int qualityLevel)
         {
             if (qualityLevel <= 1)
             {
                 return m_amount;
             }
-            return (qualityLevel - 1) * m_amountPerLevel;
+            float levels = qualityLevel >= 4 ? 4f + (qualityLevel - 4) / 2f : qualityLevel - 1;
+            return (int)Math.Floor(levels * m_amountPerLevel + (m_upgraderResource ? m_amount : 0));
         }
     }
 
@@ -262,7 +268,28 @@ public partial class WearNTear : MonoBehaviour
         if (health <= 0f)
         {
             m_destroyedEffect?.Create(transform.position, transform.rotation, transform);
+            DropResources();
             DestructionHelper.Remove(gameObject, m_nview);
+        }
+    }
+
+    /// <summary>What a destroyed piece leaves: of each resource it gives back a third of its amount (at least one).</summary>
+    private void DropResources()
+    {
+        Piece piece = GetComponent<Piece>();
+        if (piece == null)
+        {
+            return;
+        }
+        foreach (Piece.Requirement resource in piece.m_resources)
+        {
+            if (resource == null || resource.m_resItem == null || !resource.m_recover)
+            {
+                continue;
+            }
+            ItemDrop.ItemData item = resource.m_resItem.m_itemData.Clone();
+            item.m_dropPrefab = resource.m_resItem.gameObject;
+            ItemDrop.DropItem(item, Mathf.Max(1, resource.m_amount / 3), transform.position + Vector3.up * 0.5f, Quaternion.identity);
         }
     }
 

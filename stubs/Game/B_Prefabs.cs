@@ -27,7 +27,8 @@ public static class GamePrefabs
     /// item type and stack size. A tool entry may carry its piece table after a colon (`Hammer:_HammerPieceTable`), a chest
     /// entry its width and height (`name:8x4`), a station extension the station it extends (`name:piece_cauldron`), a
     /// weapon or ammo entry its tier (`AxeIron:3`), a rock entry the ore it gives and the tool tier it needs
-    /// (`rock4_copper_frac:CopperOre,1`), a livestock or poultry entry its offspring, a young one its grown form.
+    /// (`rock4_copper_frac:CopperOre,1`), a livestock or poultry entry its offspring, a young one its grown form, a tree
+    /// entry the name of its logs (`Oak1:Oak` gives Oak_log and Oak_log_half; without, the tree's name).
     /// </summary>
     public static readonly (string Kind, string Names)[] List =
     {
@@ -133,7 +134,7 @@ public static class GamePrefabs
             + "BlueberryBush CloudberryBush LingonberryBush Pickable_Barley Pickable_Carrot Pickable_Kale Pickable_Onion "
             + "Pickable_Turnip"),
         ("sapling", "Beech_Sapling sapling_barley sapling_carrot sapling_Kale sapling_onion sapling_turnip"),
-        ("tree", "Beech1 Birch1 Birch2 Oak1 SwampTree1 FirTree Pinetree Pinetree_01 Birch1_aut Birch2_aut FirTree_big SnowFirTree "
+        ("tree", "Beech1:beech Birch1 Birch2 Oak1:Oak SwampTree1 FirTree Pinetree Pinetree_01 Birch1_aut Birch2_aut FirTree_big SnowFirTree "
             + "YggaShoot1 YggaShoot2 YggaShoot3 AshlandsTree1 AshlandsTree3 AshlandsTree4 AshlandsTree5 AshlandsTree6 AshlandsTree6_big"),
         ("smalltree", "Beech_small1 Beech_small2"),
         ("ore", "CopperOre TinOre IronOre IronScrap CopperScrap BronzeScrap SilverOre FlametalOreNew GoldOre"),
@@ -983,7 +984,7 @@ public static class GamePrefabs
         recipe.m_resources = new[]
         {
             new Piece.Requirement { m_resItem = Find(material).GetComponent<ItemDrop>(), m_amount = amount, m_amountPerLevel = perLevel },
-            new Piece.Requirement { m_resItem = idolItem, m_amount = 1, m_amountPerLevel = 1, m_upgraderResource = true },
+            new Piece.Requirement { m_resItem = idolItem, m_amount = 1, m_amountPerLevel = 0, m_upgraderResource = true },
         };
         return recipe;
     }
@@ -1183,9 +1184,9 @@ public static class GamePrefabs
     private static void Tree(GameObject go, string arg)
     {
         TreeBase tree = Net(go).AddComponent<TreeBase>();
-        TreeLog half = Part(go.name + "_log_half").AddComponent<TreeLog>();
+        TreeLog half = Part((arg ?? go.name) + "_log_half").AddComponent<TreeLog>();
         half.m_dropWhenDestroyed = WoodTable(go.name, 2, 3);
-        TreeLog log = Part(go.name + "_log").AddComponent<TreeLog>();
+        TreeLog log = Part((arg ?? go.name) + "_log").AddComponent<TreeLog>();
         log.m_subLogPrefab = half.gameObject;
         Transform front = Child(log.gameObject, "half_front").transform, back = Child(log.gameObject, "half_back").transform;
         front.localPosition = Vector3.forward * log.m_spawnDistance * 0.5f;

@@ -156,16 +156,16 @@ namespace Elvatec.Tests
             oak.Damage(Chop(at));
             Example.Program.Steps(1);
             Assert.False(oak);
-            TreeLog log = Near<TreeLog>("Oak1_log", at, 5f).Single();
+            TreeLog log = Near<TreeLog>("Oak_log", at, 5f).Single();
             Destructible ownStump = Near<Destructible>(stub, at, 1f).Single();
 
             log.Damage(Chop(log.transform.position));
             Example.Program.Steps(1);
-            List<TreeLog> halves = Near<TreeLog>("Oak1_log_half", at, 8f);
+            List<TreeLog> halves = Near<TreeLog>("Oak_log_half", at, 8f);
             Assert.Equal(2, halves.Count);
             foreach (TreeLog half in halves) half.Damage(Chop(half.transform.position));
             Example.Program.Steps(1);
-            Assert.Empty(Near<TreeLog>("Oak1_log_half", at, 8f));
+            Assert.Empty(Near<TreeLog>("Oak_log_half", at, 8f));
             Assert.True(Lying("Wood", at, 8f) > 0);
             Assert.True(Lying("FineWood", at, 8f) > 0);
 

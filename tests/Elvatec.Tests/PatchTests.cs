@@ -319,14 +319,14 @@ namespace Elvatec.Tests
             Refining.Resolve();
 
             // Up to one past the top the game's own amount, then the Kinger's Feast amount; other rows stay.
-            Assert.Equal(0, idols.GetAmount(5));
+            Assert.Equal(idols.m_amount, idols.GetAmount(5));
             foreach (int level in new[] { 6, 7, 9 })
                 Assert.Equal(Refining.IdolCost(idols.m_amount, level - 4), idols.GetAmount(level));
             Assert.Equal(6, idols.GetAmount(6));
             Assert.Equal(50, metal.GetAmount(6));
 
             Refining.VanillaModeForTest = true;
-            Assert.Equal(0, idols.GetAmount(7));
+            Assert.Equal(idols.m_amount, idols.GetAmount(7));
         }
 
         // ---- KitchenPatches ----
