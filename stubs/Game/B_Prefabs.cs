@@ -1178,14 +1178,14 @@ public static class GamePrefabs
     }
 
     /// <summary>
-    /// A tree: TreeBase with its log, which breaks into two half logs at its ends (the halves give the wood), and its
-    /// stub (which gives a little of the main wood), and a crown.
+    /// A tree: TreeBase with its log, which breaks into two half logs at its ends (each half gives three of each wood),
+    /// and its stub (which gives a little of the main wood), and a crown.
     /// </summary>
     private static void Tree(GameObject go, string arg)
     {
         TreeBase tree = Net(go).AddComponent<TreeBase>();
         TreeLog half = Part((arg ?? go.name) + "_log_half").AddComponent<TreeLog>();
-        half.m_dropWhenDestroyed = WoodTable(go.name, 2, 3);
+        half.m_dropWhenDestroyed = WoodTable(go.name, 3, 3);
         TreeLog log = Part((arg ?? go.name) + "_log").AddComponent<TreeLog>();
         log.m_subLogPrefab = half.gameObject;
         Transform front = Child(log.gameObject, "half_front").transform, back = Child(log.gameObject, "half_back").transform;
