@@ -1116,7 +1116,8 @@ public static class GamePrefabs
         }
     }
 
-    /// <summary>A networked vein or broken boulder (MineRock5): a 3×3×3 block of one-metre parts, each giving its ore and a stone.</summary>
+    /// <summary>A networked vein or broken boulder (MineRock5): a 3×3×3 block of one-metre parts, each giving one to three of
+    /// its ore and of stone.</summary>
     private static MineRock5 Vein(GameObject go, string arg)
     {
         (GameObject ore, int tier) = RockArg(arg);
@@ -1124,7 +1125,7 @@ public static class GamePrefabs
         rock.m_name = Token("piece_", go.name);
         rock.m_health = 30f;
         rock.m_minToolTier = tier;
-        rock.m_dropItems = EachOnce(1, 1, ore, Find("Stone"));
+        rock.m_dropItems = EachOnce(1, 3, ore, Find("Stone"));
         for (int x = 0; x < 3; x++)
         {
             for (int y = 0; y < 3; y++)
