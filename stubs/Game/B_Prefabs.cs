@@ -33,7 +33,8 @@ public static class GamePrefabs
     /// entry its width and height (`name:8x4`), a station extension the station it extends (`name:piece_cauldron`), a
     /// weapon or ammo entry its tier (`AxeIron:3`), a rock entry the ore it gives and the tool tier it needs
     /// (`rock4_copper_frac:CopperOre,1`), a livestock or poultry entry its offspring, a young one its grown form, a
-    /// pickable entry the item it gives.
+    /// pickable entry the item it gives, a tree entry the name of its logs (`Oak1:Oak` gives Oak_log and Oak_log_half;
+    /// without, the tree's name).
     /// </summary>
     public static readonly (string Kind, string Names)[] List =
     {
@@ -141,7 +142,7 @@ public static class GamePrefabs
             + "LingonberryBush:Lingonberry Pickable_Barley:Barley Pickable_Carrot:Carrot Pickable_Kale:Kale Pickable_Onion:Onion "
             + "Pickable_Turnip:Turnip"),
         ("sapling", "Beech_Sapling sapling_barley sapling_carrot sapling_Kale sapling_onion sapling_turnip"),
-        ("tree", "Beech1 Birch1 Birch2 Oak1 SwampTree1 FirTree Pinetree Pinetree_01 Birch1_aut Birch2_aut FirTree_big SnowFirTree "
+        ("tree", "Beech1:beech Birch1 Birch2 Oak1:Oak SwampTree1 FirTree Pinetree Pinetree_01 Birch1_aut Birch2_aut FirTree_big SnowFirTree "
             + "YggaShoot1 YggaShoot2 YggaShoot3 AshlandsTree1 AshlandsTree3 AshlandsTree4 AshlandsTree5 AshlandsTree6 AshlandsTree6_big"),
         ("smalltree", "Beech_small1 Beech_small2"),
         ("ore", "CopperOre TinOre IronOre IronScrap CopperScrap BronzeScrap SilverOre FlametalOreNew GoldOre"),
@@ -1162,7 +1163,7 @@ public static class GamePrefabs
         recipe.m_resources = new[]
         {
             new Piece.Requirement { m_resItem = Find(material).GetComponent<ItemDrop>(), m_amount = amount, m_amountPerLevel = perLevel },
-            new Piece.Requirement { m_resItem = idolItem, m_amount = 1, m_amountPerLevel = 1, m_upgraderResource = true },
+            new Piece.Requirement { m_resItem = idolItem, m_amount = 1, m_amountPerLevel = 0, m_upgraderResource = true },
         };
         return recipe;
     }
@@ -1344,7 +1345,8 @@ public static class GamePrefabs
         }
     }
 
-    /// <summary>A networked vein or broken boulder (MineRock5): a 3×3×3 block of one-metre parts, each giving its ore and a stone.</summary>
+    /// <summary>A networked vein or broken boulder (MineRock5): a 3×3×3 block of one-metre parts, each giving one to three of
+    /// its ore and of stone.</summary>
     private static MineRock5 Vein(GameObject go, string arg)
     {
         (GameObject ore, int tier) = RockArg(arg);
@@ -1352,7 +1354,7 @@ public static class GamePrefabs
         rock.m_name = Token("piece_", go.name);
         rock.m_health = 30f;
         rock.m_minToolTier = tier;
-        rock.m_dropItems = EachOnce(1, 1, ore, Find("Stone"));
+        rock.m_dropItems = EachOnce(1, 3, ore, Find("Stone"));
         for (int x = 0; x < 3; x++)
         {
             for (int y = 0; y < 3; y++)
@@ -1406,17 +1408,17 @@ public static class GamePrefabs
     }
 
     /// <summary>
-    /// A tree: TreeBase with its log, which breaks into two half logs at its ends (the halves give the wood), and its
-    /// stub (which gives a little of the main wood), and a crown.
+    /// A tree: TreeBase with its log, which breaks into two half logs at its ends (each half gives three of each wood),
+    /// and its stub (which gives a little of the main wood), and a crown.
     /// </summary>
     private static void Tree(GameObject go, string arg)
     {
         TreeBase tree = Net(go).AddComponent<TreeBase>();
         tree.m_damageModifiers = ChopOnly;
-        TreeLog half = Part(go.name + "_log_half").AddComponent<TreeLog>();
+        TreeLog half = Part((arg ?? go.name) + "_log_half").AddComponent<TreeLog>();
         half.m_damages = ChopOnly;
-        half.m_dropWhenDestroyed = WoodTable(go.name, 2, 3);
-        TreeLog log = Part(go.name + "_log").AddComponent<TreeLog>();
+        half.m_dropWhenDestroyed = WoodTable(go.name, 3, 3);
+        TreeLog log = Part((arg ?? go.name) + "_log").AddComponent<TreeLog>();
         log.m_damages = ChopOnly;
         log.m_subLogPrefab = half.gameObject;
         Transform front = Child(log.gameObject, "half_front").transform, back = Child(log.gameObject, "half_back").transform;
