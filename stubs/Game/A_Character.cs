@@ -3,6 +3,11 @@
 // wears the items in its hands each frame; a set worn in full (as many items of one set name as its size) runs its
 // set effect.
 // Patch targets reached here:
+//   Humanoid.DrainEquipedItemDurability (GlassPatches) <- each frame for the items in hand (Humanoid.UpdateEquipment)
+//   Character.Damage (RitesPatches) <- a swing or shot that hits a character (Attack, A_Combat.cs)
+//   Humanoid.UseItem (SecretPatches, RitesPatches) <- the player uses an item (a right click in the inventory, B_UI.cs)
+//   Player.CanConsumeItem, Player.ConsumeItem (Patches, HuginPatches, EasterEggPatches, RitesPatches), Player.EatFood
+//     (SeasoningPatches) <- Humanoid.UseItem of a food or drink (ConsumeItem)
 //   CharacterDrop.GenerateDropList (Patches, MysteryPatches, HuntMeads) <- a creature's death (Character.OnDeath,
 //     CharacterDrop.OnDeath), e.g. killed by a hit
 using System;

@@ -3,6 +3,8 @@
 //
 // Patch targets reached here:
 //   Container.RPC_OpenResponse (HuntMeads) <- opening a chest (Container.Interact, RPC_RequestOpen)
+//   Container.AddDefaultItems (SecretPatches, LootPatches, MysteryPatches) <- a chest's first wake (Awake)
+//   Container.GetHoverText (LootPatches) <- the crosshair's text of what the player aims at (Hud.LateUpdate)
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -7,6 +7,11 @@
 //   Pickable.ShouldRespawn (WeatherPatches) <- the respawn timer (UpdateRespawn)
 //   Plant.TimeSincePlanted (RitesPatches) <- the plant's timer (SUpdate)
 //   Plant.Grow (OrchardPatches, LootPatches) <- the plant's timer once its grow time has passed (SUpdate)
+// Patch targets reached here (by the player):
+//   Pickable.Interact, Pickable.CanBePicked, Pickable.RPC_Pick (WeatherPatches, LootPatches) <- picking what the player
+//     aims at (Player.Interact)
+//   Pickable.UseItem (RitesPatches) <- using an item on the aimed pickable (Humanoid.UseItem)
+//   Pickable.GetHoverText (WeatherPatches, OrchardPatches) <- the crosshair's text of what the player aims at (Hud.LateUpdate)
 using System;
 using System.Collections.Generic;
 using UnityEngine;

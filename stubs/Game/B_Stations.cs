@@ -7,6 +7,7 @@
 //
 // Patch targets reached here:
 //   Fireplace.UpdateFireplace (GuestPatches) <- each frame (Fireplace.Update)
+//   Fireplace.UseItem (RitesPatches) <- using an item on the aimed fire (Humanoid.UseItem)
 //   CookingStation.GetDeltaTime (SmokehousePatches OnlyWhileItSmokes) <- CookingStation.Update -> UpdateCooking
 //   CookingStation.RPC_RemoveDoneItem (SmokehousePatches MoreFromTheSmoke) <- CookingStation.Interact / the add-food
 //     switch with nothing in hand (Player.Interact)

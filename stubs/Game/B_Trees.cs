@@ -8,6 +8,8 @@
 //   TreeLog.RPC_Damage (ForgePatches) <- a swing at a log
 //   Destructible.Damage (OrchardPatches) <- a swing at a stump, small tree, boulder or orchard tree
 //   Destructible.RPC_Damage (Patches, ForgePatches) <- Destructible.Damage
+//   TreeBase.RPC_Shake (OrchardPatches) <- a hit that does not fell the tree (TreeBase.RPC_Damage)
+//   Destructible.Awake (OrchardPatches) <- a destructible's wake (a placed or grown orchard tree, a stump)
 //   DropOnDestroyed.OnDestroyed (OrchardPatches) <- a destructible broken (Destructible.Destroy)
 //   DropTable.GetDropList() (Patches, ForgePatches) <- what a broken tree, log, stump or rock drops (SpawnDrops)
 // Patch targets reached here (by time):

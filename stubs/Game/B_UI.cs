@@ -500,6 +500,9 @@ public partial class Hud : MonoBehaviour
     /// <summary>The local player's status icons as shown: each status's name token and its icon text.</summary>
     public List<KeyValuePair<string, string>> m_statusTexts = new List<KeyValuePair<string, string>>();
 
+    /// <summary>The crosshair's text: what the local player aims at says what it is and what can be done with it.</summary>
+    public string m_hoverText = string.Empty;
+
     /// <summary>Each frame: the status icons of the local player.</summary>
     public virtual void Update()
     {
@@ -508,6 +511,15 @@ public partial class Hud : MonoBehaviour
         {
             UpdateStatusEffects(player.GetSEMan().GetStatusEffects());
         }
+    }
+
+    /// <summary>Each frame, once the player has aimed: the crosshair's text of what it aims at.</summary>
+    public virtual void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        GameObject hover = player != null ? player.GetHoverObject() : null;
+        Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+        m_hoverText = hoverable != null ? hoverable.GetHoverText() : string.Empty;
     }
 
     /// <summary>Shows one icon per status with its text (time left, comfort ...).</summary>

@@ -260,5 +260,27 @@ namespace Elvatec.Tests
             Assert.True(Me.PlacePiece(hive, swamp + Vector3.forward * 2f, Quaternion.identity, false));
             Assert.True(PlacedAt(stage, bog.Id, swamp + Vector3.forward * 2f));
         }
+
+        [Fact]
+        public void TheCrosshairTellsThatAPickedMushroomRegrowsInTheRain()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 8800f);
+            EnvMan env = EnvMan.instance;
+            string forced = env.GetEnvironmentOverride();
+            stage.Later(() => env.SetForceEnvironment(forced));
+            env.SetForceEnvironment("Rain");
+            Pickable cep = Place(stage, "KM_Pickable_Cep", spot + Vector3.forward * 1.5f).GetComponent<Pickable>();
+            PlayerLoop.Step(0.02f);
+            LookAt(stage, cep.gameObject);
+            Use(stage);
+            Assert.True(cep.GetPicked());
+
+            // Once the mushroom is picked up, its empty spot is aimed at; the crosshair says the rain makes it grow back.
+            PlayerLoop.Step(1f);
+            PlayerLoop.Step(0.02f);   // the aim no longer meets the mushroom picked up at the end of the last frame
+            Assert.Same(cep, Me.GetHoverObject().GetComponentInParent<Pickable>());
+            Assert.Contains(Localization.instance.Localize("$km_weather_rain"), Hud.instance.m_hoverText);
+        }
     }
 }
