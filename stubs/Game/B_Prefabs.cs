@@ -2,7 +2,7 @@
 // name, and one small factory per kind that gives a prefab the components the plug-in reads, with default values;
 // also the game's recipes for its equipment and its locations, made from plain lists too.
 // Small tables then give pieces the plain values the plug-in reads from them: fuel, what the cooking stations cook,
-// effect areas, comfort, regrow time; and traders the inventory rows they sell.
+// effect areas, comfort, regrow time (and the fruit that hides when picked); and traders the inventory rows they sell.
 //
 // Colliders, where the game's queries look for them: pieces a box on the "piece" layer, trees a trunk (their stumps a
 // short one, their logs a body lying along them), creatures, traders and players a body on the "character" layer,
@@ -19,6 +19,7 @@
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
 // game instantiates a copy) and returns them. GameStart.Prefabs() (B_Start.cs) calls it and hands them to ZNetScene and
 // ObjectDB. Names: `$item_<name>`, `$piece_<name>`, `$enemy_<name>` tokens (lower case). Icons are blank sprites.
+// Each prefab shows a blank model (an item's under its "attach" child, a bush's fruit in a child of its own).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -42,7 +43,7 @@ public static class GamePrefabs
         ("tool", "Hammer:_HammerPieceTable Cultivator:_CultivatorPieceTable Feaster:_FeastPieceTable Hoe Torch "
             + "Lantern_hooded Tankard"),
         ("axe", "AxeStone:0 Axe:1 AxeIron:3 AxeBlackMetal:4 AxeJotunBane:4 AxeBerzerkr:4 AxeGold:5"),
-        ("pickaxe", "PickaxeIron:3 PickaxeBlackMetal:4"),
+        ("pickaxe", "PickaxeAntler:1 PickaxeIron:3 PickaxeBlackMetal:4"),
         ("sword", "Sword:2 SwordIron:3 SwordSilver:4 SwordBlackmetal:4"),
         ("greatsword", "THSwordKrom:5"),
         ("club", "Club:0 Mace:2 MaceBronze:2 MaceIron:3"),
@@ -56,7 +57,7 @@ public static class GamePrefabs
         ("bolt", "BoltIron:3 BoltBlackmetal:4 BoltCarapace:6"),
         ("helmet", "HelmetYule HelmetPointyHat HelmetHat1 HelmetHat3 HelmetHat5 HelmetHat6 HelmetMidsummerCrown HelmetTrollLeather"),
         ("body", "ArmorDress1 ArmorDress2 ArmorDress3 ArmorDress5 ArmorDress6 ArmorDress9 ArmorDress10 ArmorTunic1 ArmorTunic5 "
-            + "ArmorTunic6 ArmorTunic7 ArmorTunic10 ArmorLeatherChest ArmorRagsChest"),
+            + "ArmorTunic6 ArmorTunic7 ArmorTunic10 ArmorLeatherChest ArmorRagsChest ArmorIronChest"),
         ("legs", "ArmorLeatherLegs ArmorRagsLegs"),
         ("shoulder", "CapeDeerHide CapeLinen CapeTrollHide"),
         ("utility", "BeltStrength"),
@@ -310,7 +311,7 @@ public static class GamePrefabs
         ("rug_straw rug_deer rug_wolf", 1, ComfortGroup.Rug),
     };
 
-    /// <summary>Pickables that bear again after picking: prefabs, minutes until they do.</summary>
+    /// <summary>Pickables that bear again after picking: prefabs, minutes until they do (their fruit hides meanwhile).</summary>
     public static readonly (string Prefabs, float Minutes)[] RegrowList =
     {
         ("RaspberryBush BlueberryBush CloudberryBush LingonberryBush", 300f),
@@ -330,6 +331,14 @@ public static class GamePrefabs
     /// <summary>The parts of a creature that it drops where the item list has them: its name and one of these words
     /// (WolfPelt, DeerMeat, NeckTail).</summary>
     public const string CreatureParts = "Meat Hide Pelt Scale Blubber Tail Eye Fang Claw Paw HairBundle";
+
+    /// <summary>Parts that a creature drops though they are not named after it: the creature, the items (the hen gives
+    /// the meat named after its chick, the hare a scaly hide).</summary>
+    public static readonly (string Creature, string Items)[] OtherPartsList =
+    {
+        ("Hen", "ChickenMeat"),
+        ("Hare", "ScaleHide"),
+    };
 
     /// <summary>The meat of an animal that has none of its own in the item list.</summary>
     public const string PlainMeat = "RawMeat";
@@ -471,9 +480,11 @@ public static class GamePrefabs
                 if (kind != "piecetable")
                 {
                     (string, string) named = Array.Find(MaterialList, m => m.Prefab == name);
+                    // An item's model sits under its "attach" child (what a station's slot or a hand shows).
+                    GameObject holder = go.GetComponent<ItemDrop>() ? Child(go, "attach") : go;
                     foreach (string material in (named.Item2 ?? name).Split(' '))
                     {
-                        Model(go, "model", material);
+                        Model(holder, "model", material);
                     }
                 }
                 All.Add(go);
@@ -616,7 +627,10 @@ public static class GamePrefabs
         {
             foreach (GameObject go in Named(prefabs))
             {
-                go.GetComponent<Pickable>().m_respawnTimeMinutes = minutes;
+                // What it bears is a model of its own that hides when picked; the plant and its body stay.
+                Pickable pickable = go.GetComponent<Pickable>();
+                pickable.m_respawnTimeMinutes = minutes;
+                pickable.m_hideWhenPicked = Model(go, "berries", "berries").gameObject;
             }
         }
     }
@@ -1036,8 +1050,8 @@ public static class GamePrefabs
 
     /// <summary>
     /// A creature's drops: its trophy ("Trophy" and its name without underscores) at the chance, one whatever its
-    /// level; each part of it the item list has (CreatureParts), one or two a level; an animal without meat of its
-    /// own gives the plain meat.
+    /// level; each part of it the item list has (CreatureParts, OtherPartsList), one or two a level; an animal without
+    /// meat of its own gives the plain meat.
     /// </summary>
     private static void Drops(CharacterDrop drop, string name, float trophyChance, bool animal)
     {
@@ -1053,6 +1067,10 @@ public static class GamePrefabs
             {
                 drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = item, m_amountMin = 1, m_amountMax = 3 });
             }
+        }
+        foreach (ItemDrop item in Items(Array.Find(OtherPartsList, p => p.Creature == name).Items ?? string.Empty))
+        {
+            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = item.gameObject, m_amountMin = 1, m_amountMax = 3 });
         }
         GameObject meat = Find(PlainMeat);
         if (animal && !Find(name + "Meat") && meat)
