@@ -144,6 +144,7 @@ namespace Elvatec.Dev
             if (axe != null) inventory.RemoveItem(axe);
             // Leer kaufen: bis zu sechs Stapel, solange sie bleibt
             var product = HerbTrade.BasePrices.Keys.FirstOrDefault(id => ItemManager.Instance.GetItem(id) != null);
+            var each = herb != null && product != null ? Mathf.Max(1, herb.PriceOf(product)) : 1;
             var heldIn = 0;
             var piles = 0;
             // The loop stops once she no longer idles, which an empty purse should cause, and at
@@ -159,11 +160,12 @@ namespace Elvatec.Dev
                 piles++;
             }
             var held = WorldTest.Count(player, product);
-            // After the leek sale, purse - paidTips coins are left, so that many of the product
-            // should be gone; all coins paid since the start must equal the starting purse.
+            // After the leek sale, purse - paidTips coins are left, so that many coins' worth of the
+            // product (at its price each) should be gone; all coins paid since the start must equal
+            // the starting purse.
             var emptyPurse = herb != null && herb.Purse == 0 && herb.State == GuestVisitor.Served
                 && WorldTest.Count(player, "Coins") - coinsBefore == purse
-                && held >= heldIn - (purse - paidTips) && held <= heldIn - (purse - paidTips) + 5 * giftsGiven
+                && held >= heldIn - (purse - paidTips) / each && held <= heldIn - (purse - paidTips) / each + 5 * giftsGiven
                 && giftsGiven == HerbTrade.GiftsBetween(0, purse);
             yield return new WaitForSeconds(1f);
             var thanks = herb != null ? herb.LastSaid : "";

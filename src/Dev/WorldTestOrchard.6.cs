@@ -207,7 +207,9 @@ namespace Elvatec.Dev
                     .Select(v => v.gameObject)
                     .FirstOrDefault();
 
-            var at = new Vector3(0f, 0f, -31f);
+            // Turned like the rest of the layout, so the tree stands 31 m or more from where the
+            // walker was parked (beyond the watch radius of 30 m).
+            var at = Turned(new Vector3(0f, 0f, -31f));
             var centre = WorldTestOrchard.deck + at;
             WorldTest.Clear(centre, 14f);
             yield return null;
@@ -273,7 +275,7 @@ namespace Elvatec.Dev
                     + string.Format("ohne Wand Platz {0}, alter Baum steht {1}, kleiner noch da {2}", room, (bool)old, (bool)tree));
 
             // a planted tree counts from its planting date
-            var plantedAt = at + new Vector3(0f, 0f, -8f);
+            var plantedAt = at + Turned(new Vector3(0f, 0f, -8f));
             var plantedCentre = WorldTestOrchard.deck + plantedAt;
             var planted = WorldTestOrchard.PlantTree(def, plantedAt);
             yield return null;
