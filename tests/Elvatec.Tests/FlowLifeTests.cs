@@ -231,9 +231,12 @@ namespace Elvatec.Tests
             Smokehouse.Way way = Smokehouse.Ways.First(w => w.Station == Smokehouse.Rack);
             CookingStation rack = Place(stage, Smokehouse.Rack, spot + Vector3.forward * 3f).GetComponent<CookingStation>();
             ItemDrop.ItemData food = Give(stage, way.From);
-            GameObject before = Me.m_hovering;
-            stage.Later(() => Me.m_hovering = before);
-            Me.m_hovering = rack.gameObject;
+            // The player looks at the rack's body and uses the food on it.
+            Vector3 look = Me.m_lookDir;
+            stage.Later(() => Me.SetLookDir(look));
+            Me.SetLookDir(rack.GetComponentsInChildren<Collider>().First(c => !c.isTrigger).bounds.center - Me.GetEyePoint());
+            PlayerLoop.Step(0.02f);
+            Assert.Same(rack, Me.GetHoverObject().GetComponentInParent<CookingStation>());
 
             Me.UseItem(null, food, false);
             PlayerLoop.Step(0.1f);

@@ -114,10 +114,15 @@ namespace Elvatec.Tests
             using var stage = new RulesStage();
             Vector3 spot = Spot(stage, 9700f);
             CraftingStation hunter = Place(stage, "KM_piece_HunterCauldron", spot).GetComponent<CraftingStation>();
+            Assert.Equal(1, hunter.GetLevel());
             Vector3 cauldron = spot + new Vector3(4f, 0f, 0f);
-            Place(stage, "piece_cauldron", cauldron);
+            GameObject vanilla = Place(stage, "piece_cauldron", cauldron);
             Place(stage, "cauldron_ext1_spice", cauldron + Vector3.forward * 2f);
             Assert.Equal(2, hunter.GetLevel());
+
+            // A cauldron beyond the borrowing range lends nothing.
+            vanilla.transform.position = spot + new Vector3(Kitchen.BorrowRange + 2f, 0f, 0f);
+            Assert.Equal(1, hunter.GetLevel());
         }
 
         [Fact]

@@ -329,26 +329,6 @@ namespace Elvatec.Tests
             Assert.Equal(idols.m_amount, idols.GetAmount(7));
         }
 
-        // ---- KitchenPatches ----
-
-        [Fact]
-        public void AHunterCauldronBorrowsTheLevelOfTheNearestCauldron()
-        {
-            using var stage = new RulesStage();
-            Vector3 spot = Spot(stage, 9200f);
-            CraftingStation hunter = Place(stage, "KM_piece_HunterCauldron", spot).GetComponent<CraftingStation>();
-            Assert.Equal(1, hunter.GetLevel());
-
-            CraftingStation cauldron = Place(stage, "piece_cauldron", spot + new Vector3(6f, 0f, 0f)).GetComponent<CraftingStation>();
-            foreach (string part in new[] { "cauldron_ext1_spice", "cauldron_ext4_pots" })
-                Place(stage, part, cauldron.transform.position + Vector3.left).GetComponent<StationExtension>().m_craftingStation = cauldron;
-            Assert.Equal(3, cauldron.GetLevel());
-            Assert.Equal(cauldron.GetLevel(), hunter.GetLevel());
-
-            cauldron.transform.position = spot + new Vector3(Kitchen.BorrowRange + 2f, 0f, 0f);
-            Assert.Equal(1, hunter.GetLevel());
-        }
-
         // ---- CookbookPatches ----
 
         [Fact]
