@@ -5,6 +5,7 @@ using Elvatec.Content;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Elvatec.Tests.Play;
 
 namespace Elvatec.Tests
 {
@@ -12,8 +13,6 @@ namespace Elvatec.Tests
     public class CommandTests
     {
         public CommandTests() => Host.Start();
-
-        private static Player Me => Player.m_localPlayer;
 
         /// <summary>Runs one console line and returns what the console printed for it.</summary>
         private static List<string> Type(string line)

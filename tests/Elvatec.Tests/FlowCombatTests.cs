@@ -5,6 +5,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
+using static Elvatec.Tests.Play;
 
 namespace Elvatec.Tests
 {
@@ -15,75 +16,12 @@ namespace Elvatec.Tests
     /// </summary>
     public class FlowCombatTests
     {
-        private static Player Me => Player.m_localPlayer;
-
         /// <summary>Moves the local player to an empty spot of the test's own, looking along +z (both back afterwards).</summary>
-        private static Vector3 Spot(RulesStage stage, float x)
-        {
-            Vector3 before = Me.transform.position;
-            Vector3 look = Me.m_lookDir;
-            stage.Later(() =>
-            {
-                Me.transform.position = before;
-                Me.SetLookDir(look);
-            });
-            var spot = new Vector3(x, before.y, 7600f);
-            Me.transform.position = spot;
-            Me.SetLookDir(Vector3.forward);
-            // A while to catch breath after what the tests before did.
-            PlayerLoop.Step(10f);
-            return spot;
-        }
-
-        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
-        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
-        {
-            GameObject template = ZNetScene.instance.GetPrefab(prefab);
-            Assert.True(template, prefab + " is not in ZNetScene");
-            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
-            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
-            return go;
-        }
-
-        /// <summary>Whatever the test leaves around the point (logs, stumps, drops, effects) goes when the stage ends.</summary>
-        private static void CleanUpAround(RulesStage stage, Vector3 center, float radius)
-        {
-            var before = new HashSet<Transform>(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None));
-            stage.Later(() =>
-            {
-                foreach (Transform t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
-                    if (t && t.parent == null && !before.Contains(t) && Vector3.Distance(t.position, center) < radius)
-                        Object.DestroyImmediate(t.gameObject);
-            });
-        }
+        private static Vector3 Spot(RulesStage stage, float x) => SpotLookingAhead(stage, x, 7600f);
 
         /// <summary>Items of the kind put into the player's inventory; taken off and out again when the stage ends.</summary>
-        private static ItemDrop.ItemData Give(RulesStage stage, string id, int stack = 1, int quality = 1)
-        {
-            ItemDrop.ItemData item = Me.GetInventory().AddItem(id, stack, quality, 0, 0L, string.Empty);
-            Assert.NotNull(item);
-            string name = item.m_shared.m_name;
-            int had = Count(name) - stack;
-            stage.Later(() =>
-            {
-                Me.UnequipItem(item, false);
-                int extra = Count(name) - had;
-                if (extra > 0) Me.GetInventory().RemoveItem(name, extra);
-            });
-            return item;
-        }
-
-        private static int Count(string name) => Me.GetInventory().CountItems(name);
-
-        /// <summary>Takes up the item and holds it, as a player does from the inventory.</summary>
-        private static void Hold(ItemDrop.ItemData item)
-        {
-            Me.UseItem(null, item, true);
-            Assert.Same(item, Me.GetCurrentWeapon());
-        }
-
-        private static string NameOf(string prefab) =>
-            ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        private static ItemDrop.ItemData Give(RulesStage stage, string id, int stack = 1, int quality = 1) =>
+            GiveMore(stage, id, stack, quality);
 
         [Fact]
         public void AGlassSwordSwungUntilItsDurabilityIsGoneShattersInTheHand()

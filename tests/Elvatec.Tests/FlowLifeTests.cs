@@ -6,6 +6,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
+using static Elvatec.Tests.Play;
 
 namespace Elvatec.Tests
 {
@@ -15,8 +16,6 @@ namespace Elvatec.Tests
     /// </summary>
     public class FlowLifeTests
     {
-        private static Player Me => Player.m_localPlayer;
-
         /// <summary>Moves the local player to a spot of the test's own, looking along the direction (back afterwards).</summary>
         private static Vector3 Spot(RulesStage stage, Vector3 spot, Vector3 look)
         {
@@ -36,40 +35,16 @@ namespace Elvatec.Tests
             return spot;
         }
 
-        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
-        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
-        {
-            GameObject template = ZNetScene.instance.GetPrefab(prefab);
-            Assert.True(template, prefab + " is not in ZNetScene");
-            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
-            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
-            return go;
-        }
-
-        /// <summary>One of the item into the player's inventory, taken off and out again when the stage ends.</summary>
-        private static ItemDrop.ItemData Give(RulesStage stage, string id)
-        {
-            ItemDrop.ItemData item = Me.GetInventory().AddItem(id, 1, 1, 0, 0L, string.Empty);
-            Assert.NotNull(item);
-            stage.Later(() =>
-            {
-                Me.UnequipItem(item, false);
-                Me.GetInventory().RemoveItem(item);
-            });
-            return item;
-        }
-
         /// <summary>Items and floats the game made during the test go again when the stage ends.</summary>
         private static void SweepLater(RulesStage stage)
         {
-            var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
             stage.Later(() =>
             {
-                foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d && !before.Contains(d)).ToList())
-                    Object.DestroyImmediate(drop.gameObject);
                 foreach (FishingFloat line in FishingFloat.GetAllInstances().Where(f => f && f.GetOwner() == Me).ToList())
                     Object.DestroyImmediate(line.gameObject);
             });
+            // The stage undoes in reverse order: the items go first, then the floats.
+            Play.SweepLater(stage);
         }
 
         /// <summary>Keeps the game's random rolls as they were before the test.</summary>
@@ -78,11 +53,6 @@ namespace Elvatec.Tests
             Random.State state = Random.state;
             stage.Later(() => Random.state = state);
             Random.InitState(seed);
-        }
-
-        private static void Seconds(float seconds, float frame = 0.1f)
-        {
-            for (float t = 0f; t < seconds; t += frame) PlayerLoop.Step(frame);
         }
 
         // ---- fishing ----

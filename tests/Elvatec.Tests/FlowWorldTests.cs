@@ -4,6 +4,7 @@ using Elvatec.Content;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Elvatec.Tests.Play;
 
 namespace Elvatec.Tests
 {
@@ -13,8 +14,6 @@ namespace Elvatec.Tests
     /// </summary>
     public class FlowWorldTests
     {
-        private static Player Me => Player.m_localPlayer;
-
         /// <summary>Moves the local player to a spot of the test's own, far from the others' (back afterwards).</summary>
         private static Vector3 Spot(RulesStage stage, float x, float z)
         {
@@ -23,22 +22,6 @@ namespace Elvatec.Tests
             var spot = new Vector3(x, ZoneSystem.instance.m_groundLevel, z);
             Me.transform.position = spot;
             return spot;
-        }
-
-        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
-        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
-        {
-            GameObject template = ZNetScene.instance.GetPrefab(prefab);
-            Assert.True(template, prefab + " is not in ZNetScene");
-            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
-            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
-            return go;
-        }
-
-        /// <summary>Game time passes in frames of the given length.</summary>
-        private static void Seconds(float seconds, float frame)
-        {
-            for (float t = 0f; t < seconds; t += frame) PlayerLoop.Step(frame);
         }
 
         /// <summary>Takes the named statuses off the player now and when the stage ends.</summary>

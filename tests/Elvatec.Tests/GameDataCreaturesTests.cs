@@ -4,6 +4,7 @@ using Elvatec.Content;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Elvatec.Tests.Play;
 
 namespace Elvatec.Tests
 {
@@ -13,41 +14,6 @@ namespace Elvatec.Tests
     /// </summary>
     public class GameDataCreaturesTests
     {
-        private static Player Me => Player.m_localPlayer;
-
-        /// <summary>Moves the local player to an empty spot of the test's own (back afterwards).</summary>
-        private static Vector3 Spot(RulesStage stage, float x)
-        {
-            Vector3 before = Me.transform.position;
-            stage.Later(() => Me.transform.position = before);
-            var spot = new Vector3(x, before.y, 9000f);
-            Me.transform.position = spot;
-            return spot;
-        }
-
-        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
-        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
-        {
-            GameObject template = ZNetScene.instance.GetPrefab(prefab);
-            Assert.True(template, prefab + " is not in ZNetScene");
-            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
-            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
-            return go;
-        }
-
-        private static ItemDrop GameItem(string id)
-        {
-            ItemDrop drop = ObjectDB.instance.GetItemPrefab(id)?.GetComponent<ItemDrop>();
-            Assert.True(drop, id + " is not in ObjectDB");
-            return drop;
-        }
-
-        /// <summary>Game time passes in steps of a second until the condition holds or the time is up.</summary>
-        private static void Seconds(float seconds, System.Func<bool> until = null)
-        {
-            for (float t = 0f; t < seconds && (until == null || !until()); t += 1f) PlayerLoop.Step(1f);
-        }
-
         // ---- Fauna: the truffle hog ----
 
         [Fact]

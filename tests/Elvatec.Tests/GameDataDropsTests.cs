@@ -4,6 +4,7 @@ using Elvatec.Content;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Elvatec.Tests.Play;
 
 namespace Elvatec.Tests
 {
@@ -14,27 +15,8 @@ namespace Elvatec.Tests
     /// </summary>
     public class GameDataDropsTests
     {
-        private static Player Me => Player.m_localPlayer;
-
         /// <summary>Moves the local player to an empty spot of the test's own (back afterwards).</summary>
-        private static Vector3 Spot(RulesStage stage, float x)
-        {
-            Vector3 before = Me.transform.position;
-            stage.Later(() => Me.transform.position = before);
-            var spot = new Vector3(x, before.y, 7000f);
-            Me.transform.position = spot;
-            return spot;
-        }
-
-        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
-        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
-        {
-            GameObject template = ZNetScene.instance.GetPrefab(prefab);
-            Assert.True(template, prefab + " is not in ZNetScene");
-            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
-            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
-            return go;
-        }
+        private static Vector3 Spot(RulesStage stage, float x) => Play.Spot(stage, x, 7000f);
 
         /// <summary>Everything networked that the test leaves within the radius (logs, stumps, drops) goes at the end.</summary>
         private static void SweepLater(RulesStage stage, Vector3 at, float radius) => stage.Later(() =>

@@ -5,6 +5,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
+using static Elvatec.Tests.Play;
 
 namespace Elvatec.Tests
 {
@@ -14,59 +15,6 @@ namespace Elvatec.Tests
     /// </summary>
     public class GameDataToolsTests
     {
-        private static Player Me => Player.m_localPlayer;
-
-        /// <summary>Moves the local player to an empty spot of the test's own (back afterwards).</summary>
-        private static Vector3 Spot(RulesStage stage, float x)
-        {
-            Vector3 before = Me.transform.position;
-            stage.Later(() => Me.transform.position = before);
-            var spot = new Vector3(x, before.y, 9000f);
-            Me.transform.position = spot;
-            return spot;
-        }
-
-        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
-        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
-        {
-            GameObject template = ZNetScene.instance.GetPrefab(prefab);
-            Assert.True(template, prefab + " is not in ZNetScene");
-            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
-            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
-            return go;
-        }
-
-        /// <summary>One of the item into the player's inventory, taken off and out again when the stage ends.</summary>
-        private static ItemDrop.ItemData Give(RulesStage stage, string id)
-        {
-            ItemDrop.ItemData item = Me.GetInventory().AddItem(id, 1, 1, 0, 0L, string.Empty);
-            Assert.NotNull(item);
-            stage.Later(() =>
-            {
-                Me.UnequipItem(item, false);
-                Me.GetInventory().RemoveItem(item);
-            });
-            return item;
-        }
-
-        /// <summary>Takes up the item and holds it, as a player does from the inventory.</summary>
-        private static void Hold(ItemDrop.ItemData item)
-        {
-            Me.UseItem(null, item, true);
-            Assert.Same(item, Me.GetCurrentWeapon());
-        }
-
-        /// <summary>Items the test's own actions left in the world go again when the stage ends.</summary>
-        private static void SweepLater(RulesStage stage)
-        {
-            var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
-            stage.Later(() =>
-            {
-                foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d && !before.Contains(d)).ToList())
-                    Object.DestroyImmediate(drop.gameObject);
-            });
-        }
-
         /// <summary>A blow of the held item on a collider, as a swing makes it: the item's damage, tier and skill.</summary>
         private static HitData Blow(ItemDrop.ItemData item, Collider at)
         {

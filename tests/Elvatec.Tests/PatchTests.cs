@@ -6,6 +6,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
+using static Elvatec.Tests.Play;
 
 namespace Elvatec.Tests
 {
@@ -16,49 +17,6 @@ namespace Elvatec.Tests
     /// </summary>
     public class PatchTests
     {
-        private static Player Me => Player.m_localPlayer;
-
-        /// <summary>Moves the local player to an empty spot of the test's own (back afterwards).</summary>
-        private static Vector3 Spot(RulesStage stage, float x)
-        {
-            Vector3 before = Me.transform.position;
-            stage.Later(() => Me.transform.position = before);
-            var spot = new Vector3(x, before.y, 9000f);
-            Me.transform.position = spot;
-            return spot;
-        }
-
-        /// <summary>An instance of a prefab the game knows (ZNetScene), destroyed when the stage ends.</summary>
-        private static GameObject Place(RulesStage stage, string prefab, Vector3 at)
-        {
-            GameObject template = ZNetScene.instance.GetPrefab(prefab);
-            Assert.True(template, prefab + " is not in ZNetScene");
-            GameObject go = Object.Instantiate(template, at, Quaternion.identity);
-            stage.Later(() => { if (go) Object.DestroyImmediate(go); });
-            return go;
-        }
-
-        private static ItemDrop GameItem(string id)
-        {
-            ItemDrop drop = ObjectDB.instance.GetItemPrefab(id)?.GetComponent<ItemDrop>();
-            Assert.True(drop, id + " is not in ObjectDB");
-            return drop;
-        }
-
-        /// <summary>Takes every item of the name out of the player's inventory for the test and gives it back after.</summary>
-        private static void ClearFromInventory(RulesStage stage, string id)
-        {
-            Inventory inventory = Me.GetInventory();
-            ItemDrop drop = GameItem(id);
-            int had = inventory.CountItems(drop.m_itemData.m_shared.m_name);
-            inventory.RemoveItem(drop.m_itemData.m_shared.m_name, had);
-            stage.Later(() =>
-            {
-                inventory.RemoveItem(drop.m_itemData.m_shared.m_name, inventory.CountItems(drop.m_itemData.m_shared.m_name));
-                if (had > 0) inventory.AddItem(drop.gameObject, had);
-            });
-        }
-
         // ---- Patches: trader offers ----
 
         [Fact]

@@ -1,4 +1,5 @@
 using Xunit;
+using static Elvatec.Tests.Play;
 
 namespace Elvatec.Tests
 {
@@ -8,21 +9,6 @@ namespace Elvatec.Tests
     /// </summary>
     public class WeltBasicsTests
     {
-        private static Player Me => Player.m_localPlayer;
-
-        /// <summary>An item put into the player's inventory, taken off and out again when the stage ends.</summary>
-        private static ItemDrop.ItemData Give(RulesStage stage, string id)
-        {
-            ItemDrop.ItemData item = Me.GetInventory().AddItem(id, 1, 1, 0, 0L, string.Empty);
-            Assert.NotNull(item);
-            stage.Later(() =>
-            {
-                Me.UnequipItem(item, false);
-                Me.GetInventory().RemoveItem(item);
-            });
-            return item;
-        }
-
         /// <summary>Takes the named status off the player now and when the stage ends.</summary>
         private static void ClearStatus(RulesStage stage, string name)
         {
