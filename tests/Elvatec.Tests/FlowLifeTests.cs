@@ -83,8 +83,7 @@ namespace Elvatec.Tests
             Me.UseItem(null, mead, true);
             Assert.True(Me.GetSEMan().HaveStatusEffect(net.NameHash()), "Rán's net");
             ItemDrop.ItemData rod = Give(stage, NjordsRod.Rod);
-            Me.UseItem(null, rod, true);
-            Assert.Same(rod, Me.GetCurrentWeapon());
+            Hold(rod);
 
             // The cast: the rod's attack lets its projectile go from the eye along the look.
             Assert.True(Me.StartAttack(null, false));

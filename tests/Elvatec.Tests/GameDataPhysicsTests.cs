@@ -75,18 +75,7 @@ namespace Elvatec.Tests
 
             // The blow as the swing deals it: the axe's damage, tier and level, on the struck trunk.
             Collider trunk = struck.GetComponentInChildren<Collider>();
-            var hit = new HitData
-            {
-                m_damage = axe.GetDamage(),
-                m_toolTier = (short)axe.m_shared.m_toolTier,
-                m_itemLevel = (short)axe.m_quality,
-                m_point = trunk.bounds.center,
-                m_dir = Vector3.forward,
-                m_hitCollider = trunk,
-                m_hitType = HitData.HitType.PlayerHit,
-                m_skill = axe.m_shared.m_skillType,
-            };
-            hit.SetAttacker(Me);
+            HitData hit = Blow(axe, trunk, Vector3.forward);
             struck.Damage(hit);
 
             // Felled (its data gone) or with less health than a whole tree.
@@ -199,25 +188,13 @@ namespace Elvatec.Tests
                 Me.UnequipItem(pick, false);
                 Me.GetInventory().RemoveItem(pick);
             });
-            Me.UseItem(null, pick, true);
-            Assert.Same(pick, Me.GetCurrentWeapon());
+            Hold(pick);
 
             MineRock5 rock = Place(stage, "rock4_copper_frac", spot + Vector3.forward * 6f).GetComponent<MineRock5>();
             // The blow as the swing deals it: the pick's damage, tier and level, on the middle of a corner part.
             Collider struck = rock.m_hitAreas.OrderBy(a => a.m_collider.bounds.center.x + a.m_collider.bounds.center.y
                                                                 + a.m_collider.bounds.center.z).First().m_collider;
-            var hit = new HitData
-            {
-                m_point = struck.bounds.center,
-                m_dir = Vector3.forward,
-                m_toolTier = (short)pick.m_shared.m_toolTier,
-                m_itemLevel = (short)pick.m_quality,
-                m_hitType = HitData.HitType.PlayerHit,
-                m_skill = pick.m_shared.m_skillType,
-                m_hitCollider = struck,
-            };
-            hit.m_damage.Add(pick.GetDamage());
-            hit.SetAttacker(Me);
+            HitData hit = Blow(pick, struck, Vector3.forward);
             // The parts whose bounds come within the radius of the blow (the struck one among them), before it falls.
             bool[] within = rock.m_hitAreas.Select(a => a.m_collider.bounds.SqrDistance(hit.m_point) <= radius * radius).ToArray();
             Assert.InRange(within.Count(w => w), 2, within.Length - 1);

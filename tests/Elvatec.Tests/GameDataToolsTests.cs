@@ -15,24 +15,6 @@ namespace Elvatec.Tests
     /// </summary>
     public class GameDataToolsTests
     {
-        /// <summary>A blow of the held item on a collider, as a swing makes it: the item's damage, tier and skill.</summary>
-        private static HitData Blow(ItemDrop.ItemData item, Collider at)
-        {
-            var hit = new HitData
-            {
-                m_point = at.bounds.center,
-                m_dir = Vector3.down,
-                m_toolTier = (short)item.m_shared.m_toolTier,
-                m_itemLevel = (short)item.m_quality,
-                m_hitType = HitData.HitType.PlayerHit,
-                m_skill = item.m_shared.m_skillType,
-                m_hitCollider = at,
-            };
-            hit.m_damage.Add(item.GetDamage());
-            hit.SetAttacker(Me);
-            return hit;
-        }
-
         [Fact]
         public void MiningALeviathanWithAPickaxeTurnsUpItsFinds()
         {
@@ -57,7 +39,7 @@ namespace Elvatec.Tests
                 Assert.NotEmpty(rock.m_hitAreas);
                 foreach (Collider area in rock.m_hitAreas)
                     for (int blow = 0; blow < 50 && area.gameObject.activeInHierarchy; blow++)
-                        rock.Damage(Blow(pickaxe, area));
+                        rock.Damage(Blow(pickaxe, area, Vector3.down));
                 Assert.True(rock.m_hitAreas.All(a => !a.gameObject.activeInHierarchy), "the Leviathan is not mined out");
 
                 List<ItemDrop> near = ItemDrop.s_instances.Where(d => d && Vector3.Distance(d.transform.position, at) < 8f).ToList();

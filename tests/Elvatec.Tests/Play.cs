@@ -175,6 +175,24 @@ namespace Elvatec.Tests
             Assert.Same(item, Me.GetCurrentWeapon());
         }
 
+        /// <summary>A blow of the held item on a collider, as a swing makes it: the item's damage, tier, level and skill.</summary>
+        public static HitData Blow(ItemDrop.ItemData item, Collider at, Vector3 dir)
+        {
+            var hit = new HitData
+            {
+                m_point = at.bounds.center,
+                m_dir = dir,
+                m_toolTier = (short)item.m_shared.m_toolTier,
+                m_itemLevel = (short)item.m_quality,
+                m_hitType = HitData.HitType.PlayerHit,
+                m_skill = item.m_shared.m_skillType,
+                m_hitCollider = at,
+            };
+            hit.m_damage.Add(item.GetDamage());
+            hit.SetAttacker(Me);
+            return hit;
+        }
+
         // ---- Time ----
 
         /// <summary>Game time passes in steps of a second until the condition holds or the time is up.</summary>
