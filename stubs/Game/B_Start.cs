@@ -22,6 +22,9 @@
 //      ZoneSystem and SpawnSystem --
 //   4. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
 //      Inventory, SEMan and Skills, standing on the ground at the world's origin.
+// The biomes: the Meadows around the origin (|x|, |z| below 20 km); a row of blocks 4 km wide from x = 20 km eastwards,
+// each from z = -20 km to 20 km: Black Forest, Swamp, Mountain, Plains, Mistlands; the Ashlands south of z = -30 km,
+// the Deep North north of z = 30 km; the Ocean west of the coast.
 // The sea: "_Ground" reaches east from the coast (ZoneSystem.m_coastX); west of it lies the sea, its floor "_SeaFloor" (a
 // box like the ground, its top below the water level), its biome Ocean; FishSpawner (A_Fishing.cs) on "_World" keeps
 // fish in the water near the players.
@@ -102,11 +105,17 @@ public static class GameStart
         GameVegetation.Fill(zones);
         Ground("_Ground", zones.m_coastX, GroundWidth / 2f, zones.m_groundLevel);
         Ground("_SeaFloor", -GroundWidth / 2f, zones.m_coastX, zones.m_seaFloor);
-        WorldGenerator.instance.m_areas.Add(new WorldGenerator.BiomeArea
-        {
-            m_biome = Heightmap.Biome.Ocean, m_minX = -GroundWidth / 2f, m_maxX = zones.m_coastX,
-            m_minZ = -GroundWidth / 2f, m_maxZ = GroundWidth / 2f
-        });
+        // The biomes (the last area that holds a point wins; elsewhere the Meadows, around the origin): a row of blocks
+        // east of the Meadows, the Ashlands far south, the Deep North far north, the Ocean west of the coast.
+        const float edge = GroundWidth / 2f;
+        Area(Heightmap.Biome.BlackForest, 20000f, -20000f, 24000f, 20000f);
+        Area(Heightmap.Biome.Swamp, 24000f, -20000f, 28000f, 20000f);
+        Area(Heightmap.Biome.Mountain, 28000f, -20000f, 32000f, 20000f);
+        Area(Heightmap.Biome.Plains, 32000f, -20000f, 36000f, 20000f);
+        Area(Heightmap.Biome.Mistlands, 36000f, -20000f, 40000f, 20000f);
+        Area(Heightmap.Biome.AshLands, -edge, -edge, edge, WorldGenerator.AshlandsNorthEdge);
+        Area(Heightmap.Biome.DeepNorth, -edge, WorldGenerator.DeepNorthSouthEdge, edge, edge);
+        Area(Heightmap.Biome.Ocean, -edge, -edge, zones.m_coastX, edge);
         WorldObject.AddComponent<FishSpawner>();
         EnvMan env = WorldObject.AddComponent<EnvMan>();
         GameEnvironments.Fill(env);
@@ -126,6 +135,15 @@ public static class GameStart
         WorldObject.AddComponent<Game>();
         WorldObject.SetActive(true);
         return WorldObject;
+    }
+
+    /// <summary>A rectangle of the world (x and z from min to max) in the biome.</summary>
+    private static void Area(Heightmap.Biome biome, float minX, float minZ, float maxX, float maxZ)
+    {
+        WorldGenerator.instance.m_areas.Add(new WorldGenerator.BiomeArea
+        {
+            m_biome = biome, m_minX = minX, m_minZ = minZ, m_maxX = maxX, m_maxZ = maxZ
+        });
     }
 
     /// <summary>A stretch of ground from west to east (x), as wide as the world north to south, its top at the height.</summary>

@@ -715,11 +715,14 @@ public class WorldGenerator
         return sector;
     }
 
+    /// <summary>Where the Ashlands end to the north and the Deep North begins (the world's areas, B_Start.cs).</summary>
+    public const float AshlandsNorthEdge = -30000f, DeepNorthSouthEdge = 30000f;
+
     /// <summary>Ashlands lie far south.</summary>
-    public static bool IsAshlands(float x, float y) => y < -8000f;
+    public static bool IsAshlands(float x, float y) => y < AshlandsNorthEdge;
 
     /// <summary>The Deep North lies far north.</summary>
-    public static bool IsDeepnorth(float x, float y) => y > 8000f;
+    public static bool IsDeepnorth(float x, float y) => y > DeepNorthSouthEdge;
 
     /// <summary>Forest factor at a point (here: a smooth pattern from the coordinates).</summary>
     public static float GetForestFactor(Vector3 pos)

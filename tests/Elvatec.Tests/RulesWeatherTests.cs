@@ -90,7 +90,7 @@ namespace Elvatec.Tests
             // High up (y) but not north (z): the normal weather.
             Assert.Same(clear, Weather.EnvAt(new Vector3(640f, 9000f, 100f)));
             // Far north (z), at sea level: the override.
-            Assert.Same(frost, Weather.EnvAt(new Vector3(640f, 30f, 9000f)));
+            Assert.Same(frost, Weather.EnvAt(new Vector3(640f, 30f, 31000f)));
         }
     }
 }
