@@ -9,7 +9,8 @@
 // items a small box on the "item" layer (pickables a small capsule there), the switches of cooking stations a box to
 // aim at on the "piece_nonsolid" layer (the player aims on the layers of its interact mask). The dungeons (one for
 // each room theme that the plug-in's dungeon finds name; the plug-in hooks their generator, not their names) place
-// rooms with floors.
+// rooms with floors; each stands far above a location of its biome (the locations list: the troll cave with its chests,
+// one location for each dungeon theme).
 // What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
 // halves that give wood, stumps give wood, wood takes only an axe's chop, treasure chests hold coins and valuables;
 // the game's status effects, the one a food starts and the one each drink starts; foods fill health and stamina for
@@ -216,13 +217,22 @@ public static class GamePrefabs
     public const string PoultryFood = "Barley Flax BeechSeeds BirchSeeds";
 
     /// <summary>
-    /// The game's locations the plug-in looks for: name, biome, and the prefabs that stand inside it as its loot
-    /// markers (placed a few metres apart). Made into <see cref="Locations"/>, the world's location list.
+    /// The game's locations the plug-in looks for: name, biome, and the prefabs that stand inside it: its loot markers
+    /// (placed a few metres apart) or its dungeon (far above it, <see cref="InteriorHeight"/>). The troll cave, and a
+    /// location for each dungeon theme that the plug-in's dungeon finds name. Made into <see cref="Locations"/>, the
+    /// world's location list.
     /// </summary>
     public static readonly (string Name, Heightmap.Biome Biome, string Markers)[] LocationList =
     {
         ("TrollCave", Heightmap.Biome.BlackForest, "TreasureChest_trollcave TreasureChest_trollcave"),
+        ("ForestCrypt", Heightmap.Biome.BlackForest, "Dungeon_ForestCrypt"),
+        ("SunkenCrypt", Heightmap.Biome.Swamp, "Dungeon_SunkenCrypt"),
+        ("MountainCave", Heightmap.Biome.Mountain, "Dungeon_Cave"),
+        ("DvergrTown", Heightmap.Biome.Mistlands, "Dungeon_DvergerTown"),
     };
+
+    /// <summary>How far above its location a dungeon stands: its rooms clear of the ground and of what grows there.</summary>
+    public const float InteriorHeight = 5000f;
 
     /// <summary>The locations made by <see cref="Make"/> (ZoneSystem.m_locations at the world's start).</summary>
     public static readonly List<ZoneSystem.ZoneLocation> Locations = new List<ZoneSystem.ZoneLocation>();
@@ -1186,7 +1196,8 @@ public static class GamePrefabs
         return recipe;
     }
 
-    /// <summary>A location: its prefab (a Location with copies of the marker prefabs inside, 4 m apart) and its entry.</summary>
+    /// <summary>A location: its prefab (a Location with copies of the marker prefabs inside, 4 m apart, a dungeon far above)
+    /// and its entry.</summary>
     private static ZoneSystem.ZoneLocation Location(string name, Heightmap.Biome biome, string markers)
     {
         var go = new GameObject(name);
@@ -1200,7 +1211,8 @@ public static class GamePrefabs
             {
                 GameObject inside = UnityEngine.Object.Instantiate(prefab, go.transform);
                 inside.name = marker;
-                inside.transform.localPosition = new Vector3(4f * i++, 0f, 4f);
+                inside.transform.localPosition = inside.GetComponent<DungeonGenerator>()
+                    ? Vector3.up * InteriorHeight : new Vector3(4f * i++, 0f, 4f);
             }
         }
         return new ZoneSystem.ZoneLocation
