@@ -1,7 +1,8 @@
 // Stand-in for the game's characters (creature parts: Character, Humanoid, drops, levels, taming, breeding,
 // animation sync): only what the plug-in calls. A humanoid runs its attack in its Update (see Attack, A_Combat.cs) and
 // wears the items in its hands each frame; a set worn in full (as many items of one set name as its size) runs its
-// set effect.
+// set effect. A creature new in the world gets its spawn time (Character.Awake); on timers a tame creature breeds
+// (Procreation.Procreate) and a young one grows into its grown form once older than its grow time (Growup.GrowUpdate).
 // Patch targets reached here:
 //   Humanoid.DrainEquipedItemDurability (GlassPatches) <- each frame for the items in hand (Humanoid.UpdateEquipment)
 //   Character.Damage (RitesPatches) <- a swing or shot that hits a character (Attack, A_Combat.cs)
@@ -84,6 +85,11 @@ public partial class Character : MonoBehaviour
         {
             m_level = zdo.GetInt(ZDOVars.s_level, 1);
             m_tamed = zdo.GetBool("tamed", m_tamed);
+            // A creature new in the world (its data has no spawn time yet) is born now.
+            if (zdo.GetLong(ZDOVars.s_spawnTime, 0L) == 0L && ZNet.instance != null)
+            {
+                zdo.Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+            }
         }
         if (m_currentHealth < 0f)
         {
@@ -1178,6 +1184,7 @@ public partial class Procreation : MonoBehaviour
     public GameObject m_offspring;
     public int m_minOffspringLevel;
     public float m_spawnOffset = 2f;
+    public float m_updateInterval = 10f;
     public EffectList m_birthEffects = new EffectList();
     public EffectList m_loveEffects = new EffectList();
 
@@ -1190,6 +1197,13 @@ public partial class Procreation : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
+    }
+
+    /// <summary>The creature thinks of breeding on a timer.</summary>
+    public virtual void Start()
+    {
+        InvokeRepeating(nameof(Procreate), UnityEngine.Random.Range(m_updateInterval, 2f * m_updateInterval),
+            m_updateInterval);
     }
 
     /// <summary>A tame creature: when pregnant long enough it gives birth (the young is tame too); otherwise, with a
@@ -1277,10 +1291,12 @@ public partial class Growup : MonoBehaviour
     [NonSerialized]
     public ZNetView m_nview;
 
+    /// <summary>The young looks at its age on a timer (GrowUpdate).</summary>
     public virtual void Start()
     {
         m_baseAI = GetComponent<BaseAI>();
         m_nview = GetComponent<ZNetView>();
+        InvokeRepeating(nameof(GrowUpdate), UnityEngine.Random.Range(10f, 15f), 10f);
     }
 
     /// <summary>When the creature has lived the grow time, the grown prefab takes its place (tame if it was).</summary>
