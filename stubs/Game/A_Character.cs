@@ -3,6 +3,7 @@
 // wears the items in its hands each frame; a set worn in full (as many items of one set name as its size) runs its
 // set effect. A creature new in the world gets its spawn time (Character.Awake); on timers a tame creature breeds
 // (Procreation.Procreate) and a young one grows into its grown form once older than its grow time (Growup.GrowUpdate).
+// A tame mount carries its saddle (Sadle): Interact mounts it, and the rider's Ride skill is raised each second.
 // Patch targets reached here:
 //   Humanoid.DrainEquipedItemDurability (GlassPatches) <- each frame for the items in hand (Humanoid.UpdateEquipment)
 //   Character.Damage (RitesPatches) <- a swing or shot that hits a character (Attack, A_Combat.cs)
@@ -11,6 +12,7 @@
 //     (SeasoningPatches) <- Humanoid.UseItem of a food or drink (ConsumeItem)
 //   CharacterDrop.GenerateDropList (Patches, MysteryPatches, HuntMeads) <- a creature's death (Character.OnDeath,
 //     CharacterDrop.OnDeath), e.g. killed by a hit
+//   Player.RaiseSkill (MysteryPatches: the girth by riding) <- each second while a player rides a saddle (Sadle.Update)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -1058,12 +1060,14 @@ public partial class CharacterDrop : MonoBehaviour
 }
 
 /// <summary>Taming by feeding: a fed creature grows tame over its taming time; a tame one stays fed for its fed
-/// duration after eating. Hovering it shows its name and state.</summary>
+/// duration after eating, and a mount carries its saddle. Hovering it shows its name and state.</summary>
 public partial class Tameable : MonoBehaviour, Hoverable
 {
     public float m_fedDuration = 30f;
     public float m_tamingTime = 1800f;
     public bool m_startsTamed;
+    /// <summary>A mount's saddle (a child object): there while the creature is tame.</summary>
+    public Sadle m_saddle;
 
     /// <summary>When set, gives the hover text of the tame creature (null: the game's own text).</summary>
     [NonSerialized]
@@ -1081,6 +1085,10 @@ public partial class Tameable : MonoBehaviour, Hoverable
         if (m_startsTamed && m_character)
         {
             m_character.SetTamed(true);
+        }
+        if (m_saddle)
+        {
+            m_saddle.gameObject.SetActive(m_character && m_character.IsTamed());
         }
     }
 
@@ -1169,6 +1177,75 @@ public partial class Tameable : MonoBehaviour, Hoverable
             {
                 ai.SetAlerted(false);
             }
+            if (m_saddle)
+            {
+                m_saddle.gameObject.SetActive(true);
+            }
+        }
+    }
+}
+
+/// <summary>The saddle of a tame mount: Interact mounts it (and gets the rider off again); while a player rides, the
+/// game raises the rider's Ride skill each second. The mount and rider stand still (movement stays out).</summary>
+public partial class Sadle : MonoBehaviour, Hoverable, Interactable
+{
+    /// <summary>Seconds of riding between two raises of the Ride skill.</summary>
+    public float m_raiseSkillInterval = 1f;
+
+    [NonSerialized]
+    public Character m_character;
+    [NonSerialized]
+    public Player m_rider;
+    [NonSerialized]
+    public float m_raiseSkillTimer;
+
+    public virtual void Awake()
+    {
+        m_character = GetComponentInParent<Character>();
+    }
+
+    public string GetHoverName() => m_character ? m_character.GetHoverName() : string.Empty;
+
+    public string GetHoverText() =>
+        Localization.instance.Localize(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $hud_ride");
+
+    /// <summary>A player mounts the free saddle of a tame creature; its rider gets off.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        Player player = user as Player;
+        if (hold || player == null)
+        {
+            return false;
+        }
+        if (m_rider == player)
+        {
+            m_rider = null;
+            return true;
+        }
+        if (m_rider || !m_character || m_character.IsDead() || !m_character.IsTamed())
+        {
+            return false;
+        }
+        m_rider = player;
+        m_raiseSkillTimer = 0f;
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    /// <summary>Each frame while ridden: every interval the rider's Ride skill is raised.</summary>
+    public virtual void Update()
+    {
+        if (!m_rider || m_rider.IsDead())
+        {
+            m_rider = null;
+            return;
+        }
+        m_raiseSkillTimer += Time.deltaTime;
+        while (m_raiseSkillTimer >= m_raiseSkillInterval && m_rider)
+        {
+            m_raiseSkillTimer -= m_raiseSkillInterval;
+            m_rider.RaiseSkill(Skills.SkillType.Ride, 1f);
         }
     }
 }

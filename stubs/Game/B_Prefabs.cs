@@ -13,7 +13,8 @@
 // What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
 // halves that give wood, stumps give wood, wood takes only an axe's chop, treasure chests hold coins and valuables;
 // the game's status effects, the one a food starts and the one each drink starts; foods fill health and stamina for
-// a while; the kiln burns wood to coal; effects remove themselves after a while; the player has an animated body.
+// a while; livestock and mounts are tamed by feeding, and a tame mount carries a saddle; the kiln burns wood to coal;
+// effects remove themselves after a while; the player has an animated body.
 // Pieces are built with the hammer (usage Building), saplings planted with the cultivator.
 //
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
@@ -127,11 +128,12 @@ public static class GamePrefabs
             + "darkwood_roof_icorner darkwood_roof_icorner_45 darkwood_roof_ocorner darkwood_roof_ocorner_45 stone_floor_2x2"),
         ("chest", "piece_chest piece_chest_wood piece_chest_barrel piece_chest_blackmetal:8x4"),
         ("sign", "sign"),
-        ("creature", "Neck Wolf Lox Serpent Seeker SeekerBrood TrollFrost Greydwarf Frysling Bjorn Elaking Moose Seal "
+        ("creature", "Neck Wolf Serpent Seeker SeekerBrood TrollFrost Greydwarf Frysling Bjorn Elaking Moose Seal "
             + "Greyling Greydwarf_Shaman Greydwarf_Elite Draugr Skeleton Ghost Wraith"),
         ("boss", "gd_king Bonemass Dragon GoblinKing SeekerQueen Fader"),
         ("animal", "Deer Hare"),
         ("livestock", "Boar:Boar_piggy"),
+        ("mount", "Lox"),
         ("poultry", "Hen:ChickenEgg"),
         ("young", "Boar_piggy:Boar Chicken:Hen"),
         ("humanoid", "Dverger DvergerMage DvergerMageFire DvergerMageIce DvergerMageSupport DvergerArbalest DvergerAshlands "
@@ -214,6 +216,7 @@ public static class GamePrefabs
     /// <summary>What the tameable creatures eat (item names).</summary>
     public const string LivestockFood = "Raspberry Blueberries Mushroom Carrot Turnip Onion";
     public const string PoultryFood = "Barley Flax BeechSeeds BirchSeeds";
+    public const string MountFood = "Barley Flax Cloudberry";
 
     /// <summary>
     /// The game's locations the plug-in looks for: name, biome, and the prefabs that stand inside it as its loot
@@ -439,6 +442,7 @@ public static class GamePrefabs
         ["animal"] = (go, arg) => Creature<Character, AnimalAI>(go),
         ["livestock"] = (go, arg) => Meat(Livestock(go, arg, Character.Faction.ForestMonsters, LivestockFood, 600f, 1200f)),
         ["poultry"] = Poultry,
+        ["mount"] = (go, arg) => Mount(go),
         ["young"] = Young,
         ["humanoid"] = (go, arg) => Humanoid(go),
         ["trader"] = Trader,
@@ -1132,6 +1136,22 @@ public static class GamePrefabs
     {
         Livestock(go, offspring, Character.Faction.AnimalsVeg, PoultryFood, 300f, 600f).m_startsTamed = true;
         go.GetComponent<MonsterAI>().m_fleeIfNotAlerted = true;
+    }
+
+    /// <summary>A mount: a creature tamed by feeding (it eats the mounts' food) that carries a saddle once tame, a
+    /// child above its back with a box to aim at on the "character" layer.</summary>
+    private static void Mount(GameObject go)
+    {
+        Creature<Character, MonsterAI>(go);
+        go.GetComponent<MonsterAI>().m_consumeItems = Items(MountFood);
+        Tameable tameable = go.AddComponent<Tameable>();
+        tameable.m_fedDuration = 600f;
+        tameable.m_tamingTime = 1200f;
+        BoxCollider saddle = Body<BoxCollider>(go, "saddle", "character");
+        saddle.center = new Vector3(0f, 1.6f, 0f);
+        saddle.size = new Vector3(1.2f, 0.4f, 1.2f);
+        tameable.m_saddle = saddle.gameObject.AddComponent<Sadle>();
+        saddle.gameObject.SetActive(false);
     }
 
     /// <summary>A young creature: it grows into its grown prefab (after the colon in the list).</summary>
