@@ -5,7 +5,8 @@
 // collider). The zones within the active area around the local player are made as it stands in the world, each once:
 // its location (at most one, by chance in the location's biome) and its vegetation (the game's trees and rocks,
 // GameVegetation, then what mods added), seeded by world, zone and rule; a dungeon places its rooms in a row. The spawn
-// system spawns the game's creatures (GameSpawns) and the mods' on a ring around the local player, on its timer.
+// system spawns the game's creatures (GameSpawns) and the mods' on a ring around the local player, on its timer; what
+// a rule that hunts the player brings is set on hunting (BaseAI.SetHuntPlayer).
 //
 // Patch targets reached here:
 //   ZoneSystem.PlaceVegetation (HabitatPatches) <- a zone around the player is made (ZoneSystem.Update, SpawnZone)
@@ -1090,7 +1091,8 @@ public class SpawnSystem : MonoBehaviour
         return false;
     }
 
-    /// <summary>Spawns one group of the rule (at most <paramref name="room"/>) on the ring around the point.</summary>
+    /// <summary>Spawns one group of the rule (at most <paramref name="room"/>) on the ring around the point; a rule
+    /// that hunts the player sets what it brings on hunting.</summary>
     private void SpawnGroup(SpawnData spawn, Vector3 around, int room)
     {
         for (int attempt = 0; attempt < 10; attempt++)
@@ -1112,8 +1114,13 @@ public class SpawnSystem : MonoBehaviour
                 {
                     continue;
                 }
-                Instantiate(spawn.m_prefab, at + Vector3.up * spawn.m_groundOffset,
+                GameObject spawned = Instantiate(spawn.m_prefab, at + Vector3.up * spawn.m_groundOffset,
                     Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+                BaseAI ai = spawned.GetComponent<BaseAI>();
+                if (spawn.m_huntPlayer && ai)
+                {
+                    ai.SetHuntPlayer(true);
+                }
             }
             return;
         }
@@ -1126,24 +1133,28 @@ public static class GameSpawns
     /// <summary>
     /// Each rule: creatures (blank-separated, one rule each), biome, the most in the zones around a player, seconds
     /// between spawns, chance in percent, the least distance to another of its kind, group size (from, to), by day,
-    /// by night. The creatures of the Ocean come up under water (<see cref="SeaDepth"/>), the others above it.
+    /// by night, whether they come hunting the player. The creatures of the Ocean come up under water
+    /// (<see cref="SeaDepth"/>), the others above it. By night the Greydwarfs of the Black Forest and the Draugr of the
+    /// Swamp hunt.
     /// </summary>
     public static readonly (string Prefabs, Heightmap.Biome Biome, int Max, float Interval, float Chance, float Distance,
-        int GroupMin, int GroupMax, bool Day, bool Night)[] List =
+        int GroupMin, int GroupMax, bool Day, bool Night, bool Hunt)[] List =
     {
-        ("Deer", Heightmap.Biome.Meadows, 2, 90f, 100f, 20f, 1, 1, true, true),
-        ("Greyling", Heightmap.Biome.Meadows, 2, 120f, 100f, 20f, 1, 2, true, true),
-        ("Neck", Heightmap.Biome.Meadows, 1, 150f, 100f, 20f, 1, 1, true, true),
-        ("Greydwarf", Heightmap.Biome.BlackForest, 3, 100f, 100f, 20f, 1, 3, true, true),
-        ("Greydwarf_Shaman Greydwarf_Elite", Heightmap.Biome.BlackForest, 1, 300f, 30f, 20f, 1, 1, true, true),
-        ("Skeleton Ghost", Heightmap.Biome.BlackForest, 2, 300f, 30f, 20f, 1, 1, false, true),
-        ("Draugr", Heightmap.Biome.Swamp, 3, 120f, 100f, 20f, 1, 2, true, true),
-        ("Wraith", Heightmap.Biome.Swamp, 1, 300f, 30f, 20f, 1, 1, false, true),
-        ("Wolf", Heightmap.Biome.Mountain, 3, 200f, 50f, 20f, 2, 3, true, true),
-        ("Lox", Heightmap.Biome.Plains, 2, 300f, 50f, 20f, 1, 2, true, true),
-        ("Serpent", Heightmap.Biome.Ocean, 1, 300f, 30f, 20f, 1, 1, true, true),
-        ("Seeker Hare", Heightmap.Biome.Mistlands, 2, 200f, 50f, 20f, 1, 2, true, true),
-        ("Moose Seal", Heightmap.Biome.DeepNorth, 2, 300f, 50f, 20f, 1, 2, true, true),
+        ("Deer", Heightmap.Biome.Meadows, 2, 90f, 100f, 20f, 1, 1, true, true, false),
+        ("Greyling", Heightmap.Biome.Meadows, 2, 120f, 100f, 20f, 1, 2, true, true, false),
+        ("Neck", Heightmap.Biome.Meadows, 1, 150f, 100f, 20f, 1, 1, true, true, false),
+        ("Greydwarf", Heightmap.Biome.BlackForest, 3, 100f, 100f, 20f, 1, 3, true, false, false),
+        ("Greydwarf", Heightmap.Biome.BlackForest, 3, 100f, 100f, 20f, 1, 3, false, true, true),
+        ("Greydwarf_Shaman Greydwarf_Elite", Heightmap.Biome.BlackForest, 1, 300f, 30f, 20f, 1, 1, true, true, false),
+        ("Skeleton Ghost", Heightmap.Biome.BlackForest, 2, 300f, 30f, 20f, 1, 1, false, true, false),
+        ("Draugr", Heightmap.Biome.Swamp, 3, 120f, 100f, 20f, 1, 2, true, false, false),
+        ("Draugr", Heightmap.Biome.Swamp, 3, 120f, 100f, 20f, 1, 2, false, true, true),
+        ("Wraith", Heightmap.Biome.Swamp, 1, 300f, 30f, 20f, 1, 1, false, true, false),
+        ("Wolf", Heightmap.Biome.Mountain, 3, 200f, 50f, 20f, 2, 3, true, true, false),
+        ("Lox", Heightmap.Biome.Plains, 2, 300f, 50f, 20f, 1, 2, true, true, false),
+        ("Serpent", Heightmap.Biome.Ocean, 1, 300f, 30f, 20f, 1, 1, true, true, false),
+        ("Seeker Hare", Heightmap.Biome.Mistlands, 2, 200f, 50f, 20f, 1, 2, true, true, false),
+        ("Moose Seal", Heightmap.Biome.DeepNorth, 2, 300f, 50f, 20f, 1, 2, true, true, false),
     };
 
     /// <summary>Where the creatures of the sea come up: under water, at least this deep (metres below the water level).</summary>
@@ -1167,7 +1178,7 @@ public static class GameSpawns
                     m_name = name, m_prefab = prefab, m_biome = rule.Biome, m_maxSpawned = rule.Max,
                     m_spawnInterval = rule.Interval, m_spawnChance = rule.Chance, m_spawnDistance = rule.Distance,
                     m_groupSizeMin = rule.GroupMin, m_groupSizeMax = rule.GroupMax, m_spawnAtDay = rule.Day,
-                    m_spawnAtNight = rule.Night,
+                    m_spawnAtNight = rule.Night, m_huntPlayer = rule.Hunt,
                     // The ocean's creatures spawn in the water, the others on land.
                     m_minAltitude = rule.Biome == Heightmap.Biome.Ocean ? -1000f : 0.5f,
                     m_maxAltitude = rule.Biome == Heightmap.Biome.Ocean ? -SeaDepth : 1000f,
