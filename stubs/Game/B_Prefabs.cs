@@ -6,8 +6,9 @@
 //
 // Colliders, where the game's queries look for them: pieces a box on the "piece" layer, trees a trunk (their stumps a
 // short one, their logs a body lying along them), creatures, traders and players a body on the "character" layer,
-// items a small box on the "item" layer (pickables a small capsule there), the switches of cooking stations a box to
-// aim at on the "piece_nonsolid" layer (the player aims on the layers of its interact mask). The dungeons (one for
+// items a small box on the "item" layer (pickables a small capsule there), treasure chests a box on the "piece" layer,
+// the switches of cooking stations and the raven's bird (shown only while it has landed) a box to aim at on the
+// "piece_nonsolid" layer (the player aims on the layers of its interact mask). The dungeons (one for
 // each room theme that the plug-in's dungeon finds name; the plug-in hooks their generator, not their names) place
 // rooms with floors.
 // What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
@@ -448,7 +449,7 @@ public static class GamePrefabs
         ["tree"] = Tree,
         ["smalltree"] = (go, arg) => Crown(Destructible(go)),
         ["odin"] = (go, arg) => Odin(go),
-        ["raven"] = (go, arg) => go.AddComponent<Raven>(),
+        ["raven"] = (go, arg) => Raven(go),
         ["float"] = (go, arg) => Net(go).AddComponent<FishingFloat>(),
         ["projectile"] = (go, arg) => Net(go).AddComponent<Projectile>(),
         ["rod"] = Rod,
@@ -991,10 +992,12 @@ public static class GamePrefabs
         }
     }
 
-    /// <summary>A treasure chest of a location: a container whose default items (TreasureList) are rolled once.</summary>
+    /// <summary>A treasure chest of a location: a container whose default items (TreasureList) are rolled once, and a
+    /// 1 m box on the spot.</summary>
     private static void TreasureChest(GameObject go)
     {
         Container(Net(go));
+        Body<BoxCollider>(go, "collider", "piece").center = new Vector3(0f, 0.5f, 0f);
         DropTable table = new DropTable { m_dropMin = 1, m_dropMax = 2, m_oneOfEach = true };
         foreach ((string item, int min, int max, float weight) in TreasureList)
         {
@@ -1230,6 +1233,16 @@ public static class GamePrefabs
         visual.AddComponent<CharacterAnimEvent>();
         player.m_eye = Child(go, "EyePos").transform;
         player.m_eye.localPosition = Vector3.up * EyeHeight;
+    }
+
+    /// <summary>The raven: its bird, hidden while it is away, a small box to aim at (not solid).</summary>
+    private static void Raven(GameObject go)
+    {
+        BoxCollider bird = Body<BoxCollider>(go, "visual", "piece_nonsolid");
+        bird.size = Vector3.one * 0.5f;
+        bird.center = new Vector3(0f, 0.25f, 0f);
+        bird.gameObject.SetActive(false);
+        go.AddComponent<Raven>().m_visual = bird.gameObject;
     }
 
     /// <summary>Odin: when he leaves, a puff of smoke (an effect of the list) is left where he stood.</summary>
