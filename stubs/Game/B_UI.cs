@@ -9,12 +9,14 @@
 // craft button works. The craft button (OnCraftPressed) crafts: DoCrafting pays the resources, then makes the item or
 // raises the held item's quality; refining past the top succeeds at the upgrade resource's chance (a failure may break
 // the item) and a made item raises the station's crafting skill. Closing the screen (Hide) leaves the station. While the
-// screen is open, a right click on an item of the player's inventory uses it (OnRightClickItem).
+// screen is open, a right click on an item of the player's inventory uses it (OnRightClickItem), and the pointer resting
+// on a slot of it shows the item's tooltip (OnHoverSlot: its name and ItemData.GetTooltip at its own quality, not crafting).
 // Patch targets reached here:
 //   InventoryGui.UpdateRecipe (CookbookPatches) <- SetRecipe, opening the screen, each frame while it is open
 //   InventoryGui.SetupRequirement (NearbyCraftingPatches) <- UpdateRecipe, one call per requirement row
 //   InventoryGui.DoCrafting (CookbookPatches) <- the craft button (OnCraftPressed)
-//   ItemDrop.ItemData.GetTooltip (SecretPatches, ForgePatches) <- UpdateRecipe (the recipe's tooltip)
+//   ItemDrop.ItemData.GetTooltip (SecretPatches, ForgePatches) <- UpdateRecipe (the recipe's tooltip, crafting), OnHoverSlot
+//     (an inventory item's tooltip)
 //   Player.GetAvailableRecipes (CookbookPatches, MysteryPatches) <- the recipe list (UpdateCraftingPanel)
 //   Player.HaveRequirements(Recipe,bool,int,int) (NearbyCraftingPatches, SecretPatches), Player.HaveRequirementItems
 //     (NearbyCraftingPatches), Recipe.GetRequiredStationLevel (ForgePatches), CraftingStation.GetLevel (KitchenPatches)
@@ -206,6 +208,20 @@ public partial class InventoryGui : MonoBehaviour
         {
             player.UseItem(player.GetInventory(), item, true);
         }
+    }
+
+    /// <summary>The tooltip the pointer shows over a slot of the player's inventory: the item's name and its text.</summary>
+    public string m_tooltipTopic = string.Empty;
+    public string m_tooltipText = string.Empty;
+
+    /// <summary>The pointer rests on a slot of the player's inventory while the screen is open: the item there shows its
+    /// tooltip (as an item carried, not a recipe: at its own quality); an empty slot shows none.</summary>
+    public void OnHoverSlot(int x, int y)
+    {
+        Player player = Player.m_localPlayer;
+        ItemDrop.ItemData item = m_visible && player != null ? player.GetInventory().GetItemAt(x, y) : null;
+        m_tooltipTopic = item != null ? Localization.instance.Localize(item.m_shared.m_name) : string.Empty;
+        m_tooltipText = item != null ? Localization.instance.Localize(item.GetTooltip()) : string.Empty;
     }
 
     /// <summary>Rebuilds the recipe list: the player's available recipes to make new (not at an upgrade station), and
