@@ -6,8 +6,9 @@
 // The local player's own flows, each frame: it aims along its look direction (SetLookDir; turning its body turns the
 // look too) and hovers the nearest collider on its interact layers within its interact distance (FindHoverObject),
 // which Interact and UseItem act on; each second the crafting stations within their discover range become known.
-// What it carries becomes known when the inventory changes; a newly known material or station makes the recipes and
-// pieces whose requirements are now known known (UpdateKnownRecipesList). Crafting needs the recipe's station (an
+// What it carries becomes known when the inventory changes; a newly known material or station makes the recipes, and
+// the pieces of every build tool it carries (held or not), whose requirements are now known known
+// (UpdateKnownRecipesList). Crafting needs the recipe's station (an
 // upgrade station refines the items of every recipe that takes an upgrade resource) and the resources that count there
 // (upgrade resources at an upgrade station only, the others elsewhere). Placing a piece needs its biome, its station in
 // range and its resources. Equipping a build tool (hammer, cultivator) puts its piece table in the player's hands, with
@@ -427,9 +428,19 @@ public partial class Player : Humanoid
                 }
             }
         }
-        if (m_buildPieces != null)
+        // The pieces of every build tool the player carries, held or not.
+        var tables = new List<PieceTable>();
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
         {
-            foreach (GameObject prefab in m_buildPieces.m_pieces)
+            PieceTable table = item.m_shared.m_buildPieces;
+            if (table != null && !tables.Contains(table))
+            {
+                tables.Add(table);
+            }
+        }
+        foreach (PieceTable table in tables)
+        {
+            foreach (GameObject prefab in table.m_pieces)
             {
                 Piece piece = prefab ? prefab.GetComponent<Piece>() : null;
                 if (piece != null && piece.m_enabled && !m_knownRecipes.Contains(piece.m_name)
