@@ -4,7 +4,8 @@
 //   1. GameStart.Prefabs(): the game's own prefabs (GamePrefabs, B_Prefabs.cs) are made under an inactive holder; then
 //      one object "_GameMain" wakes with ZNet, ZNetScene (m_prefabs: every prefab with a ZNetView, the others in
 //      m_nonNetViewPrefabs), ObjectDB (m_items: every prefab with an ItemDrop, m_StatusEffects: the game's status
-//      effects, m_recipes: the game's recipes) and the console (Terminal).
+//      effects, m_recipes: the game's recipes) and the console (Terminal); the asset bundle runtime lists each prefab
+//      under its path ("Assets/Prefabs/<name>.prefab", SoftReferenceableAssets.Runtime.s_assetPaths).
 //   2. GameStart.Menu(): the main menu as the game shows it at boot ("_Menu" with FejdStartup).
 //   -- the host then calls Jotunn.Main.GameStarted() (the modding library's start; the game cannot name it) --
 //   3. GameStart.World(), when the menu asks for the main scene (FejdStartup.OnLoadMainScene, the host loads it): the
@@ -67,6 +68,8 @@ public static class GameStart
             {
                 db.m_items.Add(prefab);
             }
+            SoftReferenceableAssets.Runtime.s_assetPaths["Assets/Prefabs/" + prefab.name + ".prefab"] =
+                new SoftReferenceableAssets.SoftReference<GameObject>(prefab).m_assetID;
         }
         db.m_StatusEffects.AddRange(GamePrefabs.StatusEffects);
         db.m_recipes.AddRange(GamePrefabs.Recipes);

@@ -70,7 +70,7 @@ namespace SoftReferenceableAssets
     /// <summary>The asset bundle runtime.</summary>
     public static class Runtime
     {
-        /// <summary>Asset paths known to the bundles (path → id).</summary>
+        /// <summary>Asset paths known to the bundles (path → id): the game's prefabs, listed at its start (GameStart.Prefabs).</summary>
         public static Dictionary<string, AssetID> s_assetPaths = new Dictionary<string, AssetID>();
 
         public static IDictionary<string, AssetID> GetAllAssetPathsInBundleMappedToAssetID() => s_assetPaths;
