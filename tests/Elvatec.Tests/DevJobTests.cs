@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Elvatec.Tests
@@ -40,6 +42,7 @@ namespace Elvatec.Tests
 
         private static string NewTemp() => Path.Combine(Path.GetTempPath(), "Elvatec.DevJob." + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The dump writes its reports, the game's asset names among them, and ends the game.</summary>
         [Fact]
         public void TheMainMenuDumpWritesItsReportsAndEndsTheGame()
         {
@@ -51,6 +54,9 @@ namespace Elvatec.Tests
                 string dump = Path.Combine(bepInEx, "Elvatec_Dump");
                 foreach (string report in new[] { "selfcheck.txt", "foods.csv", "recipes.csv", "stations.txt", "Inhalte.md" })
                     Assert.True(File.Exists(Path.Combine(dump, report)), report + " missing");
+                // The asset names: every prefab of the game, as its bundles list them.
+                var assets = new HashSet<string>(File.ReadAllLines(Path.Combine(dump, "assetnames.txt")));
+                Assert.Subset(assets, GamePrefabs.List.SelectMany(k => k.Names.Split(' ')).Select(n => n.Split(':')[0]).ToHashSet());
             }
             finally { Directory.Delete(temp, true); }
         }
