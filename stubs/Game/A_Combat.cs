@@ -488,8 +488,9 @@ public partial class Attack
     }
 
     /// <summary>
-    /// The shot: the attack's projectile (else the ammo's) is let go from the eye along the aim with the attack's speed;
-    /// without one the shot flies straight and the first thing it meets takes the hit. True when it hit something.
+    /// The shot: the attack's projectile (else the ammo's) is let go from the eye along the aim with the attack's speed,
+    /// set up with its owner, weapon and ammo; without one the shot flies straight and the first thing it meets takes the
+    /// hit. True when it hit something.
     /// </summary>
     private bool Shoot()
     {
@@ -500,12 +501,8 @@ public partial class Attack
         if (prefab != null)
         {
             GameObject go = UnityEngine.Object.Instantiate(prefab, origin + dir * 0.5f, Quaternion.LookRotation(dir));
-            Projectile projectile = go.GetComponent<Projectile>();
-            if (projectile != null)
-            {
-                projectile.m_owner = m_character;
-                projectile.m_vel = dir * m_projectileVel;
-            }
+            // It knows who let it go and with what: the weapon (a rod, whose float goes when it is put away) and the ammo.
+            go.GetComponent<IProjectile>()?.Setup(m_character, dir * m_projectileVel, 0f, null, m_weapon, m_ammoItem);
             return false;
         }
         foreach (RaycastHit ray in Physics.RaycastAll(origin, dir, ShotRange, HitMask, QueryTriggerInteraction.Ignore))
