@@ -1,10 +1,13 @@
 // Stand-in for the game's creature AI (BaseAI, MonsterAI, AnimalAI): only what the plug-in calls.
 // A monster looks for targets every few seconds: the nearest enemy (BaseAI.IsEnemy) within its view range becomes its
-// target and it is alerted; a target that is dead or no enemy any more is dropped. It eats liked food lying near it.
+// target and it is alerted; a target that is dead or no enemy any more is dropped. A monster with a weapon in hand (its
+// own attack, Humanoid.m_defaultItems) turns to its target and strikes once it stands within the attack's reach. It eats
+// liked food lying near it.
 //
 // Patch targets reached here:
 //   BaseAI.IsEnemy (FaunaPatches PeacefulUnlessHurt, RitesPatches Disguise) <- MonsterAI.UpdateTarget (every
 //     m_updateTargetInterval seconds) and MonsterAI.OnDamaged (a hit, Character.Damage)
+//   Character.Damage (RitesPatches) <- a monster's swing (MonsterAI.UpdateAttack, Humanoid.StartAttack)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -152,6 +155,7 @@ public partial class MonsterAI : BaseAI
     public float m_consumeSearchInterval = 10f;
     public float m_consumeSearchRange = 5f;
     public float m_updateTargetInterval = 2f;
+    public float m_minAttackInterval = 2f;
 
     [NonSerialized]
     public Character m_targetCreature;
@@ -165,6 +169,8 @@ public partial class MonsterAI : BaseAI
     public bool m_sleeping;
     [NonSerialized]
     public float m_updateTargetTimer;
+    [NonSerialized]
+    public float m_timeSinceAttacking = 99999f;
 
     public override void Update()
     {
@@ -182,6 +188,8 @@ public partial class MonsterAI : BaseAI
         {
             m_timeSinceSensedTargetCreature = 0f;
         }
+        m_timeSinceAttacking += dt;
+        UpdateAttack();
         if (m_consumeItems.Count > 0 && m_consumeSearchTimer >= m_consumeSearchInterval)
         {
             m_consumeSearchTimer = 0f;
@@ -207,6 +215,30 @@ public partial class MonsterAI : BaseAI
             m_targetCreature = enemy;
             m_timeSinceSensedTargetCreature = 0f;
             SetAlerted(true);
+        }
+    }
+
+    /// <summary>A humanoid with a weapon in hand strikes its living target once that stands within the attack's reach,
+    /// turned to it, at most once in <see cref="m_minAttackInterval"/> seconds (the swing lands as a player's does).</summary>
+    public void UpdateAttack()
+    {
+        Humanoid humanoid = m_character as Humanoid;
+        if (humanoid == null || !m_targetCreature || m_targetCreature.IsDead() || m_timeSinceAttacking < m_minAttackInterval
+            || humanoid.InAttack() || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()))
+        {
+            return;
+        }
+        ItemDrop.ItemData weapon = humanoid.GetCurrentWeapon();
+        Vector3 to = m_targetCreature.transform.position - transform.position;
+        to.y = 0f;
+        if (weapon == null || !weapon.HavePrimaryAttack() || to.magnitude > weapon.m_shared.m_attack.m_attackRange)
+        {
+            return;
+        }
+        humanoid.SetLookDir(to);
+        if (humanoid.StartAttack(m_targetCreature, false))
+        {
+            m_timeSinceAttacking = 0f;
         }
     }
 

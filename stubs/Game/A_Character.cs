@@ -4,7 +4,10 @@
 // set effect.
 // Patch targets reached here:
 //   Humanoid.DrainEquipedItemDurability (GlassPatches) <- each frame for the items in hand (Humanoid.UpdateEquipment)
-//   Character.Damage (RitesPatches) <- a swing or shot that hits a character (Attack, A_Combat.cs)
+//   Character.Damage (RitesPatches) <- a swing or shot that hits a character (Attack, A_Combat.cs; a monster's swing,
+//     MonsterAI.UpdateAttack, A_AI.cs)
+//   SEMan.AddStatusEffect (Patches BlockStatus) <- a hit with poison or fire (Character.Damage: the Poison or Burning
+//     status)
 //   Humanoid.UseItem (SecretPatches, RitesPatches) <- the player uses an item (a right click in the inventory, B_UI.cs)
 //   Player.CanConsumeItem, Player.ConsumeItem (Patches, HuginPatches, EasterEggPatches, RitesPatches), Player.EatFood
 //     (SeasoningPatches) <- Humanoid.UseItem of a food or drink (ConsumeItem)
@@ -196,7 +199,8 @@ public partial class Character : MonoBehaviour
         return modifiers;
     }
 
-    /// <summary>A hit lands: resistances apply, health drops, the AI takes note; no health left means death.</summary>
+    /// <summary>A hit lands: resistances apply, health drops, the AI takes note; no health left means death. Poison and
+    /// fire do not hurt at once: they start the Poison and Burning statuses, which deal them over time.</summary>
     public void Damage(HitData hit)
     {
         if (hit == null || m_dead)
@@ -220,7 +224,29 @@ public partial class Character : MonoBehaviour
         {
             return;
         }
-        SetHealth(GetHealth() - total);
+        AddPoisonDamage(damage.m_poison);
+        AddFireDamage(damage.m_fire);
+        SetHealth(GetHealth() - (total - damage.m_poison - damage.m_fire));
+    }
+
+    /// <summary>Poison still to come: the Poison status (from ObjectDB) starts or goes on, and takes the damage.</summary>
+    public void AddPoisonDamage(float damage)
+    {
+        AddDamageOverTime(SEMan.s_statusEffectPoison, damage);
+    }
+
+    /// <summary>Fire still to come: the Burning status (from ObjectDB) starts or goes on, and takes the damage.</summary>
+    public void AddFireDamage(float damage)
+    {
+        AddDamageOverTime(SEMan.s_statusEffectBurning, damage);
+    }
+
+    private void AddDamageOverTime(int status, float damage)
+    {
+        if (damage > 0f && m_seman != null && m_seman.AddStatusEffect(status, true) is SE_Poison effect)
+        {
+            effect.AddDamage(damage);
+        }
     }
 
     /// <summary>Death: drops are spawned and the object goes.</summary>
@@ -341,6 +367,31 @@ public partial class Humanoid : Character
         m_inventory = new Inventory("Inventory", null, 8, 4);
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
+    }
+
+    /// <summary>The first frame: what it carries from the start (its default items, such as a creature's own attack)
+    /// goes into its inventory and into its hands.</summary>
+    public virtual void Start()
+    {
+        GiveDefaultItems();
+    }
+
+    public void GiveDefaultItems()
+    {
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            ItemDrop drop = prefab ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null)
+            {
+                continue;
+            }
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            if (m_inventory.AddItem(item))
+            {
+                EquipItem(item, false);
+            }
+        }
     }
 
     /// <summary>Each frame: status effects, the running attack (its hit lands a few frames after it started), and the

@@ -1108,14 +1108,14 @@ public partial class Player : Humanoid
         {
             return false;
         }
+        if (item.m_shared.m_food > 0f)
+        {
+            EatFood(item);
+        }
         StatusEffect effect = item.m_shared.m_consumeStatusEffect;
         if (effect != null)
         {
             m_seman.AddStatusEffect(effect, true);
-        }
-        if (item.m_shared.m_food > 0f)
-        {
-            EatFood(item);
         }
         inventory?.RemoveOneItem(item);
         return true;

@@ -1,5 +1,7 @@
-// Stand-in for the game's status effects (StatusEffect, SE_Stats, SE_Rested, SE_Cozy, SE_Poison) and their manager
-// SEMan: only what the plug-in calls.
+// Stand-in for the game's status effects (StatusEffect, SE_Stats, SE_Rested, SE_Cozy, SE_Poison, SE_Burning, SE_Puke)
+// and their manager SEMan: only what the plug-in calls. A hit with poison or fire puts Poison or Burning on the
+// character (Character.Damage, A_Character.cs), which deal that damage over time; the status that Pukeberries start
+// empties the eater's stomach.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -373,12 +375,28 @@ public partial class SE_Poison : StatusEffect
     }
 }
 
+/// <summary>Burning: fire damage over time, dealt as poison's is.</summary>
+public partial class SE_Burning : SE_Poison
+{
+}
+
+/// <summary>Puke: when it starts, the player gives back every food eaten (the food slots are emptied).</summary>
+public partial class SE_Puke : SE_Stats
+{
+    public override void Setup(Character character)
+    {
+        base.Setup(character);
+        (character as Player)?.ClearFood();
+    }
+}
+
 /// <summary>The status effects running on one character.</summary>
 public partial class SEMan
 {
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
     public static readonly int s_statusEffectCampFire = "CampFire".GetStableHashCode();
     public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
+    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
 
     public Character m_character;
     public ZNetView m_nview;

@@ -10,10 +10,11 @@
 // aim at on the "piece_nonsolid" layer (the player aims on the layers of its interact mask). The dungeons (one for
 // each room theme that the plug-in's dungeon finds name; the plug-in hooks their generator, not their names) place
 // rooms with floors.
-// What the game's objects carry comes from plain lists too: creatures drop their trophy and parts, logs break into
-// halves that give wood, stumps give wood, wood takes only an axe's chop, treasure chests hold coins and valuables;
-// the game's status effects, the one a food starts and the one each drink starts; foods fill health and stamina for
-// a while; the kiln burns wood to coal; effects remove themselves after a while; the player has an animated body.
+// What the game's objects carry comes from plain lists too: creatures drop their trophy and parts (a venomous one strikes
+// with poison), logs break into halves that give wood, stumps give wood, wood takes only an axe's chop, treasure chests
+// hold coins and valuables; the game's status effects (Pukeberries' empties the stomach), the one a food starts and the
+// one each drink starts; foods fill health and stamina for a while; the kiln burns wood to coal; effects remove
+// themselves after a while; the player has an animated body.
 // Pieces are built with the hammer (usage Building), saplings planted with the cultivator.
 //
 // GamePrefabs.Make() builds them all once under an inactive holder object (so they stay prefabs: no Awake until the
@@ -129,6 +130,7 @@ public static class GamePrefabs
         ("sign", "sign"),
         ("creature", "Neck Wolf Lox Serpent Seeker SeekerBrood TrollFrost Greydwarf Frysling Bjorn Elaking Moose Seal "
             + "Greyling Greydwarf_Shaman Greydwarf_Elite Draugr Skeleton Ghost Wraith"),
+        ("venomous", "Blob"),
         ("boss", "gd_king Bonemass Dragon GoblinKing SeekerQueen Fader"),
         ("animal", "Deer Hare"),
         ("livestock", "Boar:Boar_piggy"),
@@ -230,11 +232,12 @@ public static class GamePrefabs
     /// <summary>The game's status effects the plug-in looks up (type, then names); into ObjectDB.m_StatusEffects.</summary>
     public static readonly (Type Type, string Names)[] StatusList =
     {
-        (typeof(SE_Stats), "CampFire Warm Wet Cold Freezing Burning"),
+        (typeof(SE_Stats), "CampFire Warm Wet Cold Freezing"),
         (typeof(SE_Cozy), "Cozy"),
         (typeof(SE_Rested), "Rested"),
         (typeof(SE_Poison), "Poison"),
-        (typeof(SE_Stats), "Pukeberries"),
+        (typeof(SE_Burning), "Burning"),
+        (typeof(SE_Puke), "Pukeberries"),
     };
 
     /// <summary>Foods that start a status effect when eaten (food, then the status from <see cref="StatusList"/>).</summary>
@@ -435,6 +438,7 @@ public static class GamePrefabs
         ["sign"] = (go, arg) => Piece(go).gameObject.AddComponent<Sign>(),
         ["container"] = (go, arg) => TreasureChest(go),
         ["creature"] = (go, arg) => Creature<Character, MonsterAI>(go),
+        ["venomous"] = (go, arg) => Venomous(go),
         ["boss"] = (go, arg) => Creature<Character, MonsterAI>(go, 1f).m_boss = true,
         ["animal"] = (go, arg) => Creature<Character, AnimalAI>(go),
         ["livestock"] = (go, arg) => Meat(Livestock(go, arg, Character.Faction.ForestMonsters, LivestockFood, 600f, 1200f)),
@@ -1142,13 +1146,24 @@ public static class GamePrefabs
         s_links.Add(() => growup.m_grownPrefab = Find(grown));
     }
 
-    /// <summary>A creature's own attack: a weapon item kept with the prefabs, not registered (no one picks it up).</summary>
+    /// <summary>A creature's own attack: a weapon item kept with the prefabs, not registered (no one picks it up); it
+    /// does not wear.</summary>
     private static GameObject AttackItem(string creature)
     {
         var go = new GameObject(creature.ToLowerInvariant() + "_attack");
         go.transform.SetParent(Holder.transform, false);
-        Item(go, ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, null);
+        Item(go, ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, null).m_useDurability = false;
         return go;
+    }
+
+    /// <summary>A venomous creature: a humanoid that strikes with its own attack, a swing whose damage is poison.</summary>
+    private static void Venomous(GameObject go)
+    {
+        GameObject attack = AttackItem(go.name);
+        ItemDrop.ItemData.SharedData shared = attack.GetComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_damages.m_poison = DamagePerTier;
+        shared.m_attack = new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackAnimation = "attack" };
+        Creature<Humanoid, MonsterAI>(go).m_defaultItems = new[] { attack };
     }
 
     /// <summary>The item prefabs of the names (blank-separated; names not made are left out).</summary>
