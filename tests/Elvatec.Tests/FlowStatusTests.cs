@@ -1,0 +1,160 @@
+using System.Collections.Generic;
+using System.Linq;
+using Elvatec.Content;
+using Elvatec.Content.Biomes;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+using static Elvatec.Tests.Play;
+
+namespace Elvatec.Tests
+{
+    /// <summary>
+    /// The game's statuses that a hit or a meal starts, and the cast float that knows its rod: a venomous creature's
+    /// swing poisons the player, the antidote cures it, the wound salve keeps it off, a Lurkaka empties the stomach, and
+    /// putting the rod away takes its float in.
+    /// </summary>
+    public class FlowStatusTests
+    {
+        /// <summary>Moves the local player to a spot of the test's own, looking along the direction (back afterwards).</summary>
+        private static Vector3 Spot(RulesStage stage, float x, float z, Vector3 look)
+        {
+            Vector3 before = Me.transform.position;
+            Quaternion turned = Me.transform.rotation;
+            Vector3 looked = Me.m_lookDir;
+            stage.Later(() =>
+            {
+                Me.transform.position = before;
+                Me.transform.rotation = turned;
+                Me.SetLookDir(looked);
+            });
+            var spot = new Vector3(x, 0f, z);
+            spot.y = ZoneSystem.instance.GetGroundHeight(spot);
+            Me.transform.position = spot;
+            Me.transform.rotation = Quaternion.LookRotation(look);
+            Me.SetLookDir(look);
+            return spot;
+        }
+
+        /// <summary>Takes the named statuses off the player now and when the stage ends.</summary>
+        private static void ClearStatuses(RulesStage stage, params string[] names)
+        {
+            void Clear()
+            {
+                foreach (string name in names) Me.GetSEMan().RemoveStatusEffect(name.GetStableHashCode(), true);
+            }
+            Clear();
+            stage.Later(Clear);
+        }
+
+        /// <summary>The player starts with an empty stomach; its foods and health come back when the stage ends.</summary>
+        private static void KeepFoodsAndHealth(RulesStage stage)
+        {
+            var foods = new List<Player.Food>(Me.GetFoods());
+            float health = Me.GetHealth();
+            stage.Later(() =>
+            {
+                Me.GetFoods().Clear();
+                Me.GetFoods().AddRange(foods);
+                Me.SetHealth(health);
+            });
+            Me.GetFoods().Clear();
+        }
+
+        private static bool Poisoned() => Me.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison);
+
+        [Fact]
+        public void ABlobsSwingPoisonsThePlayerAndTheAntidoteCuresIt()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 10500f, -14000f, Vector3.forward);
+            ClearStatuses(stage, "Poison", Pantry.AntidoteBuff);
+            KeepFoodsAndHealth(stage);
+            Place(stage, "Blob", spot + Vector3.forward);
+
+            // Within its reach, the blob strikes once it has found the player: the poison takes hold and hurts.
+            Seconds(6f, Poisoned);
+            Assert.True(Poisoned(), "poisoned by the blob");
+            float health = Me.GetHealth();
+            Seconds(2f);
+            Assert.True(Me.GetHealth() < health, "the poison hurts");
+
+            // The antidote ends it.
+            Me.UseItem(null, Give(stage, Pantry.Antidote), true);
+            Assert.False(Poisoned());
+        }
+
+        [Fact]
+        public void TheWoundSalveKeepsTheBlobsPoisonOff()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 11000f, -14000f, Vector3.forward);
+            ClearStatuses(stage, "Poison", HerbTrade.WoundBuff);
+            KeepFoodsAndHealth(stage);
+            Me.UseItem(null, Give(stage, HerbTrade.WoundSalve), true);
+            Character blob = Place(stage, "Blob", spot + Vector3.forward).GetComponent<Character>();
+
+            // The blob's poisoned swings land, yet the poison never takes hold.
+            bool poisoned = false;
+            for (int i = 0; i < 12; i++)
+            {
+                PlayerLoop.Step(0.5f);
+                poisoned |= Poisoned();
+            }
+            Assert.Same(blob, Me.m_lastHit?.GetAttacker());
+            Assert.True(Me.m_lastHit.m_damage.m_poison > 0f);
+            Assert.False(poisoned);
+        }
+
+        [Fact]
+        public void EatingALurkakaEmptiesTheStomach()
+        {
+            using var stage = new RulesStage();
+            Spot(stage, 11500f, -14000f, Vector3.forward);
+            ClearStatuses(stage, "Pukeberries");
+            KeepFoodsAndHealth(stage);
+            Me.UseItem(null, Give(stage, "CookedMeat"), true);
+            Me.UseItem(null, Give(stage, "Raspberry"), true);
+            Assert.Equal(2, Me.GetFoods().Count);
+
+            // It is eaten, and everything eaten comes back up.
+            ItemDrop.ItemData cake = Give(stage, Pantry.Lurkaka);
+            Me.UseItem(null, cake, true);
+            Assert.False(Me.GetInventory().ContainsItem(cake));
+            Assert.Empty(Me.GetFoods());
+        }
+
+        [Fact]
+        public void PuttingTheRodAwayTakesItsFloatIn()
+        {
+            using var stage = new RulesStage();
+            // On the shore, five metres from the sea, looking out over it.
+            Spot(stage, ZoneSystem.instance.m_coastX + 5f, -14000f, Vector3.left);
+            SweepLater(stage);
+            stage.Later(() =>
+            {
+                foreach (FishingFloat line in FishingFloat.GetAllInstances().Where(f => f && f.GetOwner() == Me).ToList())
+                    Object.DestroyImmediate(line.gameObject);
+            });
+            ItemDrop.ItemData rod = Give(stage, "FishingRod");
+            Hold(rod);
+
+            // The cast: the float lands in the water and lies there while the rod is held.
+            Assert.True(Me.StartAttack(null, false));
+            FishingFloat line = null;
+            for (int frame = 0; frame < 100 && !(line && line.IsInWater()); frame++)
+            {
+                PlayerLoop.Step(0.1f);
+                line = FishingFloat.GetAllInstances().FirstOrDefault(f => f && f.GetOwner() == Me);
+            }
+            Assert.True(line && line.IsInWater(), "the float lies in the water");
+            PlayerLoop.Step(1f);
+            Assert.True(line, "the float stays out while the rod is held");
+
+            // Put away, the rod takes its float in.
+            Me.UseItem(null, rod, true);
+            PlayerLoop.Step(0.1f);
+            Assert.False(line);
+        }
+    }
+}
