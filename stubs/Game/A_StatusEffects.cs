@@ -380,9 +380,14 @@ public partial class SE_Burning : SE_Poison
 {
 }
 
-/// <summary>Puke: when it starts, the player gives back every food eaten (the food slots are emptied).</summary>
+/// <summary>Puke: when it starts, the player gives back every food eaten (the food slots are emptied); it lasts a while.</summary>
 public partial class SE_Puke : SE_Stats
 {
+    public SE_Puke()
+    {
+        m_ttl = 20f;
+    }
+
     public override void Setup(Character character)
     {
         base.Setup(character);
