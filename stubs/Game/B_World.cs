@@ -2,10 +2,12 @@
 // WorldGenerator, BiomeSector), dungeons (Room, RoomConnection, DungeonGenerator), Location and the spawn system:
 // only what the plug-in calls. The world is flat (its ground is one collider, made at the start, B_Start.cs); west of
 // the coast (ZoneSystem.m_coastX) lies the sea: there the ground is the sea floor, below the water level (its own
-// collider). The zones within the active area around the local player are made as it stands in the world, each once:
-// its location (at most one, by chance in the location's biome) and its vegetation (the game's trees and rocks,
-// GameVegetation, then what mods added), seeded by world, zone and rule; a dungeon places its rooms in a row. The spawn
-// system spawns the game's creatures (GameSpawns) and the mods' on a ring around the local player, on its timer.
+// collider); north of ZoneSystem.m_plateauZ (the Deep North beyond its shore) the land is a plateau, higher than the
+// rest (its own collider). The zones within the active area around the local player are made as it stands in the
+// world, each once: its location (at most one, by chance in the location's biome) and its vegetation (the game's trees
+// and rocks, GameVegetation, then what mods added), seeded by world, zone and rule; a dungeon places its rooms in a
+// row. The spawn system spawns the game's creatures (GameSpawns) and the mods' on a ring around the local player, on its
+// timer.
 //
 // Patch targets reached here:
 //   ZoneSystem.PlaceVegetation (HabitatPatches) <- a zone around the player is made (ZoneSystem.Update, SpawnZone)
@@ -161,6 +163,11 @@ public class ZoneSystem : MonoBehaviour
     public float m_coastX = -10000f;
     public float m_seaFloor = 20f;
 
+    /// <summary>The stand-in world's high ground: north of this z (in the Deep North, a shore at the ground level along
+    /// its southern edge before it) the land is a plateau, its top at <see cref="m_plateauLevel"/>.</summary>
+    public float m_plateauZ = 31000f;
+    public float m_plateauLevel = 52f;
+
     public int m_solidRayMask;
 
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -191,8 +198,8 @@ public class ZoneSystem : MonoBehaviour
 
     // --- ground ---
 
-    /// <summary>The flat ground, or the sea floor west of the coast.</summary>
-    public float GetGroundHeight(Vector3 p) => p.x < m_coastX ? m_seaFloor : m_groundLevel;
+    /// <summary>The flat ground, the sea floor west of the coast, the plateau in the far north.</summary>
+    public float GetGroundHeight(Vector3 p) => p.x < m_coastX ? m_seaFloor : p.z > m_plateauZ ? m_plateauLevel : m_groundLevel;
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {
