@@ -12,7 +12,6 @@
 //      world the menu chose (ZNet.SetServer), else one named "StandIn"; WorldGenerator.instance for it; the menu goes;
 //      the world's clock (ZNet) starts at the beginning of day 1, as a new world's;
 //      "_World" wakes with ZoneSystem (m_locations: the game's locations), EnvMan (with the game's weathers,
-//      GameEnvironments in B_Env.cs), RandEventSystem, SpawnSystem, MessageHud and Game (Game.instance), and the game's
 //      GameEnvironments in B_Env.cs), RandEventSystem, MessageHud and Game (Game.instance), and the game's screens:
 //      InventoryGui (crafting), StoreGui (the shop), Minimap (pins), Chat (speech bubbles), Hud (build menu) and
 //      Tutorial (with the raven prefab "Ravens"); ZoneSystem's m_vegetation holds the game's trees and rocks
@@ -20,7 +19,6 @@
 //      the "terrain" layer, its top at the ground level), west of the coast "_SeaFloor" below the water level, in the
 //      far north "_Plateau" above the ground (ZoneSystem.m_plateauZ, m_plateauLevel); its child "_Spawns" holds the
 //      SpawnSystem with the world's spawn list (the game's creatures in their biomes, GameSpawns in B_World.cs).
-//      ZoneSystem and SpawnSystem --
 //   4. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
 //      Inventory, SEMan and Skills, standing on the ground at the world's origin.
 // The biomes: the Meadows around the origin (|x|, |z| below 20 km); a row of blocks 4 km wide from x = 20 km eastwards,

@@ -15,13 +15,16 @@ namespace Elvatec.Tests
     /// </summary>
     public class FlowBiomeTests
     {
-        /// <summary>Walks the local player to the spot, standing on the ground there (back afterwards).</summary>
+        /// <summary>Walks the local player to the spot, standing on the ground there (back afterwards); what the zones
+        /// there make goes again when the stage ends (on the ground and in the dungeons far above it).</summary>
         private static Vector3 Walk(RulesStage stage, float x, float z)
         {
             Vector3 before = Me.transform.position;
             stage.Later(() => Me.transform.position = before);
             var spot = new Vector3(x, 0f, z);
             spot.y = ZoneSystem.instance.GetGroundHeight(spot);
+            CleanUpAround(stage, spot, 200f);
+            CleanUpAround(stage, spot + Vector3.up * GamePrefabs.InteriorHeight, 400f);
             Me.transform.position = spot;
             return spot;
         }
@@ -38,9 +41,8 @@ namespace Elvatec.Tests
                 seman.RemoveStatusEffect("Cold".GetStableHashCode(), true);
                 seman.RemoveStatusEffect("Freezing".GetStableHashCode(), true);
             });
-            Vector3 spot = Walk(stage, 30000f, -8000f);
+            Walk(stage, 30000f, -8000f);
             PlayerLoop.Step(0.1f);
-            CleanUpAround(stage, spot, 150f);
             Seconds(3f * EnvMan.instance.m_environmentDuration, Chilled);
             Assert.Equal(Heightmap.Biome.Mountain, Me.GetCurrentBiome());
             Assert.True(Chilled(), "no Cold or Freezing in the Mountain's weather " + EnvMan.instance.GetCurrentEnvironment()?.m_name);
@@ -86,8 +88,6 @@ namespace Elvatec.Tests
             using var stage = new RulesStage();
             Vector3 spot = Walk(stage, 26000f, -10000f);
             PlayerLoop.Step(0.1f);
-            // The hive, its station and the creatures that come while the bees work go again at the end.
-            CleanUpAround(stage, spot, 150f);
             Piece hive = ZNetScene.instance.GetPrefab("KM_piece_HiveBog").GetComponent<Piece>();
             foreach (Piece.Requirement cost in hive.m_resources) Give(stage, cost.m_resItem.name, cost.m_amount);
             Place(stage, hive.m_craftingStation.name, spot + Vector3.left * 2f);

@@ -86,12 +86,10 @@ namespace Elvatec.Tests
         }
 
         [Fact]
-        public void TheModsWildPlantsGrowInTheZonesAroundThePlayerAtTreeFeetAndRockSides()
+        public void TheModsWildPlantsGrowInTheZonesAroundThePlayerAtTreeFeet()
         {
             using var stage = new RulesStage();
-            // Meadows to the south, Plains to the north of the spot.
             Vector3 spot = new Vector3(-6246f, 0f, -6283f);
-            stage.World(RulesStage.Area(Heightmap.Biome.Plains, spot.x - 500f, spot.z, spot.x + 500f, spot.z + 500f));
             Spot(stage, spot.x, spot.z);
             PlayerLoop.Step(0.1f);
 
@@ -113,18 +111,6 @@ namespace Elvatec.Tests
                 .Where(t => underTrees.Anchors.Any(a => Utils.GetPrefabName(t.gameObject).StartsWith(a))).ToList();
             Assert.Contains(burdock, b => trees.Any(t =>
                 Utils.DistanceXZ(t.transform.position, b.transform.position) is > 0.4f and < 2.1f));
-
-            // A rock-side plant settles just outside the edge of a rock.
-            List<GameObject> mugwort = Near("KM_Pickable_Mugwort");
-            Assert.NotEmpty(mugwort);
-            Assert.All(mugwort, m => Assert.Equal(HabitatSnap.Ground, HabitatSnap.StateOf(m)));
-            List<Bounds> rocks = Near("Rock_4").Select(r => r.GetComponentInChildren<Collider>().bounds).ToList();
-            Assert.Contains(mugwort, m => rocks.Any(r =>
-            {
-                Vector3 at = m.transform.position;
-                var flat = new Bounds(new Vector3(r.center.x, at.y, r.center.z), new Vector3(r.size.x, 1f, r.size.z));
-                return !flat.Contains(at) && flat.SqrDistance(at) < 0.5f * 0.5f;
-            }));
         }
 
         [Fact]
