@@ -16,25 +16,6 @@ namespace Elvatec.Tests
     /// </summary>
     public class FlowLifeTests
     {
-        /// <summary>Moves the local player to a spot of the test's own, looking along the direction (back afterwards).</summary>
-        private static Vector3 Spot(RulesStage stage, Vector3 spot, Vector3 look)
-        {
-            Vector3 before = Me.transform.position;
-            Quaternion turned = Me.transform.rotation;
-            Vector3 looked = Me.m_lookDir;
-            stage.Later(() =>
-            {
-                Me.transform.position = before;
-                Me.transform.rotation = turned;
-                Me.SetLookDir(looked);
-            });
-            spot.y = ZoneSystem.instance.GetGroundHeight(spot);
-            Me.transform.position = spot;
-            Me.transform.rotation = Quaternion.LookRotation(look);
-            Me.SetLookDir(look);
-            return spot;
-        }
-
         /// <summary>Items and floats the game made during the test go again when the stage ends.</summary>
         private static void SweepLater(RulesStage stage)
         {

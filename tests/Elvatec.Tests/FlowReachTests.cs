@@ -131,15 +131,7 @@ namespace Elvatec.Tests
             Assert.NotEmpty(applePieces);
 
             // The player has not found apple wood yet (what it knew comes back after).
-            var recipes = new HashSet<string>(Me.m_knownRecipes);
-            var materials = new HashSet<string>(Me.m_knownMaterial);
-            stage.Later(() =>
-            {
-                Me.m_knownRecipes.Clear();
-                Me.m_knownRecipes.UnionWith(recipes);
-                Me.m_knownMaterial.Clear();
-                Me.m_knownMaterial.UnionWith(materials);
-            });
+            KnownAsBefore(stage);
             ClearFromInventory(stage, apple.Item);
             Me.m_knownRecipes.ExceptWith(applePieces);
             Me.m_knownMaterial.Remove(NameOf(apple.Item));

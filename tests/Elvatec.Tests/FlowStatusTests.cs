@@ -16,37 +16,6 @@ namespace Elvatec.Tests
     /// </summary>
     public class FlowStatusTests
     {
-        /// <summary>Moves the local player to a spot of the test's own, looking along the direction (back afterwards).</summary>
-        private static Vector3 Spot(RulesStage stage, float x, float z, Vector3 look)
-        {
-            Vector3 before = Me.transform.position;
-            Quaternion turned = Me.transform.rotation;
-            Vector3 looked = Me.m_lookDir;
-            stage.Later(() =>
-            {
-                Me.transform.position = before;
-                Me.transform.rotation = turned;
-                Me.SetLookDir(looked);
-            });
-            var spot = new Vector3(x, 0f, z);
-            spot.y = ZoneSystem.instance.GetGroundHeight(spot);
-            Me.transform.position = spot;
-            Me.transform.rotation = Quaternion.LookRotation(look);
-            Me.SetLookDir(look);
-            return spot;
-        }
-
-        /// <summary>Takes the named statuses off the player now and when the stage ends.</summary>
-        private static void ClearStatuses(RulesStage stage, params string[] names)
-        {
-            void Clear()
-            {
-                foreach (string name in names) Me.GetSEMan().RemoveStatusEffect(name.GetStableHashCode(), true);
-            }
-            Clear();
-            stage.Later(Clear);
-        }
-
         /// <summary>The player starts with an empty stomach; its foods and health come back when the stage ends.</summary>
         private static void KeepFoodsAndHealth(RulesStage stage)
         {
@@ -67,7 +36,7 @@ namespace Elvatec.Tests
         public void ABlobsSwingPoisonsThePlayerAndTheAntidoteCuresIt()
         {
             using var stage = new RulesStage();
-            Vector3 spot = Spot(stage, 10500f, -14000f, Vector3.forward);
+            Vector3 spot = Spot(stage, new Vector3(10500f, 0f, -14000f), Vector3.forward);
             ClearStatuses(stage, "Poison", Pantry.AntidoteBuff);
             KeepFoodsAndHealth(stage);
             Place(stage, "Blob", spot + Vector3.forward);
@@ -88,7 +57,7 @@ namespace Elvatec.Tests
         public void TheWoundSalveKeepsTheBlobsPoisonOff()
         {
             using var stage = new RulesStage();
-            Vector3 spot = Spot(stage, 11000f, -14000f, Vector3.forward);
+            Vector3 spot = Spot(stage, new Vector3(11000f, 0f, -14000f), Vector3.forward);
             ClearStatuses(stage, "Poison", HerbTrade.WoundBuff);
             KeepFoodsAndHealth(stage);
             Me.UseItem(null, Give(stage, HerbTrade.WoundSalve), true);
@@ -110,7 +79,7 @@ namespace Elvatec.Tests
         public void EatingALurkakaEmptiesTheStomach()
         {
             using var stage = new RulesStage();
-            Spot(stage, 11500f, -14000f, Vector3.forward);
+            Spot(stage, new Vector3(11500f, 0f, -14000f), Vector3.forward);
             ClearStatuses(stage, "Pukeberries");
             KeepFoodsAndHealth(stage);
             Me.UseItem(null, Give(stage, "CookedMeat"), true);
@@ -129,7 +98,7 @@ namespace Elvatec.Tests
         {
             using var stage = new RulesStage();
             // On the shore, five metres from the sea, looking out over it.
-            Spot(stage, ZoneSystem.instance.m_coastX + 5f, -14000f, Vector3.left);
+            Spot(stage, new Vector3(ZoneSystem.instance.m_coastX + 5f, 0f, -14000f), Vector3.left);
             SweepLater(stage);
             stage.Later(() =>
             {

@@ -24,17 +24,6 @@ namespace Elvatec.Tests
             return spot;
         }
 
-        /// <summary>Takes the named statuses off the player now and when the stage ends.</summary>
-        private static void ClearStatuses(RulesStage stage, params string[] names)
-        {
-            void Clear()
-            {
-                foreach (string name in names) Me.GetSEMan().RemoveStatusEffect(name.GetStableHashCode(), true);
-            }
-            Clear();
-            stage.Later(Clear);
-        }
-
         [Fact]
         public void HoneyGathersInAHiveOfItsBiomeAndNotOutside()
         {

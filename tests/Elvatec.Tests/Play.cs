@@ -46,6 +46,25 @@ namespace Elvatec.Tests
             return spot;
         }
 
+        /// <summary>Moves the local player to a spot of the test's own, looking along the direction (back afterwards).</summary>
+        public static Vector3 Spot(RulesStage stage, Vector3 spot, Vector3 look)
+        {
+            Vector3 before = Me.transform.position;
+            Quaternion turned = Me.transform.rotation;
+            Vector3 looked = Me.m_lookDir;
+            stage.Later(() =>
+            {
+                Me.transform.position = before;
+                Me.transform.rotation = turned;
+                Me.SetLookDir(looked);
+            });
+            spot.y = ZoneSystem.instance.GetGroundHeight(spot);
+            Me.transform.position = spot;
+            Me.transform.rotation = Quaternion.LookRotation(look);
+            Me.SetLookDir(look);
+            return spot;
+        }
+
         /// <summary>The player turns to look at the object (at the near side of its body) and a frame passes, so it
         /// aims at it; it looks back again when the stage ends.</summary>
         public static void LookAt(RulesStage stage, GameObject go)
@@ -57,6 +76,33 @@ namespace Elvatec.Tests
             Vector3 near = Vector3.Max(body.min, Vector3.Min(body.max, eye));
             Me.SetLookDir(Vector3.MoveTowards(near, body.center, 0.05f) - eye);
             PlayerLoop.Step(0.02f);
+        }
+
+        // ---- What the player has and knows ----
+
+        /// <summary>Takes the named statuses off the player now and when the stage ends.</summary>
+        public static void ClearStatuses(RulesStage stage, params string[] names)
+        {
+            void Clear()
+            {
+                foreach (string name in names) Me.GetSEMan().RemoveStatusEffect(name.GetStableHashCode(), true);
+            }
+            Clear();
+            stage.Later(Clear);
+        }
+
+        /// <summary>What the player knows (recipes and pieces, materials) is as before when the stage ends.</summary>
+        public static void KnownAsBefore(RulesStage stage)
+        {
+            var recipes = new HashSet<string>(Me.m_knownRecipes);
+            var materials = new HashSet<string>(Me.m_knownMaterial);
+            stage.Later(() =>
+            {
+                Me.m_knownRecipes.Clear();
+                Me.m_knownRecipes.UnionWith(recipes);
+                Me.m_knownMaterial.Clear();
+                Me.m_knownMaterial.UnionWith(materials);
+            });
         }
 
         // ---- What stands around ----

@@ -20,20 +20,6 @@ namespace Elvatec.Tests
         /// <summary>Items of the kind put into the player's inventory; taken off and out again when the stage ends.</summary>
         private static ItemDrop.ItemData Give(RulesStage stage, string id, int stack = 1) => GiveMore(stage, id, stack);
 
-        /// <summary>What the player knows (recipes and pieces, materials) is as before when the stage ends.</summary>
-        private static void KnownAsBefore(RulesStage stage)
-        {
-            var recipes = new HashSet<string>(Me.m_knownRecipes);
-            var materials = new HashSet<string>(Me.m_knownMaterial);
-            stage.Later(() =>
-            {
-                Me.m_knownRecipes.Clear();
-                Me.m_knownRecipes.UnionWith(recipes);
-                Me.m_knownMaterial.Clear();
-                Me.m_knownMaterial.UnionWith(materials);
-            });
-        }
-
         /// <summary>What the player carries of the item is as before when the stage ends.</summary>
         private static void CarriedAsBefore(RulesStage stage, string name)
         {
