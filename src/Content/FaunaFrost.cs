@@ -61,9 +61,14 @@ namespace Elvatec.Content
                     BlockStatus = new[] { "Cold" },
                     Configure = se => se.m_mods.Add(Make.Resist(HitData.DamageType.Frost, HitData.DamageModifier.Resistant))
                 },
-                Make.Buff("KM_SE_Hjortron", "Warmed by hjortron",
-                    "Cloudberry liqueur glows in your belly. The cold of the night does not reach you, +15 % stamina regeneration.",
-                    20f, "KM_CloudberryLiqueur", null, se => se.m_staminaRegenMultiplier = 1.15f)
+                new BuffDef
+                {
+                    Id = "KM_SE_Hjortron", NameEn = "Warmed by hjortron",
+                    TooltipEn = "Cloudberry liqueur glows in your belly. The cold of the night does not reach you, +15 % stamina regeneration.",
+                    DurationSeconds = 20f * 60f, IconFrom = "KM_CloudberryLiqueur",
+                    BlockStatus = new[] { "Cold" },
+                    Configure = se => se.m_staminaRegenMultiplier = 1.15f
+                }
             },
             Items = new[]
             {

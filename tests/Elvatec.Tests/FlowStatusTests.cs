@@ -12,7 +12,7 @@ namespace Elvatec.Tests
     /// <summary>
     /// The game's statuses that a hit or a meal starts, and the cast float that knows its rod: a venomous creature's
     /// swing poisons the player, the antidote cures it, the wound salve keeps it off, a Lurkaka empties the stomach, and
-    /// putting the rod away takes its float in.
+    /// putting the rod away takes its float in, Hjortronlikör keeps the night's cold out.
     /// </summary>
     public class FlowStatusTests
     {
@@ -124,6 +124,41 @@ namespace Elvatec.Tests
             Me.UseItem(null, rod, true);
             PlayerLoop.Step(0.1f);
             Assert.False(line);
+        }
+
+        [Fact]
+        public void HjortronlikorKeepsTheColdOfTheNightOutWhileItsWarmthLasts()
+        {
+            using var stage = new RulesStage();
+            CleanUpAround(stage, Spot(stage, new Vector3(12000f, 0f, 30500f), Vector3.forward), 150f);
+            ClearStatuses(stage, "Cold", "Freezing", "KM_SE_Hjortron");
+            KeepFoodsAndHealth(stage);
+            SEMan seman = Me.GetSEMan();
+            bool Cold() => seman.HaveStatusEffect("Cold");
+
+            // On the Deep North's shore the night's cold comes; a sip takes it away.
+            Seconds(2f * EnvMan.instance.m_dayLengthSec, Cold);
+            Assert.True(Cold(), "no Cold in the Deep North's nights");
+            ItemDrop.ItemData liqueur = Give(stage, "KM_CloudberryLiqueur");
+            var warmth = (SE_Stats)liqueur.m_shared.m_consumeStatusEffect;
+            Assert.Equal(1.15f, warmth.m_staminaRegenMultiplier);
+            Me.UseItem(null, liqueur, true);
+            Seconds(5f);
+            Assert.False(Cold());
+
+            // No cold while the warmth lasts (its 20 minutes, a whole day and night); after that the cold comes back.
+            bool Warmed() => seman.HaveStatusEffect(warmth.NameHash());
+            bool cold = false;
+            float warmed = 0f;
+            for (; warmed < 2f * warmth.m_ttl && Warmed(); warmed += 1f)
+            {
+                PlayerLoop.Step(1f);
+                cold |= Cold() && Warmed();
+            }
+            Assert.False(cold, "cold came while warmed by hjortron");
+            Assert.InRange(warmed, warmth.m_ttl - 10f, warmth.m_ttl);
+            Seconds(2f * EnvMan.instance.m_dayLengthSec, Cold);
+            Assert.True(Cold(), "the cold came back once the warmth ended");
         }
     }
 }
