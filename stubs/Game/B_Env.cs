@@ -4,8 +4,12 @@
 // clock each frame: the weather of the player's biome is drawn by weight for each period of m_environmentDuration
 // (a forced weather wins), and each morning (the first after the start too) OnMorning runs.
 //
+// A burning area (a lit fire's) sets the characters standing in it on fire, once a second (EffectArea.Update).
+//
 // Patch targets reached here:
 //   EnvMan.OnMorning (MysteryPatches) <- each morning on the game clock (EnvMan.Update)
+//   Character.Damage (RitesPatches), SEMan.AddStatusEffect (Patches BlockStatus) <- a character stands in a burning
+//     area (EffectArea.Update: a hit of fire, the Burning status)
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -338,6 +342,30 @@ public class EffectArea : MonoBehaviour
     public virtual void OnDestroy()
     {
         s_allAreas.Remove(this);
+    }
+
+    /// <summary>The fire damage a burning area deals each second to a character standing in it.</summary>
+    public const float BurnDamage = 10f;
+
+    private float m_burnTimer;
+
+    /// <summary>Once a second a burning area sets each character standing in it on fire: a hit of fire damage.</summary>
+    public virtual void Update()
+    {
+        if ((m_type & Type.Burning) == 0 || (m_burnTimer += Time.deltaTime) < 1f)
+        {
+            return;
+        }
+        m_burnTimer = 0f;
+        foreach (Character character in new List<Character>(Character.GetAllCharacters()))
+        {
+            if (character && Reaches(character.transform.position, 0f))
+            {
+                var hit = new HitData { m_point = character.transform.position };
+                hit.m_damage.m_fire = BurnDamage;
+                character.Damage(hit);
+            }
+        }
     }
 
     private bool Reaches(Vector3 point, float radius)

@@ -97,7 +97,8 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    /// <summary>Picks the pickable: drops its item (amount plus bonus) and its extra drops, then marks it picked.</summary>
+    /// <summary>Picks the pickable: drops its item (amount plus bonus) and its extra drops (each a stack of its count),
+    /// then marks it picked.</summary>
     public void RPC_Pick(long sender, int bonus)
     {
         if (m_nview == null || !m_nview.IsOwner() || m_picked)
@@ -112,9 +113,9 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         }
         if (m_extraDrops != null && m_extraDrops.m_drops != null && m_extraDrops.m_drops.Count > 0)
         {
-            foreach (GameObject drop in m_extraDrops.GetDropList())
+            foreach (ItemDrop.ItemData drop in m_extraDrops.GetDropListItems())
             {
-                Drop(drop, offset++, 1);
+                Drop(drop.m_dropPrefab, offset++, drop.m_stack);
             }
         }
         m_pickEffector?.Create(transform.position, Quaternion.identity);

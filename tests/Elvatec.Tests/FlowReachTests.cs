@@ -10,8 +10,8 @@ namespace Elvatec.Tests
 {
     /// <summary>
     /// What a player reaches only by aiming, hovering or picking up: treasure chests and caches to aim at, the raven to
-    /// talk to, an item's tooltip in the inventory, the pieces of a build tool not in hand. (The dump's asset names are
-    /// checked with the dump itself, in <see cref="DevJobTests"/>.)
+    /// talk to, an item's tooltip in the inventory, the pieces of a build tool not in hand, the coins picked from a magpie
+    /// nest. (The dump's asset names are checked with the dump itself, in <see cref="DevJobTests"/>.)
     /// </summary>
     public class FlowReachTests
     {
@@ -142,6 +142,29 @@ namespace Elvatec.Tests
             Seconds(2f);
             Assert.Equal(1, Count(NameOf(apple.Item)));
             Assert.All(applePieces, p => Assert.True(Me.IsRecipeKnown(p), p));
+        }
+
+        [Fact]
+        public void AMagpieNestsCoinsFallAsOneStack()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 4000f, -13000f);
+            SweepLater(stage);
+            LootEntry coins = LootTables.NestShinies.Single(e => e.Item == "Coins");
+
+            // Nests are picked until one gives coins (a shiny comes with 35 %, coins are half of the shinies).
+            List<ItemDrop> fell = new List<ItemDrop>();
+            for (int nests = 0; nests < 80 && fell.Count == 0; nests++)
+            {
+                var before = new HashSet<ItemDrop>(ItemDrop.s_instances);
+                GameObject nest = Place(stage, "KM_MagpieNest", spot + Vector3.forward);
+                Me.Interact(nest, false, false);
+                Assert.True(nest.GetComponent<Pickable>().GetPicked());
+                fell = ItemDrop.s_instances.Where(d => d && !before.Contains(d) && Utils.GetPrefabName(d.gameObject) == coins.Item).ToList();
+                Object.DestroyImmediate(nest);
+            }
+            ItemDrop stack = Assert.Single(fell);
+            Assert.InRange(stack.m_itemData.m_stack, coins.Min, coins.Max);
         }
     }
 }

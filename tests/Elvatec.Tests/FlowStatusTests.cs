@@ -10,9 +10,9 @@ using static Elvatec.Tests.Play;
 namespace Elvatec.Tests
 {
     /// <summary>
-    /// The game's statuses that a hit or a meal starts, and the cast float that knows its rod: a venomous creature's
-    /// swing poisons the player, the antidote cures it, the wound salve keeps it off, a Lurkaka empties the stomach, and
-    /// putting the rod away takes its float in, Hjortronlikör keeps the night's cold out.
+    /// The game's statuses that a hit, a fire or a meal starts, and the cast float that knows its rod: a venomous
+    /// creature's swing poisons the player, the antidote cures it, the wound salve keeps it and a fire's burning off, a
+    /// Lurkaka empties the stomach, putting the rod away takes its float in, Hjortronlikör keeps the night's cold out.
     /// </summary>
     public class FlowStatusTests
     {
@@ -73,6 +73,31 @@ namespace Elvatec.Tests
             Assert.Same(blob, Me.m_lastHit?.GetAttacker());
             Assert.True(Me.m_lastHit.m_damage.m_poison > 0f);
             Assert.False(poisoned);
+        }
+
+        [Fact]
+        public void StandingInALitFireSetsThePlayerBurningUnlessTheWoundSalveKeepsItOff()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, new Vector3(12500f, 0f, -14000f), Vector3.forward);
+            ClearStatuses(stage, "Burning", HerbTrade.WoundBuff);
+            KeepFoodsAndHealth(stage);
+            bool Burning() => Me.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning);
+
+            // In the flames of a lit fire pit the player catches fire.
+            Place(stage, "fire_pit", spot);
+            Seconds(3f, Burning);
+            Assert.True(Burning(), "burning in the fire");
+
+            // With the wound salve the flames no longer take hold.
+            Me.UseItem(null, Give(stage, HerbTrade.WoundSalve), true);
+            bool burning = false;
+            for (int i = 0; i < 6; i++)
+            {
+                PlayerLoop.Step(0.5f);
+                burning |= Burning();
+            }
+            Assert.False(burning);
         }
 
         [Fact]
