@@ -1,8 +1,9 @@
 // Stand-in for the game's creature AI (BaseAI, MonsterAI, AnimalAI): only what the plug-in calls.
 // A monster looks for targets every few seconds: the nearest enemy (BaseAI.IsEnemy) within its view range becomes its
-// target and it is alerted; a target that is dead or no enemy any more is dropped. A monster with a weapon in hand (its
-// own attack, Humanoid.m_defaultItems) turns to its target and strikes once it stands within the attack's reach. It eats
-// liked food lying near it.
+// target and it is alerted; a target that is dead, no enemy any more or not sensed for a while (m_lostTargetTime) is
+// dropped, and without a target the alert ends. A monster with a weapon in hand (its own attack,
+// Humanoid.m_defaultItems) turns to its target and strikes once it stands within the attack's reach. It eats liked food
+// lying near it.
 //
 // Patch targets reached here:
 //   BaseAI.IsEnemy (FaunaPatches PeacefulUnlessHurt, RitesPatches Disguise) <- MonsterAI.UpdateTarget (every
@@ -156,6 +157,7 @@ public partial class MonsterAI : BaseAI
     public float m_consumeSearchRange = 5f;
     public float m_updateTargetInterval = 2f;
     public float m_minAttackInterval = 2f;
+    public float m_lostTargetTime = 30f;
 
     [NonSerialized]
     public Character m_targetCreature;
@@ -197,15 +199,17 @@ public partial class MonsterAI : BaseAI
         }
     }
 
-    /// <summary>The target search: a target that is dead or no enemy any more is dropped; the nearest enemy in view
-    /// range becomes the target, and the creature is alerted.</summary>
+    /// <summary>The target search: a target that is dead, no enemy any more or not sensed (seen or heard) for
+    /// <see cref="m_lostTargetTime"/> seconds is dropped; the nearest enemy in view range becomes the target, and the
+    /// creature is alerted; with no target the alert ends.</summary>
     public void UpdateTarget()
     {
         if (m_character == null || m_character.IsDead() || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()))
         {
             return;
         }
-        if (m_targetCreature && (m_targetCreature.IsDead() || !IsEnemy(m_character, m_targetCreature)))
+        if (m_targetCreature && (m_targetCreature.IsDead() || !IsEnemy(m_character, m_targetCreature)
+            || m_timeSinceSensedTargetCreature > m_lostTargetTime))
         {
             m_targetCreature = null;
         }
@@ -215,6 +219,10 @@ public partial class MonsterAI : BaseAI
             m_targetCreature = enemy;
             m_timeSinceSensedTargetCreature = 0f;
             SetAlerted(true);
+        }
+        else if (!m_targetCreature)
+        {
+            SetAlerted(false);
         }
     }
 

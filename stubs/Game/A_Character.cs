@@ -2,7 +2,8 @@
 // animation sync): only what the plug-in calls. A humanoid runs its attack in its Update (see Attack, A_Combat.cs) and
 // wears the items in its hands each frame; a set worn in full (as many items of one set name as its size) runs its
 // set effect. A creature new in the world gets its spawn time (Character.Awake); on timers a tame creature breeds
-// (Procreation.Procreate) and a young one grows into its grown form once older than its grow time (Growup.GrowUpdate).
+// (Procreation.Procreate) while fewer of its kind and its young than its cap stand near, and a young one grows into its
+// grown form once older than its grow time (Growup.GrowUpdate).
 // A tame mount carries its saddle (Sadle): Interact mounts it, and the rider's Ride skill is raised each second.
 // Patch targets reached here:
 //   Humanoid.DrainEquipedItemDurability (GlassPatches) <- each frame for the items in hand (Humanoid.UpdateEquipment)
@@ -1335,7 +1336,8 @@ public partial class Procreation : MonoBehaviour
     }
 
     /// <summary>A tame creature: when pregnant long enough it gives birth (the young is tame too); otherwise, with a
-    /// partner of its kind nearby and room for more, it may become pregnant.</summary>
+    /// partner of its kind nearby and room for more (fewer than <see cref="m_maxCreatures"/> of its kind and its young
+    /// within <see cref="m_totalCheckRange"/>), it may become pregnant.</summary>
     public void Procreate()
     {
         if (m_nview == null)
@@ -1375,11 +1377,13 @@ public partial class Procreation : MonoBehaviour
             return;
         }
         string kind = Utils.GetPrefabName(gameObject);
+        string offspring = m_offspring != null ? Utils.GetPrefabName(m_offspring) : null;
         int nearby = 0;
         bool partner = false;
         foreach (Character other in Character.GetAllCharacters())
         {
-            if (!other || other == m_character || Utils.GetPrefabName(other.gameObject) != kind)
+            string otherKind = other && other != m_character ? Utils.GetPrefabName(other.gameObject) : null;
+            if (otherKind == null || (otherKind != kind && otherKind != offspring))
             {
                 continue;
             }
@@ -1388,7 +1392,7 @@ public partial class Procreation : MonoBehaviour
             {
                 nearby++;
             }
-            if (distance <= m_partnerCheckRange)
+            if (otherKind == kind && distance <= m_partnerCheckRange)
             {
                 partner = true;
             }

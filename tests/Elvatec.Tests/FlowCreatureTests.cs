@@ -9,8 +9,9 @@ using static Elvatec.Tests.Play;
 namespace Elvatec.Tests
 {
     /// <summary>
-    /// The game's creatures as time passes around the player: tame hogs that breed and a piglet that grows up, a tame
-    /// lox ridden in its saddle, the dead that the swamp sends hunting by night.
+    /// The game's creatures as time passes around the player: tame hogs that breed up to their cap and a piglet that
+    /// grows up, a struck hog that loses the player who walks away, a tame lox ridden in its saddle, the dead that the
+    /// swamp sends hunting by night.
     /// </summary>
     public class FlowCreatureTests
     {
@@ -49,6 +50,61 @@ namespace Elvatec.Tests
             Character grown = NewOne(before, Fauna.Hog, at, 0.1f);
             Assert.NotNull(grown);
             Assert.True(grown.IsTamed());
+        }
+
+        [Fact]
+        public void ATamePairOfHogsStopsBreedingOncePigletsFillTheirRange()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 5500f, -16500f);
+            CleanUpAround(stage, spot, 150f);
+            // Two wild hogs side by side, tamed with raspberries dropped between them.
+            Character sow = Place(stage, Fauna.Hog, spot + Vector3.forward * 8f).GetComponent<Character>();
+            Character boar = Place(stage, Fauna.Hog, spot + new Vector3(1.5f, 0f, 8f)).GetComponent<Character>();
+            ItemDrop.DropItem(GameItem("Raspberry").m_itemData, 10, spot + new Vector3(0.75f, 0f, 9f),
+                Quaternion.identity);
+            Seconds(2f * sow.GetComponent<Tameable>().m_tamingTime, () => sow.IsTamed() && boar.IsTamed());
+            Assert.True(sow.IsTamed() && boar.IsTamed());
+
+            // Piglets join them (out of reach of a blow): with its partner, four hogs and piglets stand near each hog.
+            GameObject piglet = null;
+            for (int i = 1; i < sow.GetComponent<Procreation>().m_maxCreatures; i++)
+                piglet = Place(stage, Fauna.Piglet, spot + new Vector3(i, 0f, 13f));
+            var before = new HashSet<Character>(Character.GetAllCharacters());
+
+            // While the piglets are young, neither hog becomes pregnant and none is born.
+            Seconds(piglet.GetComponent<Growup>().m_growTime - 5f);
+            Assert.All(new[] { sow, boar },
+                hog => Assert.Equal(0L, hog.m_nview.GetZDO().GetLong(ZDOVars.s_pregnant, 0L)));
+            Assert.Null(NewOne(before, Fauna.Piglet, spot, 20f));
+        }
+
+        [Fact]
+        public void AStruckHogThatThePlayerWalksAwayFromLosesHimAndForgetsTheBlow()
+        {
+            using var stage = new RulesStage();
+            Vector3 spot = Spot(stage, 4500f, -17500f);
+            CleanUpAround(stage, spot, 150f);
+            Character hog = Place(stage, Fauna.Hog, spot + Vector3.forward * 5f).GetComponent<Character>();
+            var ai = (MonsterAI)hog.GetBaseAI();
+
+            // The player strikes the peaceful hog: it turns on him.
+            var hit = new HitData { m_point = hog.GetCenterPoint(), m_hitType = HitData.HitType.PlayerHit };
+            hit.m_damage.m_slash = 1f;
+            hit.SetAttacker(Me);
+            hog.Damage(hit);
+            Assert.Same(Me, ai.m_targetCreature);
+            Assert.True(ai.IsAlerted() && ai.IsAggravated());
+
+            // He walks off beyond its hearing: it loses him, calms down and forgets the blow its calm time after it.
+            Vector3 away = spot + Vector3.forward * (ai.m_hearRange + 100f);
+            Me.transform.position = away;
+            CleanUpAround(stage, away, 150f);
+            float calm = Fauna.Rules[Fauna.Hog].CalmSeconds;
+            Seconds(calm + 2f * FaunaAnimal.Interval, () => !ai.IsAggravated());
+            Assert.Null(ai.m_targetCreature);
+            Assert.False(ai.IsAlerted());
+            Assert.InRange(ai.m_timeSinceHurt, calm, calm + FaunaAnimal.Interval + 1f);
         }
 
         [Fact]
