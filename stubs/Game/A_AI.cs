@@ -20,7 +20,7 @@ public partial class BaseAI : MonoBehaviour
 
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
-    public float m_hearRange = 9999f;
+    public float m_hearRange = 40f;
     public bool m_aggravatable;
     public bool m_avoidWater = true;
     public EffectList m_alertedEffects = new EffectList();

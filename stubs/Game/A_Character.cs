@@ -1336,8 +1336,8 @@ public partial class Procreation : MonoBehaviour
     }
 
     /// <summary>A tame creature: when pregnant long enough it gives birth (the young is tame too); otherwise, with a
-    /// partner of its kind nearby and room for more (fewer than <see cref="m_maxCreatures"/> of its kind and its young
-    /// within <see cref="m_totalCheckRange"/>), it may become pregnant.</summary>
+    /// partner of its kind nearby and room for more (fewer than <see cref="m_maxCreatures"/> of its kind and its young,
+    /// itself among them, within <see cref="m_totalCheckRange"/>), it may become pregnant.</summary>
     public void Procreate()
     {
         if (m_nview == null)
@@ -1382,7 +1382,7 @@ public partial class Procreation : MonoBehaviour
         bool partner = false;
         foreach (Character other in Character.GetAllCharacters())
         {
-            string otherKind = other && other != m_character ? Utils.GetPrefabName(other.gameObject) : null;
+            string otherKind = other ? Utils.GetPrefabName(other.gameObject) : null;
             if (otherKind == null || (otherKind != kind && otherKind != offspring))
             {
                 continue;
@@ -1392,7 +1392,7 @@ public partial class Procreation : MonoBehaviour
             {
                 nearby++;
             }
-            if (otherKind == kind && distance <= m_partnerCheckRange)
+            if (other != m_character && otherKind == kind && distance <= m_partnerCheckRange)
             {
                 partner = true;
             }

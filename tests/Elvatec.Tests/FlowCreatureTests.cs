@@ -66,9 +66,9 @@ namespace Elvatec.Tests
             Seconds(2f * sow.GetComponent<Tameable>().m_tamingTime, () => sow.IsTamed() && boar.IsTamed());
             Assert.True(sow.IsTamed() && boar.IsTamed());
 
-            // Piglets join them (out of reach of a blow): with its partner, four hogs and piglets stand near each hog.
+            // Piglets join them (out of reach of a blow) until four hogs and piglets stand there.
             GameObject piglet = null;
-            for (int i = 1; i < sow.GetComponent<Procreation>().m_maxCreatures; i++)
+            for (int i = 2; i < sow.GetComponent<Procreation>().m_maxCreatures; i++)
                 piglet = Place(stage, Fauna.Piglet, spot + new Vector3(i, 0f, 13f));
             var before = new HashSet<Character>(Character.GetAllCharacters());
 
