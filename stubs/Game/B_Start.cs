@@ -17,13 +17,15 @@
 //      Tutorial (with the raven prefab "Ravens"); ZoneSystem's m_vegetation holds the game's trees and rocks
 //      (GameVegetation in B_World.cs); its child "_Ground" is the flat ground as physics queries meet it (a wide box on
 //      the "terrain" layer, its top at the ground level), west of the coast "_SeaFloor" below the water level, in the
-//      far north "_Plateau" above the ground (ZoneSystem.m_plateauZ, m_plateauLevel); its child "_Spawns" holds the
-//      SpawnSystem with the world's spawn list (the game's creatures in their biomes, GameSpawns in B_World.cs).
+//      far north "_Plateau" above the ground (ZoneSystem.m_plateauZ, m_plateauLevel), on the Mountain a "_Terrace" for
+//      each of ZoneSystem.m_terraces; its child "_Spawns" holds the SpawnSystem with the world's spawn list (the game's
+//      creatures in their biomes, GameSpawns in B_World.cs).
 //   4. GameStart.LocalPlayer(): the local player (Player.m_localPlayer), a copy of the "Player" prefab with its
 //      Inventory, SEMan and Skills, standing on the ground at the world's origin.
 // The biomes: the Meadows around the origin (|x|, |z| below 20 km); a row of blocks 4 km wide from x = 20 km eastwards,
-// each from z = -20 km to 20 km: Black Forest, Swamp, Mountain, Plains, Mistlands; the Ashlands south of z = -30 km,
-// the Deep North north of z = 30 km (a shore 1 km wide, then a plateau 20 m higher); the Ocean west of the coast.
+// each from z = -20 km to 20 km: Black Forest, Swamp, Mountain (two terraces: x 28–30 km 75 m above the water, 30–32 km
+// 120 m), Plains, Mistlands; the Ashlands south of z = -30 km, the Deep North north of z = 30 km (a shore 1 km wide, then
+// a plateau 20 m higher); the Ocean west of the coast.
 // The sea: "_Ground" reaches east from the coast (ZoneSystem.m_coastX); west of it lies the sea, its floor "_SeaFloor" (a
 // box like the ground, its top below the water level), its biome Ocean; FishSpawner (A_Fishing.cs) on "_World" keeps
 // fish in the water near the players.
@@ -107,6 +109,10 @@ public static class GameStart
         Ground("_Ground", zones.m_coastX, GroundWidth / 2f, zones.m_groundLevel);
         Ground("_SeaFloor", -GroundWidth / 2f, zones.m_coastX, zones.m_seaFloor);
         Ground("_Plateau", zones.m_coastX, GroundWidth / 2f, zones.m_plateauLevel, zones.m_plateauZ);
+        foreach (var terrace in zones.m_terraces)
+        {
+            Ground("_Terrace", terrace.MinX, terrace.MaxX, terrace.Top, terrace.MinZ, terrace.MaxZ);
+        }
         // The biomes (the last area that holds a point wins; elsewhere the Meadows, around the origin): a row of blocks
         // east of the Meadows, the Ashlands far south, the Deep North far north, the Ocean west of the coast.
         const float edge = GroundWidth / 2f;
@@ -148,11 +154,11 @@ public static class GameStart
         });
     }
 
-    /// <summary>A stretch of ground from west to east (x), from south (z, else the world's southern edge) to the world's
-    /// northern edge, its top at the height.</summary>
-    private static void Ground(string name, float fromX, float toX, float top, float fromZ = -GroundWidth / 2f)
+    /// <summary>A stretch of ground from west to east (x), from south to north (z, else from the world's southern edge to
+    /// its northern edge), its top at the height.</summary>
+    private static void Ground(string name, float fromX, float toX, float top, float fromZ = -GroundWidth / 2f,
+        float toZ = GroundWidth / 2f)
     {
-        float toZ = GroundWidth / 2f;
         var ground = new GameObject(name) { layer = LayerMask.NameToLayer("terrain") };
         ground.transform.SetParent(WorldObject.transform, false);
         ground.AddComponent<Heightmap>();

@@ -3,11 +3,13 @@
 // only what the plug-in calls. The world is flat (its ground is one collider, made at the start, B_Start.cs); west of
 // the coast (ZoneSystem.m_coastX) lies the sea: there the ground is the sea floor, below the water level (its own
 // collider); north of ZoneSystem.m_plateauZ (the Deep North beyond its shore) the land is a plateau, higher than the
-// rest (its own collider). The zones within the active area around the local player are made as it stands in the
+// rest (its own collider); the Mountain stands on two terraces, 75 and 120 m above the water (ZoneSystem.m_terraces,
+// each its own collider). The zones within the active area around the local player are made as it stands in the
 // world, each once: its location (at most one, by chance in the location's biome) and its vegetation (the game's trees
-// and rocks, GameVegetation, then what mods added), seeded by world, zone and rule; a dungeon places its rooms in a
-// row. The spawn system spawns the game's creatures (GameSpawns) and the mods' on a ring around the local player, on its
-// timer; what a rule that hunts the player brings is set on hunting (BaseAI.SetHuntPlayer).
+// and rocks, GameVegetation, a rock in each biome where the plug-in has rock-side finds, then what mods added), seeded
+// by world, zone and rule; a dungeon places its rooms in a row. The spawn system spawns the game's creatures
+// (GameSpawns) and the mods' on a ring around the local player, on its timer; what a rule that hunts the player brings
+// is set on hunting (BaseAI.SetHuntPlayer).
 //
 // Patch targets reached here:
 //   ZoneSystem.PlaceVegetation (HabitatPatches) <- a zone around the player is made (ZoneSystem.Update, SpawnZone)
@@ -168,6 +170,14 @@ public class ZoneSystem : MonoBehaviour
     public float m_plateauZ = 31000f;
     public float m_plateauLevel = 52f;
 
+    /// <summary>The stand-in world's terraces (x and z from min to max, and their top), each its own collider: the
+    /// Mountain's block (B_Start.cs) stands high, its western half 75 m above the water, its eastern half 120 m.</summary>
+    public (float MinX, float MinZ, float MaxX, float MaxZ, float Top)[] m_terraces =
+    {
+        (28000f, -20000f, 30000f, 20000f, 105f),
+        (30000f, -20000f, 32000f, 20000f, 150f),
+    };
+
     public int m_solidRayMask;
 
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -198,8 +208,20 @@ public class ZoneSystem : MonoBehaviour
 
     // --- ground ---
 
-    /// <summary>The flat ground, the sea floor west of the coast, the plateau in the far north.</summary>
-    public float GetGroundHeight(Vector3 p) => p.x < m_coastX ? m_seaFloor : p.z > m_plateauZ ? m_plateauLevel : m_groundLevel;
+    /// <summary>The flat ground, the sea floor west of the coast, the plateau in the far north; on a terrace its top (the
+    /// highest where colliders meet, as a ray from above meets them).</summary>
+    public float GetGroundHeight(Vector3 p)
+    {
+        float height = p.x < m_coastX ? m_seaFloor : p.z > m_plateauZ ? m_plateauLevel : m_groundLevel;
+        foreach (var terrace in m_terraces)
+        {
+            if (p.x >= terrace.MinX && p.x <= terrace.MaxX && p.z >= terrace.MinZ && p.z <= terrace.MaxZ)
+            {
+                height = Mathf.Max(height, terrace.Top);
+            }
+        }
+        return height;
+    }
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {
@@ -545,10 +567,13 @@ public static class GameVegetation
         ("Birch1_aut Birch2_aut", Heightmap.Biome.Plains, 1f, 3f, 1, 2, 6f, 0f, 0f),
         ("Rock_4", Heightmap.Biome.Plains, 8f, 16f, 1, 3, 5f, 0f, 0f),
         ("YggaShoot1 YggaShoot2 YggaShoot3", Heightmap.Biome.Mistlands, 3f, 6f, 1, 2, 8f, 0f, 0f),
+        ("Rock_4", Heightmap.Biome.Mistlands, 2f, 4f, 1, 2, 4f, 0f, 0f),
         ("AshlandsTree1 AshlandsTree3 AshlandsTree4 AshlandsTree5 AshlandsTree6 AshlandsTree6_big", Heightmap.Biome.AshLands,
             1f, 3f, 1, 2, 6f, 0f, 0f),
         ("goldvein_frac", Heightmap.Biome.AshLands, 0f, 0.5f, 1, 1, 0f, 0f, 0f),
+        ("Rock_3", Heightmap.Biome.AshLands, 2f, 4f, 1, 2, 4f, 0f, 0f),
         ("Pinetree_01 SnowFirTree", Heightmap.Biome.DeepNorth, 1f, 3f, 1, 3, 6f, 0f, 0f),
+        ("Rock_7", Heightmap.Biome.DeepNorth, 2f, 4f, 1, 2, 4f, 0f, 0f),
     };
 
     /// <summary>Adds the rules of the prefabs the game has (ZNetScene) to the zone system's vegetation.</summary>
