@@ -9,9 +9,10 @@ using static Elvatec.Tests.Play;
 namespace Elvatec.Tests
 {
     /// <summary>
-    /// The stand-in world's own biomes (its blocks east of the Meadows, the Deep North far north), with no biome faked:
-    /// the player walks there and time passes; the biome's own weather chills, its spawn rules bring the mod's animals,
-    /// its hive makes honey, its zones get their plants at rock sides.
+    /// The stand-in world's own biomes (its blocks east of the Meadows, the Ashlands far south, the Deep North far north),
+    /// with no biome faked: the player walks there and time passes; the biome's own weather chills, its spawn rules bring
+    /// the mod's animals, its hive makes honey, its zones get their plants within their altitude bands (the Mountain's on
+    /// its terraces) and their rock-side finds at rock sides.
     /// </summary>
     public class FlowBiomeTests
     {
@@ -28,6 +29,20 @@ namespace Elvatec.Tests
             Me.transform.position = spot;
             return spot;
         }
+
+        /// <summary>The instances of the prefab within 100 m of the spot (across).</summary>
+        private static List<GameObject> Near(Vector3 spot, string prefab) => ZNetScene.instance.m_instances.Values
+            .Where(v => v && Utils.GetPrefabName(v.gameObject) == prefab && Utils.DistanceXZ(v.transform.position, spot) < 100f)
+            .Select(v => v.gameObject).ToList();
+
+        /// <summary>Whether the find stands just outside the edge of one of the rocks (seen from above).</summary>
+        private static bool AtRockSide(GameObject find, IEnumerable<GameObject> rocks) => rocks.Any(rock =>
+        {
+            Bounds r = rock.GetComponentInChildren<Collider>().bounds;
+            Vector3 p = find.transform.position;
+            var flat = new Bounds(new Vector3(r.center.x, p.y, r.center.z), new Vector3(r.size.x, 1f, r.size.z));
+            return !flat.Contains(p) && flat.SqrDistance(p) < 0.5f * 0.5f;
+        });
 
         [Fact]
         public void InTheMountainThePlayerBecomesColdOrFreezingFromItsOwnWeather()
@@ -107,22 +122,65 @@ namespace Elvatec.Tests
             Vector3 spot = Walk(stage, 34000f, -10000f);
             PlayerLoop.Step(0.1f);
             Assert.Equal(Heightmap.Biome.Plains, Me.GetCurrentBiome());
-            List<GameObject> Near(string prefab) => ZNetScene.instance.m_instances.Values
-                .Where(v => v && Utils.GetPrefabName(v.gameObject) == prefab && Utils.DistanceXZ(v.transform.position, spot) < 100f)
-                .Select(v => v.gameObject).ToList();
 
             // Mugwort, a rock-side plant of the Plains, stands just outside the edge of a rock there.
             Assert.True(Habitat.TryGetRule("KM_Pickable_Mugwort", out HabitatRule rule));
             Assert.Equal(HabitatKind.RockSide, rule.Kind);
-            List<GameObject> mugwort = Near("KM_Pickable_Mugwort");
+            List<GameObject> mugwort = Near(spot, "KM_Pickable_Mugwort");
             Assert.NotEmpty(mugwort);
-            List<Bounds> rocks = Near("Rock_4").Select(r => r.GetComponentInChildren<Collider>().bounds).ToList();
-            Assert.Contains(mugwort, m => rocks.Any(r =>
+            Assert.Contains(mugwort, m => AtRockSide(m, Near(spot, "Rock_4")));
+        }
+
+        [Fact]
+        public void OnTheMountainsTerracesEachWildPlantAndTreeGrowsWithinItsBandTheRockSideOnesAtARock()
+        {
+            using var stage = new RulesStage();
+            // The western terrace (75 m above the water) at its edge by the Swamp, the eastern (120 m) at its edge by the Plains.
+            var spots = new List<Vector3>();
+            foreach ((float x, float z) in new[] { (28010f, -6000f), (31990f, 6000f) })
             {
-                Vector3 p = m.transform.position;
-                var flat = new Bounds(new Vector3(r.center.x, p.y, r.center.z), new Vector3(r.size.x, 1f, r.size.z));
-                return !flat.Contains(p) && flat.SqrDistance(p) < 0.5f * 0.5f;
-            }));
+                spots.Add(Walk(stage, x, z));
+                PlayerLoop.Step(0.1f);
+                Assert.Equal(Heightmap.Biome.Mountain, Me.GetCurrentBiome());
+            }
+            List<GameObject> Grown(string prefab) => spots.SelectMany(s => Near(s, prefab)).ToList();
+
+            foreach ((string plant, bool rockSide) in new[] { ("KM_CrowberryBush", false), ("KM_Pickable_Akerbar", false),
+                ("KM_Pickable_IcelandMoss", true), ("KM_Pickable_WildThyme", true), ("KM_Pickable_Roseroot", true),
+                ("KM_Pickable_AlpineChives", false), ("KM_RowanTree", false) })
+            {
+                ZoneSystem.ZoneVegetation band = ZoneSystem.instance.m_vegetation.First(v => v.m_prefab.name == plant);
+                List<GameObject> grown = Grown(plant);
+                Assert.True(grown.Count > 0, plant + " grows on neither terrace");
+                Assert.All(grown, p => Assert.InRange(p.transform.position.y - ZoneSystem.instance.m_waterLevel,
+                    band.m_minAltitude, band.m_maxAltitude));
+                if (rockSide)
+                {
+                    Assert.Contains(grown, p => AtRockSide(p, Grown("Rock_7")));
+                }
+            }
+        }
+
+        [Fact]
+        public void TheRockSideCachesOfTheMistlandsTheAshlandsAndTheDeepNorthSettleAtTheSideOfARockThere()
+        {
+            using var stage = new RulesStage();
+            // Each biome's cache (the plug-in's, found by a rock side or removed) and the rock of the biome's vegetation.
+            foreach ((float x, float z, Heightmap.Biome biome, string cache, string rock) in new[]
+            {
+                (38000f, -7000f, Heightmap.Biome.Mistlands, "KM_Cache_Mistlands", "Rock_4"),
+                (10000f, -35000f, Heightmap.Biome.AshLands, "KM_Cache_Ashlands", "Rock_3"),
+                (11000f, 33000f, Heightmap.Biome.DeepNorth, "KM_Cache_DeepNorth", "Rock_7"),
+            })
+            {
+                Vector3 spot = Walk(stage, x, z);
+                PlayerLoop.Step(0.1f);
+                Assert.Equal(biome, Me.GetCurrentBiome());
+                Assert.True(Habitat.TryGetRule(cache, out HabitatRule rule) && rule.Kind == HabitatKind.RockSide, cache);
+                List<GameObject> caches = Near(spot, cache);
+                Assert.True(caches.Count > 0, cache + " stays nowhere");
+                Assert.All(caches, c => Assert.True(AtRockSide(c, Near(spot, rock)), cache + " not at a rock side"));
+            }
         }
     }
 }
