@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Elvatec.Content;
@@ -28,6 +29,18 @@ namespace Elvatec.Tests
                 Me.SetHealth(health);
             });
             Me.GetFoods().Clear();
+        }
+
+        /// <summary>Whether the condition held after any frame (of half a second) while the time passes.</summary>
+        private static bool EverWithin(float seconds, Func<bool> condition)
+        {
+            bool held = false;
+            for (float t = 0f; t < seconds; t += 0.5f)
+            {
+                PlayerLoop.Step(0.5f);
+                held |= condition();
+            }
+            return held;
         }
 
         private static bool Poisoned() => Me.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison);
@@ -64,12 +77,7 @@ namespace Elvatec.Tests
             Character blob = Place(stage, "Blob", spot + Vector3.forward).GetComponent<Character>();
 
             // The blob's poisoned swings land, yet the poison never takes hold.
-            bool poisoned = false;
-            for (int i = 0; i < 12; i++)
-            {
-                PlayerLoop.Step(0.5f);
-                poisoned |= Poisoned();
-            }
+            bool poisoned = EverWithin(6f, Poisoned);
             Assert.Same(blob, Me.m_lastHit?.GetAttacker());
             Assert.True(Me.m_lastHit.m_damage.m_poison > 0f);
             Assert.False(poisoned);
@@ -91,13 +99,7 @@ namespace Elvatec.Tests
 
             // With the wound salve the flames no longer take hold.
             Me.UseItem(null, Give(stage, HerbTrade.WoundSalve), true);
-            bool burning = false;
-            for (int i = 0; i < 6; i++)
-            {
-                PlayerLoop.Step(0.5f);
-                burning |= Burning();
-            }
-            Assert.False(burning);
+            Assert.False(EverWithin(3f, Burning));
         }
 
         [Fact]
