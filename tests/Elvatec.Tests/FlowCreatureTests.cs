@@ -20,22 +20,28 @@ namespace Elvatec.Tests
             Character.GetAllCharacters().FirstOrDefault(c => c && !before.Contains(c)
                 && Utils.GetPrefabName(c.gameObject) == prefab && Utils.DistanceXZ(c.transform.position, point) < range);
 
+        /// <summary>Two wild hogs side by side, beyond the player's pickup reach, grown tame on raspberries dropped
+        /// between them.</summary>
+        private static (Character Sow, Character Boar) TamePair(RulesStage stage, Vector3 spot)
+        {
+            Character sow = Place(stage, Fauna.Hog, spot + Vector3.forward * 8f).GetComponent<Character>();
+            Character boar = Place(stage, Fauna.Hog, spot + new Vector3(1.5f, 0f, 8f)).GetComponent<Character>();
+            ItemDrop.DropItem(GameItem("Raspberry").m_itemData, 10, spot + new Vector3(0.75f, 0f, 9f),
+                Quaternion.identity);
+            Seconds(2f * sow.GetComponent<Tameable>().m_tamingTime, () => sow.IsTamed() && boar.IsTamed());
+            Assert.True(sow.IsTamed() && boar.IsTamed());
+            return (sow, boar);
+        }
+
         [Fact]
         public void TwoHogsTamedSideBySideHaveAPigletThatGrowsIntoATameHog()
         {
             using var stage = new RulesStage();
             Vector3 spot = Spot(stage, 6500f, -14500f);
             CleanUpAround(stage, spot, 150f);
-            // Two wild hogs side by side, beyond the player's pickup reach, with raspberries dropped between them.
-            Character sow = Place(stage, Fauna.Hog, spot + Vector3.forward * 8f).GetComponent<Character>();
-            Character boar = Place(stage, Fauna.Hog, spot + new Vector3(1.5f, 0f, 8f)).GetComponent<Character>();
-            ItemDrop.DropItem(GameItem("Raspberry").m_itemData, 10, spot + new Vector3(0.75f, 0f, 9f),
-                Quaternion.identity);
+            // Two wild hogs, fed, grow tame.
+            TamePair(stage, spot);
             var before = new HashSet<Character>(Character.GetAllCharacters());
-
-            // Fed, both grow tame.
-            Seconds(2f * sow.GetComponent<Tameable>().m_tamingTime, () => sow.IsTamed() && boar.IsTamed());
-            Assert.True(sow.IsTamed() && boar.IsTamed());
 
             // Tame and side by side, they breed: a piglet is born.
             Character piglet = null;
@@ -58,25 +64,28 @@ namespace Elvatec.Tests
             using var stage = new RulesStage();
             Vector3 spot = Spot(stage, 5500f, -16500f);
             CleanUpAround(stage, spot, 150f);
-            // Two wild hogs side by side, tamed with raspberries dropped between them.
-            Character sow = Place(stage, Fauna.Hog, spot + Vector3.forward * 8f).GetComponent<Character>();
-            Character boar = Place(stage, Fauna.Hog, spot + new Vector3(1.5f, 0f, 8f)).GetComponent<Character>();
-            ItemDrop.DropItem(GameItem("Raspberry").m_itemData, 10, spot + new Vector3(0.75f, 0f, 9f),
-                Quaternion.identity);
-            Seconds(2f * sow.GetComponent<Tameable>().m_tamingTime, () => sow.IsTamed() && boar.IsTamed());
-            Assert.True(sow.IsTamed() && boar.IsTamed());
+            (Character sow, Character boar) = TamePair(stage, spot);
+            Procreation breeding = sow.GetComponent<Procreation>();
 
             // Piglets join them (out of reach of a blow) until four hogs and piglets stand there.
-            GameObject piglet = null;
-            for (int i = 2; i < sow.GetComponent<Procreation>().m_maxCreatures; i++)
-                piglet = Place(stage, Fauna.Piglet, spot + new Vector3(i, 0f, 13f));
+            for (int i = 2; i < breeding.m_maxCreatures; i++)
+                Place(stage, Fauna.Piglet, spot + new Vector3(i, 0f, 13f));
             var before = new HashSet<Character>(Character.GetAllCharacters());
 
-            // While the piglets are young, neither hog becomes pregnant and none is born.
-            Seconds(piglet.GetComponent<Growup>().m_growTime - 5f);
-            Assert.All(new[] { sow, boar },
-                hog => Assert.Equal(0L, hog.m_nview.GetZDO().GetLong(ZDOVars.s_pregnant, 0L)));
-            Assert.Null(NewOne(before, Fauna.Piglet, spot, 20f));
+            // From then on neither hog becomes pregnant; only a pregnancy begun while the pair stood alone (once one of
+            // them was tame) may still end in a birth.
+            Character[] hogs = { sow, boar };
+            long Pregnant(Character hog) => hog.m_nview.GetZDO().GetLong(ZDOVars.s_pregnant, 0L);
+            long[] pregnant = hogs.Select(Pregnant).ToArray();
+            bool conceived = false;
+            for (float t = 0f; t < breeding.m_pregnancyDuration + 5f * breeding.m_updateInterval; t += 1f)
+            {
+                PlayerLoop.Step(1f);
+                conceived |= hogs.Where((hog, i) => Pregnant(hog) != 0L && Pregnant(hog) != pregnant[i]).Any();
+            }
+            Assert.False(conceived);
+            int born = Character.GetAllCharacters().Count(c => c && !before.Contains(c) && Utils.GetPrefabName(c.gameObject) == Fauna.Piglet);
+            Assert.InRange(born, 0, pregnant.Count(at => at != 0L));
         }
 
         [Fact]
