@@ -147,6 +147,10 @@ namespace Elvatec.Dev
                 {
                     hives.Add((id, hive, hive.m_biome));
                 }
+                else
+                {
+                    problems.Add(id + " fehlt");
+                }
             }
 
             yield return new WaitForSeconds(1f);
