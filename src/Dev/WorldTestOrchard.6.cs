@@ -132,6 +132,7 @@ namespace Elvatec.Dev
 
                 // Chop it with the right axe: bonus fruit at once, wood only from the logs
                 int itemsBefore = WorldTestOrchard.OnGround(wood.Item, centre, 6f) + WorldTest.Count(player, wood.Item);
+                int woodBefore = WorldTestOrchard.OnGround(wood.Item, centre, 20f) + WorldTest.Count(player, wood.Item);
                 int fruitBefore = WorldTestOrchard.OnGround(wood.Fruit, centre, 6f) + WorldTest.Count(player, wood.Fruit);
                 spHealth.Damage(WorldTestOrchard.Blow(player, centre + Vector3.up, 500f, 0f, wood.ToolTier));
                 yield return null;
@@ -156,7 +157,7 @@ namespace Elvatec.Dev
                 }
                 // The radius is 20 m here against 6 m before, because logs roll away before they
                 // break.
-                int items = WorldTestOrchard.OnGround(wood.Item, centre, 20f) + WorldTest.Count(player, wood.Item) - itemsBefore;
+                int items = WorldTestOrchard.OnGround(wood.Item, centre, 20f) + WorldTest.Count(player, wood.Item) - woodBefore;
 
                 // The expected wood count is scaled by Game.m_resourceRate and rounded. With no
                 // FellingWood entry the base is 10, so a rate of 1.5 expects 15.
