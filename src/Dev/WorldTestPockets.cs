@@ -35,20 +35,21 @@ namespace Elvatec.Dev
             // after.
             int rows = Pockets.Rows(player);
             Reset(player);
-            // Starts from a world with no boss beaten, so the first offer list must be empty.
-            foreach (string key in BossKeys) ZoneSystem.instance.RemoveGlobalKey(key);
-
-            yield return new WaitForSeconds(0.5f);
-            GameObject npc = WorldTest.Place("Haldor", player.transform.position + player.transform.forward * 3f, Quaternion.identity);
-            Trader trader = npc ? npc.GetComponent<Trader>() : null;
-            if (!trader)
-            {
-                WorldTest.Fail(Prefix + ": Haldor ließ sich nicht aufstellen");
-                yield break;
-            }
-
+            GameObject npc = null;
             try
             {
+                // Starts from a world with no boss beaten, so the first offer list must be empty.
+                foreach (string key in BossKeys) ZoneSystem.instance.RemoveGlobalKey(key);
+
+                yield return new WaitForSeconds(0.5f);
+                npc = WorldTest.Place("Haldor", player.transform.position + player.transform.forward * 3f, Quaternion.identity);
+                Trader trader = npc ? npc.GetComponent<Trader>() : null;
+                if (!trader)
+                {
+                    WorldTest.Fail(Prefix + ": Haldor ließ sich nicht aufstellen");
+                    yield break;
+                }
+
                 // Waits one frame after placing Haldor before asking for offers.
                 yield return null;
                 List<Trader.TradeItem> none = RowOffers(trader);
