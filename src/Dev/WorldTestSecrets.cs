@@ -31,13 +31,14 @@ internal static class WorldTestSecrets
             yield break;
         }
 
-        // Reset runs before the snapshot is taken. The restored state is therefore the one with
-        // every scroll forgotten and removed from the inventory, not the one from before Run
-        // began.
-        Reset(player);
+        // The snapshot is taken before Reset, including the scrolls carried and the scrolls
+        // already read, so the character ends as it was before Run began.
+        var carried = Scrolls(player.GetInventory()).Select(i => i.Clone()).ToList();
+        var learned = Biomes.Secrets.Scrolls.Where(s => player.HaveUniqueKey(s.UniqueKey)).ToList();
         var recipes = new HashSet<string>(player.m_knownRecipes);
         var materials = new HashSet<string>(player.m_knownMaterial);
         var stations = new Dictionary<string, int>(player.m_knownStations);
+        Reset(player);
         // This records only which Hildir keys are set now. Restore later uses the list to set or
         // remove each key so the world ends exactly as it started.
         var worldKeys = HildirKeys.Where(key => ZoneSystem.instance.GetGlobalKey(key)).ToList();
@@ -60,6 +61,17 @@ internal static class WorldTestSecrets
             // This resets the overrides and restores character and world state even after a failed
             // or aborted step.
             Step("Aufräumen", () => Restore(player, recipes, materials, stations, worldKeys));
+            Step("Rollen zurück", () =>
+            {
+                foreach (var scroll in learned)
+                {
+                    player.AddUniqueKey(scroll.UniqueKey);
+                }
+                foreach (var item in carried)
+                {
+                    player.GetInventory().AddItem(item);
+                }
+            });
         }
     }
 
