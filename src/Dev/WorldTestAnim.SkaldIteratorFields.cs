@@ -1,4 +1,4 @@
-// Stays out of the build (src/Elvatec.csproj): the fields of the Skald iterator, which WorldTestAnim.13.cs Skald() holds one to one.
+// Stays out of the build (src/Elvatec.csproj): the fields of the Skald iterator, which WorldTestAnim.Skald.cs Skald() holds one to one.
 using System;
 using System.Collections;
 using System.Collections.Generic;
