@@ -117,7 +117,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     {
         get
         {
-            if ((bool)view)
+            if (view)
             {
                 return view.IsValid() && view.IsOwner();
             }
@@ -172,7 +172,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         // Walk start is stored in milliseconds, so it is divided by 1000 before subtracting from
         // Now; progress is distance covered at 1.6 units per second over path length. Example: a
         // 8-unit path begun 2.5 s ago gives 2.5 × 1.6 / 8 = 0.5.
-        float value = (float)((double)Guest.Now - (double)num / 1000.0) * 1.6f / magnitude;
+        float value = (float)(Guest.Now - (double)num / 1000.0) * 1.6f / magnitude;
         float num2 = Mathf.Clamp01(value);
         position = Vector3.Lerp(vec, vec2, num2);
         return num2;
@@ -188,7 +188,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             zDO.Set(FacingKey, facing);
             // Stored as whole milliseconds in a long so that every peer computes the same walk
             // position from the shared clock without further syncing.
-            zDO.Set(WalkKey, (long)((double)Guest.Now * 1000.0));
+            zDO.Set(WalkKey, (long)(Guest.Now * 1000.0));
             doorsAhead.Clear();
             // Doors are kept only on the owner, because only the owner opens and closes them;
             // other peers just follow the shared walk data.
@@ -215,7 +215,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         born = Time.time;
         arrivedAt = born;
         nextChatter = Time.time + UnityEngine.Random.Range(30f, 50f);
-        if ((bool)animator)
+        if (animator)
         {
             animator.logWarnings = false;
             animator.applyRootMotion = false;
@@ -278,7 +278,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     private static void Wear(ZDO zdo, int slot, string item)
     {
-        if (!string.IsNullOrEmpty(item) && (bool)ObjectDB.instance && (bool)ObjectDB.instance.GetItemPrefab(item))
+        if (!string.IsNullOrEmpty(item) && ObjectDB.instance && ObjectDB.instance.GetItemPrefab(item))
         {
             zdo.Set(slot, item.GetStableHashCode());
         }
@@ -286,7 +286,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     private void Update()
     {
-        if (!(bool)view || !view.IsValid())
+        if (!view || !view.IsValid())
         {
             return;
         }
@@ -323,7 +323,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
                 // On arrival the guest stands at least 4 seconds before sitting, even if a
                 // greeting already set a later time.
                 standUntil = Mathf.Max(standUntil, Time.time + 4f);
-                if ((bool)animator)
+                if (animator)
                 {
                     animator.SetFloat(ForwardSpeed, 0f);
                 }
@@ -343,7 +343,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         position.y = Guest.GroundAt(position);
         base.transform.position = position;
         base.transform.rotation = Quaternion.RotateTowards(base.transform.rotation, Quaternion.LookRotation(direction), 360f * Time.deltaTime);
-        if ((bool)animator)
+        if (animator)
         {
             animator.SetFloat(ForwardSpeed, 1.6f);
         }
@@ -359,7 +359,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         for (int num = doorsAhead.Count - 1; num >= 0; num--)
         {
             Door door = doorsAhead[num];
-            if (!door || !(bool)door.m_nview || !door.m_nview.IsValid())
+            if (!door || !door.m_nview || !door.m_nview.IsValid())
             {
                 doorsAhead.RemoveAt(num);
                 continue;
@@ -394,7 +394,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         for (int num = doorsOpened.Count - 1; num >= 0; num--)
         {
             Door door = doorsOpened[num];
-            if (!door || !(bool)door.m_nview || !door.m_nview.IsValid())
+            if (!door || !door.m_nview || !door.m_nview.IsValid())
             {
                 doorsOpened.RemoveAt(num);
                 continue;
@@ -493,7 +493,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         // Seconds past the leave time. Up to 120 s late the guest switches to Leaving and says
         // goodbye; beyond that, for instance a guest loaded long after, it vanishes without the
         // farewell.
-        double num = (double)Guest.Now - (double)LeaveAt;
+        double num = Guest.Now - (double)LeaveAt;
         if (num > 120.0)
         {
             Vanish();
@@ -524,7 +524,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         }
         nextChatter = Time.time + (Dvergr ? UnityEngine.Random.Range(15f, 25f) : UnityEngine.Random.Range(50f, 90f));
         Player localPlayer = Player.m_localPlayer;
-        if (State == Waiting && !wasWalking && (bool)localPlayer && !(Vector3.Distance(localPlayer.transform.position, base.transform.position) > ((!Dvergr) ? 9f : 14f)) && (!Chat.instance || !Chat.instance.IsDialogVisible(base.gameObject)))
+        if (State == Waiting && !wasWalking && localPlayer && !(Vector3.Distance(localPlayer.transform.position, base.transform.position) > ((!Dvergr) ? 9f : 14f)) && (!Chat.instance || !Chat.instance.IsDialogVisible(base.gameObject)))
         {
             Say("idle", UnityEngine.Random.Range(0, 1000), WishText, 7f);
         }
@@ -546,7 +546,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     private void Broadcast(int kind, int variant, string what)
     {
-        if ((bool)view && view.IsValid())
+        if (view && view.IsValid())
         {
             view.InvokeRPC(ZNetView.Everybody, "KM_GuestSay", kind, variant, what ?? string.Empty);
         }
@@ -581,7 +581,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     private void Bubble(string text, float seconds)
     {
         LastSaid = text;
-        if (!string.IsNullOrEmpty(text) && (bool)Chat.instance && (bool)Hud.instance)
+        if (!string.IsNullOrEmpty(text) && Chat.instance && Hud.instance)
         {
             Chat.instance.SetNpcText(base.gameObject, Vector3.up * (sitting ? 1.5f : (Dvergr ? 1.75f : 2.15f)), 20f, seconds, NameToken, text, large: false);
             if (Dvergr)
@@ -627,7 +627,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
                 // Thank packs the reward kind into the thousands of the variant; e.g. 2417 gives
                 // reward 2 and the line variant keeps 417 after modulo.
                 GuestReward guestReward = (GuestReward)Mathf.Clamp(variant / 1000, 0, 2);
-                StatusEffect statusEffect = (((bool)ObjectDB.instance && !string.IsNullOrEmpty(what)) ? ObjectDB.instance.GetStatusEffect(what.GetStableHashCode()) : null);
+                StatusEffect statusEffect = ((ObjectDB.instance && !string.IsNullOrEmpty(what)) ? ObjectDB.instance.GetStatusEffect(what.GetStableHashCode()) : null);
                 Say((guestReward != GuestReward.Song) ? ((guestReward == GuestReward.Scroll) ? "scroll" : "gift") : "song", variant, (statusEffect && Localization.instance != null) ? Localization.instance.Localize(statusEffect.m_name) : string.Empty, 10f);
                 if (guestReward == GuestReward.Song)
                 {
@@ -689,7 +689,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     public void Sing(int song)
     {
-        if ((bool)view && view.IsValid())
+        if (view && view.IsValid())
         {
             view.InvokeRPC(ZNetView.Everybody, "KM_GuestSong", song);
         }
@@ -698,7 +698,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     private void RPC_Song(long sender, int song)
     {
         Player localPlayer = Player.m_localPlayer;
-        if ((bool)localPlayer && !(Vector3.Distance(localPlayer.transform.position, base.transform.position) > 15f))
+        if (localPlayer && !(Vector3.Distance(localPlayer.transform.position, base.transform.position) > 15f))
         {
             Guest.ApplySong(localPlayer, song);
         }
@@ -735,7 +735,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         if (State == Waiting && Herbalist)
         {
             Trader component = GetComponent<Trader>();
-            if ((bool)component)
+            if (component)
             {
                 component.Interact(user, hold, alt);
             }
@@ -812,7 +812,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     private void RPC_Reply(long sender, bool accepted, int seed)
     {
         Player localPlayer = Player.m_localPlayer;
-        if ((bool)localPlayer)
+        if (localPlayer)
         {
             if (!accepted)
             {
@@ -932,7 +932,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     public void Damage(HitData hit)
     {
-        if ((bool)view && view.IsValid())
+        if (view && view.IsValid())
         {
             view.InvokeRPC("KM_GuestOffend");
         }
@@ -967,7 +967,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     private void Vanish()
     {
         Guest.Puff?.Create(base.transform.position, base.transform.rotation);
-        if ((bool)Chat.instance)
+        if (Chat.instance)
         {
             Chat.instance.ClearNpcText(base.gameObject);
         }
