@@ -148,47 +148,47 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     private float WalkProgress(out Vector3 position, out Vector3 direction)
     {
-        ZDO zDO = Zdo;
+        ZDO zdo = Zdo;
         position = base.transform.position;
         direction = base.transform.forward;
-        long num = zDO?.GetLong(WalkKey, 0L) ?? 0L;
+        long walkStart = zdo?.GetLong(WalkKey, 0L) ?? 0L;
         // A zero walk stamp means no walk is in progress; the owner writes zero on arrival, so
         // every peer snaps to the seat.
-        if (num == 0L)
+        if (walkStart == 0L)
         {
             return 1f;
         }
-        Vector3 vec = zDO.GetVec3(FromKey, position);
-        Vector3 vec2 = zDO.GetVec3(SeatKey, position);
-        Vector3 vector = new Vector3(vec2.x - vec.x, 0f, vec2.z - vec.z);
-        float magnitude = vector.magnitude;
+        Vector3 from = zdo.GetVec3(FromKey, position);
+        Vector3 seat = zdo.GetVec3(SeatKey, position);
+        Vector3 path = new Vector3(seat.x - from.x, 0f, seat.z - from.z);
+        float length = path.magnitude;
         // Under 0.1 units apart the walk counts as finished, which also keeps the later division
         // from using a near-zero length.
-        if (magnitude < 0.1f)
+        if (length < 0.1f)
         {
             return 1f;
         }
-        direction = vector / magnitude;
+        direction = path / length;
         // Walk start is stored in milliseconds, so it is divided by 1000 before subtracting from
         // Now; progress is distance covered at 1.6 units per second over path length. Example: a
         // 8-unit path begun 2.5 s ago gives 2.5 × 1.6 / 8 = 0.5.
-        float value = (float)(Guest.Now - (double)num / 1000.0) * 1.6f / magnitude;
-        float num2 = Mathf.Clamp01(value);
-        position = Vector3.Lerp(vec, vec2, num2);
-        return num2;
+        float value = (float)(Guest.Now - (double)walkStart / 1000.0) * 1.6f / length;
+        float progress = Mathf.Clamp01(value);
+        position = Vector3.Lerp(from, seat, progress);
+        return progress;
     }
 
     public void Approach(Vector3 from, Vector3 seat, Quaternion facing, List<Door> doors)
     {
-        ZDO zDO = Zdo;
-        if (zDO != null && view.IsOwner())
+        ZDO zdo = Zdo;
+        if (zdo != null && view.IsOwner())
         {
-            zDO.Set(FromKey, from);
-            zDO.Set(SeatKey, seat);
-            zDO.Set(FacingKey, facing);
+            zdo.Set(FromKey, from);
+            zdo.Set(SeatKey, seat);
+            zdo.Set(FacingKey, facing);
             // Stored as whole milliseconds in a long so that every peer computes the same walk
             // position from the shared clock without further syncing.
-            zDO.Set(WalkKey, (long)(Guest.Now * 1000.0));
+            zdo.Set(WalkKey, (long)(Guest.Now * 1000.0));
             doorsAhead.Clear();
             // Doors are kept only on the owner, because only the owner opens and closes them;
             // other peers just follow the shared walk data.
@@ -238,40 +238,40 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     public bool Setup(string wish, LootTier tier, int look, long leaveAt)
     {
-        ZDO zDO = Zdo;
-        if (zDO == null || !view.IsOwner())
+        ZDO zdo = Zdo;
+        if (zdo == null || !view.IsOwner())
         {
             return false;
         }
-        zDO.Set(WishKey, wish);
-        zDO.Set(TierKey, (int)tier);
-        zDO.Set(LookKey, look);
-        zDO.Set(LeaveKey, leaveAt);
-        zDO.Set(StateKey, Waiting);
+        zdo.Set(WishKey, wish);
+        zdo.Set(TierKey, (int)tier);
+        zdo.Set(LookKey, look);
+        zdo.Set(LeaveKey, leaveAt);
+        zdo.Set(StateKey, Waiting);
         if (Dvergr)
         {
             Guest.DvergrLook dvergrLook = Guest.DvergrLooks[Mathf.Clamp(look, 0, Guest.DvergrLooks.Length - 1)];
-            Wear(zDO, ZDOVars.s_hairItem, dvergrLook.Hair);
-            Wear(zDO, ZDOVars.s_chestItem, dvergrLook.Suit);
+            Wear(zdo, ZDOVars.s_hairItem, dvergrLook.Hair);
+            Wear(zdo, ZDOVars.s_chestItem, dvergrLook.Suit);
         }
         else
         {
             if (Herbalist)
             {
-                zDO.Set(PurseKey, HerbTrade.Purse(tier));
-                zDO.Set(SeedKey, UnityEngine.Random.Range(1, int.MaxValue));
+                zdo.Set(PurseKey, HerbTrade.Purse(tier));
+                zdo.Set(SeedKey, UnityEngine.Random.Range(1, int.MaxValue));
             }
-            Guest.Look[] array = (Herbalist ? HerbTrade.Looks : Guest.Looks);
-            Guest.Look look2 = array[Mathf.Clamp(look, 0, array.Length - 1)];
-            zDO.Set(ZDOVars.s_modelIndex, look2.Model);
-            zDO.Set(ZDOVars.s_hairColor, look2.HairColor);
-            Wear(zDO, ZDOVars.s_hairItem, look2.Hair);
-            Wear(zDO, ZDOVars.s_beardItem, look2.Beard);
-            Wear(zDO, ZDOVars.s_helmetItem, look2.Helmet);
-            Wear(zDO, ZDOVars.s_chestItem, look2.Chest);
-            Wear(zDO, ZDOVars.s_legItem, look2.Legs);
-            Wear(zDO, ZDOVars.s_shoulderItem, look2.Cape);
-            Wear(zDO, ZDOVars.s_rightItem, look2.Hand);
+            Guest.Look[] looks = (Herbalist ? HerbTrade.Looks : Guest.Looks);
+            Guest.Look guestLook = looks[Mathf.Clamp(look, 0, looks.Length - 1)];
+            zdo.Set(ZDOVars.s_modelIndex, guestLook.Model);
+            zdo.Set(ZDOVars.s_hairColor, guestLook.HairColor);
+            Wear(zdo, ZDOVars.s_hairItem, guestLook.Hair);
+            Wear(zdo, ZDOVars.s_beardItem, guestLook.Beard);
+            Wear(zdo, ZDOVars.s_helmetItem, guestLook.Helmet);
+            Wear(zdo, ZDOVars.s_chestItem, guestLook.Chest);
+            Wear(zdo, ZDOVars.s_legItem, guestLook.Legs);
+            Wear(zdo, ZDOVars.s_shoulderItem, guestLook.Cape);
+            Wear(zdo, ZDOVars.s_rightItem, guestLook.Hand);
         }
         return true;
     }
@@ -309,16 +309,16 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     {
         Vector3 position;
         Vector3 direction;
-        float num = WalkProgress(out position, out direction);
-        if (num >= 1f)
+        float progress = WalkProgress(out position, out direction);
+        if (progress >= 1f)
         {
             // wasWalking makes the arrival step run once per walk on each peer, not every frame.
             if (wasWalking)
             {
                 wasWalking = false;
-                ZDO zDO = Zdo;
-                base.transform.position = zDO.GetVec3(SeatKey, base.transform.position);
-                base.transform.rotation = zDO.GetQuaternion(FacingKey, base.transform.rotation);
+                ZDO zdo = Zdo;
+                base.transform.position = zdo.GetVec3(SeatKey, base.transform.position);
+                base.transform.rotation = zdo.GetQuaternion(FacingKey, base.transform.rotation);
                 arrivedAt = Time.time;
                 // On arrival the guest stands at least 4 seconds before sitting, even if a
                 // greeting already set a later time.
@@ -331,9 +331,9 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
                 {
                     // Clearing the stamp before writing position ends the walk for all peers and
                     // fixes the resting place in the ZDO.
-                    zDO.Set(WalkKey, 0L);
-                    zDO.SetPosition(base.transform.position);
-                    zDO.SetRotation(base.transform.rotation);
+                    zdo.Set(WalkKey, 0L);
+                    zdo.SetPosition(base.transform.position);
+                    zdo.SetRotation(base.transform.rotation);
                     CloseDoorsBehind(base.transform.position, direction, all: true);
                 }
             }
@@ -356,28 +356,28 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     private void OpenDoorsAhead(Vector3 position, Vector3 direction)
     {
-        for (int num = doorsAhead.Count - 1; num >= 0; num--)
+        for (int i = doorsAhead.Count - 1; i >= 0; i--)
         {
-            Door door = doorsAhead[num];
+            Door door = doorsAhead[i];
             if (!door || !door.m_nview || !door.m_nview.IsValid())
             {
-                doorsAhead.RemoveAt(num);
+                doorsAhead.RemoveAt(i);
                 continue;
             }
-            Vector3 vector = door.transform.position - position;
-            vector.y = 0f;
+            Vector3 toDoor = door.transform.position - position;
+            toDoor.y = 0f;
             // A door is used once it is within 1.8 units and not behind the walk direction; it is
             // then dropped from the list so it is never triggered twice.
-            if (!(vector.magnitude > 1.8f) && !(Vector3.Dot(vector, direction) < 0f))
+            if (!(toDoor.magnitude > 1.8f) && !(Vector3.Dot(toDoor, direction) < 0f))
             {
-                doorsAhead.RemoveAt(num);
+                doorsAhead.RemoveAt(i);
                 // State 0 is taken as closed; an already open door is left alone and not
                 // remembered, so it is not closed later.
                 if (door.m_nview.GetZDO().GetInt(ZDOVars.s_state, 0) == 0)
                 {
                     // The bool picks the swing side from which side of the door the guest
                     // approaches.
-                    door.m_nview.InvokeRPC("UseDoor", Vector3.Dot(door.transform.forward, -vector.normalized) < 0f);
+                    door.m_nview.InvokeRPC("UseDoor", Vector3.Dot(door.transform.forward, -toDoor.normalized) < 0f);
                     doorsOpened.Add(door);
                     if (!saidDoor)
                     {
@@ -391,21 +391,21 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     private void CloseDoorsBehind(Vector3 position, Vector3 direction, bool all)
     {
-        for (int num = doorsOpened.Count - 1; num >= 0; num--)
+        for (int i = doorsOpened.Count - 1; i >= 0; i--)
         {
-            Door door = doorsOpened[num];
+            Door door = doorsOpened[i];
             if (!door || !door.m_nview || !door.m_nview.IsValid())
             {
-                doorsOpened.RemoveAt(num);
+                doorsOpened.RemoveAt(i);
                 continue;
             }
-            Vector3 vector = door.transform.position - position;
-            vector.y = 0f;
+            Vector3 toDoor = door.transform.position - position;
+            toDoor.y = 0f;
             // Doors more than 1.8 units behind along the walk direction are closed; on arrival
             // every remembered door is closed at once.
-            if (all || !(Vector3.Dot(vector, direction) > -1.8f))
+            if (all || !(Vector3.Dot(toDoor, direction) > -1.8f))
             {
-                doorsOpened.RemoveAt(num);
+                doorsOpened.RemoveAt(i);
                 // Only a door still open is toggled, since UseDoor would otherwise reopen one a
                 // player already shut.
                 if (door.m_nview.GetZDO().GetInt(ZDOVars.s_state, 0) != 0)
@@ -434,26 +434,26 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     private void UpdatePose()
     {
         // Dvergr never sit, and a guest sits only while waiting, stopped and past its stand time.
-        bool flag = State == Waiting && !wasWalking && !Dvergr && Time.time >= standUntil;
+        bool shouldSit = State == Waiting && !wasWalking && !Dvergr && Time.time >= standUntil;
         if (!animator)
         {
-            sitting = flag;
+            sitting = shouldSit;
             return;
         }
         animator.SetBool(OnGround, true);
         // The animator is touched only when the wanted pose changes or on first pass; emote_stop
         // fires only when rising from a real sit, not on the first pose.
-        if (!posed || flag != sitting)
+        if (!posed || shouldSit != sitting)
         {
-            bool flag2 = posed && sitting;
+            bool wasSitting = posed && sitting;
             posed = true;
-            sitting = flag;
-            animator.SetBool(EmoteSit, flag);
-            if (flag)
+            sitting = shouldSit;
+            animator.SetBool(EmoteSit, shouldSit);
+            if (shouldSit)
             {
                 animator.ResetTrigger(EmoteStop);
             }
-            else if (flag2)
+            else if (wasSitting)
             {
                 animator.SetTrigger(EmoteStop);
             }
@@ -470,8 +470,8 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     private void OwnerTick()
     {
-        ZDO zDO = Zdo;
-        if (zDO == null)
+        ZDO zdo = Zdo;
+        if (zdo == null)
         {
             return;
         }
@@ -493,25 +493,25 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         // Seconds past the leave time. Up to 120 s late the guest switches to Leaving and says
         // goodbye; beyond that, for instance a guest loaded long after, it vanishes without the
         // farewell.
-        double num = Guest.Now - (double)LeaveAt;
-        if (num > 120.0)
+        double secondsLate = Guest.Now - (double)LeaveAt;
+        if (secondsLate > 120.0)
         {
             Vanish();
         }
-        else if (num >= 0.0)
+        else if (secondsLate >= 0.0)
         {
-            zDO.Set(StateKey, Leaving);
+            zdo.Set(StateKey, Leaving);
             Broadcast(2, UnityEngine.Random.Range(0, 1000), string.Empty);
         }
         else if (wasWalking)
         {
             // During a walk the owner keeps the ZDO position current so the object stays in the
             // right zone.
-            zDO.SetPosition(base.transform.position);
+            zdo.SetPosition(base.transform.position);
         }
-        else if (!zDO.GetBool(GreetedKey) && Time.time - arrivedAt >= 1.5f)
+        else if (!zdo.GetBool(GreetedKey) && Time.time - arrivedAt >= 1.5f)
         {
-            zDO.Set(GreetedKey, true);
+            zdo.Set(GreetedKey, true);
             Broadcast(0, UnityEngine.Random.Range(0, 1000), string.Empty);
         }
     }
@@ -563,14 +563,14 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         {
             pool = "herb_" + pool;
         }
-        int num = ((Guest.Lines.TryGetValue(pool, out var value)) ? value.Length : 0);
-        if (num == 0 || Localization.instance == null)
+        int count = ((Guest.Lines.TryGetValue(pool, out var lines)) ? lines.Length : 0);
+        if (count == 0 || Localization.instance == null)
         {
             return string.Empty;
         }
         // Abs and modulo keep any variant, negative too, inside the pool; an empty pool or no
         // localisation gives an empty line, which Bubble does not show.
-        return Localization.instance.Localize("$" + Guest.LineToken(pool, Mathf.Abs(variant) % num), inserts.Select((string i) => i ?? string.Empty).ToArray());
+        return Localization.instance.Localize("$" + Guest.LineToken(pool, Mathf.Abs(variant) % count), inserts.Select((string i) => i ?? string.Empty).ToArray());
     }
 
     private void Say(string pool, int variant, string insert, float seconds)
@@ -734,10 +734,10 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         }
         if (State == Waiting && Herbalist)
         {
-            Trader component = GetComponent<Trader>();
-            if (component)
+            Trader trader = GetComponent<Trader>();
+            if (trader)
             {
-                component.Interact(user, hold, alt);
+                trader.Interact(user, hold, alt);
             }
             else
             {
@@ -746,16 +746,16 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         }
         else if (State == Waiting)
         {
-            (string, string)? tuple = Guest.HowTo(Wish, Player.m_localPlayer);
+            (string, string)? howTo = Guest.HowTo(Wish, Player.m_localPlayer);
             string pool = "again";
             int variant = UnityEngine.Random.Range(0, 1000);
-            string[] array = new string[3]
+            string[] inserts = new string[3]
             {
                 Guest.ItemName(Wish),
-                (tuple.HasValue ? tuple.GetValueOrDefault().Item1 : null) ?? "?",
-                (tuple.HasValue ? tuple.GetValueOrDefault().Item2 : null) ?? "?"
+                (howTo.HasValue ? howTo.GetValueOrDefault().Item1 : null) ?? "?",
+                (howTo.HasValue ? howTo.GetValueOrDefault().Item2 : null) ?? "?"
             };
-            Bubble(Line(pool, variant, array), 11f);
+            Bubble(Line(pool, variant, inserts), 11f);
         }
         else if (State == Served)
         {
@@ -782,13 +782,13 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         }
         string wish = Wish;
         GameObject dropPrefab = item.m_dropPrefab;
-        string text = (dropPrefab ? dropPrefab.name : string.Empty);
-        if (wish.Length == 0 || text != wish)
+        string itemName = (dropPrefab ? dropPrefab.name : string.Empty);
+        if (wish.Length == 0 || itemName != wish)
         {
             Say("wrong", UnityEngine.Random.Range(0, 1000), Guest.ItemName(wish), 7f);
             return true;
         }
-        view.InvokeRPC("KM_GuestServe", text);
+        view.InvokeRPC("KM_GuestServe", itemName);
         return true;
     }
 
@@ -798,14 +798,14 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         {
             // The owner checks again, because another player may have served first or the state
             // may have changed since the item was offered.
-            bool flag = State == 0 && !string.IsNullOrEmpty(offered) && offered == Wish;
-            if (flag)
+            bool accepted = State == 0 && !string.IsNullOrEmpty(offered) && offered == Wish;
+            if (accepted)
             {
                 Zdo.Set(StateKey, Served);
             }
             // The reply goes only to the sender, with a seed so that the giver alone handles the
             // reward.
-            view.InvokeRPC(sender, "KM_GuestReply", flag, UnityEngine.Random.Range(1, int.MaxValue));
+            view.InvokeRPC(sender, "KM_GuestReply", accepted, UnityEngine.Random.Range(1, int.MaxValue));
         }
     }
 
@@ -827,16 +827,16 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     private bool Offer(Humanoid user, ItemDrop.ItemData item)
     {
-        string text = ((item?.m_dropPrefab) ? item.m_dropPrefab.name : null);
+        string itemName = ((item?.m_dropPrefab) ? item.m_dropPrefab.name : null);
         ItemDrop.ItemData.ItemType? itemType = item?.m_shared?.m_itemType;
-        if (user != Player.m_localPlayer || text == null)
+        if (user != Player.m_localPlayer || itemName == null)
         {
             return false;
         }
-        bool flag = HerbTrade.Buys(text);
+        bool buys = HerbTrade.Buys(itemName);
         // A non-traded item that is not material or consumable is left to the game; others get a
         // refusal line.
-        if (!flag && itemType != ItemDrop.ItemData.ItemType.Material && itemType != ItemDrop.ItemData.ItemType.Consumable)
+        if (!buys && itemType != ItemDrop.ItemData.ItemType.Material && itemType != ItemDrop.ItemData.ItemType.Consumable)
         {
             return false;
         }
@@ -845,12 +845,12 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             Say("full", UnityEngine.Random.Range(0, 1000), string.Empty, 5f);
             return true;
         }
-        if (!flag)
+        if (!buys)
         {
-            Say("wrong", UnityEngine.Random.Range(0, 1000), Guest.ItemName(text), 6f);
+            Say("wrong", UnityEngine.Random.Range(0, 1000), Guest.ItemName(itemName), 6f);
             return true;
         }
-        view.InvokeRPC("KM_GuestSell", text, Mathf.Max(1, item.m_stack));
+        view.InvokeRPC("KM_GuestSell", itemName, Mathf.Max(1, item.m_stack));
         return true;
     }
 
@@ -860,26 +860,26 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         {
             return;
         }
-        int num = ((State == Waiting) ? PriceOf(item) : 0);
-        int num2 = Purse;
+        int price = ((State == Waiting) ? PriceOf(item) : 0);
+        int purse = Purse;
         // Count bought is limited by what the purse can pay; a price of 0, as when not waiting,
         // sells nothing.
-        int num3 = ((num > 0) ? Mathf.Min(count, num2 / num) : 0);
+        int bought = ((price > 0) ? Mathf.Min(count, purse / price) : 0);
         int gifts = 0;
-        if (num3 > 0)
+        if (bought > 0)
         {
-            num2 -= num3 * num;
-            Zdo.Set(PurseKey, num2);
-            int num4 = Zdo.GetInt(PaidKey);
+            purse -= bought * price;
+            Zdo.Set(PurseKey, purse);
+            int paid = Zdo.GetInt(PaidKey);
             // Gifts count thresholds crossed by the running total paid, so gifts are never granted
             // twice across sales.
-            gifts = HerbTrade.GiftsBetween(num4, num4 + num3 * num);
-            Zdo.Set(PaidKey, num4 + num3 * num);
+            gifts = HerbTrade.GiftsBetween(paid, paid + bought * price);
+            Zdo.Set(PaidKey, paid + bought * price);
         }
-        view.InvokeRPC(sender, "KM_GuestSold", item, num3, num, gifts);
+        view.InvokeRPC(sender, "KM_GuestSold", item, bought, price, gifts);
         // Once the purse is empty after a sale, the herbalist counts as served and thanks
         // everyone.
-        if (num3 > 0 && num2 <= 0)
+        if (bought > 0 && purse <= 0)
         {
             Zdo.Set(StateKey, Served);
             Broadcast(1, UnityEngine.Random.Range(0, 1000), string.Empty);
@@ -908,26 +908,26 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         }
         // Coins are paid only for what was actually removed from the inventory, which may be less
         // than the take.
-        int num = HerbTrade.Take(localPlayer, item, take);
-        if (num > 0)
+        int taken = HerbTrade.Take(localPlayer, item, take);
+        if (taken > 0)
         {
-            Patches.GiveReward(localPlayer, "Coins", num * price);
+            Patches.GiveReward(localPlayer, "Coins", taken * price);
         }
-        List<string> list = new List<string>();
+        List<string> giftTexts = new List<string>();
         System.Random rng = new System.Random(UnityEngine.Random.Range(1, int.MaxValue));
         for (int i = 0; i < gifts; i++)
         {
-            (string item2, int amount) = HerbTrade.RollGift(localPlayer, Tier, rng);
-            Patches.GiveReward(localPlayer, item2, amount);
-            list.Add($"{amount}× {Guest.ItemName(item2)}");
+            (string gift, int amount) = HerbTrade.RollGift(localPlayer, Tier, rng);
+            Patches.GiveReward(localPlayer, gift, amount);
+            giftTexts.Add($"{amount}× {Guest.ItemName(gift)}");
         }
-        LastGifts = list;
-        string text = Line("sold", UnityEngine.Random.Range(0, 1000), $"{num}× {Guest.ItemName(item)}", (num * price).ToString());
-        if (list.Count > 0)
+        LastGifts = giftTexts;
+        string text = Line("sold", UnityEngine.Random.Range(0, 1000), $"{taken}× {Guest.ItemName(item)}", (taken * price).ToString());
+        if (giftTexts.Count > 0)
         {
-            text = text + " " + Line("extra", UnityEngine.Random.Range(0, 1000), string.Join(", ", list));
+            text = text + " " + Line("extra", UnityEngine.Random.Range(0, 1000), string.Join(", ", giftTexts));
         }
-        Bubble(text, (list.Count > 0) ? 10f : 7f);
+        Bubble(text, (giftTexts.Count > 0) ? 10f : 7f);
     }
 
     public void Damage(HitData hit)
