@@ -172,8 +172,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         // Walk start is stored in milliseconds, so it is divided by 1000 before subtracting from
         // Now; progress is distance covered at 1.6 units per second over path length. Example: a
         // 8-unit path begun 2.5 s ago gives 2.5 × 1.6 / 8 = 0.5.
-        float value = (float)(Guest.Now - (double)walkStart / 1000.0) * 1.6f / length;
-        float progress = Mathf.Clamp01(value);
+        float progress = Mathf.Clamp01((float)(Guest.Now - (double)walkStart / 1000.0) * 1.6f / length);
         position = Vector3.Lerp(from, seat, progress);
         return progress;
     }
