@@ -204,13 +204,13 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             base.enabled = false;
             return;
         }
-        view.Register<string>("KM_GuestServe", RPC_Serve);
-        view.Register<bool, int>("KM_GuestReply", RPC_Reply);
-        view.Register<int, int, string>("KM_GuestSay", RPC_Say);
-        view.Register<int>("KM_GuestSong", RPC_Song);
-        view.Register("KM_GuestOffend", RPC_Offend);
-        view.Register<string, int>("KM_GuestSell", RPC_Sell);
-        view.Register<string, int, int, int>("KM_GuestSold", RPC_Sold);
+        view.Register<string>(ServeRpc, RPC_Serve);
+        view.Register<bool, int>(ReplyRpc, RPC_Reply);
+        view.Register<int, int, string>(SayRpc, RPC_Say);
+        view.Register<int>(SongRpc, RPC_Song);
+        view.Register(OffendRpc, RPC_Offend);
+        view.Register<string, int>(SellRpc, RPC_Sell);
+        view.Register<string, int, int, int>(SoldRpc, RPC_Sold);
         born = Time.time;
         arrivedAt = born;
         nextChatter = Time.time + UnityEngine.Random.Range(30f, 50f);
@@ -381,7 +381,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
                     if (!saidDoor)
                     {
                         saidDoor = true;
-                        Broadcast(4, UnityEngine.Random.Range(0, 1000), string.Empty);
+                        Broadcast(SayDoor, UnityEngine.Random.Range(0, 1000), string.Empty);
                     }
                 }
             }
@@ -417,7 +417,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
 
     private void Notice()
     {
-        if (noticed || State != 0 || wasWalking)
+        if (noticed || State != Waiting || wasWalking)
         {
             return;
         }
@@ -500,7 +500,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         else if (secondsLate >= 0.0)
         {
             zdo.Set(StateKey, Leaving);
-            Broadcast(2, UnityEngine.Random.Range(0, 1000), string.Empty);
+            Broadcast(SayLeave, UnityEngine.Random.Range(0, 1000), string.Empty);
         }
         else if (wasWalking)
         {
@@ -511,7 +511,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         else if (!zdo.GetBool(GreetedKey) && Time.time - arrivedAt >= 1.5f)
         {
             zdo.Set(GreetedKey, true);
-            Broadcast(0, UnityEngine.Random.Range(0, 1000), string.Empty);
+            Broadcast(SayArrive, UnityEngine.Random.Range(0, 1000), string.Empty);
         }
     }
 
@@ -547,7 +547,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     {
         if (view && view.IsValid())
         {
-            view.InvokeRPC(ZNetView.Everybody, "KM_GuestSay", kind, variant, what ?? string.Empty);
+            view.InvokeRPC(ZNetView.Everybody, SayRpc, kind, variant, what ?? string.Empty);
         }
     }
 
@@ -600,13 +600,13 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     {
         switch (kind)
         {
-        case Waiting:
+        case SayArrive:
             standUntil = Mathf.Max(standUntil, Time.time + 2.5f);
             Emote("wave");
             StopAllCoroutines();
             StartCoroutine(Introduce(variant));
             break;
-        case Served:
+        case SayThanks:
             if (Dvergr)
             {
                 StopAllCoroutines();
@@ -634,7 +634,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
                 }
                 break;
             }
-        case Leaving:
+        case SayLeave:
             StopAllCoroutines();
             Emote("shrug", 0.5f);
             Say("leave", variant, Guest.ItemName(Wish), 6.5f);
@@ -644,7 +644,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             GuestSong.Stop(base.gameObject);
             Say("ouch", variant, string.Empty, 3f);
             break;
-        case 4:
+        case SayDoor:
             Say("door", variant, string.Empty, 4f);
             break;
         }
@@ -668,7 +668,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
                     yield return new WaitForSeconds((i == 0) ? 9f : 7f);
                     // Any state change ends the monologue, so it never runs past serving, leaving
                     // or an offence.
-                    if (State != 0)
+                    if (State != Waiting)
                     {
                         yield break;
                     }
@@ -683,14 +683,14 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     {
         // The variant is kept under 1000 so the reward kind in the thousands survives the division
         // on the receiving side.
-        Broadcast(1, (int)reward * 1000 + Mathf.Abs(variant) % 1000, song);
+        Broadcast(SayThanks, (int)reward * 1000 + Mathf.Abs(variant) % 1000, song);
     }
 
     public void Sing(int song)
     {
         if (view && view.IsValid())
         {
-            view.InvokeRPC(ZNetView.Everybody, "KM_GuestSong", song);
+            view.InvokeRPC(ZNetView.Everybody, SongRpc, song);
         }
     }
 
@@ -774,7 +774,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         {
             return false;
         }
-        if (State != 0)
+        if (State != Waiting)
         {
             Say("full", UnityEngine.Random.Range(0, 1000), string.Empty, 5f);
             return true;
@@ -787,7 +787,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             Say("wrong", UnityEngine.Random.Range(0, 1000), Guest.ItemName(wish), 7f);
             return true;
         }
-        view.InvokeRPC("KM_GuestServe", itemName);
+        view.InvokeRPC(ServeRpc, itemName);
         return true;
     }
 
@@ -797,14 +797,14 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         {
             // The owner checks again, because another player may have served first or the state
             // may have changed since the item was offered.
-            bool accepted = State == 0 && !string.IsNullOrEmpty(offered) && offered == Wish;
+            bool accepted = State == Waiting && !string.IsNullOrEmpty(offered) && offered == Wish;
             if (accepted)
             {
                 Zdo.Set(StateKey, Served);
             }
             // The reply goes only to the sender, with a seed so that the giver alone handles the
             // reward.
-            view.InvokeRPC(sender, "KM_GuestReply", accepted, UnityEngine.Random.Range(1, int.MaxValue));
+            view.InvokeRPC(sender, ReplyRpc, accepted, UnityEngine.Random.Range(1, int.MaxValue));
         }
     }
 
@@ -839,7 +839,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         {
             return false;
         }
-        if (State != 0)
+        if (State != Waiting)
         {
             Say("full", UnityEngine.Random.Range(0, 1000), string.Empty, 5f);
             return true;
@@ -849,7 +849,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             Say("wrong", UnityEngine.Random.Range(0, 1000), Guest.ItemName(itemName), 6f);
             return true;
         }
-        view.InvokeRPC("KM_GuestSell", itemName, Mathf.Max(1, item.m_stack));
+        view.InvokeRPC(SellRpc, itemName, Mathf.Max(1, item.m_stack));
         return true;
     }
 
@@ -875,13 +875,13 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             gifts = HerbTrade.GiftsBetween(paid, paid + bought * price);
             Zdo.Set(PaidKey, paid + bought * price);
         }
-        view.InvokeRPC(sender, "KM_GuestSold", item, bought, price, gifts);
+        view.InvokeRPC(sender, SoldRpc, item, bought, price, gifts);
         // Once the purse is empty after a sale, the herbalist counts as served and thanks
         // everyone.
         if (bought > 0 && purse <= 0)
         {
             Zdo.Set(StateKey, Served);
-            Broadcast(1, UnityEngine.Random.Range(0, 1000), string.Empty);
+            Broadcast(SayThanks, UnityEngine.Random.Range(0, 1000), string.Empty);
         }
     }
 
@@ -933,7 +933,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     {
         if (view && view.IsValid())
         {
-            view.InvokeRPC("KM_GuestOffend");
+            view.InvokeRPC(OffendRpc);
         }
     }
 
@@ -949,7 +949,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         {
             Zdo.Set(StateKey, Offended);
             goneAt = Time.time + OffendedTime;
-            Broadcast(3, UnityEngine.Random.Range(0, 1000), string.Empty);
+            Broadcast(SayOuch, UnityEngine.Random.Range(0, 1000), string.Empty);
         }
     }
 
