@@ -658,7 +658,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         {
             // Dividing by 7 picks a wish line apart from the arrival line drawn from the same
             // variant.
-            Say("wish", variant / 7, WishText, Dvergr ? 9f : ThanksTime);
+            Say("wish", variant / 7, WishText, Dvergr ? 9f : 12f);
             if (Dvergr)
             {
                 // A dvergr says 5 to 8 extra idle lines, then hands back to normal chatter.
