@@ -306,7 +306,7 @@ namespace Elvatec.Content
                     Items = new[] { "FlametalNew", "Gold", "KM_PickaxeFlametal", "KM_AxeFlametal", "KM_PickaxeBloodgold", "KM_AxeBloodgold" },
                     Available = () => HaveItem("KM_PickaxeFlametal"),
                     Text = "Kraa! A " + Y("black forge of the " + Ordinal(flametal.StationLevel) + " level") + " turns flametal into a " + Y("pickaxe") + " and a " + Y("felling axe") + " that waste less: more ore from the rock, more wood from the trunk. " + "{0} tools (forge level {1}) do it better still.".FormatWith(Y("Bloodgold"), bloodgold.StationLevel)
-                        + "\n\nThe forge takes only these four up to " + Y("level {0}".FormatWith(50)) + ". Each level costs more metal and wood, every " + Ordinal(10) + " a molten core or frostcore – and strikes harder, swings lighter and yields more, up to " + Y(Forge.Times(flametal.YieldTop)) + " for flametal and " + Y(Forge.Times(bloodgold.YieldTop)) + " for bloodgold. The picks also shatter the rock around the blow, a little wider with every level.",
+                        + "\n\nThe forge takes only these four up to " + Y("level {0}".FormatWith(Forge.MaxLevel)) + ". Each level costs more metal and wood, every " + Ordinal(Forge.MilestoneEvery) + " a molten core or frostcore – and strikes harder, swings lighter and yields more, up to " + Y(Forge.Times(flametal.YieldTop)) + " for flametal and " + Y(Forge.Times(bloodgold.YieldTop)) + " for bloodgold. The picks also shatter the rock around the blow, a little wider with every level.",
                 },
                 new Tip
                 {
@@ -326,7 +326,7 @@ namespace Elvatec.Content
                     Condition = player => KnowsAny(player, new List<string> { "$" + ContentLoader.Token("KM_piece_BastuStove") }),
                     Available = () => PieceManager.Instance.GetPiece("KM_piece_BastuStove") != null,
                     Text = "Kraa! Your hammer knows a " + Y("bastu stove") + " now: hot stones over a wood fire, without the smoke. Build it inside four walls and under a roof, feed it wood and stay close.\n\n"
-                        + "After a good sweat you are {0}: stamina and eitr come back twice as fast for {1:0} ".FormatWith(Y("warm"), 10f)
+                        + "After a good sweat you are {0}: stamina and eitr come back twice as fast for {1:0} ".FormatWith(Y("warm"), Bastu.WarmMinutes)
                         + "minutes – and for as long as you stay in the heat.",
                 },
                 new Tip
@@ -383,7 +383,7 @@ namespace Elvatec.Content
                     Trigger = "first wound salve, herb-sight drops or glow salve in the inventory",
                     Items = HerbTrade.Remedies,
                     Text = "Kraa! Only the herb-wife makes these, and she gives them to good customers.\n\n" + Y("Wound salve") + " draws out poison and cools burns at once. " + Y("Herb-sight drops") + " show every ripe wild "
-                        + "plant within {0:0} m on your map for ten minutes. {1} lets you shine in the ".FormatWith(100f, Y("Glow salve"))
+                        + "plant within {0:0} m on your map for ten minutes. {1} lets you shine in the ".FormatWith(HerbTrade.SightRange, Y("Glow salve"))
                         + "dark for twenty – no torch, hands free.",
                 },
                 new Tip
@@ -406,7 +406,7 @@ namespace Elvatec.Content
                     Text = "Kraa! Do not let heads and bones rot in a chest. " + Y("Haldor") + " pays for every trophy that is not a boss's – hand him the stack. "
                         + "Or give one to a " + Y("burning wood fire") + ": all who stand near get frith, a little armor, more for a greater foe.\n\n"
                         + "And the " + Y("hand quern") + " grinds bones, skulls and heads into " + Y("bone meal") + ": boil it into stock, or "
-                        + "scatter {0} at a bush or fruit tree you planted and it bears again at once.".FormatWith(3),
+                        + "scatter {0} at a bush or fruit tree you planted and it bears again at once.".FormatWith(Rites.FertilizerCost),
                 },
                 new Tip
                 {
@@ -529,7 +529,7 @@ namespace Elvatec.Content
                 return;
             }
             BepInEx.PluginInfo info;
-            if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("elvatec.valheim", out info) && info.Instance)
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(ElvatecPlugin.PluginGUID, out info) && info.Instance)
             {
                 enabled = info.Instance.Config.Bind("Inhalte", "HuginTipps", true,
                     "Hugin erklärt neue Mod-Inhalte beim ersten Kontakt (Lehmofen, Handmühle, Saatbeutel, Met-Familien …). Die Spiel-Einstellung \"Tutorials\" muss dafür an sein.");
