@@ -21,7 +21,7 @@ namespace Elvatec.Content
                 if (__result && __instance != null && __instance == Player.m_localPlayer
                     && Hugin.IsFamilyDrink(item))
                 {
-                    Hugin.Show("km_drinks");
+                    Hugin.Show(Hugin.Keys.Drinks);
                 }
             }
             catch (Exception ex)
@@ -43,7 +43,7 @@ namespace Elvatec.Content
                     && character == Player.m_localPlayer
                     && __instance.name.StartsWith("Hildir", StringComparison.Ordinal))
                 {
-                    Hugin.Show("km_hildir");
+                    Hugin.Show(Hugin.Keys.Hildir);
                 }
             }
             catch (Exception ex)

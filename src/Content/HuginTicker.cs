@@ -11,7 +11,7 @@ namespace Elvatec.Content
         private void Start()
         {
             // First check two seconds after Start, then one every two seconds.
-            InvokeRepeating(nameof(Tick), 2f, 2f);
+            InvokeRepeating(nameof(Tick), Hugin.Interval, Hugin.Interval);
         }
 
         private void Tick()
