@@ -30,7 +30,7 @@ namespace Elvatec.Content
         public static readonly string[] Hearths = { "fire_pit", "fire_pit_iron", "hearth", "bonfire" };
 
         /// <summary>
-        /// Seconds he stays after sunrise. It is also the trader's interval between idle lines.
+        /// Seconds he stays after sunrise.
         /// </summary>
         public const float StayAfterSunrise = 90f;
 
@@ -395,7 +395,7 @@ namespace Elvatec.Content
             trader.m_byeRange = 5f;
             trader.m_hoverOffset = 1.5f;
             trader.m_hideDialogDelay = 2f;
-            trader.m_randomTalkInterval = StayAfterSunrise;
+            trader.m_randomTalkInterval = 90f;
             trader.m_dialogHeight = 2f;
             trader.m_items = new List<Trader.TradeItem>();
             trader.m_useItems = new List<Trader.TraderUseItem>();
@@ -449,7 +449,7 @@ namespace Elvatec.Content
             trader.m_byeRange = 5f;
             trader.m_hoverOffset = 1.5f;
             trader.m_hideDialogDelay = 2f;
-            trader.m_randomTalkInterval = StayAfterSunrise;
+            trader.m_randomTalkInterval = 90f;
             trader.m_dialogHeight = 2f;
             trader.m_items = new List<Trader.TradeItem>();
             trader.m_useItems = new List<Trader.TraderUseItem>();
