@@ -172,7 +172,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         // Walk start is stored in milliseconds, so it is divided by 1000 before subtracting from
         // Now; progress is distance covered at 1.6 units per second over path length. Example: a
         // 8-unit path begun 2.5 s ago gives 2.5 × 1.6 / 8 = 0.5.
-        float progress = Mathf.Clamp01((float)(Guest.Now - (double)walkStart / 1000.0) * 1.6f / length);
+        float progress = Mathf.Clamp01((float)(Guest.Now - (double)walkStart / 1000.0) * Guest.WalkSpeed / length);
         position = Vector3.Lerp(from, seat, progress);
         return progress;
     }
@@ -344,7 +344,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
         base.transform.rotation = Quaternion.RotateTowards(base.transform.rotation, Quaternion.LookRotation(direction), 360f * Time.deltaTime);
         if (animator)
         {
-            animator.SetFloat(ForwardSpeed, 1.6f);
+            animator.SetFloat(ForwardSpeed, Guest.WalkSpeed);
         }
         if (view.IsOwner())
         {
@@ -367,7 +367,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             toDoor.y = 0f;
             // A door is used once it is within 1.8 units and not behind the walk direction; it is
             // then dropped from the list so it is never triggered twice.
-            if (!(toDoor.magnitude > 1.8f) && !(Vector3.Dot(toDoor, direction) < 0f))
+            if (!(toDoor.magnitude > Guest.DoorReach) && !(Vector3.Dot(toDoor, direction) < 0f))
             {
                 doorsAhead.RemoveAt(i);
                 // State 0 is taken as closed; an already open door is left alone and not
@@ -402,7 +402,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             toDoor.y = 0f;
             // Doors more than 1.8 units behind along the walk direction are closed; on arrival
             // every remembered door is closed at once.
-            if (all || !(Vector3.Dot(toDoor, direction) > -1.8f))
+            if (all || !(Vector3.Dot(toDoor, direction) > -Guest.DoorReach))
             {
                 doorsOpened.RemoveAt(i);
                 // Only a door still open is toggled, since UseDoor would otherwise reopen one a
@@ -422,7 +422,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             return;
         }
         Player localPlayer = Player.m_localPlayer;
-        if (!localPlayer || localPlayer.IsSleeping() || Vector3.Distance(localPlayer.transform.position, base.transform.position) > 40f)
+        if (!localPlayer || localPlayer.IsSleeping() || Vector3.Distance(localPlayer.transform.position, base.transform.position) > Guest.NoticeRange)
         {
             return;
         }
@@ -697,7 +697,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
     private void RPC_Song(long sender, int song)
     {
         Player localPlayer = Player.m_localPlayer;
-        if (localPlayer && !(Vector3.Distance(localPlayer.transform.position, base.transform.position) > 15f))
+        if (localPlayer && !(Vector3.Distance(localPlayer.transform.position, base.transform.position) > Guest.SongRange))
         {
             Guest.ApplySong(localPlayer, song);
         }
