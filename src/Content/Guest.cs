@@ -1135,7 +1135,7 @@ namespace Elvatec.Content
             foreach (GuestVisitor guest in GuestVisitor.Instances)
             {
                 // Only waiting guests of the same kind count. AnyGuestNear counts every guest.
-                if (guest && guest.Herbalist == herbalist && guest.State == 0
+                if (guest && guest.Herbalist == herbalist && guest.State == GuestVisitor.Waiting
                     && Vector3.Distance(guest.transform.position, position) <= range)
                 {
                     return true;
