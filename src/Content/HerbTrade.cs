@@ -430,11 +430,10 @@ namespace Elvatec.Content
             // Otherwise a plant up to GiftTiersAhead tiers ahead, preferring one the player has not
             // come across yet.
             var above = BasePrices.Keys.Where(w => (Loot.TierOf(w) ?? LootTier.Meadows) <= tier + GiftTiersAhead).ToList();
-            // The name says known, but this list holds the plants the player does not know yet.
-            var known = above.Where(w => !Known(player, w)).ToList();
-            var pool = known.Count > 0 ? known : above;
-            string w2 = pool[rng.Next(pool.Count)];
-            return (w2, PlantAmount(w2));
+            var unknown = above.Where(w => !Known(player, w)).ToList();
+            var pool = unknown.Count > 0 ? unknown : above;
+            string plant = pool[rng.Next(pool.Count)];
+            return (plant, PlantAmount(plant));
         }
 
         static bool Known(Player player, string item)
