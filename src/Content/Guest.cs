@@ -346,7 +346,7 @@ namespace Elvatec.Content
                 if (!HerbalistReady
                     && BuildHerbalist(ZNetScene.instance.GetPrefab("Player")))
                 {
-                    PrefabManager.Instance.RegisterToZNetScene(PrefabManager.Instance.GetPrefab("KM_HerbalistGuest"));
+                    PrefabManager.Instance.RegisterToZNetScene(PrefabManager.Instance.GetPrefab(HerbTrade.PrefabId));
                 }
                 if (!DvergrReady)
                 {
@@ -373,7 +373,7 @@ namespace Elvatec.Content
                 return true;
             }
             GameObject herbalist = template && template.GetComponent<VisEquipment>()
-                ? PrefabManager.Instance.CreateClonedPrefab("KM_HerbalistGuest", template) : null;
+                ? PrefabManager.Instance.CreateClonedPrefab(HerbTrade.PrefabId, template) : null;
             if (!herbalist)
             {
                 return false;
@@ -1775,7 +1775,7 @@ namespace Elvatec.Content
             // rules out the herbalist.
             dvergr &= DvergrReady;
             herbalist &= HerbalistReady && !dvergr;
-            string id = dvergr ? DvergrPrefabId : herbalist ? "KM_HerbalistGuest" : PrefabId;
+            string id = dvergr ? DvergrPrefabId : herbalist ? HerbTrade.PrefabId : PrefabId;
             var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(id) : null;
             // A missing prefab or an empty wish summons nobody.
             if (!prefab || string.IsNullOrEmpty(wish))

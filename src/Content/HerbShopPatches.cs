@@ -16,14 +16,14 @@ namespace Elvatec.Content
         private static void AddShopStock(Trader __instance, List<Trader.TradeItem> __result)
         {
             // Spawned copies carry "(Clone)", which is stripped before the name is compared.
-            if (__result == null || !Player.m_localPlayer || __instance.name.Replace("(Clone)", string.Empty).Trim() != "KM_HerbalistGuest")
+            if (__result == null || !Player.m_localPlayer || __instance.name.Replace("(Clone)", string.Empty).Trim() != HerbTrade.PrefabId)
             {
                 return;
             }
 
             GuestVisitor visitor = __instance.GetComponent<GuestVisitor>();
             // Stock is added only while the visitor is a herbalist in State 0.
-            if (!visitor || !visitor.Herbalist || visitor.State != 0)
+            if (!visitor || !visitor.Herbalist || visitor.State != GuestVisitor.Waiting)
             {
                 return;
             }

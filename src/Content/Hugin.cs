@@ -359,7 +359,7 @@ namespace Elvatec.Content
                     Label = "Hugin: The wandering skald",
                     Topic = "A guest at your fire",
                     Trigger = "a wandering skald sits waiting at a fire within 12 m",
-                    Available = () => ZNetScene.instance && ZNetScene.instance.GetPrefab("KM_Skald"),
+                    Available = () => ZNetScene.instance && ZNetScene.instance.GetPrefab(Content.Guest.PrefabId),
                     Condition = player => Content.Guest.WaitingNear(player.transform.position, 12f, false),
                     Text = "Kraa! A " + Y("skald") + " has sat down at your fire. They wander from hall to hall and come now and then at "
                         + Y("dusk") + ", where a fire burns in a peaceful homestead.\n\nHe wishes for " + Y("one dish") + " – talk to him to hear it again and what it is made of. "
@@ -371,7 +371,7 @@ namespace Elvatec.Content
                     Label = "Hugin: The herb-wife",
                     Topic = "A buyer at your fire",
                     Trigger = "the herb-wife sits waiting at a fire within 12 m",
-                    Available = () => ZNetScene.instance && ZNetScene.instance.GetPrefab("KM_HerbalistGuest"),
+                    Available = () => ZNetScene.instance && ZNetScene.instance.GetPrefab(HerbTrade.PrefabId),
                     Condition = player => Content.Guest.WaitingNear(player.transform.position, 12f, true),
                     Text = "Kraa! A " + Y("herb-wife") + " has set down her basket at your fire. She buys what grows wild – herbs, mushrooms, berries, nuts, roots and fruit.\n\nTalk to her to hear tonight's " + Y("favourites") + ": those she pays double for. Look at her and press the hotbar key of a stack to sell it whole. When her " + Y("purse") + " is empty she goes – otherwise at sunrise.",
                 },
