@@ -34,36 +34,36 @@ namespace Elvatec.Content
                 // second one.
                 if (!zwerg || zwerg.GetComponent<Trader>()) continue;
 
-                Trader m = zwerg.AddComponent<Trader>();
-                m.m_name = "$km_dvergrtrader_name";
-                m.m_standRange = 5f;
-                m.m_greetRange = 5f;
-                m.m_byeRange = 5f;
-                m.m_hoverOffset = 1.6f;
-                m.m_hideDialogDelay = 2f;
-                m.m_randomTalkInterval = 90f;
-                m.m_dialogHeight = 2f;
+                Trader shop = zwerg.AddComponent<Trader>();
+                shop.m_name = "$km_dvergrtrader_name";
+                shop.m_standRange = 5f;
+                shop.m_greetRange = 5f;
+                shop.m_byeRange = 5f;
+                shop.m_hoverOffset = 1.6f;
+                shop.m_hideDialogDelay = 2f;
+                shop.m_randomTalkInterval = 90f;
+                shop.m_dialogHeight = 2f;
                 // The lists are set empty rather than left null, so the trader has no items of its
                 // own.
-                m.m_items = new List<Trader.TradeItem>();
-                m.m_useItems = new List<Trader.TraderUseItem>();
-                m.m_randomTalk = new List<string> { "$km_dvergrtrader_talk" };
-                m.m_randomGreets = new List<string> { "$km_dvergrtrader_greet" };
-                m.m_randomGoodbye = new List<string> { "$km_dvergrtrader_bye" };
-                m.m_randomStartTrade = new List<string> { "$km_dvergrtrader_trade" };
-                m.m_randomBuy = new List<string> { "$km_dvergrtrader_buy" };
-                m.m_randomSell = new List<string> { "$km_dvergrtrader_sell" };
-                m.m_randomGiveItemNo = new List<string> { "$km_dvergrtrader_nosell" };
+                shop.m_items = new List<Trader.TradeItem>();
+                shop.m_useItems = new List<Trader.TraderUseItem>();
+                shop.m_randomTalk = new List<string> { "$km_dvergrtrader_talk" };
+                shop.m_randomGreets = new List<string> { "$km_dvergrtrader_greet" };
+                shop.m_randomGoodbye = new List<string> { "$km_dvergrtrader_bye" };
+                shop.m_randomStartTrade = new List<string> { "$km_dvergrtrader_trade" };
+                shop.m_randomBuy = new List<string> { "$km_dvergrtrader_buy" };
+                shop.m_randomSell = new List<string> { "$km_dvergrtrader_sell" };
+                shop.m_randomGiveItemNo = new List<string> { "$km_dvergrtrader_nosell" };
                 // This shares the nosell line with m_randomGiveItemNo.
-                m.m_randomUseItemAlreadyRecieved = new List<string> { "$km_dvergrtrader_nosell" };
-                m.m_randomTalkConditionals = new List<Trader.ConditionalDialog>();
+                shop.m_randomUseItemAlreadyRecieved = new List<string> { "$km_dvergrtrader_nosell" };
+                shop.m_randomTalkConditionals = new List<Trader.ConditionalDialog>();
                 // Each effect slot gets its own EffectList with no prefabs, so nothing plays.
-                m.m_randomTalkFX = Empty();
-                m.m_randomGreetFX = Empty();
-                m.m_randomGoodbyeFX = Empty();
-                m.m_randomStartTradeFX = Empty();
-                m.m_randomBuyFX = Empty();
-                m.m_randomSellFX = Empty();
+                shop.m_randomTalkFX = Empty();
+                shop.m_randomGreetFX = Empty();
+                shop.m_randomGoodbyeFX = Empty();
+                shop.m_randomStartTradeFX = Empty();
+                shop.m_randomBuyFX = Empty();
+                shop.m_randomSellFX = Empty();
 
                 Jotunn.Logger.LogInfo($"DvergrTraders: added Trader to {trader}");
             }
