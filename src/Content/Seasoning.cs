@@ -70,7 +70,7 @@ namespace Elvatec.Content
 
         public static void AddTranslations(Dictionary<string, string> english)
         {
-            english[DataKey] = "Seasoned with $1 – lasts longer";
+            english["km_seasoned"] = "Seasoned with $1 – lasts longer";
         }
 
         public static float SlowerOf(string spice)
