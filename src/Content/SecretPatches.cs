@@ -160,7 +160,7 @@ namespace Elvatec.Content
             {
                 if (__instance == null || __instance.m_randomTalk == null
                     || Utils.GetPrefabName(__instance.gameObject) != "Hildir") return;
-                const string hint = "$km_scroll_talk_hildir";
+                const string hint = "$" + SecretRecipes.HildirTalkToken;
                 // Trader.Start can run again for the same list, so the check keeps the hint from
                 // being added twice.
                 if (!__instance.m_randomTalk.Contains(hint)) __instance.m_randomTalk.Add(hint);
