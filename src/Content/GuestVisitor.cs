@@ -662,7 +662,7 @@ internal sealed class GuestVisitor : MonoBehaviour, Hoverable, Interactable, IDe
             if (Dvergr)
             {
                 // A dvergr says 5 to 8 extra idle lines, then hands back to normal chatter.
-                int count = 5 + Mathf.Abs(variant) % 4;
+                int count = DvergrMonologue + Mathf.Abs(variant) % 4;
                 for (int i = 0; i < count; i++)
                 {
                     yield return new WaitForSeconds((i == 0) ? 9f : 7f);
