@@ -30,7 +30,7 @@ namespace Elvatec.Content
         public static readonly string[] Hearths = { "fire_pit", "fire_pit_iron", "hearth", "bonfire" };
 
         /// <summary>
-        /// Seconds he stays after sunrise. It is also the trader's interval between idle lines.
+        /// Seconds he stays after sunrise.
         /// </summary>
         public const float StayAfterSunrise = 90f;
 
@@ -346,7 +346,7 @@ namespace Elvatec.Content
                 if (!HerbalistReady
                     && BuildHerbalist(ZNetScene.instance.GetPrefab("Player")))
                 {
-                    PrefabManager.Instance.RegisterToZNetScene(PrefabManager.Instance.GetPrefab("KM_HerbalistGuest"));
+                    PrefabManager.Instance.RegisterToZNetScene(PrefabManager.Instance.GetPrefab(HerbTrade.PrefabId));
                 }
                 if (!DvergrReady)
                 {
@@ -373,7 +373,7 @@ namespace Elvatec.Content
                 return true;
             }
             GameObject herbalist = template && template.GetComponent<VisEquipment>()
-                ? PrefabManager.Instance.CreateClonedPrefab("KM_HerbalistGuest", template) : null;
+                ? PrefabManager.Instance.CreateClonedPrefab(HerbTrade.PrefabId, template) : null;
             if (!herbalist)
             {
                 return false;
@@ -395,7 +395,7 @@ namespace Elvatec.Content
             trader.m_byeRange = 5f;
             trader.m_hoverOffset = 1.5f;
             trader.m_hideDialogDelay = 2f;
-            trader.m_randomTalkInterval = StayAfterSunrise;
+            trader.m_randomTalkInterval = 90f;
             trader.m_dialogHeight = 2f;
             trader.m_items = new List<Trader.TradeItem>();
             trader.m_useItems = new List<Trader.TraderUseItem>();
@@ -449,7 +449,7 @@ namespace Elvatec.Content
             trader.m_byeRange = 5f;
             trader.m_hoverOffset = 1.5f;
             trader.m_hideDialogDelay = 2f;
-            trader.m_randomTalkInterval = StayAfterSunrise;
+            trader.m_randomTalkInterval = 90f;
             trader.m_dialogHeight = 2f;
             trader.m_items = new List<Trader.TradeItem>();
             trader.m_useItems = new List<Trader.TraderUseItem>();
@@ -1135,7 +1135,7 @@ namespace Elvatec.Content
             foreach (GuestVisitor guest in GuestVisitor.Instances)
             {
                 // Only waiting guests of the same kind count. AnyGuestNear counts every guest.
-                if (guest && guest.Herbalist == herbalist && guest.State == 0
+                if (guest && guest.Herbalist == herbalist && guest.State == GuestVisitor.Waiting
                     && Vector3.Distance(guest.transform.position, position) <= range)
                 {
                     return true;
@@ -1775,7 +1775,7 @@ namespace Elvatec.Content
             // rules out the herbalist.
             dvergr &= DvergrReady;
             herbalist &= HerbalistReady && !dvergr;
-            string id = dvergr ? DvergrPrefabId : herbalist ? "KM_HerbalistGuest" : PrefabId;
+            string id = dvergr ? DvergrPrefabId : herbalist ? HerbTrade.PrefabId : PrefabId;
             var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(id) : null;
             // A missing prefab or an empty wish summons nobody.
             if (!prefab || string.IsNullOrEmpty(wish))
