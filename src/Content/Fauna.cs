@@ -102,12 +102,12 @@ namespace Elvatec.Content
                 Peaceful = true, IdleTrigger = "consume", IdleChance = 0.3f,
                 Item = SummerTruffle, MinSeconds = 1_200f, MaxSeconds = 1_800f, Cap = 4,
                 CapRange = 12f, NeedsTrees = true, TreeRange = 12f, PickEffectsOf = "Pickable_Mushroom",
-                Forward = SnowHareScale, HungryText = "km_fauna_hog_hungry",
+                Forward = 0.9f, HungryText = "km_fauna_hog_hungry",
                 NoTreesText = "km_fauna_hog_notrees", FullText = "km_fauna_hog_full"
             },
             [Caper] = new FaunaRule
             {
-                Shy = true, IdleTrigger = "consume", IdleChance = NestZoneChance,
+                Shy = true, IdleTrigger = "consume", IdleChance = 0.2f,
                 Item = CaperEgg, MinSeconds = 900f, MaxSeconds = 1_500f, Cap = 6,
                 CapRange = 10f, Effects = new[] { "fx_chicken_lay_egg" }, Forward = -0.3f,
                 HungryText = "km_fauna_caper_hungry", FullText = "km_fauna_caper_full"
@@ -523,7 +523,7 @@ namespace Elvatec.Content
             SwapRagdoll(prefab, SnowHareRagdoll, "snow", FaunaLook.SnowHare);
             SetStars(prefab, HareStars);
             var character = prefab.GetComponent<Character>();
-            character.m_runSpeed = 10f; character.m_speed = 4.5f; character.m_turnSpeed = 250f; character.m_runTurnSpeed = 400f;
+            character.m_runSpeed = SnowHareRunSpeed; character.m_speed = 4.5f; character.m_turnSpeed = 250f; character.m_runTurnSpeed = 400f;
             // The pattern binds the component, then uses Unity's implicit bool so a missing
             // AnimalAI is skipped.
             if (prefab.GetComponent<AnimalAI>() is var ai && ai)
@@ -632,7 +632,7 @@ namespace Elvatec.Content
             pickable.m_amount = NestEggs;
             pickable.m_overrideName = NestName;
             pickable.m_respawnTimeMinutes = NestRespawnMinutes;
-            pickable.m_spawnOffset = FrostCoreChance;
+            pickable.m_spawnOffset = 0.25f;
             // Picking raises no skill and gives no bonus yield.
             pickable.m_pickRaiseSkill = Skills.SkillType.None;
             pickable.m_bonusYieldAmount = 0;
@@ -641,7 +641,7 @@ namespace Elvatec.Content
             // If Feathers is missing, the extra drop table stays empty.
             if (feather) pickable.m_extraDrops.m_drops.Add(new DropTable.DropData { m_item = feather, m_stackMin = 1, m_stackMax = 2, m_weight = 1f });
             var veg = Biomes.Make.Forest(Biomes.Make.Spawn(Heightmap.Biome.BlackForest, NestZoneChance, 1, 1, 3f, 0f, 1f, 1000f, 30f), 0f, 1.15f);
-            Habitat.Attach(nest, new HabitatRule { Kind = HabitatKind.TreeFoot, Anchors = NestTrees, SearchRadius = SnowHareRunSpeed, KeepChance = 0f });
+            Habitat.Attach(nest, new HabitatRule { Kind = HabitatKind.TreeFoot, Anchors = NestTrees, SearchRadius = 10f, KeepChance = 0f });
             // The nest is placed as zone vegetation, not registered as an item or creature.
             ZoneManager.Instance.AddCustomVegetation(new CustomVegetation(nest, false, veg));
         }
