@@ -68,7 +68,7 @@ namespace Elvatec.Content
         private static readonly (int level, int amount)[] BloodgoldSteps =
         {
             (MilestoneEvery, 5),
-            (5 * MilestoneEvery / 2, 6),
+            (25, 6),
         };
 
         // ------------------------------------------------------------------
@@ -150,7 +150,7 @@ namespace Elvatec.Content
                 YieldBase = 1.25f, YieldTop = 6.15f,
                 StaminaSaveTop = 0.50f,
                 ShatterBase = 0.6f,
-                Metal = Bloodgold, MetalCraft = 24, Wood = "Frostwood", WoodCraft = MilestoneEvery,
+                Metal = Bloodgold, MetalCraft = 24, Wood = "Frostwood", WoodCraft = 10,
                 Rare = "FrostCore", RareCraft = 2,
                 MetalBase = 3f, MetalCurve = 0.06f,
                 WoodBase = 2f, WoodCurve = 0.02f,
@@ -226,7 +226,7 @@ namespace Elvatec.Content
             // 50 five.
             level = Mathf.Clamp(level, 1, MaxLevel);
             if (level < 2) return 1;
-            if (level < MilestoneEvery) return 2;
+            if (level < 10) return 2;
             if (level < 25) return 3;
             return level < MaxLevel ? 4 : 5;
         }
