@@ -33,16 +33,16 @@ namespace Elvatec.Content
         public ModelRef Model;
 
         // Anteil des Weges von Stufe 1 bis 50
-        private float Progress(int level) => Mathf.Clamp01((Mathf.Clamp(level, 1, 50) - 1) / 49f);
+        private float Progress(int level) => Mathf.Clamp01((Mathf.Clamp(level, 1, Forge.MaxLevel) - 1) / 49f);
         /// <summary>
         /// The yield rises by 0.1 per level. At level 50 this is YieldBase + 4.9, and YieldTop is
         /// not used here.
         /// </summary>
-        public float Yield(int level) => YieldBase + 0.1f * (Mathf.Clamp(level, 1, 50) - 1);
+        public float Yield(int level) => YieldBase + 0.1f * (Mathf.Clamp(level, 1, Forge.MaxLevel) - 1);
         public float StaminaSave(int level) => StaminaSaveTop * Progress(level);
-        public float DamageAt(int level) => Damage + DamagePerLevel * (Mathf.Clamp(level, 1, 50) - 1);
+        public float DamageAt(int level) => Damage + DamagePerLevel * (Mathf.Clamp(level, 1, Forge.MaxLevel) - 1);
         public float Shatter(int level) => Kind == ForgeKind.Pickaxe && ShatterBase > 0f
-            ? ShatterBase * (1f + 0.1f * (Mathf.Clamp(level, 1, 50) - 1)) : 0f;
+            ? ShatterBase * (1f + 0.1f * (Mathf.Clamp(level, 1, Forge.MaxLevel) - 1)) : 0f;
         public float TreeRadius(int level) => Kind == ForgeKind.Axe ? Forge.TreeRadius(level) : 0f;
         /// <summary>
         /// Tools other than the axe fell exactly one tree.
@@ -67,7 +67,7 @@ namespace Elvatec.Content
                 case ForgeSlot.Wood: return Mathf.RoundToInt(WoodBase + WoodCurve * n);
                 // Rare material is due only at levels 10, 20 and so on, rising per milestone.
                 // Level 30 costs 3 × RarePerMilestone.
-                default: return level % 10 == 0 ? (level / 10) * RarePerMilestone : 0;
+                default: return level % Forge.MilestoneEvery == 0 ? (level / Forge.MilestoneEvery) * RarePerMilestone : 0;
             }
         }
         public int TotalCost(ForgeSlot slot, int level)

@@ -118,7 +118,7 @@ namespace Elvatec.Content
             { tool = null; return false; }
 
             // Clamp keeps Yield inside its level range even for odd item levels.
-            level = Mathf.Clamp((int)hit.m_itemLevel, 1, 50);
+            level = Mathf.Clamp((int)hit.m_itemLevel, 1, Forge.MaxLevel);
             return true;
         }
 
@@ -210,7 +210,7 @@ namespace Elvatec.Content
                     hit.m_point = mesh.bounds.center;
                     hit.m_hitCollider = mesh;
                     // Neighbouring trees take half the original chop damage.
-                    hit.m_damage.m_chop = oldChop * 0.5f;
+                    hit.m_damage.m_chop = oldChop * Forge.TreeAoeNeighborDamage;
                     tree.Damage(hit);
                     LastTreesHit++;
                 }
@@ -344,7 +344,7 @@ namespace Elvatec.Content
             float radius = ShatterRadiusOverride
                 ?? (forged ? tool.Shatter(weapon.m_quality) : Forge.VanillaPickaxeShatter(weapon.m_quality));
             // Forged picks may break up to 64 extra pieces; plain picks use a quality-based count.
-            int pieceLimit = forged ? 64 : Forge.VanillaPickaxeShatterPieces(weapon.m_quality);
+            int pieceLimit = forged ? Forge.ShatterMaxPieces : Forge.VanillaPickaxeShatterPieces(weapon.m_quality);
             ZNetView view = rock.m_nview;
             if (radius <= 0f || !view || !view.IsValid() || rock.m_hitAreas == null || rock.m_allDestroyed
                 || !hit.CheckToolTier(rock.m_minToolTier, false)) return;
