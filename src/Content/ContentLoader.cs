@@ -274,11 +274,11 @@ namespace Elvatec.Content
             foreach (var kvp in VanillaMeadCategories)
             {
                 var prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab(kvp.Key);
-                var ward = prefab?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_consumeStatusEffect;
+                var effect = prefab?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_consumeStatusEffect;
                 // Effects in the same category replace one another, so a vanilla mead and a mod
                 // buff in the same km_ category do not stack.
-                if (ward != null && string.IsNullOrEmpty(ward.m_category))
-                    ward.m_category = kvp.Value;
+                if (effect != null && string.IsNullOrEmpty(effect.m_category))
+                    effect.m_category = kvp.Value;
             }
 
             SecretRecipes.Register();
@@ -613,9 +613,9 @@ namespace Elvatec.Content
             // Seeding from the id gives the same fruit layout on every run and every client;
             // unchecked lets the hash wrap around on overflow.
             var random = new System.Random(StableSeed(def.Id));
-            var areas = SurfacePoints(crown, tree, "bark", random, 600);
+            var bark = SurfacePoints(crown, tree, "bark", random, 600);
             var leaves = SurfacePoints(crown, tree, "leaf", random, 600);
-            var all = areas.Concat(leaves).ToList();
+            var all = bark.Concat(leaves).ToList();
             if (all.Count == 0)
             {
                 Jotunn.Logger.LogWarning($"{def.Id}: Krone nicht lesbar, keine Früchte");
@@ -626,18 +626,18 @@ namespace Elvatec.Content
             var height = all.Max(p => p.y) - min;
             // The foot is the bark in the lowest 15% of the height; its mean x/z is the trunk
             // axis. With no foot points, the axis is the origin.
-            var foot = areas.Where(p => p.y < min + height * 0.15f).DefaultIfEmpty(Vector3.zero).ToList();
+            var foot = bark.Where(p => p.y < min + height * 0.15f).DefaultIfEmpty(Vector3.zero).ToList();
             var axis = new Vector2(foot.Average(p => p.x), foot.Average(p => p.z));
             var crownRadius = Mathf.Max(0.3f, leaves.Count > 0 ? leaves.Max(p => Horizontal(p, axis)) : 1f);
 
             // Trunk radius is the widest bark point in the lowest 30%; branch points must lie
             // above 40% height and more than 1.6 trunk radii, or 12% of the crown radius, from the
             // axis.
-            var trunk = areas.Where(p => p.y < min + height * 0.3f).Select(p => Horizontal(p, axis)).DefaultIfEmpty(0f).Max();
-            var branches = areas.Where(p => p.y > min + height * 0.4f && Horizontal(p, axis) > Mathf.Max(trunk * 1.6f, crownRadius * 0.12f)).ToList();
+            var trunk = bark.Where(p => p.y < min + height * 0.3f).Select(p => Horizontal(p, axis)).DefaultIfEmpty(0f).Max();
+            var branches = bark.Where(p => p.y > min + height * 0.4f && Horizontal(p, axis) > Mathf.Max(trunk * 1.6f, crownRadius * 0.12f)).ToList();
             // Leaf points in the upper part within 55% of the crown radius are pulled 35% toward
             // the axis, so fruit hangs inside the foliage.
-            var outer = leaves.Where(p => p.y > min + height * 0.45f && Horizontal(p, axis) < crownRadius * 0.55f)
+            var inner = leaves.Where(p => p.y > min + height * 0.45f && Horizontal(p, axis) < crownRadius * 0.55f)
                 .Select(p => Vector3.Lerp(p, new Vector3(axis.x, p.y, axis.y), 0.35f)).ToList();
 
             var scale = 1f / def.Scale;
@@ -651,7 +651,7 @@ namespace Elvatec.Content
             // Branch points come first, so fruit fills the branches before the leaves; an anchor
             // is taken only when it is farther than spacing from every anchor already taken, up to
             // FruitCount.
-            foreach (var point in branches.Concat(outer))
+            foreach (var point in branches.Concat(inner))
             {
                 if (anchors.Count >= def.FruitCount) break;
                 if (anchors.All(c => (c - point).sqrMagnitude > spacing * spacing)) anchors.Add(point);
