@@ -606,7 +606,7 @@ namespace Elvatec.Content
             var pivot = new GameObject("km_nest") { layer = nest.layer };
             pivot.transform.SetParent(nest.transform, false);
             var mound = Make.Model("moss_clump", NestModelScale, ("moss", "7A6E44"));
-            var mask = Make.Model("plum", 1.15f, ("skin", "D8C49A"), ("stem", "D8C49A"));
+            var eggModel = Make.Model("plum", 1.15f, ("skin", "D8C49A"), ("stem", "D8C49A"));
             var visual = Models.Attach(pivot.transform, mound, Vector3.zero, Quaternion.identity, 1f, true);
             // If the mound cannot be attached, the nest is neither configured nor added to
             // vegetation.
@@ -616,11 +616,11 @@ namespace Elvatec.Content
             visual.transform.localScale = Vector3.Scale(visual.transform.localScale, new Vector3(1.25f, NestFlatten, 1.25f));
             visual.transform.localPosition = new Vector3(0f, visual.transform.localPosition.y * NestFlatten, 0f);
             // the eggs lie in the hollow, below the crest of the flattened mound
-            var maskY = Models.Size(mound).y * NestFlatten * 0.7f;
-            Models.Attach(pivot.transform, mask, new Vector3(-0.07f, maskY, 0.035f), Quaternion.Euler(90f, 20f, 0f), 1f, false);
-            Models.Attach(pivot.transform, mask, new Vector3(0.06f, maskY, 0.065f), Quaternion.Euler(90f, 140f, 0f), 1f, false);
-            Models.Attach(pivot.transform, mask, new Vector3(0.035f, maskY, -0.07f), Quaternion.Euler(90f, 260f, 0f), 1f, false);
-            Models.Attach(pivot.transform, mask, new Vector3(-0.05f, maskY + 0.01f, -0.055f), Quaternion.Euler(80f, 60f, 0f), 1f, false);
+            var eggY = Models.Size(mound).y * NestFlatten * 0.7f;
+            Models.Attach(pivot.transform, eggModel, new Vector3(-0.07f, eggY, 0.035f), Quaternion.Euler(90f, 20f, 0f), 1f, false);
+            Models.Attach(pivot.transform, eggModel, new Vector3(0.06f, eggY, 0.065f), Quaternion.Euler(90f, 140f, 0f), 1f, false);
+            Models.Attach(pivot.transform, eggModel, new Vector3(0.035f, eggY, -0.07f), Quaternion.Euler(90f, 260f, 0f), 1f, false);
+            Models.Attach(pivot.transform, eggModel, new Vector3(-0.05f, eggY + 0.01f, -0.055f), Quaternion.Euler(80f, 60f, 0f), 1f, false);
             // Lives on the pivot, so hiding the pivot after picking also turns off the collider.
             var sphere = pivot.AddComponent<SphereCollider>();
             sphere.center = new Vector3(0f, 0.08f, 0f);
