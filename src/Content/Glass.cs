@@ -138,13 +138,13 @@ namespace Elvatec.Content
             {
                 foreach (var renderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
                 {
-                    var visual = renderer.sharedMaterials;
-                    if (!visual.Contains(real))
+                    var materials = renderer.sharedMaterials;
+                    if (!materials.Contains(real))
                     {
                         continue;
                     }
-                    swapped.Add((renderer, visual));
-                    renderer.sharedMaterials = visual.Select(m => m == real ? iconGlass : m).ToArray();
+                    swapped.Add((renderer, materials));
+                    renderer.sharedMaterials = materials.Select(m => m == real ? iconGlass : m).ToArray();
                 }
             }
             try
@@ -279,7 +279,7 @@ namespace Elvatec.Content
             // The hilt is the end with more vertices, since a grip and guard carry more detail
             // than a flat blade. On a tie the lower end wins. When the lower end is the hilt,
             // heights are measured up from min; otherwise they are measured down from the top.
-            bool upperIsHilt = lower >= upper;
+            bool lowerIsHilt = lower >= upper;
 
             var hilt = new List<int>();
             var blade = new List<int>();
@@ -288,7 +288,7 @@ namespace Elvatec.Content
                 // A triangle stays with the hilt only if all three of its corners lie inside the
                 // hilt share. One corner beyond it sends the triangle to the blade. With length
                 // 1.2 and share 0.25, every corner must be within 0.3 of the hilt end.
-                float height = upperIsHilt
+                float height = lowerIsHilt
                     ? Mathf.Max(vertices[triangles[i]][axis], vertices[triangles[i + 1]][axis],
                         vertices[triangles[i + 2]][axis]) - min
                     : min + length - Mathf.Min(vertices[triangles[i]][axis], vertices[triangles[i + 1]][axis],
