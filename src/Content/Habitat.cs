@@ -124,10 +124,10 @@ internal static class Habitat
         // Dividing by the expected share of candidates that survive placement makes up for those
         // that get removed. Share is clamped to 0.2–1, so this step raises Max by at most five
         // times. Example: Max 2, group 1–3 left as is, Share 0.69 gives 2 / 0.69 ≈ 2.9.
-        float reduction = before * scale / Mathf.Clamp(entry.Share, 0.2f, 1f);
+        float scaledMax = before * scale / Mathf.Clamp(entry.Share, 0.2f, 1f);
         // A Max below 1 is kept below 1 and capped at 0.98, so a fractional spawn value stays
         // fractional.
-        config.Max = before < 1f ? Mathf.Min(0.98f, reduction) : reduction;
+        config.Max = before < 1f ? Mathf.Min(0.98f, scaledMax) : scaledMax;
 
         if (entry.Rule.Kind == HabitatKind.TreeTrunk
             && entry.Rule.FlatOnBark

@@ -357,9 +357,9 @@ namespace Elvatec.Content
             // Anything built under the room counts; otherwise only networked building pieces, so
             // finds do not land on chests, doors or other pickables.
             if (collider.transform.IsChildOf(room.transform)) return true;
-            ZNetView zdo = collider.GetComponentInParent<ZNetView>();
-            return zdo && zdo.GetComponent<WearNTear>() && !zdo.GetComponent<Container>()
-                && !zdo.GetComponent<Door>() && !zdo.GetComponent<Pickable>();
+            ZNetView view = collider.GetComponentInParent<ZNetView>();
+            return view && view.GetComponent<WearNTear>() && !view.GetComponent<Container>()
+                && !view.GetComponent<Door>() && !view.GetComponent<Pickable>();
         }
 
         private static bool Visible(RoomConnection[] connections, Vector3 floor)

@@ -16,8 +16,8 @@ namespace Elvatec.Content
 
         public static bool IsDone(GameObject go)
         {
-            ZNetView zdo = go ? go.GetComponent<ZNetView>() : null;
-            return zdo && zdo.IsValid() && zdo.GetZDO().GetBool(DoneKey, false);
+            ZNetView view = go ? go.GetComponent<ZNetView>() : null;
+            return view && view.IsValid() && view.GetZDO().GetBool(DoneKey, false);
         }
 
         private void Start()

@@ -337,8 +337,8 @@ namespace Elvatec.Content
 
             // The hit normal points out of the trunk; the casts go along its negative, into the
             // trunk.
-            Vector3 inward = hit.normal;
-            Vector3 from = hit.point + inward * 0.6f;
+            Vector3 outward = hit.normal;
+            Vector3 from = hit.point + outward * 0.6f;
 
             foreach (Collider collider in parts)
             {
@@ -350,7 +350,7 @@ namespace Elvatec.Content
                     // the face just hit.
                     for (int step = 0; step < 6 && travelled < depth; step++)
                     {
-                        if (!collider.Raycast(new Ray(from - inward * travelled, -inward),
+                        if (!collider.Raycast(new Ray(from - outward * travelled, -outward),
                                 out RaycastHit again, depth - travelled))
                         {
                             break;
@@ -358,7 +358,7 @@ namespace Elvatec.Content
 
                         travelled += again.distance + 0.01f;
                         // Only surfaces facing outward count.
-                        if (Vector3.Dot(again.normal, inward) > 0.3f)
+                        if (Vector3.Dot(again.normal, outward) > 0.3f)
                         {
                             hit = again;
                         }

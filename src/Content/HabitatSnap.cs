@@ -24,8 +24,8 @@ namespace Elvatec.Content
 
         public static int StateOf(GameObject go)
         {
-            ZNetView zdo = go ? go.GetComponent<ZNetView>() : null;
-            return zdo && zdo.IsValid() ? zdo.GetZDO().GetInt(StateKey) : 0;
+            ZNetView view = go ? go.GetComponent<ZNetView>() : null;
+            return view && view.IsValid() ? view.GetZDO().GetInt(StateKey) : 0;
         }
 
         private void Awake()
