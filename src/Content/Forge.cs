@@ -58,14 +58,14 @@ namespace Elvatec.Content
         /// Level thresholds at which the required station level steps up; the bloodgold list uses
         /// 10 and 25.
         /// </summary>
-        private static readonly (int level, int amount)[] FlametalSteps =
+        private static readonly (int level, int station)[] FlametalSteps =
         {
             (MilestoneEvery, 4),
             (2 * MilestoneEvery, 5),
             (3 * MilestoneEvery, 6),
         };
 
-        private static readonly (int level, int amount)[] BloodgoldSteps =
+        private static readonly (int level, int station)[] BloodgoldSteps =
         {
             (MilestoneEvery, 5),
             (25, 6),
