@@ -90,8 +90,8 @@ namespace Elvatec.Content
         // with the area loaded mean the tree is gone.
         internal void CheckTree()
         {
-            // Once a tree is found no further searches run, so a later loss of that tree is not
-            // seen by this check.
+            // While the found tree exists no further searches run; once it is destroyed, the
+            // Unity null check fails and the search runs again.
             if (tree || !nview || !nview.IsValid() || !nview.IsOwner()) return;
             if (!ZNetScene.instance || !ZNetScene.instance.IsAreaReady(transform.position))
             {
