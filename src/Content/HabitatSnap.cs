@@ -24,8 +24,8 @@ namespace Elvatec.Content
 
         public static int StateOf(GameObject go)
         {
-            ZNetView zdo = go ? go.GetComponent<ZNetView>() : null;
-            return zdo && zdo.IsValid() ? zdo.GetZDO().GetInt(StateKey) : 0;
+            ZNetView view = go ? go.GetComponent<ZNetView>() : null;
+            return view && view.IsValid() ? view.GetZDO().GetInt(StateKey) : 0;
         }
 
         private void Awake()
@@ -90,8 +90,8 @@ namespace Elvatec.Content
         // with the area loaded mean the tree is gone.
         internal void CheckTree()
         {
-            // Once a tree is found no further searches run, so a later loss of that tree is not
-            // seen by this check.
+            // While the found tree exists no further searches run; once it is destroyed, the
+            // Unity null check fails and the search runs again.
             if (tree || !nview || !nview.IsValid() || !nview.IsOwner()) return;
             if (!ZNetScene.instance || !ZNetScene.instance.IsAreaReady(transform.position))
             {
