@@ -180,7 +180,7 @@ internal static class EasterEggs
                 se => se.m_mods.Add(Make.Resist(HitData.DamageType.Lightning, HitData.DamageModifier.Resistant))),
             Make.Buff(VickningBuff, "Vickning",
                 "The meal after the feast, when the night is old. +10 % health and stamina regeneration.",
-                SkalRange, "KM_Janssons", null,
+                10f, "KM_Janssons", null,
                 se =>
                 {
                     se.m_healthRegenMultiplier = 1.1f;
