@@ -427,8 +427,8 @@ internal static class EasterEggs
     }
 
     /// <summary>
-    /// Day fraction 0 is midnight, so a window of 0.08 on each side covers roughly 11:05 pm to
-    /// 12:55 am of game time. The window wraps past the day boundary, which is why the two
+    /// Day fraction 0 is midnight, so a window of 0.08 on each side covers roughly 10:05 pm to
+    /// 1:55 am of game time. The window wraps past the day boundary, which is why the two
     /// conditions are joined with OR.
     /// </summary>
     internal static bool IsMidnight(float dayFraction) => dayFraction >= 0.92f || dayFraction <= 0.08f;
@@ -462,7 +462,7 @@ internal static class EasterEggs
     /// <summary>
     /// Computes the Gregorian Easter Sunday with integer arithmetic only; every division truncates,
     /// so all intermediate values must stay int. Example: for 2024 golden = 10, century = 20, epact
-    /// = 20, weekday = 4 and correction = 0, which gives month 3 and day 31, so 31 March 2024.
+    /// = 4, weekday = 5 and correction = 0, which gives month 3 and day 31, so 31 March 2024.
     /// </summary>
     internal static DateTime Easter(int year)
     {
