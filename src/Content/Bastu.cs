@@ -132,7 +132,7 @@ namespace Elvatec.Content
                 float vanilla = Warm.m_ttl;
                 // Overrides the duration of the found status too: 10 minutes gives 600 seconds.
                 Warm.m_ttl = WarmMinutes * 60f;
-                Jotunn.Logger.LogInfo($"Bastu: Status {((UnityEngine.Object)Warm).name} ({((object)Warm).GetType().Name}), Dauer {vanilla:0} s → {Warm.m_ttl:0} s"
+                Jotunn.Logger.LogInfo($"Bastu: Status {Warm.name} ({Warm.GetType().Name}), Dauer {vanilla:0} s → {Warm.m_ttl:0} s"
                     + (Warm is SE_Stats stats ? $", Ausdauer-Regeneration ×{stats.m_staminaRegenMultiplier:0.##}, Eitr ×{stats.m_eitrRegenMultiplier:0.##}" : string.Empty));
             }
             catch (System.Exception e)

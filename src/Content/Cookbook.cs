@@ -130,7 +130,7 @@ namespace Elvatec.Content
         {
             // A destroyed or missing station is not the cookbook; the match is made by station
             // name only.
-            return (bool)station && station.m_name == StationName;
+            return station && station.m_name == StationName;
         }
 
         /// <summary>All cookable recipes of the world, found in the ObjectDB.</summary>
