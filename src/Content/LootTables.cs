@@ -150,18 +150,12 @@ namespace Elvatec.Content
             E("KM_Malt", 2, 4, 2f), E("KM_Prunes", 2, 4, 2f),
             E("KM_Knackebrod", 1, 3, 2f), E("KM_VikingAle", 1, 2, 1.5f),
             E("KM_LoxTongue", 1, 1, 0.8f));
-        /// <summary>
-        /// NestShinyChance serves here as a plain weight of 0.40 for the hare foot. It can be used
-        /// above its declaration only because it is a const. As static readonly it would still read
-        /// 0 at this point. Changing the nest chance also moves this weight, the Mistlands cache
-        /// ruby and the Plains keepsake ruby, which use the same constant.
-        /// </summary>
         private static readonly LootPool DvergrPantry = Pool("Mistlands: Speisekammer der Dvergr", LootTier.Mistlands,
             E("KM_GlowMoss", 2, 4, 3f), E("KM_YggaBuds", 2, 4, 3f),
             E("KM_YggSpice", 1, 3, 2f), E("KM_PuffPowder", 1, 3, 2f),
             E("KM_YggBun", 1, 2, 2f), E("KM_Truffles", 1, 2, 1.5f),
             E("KM_MeadGlowmoss", 1, 2, 1.5f), E("KM_MeadDvergr", 1, 2, 1.5f),
-            E("KM_HareFoot", 1, 1, NestShinyChance));
+            E("KM_HareFoot", 1, 1, 0.4f));
         /// <summary>
         /// The weights sum to 16.5. The second-wind mead at 1 is the rarest entry.
         /// </summary>
@@ -274,7 +268,7 @@ namespace Elvatec.Content
                     E("KM_GlowMoss", 2, 4, 2f), E("KM_YggaBuds", 2, 4, 2f),
                     E("KM_YggSpice", 1, 3, 1.5f), E("KM_YggBun", 1, 2, 1.5f),
                     E("KM_Truffles", 1, 2, 1f), E("KM_MeadGlowmoss", 1, 2, 1f)),
-                Filler = new LootEntry[] { E("Coins", 30, 70, 2f), E("ArrowNeedle", 5, 10, 1.2f), E("AmberPearl", 1, 3, 0.7f), E("Ruby", 1, 1, NestShinyChance) } },
+                Filler = new LootEntry[] { E("Coins", 30, 70, 2f), E("ArrowNeedle", 5, 10, 1.2f), E("AmberPearl", 1, 3, 0.7f), E("Ruby", 1, 1, 0.4f) } },
             new CacheDef { Id = "KM_Cache_Ashlands", Template = "TreasureChest_ashland_stone", NameEn = "Ash-farer's coffer",
                 HintEn = "Scorched black, but the lid held.", Biome = Heightmap.Biome.AshLands,
                 Tint = Make.Rgb(1f, 0.66f, 0.5f), Kind = HabitatKind.RockSide,
@@ -326,7 +320,7 @@ namespace Elvatec.Content
             [LootTier.BlackForest] = new LootEntry[] { E("Coins", 8, 22, 4f), E("Amber", 1, 2, 1.6f) },
             [LootTier.Swamp] = new LootEntry[] { E("Coins", 10, 32, 4f), E("Amber", 1, 2, 1.6f), E("AmberPearl", 1, 1, 0.8f) },
             [LootTier.Mountain] = new LootEntry[] { E("Coins", 15, 38, 4f), E("Amber", 1, 3, 1.6f), E("AmberPearl", 1, 1, 1.1f) },
-            [LootTier.Plains] = new LootEntry[] { E("Coins", 22, 54, 4f), E("AmberPearl", 1, 2, 1.6f), E("Ruby", 1, 1, NestShinyChance) },
+            [LootTier.Plains] = new LootEntry[] { E("Coins", 22, 54, 4f), E("AmberPearl", 1, 2, 1.6f), E("Ruby", 1, 1, 0.4f) },
             [LootTier.Mistlands] = new LootEntry[] { E("Coins", 32, 64, 4f), E("AmberPearl", 1, 2, 1.6f), E("Ruby", 1, 1, 0.7f) },
             [LootTier.Ashlands] = new LootEntry[] { E("Coins", 44, 86, 4f), E("AmberPearl", 2, 3, 1.6f), E("Ruby", 1, 1, 1.1f) },
             [LootTier.DeepNorth] = new LootEntry[] { E("Coins", 44, 86, 4f), E("Ruby", 1, 1, 1.1f), E("SilverNecklace", 1, 1, 0.6f) }
