@@ -6,7 +6,7 @@ namespace Elvatec.Content
     /// <summary>
     /// Static data only. The initialisers run once, in textual order, before the first field is
     /// used, so declaration order matters for fields that refer to other non-const fields. Tiers
-    /// run from Meadows to DeepNorth. In this file Ocean appears only for ship chests and three
+    /// run from Meadows to DeepNorth. In this file Ocean appears only for ship chests and two
     /// FixedTiers items.
     /// </summary>
     internal static class LootTables
@@ -405,7 +405,7 @@ namespace Elvatec.Content
         /// <summary>
         /// The tuple elements are unnamed, so only their position carries meaning. In this file
         /// each rare item's first two Food values stay at or under the first two numbers of its
-        /// tier, and its fifth stays under the third. The flygrönn (82), Sif's gold (99), Mimir's
+        /// tier, and its fifth stays at or under the third. The flygrönn (82), Sif's gold (99), Mimir's
         /// truffle (104), the Muspell morel (121) and Sól's berries (139) each sit exactly on a
         /// cap. Ocean has no entry, so reading it through the indexer throws KeyNotFoundException.
         /// </summary>
