@@ -778,7 +778,7 @@ namespace Elvatec.Content
             container.m_name = name;
             // Every cache drops 2–3 distinct items with certainty, from its pool and its filler
             // together.
-            container.m_defaultItems = Table(def.Pool.Entries.Concat(def.Filler), 2, 3, 1f, def.Id);
+            container.m_defaultItems = Table(def.Pool.Entries.Concat(def.Filler), LootTables.CacheStacksMin, LootTables.CacheStacksMax, 1f, def.Id);
 
             var piece = cache.GetComponent<Piece>();
             if (piece)
@@ -876,9 +876,9 @@ namespace Elvatec.Content
             // shiny with a chance of 0.35.
             pickable.m_hideWhenPicked = root;
             pickable.m_itemPrefab = feathers;
-            pickable.m_amount = 3;
+            pickable.m_amount = LootTables.NestFeathers;
             pickable.m_overrideName = NestName;
-            pickable.m_respawnTimeMinutes = 900f;
+            pickable.m_respawnTimeMinutes = LootTables.NestRespawnMinutes;
 
             // A short bounce off the hollow (§37 F.8): clear of the raised moss ring.
             pickable.m_spawnOffset = 0.2f;
@@ -887,7 +887,7 @@ namespace Elvatec.Content
             pickable.m_extraDrops = Table(LootTables.NestShinies, 1, 1, 0.35f, "KM_MagpieNest");
 
             // Spawned in Meadows and Black Forest, placed as forest vegetation (§21.11).
-            var spawn = Biomes.Make.Forest(Biomes.Make.Spawn(Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, 0.12f, 1, 1, 3f, 0f, 1f, 1000f, 30f), 0f, 1.15f);
+            var spawn = Biomes.Make.Forest(Biomes.Make.Spawn(Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, LootTables.NestZoneChance, 1, 1, 3f, 0f, 1f, 1000f, 30f), 0f, 1.15f);
 
             // On a tree trunk at 2–3 m, near one of the nest trees (§21.13.4, §21.13.5).
             Habitat.Attach(nest, new HabitatRule

@@ -44,7 +44,7 @@ internal sealed class CacheDef
     public HabitatKind Kind;
     public LootPool Pool;
     public string[] Anchors = System.Array.Empty<string>();
-    public float ZoneChance = 0.07f;
+    public float ZoneChance = LootTables.CacheZoneChance;
     public float MinAltitude = 1f;
     public LootEntry[] Filler = System.Array.Empty<LootEntry>();
 }
