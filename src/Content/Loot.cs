@@ -422,7 +422,7 @@ namespace Elvatec.Content
                 problems.Add("KM_MagpieNest: Item 'Feathers' fehlt");
             }
 
-            var beds = new HashSet<string>();
+            var rareItems = new HashSet<string>();
             var sources = new HashSet<string>();
             foreach (var row in LootTables.RareFinds)
             {
@@ -438,7 +438,7 @@ namespace Elvatec.Content
 
                 // Each item and each source may appear once, since RareRules keeps only the last
                 // row per source hash.
-                if (!beds.Add(row.Item) || !sources.Add(row.Source))
+                if (!rareItems.Add(row.Item) || !sources.Add(row.Source))
                 {
                     problems.Add(where + ": Item oder Quelle " + row.Source + " steht doppelt in der Tabelle");
                 }
@@ -465,7 +465,7 @@ namespace Elvatec.Content
             foreach (var item in Pools.SelectMany(p => p.Entries)
                 .Concat(LootTables.Caches.SelectMany(c => c.Filler)).Concat(LootTables.NestShinies)
                 .Concat(LootTables.Keepsakes.Values.SelectMany(e => e))
-                .Select(e => e.Item).Where(beds.Contains).Distinct())
+                .Select(e => e.Item).Where(rareItems.Contains).Distinct())
             {
                 problems.Add("Glücksfund " + item + " liegt in einer Truhe, einem Versteck, Nest oder Andenken");
             }
@@ -613,8 +613,8 @@ namespace Elvatec.Content
             }
 
             // Planted: by this mark or by the orchard's own.
-            var tamed = zdo.GetBool(PlantedKey) || zdo.GetLong(Orchard.PlantedKey) != 0;
-            if (!tamed)
+            var planted = zdo.GetBool(PlantedKey) || zdo.GetLong(Orchard.PlantedKey) != 0;
+            if (!planted)
             {
                 return rule;
             }
