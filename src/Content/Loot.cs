@@ -9,7 +9,7 @@ using UnityEngine;
 namespace Elvatec.Content
 {
     /// <summary>
-    /// Rarer finds in the world (§37 F.3, F.4): a bountiful pick and keepsakes from wild
+    /// Rarer finds in the world: a bountiful pick and keepsakes from wild
     /// plants, rare finds from some bushes and trees, a magpie's nest, caches in the world
     /// and extra loot in chests.
     /// </summary>
@@ -23,14 +23,14 @@ namespace Elvatec.Content
         public const float NestModelOffset = 0.14f;
         public const float NestDropOffset = 0.3f;
 
-        /// <summary>Caches are pieces: these get their own translated name (§18, §45.8).</summary>
+        /// <summary>Caches are pieces: these get their own translated name.</summary>
         public const string CacheNamePrefix = "$km_cache_";
         public const string NestName = "$km_magpienest";
 
         public const string BountyMessage = "$km_lucky_bounty";
         public const string KeepsakeMessage = "$km_lucky_keepsake";
 
-        /// <summary>§52.3: the luck find's chances, in the balance config.</summary>
+        /// <summary>The luck find's chances, in the balance config.</summary>
         public static float? ChestChanceOverride;
         public static float? BountyChanceOverride;
         public static float? KeepsakeChanceOverride;
@@ -64,7 +64,7 @@ namespace Elvatec.Content
         }
 
         /// <summary>The finder's message for one item — per item, since each find text
-        /// names its item (§51.7).</summary>
+        /// names its item.</summary>
         public static string FoundToken(string item) => ContentLoader.Token(item) + "_found";
 
         /// <summary>Builds the rules, the caches and the nest, then reports table problems.</summary>
@@ -114,15 +114,15 @@ namespace Elvatec.Content
 
         #endregion
 
-        #region Stages (§23.6)
+        #region Stages
 
-        /// <summary>Each item of the mod's sets with its set, for the stage check (§23.6).
+        /// <summary>Each item of the mod's sets with its set, for the stage check.
         /// Built once, on first use.</summary>
         private static Dictionary<string, (ItemDef Item, ContentSet Set)> itemIndex;
 
         private static Dictionary<ContentSet, LootTier> setTiers;
 
-        /// <summary>The products and teachings of the secret scrolls (§23.6): never handed
+        /// <summary>The products and teachings of the secret scrolls: never handed
         /// out by a finder.</summary>
         private static HashSet<string> secretProducts;
 
@@ -135,7 +135,7 @@ namespace Elvatec.Content
                 return;
             }
 
-            // Each set's base tier (§23.6); the mead, pantry and rite sets count as Meadows.
+            // Each set's base tier; the mead, pantry and rite sets count as Meadows.
             setTiers = new Dictionary<ContentSet, LootTier>
             {
                 { Biomes.Meadows.Set, LootTier.Meadows }, { Biomes.BlackForest.Set, LootTier.BlackForest },
@@ -162,7 +162,7 @@ namespace Elvatec.Content
         }
 
         /// <summary>A finder hands nothing out of these: no skill-book scroll, no gate key
-        /// (§23.11) and no secret product.</summary>
+        /// and no secret product.</summary>
         public static bool IsForbidden(string id)
         {
             EnsureIndex();
@@ -173,7 +173,7 @@ namespace Elvatec.Content
                 || secretProducts.Contains(id);
         }
 
-        /// <summary>The chest stage of an item (§23.6), or null when its stage cannot be
+        /// <summary>The chest stage of an item, or null when its stage cannot be
         /// derived. A made item carries its set's, its station's and its ingredients'
         /// stages, whichever is latest.</summary>
         public static LootTier? TierOf(string id)
@@ -226,7 +226,7 @@ namespace Elvatec.Content
             {
                 ingredients.AddRange(item.Ingredients.Select(i => i.Item1));
 
-                // A cauldron from level 2 on raises the stage with its level, up to 9 (§24.2).
+                // A cauldron from level 2 on raises the stage with its level, up to 9.
                 if (Biomes.Make.IsCauldron(item.Station) && item.StationLevel >= 2)
                 {
                     // Level 2 maps to tier 4 and each further level adds one, capped at 9; a level
@@ -239,7 +239,7 @@ namespace Elvatec.Content
             {
                 ingredients.Add(item.CookFrom);
 
-                // A better fireplace (§22.3): the iron cooking station on Swamp, an oven on Plains.
+                // A better fireplace: the iron cooking station on Swamp, an oven on Plains.
                 if (item.CookStation == "piece_cookingstation_iron")
                 {
                     setTier = Later(setTier, LootTier.Swamp);
@@ -259,7 +259,7 @@ namespace Elvatec.Content
             if (item.MillFrom != null)
             {
                 ingredients.Add(item.MillFrom);
-                setTier = Later(setTier, LootTier.Plains); // a windmill from Plains (§7.5)
+                setTier = Later(setTier, LootTier.Plains); // a windmill from Plains
             }
 
             // Ingredients go through TierOf, so they are cached and recursive; the item's stage is
@@ -282,7 +282,7 @@ namespace Elvatec.Content
 
         internal static LootTier Later(LootTier a, LootTier b) => a > b ? a : b;
 
-        /// <summary>A biome's tier of the chests it holds (§19.2).</summary>
+        /// <summary>A biome's tier of the chests it holds.</summary>
         public static LootTier TierOfBiome(Heightmap.Biome biome)
         {
             switch (biome)
@@ -320,7 +320,7 @@ namespace Elvatec.Content
         public static LootTier HomeTier(Vector3 position) =>
             Later(TierOfBiome(Heightmap.FindBiome(position)), ProgressTier());
 
-        /// <summary>Every pool of loot, chests and caches both (§19.6's report).</summary>
+        /// <summary>Every pool of loot, chests and caches both.</summary>
         public static IEnumerable<LootPool> Pools =>
             LootTables.Chests.Select(c => c.Pool).Concat(LootTables.Caches.Select(c => c.Pool)).Distinct();
 
@@ -328,7 +328,7 @@ namespace Elvatec.Content
 
         #region Rolling
 
-        /// <summary>Every way the finds' tables contradict the game (§19.6): an entry
+        /// <summary>Every way the finds' tables contradict the game: an entry
         /// the game does not know, bad amounts or weights, a forbidden item, a stage that
         /// cannot be derived or passes its pool's tier, and broken rare-find rows.</summary>
         public static List<string> TableProblems(Func<string, bool> exists)
@@ -514,13 +514,13 @@ namespace Elvatec.Content
         /// </summary>
         private static int Stack(LootEntry entry) => Rng.Next(entry.Min, entry.Max + 1);
 
-        /// <summary>Which pool a named chest draws from (§19.1), or null.</summary>
+        /// <summary>Which pool a named chest draws from, or null.</summary>
         public static ChestFindDef ChestRule(string chest)
         {
             return chest != null && ChestRules.TryGetValue(chest.GetStableHashCode(), out var rule) ? rule : null;
         }
 
-        /// <summary>A chest's extra filling for one rule (§19.1): the chance, then one or two
+        /// <summary>A chest's extra filling for one rule: the chance, then one or two
         /// different items, each with its own stack size.</summary>
         public static List<(string, int)> RollChest(ChestFindDef rule)
         {
@@ -567,16 +567,16 @@ namespace Elvatec.Content
         }
 
 
-        /// <summary>The mark of a planted bush or tree (§C.15, §23.1).</summary>
+        /// <summary>The mark of a planted bush or tree.</summary>
         public static readonly int PlantedKey = "KM_planted".GetStableHashCode();
 
-        /// <summary>Wild (never planted), a plant of the mod's own (§37 F.4).</summary>
+        /// <summary>Wild (never planted), a plant of the mod's own.</summary>
         public static bool IsWild(ZDO zdo)
         {
             return zdo != null && WildPlants.Contains(zdo.GetPrefab()) && !zdo.GetBool(PlantedKey);
         }
 
-        /// <summary>Marks a grown plant of the mod's own as planted (§23.1, §37 F.4).</summary>
+        /// <summary>Marks a grown plant of the mod's own as planted.</summary>
         public static void MarkPlanted(GameObject grown)
         {
             var nview = grown ? grown.GetComponent<ZNetView>() : null;
@@ -588,8 +588,8 @@ namespace Elvatec.Content
             }
         }
 
-        /// <summary>A keepsake (§37 F.3): one item from the table of the biome's chest tier
-        /// (§19.2), then its stack size.</summary>
+        /// <summary>A keepsake: one item from the table of the biome's chest tier,
+        /// then its stack size.</summary>
         public static (string, int) RollKeepsake(Vector3 position)
         {
             // Without a world generator the spot counts as Meadows.
@@ -603,7 +603,7 @@ namespace Elvatec.Content
             return (drawn[0].Item, Stack(drawn[0]));
         }
 
-        /// <summary>A rare find's rule for a bush or tree (§23.1): always when wild; when
+        /// <summary>A rare find's rule for a bush or tree: always when wild; when
         /// planted only if the rule allows it and the plant has been picked before.</summary>
         public static RareFindDef RareRuleFor(ZDO zdo)
         {
@@ -624,8 +624,8 @@ namespace Elvatec.Content
             return rule.PlantedToo && zdo.GetLong(ZDOVars.s_pickedTime) > 1L ? rule : null;
         }
 
-        /// <summary>One gather's roll of a rare find (§23.1, §23.9), with its own
-        /// balance override (§52.3).</summary>
+        /// <summary>One gather's roll of a rare find, with its own
+        /// balance override.</summary>
         public static bool RollRare(RareFindDef row) => row != null && Rng.NextDouble() < (RareChanceOverride ?? row.Chance);
 
         /// <summary>The rare finds' sources of one item, as lines for its description:
@@ -648,7 +648,7 @@ namespace Elvatec.Content
 
         #region Drops
 
-        /// <summary>The owner's side of picking (§37 F.3): a wild plant may double its drop
+        /// <summary>The owner's side of picking: a wild plant may double its drop
         /// or drop a keepsake, and a rare-find source may drop its rare item, each told on
         /// the picker's screen.</summary>
         public static void LuckyFind(Pickable pickable, long sender, ref int bonus)
@@ -670,13 +670,13 @@ namespace Elvatec.Content
                 return;
             }
 
-            // a frozen bush gives nothing (§22.19)
+            // a frozen bush gives nothing
             if (Weather.RefusesPick(pickable))
             {
                 return;
             }
 
-            // The count the plant itself drops, before the find may add to it (§37 F.6).
+            // The count the plant itself drops, before the find may add to it.
             var base_ = pickable.m_dontScale
                 ? pickable.m_amount
                 : Mathf.Max(pickable.m_minAmountScaled, Game.instance.ScaleDrops(pickable.m_itemPrefab, pickable.m_amount));
@@ -727,9 +727,9 @@ namespace Elvatec.Content
 
         #endregion
 
-        #region New content (§37 F.3)
+        #region New content
 
-        /// <summary>The rare finds' items and buffs as one content set (§37 F.3).</summary>
+        /// <summary>The rare finds' items and buffs as one content set.</summary>
         public static readonly ContentSet Set = new ContentSet
         {
             Name = "Fundstücke",
@@ -737,7 +737,7 @@ namespace Elvatec.Content
             Buffs = LootTables.RareBuffs,
         };
 
-        /// <summary>The table's pool as a drop table (§19.1): ceiling, then each entry.</summary>
+        /// <summary>The table's pool as a drop table: ceiling, then each entry.</summary>
         private static DropTable Table(IEnumerable<LootEntry> entries, int min, int max, float chance, string owner)
         {
             // m_oneOfEach keeps the game from drawing the same entry twice in one roll.
@@ -795,7 +795,7 @@ namespace Elvatec.Content
             spawn.ScaleMin = CacheScale;
             spawn.ScaleMax = CacheScale;
 
-            // Placed near its anchors (§21.11, §21.13).
+            // Placed near its anchors.
             Habitat.Attach(cache, new HabitatRule
             {
                 Kind = def.Kind,
@@ -806,9 +806,9 @@ namespace Elvatec.Content
             ZoneManager.Instance.AddCustomVegetation(new CustomVegetation(cache, false, spawn));
         }
 
-        /// <summary>The pickable magpie nest (§37 F.3, F.4): three feathers, a shiny by luck,
+        /// <summary>The pickable magpie nest: three feathers, a shiny by luck,
         /// and a respawn after picking. A ball of moss with three sticks set into its top;
-        /// the template's visuals and colliders are removed (§31.6.4).</summary>
+        /// the template's visuals and colliders are removed.</summary>
         private static void AddNest()
         {
             var nest = PrefabManager.Instance.CreateClonedPrefab("KM_MagpieNest", "Pickable_Dandelion");
@@ -821,7 +821,7 @@ namespace Elvatec.Content
                 return;
             }
 
-            // The template's hidden part goes (§15.13); the nest's own model takes its place.
+            // The template's hidden part goes; the nest's own model takes its place.
             var hide = pickable.m_hideWhenPicked;
             // The template's hidden part is only destroyed when it is a child; destroying the nest
             // itself would wipe the prefab.
@@ -880,16 +880,16 @@ namespace Elvatec.Content
             pickable.m_overrideName = NestName;
             pickable.m_respawnTimeMinutes = LootTables.NestRespawnMinutes;
 
-            // A short bounce off the hollow (§37 F.8): clear of the raised moss ring.
+            // A short bounce off the hollow: clear of the raised moss ring.
             pickable.m_spawnOffset = 0.2f;
 
             // At most one shiny, with a 35 % chance per pick.
             pickable.m_extraDrops = Table(LootTables.NestShinies, 1, 1, 0.35f, "KM_MagpieNest");
 
-            // Spawned in Meadows and Black Forest, placed as forest vegetation (§21.11).
+            // Spawned in Meadows and Black Forest, placed as forest vegetation.
             var spawn = Biomes.Make.Forest(Biomes.Make.Spawn(Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, LootTables.NestZoneChance, 1, 1, 3f, 0f, 1f, 1000f, 30f), 0f, 1.15f);
 
-            // On a tree trunk at 2–3 m, near one of the nest trees (§21.13.4, §21.13.5).
+            // On a tree trunk at 2–3 m, near one of the nest trees.
             Habitat.Attach(nest, new HabitatRule
             {
                 Kind = HabitatKind.TreeTrunk,
