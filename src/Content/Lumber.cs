@@ -4,7 +4,6 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
-using ZnetScene = ZNetScene;
 using Elvatec.Content.Biomes;
 
 namespace Elvatec.Content
@@ -59,7 +58,7 @@ namespace Elvatec.Content
         {
             if (bigStumps == null)
             {
-                var scene = ZnetScene.instance;
+                var scene = ZNetScene.instance;
                 // Nothing is cached on this path, so a later call builds the set once the scene is
                 // loaded.
                 if (!scene)
