@@ -207,13 +207,13 @@ namespace Elvatec.Content
             shared.m_equipStatusEffect = se;
 
             // Sichtmodell in der Hand: Klinge quer zum Griff.
-            var ax = custom.ItemPrefab.transform.Find("attach") ?? custom.ItemPrefab.transform;
+            var attach = custom.ItemPrefab.transform.Find("attach") ?? custom.ItemPrefab.transform;
             var model = Make.Model("felling_axe", 1f,
                 ("head", "5E6166"), ("edge", "C8CED4"), ("rune", "6FD0E0"),
                 ("haft", "9A7650"), ("grip", "5A3A24"), ("binding", "4A4C50"));
             // The stock model is removed only when the new one attached, so the axe always keeps a
             // model.
-            if (Models.Attach(ax, model, new Vector3(0, 0, -0.12f), Quaternion.LookRotation(Vector3.right, Vector3.forward)))
+            if (Models.Attach(attach, model, new Vector3(0, 0, -0.12f), Quaternion.LookRotation(Vector3.right, Vector3.forward)))
                 Models.RemoveOriginal(custom.ItemPrefab);
 
             // Rendered after the model swap, so the icon shows the new blade.
