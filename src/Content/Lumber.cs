@@ -139,7 +139,7 @@ namespace Elvatec.Content
             {
                 new PlantDef
                 {
-                    // 8 * 60 = 480 minutes, the eight hours named in the comment above.
+                    // 8 * 60 = 480 minutes, eight hours.
                     Id = RootKnot, CloneFrom = "Pickable_Branch", Item = Knot,
                     RespawnMinutes = 8 * 60f,
                     Model = Make.Model("truffle", 3.2f, ("truffle", "8A4A2A")),
