@@ -382,8 +382,8 @@ namespace Elvatec.Content
                 switch (p[0])
                 {
                     // OBJ is right-handed and Unity left-handed, so X is negated here and for
-                    // normals at 327. The mirror flips triangle winding, which the reversed corner
-                    // order at 336 undoes.
+                    // normals (vn). The mirror flips triangle winding, which the reversed corner
+                    // order of the faces (f) undoes.
                     case "v": positions.Add(new Vector3(-ParseFloat(p[1]), ParseFloat(p[2]), ParseFloat(p[3]))); break;
                     case "vt": uvs.Add(new Vector2(ParseFloat(p[1]), ParseFloat(p[2]))); break;
                     case "vn": normals.Add(new Vector3(-ParseFloat(p[1]), ParseFloat(p[2]), ParseFloat(p[3]))); break;
