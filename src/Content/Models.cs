@@ -402,7 +402,7 @@ namespace Elvatec.Content
                         // Fan triangulation: an n-corner face gives n-2 triangles sharing corner
                         // 0. A quad gives two triangles. Corners 2 and 1 are swapped to keep faces
                         // front-facing after the X mirror.
-                        for (int i2 = 1; i2 + 1 < corners.Length; i2++) { current.Add(corners[0]); current.Add(corners[i2 + 1]); current.Add(corners[i2]); }
+                        for (int corner = 1; corner + 1 < corners.Length; corner++) { current.Add(corners[0]); current.Add(corners[corner + 1]); current.Add(corners[corner]); }
                         break;
                 }
             }
