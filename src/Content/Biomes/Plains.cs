@@ -41,7 +41,7 @@ internal static class Plains
                     // that has no named member in the enum, rather than on one weapon skill.
                     // Replacing it with a named skill would narrow the damage bonus to that one
                     // skill.
-                    se.m_modifyAttackSkill = (Skills.SkillType)999;
+                    se.m_modifyAttackSkill = Skills.SkillType.All;
                     // 1.05 is a multiplier, so this gives the "+5 % damage" in the description.
                     // The stamina field below is an additive fraction instead, so -0.1 gives the
                     // "−10 % attack stamina".
@@ -55,7 +55,7 @@ internal static class Plains
                 {
                     // This uses the same 999 cast as the ale buff, so the skill-gain bonus is not
                     // bound to one named skill. 0.15 is the "+15 %" in the description.
-                    se.m_raiseSkill = (Skills.SkillType)999;
+                    se.m_raiseSkill = Skills.SkillType.All;
                     se.m_raiseSkillModifier = 0.15f;
                 })
         ],
