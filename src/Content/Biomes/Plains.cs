@@ -37,8 +37,8 @@ internal static class Plains
             Make.Buff("KM_SE_AleCourage", "Ale courage", "A horn of Viking ale: +5 % damage, −10 % attack stamina.",
                 10, "KM_VikingAle", "km_damage", se =>
                 {
-                    // Casting 999 to Skills.SkillType puts the attack modifier on a skill value
-                    // that has no named member in the enum, rather than on one weapon skill.
+                    // SkillType.All puts the attack modifier on every skill rather than on one
+                    // weapon skill.
                     // Replacing it with a named skill would narrow the damage bonus to that one
                     // skill.
                     se.m_modifyAttackSkill = Skills.SkillType.All;
@@ -53,7 +53,7 @@ internal static class Plains
                 "The gods smile on a full table. +15 % skill gain.", 50,
                 "KM_FeastHarvest_Material", null, se =>
                 {
-                    // This uses the same 999 cast as the ale buff, so the skill-gain bonus is not
+                    // This uses SkillType.All like the ale buff, so the skill-gain bonus is not
                     // bound to one named skill. 0.15 is the "+15 %" in the description.
                     se.m_raiseSkill = Skills.SkillType.All;
                     se.m_raiseSkillModifier = 0.15f;
