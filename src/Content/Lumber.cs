@@ -4,7 +4,6 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
-using ZnetScene = ZNetScene;
 using Elvatec.Content.Biomes;
 
 namespace Elvatec.Content
@@ -59,7 +58,7 @@ namespace Elvatec.Content
         {
             if (bigStumps == null)
             {
-                var scene = ZnetScene.instance;
+                var scene = ZNetScene.instance;
                 // Nothing is cached on this path, so a later call builds the set once the scene is
                 // loaded.
                 if (!scene)
@@ -140,7 +139,7 @@ namespace Elvatec.Content
             {
                 new PlantDef
                 {
-                    // 8 * 60 = 480 minutes, the eight hours named in the comment above.
+                    // 8 * 60 = 480 minutes, eight hours.
                     Id = RootKnot, CloneFrom = "Pickable_Branch", Item = Knot,
                     RespawnMinutes = 8 * 60f,
                     Model = Make.Model("truffle", 3.2f, ("truffle", "8A4A2A")),
@@ -208,13 +207,13 @@ namespace Elvatec.Content
             shared.m_equipStatusEffect = se;
 
             // Sichtmodell in der Hand: Klinge quer zum Griff.
-            var ax = custom.ItemPrefab.transform.Find("attach") ?? custom.ItemPrefab.transform;
+            var attach = custom.ItemPrefab.transform.Find("attach") ?? custom.ItemPrefab.transform;
             var model = Make.Model("felling_axe", 1f,
                 ("head", "5E6166"), ("edge", "C8CED4"), ("rune", "6FD0E0"),
                 ("haft", "9A7650"), ("grip", "5A3A24"), ("binding", "4A4C50"));
             // The stock model is removed only when the new one attached, so the axe always keeps a
             // model.
-            if (Models.Attach(ax, model, new Vector3(0, 0, -0.12f), Quaternion.LookRotation(Vector3.right, Vector3.forward)))
+            if (Models.Attach(attach, model, new Vector3(0, 0, -0.12f), Quaternion.LookRotation(Vector3.right, Vector3.forward)))
                 Models.RemoveOriginal(custom.ItemPrefab);
 
             // Rendered after the model swap, so the icon shows the new blade.

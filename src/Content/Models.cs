@@ -382,8 +382,8 @@ namespace Elvatec.Content
                 switch (p[0])
                 {
                     // OBJ is right-handed and Unity left-handed, so X is negated here and for
-                    // normals at 327. The mirror flips triangle winding, which the reversed corner
-                    // order at 336 undoes.
+                    // normals (vn). The mirror flips triangle winding, which the reversed corner
+                    // order of the faces (f) undoes.
                     case "v": positions.Add(new Vector3(-ParseFloat(p[1]), ParseFloat(p[2]), ParseFloat(p[3]))); break;
                     case "vt": uvs.Add(new Vector2(ParseFloat(p[1]), ParseFloat(p[2]))); break;
                     case "vn": normals.Add(new Vector3(-ParseFloat(p[1]), ParseFloat(p[2]), ParseFloat(p[3]))); break;
@@ -402,7 +402,7 @@ namespace Elvatec.Content
                         // Fan triangulation: an n-corner face gives n-2 triangles sharing corner
                         // 0. A quad gives two triangles. Corners 2 and 1 are swapped to keep faces
                         // front-facing after the X mirror.
-                        for (int i2 = 1; i2 + 1 < corners.Length; i2++) { current.Add(corners[0]); current.Add(corners[i2 + 1]); current.Add(corners[i2]); }
+                        for (int corner = 1; corner + 1 < corners.Length; corner++) { current.Add(corners[0]); current.Add(corners[corner + 1]); current.Add(corners[corner]); }
                         break;
                 }
             }
