@@ -149,7 +149,7 @@ internal static class Mysteries
       },
       new WearDef
       {
-        Id = Cloak, CloneFrom = "CapeDeerHide", Tint = new Color(0.95f, 0.45f, CloakJump),
+        Id = Cloak, CloneFrom = "CapeDeerHide", Tint = new Color(0.95f, 0.45f, 0.25f),
         NameEn = "Ratatoskr's winter coat", EquipBuff = CloakBuff,
         DescEn = "The squirrel Ratatoskr runs up and down the World Tree, carrying insults between the eagle and the serpent. Once a year he sheds his coat, and now and then it falls out of a Yggdrasil shoot. Wear it and you jump a quarter higher for half the effort. Gossip not included."
       }
@@ -458,8 +458,8 @@ internal static class Mysteries
     // Registers the new drop as a fresh world item, so it is synced like one dropped by the game.
     ItemDrop.OnCreateNew(dropped, false);
 
-    // LadleDamage is reused here as the message radius, 30 units.
-    Player.MessageAllInRange(on, LadleDamage, MessageHud.MessageType.Center,
+    // The message reaches everyone within 30 units.
+    Player.MessageAllInRange(on, 30f, MessageHud.MessageType.Center,
       "$km_myst_1_msg");
     return true;
   }
