@@ -155,7 +155,7 @@ internal static class NjordsRod
         // A factor of 0.4 shrinks the accuracy value, tightening the cast spread.
         attack.m_projectileAccuracy *= 0.4f;
         // 0.6 shortens the minimum draw time to 60 %.
-        attack.m_drawDurationMin *= StaminaFactor;
+        attack.m_drawDurationMin *= 0.6f;
         attack.m_drawStaminaDrain *= 0.5f;
 
         var effect = ContentLoader.GetStatusEffect(RodEffect);

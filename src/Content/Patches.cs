@@ -333,7 +333,7 @@ namespace Elvatec.Content
                 // Njord's rod costs 40 % less stamina
                 if (NjordsRod.IsNjordFloat(__instance))
                 {
-                    factor *= 0.6f;
+                    factor *= NjordsRod.StaminaFactor;
                 }
                 fishingStaminaFactor = factor;
             }
