@@ -18,7 +18,7 @@ namespace Elvatec.Content
             foreach (FishingFloat f in FishingFloat.GetAllInstances())
                 if (NjordsRod.IsNjordFloat(f) && f.IsInWater() && !f.GetCatch()
                     && Vector3.Distance(__instance.transform.position, f.transform.position) <= f.m_range
-                    && UnityEngine.Random.value < 0.1f) { __result = f; break; }
+                    && UnityEngine.Random.value < NjordsRod.ExtraBite) { __result = f; break; }
         }
 
         [HarmonyPatch(typeof(FishingFloat), "Catch"), HarmonyPrefix]
