@@ -61,7 +61,7 @@ namespace Elvatec.Content
                 Key = "Apple", Item = "KM_AppleWood", Tree = "KM_CrabAppleTree", Fruit = "KM_CrabApple",
                 NameEn = "Apple wood", Adjective = "Apple-wood",
                 Tint = new Color(1.25f, 1.12f, 0.7f),
-                ItemTint = new Color(1f, 0.85f, YoungScale), Health = 60f, ToolTier = 0,
+                ItemTint = new Color(1f, 0.85f, 0.55f), Health = 60f, ToolTier = 0,
                 DescEn = "Honey-coloured, dense and sweet-smelling – the wood of Idunn's tree. Only a grown crab "
                     + "apple tree gives it, and the tree is gone when you take it. Any axe will do.",
             },
@@ -69,7 +69,7 @@ namespace Elvatec.Content
             {
                 Key = "Cherry", Item = "KM_CherryWood", Tree = "KM_WildCherryTree",
                 Fruit = "KM_WildCherries", NameEn = "Cherry wood", Adjective = "Cherry-wood",
-                Tint = new Color(1.1f, YoungScale, 0.42f),
+                Tint = new Color(1.1f, 0.55f, 0.42f),
                 ItemTint = new Color(0.95f, 0.5f, 0.38f), Health = 80f, ToolTier = 1,
                 DescEn = "Red-brown and springy, it darkens with every year. Only a grown wild cherry tree gives "
                     + "it, and the tree is gone when you take it. Needs a flint axe or better.",
@@ -191,7 +191,7 @@ namespace Elvatec.Content
             new OrchardWeapon
             {
                 Id = Bow, CloneFrom = "BowFineWood", Wood = Wood("Cherry"),
-                Tint = new Color(1f, YoungScale, 0.42f), NameEn = "Körsbärsbåge",
+                Tint = new Color(1f, 0.55f, 0.42f), NameEn = "Körsbärsbåge",
                 DescEn = "A short bow of wild cherry. Cherry wood is springy rather than strong: the arrow hits a "
                     + "little softer than from a finewood bow, but the bow is at full draw a fifth sooner and "
                     + "tires the arm less.",
@@ -225,12 +225,12 @@ namespace Elvatec.Content
             new OrchardWeapon
             {
                 Id = Spear, CloneFrom = "SpearWolfFang", Wood = Wood("Plum"),
-                Tint = new Color(0.6f, 0.42f, YoungScale), NameEn = "Slånspjut",
+                Tint = new Color(0.6f, 0.42f, 0.55f), NameEn = "Slånspjut",
                 DescEn = "A spear of dark plum wood, its head bound with deathsquito needles. The wild plum is kin to "
                     + "the sloe, and like the sloe it leaves a thorn in every wound: a part of its bite is poison.",
                 Station = CraftingStations.Forge, StationLevel = 3,
                 Lower = "SpearWolfFang", Upper = "SwordBlackmetal",
-                Cost = new[] { ("KM_PlumWood", 8, 4), ("BlackMetal", Orchard.WoodPerTree, 5), ("Needle", 4, 2), ("LinenThread", 4, 2) },
+                Cost = new[] { ("KM_PlumWood", 8, 4), ("BlackMetal", 10, 5), ("Needle", 4, 2), ("LinenThread", 4, 2) },
                 Configure = shared =>
                 {
                     shared.m_damages.m_pierce = 72f;
