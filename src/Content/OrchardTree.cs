@@ -73,11 +73,11 @@ namespace Elvatec.Content
             float g = Orchard.Growth(zdo);
             bool ready = g >= 1f;
 
-            destructible.m_health = ready ? wood.Health : 20f;
+            destructible.m_health = ready ? wood.Health : Orchard.YoungHealth;
             destructible.m_minToolTier = ready ? wood.ToolTier : 0;
             if (treeBase)
             {
-                treeBase.m_health = ready ? wood.Health : 20f;
+                treeBase.m_health = ready ? wood.Health : Orchard.YoungHealth;
                 treeBase.m_minToolTier = ready ? wood.ToolTier : 0;
                 treeBase.m_dropWhenDestroyed = ready && Orchard.FruitOnly.TryGetValue(wood.Tree, out DropTable fruits)
                     ? fruits // ready trees keep the vanilla wood drop and add their fruit
@@ -85,7 +85,7 @@ namespace Elvatec.Content
             }
             // Scale runs from 55% of the prefab size at zero growth to full size at 1; at g = 0.5
             // a tree stands at 77.5%.
-            Vector3 s = fullScale * Mathf.Lerp(0.55f, 1f, g);
+            Vector3 s = fullScale * Mathf.Lerp(Orchard.YoungScale, 1f, g);
             // Skipping near-equal values avoids rewriting the transform on every repeat when
             // nothing has changed.
             if ((transform.localScale - s).sqrMagnitude > 0.000001f)
@@ -99,7 +99,7 @@ namespace Elvatec.Content
                 zdo.Set(Orchard.MatureKey, true);
                 // Only a health value still at the 20 used for young trees is raised; a tree
                 // already damaged before maturing keeps its lower health.
-                if (Mathf.Approximately(zdo.GetFloat(ZDOVars.s_health, 20f), 20f))
+                if (Mathf.Approximately(zdo.GetFloat(ZDOVars.s_health, Orchard.YoungHealth), Orchard.YoungHealth))
                 {
                     zdo.Set(ZDOVars.s_health, wood.Health);
                 }
