@@ -734,7 +734,7 @@ namespace Elvatec.Content
         private static void LadderLook(Transform parent, Material material, bool loose)
         {
             foreach (var edge in new[] { -1f, 1f })
-                Board(parent, material, new Vector3(edge * LadderRail, 1.45f, 0f), Vector3.up, Vector3.right, LadderTop, 0.1f, TopLift, Wobble(loose, edge > 0 ? 30 : 31) * 0.2f);
+                Board(parent, material, new Vector3(edge * LadderRail, 1.45f, 0f), Vector3.up, Vector3.right, LadderTop, 0.1f, 0.09f, Wobble(loose, edge > 0 ? 30 : 31) * 0.2f);
             foreach (var i in Enumerable.Range(1, 9))
                 Board(parent, material, new Vector3(0f, i * 0.3f, 0f), Vector3.left, Vector3.down, 0.84f, 0.07f, 0.06f, Wobble(loose, i));
         }
@@ -874,7 +874,7 @@ namespace Elvatec.Content
             var tint = Visuals.Tinted(PlankNew, wood.Tint);
             var cross = new GameObject("km_cross") { layer = prefab.layer };
             cross.transform.SetParent(prefab.transform, false);
-            Board(cross.transform, tint, new Vector3(0f, 0f, 0.03f), Vector3.up, Vector3.forward, LadderRail, 0.04f, 0.035f, 0f);
+            Board(cross.transform, tint, new Vector3(0f, 0f, 0.03f), Vector3.up, Vector3.forward, 0.42f, 0.04f, 0.035f, 0f);
             Board(cross.transform, tint, new Vector3(0f, 0.07f, 0.05f), Vector3.right, Vector3.forward, 0.28f, 0.04f, 0.035f, 0f);
             // Tint channels above 1 push the plank colour up; this is the red berry binding over
             // the crossing.
