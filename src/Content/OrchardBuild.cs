@@ -886,8 +886,8 @@ namespace Elvatec.Content
             foreach (var collider in prefab.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(collider);
             // The mistletoe's "collider" child is removed by name as well, because the loop above
             // removes only components and leaves the object.
-            var spawn = prefab.transform.Find("collider");
-            if (spawn) UnityEngine.Object.DestroyImmediate(spawn.gameObject);
+            var colliderChild = prefab.transform.Find("collider");
+            if (colliderChild) UnityEngine.Object.DestroyImmediate(colliderChild.gameObject);
 
             var trigger = new GameObject("km_collider") { layer = prefab.layer };
             trigger.transform.SetParent(prefab.transform, false);
