@@ -24,8 +24,7 @@ namespace Elvatec.Content
         public const float CarveShade = 0.5f;
 
         /// <summary>
-        /// This is the lime brightness for stone of grey PlasterMid. It is also reused as the inner
-        /// radius of the knee brace collision.
+        /// This is the lime brightness for stone of grey PlasterMid.
         /// </summary>
         private const float PlasterLevel = 0.92f;
         private const float PlasterContrast = 1f / 3f;
@@ -441,7 +440,7 @@ namespace Elvatec.Content
                     // This is a quarter circle of five 18° segments centred at (−0.5, −0.5) with
                     // radii 0.92 to 1.08. It spans from the bottom snap at (0.5, −0.5) to the top
                     // snap at (−0.5, 0.5).
-                    Arc(boxes, new Vector3(-0.5f, -0.5f, 0), 0, 90, 5, PlasterLevel, 1.08f, bounds.size.z);
+                    Arc(boxes, new Vector3(-0.5f, -0.5f, 0), 0, 90, 5, 0.92f, 1.08f, bounds.size.z);
                     break;
                 case Body.Slabs:
                     // Cuts, when set, replaces SlabCount. The values must ascend, since each
