@@ -331,7 +331,7 @@ namespace Elvatec.Content
                 // they stand 0.32 m apart, from -0.64 to 0.64.
                 float px = -hw + 0.16f + i * (HouseWidth - 2f * 0.16f) / 4f;
                 Box(parent, "back", plank, new Vector3(px, HouseWall / 2f, -hd + 0.06f),
-                    new Vector3(HouseWall, HouseGoodsLength, 0.05f), Quaternion.Euler(0f, 0f, 90f));
+                    new Vector3(HouseWall, 0.3f, 0.05f), Quaternion.Euler(0f, 0f, 90f));
             }
             // Side walls, four planks each.
             for (int i = 0; i < 4; i++)
@@ -349,7 +349,7 @@ namespace Elvatec.Content
             Box(parent, "lintel", plank, new Vector3(0f, 1.68f, hd - 0.05f),
                 new Vector3(HouseWidth, 0.14f, 0.1f), Quaternion.identity);
             Box(parent, "sill", plank, new Vector3(0f, 0.58f, hd - 0.05f),
-                new Vector3(HouseDepth, 0.1f, 0.1f), Quaternion.identity);
+                new Vector3(1.4f, 0.1f, 0.1f), Quaternion.identity);
 
             // The hearth, in the fire_pit's stone, set into the floor.
             Box(parent, "hearth", Tint(stoneSource, HearthStone),
@@ -383,8 +383,7 @@ namespace Elvatec.Content
             foreach (float px in posts)
             {
                 Log(parent, "post", bleached, new Vector3(px, 0f, 0f), new Vector3(px, RackHeight, 0f), 0.13f);
-                // HouseHang is used here as the foot diameter of the rack.
-                Log(parent, "foot", bleached, new Vector3(px, 0.06f, -zz), new Vector3(px, 0.06f, zz), HouseHang);
+                Log(parent, "foot", bleached, new Vector3(px, 0.06f, -zz), new Vector3(px, 0.06f, zz), 0.12f);
                 // braces from each end of the foot to the post
                 foreach (float z in new float[] { -1f, 1f })
                 {
