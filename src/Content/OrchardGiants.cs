@@ -358,7 +358,7 @@ namespace Elvatec.Content
                     extra = weapon.m_shared.m_toolTier < wood.ToolTier
                         ? Localization.instance.Localize("<color=orange>$km_orchard_toohard</color>")
                         : Localization.instance.Localize("<color=#aaaaaa>$km_orchard_fell: "
-                            + 10 + " $" + ContentLoader.Token(wood.Item) + "</color>");
+                            + Orchard.WoodPerTree + " $" + ContentLoader.Token(wood.Item) + "</color>");
                 }
                 // Name und Zusatz je einzeln lokalisieren, \n bleibt Zeilenumbruch
                 __result = string.IsNullOrEmpty(__result)
