@@ -171,16 +171,16 @@ namespace Elvatec.Content
             PrefabManager.Instance.AddPrefab(log);
             PrefabManager.Instance.AddPrefab(half);
             PrefabManager.Instance.AddPrefab(stub);
-            VegetationConfig min = small.Spawn;
+            VegetationConfig smallSpawn = small.Spawn;
             // The spawn copies biome, altitude, tilt and forest limits from the small tree, but
             // single trees at a low rate.
             var spawn = new VegetationConfig
             {
-                Biome = min.Biome, BiomeArea = min.BiomeArea,
+                Biome = smallSpawn.Biome, BiomeArea = smallSpawn.BiomeArea,
                 Max = SpawnMax, GroupSizeMin = 1, GroupSizeMax = 1,
-                MinAltitude = min.MinAltitude, MaxAltitude = min.MaxAltitude, MaxTilt = min.MaxTilt,
-                InForest = min.InForest, ForestThresholdMin = min.ForestThresholdMin,
-                ForestThresholdMax = min.ForestThresholdMax,
+                MinAltitude = smallSpawn.MinAltitude, MaxAltitude = smallSpawn.MaxAltitude, MaxTilt = smallSpawn.MaxTilt,
+                InForest = smallSpawn.InForest, ForestThresholdMin = smallSpawn.ForestThresholdMin,
+                ForestThresholdMax = smallSpawn.ForestThresholdMax,
                 ScaleMin = 0.9f, ScaleMax = 1.1f
             };
             ZoneManager.Instance.AddCustomVegetation(new CustomVegetation(treePrefab, false, spawn));
