@@ -130,7 +130,7 @@ internal static class Refining
             // switching back to vanilla restores the pre-pack value and not 1.
             if (!OriginalUpgradeChances.ContainsKey(name)) OriginalUpgradeChances[name] = shared.m_upgradeChance;
             var original = OriginalUpgradeChances[name];
-            var chance = VanillaMode ? original : 1f;
+            var chance = VanillaMode ? original : Chance;
             // Only idols whose chance actually changes are counted in the log summary.
             if (!UnityEngine.Mathf.Approximately(shared.m_upgradeChance, chance))
             {
@@ -144,7 +144,7 @@ internal static class Refining
                      ? $"Verfeinern: Vanilla-Modus; {IdolTops.Count} Rezepte mit Idol, Chancen und Mengen unverändert"
                      : $"Verfeinern: Kinger's Feast-Modus; {IdolTops.Count} Rezepte mit Idol, über der Höchststufe 1, 2, 4, 6 … Idole je Versuch"
                  + (chancesSet.Count > 0
-                     ? $"; {chancesSet.Count} Idole von {string.Join("/", observed.Select(c => c.ToString("P0")))} auf {1f:P0} Erfolg"
+                     ? $"; {chancesSet.Count} Idole von {string.Join("/", observed.Select(c => c.ToString("P0")))} auf {Chance:P0} Erfolg"
                      : ""));
         }
         catch (Exception ex)
