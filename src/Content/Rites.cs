@@ -735,14 +735,14 @@ namespace Elvatec.Content
         // Whether the player's charm still lasts.
         public static bool Disguised(Player player, bool carrion)
         {
-            ZDO zdo = (bool)player && player.m_nview && player.m_nview.IsValid() ? player.m_nview.GetZDO() : null;
+            ZDO zdo = player && player.m_nview && player.m_nview.IsValid() ? player.m_nview.GetZDO() : null;
             // With no network clock, NowMs is 0, and the charm then counts as over.
             return zdo != null && zdo.GetLong(carrion ? CarrionKey : SkogsfridKey) >= NowMs() && NowMs() > 0;
         }
 
         public static void Consumed(Player player, string item)
         {
-            if (!(bool)player || player != Player.m_localPlayer || item == null)
+            if (!player || player != Player.m_localPlayer || item == null)
             {
                 return;
             }
@@ -768,7 +768,7 @@ namespace Elvatec.Content
         {
             SE_Stats se = ContentLoader.GetStatusEffect(buff);
             ZDO zdo = player.m_nview && player.m_nview.IsValid() ? player.m_nview.GetZDO() : null;
-            if ((bool)se && zdo != null)
+            if (se && zdo != null)
             {
                 // The charm's end time is kept on the player's ZDO in milliseconds of network
                 // time, so other clients judging their creatures read the same deadline.
@@ -781,11 +781,11 @@ namespace Elvatec.Content
         public static void Struck(Character target, HitData hit)
         {
             Player player = Player.m_localPlayer;
-            if (!(bool)player || !(bool)target || target == player || hit == null || target.IsPlayer() || target.IsTamed())
+            if (!player || !target || target == player || hit == null || target.IsPlayer() || target.IsTamed())
             {
                 return;
             }
-            ZDO zdo = (bool)player.m_nview && player.m_nview.IsValid() ? player.m_nview.GetZDO() : null;
+            ZDO zdo = player.m_nview && player.m_nview.IsValid() ? player.m_nview.GetZDO() : null;
             if (zdo == null)
             {
                 return;
