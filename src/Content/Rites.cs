@@ -600,7 +600,7 @@ namespace Elvatec.Content
                 long plantedTicks = zdo.GetLong(Orchard.PlantedKey);
                 // Orchard saplings count as grown after a fixed 3600 seconds, not after a time
                 // read from the tree.
-                required = 3600f;
+                required = Orchard.MatureSeconds;
                 if (plantedTicks <= 0 || !Orchard.Woods.Any(wood => zdo.GetPrefab() == wood.Tree.GetStableHashCode()))
                 {
                     player.Message(MessageHud.MessageType.Center, "$km_bonemeal_growth_no");
