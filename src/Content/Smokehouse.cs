@@ -536,7 +536,7 @@ static class Smokehouse
             CookingStation.ItemConversion conversion = value != "" ? station.GetItemConversion(value) : null;
             // The stored string must match the conversion's source item name exactly, so a slot
             // holding an already finished item adds no remaining time.
-            if (conversion != null && (bool)conversion.m_from && conversion.m_from.name == value)
+            if (conversion != null && conversion.m_from && conversion.m_from.name == value)
             {
                 // Remaining time is cook time minus time already spent, plus one second of margin.
                 // For example, a 180 s recipe that has run 150 s leaves 31 s; the slowest slot
