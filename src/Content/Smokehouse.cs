@@ -375,9 +375,9 @@ static class Smokehouse
         recipe.AddRequirement("Wood", MaxWood);
         recipe.AddRequirement("Stone", 12);
         recipe.AddRequirement("BronzeNails", 8);
-        var piece2 = new CustomPiece(prefab, false, recipe);
-        piece2.Piece.m_icon = Visuals.RenderIcon(prefab);
-        PieceManager.Instance.AddPiece(piece2);
+        var customPiece = new CustomPiece(prefab, false, recipe);
+        customPiece.Piece.m_icon = Visuals.RenderIcon(prefab);
+        PieceManager.Instance.AddPiece(customPiece);
         return true;
     }
 
@@ -504,9 +504,9 @@ static class Smokehouse
         recipe.AddRequirement("Wood", 12);
         recipe.AddRequirement("LeatherScraps", 4);
         recipe.AddRequirement("Resin", 2);
-        var piece2 = new CustomPiece(prefab, false, recipe);
-        piece2.Piece.m_icon = Visuals.RenderIcon(prefab);
-        PieceManager.Instance.AddPiece(piece2);
+        var customPiece = new CustomPiece(prefab, false, recipe);
+        customPiece.Piece.m_icon = Visuals.RenderIcon(prefab);
+        PieceManager.Instance.AddPiece(customPiece);
         return true;
     }
 
@@ -527,7 +527,7 @@ static class Smokehouse
         // Each fuel unit lasts m_secPerFuel seconds, so 3 wood at 90 s per wood gives 270 s of
         // work left.
         float left = zdo.GetFloat(ZDOVars.s_fuel, 0f) * station.m_secPerFuel;
-        float left2 = 0f;
+        float needed = 0f;
         for (int i = 0; i < station.m_slots.Length; i++)
         {
             // The slot keys here count from 0 ("slot0"), while the slot transforms are named from
@@ -541,13 +541,13 @@ static class Smokehouse
                 // Remaining time is cook time minus time already spent, plus one second of margin.
                 // For example, a 180 s recipe that has run 150 s leaves 31 s; the slowest slot
                 // sets the limit.
-                left2 = Mathf.Max(left2, conversion.m_cookTime - zdo.GetFloat("slot" + i, 0f) + 1f);
+                needed = Mathf.Max(needed, conversion.m_cookTime - zdo.GetFloat("slot" + i, 0f) + 1f);
             }
         }
         // Both the wood left and the remaining cook time cap the result, then it is clamped to
         // 0..elapsed. With 2 wood at 90 s each (180 s), a slowest slot needing 31 s and 600 s
-        // elapsed, the result is 31. With empty slots left2 stays 0, so the result is 0.
-        return Mathf.Clamp(Mathf.Min(left2, left), 0f, elapsed);
+        // elapsed, the result is 31. With empty slots needed stays 0, so the result is 0.
+        return Mathf.Clamp(Mathf.Min(needed, left), 0f, elapsed);
     }
 
     public static bool IsDry(Vector3 top)
