@@ -75,9 +75,9 @@ namespace Elvatec.Content
             { Jotunn.Logger.LogError(id + ": Vorlage " + Template + ", Brennstoff " + fuel + " oder Fackel fehlt"); return; }
             // Removing drops and Destructible leaves WearNTear as the only thing that damages the
             // piece.
-            foreach (Component dye in prefab.GetComponentsInChildren<DropOnDestroyed>(true)
+            foreach (Component breakable in prefab.GetComponentsInChildren<DropOnDestroyed>(true)
                 .Cast<Component>().Concat(prefab.GetComponentsInChildren<Destructible>(true)).ToList())
-                Object.DestroyImmediate(dye);
+                Object.DestroyImmediate(breakable);
 
             GameObject lit = new GameObject(LitName) { layer = prefab.layer };
             lit.transform.SetParent(prefab.transform, false);
@@ -88,7 +88,7 @@ namespace Elvatec.Content
                 .Where(t => t != prefab.transform && t != lit.transform).Distinct().ToList();
             // Only the top-most glowing transforms move, so nested ones keep their parent. World
             // position is kept, so nothing shifts visually.
-            foreach (Transform env in glowing.Where(t => !glowing.Contains(t.parent))) env.SetParent(lit.transform, true);
+            foreach (Transform glow in glowing.Where(t => !glowing.Contains(t.parent))) glow.SetParent(lit.transform, true);
             // The lit object starts off and is given to the Fireplace below as its enabled object.
             // With zero start fuel, a placed lantern is dark until fuelled.
             lit.SetActive(false);
