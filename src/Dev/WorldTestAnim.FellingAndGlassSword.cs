@@ -36,7 +36,7 @@ internal static partial class WorldTestAnim
         ItemDrop.ItemData itemData = Give(player, "KM_Fellir", 1, 1);
         // A missing tree or axe is recorded as a failure and skips straight to
         // cleanup, so the beech stage still runs.
-        if (!(bool)oak || itemData == null)
+        if (!oak || itemData == null)
         {
             problems.Add("Eiche oder Fellir fehlt");
         }
@@ -83,7 +83,7 @@ internal static partial class WorldTestAnim
         Reset(player);
         GameObject beech = Spawn("Beech1", treeSpot, Quaternion.identity, true);
         ItemDrop.ItemData itemData2 = Give(player, "KM_AxeFlametal", 1, 1);
-        if (!(bool)beech || itemData2 == null)
+        if (!beech || itemData2 == null)
         {
             problems.Add("Buche oder Flametal-Axt fehlt");
         }
@@ -138,8 +138,8 @@ internal static partial class WorldTestAnim
         // An axe still left in the inventory is reused before a new one is given,
         // so two copies don't pile up.
         ItemDrop.ItemData itemData3 = player.GetInventory().GetAllItems()
-            .FirstOrDefault((ItemDrop.ItemData i) => (bool)i.m_dropPrefab && i.m_dropPrefab.name == "KM_AxeFlametal") ?? Give(player, "KM_AxeFlametal", 1, 1);
-        if (!(bool)tree || itemData3 == null)
+            .FirstOrDefault((ItemDrop.ItemData i) => i.m_dropPrefab && i.m_dropPrefab.name == "KM_AxeFlametal") ?? Give(player, "KM_AxeFlametal", 1, 1);
+        if (!tree || itemData3 == null)
         {
             problems.Add("Obstbaum oder Axt fehlt");
         }
@@ -155,9 +155,9 @@ internal static partial class WorldTestAnim
             // prefab named by CloneFrom; when that prefab or component is absent the
             // list is empty and the check fails.
             Destructible component2 = ZNetScene.instance.GetPrefab(def.CloneFrom)?.GetComponent<Destructible>();
-            List<string> hitFx = (((bool)component) ? EffectNames(component.m_hitEffect) : new List<string>());
-            List<string> fellFx = (((bool)component) ? EffectNames(component.m_destroyedEffect) : new List<string>());
-            List<string> templateFx = (((bool)component2) ? EffectNames(component2.m_destroyedEffect) : new List<string>());
+            List<string> hitFx = (component ? EffectNames(component.m_hitEffect) : new List<string>());
+            List<string> fellFx = (component ? EffectNames(component.m_destroyedEffect) : new List<string>());
+            List<string> templateFx = (component2 ? EffectNames(component2.m_destroyedEffect) : new List<string>());
             // The beech's destroyed effects are collected to prove later that none of
             // them, such as a falling trunk, show up for the orchard tree.
             List<string> beechFx = EffectNames(ZNetScene.instance.GetPrefab("Beech1")?.GetComponent<TreeBase>()?.m_destroyedEffect);
@@ -180,7 +180,7 @@ internal static partial class WorldTestAnim
             // Instance IDs of TimedDestruction objects that already exist, so only
             // effects spawned by the felling are counted.
             var running = new HashSet<int>(from t in UnityEngine.Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None)
-                                           where (bool)t
+                                           where t
                                            select t.GetInstanceID());
             int hits = 0;
             // firstHit is -1 until the first hit is seen; it then keeps the time of the
@@ -188,7 +188,7 @@ internal static partial class WorldTestAnim
             float firstHit = -1f;
             // The orchard tree gets up to 6 hits and stops early once it is destroyed. Only the
             // first hit takes screenshots.
-            while ((bool)tree && hits < 6)
+            while (tree && hits < 6)
             {
                 var chop = new Chop();
                 yield return DoChop(player, tree, chop, (hits == 0) ? shots : null, camPos2, camAt2);
@@ -208,13 +208,13 @@ internal static partial class WorldTestAnim
             TimedDestruction timedDestruction = list.FirstOrDefault(t => templateVfx.Contains(Utils.GetPrefabName(t.gameObject)));
             // Records the first template effect found and its x scale, so the report shows whether
             // the effect was sized with the tree.
-            string templateSeen = (((bool)timedDestruction) ? $"{Utils.GetPrefabName(timedDestruction.gameObject)} (Größe ×{timedDestruction.transform.localScale.x:0.00})" : null);
+            string templateSeen = (timedDestruction ? $"{Utils.GetPrefabName(timedDestruction.gameObject)} (Größe ×{timedDestruction.transform.localScale.x:0.00})" : null);
             yield return new WaitForSeconds(0.6f);
             shots.Add(camPos2, camAt2, 55f);
             files.Add(shots.Save());
             // A destroyed Unity object tests false, so a tree gone after chopping
             // counts as felled.
-            bool felled = !(bool)tree;
+            bool felled = !tree;
             int wood = ItemDrop.s_instances.Where(d => d && Utils.GetPrefabName(d.gameObject) == woodId).Sum((ItemDrop d) => d.m_itemData.m_stack) - woodBefore;
             // It fails if the tree stands, no new wood dropped, the effects don't
             // match, no hit was seen, the beech list is empty, a beech effect
@@ -307,7 +307,7 @@ internal static partial class WorldTestAnim
         {
             wall = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), vector + Vector3.up * num, Quaternion.LookRotation(fwd));
             wearNTear = wall.GetComponent<WearNTear>();
-            if ((bool)wearNTear)
+            if (wearNTear)
             {
                 // Turned off so the unsupported walls don't wear themselves down
                 // before the sword hits them.
@@ -328,7 +328,7 @@ internal static partial class WorldTestAnim
         // Crystal shard effects already in the world are counted first, so only
         // shards from this break are counted.
         int shardsBefore = (from t in UnityEngine.Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None)
-                            where (bool)t && t.name.StartsWith("fx_crystal_destruction", StringComparison.Ordinal)
+                            where t && t.name.StartsWith("fx_crystal_destruction", StringComparison.Ordinal)
                             select t).Count();
         // Extra stamina so the attack can't be refused for want of it.
         player.AddStamina(500f);
@@ -380,11 +380,11 @@ internal static partial class WorldTestAnim
         float hitAt = EventAt(player, attackStart, new string[] { "OnAttackTrigger", "Hit" });
         // The hand counts as empty only when both the item instance and its hash are
         // cleared, so a late respawn of the model would fail this check.
-        bool handEmpty = !(bool)visEquipment.m_rightItemInstance && visEquipment.m_currentRightItemHash == 0;
+        bool handEmpty = !visEquipment.m_rightItemInstance && visEquipment.m_currentRightItemHash == 0;
         int leftovers = visEquipment.m_rightHand.GetComponentsInChildren<Renderer>(includeInactive: true).Length - handRenderers;
         int stance = player.m_animator.GetInteger("statei");
         int shards = (from t in UnityEngine.Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None)
-                      where (bool)t && t.name.StartsWith("fx_crystal_destruction", StringComparison.Ordinal)
+                      where t && t.name.StartsWith("fx_crystal_destruction", StringComparison.Ordinal)
                       select t).Count() - shardsBefore;
         string stuck = trace.Stuck();
         bool attackLeft = !player.InAttack();
