@@ -33,16 +33,16 @@ internal static partial class WorldTestAnim
         Vector3 camPos = home - fwd * 5.5f + right * 4.5f + Vector3.up * 3.2f;
         Vector3 camAt = treeSpot + Vector3.up * 3f;
         GameObject oak = Spawn("Oak1", treeSpot, Quaternion.identity, true);
-        ItemDrop.ItemData itemData = Give(player, "KM_Fellir", 1, 1);
+        ItemDrop.ItemData fellir = Give(player, "KM_Fellir", 1, 1);
         // A missing tree or axe is recorded as a failure and skips straight to
         // cleanup, so the beech stage still runs.
-        if (!oak || itemData == null)
+        if (!oak || fellir == null)
         {
             problems.Add("Eiche oder Fellir fehlt");
         }
         else
         {
-            player.EquipItem(itemData, false);
+            player.EquipItem(fellir, false);
             // The 1.2 s pause lets the equip take effect before the first swing is
             // measured.
             yield return new WaitForSeconds(1.2f);
@@ -70,11 +70,11 @@ internal static partial class WorldTestAnim
         WorldTest.RemoveAll(player, "KM_Fellir");
         Remove(oak);
         RemoveDrops(stage, 70f);
-        foreach (Destructible item in UnityEngine.Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None).Where(d => d && Vector3.Distance(d.transform.position, treeSpot) < 12f))
+        foreach (Destructible leftover in UnityEngine.Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None).Where(d => d && Vector3.Distance(d.transform.position, treeSpot) < 12f))
         {
             // Leftover destructibles such as stumps or logs are destroyed through ZNetScene so
             // the networked copies go too, and the next tree starts on clear ground.
-            ZNetScene.instance.Destroy(item.gameObject);
+            ZNetScene.instance.Destroy(leftover.gameObject);
         }
         yield return new WaitForSeconds(0.6f);
 
@@ -82,14 +82,14 @@ internal static partial class WorldTestAnim
         // the shots line up.
         Reset(player);
         GameObject beech = Spawn("Beech1", treeSpot, Quaternion.identity, true);
-        ItemDrop.ItemData itemData2 = Give(player, "KM_AxeFlametal", 1, 1);
-        if (!beech || itemData2 == null)
+        ItemDrop.ItemData flametalAxe = Give(player, "KM_AxeFlametal", 1, 1);
+        if (!beech || flametalAxe == null)
         {
             problems.Add("Buche oder Flametal-Axt fehlt");
         }
         else
         {
-            player.EquipItem(itemData2, false);
+            player.EquipItem(flametalAxe, false);
             yield return new WaitForSeconds(1.2f);
             var shots = new Shots("faellen_schmiedeaxt");
             var first = new Chop();
@@ -114,8 +114,8 @@ internal static partial class WorldTestAnim
             files.Add(shots.Save());
             // The first hit passes if it either fells the beech or visibly shakes it (over 0.2°)
             // and it settles again.
-            bool flag = first.Felled || (first.Shake > 0.2f && first.Calm);
-            if (!first.Swung || first.HitAt < 0f || !flag || !chop.Felled || !chop.Log || chop.Tilt < 60f)
+            bool firstHitOk = first.Felled || (first.Shake > 0.2f && first.Calm);
+            if (!first.Swung || first.HitAt < 0f || !firstHitOk || !chop.Felled || !chop.Log || chop.Tilt < 60f)
             {
                 problems.Add($"Flametal-Axt an der Buche: erster Hieb Treffer {Sec(first.HitAt)}, schüttelt {first.Shake:0.00}° und kommt zur Ruhe {first.Calm}, " + $"nach {hits} Hieben gefällt {chop.Felled}, Stamm kippt {chop.Tilt:0}°");
             }
@@ -124,9 +124,9 @@ internal static partial class WorldTestAnim
         EmptyHands(player);
         Remove(beech);
         RemoveDrops(stage, 70f);
-        foreach (Destructible item2 in UnityEngine.Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None).Where(d => d && Vector3.Distance(d.transform.position, treeSpot) < 12f))
+        foreach (Destructible leftover in UnityEngine.Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None).Where(d => d && Vector3.Distance(d.transform.position, treeSpot) < 12f))
         {
-            ZNetScene.instance.Destroy(item2.gameObject);
+            ZNetScene.instance.Destroy(leftover.gameObject);
         }
         yield return new WaitForSeconds(0.6f);
 
@@ -137,9 +137,9 @@ internal static partial class WorldTestAnim
         GameObject tree = ((def != null) ? Spawn(def.Id, home + fwd * 1.9f, Quaternion.identity, true) : null);
         // An axe still left in the inventory is reused before a new one is given,
         // so two copies don't pile up.
-        ItemDrop.ItemData itemData3 = player.GetInventory().GetAllItems()
+        ItemDrop.ItemData axe = player.GetInventory().GetAllItems()
             .FirstOrDefault((ItemDrop.ItemData i) => i.m_dropPrefab && i.m_dropPrefab.name == "KM_AxeFlametal") ?? Give(player, "KM_AxeFlametal", 1, 1);
-        if (!tree || itemData3 == null)
+        if (!tree || axe == null)
         {
             problems.Add("Obstbaum oder Axt fehlt");
         }
@@ -148,16 +148,16 @@ internal static partial class WorldTestAnim
             // Spawned trees start at prefab scale; the configured scale is applied by
             // hand so hits and effects match how the tree looks in play.
             tree.transform.localScale = Vector3.one * def.Scale;
-            player.EquipItem(itemData3, false);
+            player.EquipItem(axe, false);
             yield return new WaitForSeconds(1.2f);
-            Destructible component = tree.GetComponent<Destructible>();
+            Destructible treeDestructible = tree.GetComponent<Destructible>();
             // Effect lists are compared against the Destructible of the template
             // prefab named by CloneFrom; when that prefab or component is absent the
             // list is empty and the check fails.
-            Destructible component2 = ZNetScene.instance.GetPrefab(def.CloneFrom)?.GetComponent<Destructible>();
-            List<string> hitFx = (component ? EffectNames(component.m_hitEffect) : new List<string>());
-            List<string> fellFx = (component ? EffectNames(component.m_destroyedEffect) : new List<string>());
-            List<string> templateFx = (component2 ? EffectNames(component2.m_destroyedEffect) : new List<string>());
+            Destructible templateDestructible = ZNetScene.instance.GetPrefab(def.CloneFrom)?.GetComponent<Destructible>();
+            List<string> hitFx = (treeDestructible ? EffectNames(treeDestructible.m_hitEffect) : new List<string>());
+            List<string> fellFx = (treeDestructible ? EffectNames(treeDestructible.m_destroyedEffect) : new List<string>());
+            List<string> templateFx = (templateDestructible ? EffectNames(templateDestructible.m_destroyedEffect) : new List<string>());
             // The beech's destroyed effects are collected to prove later that none of
             // them, such as a falling trunk, show up for the orchard tree.
             List<string> beechFx = EffectNames(ZNetScene.instance.GetPrefab("Beech1")?.GetComponent<TreeBase>()?.m_destroyedEffect);
@@ -203,12 +203,12 @@ internal static partial class WorldTestAnim
             }
             // Gathered after the last hit so that both the beech effects and the template effects
             // show up in a single world scan.
-            List<TimedDestruction> list = UnityEngine.Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None).Where(t => t && !running.Contains(t.GetInstanceID())).ToList();
-            List<string> beechSeen = list.Select((TimedDestruction t) => Utils.GetPrefabName(t.gameObject)).Where(beechFx.Contains).Distinct().ToList();
-            TimedDestruction timedDestruction = list.FirstOrDefault(t => templateVfx.Contains(Utils.GetPrefabName(t.gameObject)));
+            List<TimedDestruction> newEffects = UnityEngine.Object.FindObjectsByType<TimedDestruction>(FindObjectsSortMode.None).Where(t => t && !running.Contains(t.GetInstanceID())).ToList();
+            List<string> beechSeen = newEffects.Select((TimedDestruction t) => Utils.GetPrefabName(t.gameObject)).Where(beechFx.Contains).Distinct().ToList();
+            TimedDestruction templateEffect = newEffects.FirstOrDefault(t => templateVfx.Contains(Utils.GetPrefabName(t.gameObject)));
             // Records the first template effect found and its x scale, so the report shows whether
             // the effect was sized with the tree.
-            string templateSeen = (timedDestruction ? $"{Utils.GetPrefabName(timedDestruction.gameObject)} (Größe ×{timedDestruction.transform.localScale.x:0.00})" : null);
+            string templateSeen = (templateEffect ? $"{Utils.GetPrefabName(templateEffect.gameObject)} (Größe ×{templateEffect.transform.localScale.x:0.00})" : null);
             yield return new WaitForSeconds(0.6f);
             shots.Add(camPos2, camAt2, 55f);
             files.Add(shots.Save());
@@ -273,39 +273,39 @@ internal static partial class WorldTestAnim
         player.EquipItem(sword, false);
         yield return new WaitForSeconds(1f);
 
-        Vector3 position = visEquipment.m_rightHand.position;
+        Vector3 handPos = visEquipment.m_rightHand.position;
         var bladeShots = new Shots("glasschwert_klinge");
         // Pixels are counted from a camera 1.3 ahead, 0.5 right and 0.25 up of the
         // hand, aimed just in front of it; 400 pixels or more counts as visible
         // later.
-        int handPixels = BladePixels(visEquipment.m_rightItemInstance, position + fwd * 1.3f + right * 0.5f + Vector3.up * 0.25f, position + fwd * 0.2f, 45f, bladeShots);
-        Vector3 position2 = stage + fwd * 3.4f - right * 1.6f;
+        int handPixels = BladePixels(visEquipment.m_rightItemInstance, handPos + fwd * 1.3f + right * 0.5f + Vector3.up * 0.25f, handPos + fwd * 0.2f, 45f, bladeShots);
+        Vector3 groundSpot = stage + fwd * 3.4f - right * 1.6f;
         // The ground copy is placed 0.4 above the terrain so it drops and settles
         // instead of spawning inside the ground.
-        position2.y = ZoneSystem.instance.GetGroundHeight(position2) + 0.4f;
-        GameObject groundSword = UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab("KM_SwordGlass"), position2, Quaternion.Euler(0f, 30f, 0f));
+        groundSpot.y = ZoneSystem.instance.GetGroundHeight(groundSpot) + 0.4f;
+        GameObject groundSword = UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab("KM_SwordGlass"), groundSpot, Quaternion.Euler(0f, 30f, 0f));
         WorldTestAnim.Spawned.Add(groundSword);
         yield return new WaitForSeconds(1.6f);
 
-        Vector3 position3 = groundSword.transform.position;
+        Vector3 groundPos = groundSword.transform.position;
         // A sword lying on the ground must stay under 400 pixels, which is the
         // opposite of the hand check.
-        int groundPixels = BladePixels(groundSword, position3 + Vector3.up * 1.1f + fwd * 0.5f, position3, 50f, bladeShots);
+        int groundPixels = BladePixels(groundSword, groundPos + Vector3.up * 1.1f + fwd * 0.5f, groundPos, 50f, bladeShots);
         string bladeShotsSaved = bladeShots.Save();
         Remove(groundSword);
         // With durability at 1, the first hit on the wall is expected to break the
         // sword.
         sword.m_durability = 1f;
-        Vector3 vector = player.transform.position + fwd * 1.25f;
+        Vector3 wallSpot = player.transform.position + fwd * 1.25f;
         var walls = new List<GameObject>();
         // Two wall pieces at 0.8 and 2.6 height, 1.25 ahead of the player, so the
         // swing hits wood whatever its arc.
-        float[] array = new float[2] { 0.8f, 2.6f };
+        float[] wallHeights = new float[2] { 0.8f, 2.6f };
         GameObject wall;
         WearNTear wearNTear;
-        foreach (float num in array)
+        foreach (float height in wallHeights)
         {
-            wall = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), vector + Vector3.up * num, Quaternion.LookRotation(fwd));
+            wall = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), wallSpot + Vector3.up * height, Quaternion.LookRotation(fwd));
             wearNTear = wall.GetComponent<WearNTear>();
             if (wearNTear)
             {
@@ -319,9 +319,9 @@ internal static partial class WorldTestAnim
         yield return new WaitForSeconds(0.5f);
 
         Look(player, fwd, 0f);
-        Vector3 position4 = player.transform.position;
-        Vector3 cameraPos = position4 - fwd * 0.3f + right * 2.8f + Vector3.up * 1.5f;
-        Vector3 cameraTarget = position4 + fwd * 0.5f + Vector3.up * 1.15f;
+        Vector3 playerPos = player.transform.position;
+        Vector3 cameraPos = playerPos - fwd * 0.3f + right * 2.8f + Vector3.up * 1.5f;
+        Vector3 cameraTarget = playerPos + fwd * 0.5f + Vector3.up * 1.15f;
         var breakShots = new Shots("glasschwert_bruch");
         breakShots.Add(cameraPos, cameraTarget, 45f);
         var trace = new Trace(player.m_animator);
@@ -395,9 +395,9 @@ internal static partial class WorldTestAnim
         yield return new WaitForSeconds(1.2f);
 
         string breakShotsSaved = breakShots.Save();
-        foreach (GameObject item in walls)
+        foreach (GameObject piece in walls)
         {
-            WorldTestAnim.Remove(item);
+            WorldTestAnim.Remove(piece);
         }
         EmptyHands(player);
         WorldTest.RemoveAll(player, "KM_SwordGlass");
