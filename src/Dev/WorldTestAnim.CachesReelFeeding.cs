@@ -50,7 +50,7 @@ internal static partial class WorldTestAnim
       if (first) shots.Add(eye, look, 45f);
       // The animator trace starts before Interact so the open animation is sampled from its first
       // frame.
-      var trace = new Trace(((Character)player).m_animator);
+      var trace = new Trace(player.m_animator);
       var t0 = Time.time;
       player.Interact(go, false, false);
       yield return Sample(trace, 0.7f, null);
@@ -129,10 +129,10 @@ internal static partial class WorldTestAnim
       var at = reel.player.transform.position;
       var mid = (reel.bobber.transform.position + at) * 0.5f;
       shots.Add(at - fwd * 2.2f + right * 1.6f + Vector3.up * 2f, mid + Vector3.up * 0.8f, 55f);
-      var trace = new Trace(((Character)reel.player).m_animator);
+      var trace = new Trace(reel.player.m_animator);
       var length = reel.bobber.m_lineLength;
       var t0 = Time.time;
-      ((Character)reel.player).m_blocking = true;
+      reel.player.m_blocking = true;
       yield return Sample(trace, 2f, reel.Reeling);
       if (reel.bobber)
       {
@@ -145,7 +145,7 @@ internal static partial class WorldTestAnim
         reel.bobber.m_lineLength = 0.45f;
       }
       yield return Until(reel.LineIn, 4f);
-      ((Character)reel.player).m_blocking = false;
+      reel.player.m_blocking = false;
       yield return Sample(trace, 0.6f, null);
       reel.c.ReelClips = trace.NewClips;
       reel.c.Stuck = trace.Stuck();
@@ -293,7 +293,7 @@ internal static partial class WorldTestAnim
     // While reeling, the animator's 'blocking' parameter must be seen at least once.
     public bool Reeling(float t)
     {
-      c.ReelParam = c.ReelParam || ((Character)player).m_animator.GetBool("blocking");
+      c.ReelParam = c.ReelParam || player.m_animator.GetBool("blocking");
       return false;
     }
 
