@@ -31,19 +31,19 @@ internal static partial class WorldTestAnim
             Left = player.GetLeftItem() == item,
             Stance = player.m_animator.GetInteger("statei"),
         };
-        GameObject obj = a.Left ? vis.m_leftItemInstance : vis.m_rightItemInstance;
+        GameObject model = a.Left ? vis.m_leftItemInstance : vis.m_rightItemInstance;
         Transform hand = a.Left ? vis.m_leftHand : vis.m_rightHand;
-        if (!obj || !hand)
+        if (!model || !hand)
         {
             return a;
         }
 
         // Schwebt die Ausstattung woanders, steht sie nicht in der Hand.
-        a.InHand = obj.transform.parent == hand && obj.activeInHierarchy;
-        a.Joint = obj.transform.parent ? obj.transform.parent.name : "-";
-        a.Pos = obj.transform.localPosition;
-        a.Euler = obj.transform.localEulerAngles;
-        if (MeshBounds(obj, out Bounds box))
+        a.InHand = model.transform.parent == hand && model.activeInHierarchy;
+        a.Joint = model.transform.parent ? model.transform.parent.name : "-";
+        a.Pos = model.transform.localPosition;
+        a.Euler = model.transform.localEulerAngles;
+        if (MeshBounds(model, out Bounds box))
         {
             // Gap is the distance from the hand to the nearest point of the model's world bounding
             // box, zero when the hand lies inside the box; more than 0.08 m counts as a model
@@ -63,7 +63,7 @@ internal static partial class WorldTestAnim
             a.Reach = far;
 
             // Die Punkte der Schlag-Spur müssen am Modell liegen, nicht daneben.
-            foreach (MeleeWeaponTrail trail in obj.GetComponentsInChildren<MeleeWeaponTrail>(true))
+            foreach (MeleeWeaponTrail trail in model.GetComponentsInChildren<MeleeWeaponTrail>(true))
             {
                 a.Trails++;
                 // Base and tip of each trail are checked on their own, and only the worst distance
