@@ -124,7 +124,7 @@ namespace Elvatec.Dev
 
             // The local player's animator is the reference for every trigger, so this check needs
             // a player in the world; without one it throws.
-            Animator playerController = ((Character)Player.m_localPlayer).m_animator;
+            Animator playerController = Player.m_localPlayer.m_animator;
             HashSet<string> triggers = new HashSet<string>(playerController.parameters.Where(p => p.type == AnimatorControllerParameterType.Trigger).Select(p => p.name));
             foreach ((string item, string copy) in ItemClones)
             {

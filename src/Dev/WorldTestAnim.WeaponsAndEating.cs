@@ -382,7 +382,7 @@ namespace Elvatec.Dev
             // Food and status effects are cleared first, because a full stomach or an active
             // effect could make CanConsumeItem refuse the item.
             player.ClearFood();
-            ((Character)player).GetSEMan().RemoveAllStatusEffects(true);
+            player.GetSEMan().RemoveAllStatusEffects(true);
             yield return new WaitForSeconds(0.4f);
             // Exactly one item is given so that its absence afterwards proves it was eaten.
             var item = Give(player, id, 1, 1);
@@ -568,7 +568,7 @@ namespace Elvatec.Dev
             // Food and effects from all samples are cleared so later tests do not start with a fed
             // player.
             player.ClearFood();
-            ((Character)player).GetSEMan().RemoveAllStatusEffects(true);
+            player.GetSEMan().RemoveAllStatusEffects(true);
             if (bad.Count == 0)
             {
                 WorldTest.Ok($"{P}, Essen und Trinken: {good.Count} Mod-Items verzehrt – Auslöser " +
