@@ -131,10 +131,10 @@ namespace Elvatec.Dev
             yield return DoFeast(player, def.CloneFrom, vanilla, "vorlage_" + def.CloneFrom.ToLowerInvariant());
             Meal mine = new Meal();
             yield return DoFeast(player, def.Id, mine, "festmahl");
-            ItemDrop.ItemData.SharedData squire = Shared("Feaster");
+            ItemDrop.ItemData.SharedData feaster = Shared("Feaster");
             // Checks that the tray attack animation name exists as a Trigger parameter on the
             // player's animator, and is false when the Feaster item is not found.
-            bool tray = squire != null && HasParameter(player.m_animator, squire.m_attack.m_attackAnimation, AnimatorControllerParameterType.Trigger);
+            bool tray = feaster != null && HasParameter(player.m_animator, feaster.m_attack.m_attackAnimation, AnimatorControllerParameterType.Trigger);
             // Without a template table that can be eaten there is nothing to compare against, so
             // the test reports a soft problem and stops before judging the own table.
             if (!vanilla.Placed || !vanilla.Ate)
@@ -157,7 +157,7 @@ namespace Elvatec.Dev
                 WorldTest.Ok(P + ", Festmahl " + def.Id + " (wie " + def.CloneFrom + "): Essen von der Tafel löst '" + mine.Trigger + "' aus, Klips " + string.Join("/", mine.Clips)
                     + ", " + string.Format("ein Stück liegt dabei in der Hand ({0}, {1:0.00} m) und verschwindet danach; eine Portion weniger ", mine.Shown, mine.Reach)
                     + string.Format("({0} → {1}), beim Leeren schalten {2} Teile der Tafel um wie bei der Vorlage; ", mine.Before, mine.After, mine.PartsChanged)
-                    + "das Serviertablett baut mit '" + squire.m_attack.m_attackAnimation + "' – " + mine.File);
+                    + "das Serviertablett baut mit '" + feaster.m_attack.m_attackAnimation + "' – " + mine.File);
             }
             else
             {
@@ -201,10 +201,10 @@ namespace Elvatec.Dev
             o.Worn = player.IsItemEquiped(item);
             o.Slot = type.ToString();
             // Destroyed instances compare as false in Unity and are dropped before counting.
-            List<GameObject> list = Instances(vis, type).Where(i => i).ToList();
-            o.Instances = list.Count;
+            List<GameObject> instances = Instances(vis, type).Where(i => i).ToList();
+            o.Instances = instances.Count;
             // Das ganze Unterobjekt absuchen.
-            foreach (GameObject i in list)
+            foreach (GameObject i in instances)
             {
                 SkinnedMeshRenderer[] skins = i.GetComponentsInChildren<SkinnedMeshRenderer>(true);
                 o.Skinned += skins.Length;
@@ -251,11 +251,11 @@ namespace Elvatec.Dev
                 Outfit mine = new Outfit();
                 yield return DoWear(player, id, mine);
                 // Bei der Kochmütze zählen die Teile nicht mit.
-                bool smock = id == "KM_ChefHat";
+                bool chefHat = id == "KM_ChefHat";
                 // Instances == 0 passes OnBody, since an item with no visual instances has nothing
                 // to attach. Position must agree within 1 cm and rotation within 1 degree.
                 if (mine.Worn && mine.Slot == theirs.Slot && mine.Instances == theirs.Instances
-                    && mine.Joint == theirs.Joint && (smock || (mine.Skinned == theirs.Skinned && mine.Cloths == theirs.Cloths && mine.Meshes == theirs.Meshes))
+                    && mine.Joint == theirs.Joint && (chefHat || (mine.Skinned == theirs.Skinned && mine.Cloths == theirs.Cloths && mine.Meshes == theirs.Meshes))
                     && mine.BodyTexture == theirs.BodyTexture
                     && (mine.Instances == 0 || mine.OnBody)
                     && Vector3.Distance(mine.Pos, theirs.Pos) < 0.01f
@@ -282,7 +282,7 @@ namespace Elvatec.Dev
             foreach (var set in sets)
             {
                 // The set name doubles as the filmstrip name and as the label in problem lines.
-                string templateId = set.Name;
+                string setName = set.Name;
                 Reset(player);
                 player.UnequipAllItems();
                 List<ItemDrop.ItemData> worn = new List<ItemDrop.ItemData>();
@@ -297,7 +297,7 @@ namespace Elvatec.Dev
                 GameObject hat = vis.m_helmetItemInstance;
                 GameObject shoulder = vis.m_shoulderItemInstances?.FirstOrDefault(i => i);
                 SkinnedMeshRenderer capeSkin = shoulder ? shoulder.GetComponentInChildren<SkinnedMeshRenderer>() : null;
-                Shots shots = new Shots(templateId);
+                Shots shots = new Shots(setName);
                 Vector3 p = stage - fwd * 5f;
                 // Places the start 5 m behind the stage on the ground, 5 cm up, so the run does
                 // not start inside terrain.
@@ -355,17 +355,17 @@ namespace Elvatec.Dev
                 // a head exist.
                 if (hat && (hatMax - hatMin > 0.02f || hatMax > 0.35f))
                 {
-                    problems.Add(string.Format("{0}: Kopfbedeckung löst sich vom Kopf ({1:0.00}–{2:0.00} m vom Kopfknochen)", templateId, hatMin, hatMax));
+                    problems.Add(string.Format("{0}: Kopfbedeckung löst sich vom Kopf ({1:0.00}–{2:0.00} m vom Kopfknochen)", setName, hatMin, hatMax));
                 }
                 if (capeSkin && capeMax > 1.2f)
                 {
-                    problems.Add(string.Format("{0}: Umhang bis {1:0.0} m vom Körper entfernt", templateId, capeMax));
+                    problems.Add(string.Format("{0}: Umhang bis {1:0.0} m vom Körper entfernt", setName, capeMax));
                 }
                 // A head path below 3 m means the figure barely moved, so the run is reported as
                 // well as any T-pose over 50 ms.
                 if (headPath < 3f || trace.TPose > 0.05f)
                 {
-                    problems.Add(string.Format("{0}: gelaufen {1:0.0} m, T-Haltung {2:0.00} s", templateId, headPath, trace.TPose));
+                    problems.Add(string.Format("{0}: gelaufen {1:0.0} m, T-Haltung {2:0.00} s", setName, headPath, trace.TPose));
                 }
                 foreach (ItemDrop.ItemData w in worn) { player.UnequipItem(w); player.GetInventory().RemoveItem(w); }
                 yield return new WaitForSeconds(0.2f);
@@ -467,14 +467,14 @@ namespace Elvatec.Dev
             // The scroll counts as used once that exact item instance is no longer in the
             // inventory.
             bool used = !player.GetInventory().ContainsItem(item);
-            List<string> texts = Triggers(player, start);
+            List<string> triggers = Triggers(player, start);
             string file = shots.Save();
             // Aufräumen: Rezept vergessen, Rollen entfernen.
             SecretRecipes.Forget(player, scroll);
             WorldTest.RemoveAll(player, scroll.Id);
-            // Any trigger recorded since start counts as body movement, so texts must be empty.
+            // Any trigger recorded since start counts as body movement, so triggers must be empty.
             // effects.Count > 0 keeps an empty effect list from passing.
-            if (learned && used && effects.Count > 0 && seen == effects.Count && texts.Count == 0 && trace.Stuck().Length == 0)
+            if (learned && used && effects.Count > 0 && seen == effects.Count && triggers.Count == 0 && trace.Stuck().Length == 0)
             {
                 WorldTest.Ok(P + ", Rezeptrolle lesen: Rezept gelernt, Rolle verbraucht, am Kopf erscheinen die "
                     + seen + " Effekte des Fertigkeits-Aufstiegs (" + string.Join(", ", effects) + "); keine Körper-Bewegung (wie beim Lernen in Vanilla), nichts hängt – " + file);
@@ -482,7 +482,7 @@ namespace Elvatec.Dev
             else
             {
                 Soft(P + ", Rezeptrolle lesen: gelernt " + learned + ", verbraucht " + used + ", Effekte " + seen + " von " + effects.Count + " (" + string.Join(", ", effects)
-                    + "), Auslöser '" + string.Join("+", texts) + "', hängt '" + trace.Stuck() + "' – " + file);
+                    + "), Auslöser '" + string.Join("+", triggers) + "', hängt '" + trace.Stuck() + "' – " + file);
             }
         }
     }

@@ -373,18 +373,18 @@ namespace Elvatec.Dev
             cam.transform.LookAt(target);
             // This uses a temporary texture with a 24-bit depth buffer. It must be released after
             // the readback.
-            var target2 = RenderTexture.GetTemporary(FrameWidth, FrameHeight, 24);
-            cam.targetTexture = target2;
+            var renderTarget = RenderTexture.GetTemporary(FrameWidth, FrameHeight, 24);
+            cam.targetTexture = renderTarget;
             cam.Render();
             // ReadPixels reads from the active render texture, so it is set before the read and
             // reset afterwards.
-            RenderTexture.active = target2;
+            RenderTexture.active = renderTarget;
             var image = new Texture2D(FrameWidth, FrameHeight, TextureFormat.RGB24, false);
             image.ReadPixels(new Rect(0, 0, FrameWidth, FrameHeight), 0, 0);
             image.Apply();
             RenderTexture.active = null;
             cam.targetTexture = null;
-            RenderTexture.ReleaseTemporary(target2);
+            RenderTexture.ReleaseTemporary(renderTarget);
             return image;
         }
 
