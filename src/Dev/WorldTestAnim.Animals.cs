@@ -287,14 +287,14 @@ namespace Elvatec.Dev
                 // The stock partner is found by its spawn id equal to the modded beast's template.
                 // If the template failed to spawn, the pair is reported and skipped. Screenshots
                 // are still saved first.
-                var me = beasts.FirstOrDefault(b => !b.Mod && b.Id == mine.Template);
+                var stock = beasts.FirstOrDefault(b => !b.Mod && b.Id == mine.Template);
                 string pngs = mine.Shots != null ? mine.Shots.Save() : string.Empty;
-                if (me == null) { WorldTestAnim.Soft(P + ", " + mine.Id + ": Vorlage " + mine.Template + " fehlt im Test"); continue; }
+                if (stock == null) { WorldTestAnim.Soft(P + ", " + mine.Id + ": Vorlage " + mine.Template + " fehlt im Test"); continue; }
 
                 var issues = new List<string>();
                 foreach (string cap in new[] { "Stand", "Gang", "Lauf" })
                 {
-                    if (!mine.Gaits.TryGetValue(cap, out var g) || !me.Gaits.TryGetValue(cap, out var r)) { issues.Add(cap + ": nicht gemessen"); continue; }
+                    if (!mine.Gaits.TryGetValue(cap, out var g) || !stock.Gaits.TryGetValue(cap, out var r)) { issues.Add(cap + ": nicht gemessen"); continue; }
                     if (g.NoClip > 0.1f) issues.Add($"{cap}: {g.NoClip:0.0} s ohne Klip");
                     if (!new HashSet<string>(g.Clips).SetEquals(r.Clips)) issues.Add(cap + ": Klips " + string.Join("/", g.Clips) + " statt " + string.Join("/", r.Clips));
                     if (cap == "Stand") continue;
@@ -309,19 +309,19 @@ namespace Elvatec.Dev
                     if (Mathf.Abs(g.Param - g.Speed) > Mathf.Max(0.6f, g.Speed * 0.3f))
                         issues.Add($"{cap}: Animator-Tempo {g.Param:0.0} bei {g.Speed:0.0} m/s");
                 }
-                if (mine.HasConsume != me.HasConsume) issues.Add($"Auslöser 'consume' vorhanden {mine.HasConsume} (Vorlage {me.HasConsume})");
+                if (mine.HasConsume != stock.HasConsume) issues.Add($"Auslöser 'consume' vorhanden {mine.HasConsume} (Vorlage {stock.HasConsume})");
                 var rule = Elvatec.Content.Fauna.Rules.TryGetValue(mine.Id, out var fr) ? fr : null;
                 if (rule != null && rule.IdleTrigger != null && rule.IdleTrigger != "consume")
                     issues.Add("Wühl-Auslöser '" + rule.IdleTrigger + "' wurde nicht geprüft");
                 if (mine.HasConsume && mine.ConsumeClips != null)
                 {
-                    if (mine.ConsumeClips.Count == 0 || (!mine.ConsumeBack && me.ConsumeBack) || mine.ConsumeStuck.Length > 0
-                        || (me.ConsumeClips != null && !new HashSet<string>(mine.ConsumeClips).SetEquals(me.ConsumeClips)))
-                        issues.Add("Fressen/Wühlen: Klips " + string.Join("/", mine.ConsumeClips) + " (Vorlage " + (me.ConsumeClips == null ? "-" : string.Join("/", me.ConsumeClips)) + $"), zurück {mine.ConsumeBack}, hängt '{mine.ConsumeStuck}'");
+                    if (mine.ConsumeClips.Count == 0 || (!mine.ConsumeBack && stock.ConsumeBack) || mine.ConsumeStuck.Length > 0
+                        || (stock.ConsumeClips != null && !new HashSet<string>(mine.ConsumeClips).SetEquals(stock.ConsumeClips)))
+                        issues.Add("Fressen/Wühlen: Klips " + string.Join("/", mine.ConsumeClips) + " (Vorlage " + (stock.ConsumeClips == null ? "-" : string.Join("/", stock.ConsumeClips)) + $"), zurück {mine.ConsumeBack}, hängt '{mine.ConsumeStuck}'");
                 }
                 else if (rule != null && rule.IdleTrigger != null)
                     issues.Add("das Tier soll wühlen/picken, sein Animator kennt den Auslöser aber nicht");
-                if (mine.Doll != me.Doll) issues.Add($"Kadaver {mine.Doll} (Vorlage {me.Doll})");
+                if (mine.Doll != stock.Doll) issues.Add($"Kadaver {mine.Doll} (Vorlage {stock.Doll})");
                 else if (mine.Doll)
                 {
                     if (!mine.DollFur) issues.Add($"Kadaver {mine.DollName} trägt ein anderes Fell als das lebende Tier");
@@ -329,24 +329,24 @@ namespace Elvatec.Dev
                         issues.Add($"Kadaver ×{mine.DollScale:0.00}, das Tier ×{mine.Scale:0.00} – es springt beim Sterben in der Größe");
                     // Carcass drift may exceed the template's by 2 m, with a 3 m floor. A centre
                     // more than 0.6 m below the ground counts as sinking.
-                    if (mine.DollDrift > Mathf.Max(3f, me.DollDrift + 2f) || mine.DollSink < -0.6f)
+                    if (mine.DollDrift > Mathf.Max(3f, stock.DollDrift + 2f) || mine.DollSink < -0.6f)
                         issues.Add($"Kadaver liegt {mine.DollDrift:0.0} m vom Tod entfernt, {mine.DollSink:0.0} m über dem Boden");
                 }
 
-                var w = mine.Gaits.TryGetValue("Gang", out var gw) ? gw : new WorldTestAnim.Gait();
-                var rn = mine.Gaits.TryGetValue("Lauf", out var gn) ? gn : new WorldTestAnim.Gait();
-                var rr = me.Gaits.TryGetValue("Lauf", out var gr) ? gr : new WorldTestAnim.Gait();
+                var walk = mine.Gaits.TryGetValue("Gang", out var gw) ? gw : new WorldTestAnim.Gait();
+                var run = mine.Gaits.TryGetValue("Lauf", out var gn) ? gn : new WorldTestAnim.Gait();
+                var stockRun = stock.Gaits.TryGetValue("Lauf", out var gr) ? gr : new WorldTestAnim.Gait();
                 // Run stride is divided by the modded animal's scale before comparing it to the
                 // template, so a smaller animal is judged relative to its size.
-                string stride = rn.Stride > 0 && rr.Stride > 0 ? $"; im Lauf {rn.Stride / mine.Scale / rr.Stride:0.00}× so weit je Durchlauf wie {mine.Template} (auf die Körpergröße gerechnet)" : string.Empty;
+                string stride = run.Stride > 0 && stockRun.Stride > 0 ? $"; im Lauf {run.Stride / mine.Scale / stockRun.Stride:0.00}× so weit je Durchlauf wie {mine.Template} (auf die Körpergröße gerechnet)" : string.Empty;
                 string fressen = mine.HasConsume && mine.ConsumeClips != null ? "; 'consume' spielt " + string.Join("/", mine.ConsumeClips) + " und kehrt zurück" : string.Empty;
                 string sterben = mine.Doll ? $"; Kadaver {mine.DollName} ×{mine.DollScale:0.00} im Fell des Tiers, bleibt {mine.DollDrift:0.0} m vom Platz liegen" : $"; kein Kadaver, {mine.Effects} Todes-Effekte (wie {mine.Template})";
                 if (issues.Count == 0)
-                    WorldTest.Ok($"{P}, {mine.Id} (wie {mine.Template}, ×{mine.Scale:0.##}): Gang {w.Text}; Lauf {rn.Text} " +
-                                 $"(Vorlage {rr.Speed:0.0} m/s, Knochen {rr.Bones:0}°/s){stride}{fressen}{sterben} – {pngs}");
+                    WorldTest.Ok($"{P}, {mine.Id} (wie {mine.Template}, ×{mine.Scale:0.##}): Gang {walk.Text}; Lauf {run.Text} " +
+                                 $"(Vorlage {stockRun.Speed:0.0} m/s, Knochen {stockRun.Bones:0}°/s){stride}{fressen}{sterben} – {pngs}");
                 else
                     WorldTestAnim.Soft($"{P}, {mine.Id} (wie {mine.Template}): " + string.Join("; ", issues) +
-                                   $" – Gang {w.Text}; Lauf {rn.Text}{stride}{sterben} – {pngs}");
+                                   $" – Gang {walk.Text}; Lauf {run.Text}{stride}{sterben} – {pngs}");
             }
             if (alive > 0) WorldTestAnim.Soft($"{P}, Tiere: {alive} Tiere überlebten den Todesstoß – Kadaver ungeprüft");
 
