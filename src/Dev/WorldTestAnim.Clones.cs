@@ -197,7 +197,7 @@ namespace Elvatec.Dev
                 GameObject model = UnityEngine.Object.Instantiate(attach.gameObject, joint.transform);
                 // Colliders are switched off before activation so the copy never pushes or
                 // triggers anything during the measurement.
-                foreach (Collider carrying in model.GetComponentsInChildren<Collider>(true)) carrying.enabled = false;
+                foreach (Collider collider in model.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
                 model.SetActive(true);
                 model.transform.localPosition = Vector3.zero;
                 model.transform.localRotation = Quaternion.identity;

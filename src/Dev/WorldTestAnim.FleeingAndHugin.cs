@@ -24,11 +24,11 @@ namespace Elvatec.Dev
         private static IEnumerator Fleeing(Player player)
         {
             player.SetGhostMode(false);
-            Vector3 box = stage - fwd * 6;
+            Vector3 startSpot = stage - fwd * 6;
             // Lift the player 5 cm above the sampled ground so the move does not end inside the
             // terrain.
-            box.y = ZoneSystem.instance.GetGroundHeight(box) + 0.05f;
-            Move(player, box);
+            startSpot.y = ZoneSystem.instance.GetGroundHeight(startSpot) + 0.05f;
+            Move(player, startSpot);
             Look(player, fwd, 0);
 
             (string prefab, string flee)[] cases =
@@ -81,13 +81,13 @@ namespace Elvatec.Dev
                 if (shots == 0 && t > 1.4f || shots == 1 && t > 2.3f || shots == 2 && t > 3.2f)
                 {
                     shots++;
-                    foreach (var (_, go, _, local, _) in running.Where(o => o.go))
+                    foreach (var (_, go, _, animalShots, _) in running.Where(o => o.go))
                     {
                         Vector3 at = go.transform.position;
                         // Perpendicular to the animal's heading. The camera sits 4 m to its side
                         // and 1.4 m up, aiming 0.3 m above its feet.
                         Vector3 side_dir = Vector3.Cross(Vector3.up, go.transform.forward);
-                        local.Add(at + side_dir * 4 + Vector3.up * 1.4f, at + Vector3.up * 0.3f, 40);
+                        animalShots.Add(at + side_dir * 4 + Vector3.up * 1.4f, at + Vector3.up * 0.3f, 40);
                     }
                 }
                 yield return null;
@@ -95,9 +95,9 @@ namespace Elvatec.Dev
 
             var motion = new List<string>();
             var problems = new List<string>();
-            foreach (var (name, go, trace, local, begin) in running)
+            foreach (var (name, go, trace, animalShots, begin) in running)
             {
-                string picture = local.Save();
+                string picture = animalShots.Save();
                 float reach = Vector3.Distance(last[name], begin);
                 float fast = peak.TryGetValue(name, out float p) ? p : 0;
                 // A despawned animal counts as zero footsteps.
