@@ -32,7 +32,7 @@ namespace Elvatec.Dev
 
             // checked per plant: id, vanilla template, lift above the ground and
             // the name of the screenshots
-            var carriers = new List<(string id, string template, float wear, string file)>
+            var carriers = new List<(string id, string template, float lift, string file)>
             {
                 ("RaspberryBush", null, 0f, "vorlage_raspberrybush"),
                 (plant?.Id, plant?.CloneFrom, 0f, "pfluecken_strauch"),
@@ -45,11 +45,11 @@ namespace Elvatec.Dev
             // Carriers with a null id are skipped, because no matching plant definition was found.
             // The raspberry bush comes first so that later plants are compared with its trigger
             // and clips.
-            foreach ((string id, string template, float wear, string file) in carriers.Where(c => c.id != null))
+            foreach ((string id, string template, float lift, string file) in carriers.Where(c => c.id != null))
             {
                 Reset(player);
                 Vector3 spot = stage + fwd * 1.3f;
-                spot.y = ZoneSystem.instance.GetGroundHeight(spot) + wear;
+                spot.y = ZoneSystem.instance.GetGroundHeight(spot) + lift;
                 GameObject carrier = Spawn(id, spot, Quaternion.identity);
                 Pickable pickable = carrier ? carrier.GetComponent<Pickable>() : null;
                 if (!pickable)
@@ -175,10 +175,9 @@ namespace Elvatec.Dev
 
                     bool hidden = !Visible(pickable);
                     shots.Add(camPos, camAt, 45f);
-                    int dropped = 0;
-                    // Here picked holds the last seen visibility, and dropped counts changes in
-                    // it. Both names are reused from the picking check.
-                    bool picked = Visible(pickable);
+                    int switches = 0;
+                    // Here shown holds the last seen visibility, and switches counts changes in it.
+                    bool shown = Visible(pickable);
                     float toNight = -1f;
                     man.m_debugTime = .97f;                       // night
                     float since = Time.time;
@@ -187,18 +186,18 @@ namespace Elvatec.Dev
                         bool now = Visible(pickable);
                         // Every change of visibility is counted. toNight keeps only the delay to
                         // the first appearance.
-                        if (now != picked) { dropped++; picked = now; if (now && toNight < 0f) toNight = Time.time - since; }
+                        if (now != shown) { switches++; shown = now; if (now && toNight < 0f) toNight = Time.time - since; }
                         yield return null;
                     }
 
                     // after the switch a glowing plant shows its light
                     Light lamp = carrier.GetComponentInChildren<Light>();
-                    bool ripe = lamp && lamp.enabled;
+                    bool lit = lamp && lamp.enabled;
                     shots.Add(camPos, camAt, 45f);
 
                     // and the morning: vanishing once, without flicker
-                    int lying = dropped;
-                    dropped = 0;
+                    int nightSwitches = switches;
+                    switches = 0;
                     float toDay = -1f;
                     man.m_debugTime = .5f;
                     since = Time.time;
@@ -207,7 +206,7 @@ namespace Elvatec.Dev
                         bool now = Visible(pickable);
                         // toDay records the delay to the first disappearance. With no
                         // disappearance it stays at -1 and the check fails.
-                        if (now != picked) { dropped++; picked = now; if (!now && toDay < 0f) toDay = Time.time - since; }
+                        if (now != shown) { switches++; shown = now; if (!now && toDay < 0f) toDay = Time.time - since; }
                         yield return null;
                     }
                     shots.Add(camPos, camAt, 45f);
@@ -215,13 +214,13 @@ namespace Elvatec.Dev
 
                     // The light found earlier only adds a note and never fails the check, because
                     // plants without a light are allowed.
-                    if (!hidden || lying != 1 || toNight < 0f || dropped != 1 || toDay < 0f)
+                    if (!hidden || nightSwitches != 1 || toNight < 0f || switches != 1 || toDay < 0f)
                     {
-                        problems.Add($"{nightPlant}: am Tag verborgen {hidden}, nachts {lying}× umgeschaltet (da nach {Sec(toNight)}), "
-                                     + $"am Tag {dropped}× (fort nach {Sec(toDay)}) – {path}");
+                        problems.Add($"{nightPlant}: am Tag verborgen {hidden}, nachts {nightSwitches}× umgeschaltet (da nach {Sec(toNight)}), "
+                                     + $"am Tag {switches}× (fort nach {Sec(toDay)}) – {path}");
                     }
                     facts.Add(nightPlant + ": am Tag verborgen, bei Nacht nach " + Sec(toNight) + " da"
-                              + (ripe ? " (leuchtet)" : "")
+                              + (lit ? " (leuchtet)" : "")
                               + ", am Tag nach " + Sec(toDay) + " wieder fort – jeweils ein einziges Umschalten ohne Flackern, kein Überblenden (wie Vanilla-Pflanzen) – " + path);
                     Remove(carrier);
                 }
