@@ -185,7 +185,7 @@ namespace Elvatec.Dev
             {
                 problems.Add(string.Format("Dank: T-Haltung {0:0.00} s, ohne Klip {1:0.00} s", scene.trace.TPose, scene.trace.NoClip));
             }
-            seen.Add("nach dem Gericht steht sie nach " + Sec(scene.upAt) + ", verbeugt sich nach " + Sec(scene.bowAt) + " (Klips " + string.Join("/", scene.trace.NewClips) + "); singt '" + scene.clipName + "' " + string.Format("({0:0.0} s, räumlich bis {1:0} m) genau einmal: {2} am Stück, endet von selbst; fort nach {3}", scene.clipLength, 28f, Sec(sung), Sec(scene.goneAt)));
+            seen.Add("nach dem Gericht steht sie nach " + Sec(scene.upAt) + ", verbeugt sich nach " + Sec(scene.bowAt) + " (Klips " + string.Join("/", scene.trace.NewClips) + "); singt '" + scene.clipName + "' " + string.Format("({0:0.0} s, räumlich bis {1:0} m) genau einmal: {2} am Stück, endet von selbst; fort nach {3}", scene.clipLength, GuestSong.HearRange, Sec(sung), Sec(scene.goneAt)));
             // Strips the song effect granted by the first guest before the second guest is served.
             foreach (string effect in Content.Guest.Songs)
             {
