@@ -230,21 +230,21 @@ namespace Elvatec.Dev
                 vatShots.Add(vatCam, vatAt, 50f);
 
                 // leer: ohne Deckel
-                bool night = fermenter.m_topObject.activeSelf;
+                bool lidWhenEmpty = fermenter.m_topObject.activeSelf;
 
                 // eingefüllt: Deckel drauf
                 fermenter.m_nview.InvokeRPC("RPC_AddItem", StringExtensionMethods.GetStableHashCode(mead.FermentFrom), false);
                 yield return new WaitForSeconds(0.3f);
                 fermenter.SlowUpdate();
-                bool day = fermenter.m_topObject.activeSelf;
-                bool wrong = fermenter.GetContent() == StringExtensionMethods.GetStableHashCode(mead.FermentFrom);
+                bool lidWhenFilled = fermenter.m_topObject.activeSelf;
+                bool contentRight = fermenter.GetContent() == StringExtensionMethods.GetStableHashCode(mead.FermentFrom);
                 vatShots.Add(vatCam, vatAt, 50f);
 
                 // reif: Startzeit zurückgedreht, Hahn zeigt es
                 fermenter.m_nview.GetZDO().Set(ZDOVars.s_startTime,
                     ZNet.instance.GetTime().Ticks - TimeSpan.FromSeconds(fermenter.m_fermentationDuration + 30f).Ticks);
                 fermenter.SlowUpdate();
-                bool foreign = fermenter.m_readyObject.activeSelf;
+                bool ready = fermenter.m_readyObject.activeSelf;
                 // Mead already lying near the stage is counted first, so only the drops from
                 // tapping are compared with the expected amount.
                 int before = ItemDrop.s_instances.Count(d => d && Utils.GetPrefabName(d.gameObject) == mead.Id);
@@ -253,22 +253,22 @@ namespace Elvatec.Dev
                 fermenter.m_nview.InvokeRPC("RPC_Tap");
                 // Waits for the tap delay plus a margin so the drop exists before counting.
                 yield return new WaitForSeconds(fermenter.m_tapDelay + 0.8f);
-                int all = ItemDrop.s_instances.Where(d => d && Utils.GetPrefabName(d.gameObject) == mead.Id)
+                int tapped = ItemDrop.s_instances.Where(d => d && Utils.GetPrefabName(d.gameObject) == mead.Id)
                     .Sum(d => d.m_itemData.m_stack) - before;
                 fermenter.SlowUpdate();
-                bool alt = !fermenter.m_readyObject.activeSelf;
+                bool emptyAfter = !fermenter.m_readyObject.activeSelf;
                 vatShots.Add(vatCam, vatAt, 50f);
                 vatFile = vatShots.Save();
 
-                if (night || !day || !wrong || !foreign || all != mead.FermentAmount || !alt)
+                if (lidWhenEmpty || !lidWhenFilled || !contentRight || !ready || tapped != mead.FermentAmount || !emptyAfter)
                 {
                     problems.Add($"Fermenter mit {mead.FermentFrom}: "
-                        + $"leer ohne Deckel {!night}, befüllt mit Deckel {day}, Inhalt {wrong}, reif {foreign}, "
-                        + $"gezapft {all} statt {mead.FermentAmount}, danach leer {alt}");
+                        + $"leer ohne Deckel {!lidWhenEmpty}, befüllt mit Deckel {lidWhenFilled}, Inhalt {contentRight}, reif {ready}, "
+                        + $"gezapft {tapped} statt {mead.FermentAmount}, danach leer {emptyAfter}");
                 }
 
                 facts.Add($"Fermenter: {mead.FermentFrom} eingefüllt (Deckel drauf), reif (Hahn-Anzeige an), "
-                    + $"Zapfen gibt {all}× {mead.Id}");
+                    + $"Zapfen gibt {tapped}× {mead.Id}");
                 Remove(vat);
             }
 
@@ -279,7 +279,7 @@ namespace Elvatec.Dev
             // The hand mill must use the same work animation as the vanilla workbench. The mead
             // cauldron is only read for the report.
             CraftingStation bench = ZNetScene.instance.GetPrefab("piece_workbench")?.GetComponent<CraftingStation>();
-            CraftingStation ketill = ZNetScene.instance.GetPrefab("piece_MeadCauldron")?.GetComponent<CraftingStation>();
+            CraftingStation cauldron = ZNetScene.instance.GetPrefab("piece_MeadCauldron")?.GetComponent<CraftingStation>();
             string quernFile = string.Empty;
             if (!quern || !bench)
             {
@@ -291,9 +291,9 @@ namespace Elvatec.Dev
                 // relative to where the player stands.
                 Reset(player);
                 yield return new WaitForSeconds(0.8f);
-                Vector3 cap = player.transform.position;
-                Vector3 camPos = cap + fwd * 3.6f + right * 1.8f + Vector3.up * 1.6f;
-                Vector3 camAt = cap + fwd * 0.7f + Vector3.up * 1f;
+                Vector3 at = player.transform.position;
+                Vector3 camPos = at + fwd * 3.6f + right * 1.8f + Vector3.up * 1.6f;
+                Vector3 camAt = at + fwd * 0.7f + Vector3.up * 1f;
 
                 WorldTestAnim.Shots quernShots = new WorldTestAnim.Shots("handmuehle");
                 Trace trace = new Trace(player.m_animator);
@@ -313,8 +313,8 @@ namespace Elvatec.Dev
                     }
                     return false;
                 });
-                bool foreign = player.GetCurrentCraftingStation() == quern;
-                bool wrong = !quern.m_inUseObject || quern.m_inUseObject.activeSelf;
+                bool inUse = player.GetCurrentCraftingStation() == quern;
+                bool inUseShown = !quern.m_inUseObject || quern.m_inUseObject.activeSelf;
 
                 // Clips seen during the work phase, read before the crafting window is closed.
                 List<string> workClips = trace.NewClips;
@@ -326,20 +326,20 @@ namespace Elvatec.Dev
                 }
 
                 yield return Sample(trace, 1.4f, null);
-                bool def = player.m_animator.GetInteger("crafting") == 0 && player.GetCurrentCraftingStation() == null;
+                bool atRest = player.m_animator.GetInteger("crafting") == 0 && player.GetCurrentCraftingStation() == null;
                 quernFile = quernShots.Save();
 
-                if (!foreign || crafting != quern.m_useAnimation || crafting != bench.m_useAnimation
-                    || workClips.Count == 0 || !def || trace.Stuck().Length > 0 || trace.TPose > 0.05f)
+                if (!inUse || crafting != quern.m_useAnimation || crafting != bench.m_useAnimation
+                    || workClips.Count == 0 || !atRest || trace.Stuck().Length > 0 || trace.TPose > 0.05f)
                 {
-                    problems.Add($"Handmühle: benutzt {foreign}, Arbeits-Bewegung {crafting} (Station {quern.m_useAnimation}, "
-                        + $"Werkbank {bench.m_useAnimation}), Klips {string.Join("/", workClips)}, danach Ruhe {def}, "
+                    problems.Add($"Handmühle: benutzt {inUse}, Arbeits-Bewegung {crafting} (Station {quern.m_useAnimation}, "
+                        + $"Werkbank {bench.m_useAnimation}), Klips {string.Join("/", workClips)}, danach Ruhe {atRest}, "
                         + $"hängt '{trace.Stuck()}'");
                 }
 
                 facts.Add($"Handmühle: der Spieler arbeitet daran mit Bewegung {crafting} wie an der Werkbank "
-                    + $"(Klips {string.Join("/", workClips)}), Benutzt-Anzeige {wrong}; "
-                    + $"Met-Kessel unverändert (Bewegung {(ketill ? ketill.m_useAnimation : -1)})");
+                    + $"(Klips {string.Join("/", workClips)}), Benutzt-Anzeige {inUseShown}; "
+                    + $"Met-Kessel unverändert (Bewegung {(cauldron ? cauldron.m_useAnimation : -1)})");
                 Remove(quernGo);
             }
 
