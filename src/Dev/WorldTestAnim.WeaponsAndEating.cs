@@ -124,34 +124,34 @@ namespace Elvatec.Dev
         /// How many pixels of a frame change when the largest mesh keeps only its first material; -1 if it has
         /// fewer than two.
         /// </summary>
-        private static int BladePixels(GameObject root, Vector3 camPos, Vector3 camAt, float fov, Shots keep)
+        private static int BladePixels(GameObject root, Vector3 camPos, Vector3 camAt, float fov, Shots shots)
         {
             // The largest mesh by vertex count is taken as the blade; a null root yields no
             // renderer and falls through to -1.
-            var trim = root ? root.GetComponentsInChildren<MeshRenderer>()
+            var blade = root ? root.GetComponentsInChildren<MeshRenderer>()
                 .Where(r => r.GetComponent<MeshFilter>()?.sharedMesh != null)
                 .OrderByDescending(r => r.GetComponent<MeshFilter>().sharedMesh.vertexCount)
                 .FirstOrDefault() : null;
             // Fewer than two materials leaves nothing to strip, so -1 marks "not measurable"
             // rather than zero changed pixels.
-            if (trim == null || trim.sharedMaterials.Length < 2)
+            if (blade == null || blade.sharedMaterials.Length < 2)
             {
                 return -1;
             }
-            var both = trim.sharedMaterials;
-            var twin = Frame(camPos, camAt, fov);
+            var allMaterials = blade.sharedMaterials;
+            var withAll = Frame(camPos, camAt, fov);
             // The blade's own material count is compared by rendering once with all materials and
             // once with only the first; the original array is put back before the frames are
             // compared so the item keeps its look for later tests.
-            trim.sharedMaterials = new[] { both[0] };
+            blade.sharedMaterials = new[] { allMaterials[0] };
             var single = Frame(camPos, camAt, fov);
-            trim.sharedMaterials = both;
-            var pixels = Differing(twin, single);
+            blade.sharedMaterials = allMaterials;
+            var pixels = Differing(withAll, single);
             // Both frames are destroyed after counting because each Frame call creates a new
             // object per measurement.
-            UnityEngine.Object.Destroy(twin);
+            UnityEngine.Object.Destroy(withAll);
             UnityEngine.Object.Destroy(single);
-            keep?.Add(camPos, camAt, fov);
+            shots?.Add(camPos, camAt, fov);
             return pixels;
         }
 
