@@ -118,7 +118,7 @@ namespace Elvatec.Dev
                 .Select(set => (set.Name, set.Items.Select(def => (def.Id, 10)).ToList()))
                 .Append(("Vanilla", extras))
                 .ToList();
-            var i2 = 0;
+            var chestIndex = 0;
             foreach (var (name, all) in chests)
             {
                 // A module with no items gets no chest and no sign, since the loop body never runs
@@ -126,13 +126,13 @@ namespace Elvatec.Dev
                 for (var part = 0; part * 32 < all.Count; part++)
                 {
                     // All chests line up along one row 7 units to the side, 2.2 units apart,
-                    // starting 6 behind the player; i2 counts chests across every module.
-                    var base_ = origin + side * 7f + forward * (i2 * 2.2f - 6f);
-                    SpawnChest(base_, Quaternion.LookRotation(-side), all.Skip(part * 32).Take(32));
+                    // starting 6 behind the player; chestIndex counts chests across every module.
+                    var chestSpot = origin + side * 7f + forward * (chestIndex * 2.2f - 6f);
+                    SpawnChest(chestSpot, Quaternion.LookRotation(-side), all.Skip(part * 32).Take(32));
                     // The sign sits just beyond its chest on the far side. Later parts are
                     // numbered from 2, as in "Name 2".
-                    SpawnSign(base_ + side * 1.1f + Vector3.up * 0.2f, Quaternion.LookRotation(side), part == 0 ? name : name + " " + (part + 1));
-                    i2++;
+                    SpawnSign(chestSpot + side * 1.1f + Vector3.up * 0.2f, Quaternion.LookRotation(side), part == 0 ? name : name + " " + (part + 1));
+                    chestIndex++;
                 }
             }
 
