@@ -424,8 +424,8 @@ namespace Elvatec.Dev
                     }
                     foreach (var effectField in fields.Where(f => f.FieldType == typeof(EffectList)))
                     {
-                        var list = (EffectList)effectField.GetValue(comp);
-                        var effects = list?.m_effectPrefabs;
+                        var effectList = (EffectList)effectField.GetValue(comp);
+                        var effects = effectList?.m_effectPrefabs;
                         if (effects != null && effects.Length > 0)
                         {
                             sb.AppendLine($"EffectList {comp.GetType().Name}.{effectField.Name}: {string.Join(", ", effects.Where(e => e != null).Select(Effect))}");
@@ -699,14 +699,14 @@ namespace Elvatec.Dev
         private static void WriteModIcon(string dir)
         {
             var holder = new GameObject("km_modicon");
-            (string name, Vector3 at, float turn)[] fell =
+            (string name, Vector3 at, float turn)[] models =
             {
                 ("KM_ChefHat", new Vector3(0.05f, 0, 0.12f), 20),
                 ("KM_MeadPorter", new Vector3(-0.17f, 0, 0.02f), -30),
                 ("KM_RyeBread", new Vector3(0.12f, 0, -0.14f), 60),
                 ("KM_CrabApple", new Vector3(-0.08f, 0, -0.16f), 0)
             };
-            foreach (var (name, at, turn) in fell)
+            foreach (var (name, at, turn) in models)
             {
                 var source = PrefabManager.Instance.GetPrefab(name);
                 // Uses the "attach" child if the prefab has one and the whole prefab otherwise, so
@@ -733,7 +733,7 @@ namespace Elvatec.Dev
                 copy.transform.localPosition = at;
                 copy.transform.localRotation = Quaternion.Euler(0, turn, 0);
             }
-            Sprite got = RenderManager.Instance.Render(new RenderManager.RenderRequest(holder)
+            Sprite icon = RenderManager.Instance.Render(new RenderManager.RenderRequest(holder)
             {
                 Rotation = RenderManager.IsometricRotation,
                 Width = 256, Height = 256
@@ -741,13 +741,13 @@ namespace Elvatec.Dev
             // The holder is only needed for rendering and is destroyed right away, even when the
             // render fails.
             UnityEngine.Object.DestroyImmediate(holder);
-            if (!got)
+            if (!icon)
             {
                 Jotunn.Logger.LogWarning("Mod-Icon konnte nicht gerendert werden");
                 return;
             }
             var sheet = new Texture2D(256, 256, TextureFormat.RGBA32, false);
-            sheet.SetPixels(ReadSprite(got, 256));
+            sheet.SetPixels(ReadSprite(icon, 256));
             sheet.Apply();
             File.WriteAllBytes(Path.Combine(dir, "mod_icon.png"), sheet.EncodeToPNG());
             UnityEngine.Object.Destroy(sheet);
