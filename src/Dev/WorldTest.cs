@@ -412,14 +412,14 @@ namespace Elvatec.Dev
             float beforeFootprint = Mathf.Max(before.x, before.z);
             // 0.6 m is the smallest footprint a pickup model may have, and EnsurePickupFootprint
             // scales up anything smaller.
-            ModelRef fixedModel = Models.EnsurePickupFootprint(model, 0.6f);
+            ModelRef fixedModel = Models.EnsurePickupFootprint(model, Models.MinimumPickupFootprint);
             Vector3 after = Models.Size(fixedModel);
             float afterFootprint = Mathf.Max(after.x, after.z);
             // The 0.001 allows for rounding after scaling. A size of 0 before scaling means the
             // model could not be loaded.
-            if (beforeFootprint <= 0f || afterFootprint + 0.001f < 0.6f)
+            if (beforeFootprint <= 0f || afterFootprint + 0.001f < Models.MinimumPickupFootprint)
                 problems.Add(string.Format("{0}: Sammelmodell zu klein oder nicht ladbar ({1:0.00} m)", id, afterFootprint));
-            else if (beforeFootprint < 0.6f)
+            else if (beforeFootprint < Models.MinimumPickupFootprint)
                 enlargedModels.Add(string.Format("{0} {1:0.00} → {2:0.00} m", id, beforeFootprint, afterFootprint));
             else if (!Mathf.Approximately(fixedModel.Scale, model.Scale))
                 problems.Add(id + ": bereits großes Modell wurde unerwartet skaliert");
