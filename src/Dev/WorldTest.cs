@@ -916,7 +916,7 @@ namespace Elvatec.Dev
             bool second = player.ConsumeItem(inventory, stew);
             var refreshed = seman.GetStatusEffect(warmth);
             float restored = refreshed ? refreshed.GetRemaningTime() : 0f;
-            float eatr = Slot(stew)?.m_time ?? 0f;
+            float foodLeft = Slot(stew)?.m_time ?? 0f;
             // Surströmming bleibt auch zur Halbzeit gesperrt.
             bool third = player.ConsumeItem(inventory, surst);
             Player.Food surstroemming = Slot(surst);
@@ -926,15 +926,15 @@ namespace Elvatec.Dev
             // check fails.
             FeastDef meadFeast = ContentLoader.Feasts.FirstOrDefault(f => f.Buff is not null);
             GameObject meadPrefab = meadFeast is not null ? ZNetScene.instance.GetPrefab(meadFeast.Id) : null;
-            Feast meadItem = meadPrefab ? meadPrefab.GetComponent<Feast>() : null;
-            ItemDrop mealPiece = meadItem && meadItem.m_foodItem ? meadItem.m_foodItem : meadPrefab ? meadPrefab.GetComponent<ItemDrop>() : null;
+            Feast feast = meadPrefab ? meadPrefab.GetComponent<Feast>() : null;
+            ItemDrop mealPiece = feast && feast.m_foodItem ? feast.m_foodItem : meadPrefab ? meadPrefab.GetComponent<ItemDrop>() : null;
             // A cloned item with its drop prefab set to the feast acts like a plate taken from the
             // feast.
             ItemDrop.ItemData craftedMeal = mealPiece ? mealPiece.m_itemData.Clone() : null;
             if (craftedMeal is not null) craftedMeal.m_dropPrefab = meadPrefab;
             bool meadWorks = false;
             string meadReason = "Essens-Item oder Buff fehlt";
-            if (meadItem && craftedMeal is not null && craftedMeal.m_shared.m_consumeStatusEffect)
+            if (feast && craftedMeal is not null && craftedMeal.m_shared.m_consumeStatusEffect)
             {
                 int hash = craftedMeal.m_shared.m_consumeStatusEffect.NameHash();
                 player.ClearFood();
@@ -960,10 +960,10 @@ namespace Elvatec.Dev
             RemoveAll(player, "KM_Surstromming");
             // The refreshed buff must be more than 60 s longer than the worn-down rest, and the
             // food timer must be back above 90 % of the burn time.
-            if (first & fresh & buff & halfway & intact & second && restored > wornOff + 60f && eatr > stew.m_shared.m_foodBurnTime * 0.9f & third & halt & meadWorks)
+            if (first & fresh & buff & halfway & intact & second && restored > wornOff + 60f && foodLeft > stew.m_shared.m_foodBurnTime * 0.9f & third & halt & meadWorks)
                 Ok(string.Format("Buff-Essen: Honey mead stew frisch gegessen gesperrt, zur Halbzeit nachgelegt – Buff wieder {0:0} min ", restored / 60f) + string.Format("(vorher {0:0}), Essen wieder voll; Surströmming bleibt gesperrt, {1} lässt sich nachlegen", wornOff / 60f, meadFeast?.Id));
             else
-                Fail(string.Format("Buff-Essen: erster Teller {0}, frisch gesperrt {1}, Buff {2}, Halbzeit erlaubt {3}, ", first, fresh, buff, halfway) + string.Format("Effekt intakt {0}, zweiter Teller {1}, Buff-Rest {2:0} → {3:0} s, Essen {4:0} s; ", intact, second, wornOff, restored, eatr) + string.Format("Surströmming gegessen {0}, gesperrt {1}; Festmahl {2}: {3}", third, halt, meadFeast?.Id, meadReason));
+                Fail(string.Format("Buff-Essen: erster Teller {0}, frisch gesperrt {1}, Buff {2}, Halbzeit erlaubt {3}, ", first, fresh, buff, halfway) + string.Format("Effekt intakt {0}, zweiter Teller {1}, Buff-Rest {2:0} → {3:0} s, Essen {4:0} s; ", intact, second, wornOff, restored, foodLeft) + string.Format("Surströmming gegessen {0}, gesperrt {1}; Festmahl {2}: {3}", third, halt, meadFeast?.Id, meadReason));
         }
 
         // Die Händlerkleidung nutzt sich nicht ab: ohne Rezept gäbe es keine Reparatur.
