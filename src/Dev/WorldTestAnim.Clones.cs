@@ -124,7 +124,7 @@ namespace Elvatec.Dev
 
             // The local player's animator is the reference for every trigger, so this check needs
             // a player in the world; without one it throws.
-            Animator playerController = ((Character)Player.m_localPlayer).m_animator;
+            Animator playerController = Player.m_localPlayer.m_animator;
             HashSet<string> triggers = new HashSet<string>(playerController.parameters.Where(p => p.type == AnimatorControllerParameterType.Trigger).Select(p => p.name));
             foreach ((string item, string copy) in ItemClones)
             {
@@ -197,7 +197,7 @@ namespace Elvatec.Dev
                 GameObject model = UnityEngine.Object.Instantiate(attach.gameObject, joint.transform);
                 // Colliders are switched off before activation so the copy never pushes or
                 // triggers anything during the measurement.
-                foreach (Collider carrying in model.GetComponentsInChildren<Collider>(true)) carrying.enabled = false;
+                foreach (Collider collider in model.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
                 model.SetActive(true);
                 model.transform.localPosition = Vector3.zero;
                 model.transform.localRotation = Quaternion.identity;
