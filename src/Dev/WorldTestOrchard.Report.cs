@@ -96,7 +96,7 @@ namespace Elvatec.Dev
                     built.Add(wall);
                     // PutF can hand back a missing object; the Unity bool test skips the health
                     // change then, while the entry stays in the list for Remove.
-                    if ((bool)wall)
+                    if (wall)
                     {
                         var w = wall.GetComponent<WearNTear>();
                         // Health is set on the ZDO, on the component and on the visual alike, so

@@ -1016,7 +1016,7 @@ namespace Elvatec.Dev
             Give(player, "Amber", 3);
             // Finds the amber stack again after adding three more, since the earlier reference may
             // no longer hold all seven.
-            amber = ((Humanoid)player).GetInventory().GetAllItems()
+            amber = player.GetInventory().GetAllItems()
                 .FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == "Amber");
             if (amber != null) fire.UseItem(player, amber);
             // Seven amber must leave 2, so exactly 5 were offered, and the result must be the
@@ -1092,7 +1092,7 @@ namespace Elvatec.Dev
 
             bush.SetPicked(true);                              // derselbe Strauch noch einmal
             yield return null;
-            meal = ((Humanoid)player).GetInventory().GetAllItems()
+            meal = player.GetInventory().GetAllItems()
                 .FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == "KM_BoneMeal");
             if (meal != null) bush.UseItem(player, meal);
             yield return null;
