@@ -49,7 +49,7 @@ namespace Elvatec.Dev
                 var hint = tree.GetComponent<Pickable>().GetHoverText();
                 // With a tier-0 wood the hint must show the yield of 10. With a harder wood it
                 // must say "Too hard". A missing stone axe fails this check outright.
-                if (stone == null || !hint.Contains(wood.ToolTier != 0 ? "Too hard" : "gives: " + 10))
+                if (stone == null || !hint.Contains(wood.ToolTier != 0 ? "Too hard" : "gives: " + Orchard.WoodPerTree))
                     results.Add(wood.Tree + ": Hinweis mit Steinaxt in der Hand lautet '" + hint.Replace("\n", " / ") + "'");
                 // The first blow is blunt damage at tier 9. The tree must survive it with its
                 // ZNetView still valid, which shows that only chop damage fells it.
@@ -80,8 +80,8 @@ namespace Elvatec.Dev
                     hover = tree.GetComponent<Pickable>().GetHoverText();
 
                     // Young: small, 20 health, any axe will do, gives nothing
-                    bool small = Mathf.Abs(tree.transform.localScale.x - def.Scale * 0.55f) < 0.02f;
-                    bool frail = Mathf.Approximately(health.m_health, 20f)
+                    bool small = Mathf.Abs(tree.transform.localScale.x - def.Scale * Orchard.YoungScale) < 0.02f;
+                    bool frail = Mathf.Approximately(health.m_health, Orchard.YoungHealth)
                         && health.m_minToolTier == 0
                         && !logic.IsMature();
                     health.Damage(WorldTestOrchard.Blow(player, centre + Vector3.up, 500f, 0f, 0));
@@ -161,7 +161,7 @@ namespace Elvatec.Dev
 
                 // The expected wood count is scaled by Game.m_resourceRate and rounded. With no
                 // FellingWood entry the base is 10, so a rate of 1.5 expects 15.
-                int expect = Mathf.RoundToInt((Orchard.FellingWood.TryGetValue(wood.Tree, out var wanted) ? wanted : 10) * Game.m_resourceRate);
+                int expect = Mathf.RoundToInt((Orchard.FellingWood.TryGetValue(wood.Tree, out var wanted) ? wanted : Orchard.WoodPerTree) * Game.m_resourceRate);
                 if (direct != 0 || logs == 0)
                     results.Add(string.Format("{0}: beim Umkippen {1} Holz direkt (soll 0), Fallstämme {2}", wood.Tree, direct, logs));
                 // The wood total must equal expect exactly, and at least one fruit must have
@@ -182,7 +182,7 @@ namespace Elvatec.Dev
             }
 
             if (results.Count == 0)
-                WorldTest.Ok(string.Format("Obstholz Fällen: wilde und gereifte Bäume ({0}) geben {1} Holz + 1 Frucht; ", string.Join(", ", counts), 10)
+                WorldTest.Ok(string.Format("Obstholz Fällen: wilde und gereifte Bäume ({0}) geben {1} Holz + 1 Frucht; ", string.Join(", ", counts), Orchard.WoodPerTree)
                     + "Keule und zu schwache Axt prallen ab (der Baum sagt es, wenn man eine Axt hält); junge Bäume (klein, 20 LP, Hinweis am Baum) geben nichts; "
                     + string.Format("Setzlinge bekommen das Pflanzdatum und reifen in {0:0} min", 60f));
             else
@@ -224,11 +224,11 @@ namespace Elvatec.Dev
             long since = zdo.GetLong(Orchard.WildSinceKey, 0L);
             // On first load the fate must be 1 or 2. A start time may exist only with fate 2, and
             // no old tree may appear yet.
-            if (fate != 1 && fate != 2 || (fate == 2) != (since != 0L) || OldTree(centre))
+            if (fate != OrchardGiants.FateSmall && fate != OrchardGiants.FateOld || (fate == OrchardGiants.FateOld) != (since != 0L) || OldTree(centre))
                 results.Add(string.Format("erstes Laden: Los {0}, Startzeit {1}, schon alt {2}", fate, since != 0L, (bool)OldTree(centre)));
 
             // wild tree, too early
-            zdo.Set(Orchard.FateKey, 2, false);
+            zdo.Set(Orchard.FateKey, OrchardGiants.FateOld, false);
             // TicksAgo(8940) should still fall short of the lifespan. TicksAgo(27000) at line 200 lies
             // well past it, so only the fate can stop growth there.
             zdo.Set(Orchard.WildSinceKey, WorldTestOrchard.TicksAgo(8940.0));
@@ -237,14 +237,14 @@ namespace Elvatec.Dev
             bool early = !tree || OldTree(centre);
 
             // small fate, late enough
-            zdo.Set(Orchard.FateKey, 1, false);
+            zdo.Set(Orchard.FateKey, OrchardGiants.FateSmall, false);
             zdo.Set(Orchard.WildSinceKey, WorldTestOrchard.TicksAgo(27000.0));
             logic.Apply();
             yield return null;
             bool smallFate = !tree || OldTree(centre);
 
             // a wall nearby blocks it
-            zdo.Set(Orchard.FateKey, 2, false);
+            zdo.Set(Orchard.FateKey, OrchardGiants.FateOld, false);
             var wall = WorldTestOrchard.Put("woodwall", at + new Vector3(4f, 0f, 0f), 0f);
             yield return null;
             // HasRoom is checked directly and through Apply, so both the room query and the growth
@@ -282,7 +282,7 @@ namespace Elvatec.Dev
             yield return null;
             var plantedLogic = planted.GetComponent<Elvatec.Content.OrchardTree>();
             var plantedZdo = planted.GetComponent<ZNetView>().GetZDO();
-            plantedZdo.Set(Orchard.FateKey, 2, false);
+            plantedZdo.Set(Orchard.FateKey, OrchardGiants.FateOld, false);
             // TicksAgo(12540) and TicksAgo(12660) sit on either side of the threshold for planted trees.
             // Growth must happen only after the second one.
             plantedZdo.Set(Orchard.PlantedKey, WorldTestOrchard.TicksAgo(12540.0));
@@ -303,7 +303,7 @@ namespace Elvatec.Dev
             if (results.Count == 0)
                 WorldTest.Ok(string.Format("Alte Obstbäume wachsen nach: jeder {0:0}. kleine Baum (einmal ausgewürfelt) wird ", 3f)
                     + string.Format("{0:0} Spieltage nach der Reife bzw. dem ersten Laden zum {1}, ", 5f, Localization.instance.Localize("$" + ContentLoader.Token(oldId)))
-                    + string.Format("nicht früher, nie mit Los 'klein' und nicht, solange ein Bauteil näher als {0:0} m steht", 6f));
+                    + string.Format("nicht früher, nie mit Los 'klein' und nicht, solange ein Bauteil näher als {0:0} m steht", OrchardGiants.RoomRadius));
             else
                 WorldTest.Fail("Alte Obstbäume wachsen nach: " + string.Join("; ", results));
         }

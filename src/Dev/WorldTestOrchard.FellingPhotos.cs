@@ -140,7 +140,7 @@ internal static partial class WorldTestOrchard
             return id + ": Kosten unaufgelöst";
         if (p.m_resources.All(r => r.m_resItem.name != wood.Item)) return id + ": kostet kein " + wood.Item;
         Piece.PieceCategory? tab = PieceManager.Instance.GetPieceCategory(OrchardBuild.Category(wood));
-        if (!tab.HasValue || p.m_category != tab.Value || (int)p.m_usage != 16777216)
+        if (!tab.HasValue || p.m_category != tab.Value || p.m_usage != OrchardBuild.OwnTabOnly)
             return $"{id}: Reiter {p.m_category}/{p.m_usage} statt {tab}";
         // A localized name that starts with "[" is treated as untranslated.
         if (!p.m_icon || !p.m_craftingStation || Localization.instance.Localize(p.m_name).StartsWith("[", System.StringComparison.Ordinal))

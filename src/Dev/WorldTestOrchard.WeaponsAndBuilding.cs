@@ -151,7 +151,7 @@ namespace Elvatec.Dev
             var ladderX = x + 1f;
             var ladder = Put(OrchardBuild.Id(ladderWood, ladderDef.Key), new Vector3(ladderX, 0f, 0f));
             built.Add(ladder);
-            built.Add(Put("wood_floor", new Vector3(ladderX, 2f, -1f)));
+            built.Add(Put("wood_floor", new Vector3(ladderX, OrchardBuild.LadderHeight, -1f)));
             // Gives the placed pieces time to settle before the player moves.
             yield return new WaitForSeconds(1.5f);
 
@@ -189,7 +189,7 @@ namespace Elvatec.Dev
                 // Going up must raise the player 2 m within 0.15 m and leave them behind the
                 // ladder (z below -0.3). Going down must return to the start height on the front
                 // side (z above 0.3).
-                var onTop = Mathf.Abs(climbed - 2f) < 0.15f && (player.transform.position - deck).z < -0.3f;
+                var onTop = Mathf.Abs(climbed - OrchardBuild.LadderHeight) < 0.15f && (player.transform.position - deck).z < -0.3f;
                 var hoverDown = down ? down.GetHoverText() : string.Empty;
                 if (down) down.Interact(player, false, false);
                 yield return new WaitForSeconds(0.8f);
@@ -273,7 +273,7 @@ namespace Elvatec.Dev
             if (problems.Count == 0)
             {
                 WorldTest.Ok("Obstholz Schmuckformen, mit dem echten Spieler: " + string.Join("; ", results) +
-                             $" (Portal um {(1.04f - 1f) * 100f:0} % gestreckt, Bogen innen frei bis Radius {0.6f * 1.65f:0.00} m)");
+                             $" (Portal um {(OrchardShapes.PortalStretch - 1f) * 100f:0} % gestreckt, Bogen innen frei bis Radius {0.6f * 1.65f:0.00} m)");
             }
             else
             {

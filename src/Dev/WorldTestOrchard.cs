@@ -311,7 +311,7 @@ namespace Elvatec.Dev
                         table.m_drops.Count == 2 && table.m_oneOfEach
                         && table.m_dropMin == 2 && table.m_dropMax == 2
                         && table.m_drops.Any(d => d.m_item && d.m_item.name == wood.Item
-                                                  && d.m_stackMin == 10 && d.m_stackMax == 10)
+                                                  && d.m_stackMin == Orchard.WoodPerTree && d.m_stackMax == Orchard.WoodPerTree)
                         && table.m_drops.Any(d => d.m_item && d.m_item.name == wood.Fruit
                                                   && d.m_stackMin == 1)
                         && fromTree != null && fromTree.m_drops.Count == 2
@@ -379,7 +379,7 @@ namespace Elvatec.Dev
             }
             if (problems.Count == 0)
                 WorldTest.Ok($"Obstholz: {Orchard.Woods.Length} Hölzer, {Orchard.Woods.Length} Bäume nur mit der Axt fällbar,"
-                   + $" je {10} Holz + {1} Frucht; "
+                   + $" je {Orchard.WoodPerTree} Holz + {Orchard.FruitPerTree} Frucht; "
                    + "eigene gefärbte Fallstämme und Stümpfe; Schmiede-Äxte (×5) geben keinen Zuschlag;"
                    + " gefällt mit dem Effekt des Bäumchens (" + string.Join(" / ", fells.Distinct())
                    + "), nichts von der großen Buche ("
