@@ -37,18 +37,18 @@ namespace Elvatec.Dev
                              $"Deep North {filler} nicht teurer als Haselnüsse");
             // Favourite prices must be exactly double the normal price for the first twelve wares
             // on every seed.
-            bool doubled = seeds.All(s => wares.Keys.Take(12).All(w => HerbTrade.Price(w, s, true) == 2 * HerbTrade.Price(w, s, false)));
+            bool doubled = seeds.All(s => wares.Keys.Take(12).All(w => HerbTrade.Price(w, s, true) == HerbTrade.FavouriteFactor * HerbTrade.Price(w, s, false)));
             List<float> factors = seeds.Select(s => HerbTrade.DayFactor("KM_Cep", s)).ToList();
             // The daily factor must stay within 0.8 to 1.3, with a small tolerance for float
             // error, and must spread at least 0.2 across the seeds so it actually varies.
-            if (!doubled || factors.Min() < 0.8f - 0.001f || factors.Max() > 1.3f + 0.001f ||
+            if (!doubled || factors.Min() < HerbTrade.DayLow - 0.001f || factors.Max() > HerbTrade.DayHigh + 0.001f ||
                 factors.Max() - factors.Min() < 0.2f)
                 problems.Add($"Lieblinge doppelt {doubled}, Tagesfaktor {factors.Min():0.00}–{factors.Max():0.00}");
             // Picking twice with the same tier and seed must give the same three distinct
             // favourites, none above the Meadows tier.
             List<string> favourites = HerbTrade.PickFavourites(LootTier.Meadows, 4242);
             List<string> again = HerbTrade.PickFavourites(LootTier.Meadows, 4242);
-            if (favourites.Count != 3 || favourites.Distinct().Count() != favourites.Count ||
+            if (favourites.Count != HerbTrade.Favourites || favourites.Distinct().Count() != favourites.Count ||
                 !favourites.SequenceEqual(again) ||
                 favourites.Any(f => Loot.TierOf(f).GetValueOrDefault(LootTier.Meadows) > LootTier.Meadows) ||
                 HerbTrade.Purse(LootTier.Meadows) != 100)
@@ -56,7 +56,7 @@ namespace Elvatec.Dev
                              $"Börse Meadows {HerbTrade.Purse(LootTier.Meadows)}");
             if (problems.Count == 0)
                 WorldTest.Ok($"Kräuterhändlerin, Preise: {wares.Count} Waren, Wild leek immer 1 Münze, am teuersten {Guest.ItemName(priciest.Key)} " +
-                             $"(Grundpreis {priciest.Value:0.0}); Lieblinge doppelt, Tagesfaktor {0.8f:0.0}–{1.3f:0.0}; " +
+                             $"(Grundpreis {priciest.Value:0.0}); Lieblinge doppelt, Tagesfaktor {HerbTrade.DayLow:0.0}–{HerbTrade.DayHigh:0.0}; " +
                              $"in den Meadows z. B. {string.Join(", ", favourites.Select(Guest.ItemName))}, Börse {HerbTrade.Purse(LootTier.Meadows)}");
             else WorldTest.Fail("Kräuterhändlerin, Preise: " + string.Join("; ", problems));
         }
@@ -98,7 +98,7 @@ namespace Elvatec.Dev
                 // The shop must show exactly the expected stock, capped at 8 entries, with unique
                 // buy keys and only positive prices and stacks.
                 if (expected.Count == 0 || offers.Count != expected.Count ||
-                    offers.Count != Mathf.Min(expected.Count, 8) ||
+                    offers.Count != Mathf.Min(expected.Count, HerbTrade.ShopStockSize) ||
                     offers.Select(m => m.m_buyKey).Distinct().Count() != offers.Count ||
                     !offers.All(n => n.m_prefab && n.m_price > 0 && n.m_stack > 0 &&
                         n.m_buyKey.StartsWith("km_herb_", StringComparison.Ordinal)))
@@ -222,7 +222,7 @@ namespace Elvatec.Dev
             // Over 2000 rolls remedies must come near 25 % (within 4 points) and rare finds near 5
             // % (within 2); every other roll must be plant goods, no further than GiftTiersAhead tiers ahead, at
             // least one per stack and from at least five kinds.
-            if (Mathf.Abs(remedyShare - 0.25f) > 0.04f || Mathf.Abs(rareShare - 0.05f) > 0.02f ||
+            if (Mathf.Abs(remedyShare - HerbTrade.RemedyGiftChance) > 0.04f || Mathf.Abs(rareShare - HerbTrade.RareGiftChance) > 0.02f ||
                 plant.Count + gifts.Count(r => HerbTrade.Remedies.Contains(r.Item1)) +
                     gifts.Count(r => LootTables.RareFinds.Any(f => f.Item == r.Item1)) != 2000 ||
                 bigStack.Count > 0 || plant.Any(p => p.Item2 < 1) ||

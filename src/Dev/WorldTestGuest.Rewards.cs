@@ -26,7 +26,7 @@ internal static partial class WorldTestGuest
         var songShare = Share(kinds, GuestReward.Song);
         // The tolerances are three points for scrolls and four for songs around the expected 15 %
         // and 34 %.
-        if (Mathf.Abs(scrollShare - 0.15f) < 0.03f && Mathf.Abs(songShare - 0.34f) < 0.04f
+        if (Mathf.Abs(scrollShare - Guest.ScrollChance) < 0.03f && Mathf.Abs(songShare - 0.34f) < 0.04f
             && unscathed.All(k => k != GuestReward.Scroll))
         {
             WorldTest.Ok($"Skalde, Lohn: {scrollShare:P0} Rolle, {songShare:P0} Lied, {Share(kinds, GuestReward.Gift):P0} Geschenk " +

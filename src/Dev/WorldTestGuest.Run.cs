@@ -105,7 +105,7 @@ namespace Elvatec.Dev
             var purse = herb.Purse;
             var herbText = herb.GetHoverText();
             yield return CheckHerbShop(player, herb);
-            var greetingsOk = favourites.Count == 3
+            var greetingsOk = favourites.Count == HerbTrade.Favourites
                 && favourites.All(id => ItemManager.Instance.GetItem(id) != null)
                 && Guest.Lines["herb_arrive"].Contains(herbWish) && !herbText.Contains("$")
                 && herb.Sitting;

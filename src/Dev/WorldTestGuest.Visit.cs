@@ -40,7 +40,7 @@ namespace Elvatec.Dev
             WorldTest.Info($"Skalde: Feuer {Vector3.Distance(spot, player.transform.position):0} m vom Spieler, " + $"{Banish(spot, 60f)} wilde Tiere im Umkreis entfernt");
             // Homestead pieces already standing here are counted before the fire exists; only when
             // there are none can "fire alone" be tested as too small a homestead.
-            int baseBefore = EffectArea.GetBaseValue(spot, 20f);
+            int baseBefore = EffectArea.GetBaseValue(spot, Guest.BaseRange);
             GameObject fireObject = Build(Fire, spot, spawned);
             Fireplace fire = fireObject ? fireObject.GetComponent<Fireplace>() : null;
             if (!fire)
@@ -100,7 +100,7 @@ namespace Elvatec.Dev
             // "enemies are near" instead of the homestead answer.
             Banish(spot, 60f);
             string block = Guest.ArrivalBlock(fire, out _, out _);
-            int baseValue = EffectArea.GetBaseValue(spot, 20f);
+            int baseValue = EffectArea.GetBaseValue(spot, Guest.BaseRange);
             if (bed && block == null)
             {
                 WorldTest.Ok($"Skalde, Hof: Feuer, Werkbank und Bett reichen ({baseValue} Hof-Bauteile am Feuer, nötig 3)");
@@ -315,7 +315,7 @@ namespace Elvatec.Dev
             // once the 20 s have passed.
             if (walking && startDistance > 10f && !sittingOnTheWay && !guest.Walking)
             {
-                WorldTest.Ok($"Skalde, Anmarsch: beginnt {startDistance:0} m vom Feuer, geht in {1.6f:0.0} m/s zu seinem Platz, setzt sich erst dort");
+                WorldTest.Ok($"Skalde, Anmarsch: beginnt {startDistance:0} m vom Feuer, geht in {Guest.WalkSpeed:0.0} m/s zu seinem Platz, setzt sich erst dort");
             }
             else
             {
@@ -338,7 +338,7 @@ namespace Elvatec.Dev
             }
             if (!noWishGuest && noWishBlock == null && missesNoWish == missesBefore && !unknownGuest && unknownBlock == null && missesUnknown == missesBefore
                 && unknownWish.Item2 == false && unknownWish.Item3 == "he can think of no dish yet – he only asks for dishes whose ingredients you have already found"
-                && missesAfterRoll == missesBefore + 1 && outcome == 1 && missesNeighbour == missesAfterRoll && missesNewDay == missesAfterRoll && missesAfterGuest == 0 && outcomeAfterGuest == 2)
+                && missesAfterRoll == missesBefore + 1 && outcome == Guest.LastLost && missesNeighbour == missesAfterRoll && missesNewDay == missesAfterRoll && missesAfterGuest == 0 && outcomeAfterGuest == Guest.LastCame)
             {
                 WorldTest.Ok($"Skalde, Serie: ein leerer Wurf zählt die Abende ohne Gast hoch ({missesBefore} → {missesAfterRoll}), das Nachbarfeuer liest " + "sie mit, ein neuer Tag lässt sie stehen, ein Gast setzt sie auf 0; fällt ihm kein Gericht ein (auch, weil der Charakter noch keine Zutat gefunden hat), wird weder gewürfelt noch der Tag vermerkt, und km_guest why nennt den Grund");
             }
@@ -359,7 +359,7 @@ namespace Elvatec.Dev
             // it; a dot product above 0.9 means about 25 degrees or less off the line to the fire.
             if (guest.IsOwner && allowedWish.Item1 != null && guest.Tier == allowedWish.Item3 && fireDistance > 1.5f && fireDistance < 3.5f
                 && Vector3.Dot(guest.transform.forward, toFire.normalized) > 0.9f && Mathf.Abs(seatPosition.y - spot.y) < 1f
-                && guest.LeaveAt == Guest.LeaveTime(evening) && guest.State == 0 && !Broken(guest.DisplayName))
+                && guest.LeaveAt == Guest.LeaveTime(evening) && guest.State == GuestVisitor.Waiting && !Broken(guest.DisplayName))
             {
                 WorldTest.Ok($"Skalde: {guest.DisplayName} sitzt {fireDistance:0.0} m vom Feuer, schaut hinein und wünscht sich {dish} " + $"(Stufe {guest.Tier}, erlaubt für diesen Charakter)");
             }
@@ -441,7 +441,7 @@ namespace Elvatec.Dev
             // Wood is not a dish: he must say nothing new, UseItem must return false, and the wood
             // must stay with the player.
             bool passedOn = wood != null && guest.LastSaid == refusal && !guest.UseItem(player, wood) && WorldTest.Count(player, NoDish) == 1;
-            if (refused && passedOn && WorldTest.Count(player, WrongDish) == 2 && guest.State == 0 && refusal.Contains(dish) && refusal != repeated)
+            if (refused && passedOn && WorldTest.Count(player, WrongDish) == 2 && guest.State == GuestVisitor.Waiting && refusal.Contains(dish) && refusal != repeated)
             {
                 WorldTest.Ok("Skalde: falsches Gericht bleibt beim Spieler und wird nicht gegessen (\"" + refusal + "\"); Unessbares lässt er durch");
             }
@@ -469,7 +469,7 @@ namespace Elvatec.Dev
             string thanks = guest ? guest.LastSaid : string.Empty;
             string songName = songs.Count == 1 ? Localized(ObjectDB.instance.GetStatusEffect(songs[0].GetStableHashCode()).m_name) : "?";
             int left = WorldTest.Count(player, wish);
-            bool served = guest && guest.State == 1;
+            bool served = guest && guest.State == GuestVisitor.Served;
             ItemDrop.ItemData second = inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == wish);
             if (guest && second != null)
             {
@@ -514,17 +514,17 @@ namespace Elvatec.Dev
             }
             yield return new WaitForSeconds(2.2f);
 
-            bool waitsAtNight = morning.State == 0;
+            bool waitsAtNight = morning.State == GuestVisitor.Waiting;
             // Five seconds before leaving time he must still wait; one second after it he must be
             // in state 2 and saying farewell.
             Guest.ClockOverride = morning.LeaveAt - 5d;
             yield return new WaitForSeconds(1.2f);
 
-            bool waitsBeforeLeave = morning && morning.State == 0;
+            bool waitsBeforeLeave = morning && morning.State == GuestVisitor.Waiting;
             Guest.ClockOverride = morning.LeaveAt + 1d;
             yield return new WaitForSeconds(1.2f);
 
-            bool leaves = morning && morning.State == 2;
+            bool leaves = morning && morning.State == GuestVisitor.Leaving;
             string farewell = morning ? morning.LastSaid : string.Empty;
             yield return WaitGone(morning, 12f);
 
@@ -564,7 +564,7 @@ namespace Elvatec.Dev
             yield return new WaitForSeconds(0.4f);
 
             string ouch = struck ? struck.LastSaid : string.Empty;
-            bool offended = struck && struck.State == 3;
+            bool offended = struck && struck.State == GuestVisitor.Offended;
             yield return WaitGone(struck, 6.2f);
             yield return null;
 
@@ -649,7 +649,7 @@ namespace Elvatec.Dev
                 string dvergrName = dvergr ? dvergr.DisplayName : string.Empty;
                 if (dvergr && dvergr.Dvergr && !Broken(dvergrName) && dvergrStands && Guest.DvergrTalk != null && dvergrGreeting.Length > 0
                     && dvergrWish.Contains(Guest.ItemName(wish)) && story.Length > 0 && story != dvergrWish && gifts.Count >= 1 && idols.Count == 1
-                    && idols[0].StartsWith("Upgrader0", StringComparison.Ordinal) && dvergrThanks.Length > 0 && dvergrThanks != story && dvergr.State == 1)
+                    && idols[0].StartsWith("Upgrader0", StringComparison.Ordinal) && dvergrThanks.Length > 0 && dvergrThanks != story && dvergr.State == GuestVisitor.Served)
                 {
                     WorldTest.Ok("Skalde, Dvergr: " + dvergrName + " steht am Feuer, redet mit Gemurmel (\"" + dvergrGreeting + "\" – \"" + story + "\") und dankt mit " + string.Join(", ", gifts.Concat(idols)) + " (\"" + dvergrThanks + "\"); Foto gast_dvergr");
                 }

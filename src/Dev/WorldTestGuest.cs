@@ -172,7 +172,7 @@ namespace Elvatec.Dev
         {
             // An evening opens on the given day at 0.65 of it, within 0.001.
             bool Opens(double start, int on) =>
-                Guest.DayOf(start) == on && Mathf.Abs(Guest.DayFraction(start) - 0.65f) < 0.001f;
+                Guest.DayOf(start) == on && Mathf.Abs(Guest.DayFraction(start) - Guest.EveningFrom) < 0.001f;
             double length = Guest.DayLength;
             // Day 7 at 0.80 is 7.8 day lengths in seconds; a length of 1800 s gives 14040 s.
             double At(int day, double raw) => day * length + raw * length;
@@ -185,13 +185,13 @@ namespace Elvatec.Dev
             long lateLeaves = Guest.LeaveTime(At(8, 0.05));
             // The sunrise is read as raw 0.15 of the day, since raw 0.15 maps to the day fraction
             // 0.25 checked for dawn.
-            long sunrise = (long)(At(8, 0.15) + 90d);
+            long sunrise = (long)(At(8, 0.15) + Guest.StayAfterSunrise);
             if (Mathf.Abs(noon - 0.5f) < 0.001f && Mathf.Abs(dawn - 0.25f) < 0.001f
                 && Guest.IsEvening(eveningNow) && !Guest.IsEvening(At(7, 0.50)) && !Guest.IsEvening(At(7, 0.995))
                 && !Guest.IsEvening(At(7, 0.10)) && leaves == sunrise && lateLeaves == sunrise
-                && Guest.LeaveTime(At(8, 0.3)) == (long)(At(9, 0.15) + 90d))
-                WorldTest.Ok($"Skalde, Uhr: Abend von {0.65f:0.00} bis {0.95f:0.00} des Tages, Abschied " +
-                    $"{90f:0} s nach dem nächsten Sonnenaufgang (auch für Ankunft nach Mitternacht)");
+                && Guest.LeaveTime(At(8, 0.3)) == (long)(At(9, 0.15) + Guest.StayAfterSunrise))
+                WorldTest.Ok($"Skalde, Uhr: Abend von {Guest.EveningFrom:0.00} bis {Guest.EveningTo:0.00} des Tages, Abschied " +
+                    $"{Guest.StayAfterSunrise:0} s nach dem nächsten Sonnenaufgang (auch für Ankunft nach Mitternacht)");
             else WorldTest.Fail($"Skalde, Uhr: Mittag {noon:0.000}, Sonnenaufgang {dawn:0.000}, Abend {Guest.IsEvening(eveningNow)}, " +
                 $"Abschied {leaves}/{lateLeaves} statt {sunrise}");
             double next = Guest.NextEvening(At(7, 0.50));
