@@ -1114,9 +1114,9 @@ namespace Elvatec.Dev
 
             // Fertile must agree: true for the planted bush, false for the wild one.
             if (ripeUsed && ripeKept && picked && used && regrown && afterFirst == 7 &&
-                rests && wildRefused && appleFed && left == afterFirst - 3 &&
+                rests && wildRefused && appleFed && left == afterFirst - Rites.FertilizerCost &&
                 Rites.Fertile(bush) && !Rites.Fertile(wildBush))
-                WorldTest.Ok($"Knochenmehl: ein tragender Strauch nimmt nichts; ein abgeernteter, gepflanzter Haselstrauch trägt für {3} Knochenmehl " +
+                WorldTest.Ok($"Knochenmehl: ein tragender Strauch nimmt nichts; ein abgeernteter, gepflanzter Haselstrauch trägt für {Rites.FertilizerCost} Knochenmehl " +
                     $"sofort wieder (auch im ZDO), direkt danach ruht der Boden (nichts verbraucht, kein zweiter Ertrag); ein wilder Strauch nimmt nichts, ein Wildapfelbaum schon");
             else
                 WorldTest.Fail($"Knochenmehl: tragend behalten {ripeKept}, gepflückt {picked}, benutzt {used}, trägt wieder {regrown}, " +
@@ -1157,7 +1157,7 @@ namespace Elvatec.Dev
             growingView.GetZDO().Set(ZDOVars.s_plantTime, Math.Max(1L, now.Ticks));
             growingView.GetZDO().Set(Rites.GrowthBonusKey, 0f);
             // The orchard tree's full growth time used by this test is 3600 s.
-            const float fruitNeeded = 3600f;
+            const float fruitNeeded = Orchard.MatureSeconds;
             orchardView.ClaimOwnership();
             orchardView.GetZDO().Set(Orchard.PlantedKey, Math.Max(1L, now.Ticks));
             orchardView.GetZDO().Set(Rites.GrowthBonusKey, 0f);

@@ -385,9 +385,9 @@ internal static class WorldTestPolish
             for (int i = 0; i < 4000; i++) hits += Loot.RollRare(rareFind) ? 1 : 0;
             // 4000 rolls at 2 % give an expected 80. The accepted range is more than 40 and less
             // than 128.
-            float expected = 4000 * 0.02f;
+            float expected = 4000 * EasterEggs.IdunChance;
             bool okChance = hits > expected * 0.5f && hits < expected * 1.6f
-                && Mathf.Approximately(rareFind.Chance, 0.02f)
+                && Mathf.Approximately(rareFind.Chance, EasterEggs.IdunChance)
                 && Mathf.Approximately(apple.m_food, 50f) && Mathf.Approximately(apple.m_foodStamina, 50f)
                 && Mathf.Approximately(apple.m_foodRegen, 4f) && Mathf.Approximately(apple.m_foodBurnTime, 2400f)
                 && apple.m_value == 40 && apple.m_icons.Length > 0;
@@ -502,7 +502,7 @@ internal static class WorldTestPolish
             Drop(player, "KM_SE_FoodComa");
             bool ok14 = Consume(player, "KM_Semla") && !Has(player, "KM_SE_FoodComa");
             if (ok12 && ok13 && ok14 && count13 == 14.ToString())
-                WorldTest.Ok($"Osterei Semla: Zähler im Charakter, die {14}. bringt 'Matkoma' (30 s, −10 % Tempo), die davor und danach nicht");
+                WorldTest.Ok($"Osterei Semla: Zähler im Charakter, die {EasterEggs.KingsSemlor}. bringt 'Matkoma' (30 s, −10 % Tempo), die davor und danach nicht");
             else
                 WorldTest.Fail($"Osterei Semla: 13. ohne {ok12}, 14. mit {ok13}, 15. ohne {ok14}, Zähler {count13}");
 
