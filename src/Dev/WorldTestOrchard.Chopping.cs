@@ -229,7 +229,7 @@ namespace Elvatec.Dev
 
             // wild tree, too early
             zdo.Set(Orchard.FateKey, OrchardGiants.FateOld, false);
-            // TicksAgo(8940) should still fall short of the lifespan. TicksAgo(27000) at line 200 lies
+            // TicksAgo(8940) should still fall short of the lifespan. TicksAgo(27000) below lies
             // well past it, so only the fate can stop growth there.
             zdo.Set(Orchard.WildSinceKey, WorldTestOrchard.TicksAgo(8940.0));
             logic.Apply();
