@@ -458,7 +458,7 @@ namespace Elvatec.Dev
                     // set for its wood, its fruit dropping when felled, at least 10 fruits hung in
                     // the crown, no foreign wood in the log drops, and a localised name, since a
                     // result starting with "[" means the key was not translated.
-                    if (picked.m_amount != 8
+                    if (picked.m_amount != OrchardGiants.FruitPerHarvest
                         || !picked.m_itemPrefab
                         || picked.m_itemPrefab.name != wood.Fruit
                         || trunk.m_minToolTier != OrchardGiants.ToolTier(wood)
@@ -476,7 +476,7 @@ namespace Elvatec.Dev
             }
             if (problems.Count == 0)
                 WorldTest.Ok($"Alte Obstbäume: {Orchard.Woods.Length} Arten aus der Birke, "
-                   + $"{8} Früchte pro Ernte, {3} beim Fällen – {string.Join("; ", surprises)}");
+                   + $"{OrchardGiants.FruitPerHarvest} Früchte pro Ernte, {OrchardGiants.FruitOnFelling} beim Fällen – {string.Join("; ", surprises)}");
             else WorldTest.Fail("Alte Obstbäume: " + string.Join("; ", problems));
         }
     }
