@@ -170,7 +170,7 @@ namespace Elvatec.Dev
                 // The counter at 120 away from the cauldron must not award the ladle. The counter
                 // then holds at 120, and the award waits until the player is at the cauldron.
                 bool fernZielMissed = WorldTest.Count(player, "KM_CooksLadle") == 0
-                    && !player.HaveUniqueKey("km_myst_2") && Content.Mysteries.Counter(player, "km_myst_2n") == 120;
+                    && !player.HaveUniqueKey("km_myst_2") && Content.Mysteries.Counter(player, "km_myst_2n") == Content.Mysteries.LadleStirs;
 
                 var platz = new List<ItemDrop.ItemData>();
                 // The bag is filled with single clubs so the award hits a full inventory. The cap
@@ -189,7 +189,7 @@ namespace Elvatec.Dev
                 // With a full bag at the cauldron, the ladle must neither be given nor dropped
                 // within 6 units, and the counter must stay at 120 so the award is offered again.
                 bool nahVolleMissed = WorldTest.Count(player, "KM_CooksLadle") == 0
-                    && !player.HaveUniqueKey("km_myst_2") && Content.Mysteries.Counter(player, "km_myst_2n") == 120
+                    && !player.HaveUniqueKey("km_myst_2") && Content.Mysteries.Counter(player, "km_myst_2n") == Content.Mysteries.LadleStirs
                     && OnGround("KM_CooksLadle", player.transform.position, 6f) == 0;
 
                 // Exactly one slot is freed, so the next raise at the cauldron has room for a
@@ -458,7 +458,7 @@ namespace Elvatec.Dev
                 bool voll = !hochsitz.HaveEmptySlot();
                 player.RaiseSkill(Skills.SkillType.Ride, 1f);
                 bool gewartet = WorldTest.Count(player, "KM_SleipnirsGirth") == 0
-                    && !player.HaveUniqueKey("km_myst_5") && Content.Mysteries.Counter(player, "km_myst_5n") == 300
+                    && !player.HaveUniqueKey("km_myst_5") && Content.Mysteries.Counter(player, "km_myst_5n") == Content.Mysteries.GallopSeconds
                     && OnGround("KM_SleipnirsGirth", player.transform.position, 6f) == 0;
                 foreach (ItemDrop.ItemData i in fuellung) hochsitz.RemoveItem(i);
                 // Once the bag is emptied, the next raise must award the girth that was held back,

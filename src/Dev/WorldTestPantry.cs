@@ -647,11 +647,11 @@ namespace Elvatec.Dev
             Recipe arrowRecipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.name == "KM_ArrowGlass");
             if (Mathf.Approximately(sword.m_damages.m_slash, 125f) && Mathf.Approximately(offClass, 0f) &&
                 sword.m_damages.m_slash >= maxSilver * 1.3f && sword.m_damages.m_slash >= silver.m_damages.m_slash * 1.6f &&
-                Mathf.Approximately(sword.m_maxDurability, 30f) && sword.m_maxDurability <= silver.m_maxDurability * 0.2f &&
+                Mathf.Approximately(sword.m_maxDurability, Glass.SwordDurability) && sword.m_maxDurability <= silver.m_maxDurability * 0.2f &&
                 sword.m_maxQuality == 1 && sword.m_useDurability && !sword.m_canBeReparied && sword.m_destroyBroken &&
-                Mathf.Approximately(sword.m_useDurabilityDrain, 1f) && Mathf.Approximately(sword.m_blockPower, 8f) &&
+                Mathf.Approximately(sword.m_useDurabilityDrain, 1f) && Mathf.Approximately(sword.m_blockPower, Glass.SwordBlock) &&
                 sword.m_skillType == Skills.SkillType.Swords && station == "forge" &&
-                recipe.m_minStationLevel == 3 && recipe.m_resources.Length == 3 &&
+                recipe.m_minStationLevel == Glass.SwordForgeLevel && recipe.m_resources.Length == 3 &&
                 recipe.m_resources.All(r => r.m_resItem && !r.m_resItem.name.StartsWith("JVLmock", StringComparison.Ordinal)))
                 WorldTest.Ok($"Glasschwert: {sword.m_damages.m_slash:0} Hieb (Silberschwert {silver.m_damages.m_slash:0}, voll aufgewertet {maxSilver:0}; " +
                     $"Schwarzmetall {black.m_damages.m_slash:0}), Haltbarkeit {sword.m_maxDurability:0} statt {silver.m_maxDurability:0}, " +
@@ -664,11 +664,11 @@ namespace Elvatec.Dev
 
             // The arrow's pierce must lie strictly between obsidian and needle arrows, and its
             // total damage must equal its pierce, so it has no other damage type.
-            if (Mathf.Approximately(arrow.m_damages.m_pierce, 58f) && arrow.m_damages.m_pierce > obsidian.m_damages.m_pierce &&
-                arrow.m_damages.m_pierce < needle.m_damages.m_pierce && Mathf.Approximately(arrow.m_damages.GetTotalDamage(), 58f) &&
-                arrow.m_itemType == ItemDrop.ItemData.ItemType.Ammo && arrowRecipe && arrowRecipe.m_amount == 20 &&
+            if (Mathf.Approximately(arrow.m_damages.m_pierce, Glass.ArrowPierce) && arrow.m_damages.m_pierce > obsidian.m_damages.m_pierce &&
+                arrow.m_damages.m_pierce < needle.m_damages.m_pierce && Mathf.Approximately(arrow.m_damages.GetTotalDamage(), Glass.ArrowPierce) &&
+                arrow.m_itemType == ItemDrop.ItemData.ItemType.Ammo && arrowRecipe && arrowRecipe.m_amount == Glass.ArrowAmount &&
                 arrowRecipe.m_craftingStation && arrowRecipe.m_craftingStation.name == "piece_workbench" &&
-                arrowRecipe.m_minStationLevel == 3 && arrowRecipe.m_resources.Length == 4 &&
+                arrowRecipe.m_minStationLevel == Glass.ArrowWorkbenchLevel && arrowRecipe.m_resources.Length == 4 &&
                 arrowRecipe.m_resources.All(r => r.m_resItem && !r.m_resItem.name.StartsWith("JVLmock", StringComparison.Ordinal)))
                 WorldTest.Ok($"Glaspfeil: {arrow.m_damages.m_pierce:0} Durchschlag (Obsidian {obsidian.m_damages.m_pierce:0}, Nadel {needle.m_damages.m_pierce:0}), " +
                     $"{arrowRecipe.m_amount} Stück an Werkbank {arrowRecipe.m_minStationLevel}: " + string.Join(", ", arrowRecipe.m_resources.Select(r =>
@@ -837,7 +837,7 @@ namespace Elvatec.Dev
                 .Count(t => t && t.name.StartsWith("fx_crystal_destruction", StringComparison.Ordinal)) - shardsBefore;
 
             // The fresh durability must be 30 and one swing must cost exactly 1.
-            if (handProblem == null && started && Mathf.Approximately(fresh, 30f) && Mathf.Approximately(fresh - afterHit, 1f) &&
+            if (handProblem == null && started && Mathf.Approximately(fresh, Glass.SwordDurability) && Mathf.Approximately(fresh - afterHit, 1f) &&
                 !canRepair && ironWorn && consumed && unequipped && shards == 1)
                 WorldTest.Ok($"Glasschwert in der Hand: Klinge durchsichtig, ein Schlag gegen eine Holzwand kostet 1 von {fresh:0} Haltbarkeit " +
                     $"({swings} Schlag über den Angriffs-Code des Spiels); nicht reparierbar, auch ohne Kosten " +
