@@ -282,28 +282,28 @@ namespace Elvatec.Dev
             {
                 ItemDrop.ItemData.SharedData item = Shared(wood.Item);
                 GameObject prefab = ZNetScene.instance.GetPrefab(wood.Tree);
-                Destructible slow = prefab ? prefab.GetComponent<Destructible>() : null;
-                DropOnDestroyed dying = prefab ? prefab.GetComponent<DropOnDestroyed>() : null;
+                Destructible destructible = prefab ? prefab.GetComponent<Destructible>() : null;
+                DropOnDestroyed dropper = prefab ? prefab.GetComponent<DropOnDestroyed>() : null;
                 // An item only passes as a Material with at least one icon. The tree checks are
                 // skipped while the item is wrong, so each wood reports at most one kind of
                 // problem.
                 if (item == null || item.m_icons.Length == 0
                     || item.m_itemType != ItemDrop.ItemData.ItemType.Material)
                     problems.Add(wood.Item + ": Item fehlt oder ohne Icon");
-                else if (!slow || !dying || !prefab.GetComponent<OrchardTree>()
+                else if (!destructible || !dropper || !prefab.GetComponent<OrchardTree>()
                          || !prefab.GetComponent<Pickable>())
                     problems.Add(wood.Tree + ": Baum unvollständig");
                 else
                 {
-                    HitData.DamageModifiers m = slow.m_damages;
-                    TreeBase large = prefab.GetComponent<TreeBase>();
+                    HitData.DamageModifiers m = destructible.m_damages;
+                    TreeBase treeBase = prefab.GetComponent<TreeBase>();
                     bool axeOnly = m.m_chop == HitData.DamageModifier.Normal
                                    && m.m_blunt == HitData.DamageModifier.Immune
                                    && m.m_slash  == HitData.DamageModifier.Immune
                                    && m.m_pierce == HitData.DamageModifier.Immune
                                    && m.m_fire   == HitData.DamageModifier.Immune;
-                    DropTable table = dying.m_dropWhenDestroyed;
-                    DropTable fromTree = large ? large.m_dropWhenDestroyed : null;
+                    DropTable table = dropper.m_dropWhenDestroyed;
+                    DropTable fromTree = treeBase ? treeBase.m_dropWhenDestroyed : null;
                     // On destruction the tree must drop exactly two entries, one of each: the wood
                     // as a stack of exactly 10 and the fruit with at least 1. The TreeBase drop
                     // table must also hold those same two items.
@@ -317,47 +317,47 @@ namespace Elvatec.Dev
                         && fromTree != null && fromTree.m_drops.Count == 2
                         && fromTree.m_drops.Any(d => d.m_item && d.m_item.name == wood.Item)
                         && fromTree.m_drops.Any(d => d.m_item && d.m_item.name == wood.Fruit);
-                    if (!axeOnly || !drops || !large
-                        || !large.m_trunk || !large.m_logSpawnPoint
-                        || slow.m_destructibleType != DestructibleType.Tree)
-                        problems.Add($"{wood.Tree}: nur Axt {axeOnly}, TreeBase {(bool)large},"
-                                     + $" Drop-Tabellen {drops}, Typ {slow.m_destructibleType}");
-                    string treeId = ContentLoader.Trees
+                    if (!axeOnly || !drops || !treeBase
+                        || !treeBase.m_trunk || !treeBase.m_logSpawnPoint
+                        || destructible.m_destructibleType != DestructibleType.Tree)
+                        problems.Add($"{wood.Tree}: nur Axt {axeOnly}, TreeBase {(bool)treeBase},"
+                                     + $" Drop-Tabellen {drops}, Typ {destructible.m_destructibleType}");
+                    string templateId = ContentLoader.Trees
                         .First(t => t.Id == wood.Tree).CloneFrom;
-                    TreeBase pine = ZNetScene.instance.GetPrefab("Beech1")
+                    TreeBase beech = ZNetScene.instance.GetPrefab("Beech1")
                         ?.GetComponent<TreeBase>();
-                    TreeLog trunk = large && large.m_logPrefab
-                        ? large.m_logPrefab.GetComponent<TreeLog>() : null;
-                    TreeLog pineTrunk = pine && pine.m_logPrefab
-                        ? pine.m_logPrefab.GetComponent<TreeLog>() : null;
+                    TreeLog trunk = treeBase && treeBase.m_logPrefab
+                        ? treeBase.m_logPrefab.GetComponent<TreeLog>() : null;
+                    TreeLog beechTrunk = beech && beech.m_logPrefab
+                        ? beech.m_logPrefab.GetComponent<TreeLog>() : null;
                     // The fallen log, its half log and the stump must all be prefabs of their own
                     // and must not be shared with Beech1.
-                    if (!large || !pine || !large.m_logPrefab || !large.m_stubPrefab
-                        || !trunk || !trunk.m_subLogPrefab || !pineTrunk
-                        || !pineTrunk.m_subLogPrefab
-                        || large.m_logPrefab == pine.m_logPrefab
-                        || trunk.m_subLogPrefab == pineTrunk.m_subLogPrefab
-                        || large.m_stubPrefab == pine.m_stubPrefab)
+                    if (!treeBase || !beech || !treeBase.m_logPrefab || !treeBase.m_stubPrefab
+                        || !trunk || !trunk.m_subLogPrefab || !beechTrunk
+                        || !beechTrunk.m_subLogPrefab
+                        || treeBase.m_logPrefab == beech.m_logPrefab
+                        || trunk.m_subLogPrefab == beechTrunk.m_subLogPrefab
+                        || treeBase.m_stubPrefab == beech.m_stubPrefab)
                         problems.Add(wood.Tree + ": Fallstamm, halber Stamm oder"
                                      + " Stumpf ist nicht als eigene Obstholz-Variante gesetzt");
-                    Destructible clone = ZNetScene.instance.GetPrefab(treeId)
+                    Destructible clone = ZNetScene.instance.GetPrefab(templateId)
                         ?.GetComponent<Destructible>();
                     List<string> planted = clone
                         ? EffectNames(clone.m_destroyedEffect) : null;
-                    List<string> orchard = EffectNames(slow.m_destroyedEffect);
+                    List<string> orchard = EffectNames(destructible.m_destroyedEffect);
                     List<string> borrowed = orchard.Intersect(beeches).ToList();
-                    List<string> struck = EffectNames(slow.m_hitEffect);
+                    List<string> struck = EffectNames(destructible.m_hitEffect);
                     // Felling effects must match the sapling the tree was cloned from, in the same
                     // sorted order, and must share nothing with Beech1. The check fails if the
                     // template is missing or if the tree has no felling effect at all.
-                    bool rightBuild = planted != null && orchard.Count > 0
+                    bool rightFelling = planted != null && orchard.Count > 0
                         && orchard.SequenceEqual(planted)
                         && borrowed.Count == 0;
                     bool rightStrike = struck.Contains("sfx_tree_hit")
                         && struck.Contains("vfx_SawDust");
-                    if (!rightBuild || !rightStrike)
+                    if (!rightFelling || !rightStrike)
                         problems.Add($"{wood.Tree}: Fällen [{string.Join(", ", orchard)}] statt wie "
-                                     + $"{treeId} [{(planted != null ? string.Join(", ", planted) : "Vorlage fehlt")}]"
+                                     + $"{templateId} [{(planted != null ? string.Join(", ", planted) : "Vorlage fehlt")}]"
                                      + $", davon von der Buche [{string.Join(", ", borrowed)}]"
                                      + $"; Treffer [{string.Join(", ", struck)}]"
                                      + $" mit Axthieb und Sägemehl {rightStrike}");
@@ -419,7 +419,7 @@ namespace Elvatec.Dev
         {
             // Gemessen wird am Prefab.
             List<string> problems = new List<string>();
-            List<string> surprises = new List<string>();
+            List<string> summaries = new List<string>();
             foreach (OrchardWood wood in Orchard.Woods)
             {
                 string id = OrchardGiants.Id(wood);
@@ -442,7 +442,7 @@ namespace Elvatec.Dev
                     // Wood from a giant equals the sub-log points times the wood per half log. For
                     // example, 3 points × 5 wood gives 15, which passes because the total must be
                     // above 10.
-                    int jars = log.m_subLogPoints?.Length ?? 0;
+                    int points = log.m_subLogPoints?.Length ?? 0;
                     int each = half.m_dropWhenDestroyed.m_drops
                         .Where(d => d.m_item && d.m_item.name == wood.Item)
                         .Sum(d => d.m_stackMin);
@@ -453,7 +453,7 @@ namespace Elvatec.Dev
                         d => d.m_item && d.m_item.name == wood.Fruit);
                     int budded = ContentLoader.Hung.TryGetValue(id,
                         out ContentLoader.HungFruits hung) ? hung.Count : 0;
-                    int yield = jars * each;
+                    int yield = points * each;
                     // A giant passes with a harvest of exactly 8 of its own fruit, the tool tier
                     // set for its wood, its fruit dropping when felled, at least 10 fruits hung in
                     // the crown, no foreign wood in the log drops, and a localised name, since a
@@ -467,16 +467,16 @@ namespace Elvatec.Dev
                         || Localization.instance.Localize(picked.m_overrideName)
                                .StartsWith("[", StringComparison.Ordinal))
                         problems.Add($"{id}: Ernte {picked.m_amount}, Axt {trunk.m_minToolTier}"
-                                     + $" (soll {OrchardGiants.ToolTier(wood)}), Holz {jars}×{each}, "
+                                     + $" (soll {OrchardGiants.ToolTier(wood)}), Holz {points}×{each}, "
                                      + $"fremdes Holz {foreign}, Frucht beim Fällen {gift}"
                                      + $", Früchte in der Krone {budded}");
-                    else surprises.Add($"{Localization.instance.Localize(picked.m_overrideName)}"
+                    else summaries.Add($"{Localization.instance.Localize(picked.m_overrideName)}"
                                        + $" {yield} Holz/Stufe {trunk.m_minToolTier}/{budded} Früchte");
                 }
             }
             if (problems.Count == 0)
                 WorldTest.Ok($"Alte Obstbäume: {Orchard.Woods.Length} Arten aus der Birke, "
-                   + $"{OrchardGiants.FruitPerHarvest} Früchte pro Ernte, {OrchardGiants.FruitOnFelling} beim Fällen – {string.Join("; ", surprises)}");
+                   + $"{OrchardGiants.FruitPerHarvest} Früchte pro Ernte, {OrchardGiants.FruitOnFelling} beim Fällen – {string.Join("; ", summaries)}");
             else WorldTest.Fail("Alte Obstbäume: " + string.Join("; ", problems));
         }
     }
