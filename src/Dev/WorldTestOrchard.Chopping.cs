@@ -101,8 +101,8 @@ namespace Elvatec.Dev
                 var seedling = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(def.SaplingId), centre, Quaternion.identity);
                 WorldTestOrchard.Spawned.Add(seedling);
                 yield return null;
-                var pickable = seedling.GetComponent<global::Plant>();
-                var sapling = pickable ? pickable.Grow() : null;
+                var plant = seedling.GetComponent<global::Plant>();
+                var sapling = plant ? plant.Grow() : null;
                 yield return null;
                 if (!sapling)
                 {

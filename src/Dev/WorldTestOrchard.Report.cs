@@ -89,8 +89,8 @@ namespace Elvatec.Dev
                 built.Add(PutF(Id("Floor"), new Vector3(-10f, 0.15f, z), 0f));
                 // Health factors 1, 0.5 and 0.15 give one wall per damage level, spaced 2.1 apart
                 // starting at x = -7.4.
-                float[] heights = { 1f, 0.5f, 0.15f };
-                for (int i = 0; i < heights.Length; i++)
+                float[] healthFactors = { 1f, 0.5f, 0.15f };
+                for (int i = 0; i < healthFactors.Length; i++)
                 {
                     GameObject wall = PutF(Id("Wall"), new Vector3(-7.4f + i * 2.1f, 1f, z), 0f);
                     built.Add(wall);
@@ -102,9 +102,9 @@ namespace Elvatec.Dev
                         // Health is set on the ZDO, on the component and on the visual alike, so
                         // the wall shows and keeps the reduced state; e.g. factor 0.5 on 400
                         // health stores 200.
-                        w.m_nview.GetZDO().Set(ZDOVars.s_health, w.m_health * heights[i]);
-                        w.m_healthPercentage = heights[i];
-                        w.SetHealthVisual(heights[i], false);
+                        w.m_nview.GetZDO().Set(ZDOVars.s_health, w.m_health * healthFactors[i]);
+                        w.m_healthPercentage = healthFactors[i];
+                        w.SetHealthVisual(healthFactors[i], false);
                     }
                 }
                 built.Add(PutF(Id("HalfWall"), new Vector3(-1f, 0.5f, z), 0f));
@@ -166,17 +166,17 @@ namespace Elvatec.Dev
             {
                 string Id(string key) => OrchardBuild.Id(wood, key);
 
-                // Here the values are x positions despite the name: two wall and roof columns at x
-                // = -1 and 1 make the long sides at z = ±3 and the roof halves.
-                foreach (float z in new[] { -1f, 1f })
+                // Two wall and roof columns at x = -1 and 1 make the long sides at z = ±3 and the
+                // roof halves.
+                foreach (float x in new[] { -1f, 1f })
                 {
-                    built.Add(PutF(Id("Wall"), new Vector3(z, 1f, 3f), 0f));
-                    built.Add(PutF(Id("Wall"), new Vector3(z, 1f, -3f), 0f));
-                    built.Add(PutF(Id("Shingle26"), new Vector3(z, 2f, 2f), 0f));
+                    built.Add(PutF(Id("Wall"), new Vector3(x, 1f, 3f), 0f));
+                    built.Add(PutF(Id("Wall"), new Vector3(x, 1f, -3f), 0f));
+                    built.Add(PutF(Id("Shingle26"), new Vector3(x, 2f, 2f), 0f));
                     // The rear shingle is turned 180 degrees so both roof halves slope up to the
                     // ridge at z = 0.
-                    built.Add(PutF(Id("Shingle26"), new Vector3(z, 2f, -2f), 180f));
-                    built.Add(PutF(Id("ShingleTop26"), new Vector3(z, 3f, 0f), 0f));
+                    built.Add(PutF(Id("Shingle26"), new Vector3(x, 2f, -2f), 180f));
+                    built.Add(PutF(Id("ShingleTop26"), new Vector3(x, 3f, 0f), 0f));
                 }
                 foreach (float x in new[] { -2f, 2f })
                 {
@@ -195,10 +195,10 @@ namespace Elvatec.Dev
                 string store = OrchardBuild.Stores[0].In.Contains(wood) ? Id("Chest") : "KM_piece_Bondkista";
                 built.Add(PutF(store, new Vector3(6f, FloorTop, -2f), 0f));
                 yield return new WaitForSeconds(1.2f);
-                string hs = wood.Key.ToLowerInvariant();
-                PhotoF("obstholz_haus_" + hs,
+                string lower = wood.Key.ToLowerInvariant();
+                PhotoF("obstholz_haus_" + lower,
                     new Vector3(8f, 4.5f, 9f), new Vector3(1f, 1.8f, 0f), 60f);
-                PhotoF("obstholz_dach_" + hs + "_nah",
+                PhotoF("obstholz_dach_" + lower + "_nah",
                     new Vector3(3.5f, 4.2f, 5f), new Vector3(0f, 2.6f, 1.5f), 50f);
                 Remove(built);
                 built.Clear();

@@ -72,24 +72,24 @@ namespace Elvatec.Dev
                 }
                 results.Add($"{Localization.instance.Localize(weapon.m_name)} {power:0.#} ({def.Lower ?? "≥80 %"} {next:0.#} … {def.Upper} {Power(upper):0.#})");
             }
-            var orchardBow = Shared("KM_AppleCudgel");
+            var cudgel = Shared("KM_AppleCudgel");
             var cherryBow = Shared("KM_CherryBow");
-            var whiteBow = Shared("BowFineWood");
+            var fineWoodBow = Shared("BowFineWood");
             var ward = Shared("KM_RowanWard");
             var silverShield = Shared("ShieldSilver");
             var spear = Shared("KM_SloeSpear");
             // Starts at 1 so that ModifyHealthRegen leaves a multiplier behind. +15 % regeneration
             // yields 1.15, which is compared within 0.001.
-            var obstregen = 1f;
-            (orchardBow?.m_equipStatusEffect as SE_Stats)?.ModifyHealthRegen(ref obstregen);
+            var regenFactor = 1f;
+            (cudgel?.m_equipStatusEffect as SE_Stats)?.ModifyHealthRegen(ref regenFactor);
             var wardStats = ward?.m_equipStatusEffect as SE_Stats;
             // All special traits are checked against vanilla references: draw time and draw
             // stamina against the fine-wood bow, and parry bonus against the silver shield. The
             // spear's pierce must stay below the blackmetal sword's slash.
-            var special = orchardBow != null && Mathf.Abs(obstregen - 1.15f) < 0.001f &&
-                          cherryBow != null && whiteBow != null &&
-                          cherryBow.m_attack.m_drawDurationMin < whiteBow.m_attack.m_drawDurationMin &&
-                          cherryBow.m_attack.m_drawStaminaDrain < whiteBow.m_attack.m_drawStaminaDrain &&
+            var special = cudgel != null && Mathf.Abs(regenFactor - 1.15f) < 0.001f &&
+                          cherryBow != null && fineWoodBow != null &&
+                          cherryBow.m_attack.m_drawDurationMin < fineWoodBow.m_attack.m_drawDurationMin &&
+                          cherryBow.m_attack.m_drawStaminaDrain < fineWoodBow.m_attack.m_drawStaminaDrain &&
                           ward != null && silverShield != null && ward.m_timedBlockBonus > silverShield.m_timedBlockBonus &&
                           wardStats != null && wardStats.m_mods.Any(m => m.m_type == HitData.DamageType.Frost &&
                                                                           m.m_modifier == HitData.DamageModifier.Resistant) &&
@@ -104,7 +104,7 @@ namespace Elvatec.Dev
             }
             else
             {
-                WorldTest.Fail($"Obstholz Waffen: Besonderheiten {special} (Regeneration ×{obstregen:0.00}); " + string.Join("; ", problems));
+                WorldTest.Fail($"Obstholz Waffen: Besonderheiten {special} (Regeneration ×{regenFactor:0.00}); " + string.Join("; ", problems));
             }
         }
 
