@@ -14,8 +14,8 @@ namespace Elvatec.Dev
         // Verborgene Sondergegenstände: Vollständigkeit, Fundweg und Wirkung.
         private static IEnumerator CheckMysteries(Player player)
         {
-            Inventory hochsitz = player.GetInventory();
-            SEMan sEMan = player.GetSEMan();
+            Inventory inventar = player.GetInventory();
+            SEMan seman = player.GetSEMan();
             var problems = new List<string>();
             var good = new List<string>();
 
@@ -69,8 +69,8 @@ namespace Elvatec.Dev
             // An entry counts as incomplete when its shared data is missing, it has no first icon,
             // or its localized name or description still starts with "[", which is the form a
             // missing translation key takes.
-            var ohne = Content.Mysteries.All.Where(a => { var s = Shared(a.Item2); return s == null || s.m_icons.Length == 0 || !s.m_icons[0] || Localization.instance.Localize(s.m_name).StartsWith("[", StringComparison.Ordinal) || Localization.instance.Localize(s.m_description).StartsWith("[", StringComparison.Ordinal); }).Select(a => a.Item1).ToList();
-            if (ohne.Count > 0) problems.Add("unvollständig (Item, Text oder Icon): Nr. " + String.Join(", ", ohne));
+            var unvollstaendig = Content.Mysteries.All.Where(a => { var s = Shared(a.Item2); return s == null || s.m_icons.Length == 0 || !s.m_icons[0] || Localization.instance.Localize(s.m_name).StartsWith("[", StringComparison.Ordinal) || Localization.instance.Localize(s.m_description).StartsWith("[", StringComparison.Ordinal); }).Select(a => a.Item1).ToList();
+            if (unvollstaendig.Count > 0) problems.Add("unvollständig (Item, Text oder Icon): Nr. " + String.Join(", ", unvollstaendig));
 
             // Every following offset is measured from deck, so the player is moved first and the
             // placed pieces and dropped items land near the player.
@@ -131,7 +131,7 @@ namespace Elvatec.Dev
 
                 // The skill is read from the prefab, not from the placed instance, to check that
                 // the cauldron itself trains Cooking.
-                Skills.SkillType? einstellung = ZNetScene.instance.GetPrefab("piece_cauldron")
+                Skills.SkillType? kesselSkill = ZNetScene.instance.GetPrefab("piece_cauldron")
                     ?.GetComponent<CraftingStation>()?.m_craftingSkill;
                 GameObject kessel = Put("piece_cauldron", new Vector3(3.0f, FloorTop, -6f), 0f);
                 yield return new WaitForSeconds(0.5f);
@@ -139,30 +139,30 @@ namespace Elvatec.Dev
                 player.m_customData.Remove("km_myst_2n");
                 // Each CookCount call is expected to count raises in whole steps below 1.0 as
                 // nothing: 0.4 gives 0, 0.6 and 1.0 give 1, and 5.0 gives 5.
-                int[] entfernung =
+                int[] gezaehlt =
                 {
                     CookCount(0.4f, ref problems),
                     CookCount(0.6f, ref problems),
                     CookCount(1.0f, ref problems),
                     CookCount(5.0f, ref problems),
                 };
-                int kennsatz = "KM_SE_Scullion".GetStableHashCode();
+                int scullion = "KM_SE_Scullion".GetStableHashCode();
                 // While KM_SE_Scullion is active, the counts must stay 0 and 1; the buff must not
                 // change how raises are counted.
-                sEMan.AddStatusEffect(kennsatz, true, 0, 0f, (short)-1);
-                bool bewehrt = sEMan.HaveStatusEffect(kennsatz);
-                int[] entfernungMitHelft = {
+                seman.AddStatusEffect(scullion, true, 0, 0f, (short)-1);
+                bool buffAktiv = seman.HaveStatusEffect(scullion);
+                int[] gezaehltMitBuff = {
                     CookCount(0.4f, ref problems),
                     CookCount(1.0f, ref problems)};
-                sEMan.RemoveStatusEffect(kennsatz, true);
-                bool helftNur = entfernung.SequenceEqual(new[] { 0, 1, 1, 5 }) && bewehrt &&
-                                entfernungMitHelft.SequenceEqual(new[] { 0, 1 });
+                seman.RemoveStatusEffect(scullion, true);
+                bool zaehltRichtig = gezaehlt.SequenceEqual(new[] { 0, 1, 1, 5 }) && buffAktiv &&
+                                gezaehltMitBuff.SequenceEqual(new[] { 0, 1 });
                 // The counter is set to 118 so that two more 0.6 raises bring it to 120, the
                 // threshold, without real play.
                 player.m_customData["km_myst_2n"] = 118.ToString(CultureInfo.InvariantCulture);
                 // A 1.0 raise outside the cauldron must neither count as practice nor hand out the
                 // ladle.
-                bool misste = Content.Mysteries.Practised(player, Skills.SkillType.Cooking, 1f);
+                bool abseitsGeuebt = Content.Mysteries.Practised(player, Skills.SkillType.Cooking, 1f);
                 int fernab = WorldTest.Count(player, "KM_CooksLadle");
 
                 player.RaiseSkill(Skills.SkillType.Cooking, 0.6f);
@@ -172,17 +172,17 @@ namespace Elvatec.Dev
                 bool fernZielMissed = WorldTest.Count(player, "KM_CooksLadle") == 0
                     && !player.HaveUniqueKey("km_myst_2") && Content.Mysteries.Counter(player, "km_myst_2n") == Content.Mysteries.LadleStirs;
 
-                var platz = new List<ItemDrop.ItemData>();
+                var fuellung = new List<ItemDrop.ItemData>();
                 // The bag is filled with single clubs so the award hits a full inventory. The cap
                 // of 100 and the null check end the loop if AddItem stops placing items.
-                while (hochsitz.HaveEmptySlot() && platz.Count < 100)
+                while (inventar.HaveEmptySlot() && fuellung.Count < 100)
                 {
-                    ItemDrop.ItemData e = hochsitz.AddItem("Club", 1, 1, 0, 0L, "", false, false);
+                    ItemDrop.ItemData e = inventar.AddItem("Club", 1, 1, 0, 0L, "", false, false);
                     if (e == null) break;
-                    platz.Add(e);
+                    fuellung.Add(e);
                 }
 
-                bool voll = !hochsitz.HaveEmptySlot();
+                bool voll = !inventar.HaveEmptySlot();
 
                 player.SetCraftingStation(kochstelle);
                 player.RaiseSkill(Skills.SkillType.Cooking, 1.0f);
@@ -194,42 +194,42 @@ namespace Elvatec.Dev
 
                 // Exactly one slot is freed, so the next raise at the cauldron has room for a
                 // single ladle.
-                if (platz.Count > 0)
+                if (fuellung.Count > 0)
                 {
-                    hochsitz.RemoveItem(platz[0]);
-                    platz.RemoveAt(0);
+                    inventar.RemoveItem(fuellung[0]);
+                    fuellung.RemoveAt(0);
                 }
 
                 player.RaiseSkill(Skills.SkillType.Cooking, 1.0f);
 
                 int erste = WorldTest.Count(player, "KM_CooksLadle");
-                bool billigt = player.HaveUniqueKey("km_myst_2");
+                bool schluessel = player.HaveUniqueKey("km_myst_2");
                 // A further 5.0 raise after the key is set must not give a second ladle.
                 player.RaiseSkill(Skills.SkillType.Cooking, 5.0f);
-                int nachsehen = WorldTest.Count(player, "KM_CooksLadle");
+                int danach = WorldTest.Count(player, "KM_CooksLadle");
 
                 player.SetCraftingStation(null);
 
-                foreach (ItemDrop.ItemData i in platz) hochsitz.RemoveItem(i);
+                foreach (ItemDrop.ItemData i in fuellung) inventar.RemoveItem(i);
                 Remove(new[] { kessel });
 
-                GameObject ren = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"),
+                GameObject eber = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"),
                     deck + new Vector3(8.0f, 1.0f, 5.0f), Quaternion.identity);
-                Spawned.Add(ren);
+                Spawned.Add(eber);
                 // The boar is given two frames to initialize its components before CharacterDrop
                 // is read.
                 yield return null;
                 yield return null;
-                CharacterDrop drops = ren.GetComponent<CharacterDrop>();
+                CharacterDrop drops = eber.GetComponent<CharacterDrop>();
                 // m_lastHit names the player as attacker, so the drop rolls can depend on what the
                 // player is holding.
-                ren.GetComponent<Character>().m_lastHit = new HitData { m_attacker = player.GetZDOID() };
+                eber.GetComponent<Character>().m_lastHit = new HitData { m_attacker = player.GetZDOID() };
 
                 // Without the ladle the boar must drop raw meat and no cooked meat; with the ladle
                 // in hand, the reverse.
                 int roh = DropCount("RawMeat", ref drops);
                 int gar = DropCount("CookedMeat", ref drops);
-                ItemDrop.ItemData kelle = hochsitz.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == "KM_CooksLadle");
+                ItemDrop.ItemData kelle = inventar.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == "KM_CooksLadle");
                 if (kelle != null) player.EquipItem(kelle, false);
                 // This wait lets the equip take effect on the player before the drops are counted
                 // again and the photo is taken.
@@ -247,18 +247,18 @@ namespace Elvatec.Dev
                 bool schwach = kellenDaten != null && referenz != null
                     && kellenDaten.m_damages.GetTotalDamage() < referenz.m_damages.GetTotalDamage()
                     && !kellenDaten.m_useDurability;
-                Ok(2, einstellung == Skills.SkillType.Cooking && helftNur && !misste && fernab == 0 && fernZielMissed
-                    && voll && nahVolleMissed && erste == 1 && billigt && nachsehen == 1 && player.HaveUniqueKey("km_myst_2")
+                Ok(2, kesselSkill == Skills.SkillType.Cooking && zaehltRichtig && !abseitsGeuebt && fernab == 0 && fernZielMissed
+                    && voll && nahVolleMissed && erste == 1 && schluessel && danach == 1 && player.HaveUniqueKey("km_myst_2")
                     && roh > 0 && gar == 0 && rohMitKelle == 0 && garMitKelle > 0 && schwach,
-                    $"Kessel übt {einstellung}, gezählt {string.Join("/", entfernung)} (soll 0/1/1/5), " +
-                    $"mit Buff {bewehrt}: {string.Join("/", entfernungMitHelft)} (soll 0/1), " +
-                    $"vor der Schwelle {misste}/{fernab}, am Ziel abseits vom Kessel gewartet {fernZielMissed}, " +
+                    $"Kessel übt {kesselSkill}, gezählt {string.Join("/", gezaehlt)} (soll 0/1/1/5), " +
+                    $"mit Buff {buffAktiv}: {string.Join("/", gezaehltMitBuff)} (soll 0/1), " +
+                    $"vor der Schwelle {abseitsGeuebt}/{fernab}, am Ziel abseits vom Kessel gewartet {fernZielMissed}, " +
                     $"am Kessel mit vollem Gepäck ({voll}) gewartet {nahVolleMissed}, " +
-                    $"mit Platz {erste}, Schlüssel {billigt}, danach {nachsehen}, ohne: roh {roh}/gar {gar}, " +
+                    $"mit Platz {erste}, Schlüssel {schluessel}, danach {danach}, ohne: roh {roh}/gar {gar}, " +
                     $"in der Hand: roh {rohMitKelle}/gar {garMitKelle}, unter der Referenz und unverwüstlich {schwach}", ref problems);
                 if (kelle != null) player.UnequipItem(kelle, false);
-                ZNetScene.instance.Destroy(ren);
-                Spawned.Remove(ren);
+                ZNetScene.instance.Destroy(eber);
+                Spawned.Remove(eber);
                 WorldTest.RemoveAll(player, "KM_CooksLadle");
                 player.RemoveUniqueKey("km_myst_2");
                 player.m_customData.Remove("km_myst_2n");
@@ -282,13 +282,13 @@ namespace Elvatec.Dev
                 bool falscherOrt = aufWiese && Content.Mysteries.StockChest(aufWiese, 0f);
                 int nachher = inHoehle ? inHoehle.GetInventory().GetAllItems().Count(i => i.m_dropPrefab && i.m_dropPrefab.name == "KM_GusirsBow") : 0;
                 WorldTest.RemoveAll(player, "ArrowWood");
-                ItemDrop.ItemData gusir = hochsitz.AddItem("KM_GusirsBow", 1, 1, 0, 0L, "", false, false);
-                ItemDrop.ItemData bogen = hochsitz.AddItem("Bow", 1, 1, 0, 0L, "", false, false);
+                ItemDrop.ItemData gusir = inventar.AddItem("KM_GusirsBow", 1, 1, 0, 0L, "", false, false);
+                ItemDrop.ItemData bogen = inventar.AddItem("Bow", 1, 1, 0, 0L, "", false, false);
                 // 300 wood arrows cover both bows, since the two test runs fire 250 shots in
                 // total.
-                hochsitz.AddItem("ArrowWood", 100, 1, 0, 0L, "", false, false);
-                hochsitz.AddItem("ArrowWood", 100, 1, 0, 0L, "", false, false);
-                hochsitz.AddItem("ArrowWood", 100, 1, 0, 0L, "", false, false);
+                inventar.AddItem("ArrowWood", 100, 1, 0, 0L, "", false, false);
+                inventar.AddItem("ArrowWood", 100, 1, 0, 0L, "", false, false);
+                inventar.AddItem("ArrowWood", 100, 1, 0, 0L, "", false, false);
                 int normal = bogen != null ? ArrowsUsed(bogen, 50, ref problems) : -1;
                 // With Gusir's bow, 200 shots are expected to use about 60% of the arrows, so 120
                 // ± 30 allows for random spread.
@@ -351,9 +351,9 @@ namespace Elvatec.Dev
                     // Every part except the last is added, and the key must not yet be set. The
                     // last part is what completes the set.
                     for (int n = 0; n < idee.Held.Length - 1; n++)
-                        hochsitz.AddItem(idee.Held[n], 1, 1, 0, 0L, "", false, false);
+                        inventar.AddItem(idee.Held[n], 1, 1, 0, 0L, "", false, false);
                     bool nochNicht = !player.HaveUniqueKey(idee.Key);
-                    hochsitz.AddItem(idee.Held[idee.Held.Length - 1], 1, 1, 0, 0L, "", false, false);
+                    inventar.AddItem(idee.Held[idee.Held.Length - 1], 1, 1, 0, 0L, "", false, false);
                     bool gelernt = player.HaveUniqueKey(idee.Key);
                     player.m_currentStation = schmiede;
                     player.GetAvailableRecipes(ref rezepte);
@@ -449,31 +449,31 @@ namespace Elvatec.Dev
                 // while there is no room.
                 player.m_customData["km_myst_5n"] = 299.ToString(CultureInfo.InvariantCulture);
                 var fuellung = new List<ItemDrop.ItemData>();
-                while (hochsitz.HaveEmptySlot() && fuellung.Count < 100)
+                while (inventar.HaveEmptySlot() && fuellung.Count < 100)
                 {
-                    ItemDrop.ItemData e = hochsitz.AddItem("Club", 1, 1, 0, 0L, "", false, false);
+                    ItemDrop.ItemData e = inventar.AddItem("Club", 1, 1, 0, 0L, "", false, false);
                     if (e == null) break;
                     fuellung.Add(e);
                 }
-                bool voll = !hochsitz.HaveEmptySlot();
+                bool voll = !inventar.HaveEmptySlot();
                 player.RaiseSkill(Skills.SkillType.Ride, 1f);
                 bool gewartet = WorldTest.Count(player, "KM_SleipnirsGirth") == 0
                     && !player.HaveUniqueKey("km_myst_5") && Content.Mysteries.Counter(player, "km_myst_5n") == Content.Mysteries.GallopSeconds
                     && OnGround("KM_SleipnirsGirth", player.transform.position, 6f) == 0;
-                foreach (ItemDrop.ItemData i in fuellung) hochsitz.RemoveItem(i);
+                foreach (ItemDrop.ItemData i in fuellung) inventar.RemoveItem(i);
                 // Once the bag is emptied, the next raise must award the girth that was held back,
                 // since the counter stayed at 300.
                 player.RaiseSkill(Skills.SkillType.Ride, 1f);
                 bool mitPlatz = WorldTest.Count(player, "KM_SleipnirsGirth") == 1 && player.HaveUniqueKey("km_myst_5");
-                ItemDrop.ItemData gurt = hochsitz.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == "KM_SleipnirsGirth");
+                ItemDrop.ItemData gurt = inventar.GetAllItems().FirstOrDefault(i => i.m_dropPrefab && i.m_dropPrefab.name == "KM_SleipnirsGirth");
                 float tempoOhne = 10f;
-                sEMan.ApplyStatusEffectSpeedMods(ref tempoOhne, Vector3.forward);
+                seman.ApplyStatusEffectSpeedMods(ref tempoOhne, Vector3.forward);
                 if (gurt != null) player.EquipItem(gurt, false);
                 yield return new WaitForSeconds(1.2f);
 
                 float tempoMit = 10f;
-                sEMan.ApplyStatusEffectSpeedMods(ref tempoMit, Vector3.forward);
-                bool aktiv = sEMan.HaveStatusEffect("KM_SE_EightLegs".GetStableHashCode());
+                seman.ApplyStatusEffectSpeedMods(ref tempoMit, Vector3.forward);
+                bool aktiv = seman.HaveStatusEffect("KM_SE_EightLegs".GetStableHashCode());
                 WorldTest.Photo("geheim_5",
                     player.transform.position + player.transform.forward * 2.2f + Vector3.up * 1.1f,
                     player.transform.position + Vector3.up * 0.95f, 40f);
@@ -515,14 +515,14 @@ namespace Elvatec.Dev
                 for (int n = 0; buche && n < 300; n++)
                     anderswo += Patches.SimulateTreeDrops(buche).Count(d => d && d.name == "KM_RatatoskCoat");
                 float rate = funde / 3000f;
-                ItemDrop.ItemData mantel = hochsitz.AddItem("KM_RatatoskCoat", 1, 1, 0, 0L, "", false, false);
+                ItemDrop.ItemData mantel = inventar.AddItem("KM_RatatoskCoat", 1, 1, 0, 0L, "", false, false);
                 Vector3 sprungOhne = new Vector3(0f, 10f, 0f);
-                sEMan.ApplyStatusEffectJumpMods(ref sprungOhne);
+                seman.ApplyStatusEffectJumpMods(ref sprungOhne);
                 if (mantel != null) player.EquipItem(mantel, false);
                 yield return new WaitForSeconds(1.2f);
 
                 Vector3 sprungMit = new Vector3(0f, 10f, 0f);
-                sEMan.ApplyStatusEffectJumpMods(ref sprungMit);
+                seman.ApplyStatusEffectJumpMods(ref sprungMit);
                 WorldTest.Photo("geheim_6",
                     player.transform.position - player.transform.forward * 2.3f + player.transform.right * 0.8f + Vector3.up * 1.4f,
                     player.transform.position + Vector3.up * 1.1f, 45f);
@@ -538,7 +538,7 @@ namespace Elvatec.Dev
 
             // Nr. 1: die Kappe getragen
             {
-                ItemDrop.ItemData kappe = hochsitz.AddItem("KM_TomteCap", 1, 1, 0, 0L, "", false, false);
+                ItemDrop.ItemData kappe = inventar.AddItem("KM_TomteCap", 1, 1, 0, 0L, "", false, false);
                 int komfortOhne = Patches.ComfortWithMead(player);
                 if (kappe != null) player.EquipItem(kappe, false);
                 yield return new WaitForSeconds(1.2f);
@@ -560,7 +560,7 @@ namespace Elvatec.Dev
 
             foreach (var (nummer, name) in new[] { (4, "KM_Svalinn"), (7, "KM_Gleipnir") })
             {
-                ItemDrop.ItemData stueck = hochsitz.AddItem(name, 1, 1, 0, 0L, "", false, false);
+                ItemDrop.ItemData stueck = inventar.AddItem(name, 1, 1, 0, 0L, "", false, false);
                 if (stueck == null) continue;
                 player.EquipItem(stueck, false);
                 yield return new WaitForSeconds(1.2f);
