@@ -29,12 +29,12 @@ namespace Elvatec.Dev
             if (cost.Count != 1 || cost[0] != 1)
                 problems.Add("Wild leek kostet " + string.Join("/", cost) + " statt immer 1");
             var priciest = wares.OrderByDescending(w => w.Value).First();
-            string filler = wares.Where(w => Loot.TierOf(w.Key).GetValueOrDefault() == LootTier.DeepNorth).Select(w => w.Key).FirstOrDefault();
+            string deepNorthWare = wares.Where(w => Loot.TierOf(w.Key).GetValueOrDefault() == LootTier.DeepNorth).Select(w => w.Key).FirstOrDefault();
             // A DeepNorth ware, if any exists, must cost more than hazelnuts at seed 1.
-            if (priciest.Value < 8f || filler != null &&
-                HerbTrade.Price(filler, 1, false) <= HerbTrade.Price("KM_Hazelnuts", 1, false))
+            if (priciest.Value < 8f || deepNorthWare != null &&
+                HerbTrade.Price(deepNorthWare, 1, false) <= HerbTrade.Price("KM_Hazelnuts", 1, false))
                 problems.Add($"Teuerste Ware {priciest.Key} nur {priciest.Value:0.0}, " +
-                             $"Deep North {filler} nicht teurer als Haselnüsse");
+                             $"Deep North {deepNorthWare} nicht teurer als Haselnüsse");
             // Favourite prices must be exactly double the normal price for the first twelve wares
             // on every seed.
             bool doubled = seeds.All(s => wares.Keys.Take(12).All(w => HerbTrade.Price(w, s, true) == HerbTrade.FavouriteFactor * HerbTrade.Price(w, s, false)));
@@ -140,18 +140,18 @@ namespace Elvatec.Dev
                 // buy before they are read.
                 yield return null;
 
-                bool sellKeyAdded = player.HaveUniqueKey(buyKey);
+                bool buyKeyAdded = player.HaveUniqueKey(buyKey);
                 int itemDelta = WorldTest.Count(player, purchasedItem) - itemCountBefore;
                 // The price was topped up on top of the original coins, so a correct purchase
                 // spends exactly what was added and leaves the coin count back at its starting
                 // value.
                 int changeCoins = inventory.CountItems("$item_coins", -1, true) - originalCoins;
-                if (sellKeyAdded && itemDelta == offer.m_stack && changeCoins == 0)
+                if (buyKeyAdded && itemDelta == offer.m_stack && changeCoins == 0)
                     WorldTest.Ok($"Kräuter-Shop: natives Händler-Menü zeigt {offers.Count} zufällige bekannte Waren; " +
                         $"{offer.m_stack}× {Guest.ItemName(purchasedItem)} für {offer.m_price} Münzen gekauft");
                 else
                     WorldTest.Fail($"Kräuter-Shop: Kauf {purchasedItem}, BuyKey " +
-                        $"{(sellKeyAdded ? "gesetzt" : "fehlt")}, Ware {itemDelta}/{offer.m_stack}, " +
+                        $"{(buyKeyAdded ? "gesetzt" : "fehlt")}, Ware {itemDelta}/{offer.m_stack}, " +
                         $"Münzen {inventory.CountItems("$item_coins", -1, true)}/{originalCoins}");
             }
             finally
@@ -217,7 +217,7 @@ namespace Elvatec.Dev
             float remedyShare = gifts.Count(r => HerbTrade.Remedies.Contains(r.Item1)) / (float)gifts.Count;
             float rareShare = gifts.Count(r => LootTables.RareFinds.Any(f => f.Item == r.Item1)) / (float)gifts.Count;
             var plant = gifts.Where(r => HerbTrade.Buys(r.Item1)).ToList();
-            var bigStack = plant.Where(p => Loot.TierOf(p.Item1).GetValueOrDefault(LootTier.Meadows) > LootTier.Meadows + HerbTrade.GiftTiersAhead).Select(p => p.Item1).Distinct().ToList();
+            var tooFar = plant.Where(p => Loot.TierOf(p.Item1).GetValueOrDefault(LootTier.Meadows) > LootTier.Meadows + HerbTrade.GiftTiersAhead).Select(p => p.Item1).Distinct().ToList();
             var known = plant.Select(p => p.Item1).Distinct().Where(i => player.IsMaterialKnown(MaterialName(i))).ToList();
             // Over 2000 rolls remedies must come near 25 % (within 4 points) and rare finds near 5
             // % (within 2); every other roll must be plant goods, no further than GiftTiersAhead tiers ahead, at
@@ -225,31 +225,31 @@ namespace Elvatec.Dev
             if (Mathf.Abs(remedyShare - HerbTrade.RemedyGiftChance) > 0.04f || Mathf.Abs(rareShare - HerbTrade.RareGiftChance) > 0.02f ||
                 plant.Count + gifts.Count(r => HerbTrade.Remedies.Contains(r.Item1)) +
                     gifts.Count(r => LootTables.RareFinds.Any(f => f.Item == r.Item1)) != 2000 ||
-                bigStack.Count > 0 || plant.Any(p => p.Item2 < 1) ||
+                tooFar.Count > 0 || plant.Any(p => p.Item2 < 1) ||
                 plant.Select(p => p.Item1).Distinct().Count() < 5)
                 problems.Add($"Zugaben: Heilmittel {remedyShare:P0}, Glücksfunde {rareShare:P0}, " +
-                             $"Pflanzgut {plant.Count}, zu weit {string.Join(", ", bigStack)}");
+                             $"Pflanzgut {plant.Count}, zu weit {string.Join(", ", tooFar)}");
 
             // With no known materials the roll must still yield plant goods; the saved list is put
             // back right after.
             player.m_knownMaterial.Clear();
-            var plantBefore = Enumerable.Range(0, 300).Select(_ => HerbTrade.RollGift(player, LootTier.Meadows, rng))
+            var plantNoneKnown = Enumerable.Range(0, 300).Select(_ => HerbTrade.RollGift(player, LootTier.Meadows, rng))
                 .Where(r => HerbTrade.Buys(r.Item1)).ToList();
             foreach (string material in before) player.m_knownMaterial.Add(material);
 
             // Wundsalbe: ein bestehendes Gift wird geheilt und danach abgewehrt.
-            SEMan hex = player.GetSEMan();
+            SEMan seman = player.GetSEMan();
             int poison = "Poison".GetStableHashCode();
             // The poison must be applied first so the salve has something to cure; applying it
             // again afterwards shows the salve also keeps it away.
-            hex.AddStatusEffect(poison, true, 0, 0f, -1);
-            bool poisoned = hex.HaveStatusEffect(poison);
-            hex.AddStatusEffect("KM_SE_WoundSalve".GetStableHashCode(), true, 0, 0f, -1);
-            bool woundCured = !hex.HaveStatusEffect(poison);
-            hex.AddStatusEffect(poison, true, 0, 0f, -1);
-            bool woundProtected = !hex.HaveStatusEffect(poison);
-            hex.RemoveStatusEffect("KM_SE_WoundSalve".GetStableHashCode(), true);
-            hex.RemoveStatusEffect(poison, true);
+            seman.AddStatusEffect(poison, true, 0, 0f, -1);
+            bool poisoned = seman.HaveStatusEffect(poison);
+            seman.AddStatusEffect("KM_SE_WoundSalve".GetStableHashCode(), true, 0, 0f, -1);
+            bool woundCured = !seman.HaveStatusEffect(poison);
+            seman.AddStatusEffect(poison, true, 0, 0f, -1);
+            bool woundProtected = !seman.HaveStatusEffect(poison);
+            seman.RemoveStatusEffect("KM_SE_WoundSalve".GetStableHashCode(), true);
+            seman.RemoveStatusEffect(poison, true);
             if (!poisoned || !woundCured || !woundProtected)
                 problems.Add($"Wundsalbe: vergiftet {poisoned}, geheilt {woundCured}, danach geschützt {woundProtected}");
 
@@ -263,10 +263,10 @@ namespace Elvatec.Dev
                 player.transform.position + player.transform.forward * 75f, Quaternion.identity);
             HerbTrade.UpdateSight(player);
             int seenBefore = HerbTrade.SightPinCount, lightsBefore = HerbTrade.SightLightCount;
-            hex.AddStatusEffect("KM_SE_HerbSight".GetStableHashCode(), true, 0, 0f, -1);
+            seman.AddStatusEffect("KM_SE_HerbSight".GetStableHashCode(), true, 0, 0f, -1);
             HerbTrade.UpdateSight(player);
             int seen = HerbTrade.SightPinCount, lights = HerbTrade.SightLightCount;
-            hex.RemoveStatusEffect("KM_SE_HerbSight".GetStableHashCode(), true);
+            seman.RemoveStatusEffect("KM_SE_HerbSight".GetStableHashCode(), true);
             HerbTrade.UpdateSight(player);
             int forgotten = HerbTrade.SightPinCount, dark = HerbTrade.SightLightCount;
             // The test plants are destroyed before the glow check so they leave nothing in the
@@ -275,10 +275,10 @@ namespace Elvatec.Dev
             ZNetScene.instance.Destroy(far);
             HerbTrade.UpdateGlow(player);
             bool darkBefore = !HerbTrade.Glowing;
-            hex.AddStatusEffect("KM_SE_GlowSalve".GetStableHashCode(), true, 0, 0f, -1);
+            seman.AddStatusEffect("KM_SE_GlowSalve".GetStableHashCode(), true, 0, 0f, -1);
             HerbTrade.UpdateGlow(player);
             bool glowsNow = HerbTrade.Glowing;
-            hex.RemoveStatusEffect("KM_SE_GlowSalve".GetStableHashCode(), true);
+            seman.RemoveStatusEffect("KM_SE_GlowSalve".GetStableHashCode(), true);
             HerbTrade.UpdateGlow(player);
             bool darkAgain = !HerbTrade.Glowing;
             if (seenBefore != 0 || lightsBefore != 0 || seen < 2 || lights < 2 || forgotten != 0 || dark != 0)
@@ -286,7 +286,7 @@ namespace Elvatec.Dev
                              $"danach {forgotten} (Lichter {dark})");
             if (!darkBefore || !glowsNow || !darkAgain)
                 problems.Add($"Lysmossa: dunkel vorher {darkBefore}, leuchtet {glowsNow}, dunkel danach {darkAgain}");
-            if (plantBefore.Count == 0)
+            if (plantNoneKnown.Count == 0)
                 problems.Add("Zugaben ohne bekannte Zutaten: kein Pflanzgut");
             if (problems.Count == 0)
                 WorldTest.Ok($"Kräuterhändlerin, Korb: Zugaben {remedyShare:P0} Heilmittel, {rareShare:P1} Glücksfunde, " +

@@ -20,14 +20,14 @@ internal static partial class WorldTestGuest
         // Both sequences share one seeded generator, so the shares come out the same on every run.
         var kinds = Enumerable.Range(0, 4000).Select(_ => Guest.RollKind(rng, true)).ToList();
         // Without an open scroll, not a single roll out of 2000 may come up as a scroll.
-        var unscathed = Enumerable.Range(0, 2000).Select(_ => Guest.RollKind(rng, false)).ToList();
+        var noOpenScroll = Enumerable.Range(0, 2000).Select(_ => Guest.RollKind(rng, false)).ToList();
         float Share(List<GuestReward> rolls, GuestReward kind) => (float)rolls.Count(k => k == kind) / rolls.Count;
         var scrollShare = Share(kinds, GuestReward.Scroll);
         var songShare = Share(kinds, GuestReward.Song);
         // The tolerances are three points for scrolls and four for songs around the expected 15 %
         // and 34 %.
         if (Mathf.Abs(scrollShare - Guest.ScrollChance) < 0.03f && Mathf.Abs(songShare - 0.34f) < 0.04f
-            && unscathed.All(k => k != GuestReward.Scroll))
+            && noOpenScroll.All(k => k != GuestReward.Scroll))
         {
             WorldTest.Ok($"Skalde, Lohn: {scrollShare:P0} Rolle, {songShare:P0} Lied, {Share(kinds, GuestReward.Gift):P0} Geschenk " +
                          "(ohne offene Rolle nur Lied oder Geschenk)");
@@ -35,7 +35,7 @@ internal static partial class WorldTestGuest
         else
         {
             WorldTest.Fail($"Skalde, Lohn-Anteile: Rolle {scrollShare:P1}, Lied {songShare:P1}, Rolle ohne offene Rolle " +
-                           $"{unscathed.Count(k => k == GuestReward.Scroll)}");
+                           $"{noOpenScroll.Count(k => k == GuestReward.Scroll)}");
         }
         // Der Topf: für jede Stufe nur Rollen aus ihrem Truhen-Topf; bleibt eine
         // unbekannte, kommt genau die, keine doppelt zur mitgeführten, keine,

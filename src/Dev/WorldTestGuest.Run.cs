@@ -97,7 +97,7 @@ namespace Elvatec.Dev
             // favourites.
             yield return new WaitForSeconds(2.5f);
             // herb may already be null here, so an empty string stands in for the greeting.
-            var herbWish = herb != null ? herb.LastSaid : "";
+            var greeting = herb != null ? herb.LastSaid : "";
             yield return new WaitForSeconds(6.5f);
             if (herb == null) { WorldTest.Fail("Kräuterhändlerin: ließ sich nicht herbeirufen"); yield break; }
             var wishLine = herb.LastSaid;
@@ -107,7 +107,7 @@ namespace Elvatec.Dev
             yield return CheckHerbShop(player, herb);
             var greetingsOk = favourites.Count == HerbTrade.Favourites
                 && favourites.All(id => ItemManager.Instance.GetItem(id) != null)
-                && Guest.Lines["herb_arrive"].Contains(herbWish) && !herbText.Contains("$")
+                && Guest.Lines["herb_arrive"].Contains(greeting) && !herbText.Contains("$")
                 && herb.Sitting;
             WorldTest.Photo("gast_kraeuterfrau", herbSeat + herbOut * Vector3.forward * 2.2f + Vector3.up * 1.3f, herbSeat + Vector3.up * 0.8f, 50f);
             // Clears any leeks already held so the count reflects only the 20 added below.
@@ -119,16 +119,16 @@ namespace Elvatec.Dev
             // Integer division caps the sale at what the purse covers; a price of zero counts as
             // nothing sold and avoids dividing by zero.
             var soldAll = marketPrice > 0 ? Mathf.Min(20, purse / marketPrice) : 0;
-            var paidTips = WorldTest.Count(player, "Coins") - coinsBefore;
+            var paidCoins = WorldTest.Count(player, "Coins") - coinsBefore;
             var giftsGiven = herb.LastGifts.Count;
             // Each gift may hand back up to five leeks, so the count may sit above 20 - soldAll by
             // up to 5 per gift. With price 3 and purse 40, she buys 13, pays 39 coins, and 7 to 7
             // + 5 × gifts leeks stay with the player.
             var soldArmful = armful != null && WorldTest.Count(player, "KM_WildLeek") is var stillHeld
                 && stillHeld >= 20 - soldAll && stillHeld <= 20 - soldAll + 5 * giftsGiven
-                && paidTips == soldAll * marketPrice && herb.Purse == purse - paidTips
+                && paidCoins == soldAll * marketPrice && herb.Purse == purse - paidCoins
                 && herb.LastSaid.Contains(Guest.ItemName("KM_WildLeek"))
-                && giftsGiven == HerbTrade.GiftsBetween(0, paidTips);
+                && giftsGiven == HerbTrade.GiftsBetween(0, paidCoins);
             WorldTest.RemoveAll(player, "KM_WildLeek");
             // Was sie nicht will, lehnt sie ab
             var kept = inventory.AddItem(NoDish, 3, 1, 0, 0, "", false);
@@ -160,12 +160,12 @@ namespace Elvatec.Dev
                 piles++;
             }
             var held = WorldTest.Count(player, product);
-            // After the leek sale, purse - paidTips coins are left, so that many coins' worth of the
+            // After the leek sale, purse - paidCoins coins are left, so that many coins' worth of the
             // product (at its price each) should be gone; all coins paid since the start must equal
             // the starting purse.
             var emptyPurse = herb != null && herb.Purse == 0 && herb.State == GuestVisitor.Served
                 && WorldTest.Count(player, "Coins") - coinsBefore == purse
-                && held >= heldIn - (purse - paidTips) / each && held <= heldIn - (purse - paidTips) / each + 5 * giftsGiven
+                && held >= heldIn - (purse - paidCoins) / each && held <= heldIn - (purse - paidCoins) / each + 5 * giftsGiven
                 && giftsGiven == HerbTrade.GiftsBetween(0, purse);
             yield return new WaitForSeconds(1f);
             var thanks = herb != null ? herb.LastSaid : "";
@@ -180,10 +180,10 @@ namespace Elvatec.Dev
                 if (pair.Value > had) HerbTrade.Take(player, pair.Key, pair.Value - had);
             }
             if (greetingsOk && soldArmful && keptGift && toolRefused && emptyPurse && thanked && herbGone)
-                WorldTest.Ok($"Kräuterhändlerin: grüßt (\"{herbWish}\"), nennt ihre Lieblinge (\"{wishLine}\"); kauft 20 Wild leek für {paidTips} Münzen, lehnt Holz ab, lässt die Axt durch; mit leerer Börse "
+                WorldTest.Ok($"Kräuterhändlerin: grüßt (\"{greeting}\"), nennt ihre Lieblinge (\"{wishLine}\"); kauft 20 Wild leek für {paidCoins} Münzen, lehnt Holz ab, lässt die Axt durch; mit leerer Börse "
                     + $"({purse} Münzen ausgezahlt, {giftsGiven} Zugaben aus dem Korb) bedankt sie sich (\"{thanks}\") und geht");
-            else WorldTest.Fail($"Kräuterhändlerin: Gruß '{herbWish}', Lieblinge '{wishLine}' (stimmt {greetingsOk}); Wild leek verkauft {soldArmful} "
-                    + $"(Preis {marketPrice}, {paidTips} Münzen, Börse {purse} → {(herb != null ? herb.Purse : -1)}); Holz abgelehnt {keptGift}, Axt durch {toolRefused}; "
+            else WorldTest.Fail($"Kräuterhändlerin: Gruß '{greeting}', Lieblinge '{wishLine}' (stimmt {greetingsOk}); Wild leek verkauft {soldArmful} "
+                    + $"(Preis {marketPrice}, {paidCoins} Münzen, Börse {purse} → {(herb != null ? herb.Purse : -1)}); Holz abgelehnt {keptGift}, Axt durch {toolRefused}; "
                     + $"leer gekauft {emptyPurse} mit {product} ({giftsGiven} Zugaben, soll {HerbTrade.GiftsBetween(0, purse)}), Dank '{thanks}' "
                     + $"({thanked}), fort {herbGone}");
 

@@ -95,24 +95,24 @@ namespace Elvatec.Dev
             var roastedLine = "2 " + Guest.ItemName("KM_RoastedBurdock") + " (" + Guest.ItemName("KM_Burdock") + ", " + Guest.StationName("KM_piece_ClayOven") + ")";
             // Once the roast is known the tip names it directly instead of its raw source.
             Teach(player, new[] { "KM_RoastedBurdock" });
-            var withRose = Guest.HowTo("KM_BurdockHash", player);
+            var withRoast = Guest.HowTo("KM_BurdockHash", player);
             var roastLine = Guest.HowTo("KM_RoastedBurdock", player);
             if (tipLine != null && tipLine.Value.Item1.StartsWith(roastedLine)
                 && tipLine.Value.Item1.Contains(Guest.ItemName("KM_WildLeek"))
                 && tipLine.Value.Item2 == Guest.StationName(burdockHash.Station) && !Broken(tipLine.Value.Item2)
-                && withRose != null && withRose.Value.Item1.StartsWith("2 " + Guest.ItemName("KM_RoastedBurdock") + ", ")
+                && withRoast != null && withRoast.Value.Item1.StartsWith("2 " + Guest.ItemName("KM_RoastedBurdock") + ", ")
                 && roastLine != null && roastLine.Value.Item1 == Guest.ItemName("KM_Burdock")
                 && roastLine.Value.Item2 == Guest.StationName("KM_piece_ClayOven")
                 && Guest.HowTo("KM_Burdock", player) == null)
             {
                 WorldTest.Ok("Skalde, Rezept-Tipp: " + Guest.ItemName("KM_BurdockHash") + " = \"" + tipLine.Value.Item1
                     + "\" am " + tipLine.Value.Item2 + "; wer " + Guest.ItemName("KM_RoastedBurdock")
-                    + " schon hatte, hört \"" + withRose.Value.Item1 + "\"");
+                    + " schon hatte, hört \"" + withRoast.Value.Item1 + "\"");
             }
             else
             {
                 WorldTest.Fail("Skalde, Rezept-Tipp: Hash '" + tipLine?.Item1 + "' / '" + tipLine?.Item2
-                    + "' (erwartet Anfang '" + roastedLine + "'), mit bekanntem Braten '" + withRose?.Item1 + "', Braten '" + roastLine?.Item1
+                    + "' (erwartet Anfang '" + roastedLine + "'), mit bekanntem Braten '" + withRoast?.Item1 + "', Braten '" + roastLine?.Item1
                     + "' / '" + roastLine?.Item2 + "'");
             }
             // Der Vorrat am Hof: was aus Rohware, Zwischenstufen oder fertig in der Truhe zu haben ist.

@@ -211,17 +211,17 @@ namespace Elvatec.Dev
         {
             // The chance rises 0.20 for each evening without a guest, from 0.30, and holds at 1
             // from the fifth on.
-            float[] asks = { 0.30f, 0.50f, 0.70f, 0.90f, 1f, 1f };
-            List<float> same = Enumerable.Range(0, asks.Length).Select(Guest.ArrivalChance).ToList();
-            float stays = 1f; List<string> stream = new List<string>();
+            float[] expected = { 0.30f, 0.50f, 0.70f, 0.90f, 1f, 1f };
+            List<float> chances = Enumerable.Range(0, expected.Length).Select(Guest.ArrivalChance).ToList();
+            float noneYet = 1f; List<string> noneYetShares = new List<string>();
             // This is the odds that nobody has come yet after n tries: 0.70, 0.35, 0.105, 0.0105,
             // then 0 once a chance is 1.
-            foreach (float c in same.Take(5)) { stays *= 1f - c; stream.Add($"{stays:P1}"); }
+            foreach (float c in chances.Take(5)) { noneYet *= 1f - c; noneYetShares.Add($"{noneYet:P1}"); }
             // A fixed override would skew the curve, so the check requires that none is set.
-            if (Guest.ChanceOverride == null && Enumerable.Zip(same, asks, (got, want) => Mathf.Abs(got - want) < 0.001f).All(equal => equal))
-                WorldTest.Ok("Skalde, Chance: nach 0–5 Abenden ohne Gast " + string.Join(" / ", same.Select(c => $"{c:P0}"))
-                    + "; nach 1–5 Würfen ist noch keiner gekommen: " + string.Join(" / ", stream));
-            else WorldTest.Fail($"Skalde, Chance nach 0–5 Abenden ohne Gast: " + string.Join(" / ", same.Select(c => $"{c:0.00}"))
+            if (Guest.ChanceOverride == null && Enumerable.Zip(chances, expected, (got, want) => Mathf.Abs(got - want) < 0.001f).All(equal => equal))
+                WorldTest.Ok("Skalde, Chance: nach 0–5 Abenden ohne Gast " + string.Join(" / ", chances.Select(c => $"{c:P0}"))
+                    + "; nach 1–5 Würfen ist noch keiner gekommen: " + string.Join(" / ", noneYetShares));
+            else WorldTest.Fail($"Skalde, Chance nach 0–5 Abenden ohne Gast: " + string.Join(" / ", chances.Select(c => $"{c:0.00}"))
                 + $" statt 0,30 / 0,50 / 0,70 / 0,90 / 1 / 1 (feste Chance: {Guest.ChanceOverride?.ToString() ?? "keine"})");
         }
 
