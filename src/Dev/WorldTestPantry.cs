@@ -354,7 +354,7 @@ namespace Elvatec.Dev
         /// </summary>
         private static LootTier? IngredientTier(string id)
         {
-            if (Pantry.Tiers.TryGetValue(id, out LootTier def)) return def;
+            if (Pantry.Tiers.TryGetValue(id, out LootTier pantryTier)) return pantryTier;
             if (Pantry.IngredientTiers.TryGetValue(id, out LootTier ing)) return ing;
             return Loot.TierOf(id);
         }
@@ -457,7 +457,7 @@ namespace Elvatec.Dev
                 problems.Add($"Glas: ab {sword}");
             // Kopfgeld und Frith folgen dem Biom der Trophäe, jede höhere Stufe zahlt
             // mindestens so viel und bringt mindestens so viel Rüstung.
-            var offAxis = Rites.Hunts.Where(h => Rites.BountyOf(h.Trophy) < Rites.BountyByTier[h.Tier])
+            var underpaid = Rites.Hunts.Where(h => Rites.BountyOf(h.Trophy) < Rites.BountyByTier[h.Tier])
                 .Select(h => h.Trophy).ToList();
             var steps = Rites.BountyByTier.OrderBy(p => p.Key).Select(p => p.Value).ToList();
             var armor = Rites.FrithArmor.OrderBy(p => p.Key).Select(p => p.Value).ToList();
@@ -466,8 +466,8 @@ namespace Elvatec.Dev
             // tiers.
             bool monotone = Enumerable.Range(1, steps.Count - 1).All(i =>
                 steps[i] >= steps[i - 1] && armor[i] >= armor[i - 1]);
-            if (offAxis.Count > 0 || !monotone)
-                problems.Add($"Kopfgeld/Frith: steigt mit dem Biom {monotone}, unter Biom-Preis {string.Join(", ", offAxis)}");
+            if (underpaid.Count > 0 || !monotone)
+                problems.Add($"Kopfgeld/Frith: steigt mit dem Biom {monotone}, unter Biom-Preis {string.Join(", ", underpaid)}");
             // Ingredients with an unknown tier also fail the check, even when no item had a
             // mismatch.
             if (problems.Count == 0 && unknown.Count == 0)
@@ -679,7 +679,7 @@ namespace Elvatec.Dev
 
             // Die Klinge ist ein eigenes Teil-Mesh mit dem Material der Kristallwand;
             // das Heft behält sein festes Material.
-            string handProblem = BladeProblem(ObjectDB.instance.GetItemPrefab("KM_SwordGlass"));
+            string bladeProblem = BladeProblem(ObjectDB.instance.GetItemPrefab("KM_SwordGlass"));
             GameObject wall = ZNetScene.instance.GetPrefab("crystal_wall_1x1");
             // Takes the first crystal window material on the wall that is not an LOD variant. The
             // blade must share its shader and normal map.
@@ -688,13 +688,13 @@ namespace Elvatec.Dev
                     .FirstOrDefault(m => m && m.name.StartsWith("crystal_window", StringComparison.Ordinal) && !m.name.Contains("lod"))
                 : null;
             Material blade = Glass.BladeMaterial;
-            if (handProblem == null && blade && prototype &&
+            if (bladeProblem == null && blade && prototype &&
                 blade.shader == prototype.shader && blade.GetTexture("_BumpMap") == prototype.GetTexture("_BumpMap"))
                 WorldTest.Ok($"Glasschwert Klinge: {Glass.BladeTriangles} Dreiecke als eigenes Teil-Mesh mit dem Material der Kristallwand " +
                     $"({prototype.name}, Shader {blade.shader.name}, Deckkraft {blade.color.a:0.00}, Kristallwand {prototype.color.a:0.00}, " +
                     $"Render-Queue {blade.renderQueue}); das Heft behält sein festes Material");
             else
-                WorldTest.Fail($"Glasschwert Klinge: {handProblem ?? "Material stammt nicht von der Kristallwand"} " +
+                WorldTest.Fail($"Glasschwert Klinge: {bladeProblem ?? "Material stammt nicht von der Kristallwand"} " +
                     $"(Klingen-Dreiecke {Glass.BladeTriangles})");
         }
 
@@ -714,22 +714,22 @@ namespace Elvatec.Dev
             // hilt, index 1 is the blade.
             if (mesh.subMeshCount != 2 || materials.Length != 2 || !materials[0] || !materials[1])
                 return $"{mesh.subMeshCount} Teil-Meshes, {materials.Length} Materialien";
-            Material tip = materials[1];
+            Material blade = materials[1];
             Material hilt = materials[0];
             // Unity draws queues from 3000 up as transparent. The blade must be in that range,
             // tagged Transparent, and at most 45 % opaque. The hilt must stay below that range and
             // use a different material.
-            if (tip.color.a > 0.45f || tip.renderQueue < 3000 ||
-                tip.GetTag("RenderType", false, string.Empty) != "Transparent")
-                return $"Klinge nicht durchsichtig: Deckkraft {tip.color.a:0.00}, Queue {tip.renderQueue}, {tip.GetTag("RenderType", false, "-")}";
-            if (hilt.renderQueue >= 3000 || hilt == tip)
+            if (blade.color.a > 0.45f || blade.renderQueue < 3000 ||
+                blade.GetTag("RenderType", false, string.Empty) != "Transparent")
+                return $"Klinge nicht durchsichtig: Deckkraft {blade.color.a:0.00}, Queue {blade.renderQueue}, {blade.GetTag("RenderType", false, "-")}";
+            if (hilt.renderQueue >= 3000 || hilt == blade)
                 return $"Heft nicht fest: Queue {hilt.renderQueue}";
-            int tipTriangles = mesh.GetTriangles(1).Length / 3;
+            int bladeTriangles = mesh.GetTriangles(1).Length / 3;
             int hiltTriangles = mesh.GetTriangles(0).Length / 3;
             // Minimum triangle counts on both sides reject a split where one submesh is nearly
             // empty.
-            return tipTriangles >= 4 && hiltTriangles >= 20 ? null
-                : $"Aufteilung {hiltTriangles} Heft / {tipTriangles} Klinge";
+            return bladeTriangles >= 4 && hiltTriangles >= 20 ? null
+                : $"Aufteilung {hiltTriangles} Heft / {bladeTriangles} Klinge";
         }
 
         /// Glasschwert angelegt und zuschlagend: ein Schlag über den Angriffs-Code des
@@ -910,20 +910,20 @@ namespace Elvatec.Dev
             if (bundle != null) toHildir.UseItem(player, bundle);
             // Three Red jute must sell for 36 coins in total, that is 12 each, and none may be
             // left.
-            int cotton = WorldTest.Count(player, "Coins") - goldBefore;
-            int red = WorldTest.Count(player, "JuteRed");
-            int polished = Rites.BountyOf("TrophyBoar");
+            int juteCoins = WorldTest.Count(player, "Coins") - goldBefore;
+            int juteLeft = WorldTest.Count(player, "JuteRed");
+            int boarBounty = Rites.BountyOf("TrophyBoar");
 
-            if (first && leftover == 0 && paid == 3 * polished &&
-                polished == Rites.BountyByTier[LootTier.Meadows] &&
-                extra == 0 && wolfPaid == Rites.BountyByTier[LootTier.Mountain] && wolfPaid > polished &&
-                bossKept && Rites.BountyOf("TrophyEikthyr") == 0 && refused && cotton == 36 && red == 0)
-                WorldTest.Ok($"Kopfgeld: Haldor nimmt 3 Wildschwein-Trophäen für {paid} Gold ({polished} pro Stück), der leere Stapel bringt nichts mehr " +
+            if (first && leftover == 0 && paid == 3 * boarBounty &&
+                boarBounty == Rites.BountyByTier[LootTier.Meadows] &&
+                extra == 0 && wolfPaid == Rites.BountyByTier[LootTier.Mountain] && wolfPaid > boarBounty &&
+                bossKept && Rites.BountyOf("TrophyEikthyr") == 0 && refused && juteCoins == 36 && juteLeft == 0)
+                WorldTest.Ok($"Kopfgeld: Haldor nimmt 3 Wildschwein-Trophäen für {paid} Gold ({boarBounty} pro Stück), der leere Stapel bringt nichts mehr " +
                     $"(angenommen {asked}, +{extra}); Wolf {wolfPaid} Gold; die Eikthyr-Trophäe behält man; Hildir zahlt kein Kopfgeld, " +
-                    $"kauft aber 3 Red jute für {cotton} Gold; {Rites.Hunts.Length} Trophäen in der Liste");
+                    $"kauft aber 3 Red jute für {juteCoins} Gold; {Rites.Hunts.Length} Trophäen in der Liste");
             else
-                WorldTest.Fail($"Kopfgeld: angenommen {first}, Trophäen übrig {leftover}, Gold {paid} (soll {3 * polished}), zweiter Versuch +{extra}, " +
-                    $"Wolf {wolfPaid}, Boss-Trophäe behalten {bossKept}, bei Hildir behalten {refused}, Jute {cotton} Gold/{red} übrig");
+                WorldTest.Fail($"Kopfgeld: angenommen {first}, Trophäen übrig {leftover}, Gold {paid} (soll {3 * boarBounty}), zweiter Versuch +{extra}, " +
+                    $"Wolf {wolfPaid}, Boss-Trophäe behalten {bossKept}, bei Hildir behalten {refused}, Jute {juteCoins} Gold/{juteLeft} übrig");
 
             // Removes everything traded, including the coins, so no test gold is left.
             foreach (string id in new[] { "TrophyBoar", "TrophyWolf", "TrophyEikthyr", "JuteRed", "Coins" })
@@ -997,16 +997,16 @@ namespace Elvatec.Dev
             // only one blessing.
             ItemDrop.ItemData wolf = Give(player, "TrophyWolf", 1);
             if (wolf != null) fire.UseItem(player, wolf);
-            List<string> wolfer = Friths(player);
+            List<string> frithsAfterWolf = Friths(player);
             float armoredWolf = player.GetBodyArmor() - armor;
 
             ItemDrop.ItemData boar = Give(player, "TrophyBoar", 1);
             // A lower-tier gift must be refused while the greater blessing is active.
             if (boar != null) fire.UseItem(player, boar);
             bool boarKept = WorldTest.Count(player, "TrophyBoar") == 1 &&
-                Friths(player).SequenceEqual(wolfer);
+                Friths(player).SequenceEqual(frithsAfterWolf);
             // Removes the Mountain blessing, so the amber probe starts with no blessing.
-            foreach (string id in wolfer)
+            foreach (string id in frithsAfterWolf)
                 player.GetSEMan().RemoveStatusEffect(id.GetStableHashCode(), true);
 
             ItemDrop.ItemData amber = Give(player, "Amber", 4);
@@ -1022,22 +1022,22 @@ namespace Elvatec.Dev
             // Seven amber must leave 2, so exactly 5 were offered, and the result must be the
             // Meadows blessing.
             int ambers = WorldTest.Count(player, "Amber");
-            List<string> frits = Friths(player);
+            List<string> frithsAfterAmber = Friths(player);
 
             string meadows = Rites.FrithId(LootTier.Meadows);
             string mountain = Rites.FrithId(LootTier.Mountain);
             if (coldKept && torchKept && lit && used && deerLeft == 1 && friths.Count == 1 &&
                 friths[0] == meadows && Mathf.Approximately(armored, Rites.FrithArmor[LootTier.Meadows]) &&
-                wolfer.Count == 1 && wolfer[0] == mountain && Mathf.Approximately(armoredWolf, Rites.FrithArmor[LootTier.Mountain]) &&
-                boarKept && notEnough && ambers == 2 && frits.Count == 1 && frits[0] == meadows)
+                frithsAfterWolf.Count == 1 && frithsAfterWolf[0] == mountain && Mathf.Approximately(armoredWolf, Rites.FrithArmor[LootTier.Mountain]) &&
+                boarKept && notEnough && ambers == 2 && frithsAfterAmber.Count == 1 && frithsAfterAmber[0] == meadows)
                 WorldTest.Ok($"Blót: kaltes Feuer (angenommen {coldUsed}) und Fackel nehmen nichts; am brennenden Lagerfeuer wird 1 Hirsch-Trophäe zu " +
                     $"'{Localized(Effect(meadows).m_name)}' (+{armored:0} Rüstung, {Effect(meadows).m_ttl / 60f:0} min), eine Wolf-Trophäe ersetzt ihn " +
                     $"durch '{Localized(Effect(mountain).m_name)}' (+{armoredWolf:0}), die kleinere Gabe danach bleibt im Inventar; " +
                     $"4 Amber reichen nicht, von 7 gehen genau 5 ins Feuer – immer nur ein Segen");
             else
                 WorldTest.Fail($"Blót: kalt behalten {coldKept}, Fackel behalten {torchKept}, brennt {lit}, geopfert {used}, Hirsch übrig {deerLeft}, " +
-                    $"Segen {string.Join("+", friths)} (+{armored}) → {string.Join("+", wolfer)} (+{armoredWolf}), kleinere Gabe behalten {boarKept}, " +
-                    $"4 Amber behalten {notEnough}, Amber übrig {ambers}, zuletzt {string.Join("+", frits)}");
+                    $"Segen {string.Join("+", friths)} (+{armored}) → {string.Join("+", frithsAfterWolf)} (+{armoredWolf}), kleinere Gabe behalten {boarKept}, " +
+                    $"4 Amber behalten {notEnough}, Amber übrig {ambers}, zuletzt {string.Join("+", frithsAfterAmber)}");
 
             // Removes the blessing and the test items, and then the fire and the torch.
             foreach (string id in Friths(player))
@@ -1288,17 +1288,17 @@ namespace Elvatec.Dev
             bool drunk = cup != null && player.ConsumeItem(inventory, cup, false);
             bool forestOnly = !Feindlich(greydwarf);
             // The mead fools only forest creatures. The brute and the draugr stay hostile.
-            bool startingHit = Feindlich(brute) && Feindlich(draugr);
+            bool othersHostile = Feindlich(brute) && Feindlich(draugr);
             // Hitting a boar must not break the forest peace; hitting the brute must.
             boar.Damage(Scratch(player, boar));
             bool shieldHeld = Has(player, "KM_SE_Skogsfrid") && !Feindlich(greydwarf);
             brute.Damage(Scratch(player, brute));
             bool shieldBroke = !Has(player, "KM_SE_Skogsfrid") && !Rites.Disguised(player, false) && Feindlich(greydwarf);
-            if (drunk && forestOnly && startingHit && shieldHeld && shieldBroke)
+            if (drunk && forestOnly && othersHostile && shieldHeld && shieldBroke)
                 WorldTest.Ok("Skogsfrid mead: der Greydwarf sieht keinen Feind, Brute und Draugr schon; " +
                     "ein Treffer gegen ein Wildschwein ändert nichts, einer gegen den Brute bricht den Waldfrieden");
             else
-                WorldTest.Fail($"Skogsfrid mead: getrunken {drunk}, Greydwarf getäuscht {forestOnly}, Brute und Draugr feindlich {startingHit}, " +
+                WorldTest.Fail($"Skogsfrid mead: getrunken {drunk}, Greydwarf getäuscht {forestOnly}, Brute und Draugr feindlich {othersHostile}, " +
                     $"nach Wildschwein-Treffer noch aktiv {shieldHeld}, nach Brute-Treffer gebrochen {shieldBroke}");
 
             // Removes both effects, both items and the spawned creatures, whatever the result was.
@@ -1389,10 +1389,10 @@ namespace Elvatec.Dev
             bool ate = lurkaka != null && player.ConsumeItem(inventory, lurkaka, false);
             // Eating Lurkaka must leave the player with the Pukeberries effect itself, found by
             // its name hash.
-            bool moreStamina = pukeberry && semans.HaveStatusEffect(pukeberry.NameHash());
+            bool sameEffect = pukeberry && semans.HaveStatusEffect(pukeberry.NameHash());
             if (pukeberry) semans.RemoveStatusEffect(pukeberry.NameHash(), true);
-            if (!ate || !moreStamina)
-                problems.Add($"Lurkaka: gegessen {ate}, Effekt {moreStamina}");
+            if (!ate || !sameEffect)
+                problems.Add($"Lurkaka: gegessen {ate}, Effekt {sameEffect}");
 
             if (problems.Count == 0)
                 WorldTest.Ok($"Vorratskammer Tränke: Shaman's antidote beendet Gift und macht {timer:0} s immun; Forager's tea hält 'Cold' ab, 'Freezing' nicht; " +
@@ -1441,18 +1441,18 @@ namespace Elvatec.Dev
             yield return new WaitForSeconds(0.3f);
 
             // Glasschwert, Eisenschwert und Glaspfeil auf Steinplatten.
-            Vector3 irm = player.transform.position - right * 24f - face * 16f;
-            irm.y = ZoneSystem.instance.GetGroundHeight(irm);
-            WorldTest.Clear(irm, 4f);
+            Vector3 stage = player.transform.position - right * 24f - face * 16f;
+            stage.y = ZoneSystem.instance.GetGroundHeight(stage);
+            WorldTest.Clear(stage, 4f);
             var props = new System.Collections.Generic.List<GameObject>();
             foreach (var (prefab, step) in new[] { ("stone_floor_2x2", -1f), ("stone_floor_2x2", 1f) })
             {
-                GameObject floor = WorldTest.Place(prefab, irm + right * step, Quaternion.LookRotation(face));
+                GameObject floor = WorldTest.Place(prefab, stage + right * step, Quaternion.LookRotation(face));
                 if (floor)
                 {
                     // Moves each slab to just above the measured ground, so the items rest on a
                     // level surface at a known height.
-                    floor.transform.position = new Vector3(floor.transform.position.x, irm.y + 0.05f, floor.transform.position.z);
+                    floor.transform.position = new Vector3(floor.transform.position.x, stage.y + 0.05f, floor.transform.position.z);
                     props.Add(floor);
                 }
             }
@@ -1462,14 +1462,14 @@ namespace Elvatec.Dev
                 GameObject asset = ZNetScene.instance.GetPrefab(id);
                 // The items are dropped from 0.8 up. The 2.5 s wait below lets them settle on the
                 // slabs before the photos.
-                GameObject spawned = asset ? UnityEngine.Object.Instantiate(asset, irm + right * offset + Vector3.up * 0.8f,
+                GameObject spawned = asset ? UnityEngine.Object.Instantiate(asset, stage + right * offset + Vector3.up * 0.8f,
                     Quaternion.LookRotation(face, Vector3.up)) : null;
                 if (spawned) props.Add(spawned);
             }
             yield return new WaitForSeconds(2.5f);
-            WorldTest.Photo("glas_schwert_boden", irm + Vector3.up * 2.2f - face * 0.3f, irm + Vector3.up * 0.1f, 50f);
-            WorldTest.Photo("glas_schwert_boden_schraeg", irm + Vector3.up * 0.9f - face * 1.8f - right * 0.4f,
-                irm + right * -0.4f + Vector3.up * 0.15f, 45f);
+            WorldTest.Photo("glas_schwert_boden", stage + Vector3.up * 2.2f - face * 0.3f, stage + Vector3.up * 0.1f, 50f);
+            WorldTest.Photo("glas_schwert_boden_schraeg", stage + Vector3.up * 0.9f - face * 1.8f - right * 0.4f,
+                stage + right * -0.4f + Vector3.up * 0.15f, 45f);
             // Removes the slabs and the dropped items so nothing is left in the world after the
             // run.
             foreach (GameObject prop in props)
