@@ -331,12 +331,12 @@ internal static class WorldTestPolish
         var sem = player.GetSEMan();
         // Any existing effect of this item, and effects sharing its category, are removed first so
         // the new consumption is not blocked or merged with a leftover.
-        var hadEffect = shared.m_consumeStatusEffect;
-        if (hadEffect)
+        var itemEffect = shared.m_consumeStatusEffect;
+        if (itemEffect)
         {
-            sem.RemoveStatusEffect(hadEffect.NameHash(), true);
-            if (!string.IsNullOrEmpty(hadEffect.m_category))
-                foreach (var other in sem.GetStatusEffects().Where(s => s && s.m_category == hadEffect.m_category).ToList())
+            sem.RemoveStatusEffect(itemEffect.NameHash(), true);
+            if (!string.IsNullOrEmpty(itemEffect.m_category))
+                foreach (var other in sem.GetStatusEffects().Where(s => s && s.m_category == itemEffect.m_category).ToList())
                     sem.RemoveStatusEffect(other, true);
         }
         var inventory = player.GetInventory();
@@ -347,7 +347,7 @@ internal static class WorldTestPolish
         WorldTest.RemoveAll(player, id);
         // The item's own effect is removed again so only the hidden effects checked by Has remain
         // after eating.
-        if (hadEffect) sem.RemoveStatusEffect(hadEffect.NameHash(), true);
+        if (itemEffect) sem.RemoveStatusEffect(itemEffect.NameHash(), true);
         return ok;
     }
 
@@ -370,12 +370,12 @@ internal static class WorldTestPolish
         // --- Iduns Apfel: selten, schont den Wildapfelbaum, bleibt aus Truhen draußen ---
         var rareFind = LootTables.RareFinds.FirstOrDefault(r => r.Item == "KM_IdunsApple");
         // The tree's extra drops must be empty so the apple comes only through the rare-find roll.
-        var crabTree = ZNetScene.instance.GetPrefab("KM_CrabAppleTree")?.GetComponent<Pickable>()?.m_extraDrops;
+        var extraDrops = ZNetScene.instance.GetPrefab("KM_CrabAppleTree")?.GetComponent<Pickable>()?.m_extraDrops;
         if (Shared("KM_IdunsApple") is not { } apple || rareFind is null
-            || rareFind.Source != "KM_CrabAppleTree" || !rareFind.PlantedToo || crabTree == null || !crabTree.IsEmpty())
+            || rareFind.Source != "KM_CrabAppleTree" || !rareFind.PlantedToo || extraDrops == null || !extraDrops.IsEmpty())
         {
             WorldTest.Fail($"Iduns Apfel: Item {Shared("KM_IdunsApple") != null}, Glücksfund-Zeile {rareFind?.Source ?? "fehlt"} (auch gepflanzt {rareFind?.PlantedToo}), " +
-                $"Zusatzfunde am Baum {crabTree?.m_drops.Count ?? -1} (soll 0)");
+                $"Zusatzfunde am Baum {extraDrops?.m_drops.Count ?? -1} (soll 0)");
         }
         else
         {
@@ -495,16 +495,16 @@ internal static class WorldTestPolish
 
             // Semla: erst die 14. bringt Matkoma, die davor und danach nicht.
             custom["km_semlor"] = 12.ToString();
-            bool ok12 = Consume(player, "KM_Semla") && !Has(player, "KM_SE_FoodComa");
-            bool ok13 = Consume(player, "KM_Semla") && Has(player, "KM_SE_FoodComa");
+            bool ok13 = Consume(player, "KM_Semla") && !Has(player, "KM_SE_FoodComa");
+            bool ok14 = Consume(player, "KM_Semla") && Has(player, "KM_SE_FoodComa");
             // After the 14th semla the stored counter must read "14".
-            var count13 = custom.TryGetValue("km_semlor", out var stamp13) ? stamp13 : "-";
+            var count14 = custom.TryGetValue("km_semlor", out var stamp14) ? stamp14 : "-";
             Drop(player, "KM_SE_FoodComa");
-            bool ok14 = Consume(player, "KM_Semla") && !Has(player, "KM_SE_FoodComa");
-            if (ok12 && ok13 && ok14 && count13 == 14.ToString())
+            bool ok15 = Consume(player, "KM_Semla") && !Has(player, "KM_SE_FoodComa");
+            if (ok13 && ok14 && ok15 && count14 == 14.ToString())
                 WorldTest.Ok($"Osterei Semla: Zähler im Charakter, die {EasterEggs.KingsSemlor}. bringt 'Matkoma' (30 s, −10 % Tempo), die davor und danach nicht");
             else
-                WorldTest.Fail($"Osterei Semla: 13. ohne {ok12}, 14. mit {ok13}, 15. ohne {ok14}, Zähler {count13}");
+                WorldTest.Fail($"Osterei Semla: 13. ohne {ok13}, 14. mit {ok14}, 15. ohne {ok15}, Zähler {count14}");
 
             // Festtags-Sonderessen nur am richtigen Datum.
             EasterEggs.Today = () => new DateTime(2026, 10, 13);
@@ -565,7 +565,7 @@ internal static class WorldTestPolish
             var standing = origin;
             // Before the fire pit exists, the player must not count as near a fire, or the fire
             // checks below would prove nothing.
-            bool licht = !EasterEggs.NearFire(standing);
+            bool vorherKeinFeuer = !EasterEggs.NearFire(standing);
             fire = WorldTest.Place("fire_pit", standing + player.transform.forward * 2.5f, Quaternion.identity);
             yield return new WaitForSeconds(3f);
             // If the pit does not count as burning after 3 s, fuel is added and the test waits
@@ -624,11 +624,11 @@ internal static class WorldTestPolish
             yield return new WaitForSeconds(1.2f);
             ohneFeuer &= !Has(player, "KM_SE_Skal");
 
-            if (stamps && licht && hadLicht && einsam && zuZweit && animiert && danach && weit && ohneFeuer)
+            if (stamps && vorherKeinFeuer && hadLicht && einsam && zuZweit && animiert && danach && weit && ohneFeuer)
                 WorldTest.Ok("Osterei Skål: Schluck setzt den Zeitstempel am Spieler; mit Mitspieler (3 m, ±6 s) am Feuer gibt es 'Skål!' " +
                     "und die Geste 'toast', auch wenn er erst danach trinkt – allein, zu weit weg, zu spät oder ohne Feuer nicht");
             else
-                WorldTest.Fail($"Osterei Skål: Rechnung {stamps}, vorher kein Feuer {licht}, am Feuer {hadLicht}, allein {einsam}, zu zweit {zuZweit}, " +
+                WorldTest.Fail($"Osterei Skål: Rechnung {stamps}, vorher kein Feuer {vorherKeinFeuer}, am Feuer {hadLicht}, allein {einsam}, zu zweit {zuZweit}, " +
                     $"Geste {animiert} ({Player.LastEmote}), " +
                     $"Partner trinkt später {danach}, zu weit {weit}, ohne Feuer {ohneFeuer}");
         }
@@ -663,14 +663,14 @@ internal static class WorldTestPolish
             spot.y = ZoneSystem.instance.GetGroundHeight(spot) + 0.3f;
             // The boar is instantiated directly and removed in the finally block.
             boar = UnityEngine.Object.Instantiate(prefab, spot, Quaternion.identity);
-            var visual = boar.GetComponent<Character>();
+            var character = boar.GetComponent<Character>();
             var ai = boar.GetComponent<BaseAI>();
             // The AI is switched off so the boar stays in range and does not react on its own.
             if (ai) ai.enabled = false;
             yield return new WaitForSeconds(0.5f);
 
             bool silentWild = Consume(player, "KM_Bacon") && Bubbles() == 0;
-            visual.SetTamed(true);
+            character.SetTamed(true);
             // Taming is given a frame to take effect before the next check.
             yield return null;
             bool silentWrong = Consume(player, "KM_CrabApple") && Bubbles() == 0;
