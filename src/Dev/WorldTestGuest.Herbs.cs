@@ -29,26 +29,26 @@ namespace Elvatec.Dev
             if (cost.Count != 1 || cost[0] != 1)
                 problems.Add("Wild leek kostet " + string.Join("/", cost) + " statt immer 1");
             var priciest = wares.OrderByDescending(w => w.Value).First();
-            string filler = wares.Where(w => Loot.TierOf(w.Key).GetValueOrDefault() == LootTier.DeepNorth).Select(w => w.Key).FirstOrDefault();
+            string deepNorthWare = wares.Where(w => Loot.TierOf(w.Key).GetValueOrDefault() == LootTier.DeepNorth).Select(w => w.Key).FirstOrDefault();
             // A DeepNorth ware, if any exists, must cost more than hazelnuts at seed 1.
-            if (priciest.Value < 8f || filler != null &&
-                HerbTrade.Price(filler, 1, false) <= HerbTrade.Price("KM_Hazelnuts", 1, false))
+            if (priciest.Value < 8f || deepNorthWare != null &&
+                HerbTrade.Price(deepNorthWare, 1, false) <= HerbTrade.Price("KM_Hazelnuts", 1, false))
                 problems.Add($"Teuerste Ware {priciest.Key} nur {priciest.Value:0.0}, " +
-                             $"Deep North {filler} nicht teurer als Haselnüsse");
+                             $"Deep North {deepNorthWare} nicht teurer als Haselnüsse");
             // Favourite prices must be exactly double the normal price for the first twelve wares
             // on every seed.
-            bool doubled = seeds.All(s => wares.Keys.Take(12).All(w => HerbTrade.Price(w, s, true) == 2 * HerbTrade.Price(w, s, false)));
+            bool doubled = seeds.All(s => wares.Keys.Take(12).All(w => HerbTrade.Price(w, s, true) == HerbTrade.FavouriteFactor * HerbTrade.Price(w, s, false)));
             List<float> factors = seeds.Select(s => HerbTrade.DayFactor("KM_Cep", s)).ToList();
             // The daily factor must stay within 0.8 to 1.3, with a small tolerance for float
             // error, and must spread at least 0.2 across the seeds so it actually varies.
-            if (!doubled || factors.Min() < 0.8f - 0.001f || factors.Max() > 1.3f + 0.001f ||
+            if (!doubled || factors.Min() < HerbTrade.DayLow - 0.001f || factors.Max() > HerbTrade.DayHigh + 0.001f ||
                 factors.Max() - factors.Min() < 0.2f)
                 problems.Add($"Lieblinge doppelt {doubled}, Tagesfaktor {factors.Min():0.00}–{factors.Max():0.00}");
             // Picking twice with the same tier and seed must give the same three distinct
             // favourites, none above the Meadows tier.
             List<string> favourites = HerbTrade.PickFavourites(LootTier.Meadows, 4242);
             List<string> again = HerbTrade.PickFavourites(LootTier.Meadows, 4242);
-            if (favourites.Count != 3 || favourites.Distinct().Count() != favourites.Count ||
+            if (favourites.Count != HerbTrade.Favourites || favourites.Distinct().Count() != favourites.Count ||
                 !favourites.SequenceEqual(again) ||
                 favourites.Any(f => Loot.TierOf(f).GetValueOrDefault(LootTier.Meadows) > LootTier.Meadows) ||
                 HerbTrade.Purse(LootTier.Meadows) != 100)
@@ -56,7 +56,7 @@ namespace Elvatec.Dev
                              $"Börse Meadows {HerbTrade.Purse(LootTier.Meadows)}");
             if (problems.Count == 0)
                 WorldTest.Ok($"Kräuterhändlerin, Preise: {wares.Count} Waren, Wild leek immer 1 Münze, am teuersten {Guest.ItemName(priciest.Key)} " +
-                             $"(Grundpreis {priciest.Value:0.0}); Lieblinge doppelt, Tagesfaktor {0.8f:0.0}–{1.3f:0.0}; " +
+                             $"(Grundpreis {priciest.Value:0.0}); Lieblinge doppelt, Tagesfaktor {HerbTrade.DayLow:0.0}–{HerbTrade.DayHigh:0.0}; " +
                              $"in den Meadows z. B. {string.Join(", ", favourites.Select(Guest.ItemName))}, Börse {HerbTrade.Purse(LootTier.Meadows)}");
             else WorldTest.Fail("Kräuterhändlerin, Preise: " + string.Join("; ", problems));
         }
@@ -98,7 +98,7 @@ namespace Elvatec.Dev
                 // The shop must show exactly the expected stock, capped at 8 entries, with unique
                 // buy keys and only positive prices and stacks.
                 if (expected.Count == 0 || offers.Count != expected.Count ||
-                    offers.Count != Mathf.Min(expected.Count, 8) ||
+                    offers.Count != Mathf.Min(expected.Count, HerbTrade.ShopStockSize) ||
                     offers.Select(m => m.m_buyKey).Distinct().Count() != offers.Count ||
                     !offers.All(n => n.m_prefab && n.m_price > 0 && n.m_stack > 0 &&
                         n.m_buyKey.StartsWith("km_herb_", StringComparison.Ordinal)))
@@ -140,18 +140,18 @@ namespace Elvatec.Dev
                 // buy before they are read.
                 yield return null;
 
-                bool sellKeyAdded = player.HaveUniqueKey(buyKey);
+                bool buyKeyAdded = player.HaveUniqueKey(buyKey);
                 int itemDelta = WorldTest.Count(player, purchasedItem) - itemCountBefore;
                 // The price was topped up on top of the original coins, so a correct purchase
                 // spends exactly what was added and leaves the coin count back at its starting
                 // value.
                 int changeCoins = inventory.CountItems("$item_coins", -1, true) - originalCoins;
-                if (sellKeyAdded && itemDelta == offer.m_stack && changeCoins == 0)
+                if (buyKeyAdded && itemDelta == offer.m_stack && changeCoins == 0)
                     WorldTest.Ok($"Kräuter-Shop: natives Händler-Menü zeigt {offers.Count} zufällige bekannte Waren; " +
                         $"{offer.m_stack}× {Guest.ItemName(purchasedItem)} für {offer.m_price} Münzen gekauft");
                 else
                     WorldTest.Fail($"Kräuter-Shop: Kauf {purchasedItem}, BuyKey " +
-                        $"{(sellKeyAdded ? "gesetzt" : "fehlt")}, Ware {itemDelta}/{offer.m_stack}, " +
+                        $"{(buyKeyAdded ? "gesetzt" : "fehlt")}, Ware {itemDelta}/{offer.m_stack}, " +
                         $"Münzen {inventory.CountItems("$item_coins", -1, true)}/{originalCoins}");
             }
             finally
@@ -217,39 +217,39 @@ namespace Elvatec.Dev
             float remedyShare = gifts.Count(r => HerbTrade.Remedies.Contains(r.Item1)) / (float)gifts.Count;
             float rareShare = gifts.Count(r => LootTables.RareFinds.Any(f => f.Item == r.Item1)) / (float)gifts.Count;
             var plant = gifts.Where(r => HerbTrade.Buys(r.Item1)).ToList();
-            var bigStack = plant.Where(p => Loot.TierOf(p.Item1).GetValueOrDefault(LootTier.Meadows) > LootTier.Meadows + HerbTrade.GiftTiersAhead).Select(p => p.Item1).Distinct().ToList();
+            var tooFar = plant.Where(p => Loot.TierOf(p.Item1).GetValueOrDefault(LootTier.Meadows) > LootTier.Meadows + HerbTrade.GiftTiersAhead).Select(p => p.Item1).Distinct().ToList();
             var known = plant.Select(p => p.Item1).Distinct().Where(i => player.IsMaterialKnown(MaterialName(i))).ToList();
             // Over 2000 rolls remedies must come near 25 % (within 4 points) and rare finds near 5
             // % (within 2); every other roll must be plant goods, no further than GiftTiersAhead tiers ahead, at
             // least one per stack and from at least five kinds.
-            if (Mathf.Abs(remedyShare - 0.25f) > 0.04f || Mathf.Abs(rareShare - 0.05f) > 0.02f ||
+            if (Mathf.Abs(remedyShare - HerbTrade.RemedyGiftChance) > 0.04f || Mathf.Abs(rareShare - HerbTrade.RareGiftChance) > 0.02f ||
                 plant.Count + gifts.Count(r => HerbTrade.Remedies.Contains(r.Item1)) +
                     gifts.Count(r => LootTables.RareFinds.Any(f => f.Item == r.Item1)) != 2000 ||
-                bigStack.Count > 0 || plant.Any(p => p.Item2 < 1) ||
+                tooFar.Count > 0 || plant.Any(p => p.Item2 < 1) ||
                 plant.Select(p => p.Item1).Distinct().Count() < 5)
                 problems.Add($"Zugaben: Heilmittel {remedyShare:P0}, Glücksfunde {rareShare:P0}, " +
-                             $"Pflanzgut {plant.Count}, zu weit {string.Join(", ", bigStack)}");
+                             $"Pflanzgut {plant.Count}, zu weit {string.Join(", ", tooFar)}");
 
             // With no known materials the roll must still yield plant goods; the saved list is put
             // back right after.
             player.m_knownMaterial.Clear();
-            var plantBefore = Enumerable.Range(0, 300).Select(_ => HerbTrade.RollGift(player, LootTier.Meadows, rng))
+            var plantNoneKnown = Enumerable.Range(0, 300).Select(_ => HerbTrade.RollGift(player, LootTier.Meadows, rng))
                 .Where(r => HerbTrade.Buys(r.Item1)).ToList();
             foreach (string material in before) player.m_knownMaterial.Add(material);
 
             // Wundsalbe: ein bestehendes Gift wird geheilt und danach abgewehrt.
-            SEMan hex = player.GetSEMan();
+            SEMan seman = player.GetSEMan();
             int poison = "Poison".GetStableHashCode();
             // The poison must be applied first so the salve has something to cure; applying it
             // again afterwards shows the salve also keeps it away.
-            hex.AddStatusEffect(poison, true, 0, 0f, -1);
-            bool poisoned = hex.HaveStatusEffect(poison);
-            hex.AddStatusEffect("KM_SE_WoundSalve".GetStableHashCode(), true, 0, 0f, -1);
-            bool woundCured = !hex.HaveStatusEffect(poison);
-            hex.AddStatusEffect(poison, true, 0, 0f, -1);
-            bool woundProtected = !hex.HaveStatusEffect(poison);
-            hex.RemoveStatusEffect("KM_SE_WoundSalve".GetStableHashCode(), true);
-            hex.RemoveStatusEffect(poison, true);
+            seman.AddStatusEffect(poison, true, 0, 0f, -1);
+            bool poisoned = seman.HaveStatusEffect(poison);
+            seman.AddStatusEffect("KM_SE_WoundSalve".GetStableHashCode(), true, 0, 0f, -1);
+            bool woundCured = !seman.HaveStatusEffect(poison);
+            seman.AddStatusEffect(poison, true, 0, 0f, -1);
+            bool woundProtected = !seman.HaveStatusEffect(poison);
+            seman.RemoveStatusEffect("KM_SE_WoundSalve".GetStableHashCode(), true);
+            seman.RemoveStatusEffect(poison, true);
             if (!poisoned || !woundCured || !woundProtected)
                 problems.Add($"Wundsalbe: vergiftet {poisoned}, geheilt {woundCured}, danach geschützt {woundProtected}");
 
@@ -263,10 +263,10 @@ namespace Elvatec.Dev
                 player.transform.position + player.transform.forward * 75f, Quaternion.identity);
             HerbTrade.UpdateSight(player);
             int seenBefore = HerbTrade.SightPinCount, lightsBefore = HerbTrade.SightLightCount;
-            hex.AddStatusEffect("KM_SE_HerbSight".GetStableHashCode(), true, 0, 0f, -1);
+            seman.AddStatusEffect("KM_SE_HerbSight".GetStableHashCode(), true, 0, 0f, -1);
             HerbTrade.UpdateSight(player);
             int seen = HerbTrade.SightPinCount, lights = HerbTrade.SightLightCount;
-            hex.RemoveStatusEffect("KM_SE_HerbSight".GetStableHashCode(), true);
+            seman.RemoveStatusEffect("KM_SE_HerbSight".GetStableHashCode(), true);
             HerbTrade.UpdateSight(player);
             int forgotten = HerbTrade.SightPinCount, dark = HerbTrade.SightLightCount;
             // The test plants are destroyed before the glow check so they leave nothing in the
@@ -275,10 +275,10 @@ namespace Elvatec.Dev
             ZNetScene.instance.Destroy(far);
             HerbTrade.UpdateGlow(player);
             bool darkBefore = !HerbTrade.Glowing;
-            hex.AddStatusEffect("KM_SE_GlowSalve".GetStableHashCode(), true, 0, 0f, -1);
+            seman.AddStatusEffect("KM_SE_GlowSalve".GetStableHashCode(), true, 0, 0f, -1);
             HerbTrade.UpdateGlow(player);
             bool glowsNow = HerbTrade.Glowing;
-            hex.RemoveStatusEffect("KM_SE_GlowSalve".GetStableHashCode(), true);
+            seman.RemoveStatusEffect("KM_SE_GlowSalve".GetStableHashCode(), true);
             HerbTrade.UpdateGlow(player);
             bool darkAgain = !HerbTrade.Glowing;
             if (seenBefore != 0 || lightsBefore != 0 || seen < 2 || lights < 2 || forgotten != 0 || dark != 0)
@@ -286,7 +286,7 @@ namespace Elvatec.Dev
                              $"danach {forgotten} (Lichter {dark})");
             if (!darkBefore || !glowsNow || !darkAgain)
                 problems.Add($"Lysmossa: dunkel vorher {darkBefore}, leuchtet {glowsNow}, dunkel danach {darkAgain}");
-            if (plantBefore.Count == 0)
+            if (plantNoneKnown.Count == 0)
                 problems.Add("Zugaben ohne bekannte Zutaten: kein Pflanzgut");
             if (problems.Count == 0)
                 WorldTest.Ok($"Kräuterhändlerin, Korb: Zugaben {remedyShare:P0} Heilmittel, {rareShare:P1} Glücksfunde, " +

@@ -172,7 +172,7 @@ namespace Elvatec.Dev
         {
             // An evening opens on the given day at 0.65 of it, within 0.001.
             bool Opens(double start, int on) =>
-                Guest.DayOf(start) == on && Mathf.Abs(Guest.DayFraction(start) - 0.65f) < 0.001f;
+                Guest.DayOf(start) == on && Mathf.Abs(Guest.DayFraction(start) - Guest.EveningFrom) < 0.001f;
             double length = Guest.DayLength;
             // Day 7 at 0.80 is 7.8 day lengths in seconds; a length of 1800 s gives 14040 s.
             double At(int day, double raw) => day * length + raw * length;
@@ -185,13 +185,13 @@ namespace Elvatec.Dev
             long lateLeaves = Guest.LeaveTime(At(8, 0.05));
             // The sunrise is read as raw 0.15 of the day, since raw 0.15 maps to the day fraction
             // 0.25 checked for dawn.
-            long sunrise = (long)(At(8, 0.15) + 90d);
+            long sunrise = (long)(At(8, 0.15) + Guest.StayAfterSunrise);
             if (Mathf.Abs(noon - 0.5f) < 0.001f && Mathf.Abs(dawn - 0.25f) < 0.001f
                 && Guest.IsEvening(eveningNow) && !Guest.IsEvening(At(7, 0.50)) && !Guest.IsEvening(At(7, 0.995))
                 && !Guest.IsEvening(At(7, 0.10)) && leaves == sunrise && lateLeaves == sunrise
-                && Guest.LeaveTime(At(8, 0.3)) == (long)(At(9, 0.15) + 90d))
-                WorldTest.Ok($"Skalde, Uhr: Abend von {0.65f:0.00} bis {0.95f:0.00} des Tages, Abschied " +
-                    $"{90f:0} s nach dem nächsten Sonnenaufgang (auch für Ankunft nach Mitternacht)");
+                && Guest.LeaveTime(At(8, 0.3)) == (long)(At(9, 0.15) + Guest.StayAfterSunrise))
+                WorldTest.Ok($"Skalde, Uhr: Abend von {Guest.EveningFrom:0.00} bis {Guest.EveningTo:0.00} des Tages, Abschied " +
+                    $"{Guest.StayAfterSunrise:0} s nach dem nächsten Sonnenaufgang (auch für Ankunft nach Mitternacht)");
             else WorldTest.Fail($"Skalde, Uhr: Mittag {noon:0.000}, Sonnenaufgang {dawn:0.000}, Abend {Guest.IsEvening(eveningNow)}, " +
                 $"Abschied {leaves}/{lateLeaves} statt {sunrise}");
             double next = Guest.NextEvening(At(7, 0.50));
@@ -211,17 +211,17 @@ namespace Elvatec.Dev
         {
             // The chance rises 0.20 for each evening without a guest, from 0.30, and holds at 1
             // from the fifth on.
-            float[] asks = { 0.30f, 0.50f, 0.70f, 0.90f, 1f, 1f };
-            List<float> same = Enumerable.Range(0, asks.Length).Select(Guest.ArrivalChance).ToList();
-            float stays = 1f; List<string> stream = new List<string>();
+            float[] expected = { 0.30f, 0.50f, 0.70f, 0.90f, 1f, 1f };
+            List<float> chances = Enumerable.Range(0, expected.Length).Select(Guest.ArrivalChance).ToList();
+            float noneYet = 1f; List<string> noneYetShares = new List<string>();
             // This is the odds that nobody has come yet after n tries: 0.70, 0.35, 0.105, 0.0105,
             // then 0 once a chance is 1.
-            foreach (float c in same.Take(5)) { stays *= 1f - c; stream.Add($"{stays:P1}"); }
+            foreach (float c in chances.Take(5)) { noneYet *= 1f - c; noneYetShares.Add($"{noneYet:P1}"); }
             // A fixed override would skew the curve, so the check requires that none is set.
-            if (Guest.ChanceOverride == null && Enumerable.Zip(same, asks, (got, want) => Mathf.Abs(got - want) < 0.001f).All(equal => equal))
-                WorldTest.Ok("Skalde, Chance: nach 0–5 Abenden ohne Gast " + string.Join(" / ", same.Select(c => $"{c:P0}"))
-                    + "; nach 1–5 Würfen ist noch keiner gekommen: " + string.Join(" / ", stream));
-            else WorldTest.Fail($"Skalde, Chance nach 0–5 Abenden ohne Gast: " + string.Join(" / ", same.Select(c => $"{c:0.00}"))
+            if (Guest.ChanceOverride == null && Enumerable.Zip(chances, expected, (got, want) => Mathf.Abs(got - want) < 0.001f).All(equal => equal))
+                WorldTest.Ok("Skalde, Chance: nach 0–5 Abenden ohne Gast " + string.Join(" / ", chances.Select(c => $"{c:P0}"))
+                    + "; nach 1–5 Würfen ist noch keiner gekommen: " + string.Join(" / ", noneYetShares));
+            else WorldTest.Fail($"Skalde, Chance nach 0–5 Abenden ohne Gast: " + string.Join(" / ", chances.Select(c => $"{c:0.00}"))
                 + $" statt 0,30 / 0,50 / 0,70 / 0,90 / 1 / 1 (feste Chance: {Guest.ChanceOverride?.ToString() ?? "keine"})");
         }
 

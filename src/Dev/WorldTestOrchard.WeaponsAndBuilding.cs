@@ -72,24 +72,24 @@ namespace Elvatec.Dev
                 }
                 results.Add($"{Localization.instance.Localize(weapon.m_name)} {power:0.#} ({def.Lower ?? "≥80 %"} {next:0.#} … {def.Upper} {Power(upper):0.#})");
             }
-            var orchardBow = Shared("KM_AppleCudgel");
+            var cudgel = Shared("KM_AppleCudgel");
             var cherryBow = Shared("KM_CherryBow");
-            var whiteBow = Shared("BowFineWood");
+            var fineWoodBow = Shared("BowFineWood");
             var ward = Shared("KM_RowanWard");
             var silverShield = Shared("ShieldSilver");
             var spear = Shared("KM_SloeSpear");
             // Starts at 1 so that ModifyHealthRegen leaves a multiplier behind. +15 % regeneration
             // yields 1.15, which is compared within 0.001.
-            var obstregen = 1f;
-            (orchardBow?.m_equipStatusEffect as SE_Stats)?.ModifyHealthRegen(ref obstregen);
+            var regenFactor = 1f;
+            (cudgel?.m_equipStatusEffect as SE_Stats)?.ModifyHealthRegen(ref regenFactor);
             var wardStats = ward?.m_equipStatusEffect as SE_Stats;
             // All special traits are checked against vanilla references: draw time and draw
             // stamina against the fine-wood bow, and parry bonus against the silver shield. The
             // spear's pierce must stay below the blackmetal sword's slash.
-            var special = orchardBow != null && Mathf.Abs(obstregen - 1.15f) < 0.001f &&
-                          cherryBow != null && whiteBow != null &&
-                          cherryBow.m_attack.m_drawDurationMin < whiteBow.m_attack.m_drawDurationMin &&
-                          cherryBow.m_attack.m_drawStaminaDrain < whiteBow.m_attack.m_drawStaminaDrain &&
+            var special = cudgel != null && Mathf.Abs(regenFactor - 1.15f) < 0.001f &&
+                          cherryBow != null && fineWoodBow != null &&
+                          cherryBow.m_attack.m_drawDurationMin < fineWoodBow.m_attack.m_drawDurationMin &&
+                          cherryBow.m_attack.m_drawStaminaDrain < fineWoodBow.m_attack.m_drawStaminaDrain &&
                           ward != null && silverShield != null && ward.m_timedBlockBonus > silverShield.m_timedBlockBonus &&
                           wardStats != null && wardStats.m_mods.Any(m => m.m_type == HitData.DamageType.Frost &&
                                                                           m.m_modifier == HitData.DamageModifier.Resistant) &&
@@ -104,7 +104,7 @@ namespace Elvatec.Dev
             }
             else
             {
-                WorldTest.Fail($"Obstholz Waffen: Besonderheiten {special} (Regeneration ×{obstregen:0.00}); " + string.Join("; ", problems));
+                WorldTest.Fail($"Obstholz Waffen: Besonderheiten {special} (Regeneration ×{regenFactor:0.00}); " + string.Join("; ", problems));
             }
         }
 
@@ -151,7 +151,7 @@ namespace Elvatec.Dev
             var ladderX = x + 1f;
             var ladder = Put(OrchardBuild.Id(ladderWood, ladderDef.Key), new Vector3(ladderX, 0f, 0f));
             built.Add(ladder);
-            built.Add(Put("wood_floor", new Vector3(ladderX, 2f, -1f)));
+            built.Add(Put("wood_floor", new Vector3(ladderX, OrchardBuild.LadderHeight, -1f)));
             // Gives the placed pieces time to settle before the player moves.
             yield return new WaitForSeconds(1.5f);
 
@@ -189,7 +189,7 @@ namespace Elvatec.Dev
                 // Going up must raise the player 2 m within 0.15 m and leave them behind the
                 // ladder (z below -0.3). Going down must return to the start height on the front
                 // side (z above 0.3).
-                var onTop = Mathf.Abs(climbed - 2f) < 0.15f && (player.transform.position - deck).z < -0.3f;
+                var onTop = Mathf.Abs(climbed - OrchardBuild.LadderHeight) < 0.15f && (player.transform.position - deck).z < -0.3f;
                 var hoverDown = down ? down.GetHoverText() : string.Empty;
                 if (down) down.Interact(player, false, false);
                 yield return new WaitForSeconds(0.8f);
@@ -273,7 +273,7 @@ namespace Elvatec.Dev
             if (problems.Count == 0)
             {
                 WorldTest.Ok("Obstholz Schmuckformen, mit dem echten Spieler: " + string.Join("; ", results) +
-                             $" (Portal um {(1.04f - 1f) * 100f:0} % gestreckt, Bogen innen frei bis Radius {0.6f * 1.65f:0.00} m)");
+                             $" (Portal um {(OrchardShapes.PortalStretch - 1f) * 100f:0} % gestreckt, Bogen innen frei bis Radius {0.6f * 1.65f:0.00} m)");
             }
             else
             {
