@@ -49,7 +49,7 @@ internal static class WorldTestHugin
         Raven.m_staticTexts.RemoveAll(t => !Elvatec.Content.Hugin.IsOwnKey(t.m_key));
         Raven.m_tempTexts.Clear();
         Raven.m_tutorialsEnabled = true;
-        // Testing keeps Hugin silent while a trigger is checked. It is switched off once before
+        // Testing lets Hugin speak in the test world. It is switched off once before
         // cleanup and again in finally, because the try block may never reach its end.
         Elvatec.Content.Hugin.Testing = true;
         try
@@ -482,8 +482,7 @@ internal static class WorldTestHugin
         {
             // Testing is dropped only while this oven is placed, then set back at once even if
             // Place throws. The check is that the perch stays disabled and unregistered, because
-            // it was placed while he was to stay silent. The comment above states the opposite
-            // condition.
+            // it was placed while he was to stay silent.
             Elvatec.Content.Hugin.Testing = false;
             GameObject? mute;
             try
