@@ -745,7 +745,7 @@ internal static class WorldTestHugin
                 // confirms the "not below 10" half was really tested.
                 var withoutSkill = player.GetSkills().GetSkillLevel(Skills.SkillType.Cooking) < 10f;
                 Elvatec.Content.Hugin.Check(player);
-                var before2 = withoutSkill && Elvatec.Content.Hugin.IsQueued("km_chefhat");
+                var queuedWithoutSkill = withoutSkill && Elvatec.Content.Hugin.IsQueued("km_chefhat");
 
                 // Raised to at least 10 without lowering a higher real level.
                 skill.m_level = Mathf.Max(before, 10f);
@@ -762,7 +762,7 @@ internal static class WorldTestHugin
                 player.m_knownMaterial.Add(token);
                 Elvatec.Content.Hugin.Check(player);
                 var whenOwned = Elvatec.Content.Hugin.IsQueued("km_chefhat");
-                if (!before2 && offered && trouble == null && !again && !whenOwned)
+                if (!queuedWithoutSkill && offered && trouble == null && !again && !whenOwned)
                 {
                     Ok($"Hugin {"km_chefhat"}: kommt, sobald Haldor die Mütze anbietet " +
                        "(Kochkunst 10" +
@@ -771,7 +771,7 @@ internal static class WorldTestHugin
                 }
                 else
                 {
-                    Fail($"Hugin {"km_chefhat"}: ohne Kochkunst eingereiht {before2}, mit Angebot einmal eingereiht " +
+                    Fail($"Hugin {"km_chefhat"}: ohne Kochkunst eingereiht {queuedWithoutSkill}, mit Angebot einmal eingereiht " +
                          $"{offered}, nach dem Erzählen {trouble ?? "gemerkt"}, danach wieder {again}, " +
                          $"für Besitzer {whenOwned}");
                 }
