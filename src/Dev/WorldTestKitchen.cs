@@ -209,35 +209,35 @@ namespace Elvatec.Dev
 
             // In the hand: the vanilla iron axe is logged first for comparison, then Fellir
             // with its equip effect.
-            var iron = ((Humanoid)player).GetInventory().AddItem("AxeIron", 1, 1, 0, 0, string.Empty, false);
+            var iron = player.GetInventory().AddItem("AxeIron", 1, 1, 0, 0, string.Empty, false);
             if (iron != null)
             {
-                ((Humanoid)player).EquipItem(iron);
+                player.EquipItem(iron);
                 // A second for the visible item to attach to the hand before it is logged.
                 yield return new WaitForSeconds(1f);
                 WorldTestKitchen.LogHeld(player, "AxeIron");
-                ((Humanoid)player).UnequipItem(iron);
-                ((Humanoid)player).GetInventory().RemoveItem(iron);
+                player.UnequipItem(iron);
+                player.GetInventory().RemoveItem(iron);
                 yield return new WaitForSeconds(0.5f);
             }
-            var inventory = ((Humanoid)player).GetInventory();
+            var inventory = player.GetInventory();
             var axe = inventory.AddItem("KM_Fellir", 1, 1, 0, 0, string.Empty, false);
-            if (axe != null) ((Humanoid)player).EquipItem(axe);
+            if (axe != null) player.EquipItem(axe);
             yield return new WaitForSeconds(1f);
             WorldTestKitchen.LogHeld(player, "Fellir");
 
-            var effect = ((Character)player).GetSEMan().HaveStatusEffect("KM_SE_Fellir".GetStableHashCode());
+            var effect = player.GetSEMan().HaveStatusEffect("KM_SE_Fellir".GetStableHashCode());
             var platoA = new HitData();
             // 50 chop times the effect's multiplier must come to 800 (×16) when passed through as
             // a woodcutting hit.
             platoA.m_damage.m_chop = 50f;          // woodcutting hits get the effect's multiplier
-            ((Character)player).GetSEMan().ModifyAttack(Skills.SkillType.WoodCutting, ref platoA);
+            player.GetSEMan().ModifyAttack(Skills.SkillType.WoodCutting, ref platoA);
             var platoB = new HitData();
             platoB.m_damage.m_chop = 50f;          // axe combat hits stay untouched
-            ((Character)player).GetSEMan().ModifyAttack(Skills.SkillType.Axes, ref platoB);
+            player.GetSEMan().ModifyAttack(Skills.SkillType.Axes, ref platoB);
             // The effect must raise woodcutting experience from 1 to 5.
             var platoC = 1f;
-            ((Character)player).GetSEMan().ModifyRaiseSkill(Skills.SkillType.WoodCutting, ref platoC);
+            player.GetSEMan().ModifyRaiseSkill(Skills.SkillType.WoodCutting, ref platoC);
 
             var cut = false;
             if (oak)
@@ -278,7 +278,7 @@ namespace Elvatec.Dev
                                            + Vector3.up * 1.2f, player.transform.position + Vector3.up, 50f);
             if (axe != null)
             {
-                ((Humanoid)player).UnequipItem(axe);
+                player.UnequipItem(axe);
                 inventory.RemoveItem(axe);
             }
         }
@@ -374,7 +374,7 @@ namespace Elvatec.Dev
             yield return null;
             var trader = haldor.GetComponent<Trader>();
             var before = WorldTest.Sells(trader, "KM_NjordsLine");
-            var offered = ((Humanoid)player).GetInventory().AddItem("Fish3", 1, 1, 0, 0, string.Empty, false);
+            var offered = player.GetInventory().AddItem("Fish3", 1, 1, 0, 0, string.Empty, false);
             var took = offered != null && trader.UseItem(player, offered);
             var after = WorldTest.Sells(trader, "KM_NjordsLine");
             var tuna = WorldTest.Count(player, "Fish3");
