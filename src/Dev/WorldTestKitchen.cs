@@ -227,17 +227,17 @@ namespace Elvatec.Dev
             WorldTestKitchen.LogHeld(player, "Fellir");
 
             var effect = player.GetSEMan().HaveStatusEffect("KM_SE_Fellir".GetStableHashCode());
-            var platoA = new HitData();
+            var cutHit = new HitData();
             // 50 chop times the effect's multiplier must come to 800 (×16) when passed through as
             // a woodcutting hit.
-            platoA.m_damage.m_chop = 50f;          // woodcutting hits get the effect's multiplier
-            player.GetSEMan().ModifyAttack(Skills.SkillType.WoodCutting, ref platoA);
-            var platoB = new HitData();
-            platoB.m_damage.m_chop = 50f;          // axe combat hits stay untouched
-            player.GetSEMan().ModifyAttack(Skills.SkillType.Axes, ref platoB);
+            cutHit.m_damage.m_chop = 50f;          // woodcutting hits get the effect's multiplier
+            player.GetSEMan().ModifyAttack(Skills.SkillType.WoodCutting, ref cutHit);
+            var axeHit = new HitData();
+            axeHit.m_damage.m_chop = 50f;          // axe combat hits stay untouched
+            player.GetSEMan().ModifyAttack(Skills.SkillType.Axes, ref axeHit);
             // The effect must raise woodcutting experience from 1 to 5.
-            var platoC = 1f;
-            player.GetSEMan().ModifyRaiseSkill(Skills.SkillType.WoodCutting, ref platoC);
+            var experience = 1f;
+            player.GetSEMan().ModifyRaiseSkill(Skills.SkillType.WoodCutting, ref experience);
 
             var cut = false;
             if (oak)
@@ -251,7 +251,7 @@ namespace Elvatec.Dev
                                         m_toolTier = (short)item.m_itemData.m_shared.m_toolTier };
                 // A hit for a quarter of the boosted chop, 200, still has to fell the oak in one
                 // blow; the tool tier is set because trees resist tools below their tier.
-                hit.m_damage.m_chop = platoA.m_damage.m_chop * 0.25f;  // a quarter of what Fellir cuts for
+                hit.m_damage.m_chop = cutHit.m_damage.m_chop * 0.25f;  // a quarter of what Fellir cuts for
                 hit.SetAttacker(player);
                 tree.GetComponent<TreeBase>().Damage(hit);
                 yield return new WaitForSeconds(0.5f);
@@ -261,17 +261,17 @@ namespace Elvatec.Dev
                 if (tree) ZNetScene.instance.Destroy(tree);
             }
 
-            var good = effect && Mathf.Approximately(platoA.m_damage.m_chop, 800f)
-                       && Mathf.Approximately(platoB.m_damage.m_chop, 50f)
-                       && Mathf.Approximately(platoC, 5f) && cut;
+            var good = effect && Mathf.Approximately(cutHit.m_damage.m_chop, 800f)
+                       && Mathf.Approximately(axeHit.m_damage.m_chop, 50f)
+                       && Mathf.Approximately(experience, 5f) && cut;
             if (good)
                 WorldTest.Ok(string.Format("Fellir in der Hand: Bäume {0:0} Hacken (sonst {1:0}), ",
-                        platoA.m_damage.m_chop, platoB.m_damage.m_chop)
-                    + string.Format("Holzfällen ×{0:0}, Eiche mit einem Schlag gefällt", platoC));
+                        cutHit.m_damage.m_chop, axeHit.m_damage.m_chop)
+                    + string.Format("Holzfällen ×{0:0}, Eiche mit einem Schlag gefällt", experience));
             else
                 WorldTest.Fail(string.Format("Fellir: Effekt {0}, Bäume {1:0}, sonst {2:0}, ",
-                        effect, platoA.m_damage.m_chop, platoB.m_damage.m_chop)
-                    + string.Format("Erfahrung ×{0:0.##}, Eiche gefällt {1}", platoC, cut));
+                        effect, cutHit.m_damage.m_chop, axeHit.m_damage.m_chop)
+                    + string.Format("Erfahrung ×{0:0.##}, Eiche gefällt {1}", experience, cut));
 
             var ahead = player.transform.forward;
             WorldTest.Photo("fellir_hand", player.transform.position + player.transform.right * 2.4f + ahead * 0.6f
@@ -336,33 +336,33 @@ namespace Elvatec.Dev
             var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r =>
                 r && r.m_item && r.m_item.name == "KM_NjordsRod");
             var floatObj = ZNetScene.instance.GetPrefab("KM_NjordFloat");
-            var throwling = ZNetScene.instance.GetPrefab("KM_NjordFloatProjectile")?.GetComponent<Projectile>();
-            if (!rod || !recipe || !floatObj || !throwling)
+            var projectile = ZNetScene.instance.GetPrefab("KM_NjordFloatProjectile")?.GetComponent<Projectile>();
+            if (!rod || !recipe || !floatObj || !projectile)
             {
                 WorldTest.Fail(string.Format("Njords Angel: Item {0}, Rezept {1}, Schwimmer {2}, Wurf {3}",
-                    rod != null, recipe != null, floatObj != null, throwling != null));
+                    rod != null, recipe != null, floatObj != null, projectile != null));
                 yield break;
             }
             var attack = rod.m_itemData.m_shared.m_attack;
-            var rodling = ObjectDB.instance.GetItemPrefab("FishingRod")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_attack;
-            var fishing = ZNetScene.instance.GetPrefab("FishingRodFloat")?.GetComponent<FishingFloat>();
-            var launch = floatObj.GetComponent<FishingFloat>();
+            var vanillaAttack = ObjectDB.instance.GetItemPrefab("FishingRod")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_attack;
+            var vanillaFloat = ZNetScene.instance.GetPrefab("FishingRodFloat")?.GetComponent<FishingFloat>();
+            var ownFloat = floatObj.GetComponent<FishingFloat>();
             var costs = string.Join(", ", recipe.m_resources.Select(r =>
                 string.Format("{0} x{1}", r.m_resItem ? r.m_resItem.name : "?", r.m_amount)));
             // Wiring: the rod fires the Njord projectile, the projectile spawns the Njord float on
             // hit, every recipe resource resolves to an item and the rod carries an equip effect.
-            var wired = attack.m_attackProjectile == throwling.gameObject
-                        && throwling.m_spawnOnHit == floatObj
+            var wired = attack.m_attackProjectile == projectile.gameObject
+                        && projectile.m_spawnOnHit == floatObj
                         && recipe.m_resources.All(r => r.m_resItem) && rod.m_itemData.m_shared.m_equipStatusEffect;
             // Each value is compared to the vanilla rod and its float, and only has to be higher.
-            if (wired && rodling != null && fishing
-                && attack.m_projectileVel > rodling.m_projectileVel
-                && launch.m_maxDistance > fishing.m_maxDistance
-                && launch.m_pullLineSpeed > fishing.m_pullLineSpeed)
+            if (wired && vanillaAttack != null && vanillaFloat
+                && attack.m_projectileVel > vanillaAttack.m_projectileVel
+                && ownFloat.m_maxDistance > vanillaFloat.m_maxDistance
+                && ownFloat.m_pullLineSpeed > vanillaFloat.m_pullLineSpeed)
                 WorldTest.Ok(string.Format("Njords Angel: Wurf {0:0}→{1:0} m/s, Schnur {2:0}→",
-                        rodling.m_projectileVel, attack.m_projectileVel, fishing.m_maxDistance)
+                        vanillaAttack.m_projectileVel, attack.m_projectileVel, vanillaFloat.m_maxDistance)
                     + string.Format("{0:0} m, Einholen {1:0.#}→{2:0.#} m/s; kostet {3}",
-                        launch.m_maxDistance, fishing.m_pullLineSpeed, launch.m_pullLineSpeed, costs));
+                        ownFloat.m_maxDistance, vanillaFloat.m_pullLineSpeed, ownFloat.m_pullLineSpeed, costs));
             else
                 WorldTest.Fail(string.Format("Njords Angel: verdrahtet {0}, Kosten {1}", wired, costs));
 
