@@ -351,26 +351,26 @@ namespace Elvatec.Dev
             {
                 // The offset from the tree's foot gives the height on the trunk, and its flat part
                 // gives the distance from the trunk axis.
-                Vector3 out_ = barkOnTrunk.transform.position - foot;
-                float height = out_.y;
-                out_.y = 0f;
+                Vector3 outward = barkOnTrunk.transform.position - foot;
+                float height = outward.y;
+                outward.y = 0f;
                 bool onTheTree = HabitatPlacer.TreeAt(barkOnTrunk.transform.position) == trunk;
                 // Above 0.5 the bark's up vector is within 60 degrees of the outward direction.
-                float dot = Vector3.Dot(barkOnTrunk.transform.up, out_.normalized);
+                float dot = Vector3.Dot(barkOnTrunk.transform.up, outward.normalized);
                 Vector3 fixedSpot = barkOnTrunk.GetComponent<ZNetView>().GetZDO().GetPosition();
-                StaticPhysics sp = barkOnTrunk.GetComponent<StaticPhysics>();
+                StaticPhysics physics = barkOnTrunk.GetComponent<StaticPhysics>();
                 // State 2 marks bark on the trunk. Height gets 0.05 m of slack on each side of the
                 // rule range, and the ZDO position must match the transform.
                 if (HabitatSnap.StateOf(barkOnTrunk) == 2 && height >= barkRule.MinHeight - 0.05f && height <= barkRule.MaxHeight + 0.05f
-                    && out_.magnitude > 0.05f && out_.magnitude < 1.5f && onTheTree && dot > 0.5f
-                    && (fixedSpot - barkOnTrunk.transform.position).magnitude < 0.01f && (!sp || !sp.m_fall))
+                    && outward.magnitude > 0.05f && outward.magnitude < 1.5f && onTheTree && dot > 0.5f
+                    && (fixedSpot - barkOnTrunk.transform.position).magnitude < 0.01f && (!physics || !physics.m_fall))
                     WorldTest.Ok(Prefix + ": Rinde sitzt am Kiefernstamm (Höhe " + height.ToString("0.00")
-                        + " m, " + out_.magnitude.ToString("0.00") + " m von der Achse, zeigt nach außen, Ort im ZDO, fällt nicht)");
+                        + " m, " + outward.magnitude.ToString("0.00") + " m von der Achse, zeigt nach außen, Ort im ZDO, fällt nicht)");
                 else WorldTest.Fail(Prefix + ": Rinde am Stamm – Zustand " + HabitatSnap.StateOf(barkOnTrunk) + ", Höhe " + height.ToString("0.00")
-                    + " (soll " + barkRule.MinHeight + "–" + barkRule.MaxHeight + "), Achsabstand " + out_.magnitude.ToString("0.00")
+                    + " (soll " + barkRule.MinHeight + "–" + barkRule.MaxHeight + "), Achsabstand " + outward.magnitude.ToString("0.00")
                     + ", am Baum " + onTheTree + ", nach außen " + dot.ToString("0.00")
                     + ", ZDO-Abweichung " + (fixedSpot - barkOnTrunk.transform.position).magnitude.ToString("0.00")
-                    + ", StaticPhysics fällt " + (sp && sp.m_fall));
+                    + ", StaticPhysics fällt " + (physics && physics.m_fall));
                 WorldTest.Photo("versteck_stamm", barkOnTrunk.transform.position + barkOnTrunk.transform.up * 2.4f + Vector3.up * 0.5f,
                     barkOnTrunk.transform.position, 45f);
             }
@@ -385,15 +385,15 @@ namespace Elvatec.Dev
             if (!cepOnTrunk) WorldTest.Fail(Prefix + ": Steinpilz am Baumfuß – Kandidat wurde entfernt");
             else
             {
-                Vector3 out_ = cepOnTrunk.transform.position - foot;
-                out_.y = 0f;
+                Vector3 outward = cepOnTrunk.transform.position - foot;
+                outward.y = 0f;
                 float gap = cepOnTrunk.transform.position.y - ZoneSystem.instance.GetGroundHeight(cepOnTrunk.transform.position);
                 // State 1 marks a plant at the foot. The cep must be 0.3 to 3 m from the axis and
                 // within 0.1 m of the ground.
-                if (HabitatSnap.StateOf(cepOnTrunk) == 1 && out_.magnitude > 0.3f && out_.magnitude < 3f && Mathf.Abs(gap) < 0.1f)
-                    WorldTest.Ok(Prefix + ": Steinpilz steht am Baumfuß (" + out_.magnitude.ToString("0.00") + " m von der Stammachse, am Boden)");
+                if (HabitatSnap.StateOf(cepOnTrunk) == 1 && outward.magnitude > 0.3f && outward.magnitude < 3f && Mathf.Abs(gap) < 0.1f)
+                    WorldTest.Ok(Prefix + ": Steinpilz steht am Baumfuß (" + outward.magnitude.ToString("0.00") + " m von der Stammachse, am Boden)");
                 else WorldTest.Fail(Prefix + ": Steinpilz am Baumfuß – Zustand " + HabitatSnap.StateOf(cepOnTrunk)
-                    + ", Achsabstand " + out_.magnitude.ToString("0.00") + ", über dem Boden " + gap.ToString("0.00"));
+                    + ", Achsabstand " + outward.magnitude.ToString("0.00") + ", über dem Boden " + gap.ToString("0.00"));
             }
             // Ohne Baum in Reichweite, ohne Durchgang.
             if (barkFar) WorldTest.Fail(Prefix + ": Kandidat ohne Baum steht noch (Zustand " + HabitatSnap.StateOf(barkFar) + ")");
@@ -423,17 +423,17 @@ namespace Elvatec.Dev
                 if (!mossOnRock) WorldTest.Fail(Prefix + ": Moos am Fels – Kandidat wurde entfernt (" + rockId + " nicht als Fels erkannt?)");
                 else
                 {
-                    Vector3 out_ = mossOnRock.transform.position - mossPoint;
-                    float spot = out_.magnitude;
+                    Vector3 shift = mossOnRock.transform.position - mossPoint;
+                    float moved = shift.magnitude;
                     float gap = RockGap(rock, mossOnRock.transform.position);
                     float above = mossOnRock.transform.position.y - ZoneSystem.instance.GetGroundHeight(mossOnRock.transform.position);
                     // The moss must have moved more than 0.3 m from its start, stand within 2.5 m
                     // of the rock's colliders, and stay on the ground.
-                    if (HabitatSnap.StateOf(mossOnRock) == 1 && spot > 0.3f && gap < 2.5f && Mathf.Abs(above) < 0.1f)
-                        WorldTest.Ok(Prefix + ": Moos schmiegt sich an " + rockId + " (" + spot.ToString("0.0")
+                    if (HabitatSnap.StateOf(mossOnRock) == 1 && moved > 0.3f && gap < 2.5f && Mathf.Abs(above) < 0.1f)
+                        WorldTest.Ok(Prefix + ": Moos schmiegt sich an " + rockId + " (" + moved.ToString("0.0")
                             + " m gewandert, " + gap.ToString("0.00") + " m vor dem Fels, am Boden)");
                     else WorldTest.Fail(Prefix + ": Moos am Fels – Zustand " + HabitatSnap.StateOf(mossOnRock) + ", gewandert "
-                        + spot.ToString("0.0") + " m, Abstand zum Fels " + gap.ToString("0.00") + " m, über dem Boden " + above.ToString("0.00"));
+                        + moved.ToString("0.0") + " m, Abstand zum Fels " + gap.ToString("0.00") + " m, über dem Boden " + above.ToString("0.00"));
                     Vector3 away = mossOnRock.transform.position - rock.transform.position; away.y = 0f;
                     WorldTest.Photo("versteck_fels", mossOnRock.transform.position + away.normalized * 3f + Vector3.up * 1.3f,
                         mossOnRock.transform.position, 45f);
@@ -516,38 +516,38 @@ namespace Elvatec.Dev
             if (dungeonFind == null) { WorldTest.Fail(Prefix + ": kein Fund-Prefab für den Raumtest"); yield break; }
             // The room floats 250 m above the player, away from the terrain and the colliders
             // already in the world.
-            Vector3 bed = player.transform.position + Vector3.up * 250f;
+            Vector3 roomCentre = player.transform.position + Vector3.up * 250f;
             GameObject room = new GameObject("km_testroom");
             spawned.Add(room);
-            room.transform.position = bed;
-            Room capsule = room.AddComponent<Room>();
+            room.transform.position = roomCentre;
+            Room testRoom = room.AddComponent<Room>();
             // With a room size of 8×4×8 the floor lies 2 m below the centre. The floor box is 0.2
             // m thick with its middle at -2.1, so its top is at -2.0.
-            capsule.m_size = new Vector3Int(8, 4, 8);
+            testRoom.m_size = new Vector3Int(8, 4, 8);
             GameObject floor = new GameObject("floor") { layer = LayerMask.NameToLayer("static_solid") };
             floor.transform.SetParent(room.transform, false);
             floor.transform.localPosition = new Vector3(0f, -2.1f, 0f);
             floor.AddComponent<BoxCollider>().size = new Vector3(8f, 0.2f, 8f);
-            GameObject tether = new GameObject("door");
-            tether.transform.SetParent(room.transform, false);
+            GameObject door = new GameObject("door");
+            door.transform.SetParent(room.transform, false);
             // The doorway sits at the edge of the room at z = 4, on floor height.
-            tether.transform.localPosition = new Vector3(0f, -2f, 4f);
-            tether.AddComponent<RoomConnection>();
+            door.transform.localPosition = new Vector3(0f, -2f, 4f);
+            door.AddComponent<RoomConnection>();
             // Die neuen Kollider erst nach einem Physik-Schritt abfragen.
             yield return new WaitForFixedUpdate();
             yield return null;
-            GameObject onFloor = HabitatFinds.PlaceInRoom(capsule, dungeonFind, ZoneSystem.SpawnMode.Full);
+            GameObject onFloor = HabitatFinds.PlaceInRoom(testRoom, dungeonFind, ZoneSystem.SpawnMode.Full);
             spawned.Add(onFloor);
             if (!onFloor) { WorldTest.Fail(Prefix + ": Raumtest – kein Platz auf dem Boden gefunden"); yield break; }
             Vector3 local = room.transform.InverseTransformPoint(onFloor.transform.position);
-            Vector3 toGate = onFloor.transform.position - tether.transform.position; toGate.y = 0f;
+            Vector3 toGate = onFloor.transform.position - door.transform.position; toGate.y = 0f;
             ZNetView onFloorView = onFloor.GetComponent<ZNetView>();
             // Auf der Grundfläche (-2), innerhalb des Raums, mit Abstand zum Durchgang und persistentem ZDO.
             bool onGround = Mathf.Abs(local.y + 2f) < 0.05f && Mathf.Abs(local.x) <= 2.81f && Mathf.Abs(local.z) <= 2.81f
                 && toGate.magnitude >= 2.19f && onFloorView && onFloorView.IsValid() && onFloorView.GetZDO().Persistent;
             // The same room is listed RoomsPerFind × 2 times, so at most two finds are expected,
             // also capped by Max.
-            var empty = Enumerable.Repeat(capsule, Mathf.RoundToInt(dungeonFind.RoomsPerFind * 2f)).ToList();
+            var empty = Enumerable.Repeat(testRoom, Mathf.RoundToInt(dungeonFind.RoomsPerFind * 2f)).ToList();
             int max = Mathf.Min(dungeonFind.Max, 2);
             int placed = HabitatFinds.PlaceInDungeon(dungeonFind.Themes, empty, ZoneSystem.SpawnMode.Full);
             // Client mode stands for loading, and it must place nothing.
@@ -555,11 +555,11 @@ namespace Elvatec.Dev
             int theme = HabitatFinds.PlaceInDungeon(Room.Theme.GoblinCamp, empty, ZoneSystem.SpawnMode.Full);
             // The entrance flag is reset right away, so the ghost placement below sees a normal
             // room.
-            capsule.m_entrance = true;
+            testRoom.m_entrance = true;
             int entrance = HabitatFinds.PlaceInDungeon(dungeonFind.Themes, empty, ZoneSystem.SpawnMode.Full);
-            capsule.m_entrance = false;
+            testRoom.m_entrance = false;
             // Geister-Modus: das Objekt fällt weg, der ZDO bleibt und wird am selben Platz geladen.
-            GameObject ghost = HabitatFinds.PlaceInRoom(capsule, dungeonFind, ZoneSystem.SpawnMode.Ghost);
+            GameObject ghost = HabitatFinds.PlaceInRoom(testRoom, dungeonFind, ZoneSystem.SpawnMode.Ghost);
             ZDO ghostZdo = ghost ? ghost.GetComponent<ZNetView>().GetZDO() : null;
             ghosts.Add(ghostZdo);
             yield return new WaitForSeconds(2f);
@@ -567,7 +567,7 @@ namespace Elvatec.Dev
             bool ghostModeOk = !ghost && loadedNow
                 && (loadedNow.transform.position - ghostZdo.GetPosition()).magnitude < 0.01f
                 && Mathf.Abs(room.transform.InverseTransformPoint(loadedNow.transform.position).y + 2f) < 0.05f;
-            List<Pickable> inside = Physics.OverlapSphere(bed, 12f).Select(c => c.GetComponentInParent<Pickable>())
+            List<Pickable> inside = Physics.OverlapSphere(roomCentre, 12f).Select(c => c.GetComponentInParent<Pickable>())
                 .Where(p => p && Utils.GetPrefabName(p.gameObject) == dungeonFind.Id).Distinct().ToList();
             bool stayed = onFloor && Mathf.Abs(room.transform.InverseTransformPoint(onFloor.transform.position).y + 2f) < 0.05f;
             bool ok = onGround && stayed && placed == max && loaded == 0 && theme == 0 && entrance == 0
@@ -604,15 +604,15 @@ namespace Elvatec.Dev
             {
                 // Tries eight points on a 2.5 m circle in 45° steps until solid ground is found.
                 start = spot + Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward * 2.5f;
-                if (ZoneSystem.instance.GetSolidHeight(start, out float fh, out _, out GameObject hit) && hit)
+                if (ZoneSystem.instance.GetSolidHeight(start, out float solidHeight, out _, out GameObject hit) && hit)
                 {
                     ZNetView zn = hit.GetComponentInParent<ZNetView>();
                     // The ground counts only if it is not a networked object, or if it belongs to
                     // a location proxy, and if it lies within 1.5 m of the player's height.
-                    found = (!zn || zn.GetComponent<LocationProxy>()) && Mathf.Abs(fh - spot.y) < 1.5f;
+                    found = (!zn || zn.GetComponent<LocationProxy>()) && Mathf.Abs(solidHeight - spot.y) < 1.5f;
                     // The larder starts 0.8 m above the ground, so it should sink by 0.8 m within
                     // a 0.15 m tolerance.
-                    start.y = fh + 0.8f;
+                    start.y = solidHeight + 0.8f;
                 }
             }
             if (!found) { WorldTest.Info(Prefix + ": Troll-Vorrat – keine freie Stelle für die Boden-Probe"); yield break; }
