@@ -50,7 +50,7 @@ internal static class WorldTestForge
         ObjectDB.instance.GetItemPrefab(prefabName)?.GetComponent<ItemDrop>();
 
     private static Recipe RecipeOf(string id) => ObjectDB.instance.m_recipes
-        .FirstOrDefault(r => (bool)r && r.m_item && r.m_item.name == id);
+        .FirstOrDefault(r => r && r.m_item && r.m_item.name == id);
 
     /// <summary>
     /// Vanilla upgrade cost, rebuilt here to compare against what the game reports. Quality 1 costs
