@@ -180,15 +180,15 @@ internal static class WorldTestForge
             .Where(i => i).Select(i => i.m_itemData).ToList();
         foreach (var tool in Forge.Tools)
         {
-            ItemDrop component = Item(tool.Id);
+            ItemDrop item = Item(tool.Id);
             Recipe recipe = RecipeOf(tool.Id);
-            if (!component || !recipe)
+            if (!item || !recipe)
             {
-                WorldTest.Fail($"Schmiede {tool.Id}: Item {(bool)component}, Rezept {(bool)recipe}");
+                WorldTest.Fail($"Schmiede {tool.Id}: Item {(bool)item}, Rezept {(bool)recipe}");
                 continue;
             }
 
-            ItemDrop.ItemData data = component.m_itemData;
+            ItemDrop.ItemData data = item.m_itemData;
             ItemDrop.ItemData.SharedData shared = data.m_shared;
             var errors = new List<string>();
 
@@ -540,11 +540,11 @@ internal static class WorldTestForge
         bool findsOnly = finds.Bonus.Keys.All(key => key == "Chitin");
         // The wrong tool, an axe on ore and a pickaxe on a log, runs at factor 5 and still must
         // gain nothing.
-        var ironVein = ForgeYield.Simulate(ForgeKind.Axe, 5f, 300, () => copper.m_dropItems.GetDropList());
-        var oakLog2 = ForgeYield.Simulate(ForgeKind.Pickaxe, 5f, 300, () => oakLog.m_dropWhenDestroyed.GetDropList());
+        var axeOnOre = ForgeYield.Simulate(ForgeKind.Axe, 5f, 300, () => copper.m_dropItems.GetDropList());
+        var pickOnLog = ForgeYield.Simulate(ForgeKind.Pickaxe, 5f, 300, () => oakLog.m_dropWhenDestroyed.GetDropList());
         bool vanillaUntouched = oakDrops.Bonus.Count == 0 && oakKnots > 0 && findsOnly &&
                                 leviathanFinds.Any(finds.Rolled.ContainsKey) &&
-                                ironVein.Bonus.Count == 0 && oakLog2.Bonus.Count == 0;
+                                axeOnOre.Bonus.Count == 0 && pickOnLog.Bonus.Count == 0;
         if (vanillaUntouched)
             WorldTest.Ok("Schmiede Ertrag: Eichen-Stamm ohne Zuschlag (" +
                          string.Join(", ", oakDrops.Rolled.Select(p => $"{p.Key} {p.Value}")) +
@@ -553,7 +553,7 @@ internal static class WorldTestForge
                              .Select(e => $"{e} {finds.Rolled[e]}")) +
                          "), Axt an Erz und Hacke an Holz ohne Zuschlag");
         else WorldTest.Fail($"Schmiede Ertrag: Zuschlag am Eichen-Stamm {string.Join(", ", oakDrops.Bonus.Keys)} (Knollen {oakKnots}), " +
-                            $"am Leviathan {string.Join(", ", finds.Bonus.Keys)}, falsches Werkzeug {ironVein.Bonus.Count + oakLog2.Bonus.Count}");
+                            $"am Leviathan {string.Join(", ", finds.Bonus.Keys)}, falsches Werkzeug {axeOnOre.Bonus.Count + pickOnLog.Bonus.Count}");
     }
 
     /// <summary>Rolls a vanilla drop table against a forge tool: the totals of the wanted
@@ -685,7 +685,7 @@ internal static class WorldTestForge
             player.m_currentStation = station;
             // HaveRequirements at quality 50 tests the cost of the 49 → 50 step, so the short
             // stock has to fail here.
-            bool short1 = player.HaveRequirements(recipe, false, 50, 1);
+            bool oneShort = player.HaveRequirements(recipe, false, 50, 1);
             Give(player, tool.Metal, 1);
             bool enough = player.HaveRequirements(recipe, false, 50, 1);
             bool stationOk = player.RequiredCraftingStation(recipe, 50, true);
@@ -716,11 +716,11 @@ internal static class WorldTestForge
             // attempt.
             bool untouched = WorldTest.Count(player, tool.Metal) == metalNow;
 
-            if (!short1 && enough && stationOk && tier50 != null && tier50.m_quality == 50 && leftover == 0 && again != null &&
+            if (!oneShort && enough && stationOk && tier50 != null && tier50.m_quality == 50 && leftover == 0 && again != null &&
                 again.m_quality == 50 && untouched)
                 WorldTest.Ok($"Schmiede {tool.Id}: an Schmiede-Stufe {reach} von 49 auf 50 geschmiedet ({metalCost} {tool.Metal}, " +
                              $"{woodCost} {tool.Wood}, {rareCost} {tool.Rare} verbraucht; mit einem Stück zu wenig nicht), Stufe 51 gibt es nicht");
-            else WorldTest.Fail($"Schmiede {tool.Id}: zu wenig reicht {short1}, genug reicht {enough}, Station passt {stationOk}, " +
+            else WorldTest.Fail($"Schmiede {tool.Id}: zu wenig reicht {oneShort}, genug reicht {enough}, Station passt {stationOk}, " +
                                 $"danach Stufe {tier50?.m_quality.ToString() ?? "weg"}, Rest {leftover}, zweiter Versuch Stufe " +
                                 $"{again?.m_quality.ToString() ?? "weg"}, Zutaten unberührt {untouched}");
 
