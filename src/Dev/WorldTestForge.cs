@@ -393,7 +393,7 @@ internal static class WorldTestForge
             WorldTest.Ok($"Fällaxt-AOE: Qualität 2 = {bloodgoldAxe.TreeRadius(2):0.0} m/{bloodgoldAxe.TreeLimit(2)} Baum, " +
                          $"Qualität 10 = {bloodgoldAxe.TreeRadius(10):0.0} m/{bloodgoldAxe.TreeLimit(10)} Bäume, " +
                          $"Qualität 50 = {bloodgoldAxe.TreeRadius(50):0.0} m/{bloodgoldAxe.TreeLimit(50)} Bäume; " +
-                         $"Nachbarbäume erhalten {0.5f:P0} Schaden");
+                         $"Nachbarbäume erhalten {Forge.TreeAoeNeighborDamage:P0} Schaden");
         else WorldTest.Fail($"Fällaxt-AOE: Qualität 1/2/10/25/50 Radius {bloodgoldAxe.TreeRadius(1)}/{bloodgoldAxe.TreeRadius(2)}/" +
                             $"{bloodgoldAxe.TreeRadius(10)}/{bloodgoldAxe.TreeRadius(25)}/{bloodgoldAxe.TreeRadius(50)} m, " +
                             $"Limits {bloodgoldAxe.TreeLimit(1)}/{bloodgoldAxe.TreeLimit(2)}/{bloodgoldAxe.TreeLimit(10)}/" +
@@ -1185,7 +1185,7 @@ internal static class WorldTestForge
                 bool wallUntouched = wallWear && Mathf.Approximately(wallWear.GetHealthPercentage(), 1f);
                 if (ForgeYield.LastTreesHit == 2 && neighbours == 2 && outsideUntouched && wallUntouched)
                     WorldTest.Ok($"Fällaxt Qualität 10 traf zwei Nachbarbäume im Umkreis von {bloodgoldAxe.TreeRadius(10):0.0} m " +
-                                 $"mit {0.5f:P0} Schaden; Baum außerhalb des Radius und Holzwand blieben unberührt");
+                                 $"mit {Forge.TreeAoeNeighborDamage:P0} Schaden; Baum außerhalb des Radius und Holzwand blieben unberührt");
                 else WorldTest.Fail($"Fällaxt Qualität 10: {ForgeYield.LastTreesHit} Nachbarbäume gemeldet, {neighbours} erhielten Schaden, " +
                                     $"außerhalb unberührt {outsideUntouched}, Holzwand unberührt {wallUntouched}");
             }
