@@ -142,7 +142,7 @@ namespace Elvatec.Dev
             foreach (var instance in shown.Where(g => g)) ZNetScene.instance.Destroy(instance);
             // The night and storm values print empty when null, but this text is only reported
             // when problems is empty, and by then both entries exist.
-            Check("Frysling", problems, $"Fraktion Tiefer Norden, {180f:0} Leben, immun gegen Frost, sehr schwach gegen Feuer, "
+            Check("Frysling", problems, $"Fraktion Tiefer Norden, {Elvatec.Content.Fauna.FryslingHealth:0} Leben, immun gegen Frost, sehr schwach gegen Feuer, "
                 + $"wärmt nicht; Beute {string.Join(", ", drops)}; Spawns nachts ({night?.m_spawnChance:0} % alle {night?.m_spawnInterval:0} s) "
                 + $"und tagsüber nur im Schneesturm ({storm?.m_spawnChance:0} %), höchstens 2 – Foto frysling");
         }
@@ -262,7 +262,7 @@ namespace Elvatec.Dev
                 problems.Add("Sucher-Brut ohne Honig: " + string.Join(", ", brood));
             if (!ObjectDB.instance.GetItemPrefab("KM_MistTrout"))
                 problems.Add("Nebelforelle fehlt");
-            Check("Nebelland-Funde", problems, $"Sucher-Brut: {string.Join(", ", brood)}; Nebelforelle bei {0.25f:P0} der Fänge an Nebelland-Gewässern");
+            Check("Nebelland-Funde", problems, $"Sucher-Brut: {string.Join(", ", brood)}; Nebelforelle bei {Patches.MistTroutChance:P0} der Fänge an Nebelland-Gewässern");
         }
     }
 }
