@@ -180,7 +180,7 @@ internal static class WorldTestHarvest
                 + $"{(fir ? fir.name : "Tannenstumpf")} nie");
             return;
         }
-        WorldTest.Fail($"Knoten aus Stümpfen: {oak.name} {rate:P1} (erwartet {0.1f:P0}), "
+        WorldTest.Fail($"Knoten aus Stümpfen: {oak.name} {rate:P1} (erwartet {Lumber.KnotChanceStump:P0}), "
             + $"Tannenstumpf {firKnots}");
     }
 
