@@ -358,7 +358,7 @@ internal static class WorldTestHugin
             if (!said.Contains(chance) || !said.Contains($"{Mathf.RoundToInt(5f)} times"))
             {
                 bad.Add($"Fellir: Knollen-Chance {0.05f}, " +
-                        $"Erfahrung +{4f} stehen anders im Tipp");
+                        $"Erfahrung +{Lumber.SkillGain} stehen anders im Tipp");
             }
         }
 
