@@ -276,9 +276,9 @@ namespace Elvatec.Dev
                 yield return Production(player, tempered.GetComponent<Beehive>(), Apiary.Hives[0]);
             else WorldTest.Fail($"{Apiary.Hives[0].Id} ließ sich nicht aufstellen, Honig-Takt nicht geprüft");
 
-            // Destroyed objects still show up in the dictionary as Unity null; the cast to bool
+            // Destroyed objects still show up in the dictionary as Unity null; the bool test
             // filters them out.
-            foreach (GameObject go in placed.Values.Where(go => (bool)go)) ZNetScene.instance.Destroy(go);
+            foreach (GameObject go in placed.Values.Where(go => go)) ZNetScene.instance.Destroy(go);
         }
 
         // Hover-Text des leeren Stocks: übersetzt und ohne offene Schlüssel.
@@ -318,7 +318,7 @@ namespace Elvatec.Dev
             /// Matched by name prefix, because instantiated drops carry a suffix after the prefab
             /// name.
             /// </summary>
-            public bool OwnHoney(ItemDrop d) => (bool)d && d.name.StartsWith(def.Honey, System.StringComparison.Ordinal)
+            public bool OwnHoney(ItemDrop d) => d && d.name.StartsWith(def.Honey, System.StringComparison.Ordinal)
                 && (d.transform.position - position).sqrMagnitude < 100f;
         }
 
