@@ -208,7 +208,7 @@ namespace Elvatec.Dev
             // If several recipes share a result, only the first one is checked.
             Dictionary<string, Recipe> byResult = ObjectDB.instance.m_recipes
                 .Where(r => r && r.m_item).GroupBy(r => r.m_item.name).ToDictionary(g => g.Key, g => g.First());
-            int checked_ = 0;
+            int matched = 0;
             foreach (var entry in HoneyRecipes)
             {
                 if (!byResult.TryGetValue(entry.Recipe, out Recipe recipe))
@@ -224,12 +224,12 @@ namespace Elvatec.Dev
                     WorldTest.Fail($"Rezept {entry.Recipe}: {have} (soll {entry.Honey} x{entry.Amount} und keinen Honey)");
                     continue;
                 }
-                checked_++;
+                matched++;
             }
             // Passes only when every entry matched; each failure has already been reported on its
             // own.
-            if (checked_ == HoneyRecipes.Length)
-                WorldTest.Ok($"{checked_} Rezepte mit Sortenhonig statt Honig (z. B. KM_MeadBaseLoxBearer mit {Honeys[1]} x5)");
+            if (matched == HoneyRecipes.Length)
+                WorldTest.Ok($"{matched} Rezepte mit Sortenhonig statt Honig (z. B. KM_MeadBaseLoxBearer mit {Honeys[1]} x5)");
         }
 
         // ------------------------------------------------------------------
@@ -324,52 +324,52 @@ namespace Elvatec.Dev
 
         private static IEnumerator Production(Player player, Beehive hive, Apiary.HiveDef def)
         {
-            var scene = new HiveProbe { hive = hive, def = def };
-            ZNetView view = scene.hive.GetComponent<ZNetView>();
-            scene.zdo = view ? view.GetZDO() : null;
-            if (scene.zdo == null) { WorldTest.Fail($"{scene.def.Id}: aufgestellter Stock ohne ZDO"); yield break; }
-            scene.position = scene.hive.transform.position;
-            Heightmap.Biome start = Heightmap.FindBiome(scene.position);
-            Cover.GetCoverForPoint(scene.hive.m_coverPoint.position, out float cover, out _, 0.5f);
-            WorldTest.Info($"{scene.def.Id} steht in {start}, Deckung am Platz {cover:P0} (erlaubt bis {scene.def.MaxCover:P0})");
+            var probe = new HiveProbe { hive = hive, def = def };
+            ZNetView view = probe.hive.GetComponent<ZNetView>();
+            probe.zdo = view ? view.GetZDO() : null;
+            if (probe.zdo == null) { WorldTest.Fail($"{probe.def.Id}: aufgestellter Stock ohne ZDO"); yield break; }
+            probe.position = probe.hive.transform.position;
+            Heightmap.Biome start = Heightmap.FindBiome(probe.position);
+            Cover.GetCoverForPoint(probe.hive.m_coverPoint.position, out float cover, out _, 0.5f);
+            WorldTest.Info($"{probe.def.Id} steht in {start}, Deckung am Platz {cover:P0} (erlaubt bis {probe.def.MaxCover:P0})");
 
             // Steht der Stock außerhalb seines Bioms, darf nach drei Stunden kein Honig entstehen.
-            bool wrongBiome = (start & scene.def.Biomes) == 0;
+            bool wrongBiome = (start & probe.def.Biomes) == 0;
             // This runs before the biome is widened, otherwise the check in the wrong biome would
             // always produce honey. In the hive's own biome, 0 counts as passed.
-            int wrongSpot = wrongBiome ? scene.Age(10800) : 0;
+            int wrongSpot = wrongBiome ? probe.Age(10800) : 0;
 
             // Für die Messung gilt das Biom des Platzes als erlaubt, die Deckungsgrenze wird auf 0 gesetzt.
-            scene.hive.m_biome |= start;
+            probe.hive.m_biome |= start;
             // With a limit of 0, the cover comparison no longer holds production back at any spot,
             // so only time and biome affect the counted level.
-            scene.hive.m_maxCover = 0f;
+            probe.hive.m_maxCover = 0f;
             // Two full intervals plus a one-minute margin, so the expected level is exactly 2 and
             // rounding at the interval boundary cannot yield 1 or 3.
-            float two = scene.def.SecondsPerHoney * 2 + 60f;
-            int normal = scene.Age(two);
+            float twoIntervals = probe.def.SecondsPerHoney * 2 + 60f;
+            int normal = probe.Age(twoIntervals);
             // MaxHoney + 14 intervals is far past the cap, so the result shows whether production
             // stops at MaxHoney instead of running over.
-            int full = scene.Age(scene.def.SecondsPerHoney * (scene.def.MaxHoney + 14));
+            int full = probe.Age(probe.def.SecondsPerHoney * (probe.def.MaxHoney + 14));
 
             // Einmal ernten; gezählt wird der Honig, der um den Stock herum liegt.
-            scene.hive.Interact(player, false, false);
+            probe.hive.Interact(player, false, false);
             yield return new WaitForSeconds(1f);
             // The count covers only drops of this hive's own honey within 10 m (sqrMagnitude below
             // 100), so other drops nearby are not counted as harvest.
-            var left = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(scene.OwnHoney).ToList();
+            var left = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(probe.OwnHoney).ToList();
             int harvested = left.Sum(d => d.m_itemData.m_stack);
-            int leftover = scene.zdo.GetInt(ZDOVars.s_level);
+            int leftover = probe.zdo.GetInt(ZDOVars.s_level);
             // The counted drops are removed, so the items do not stay in the test world.
             foreach (ItemDrop drop in left) ZNetScene.instance.Destroy(drop.gameObject);
 
             // A pass requires exactly two units after two intervals, a full hive at MaxHoney, a
             // harvest of MaxHoney and an empty hive afterwards.
-            if (wrongSpot == 0 && normal == 2 && full == scene.def.MaxHoney && harvested == scene.def.MaxHoney && leftover == 0)
-                WorldTest.Ok($"{scene.def.Id}: {(wrongBiome ? $"in {start} nach 3 h kein Honig, " : string.Empty)}im eigenen Biom nach {two / 60f:0} min 2, "
-                    + $"nach langer Abwesenheit {full} (voll), geerntet {harvested}× {scene.def.Honey}");
-            else WorldTest.Fail($"{scene.def.Id}: im falschen Biom {wrongSpot} (soll 0), nach {two / 60f:0} min {normal} (soll 2), "
-                + $"voll {full} (soll {scene.def.MaxHoney}), geerntet {harvested} (soll {scene.def.MaxHoney}), danach im Stock {leftover}");
+            if (wrongSpot == 0 && normal == 2 && full == probe.def.MaxHoney && harvested == probe.def.MaxHoney && leftover == 0)
+                WorldTest.Ok($"{probe.def.Id}: {(wrongBiome ? $"in {start} nach 3 h kein Honig, " : string.Empty)}im eigenen Biom nach {twoIntervals / 60f:0} min 2, "
+                    + $"nach langer Abwesenheit {full} (voll), geerntet {harvested}× {probe.def.Honey}");
+            else WorldTest.Fail($"{probe.def.Id}: im falschen Biom {wrongSpot} (soll 0), nach {twoIntervals / 60f:0} min {normal} (soll 2), "
+                + $"voll {full} (soll {probe.def.MaxHoney}), geerntet {harvested} (soll {probe.def.MaxHoney}), danach im Stock {leftover}");
         }
 
         // ------------------------------------------------------------------
