@@ -221,7 +221,7 @@ namespace Elvatec.Dev
                 // The prefab scale and the vegetation scale range are both pinned to 0.65, within
                 // 0.001.
                 if (Mathf.Abs(prefab.transform.localScale.x - 0.65f) > 0.001f)
-                    problems.Add($"{def.Id}: Größe {prefab.transform.localScale.x:0.##} statt {0.65f:0.##}");
+                    problems.Add($"{def.Id}: Größe {prefab.transform.localScale.x:0.##} statt {Loot.CacheScale:0.##}");
 
                 var veg = Vegetation(def.Id);
                 // Caches must be placed in their own biome, rarely (max above 0 and at most 0.1)
@@ -294,7 +294,7 @@ namespace Elvatec.Dev
                     problems.Add($"Zusatz-Tabelle: {bad} falsche Würfe, gesehen {string.Join(", ", seen)}");
             }
             if (problems.Count > 0) WorldTest.Fail($"{Prefix}: Elsternest: {string.Join(" | ", problems)}");
-            else WorldTest.Ok($"{Prefix}: Elsternest gibt {3} Federn, mit {0.35f:P0} etwas Glänzendes " +
+            else WorldTest.Ok($"{Prefix}: Elsternest gibt {LootTables.NestFeathers} Federn, mit {0.35f:P0} etwas Glänzendes " +
                 $"({string.Join(", ", shinies.Keys)}), wächst nach {900f:0} min nach");
         }
 
@@ -535,7 +535,7 @@ namespace Elvatec.Dev
                         $"zweimal Pflücken), Andenken {catch_.Item2}× {catch_.Item1} ({tier}), gepflanzte und Vanilla-Pflanzen ohne Zuschlag");
                 }
                 if (Translated("$km_lucky_bounty") == null || Translated("$km_lucky_keepsake") == null)
-                    WorldTest.Fail($"{Prefix}: Glücksfunde: Chancen {0.08f:P0}/{0.01f:P0} oder Meldungen nicht übersetzt");
+                    WorldTest.Fail($"{Prefix}: Glücksfunde: Chancen {Loot.BountyChance:P0}/{Loot.KeepsakeChance:P0} oder Meldungen nicht übersetzt");
             }
             finally { Loot.BountyChanceOverride = null; Loot.KeepsakeChanceOverride = null; Loot.RareChanceOverride = null; }
             yield return null;
