@@ -395,10 +395,10 @@ namespace Elvatec.Dev
                 // Auch mit sicherem Fund bleibt eine gebaute Truhe leer.
                 Loot.ChestChanceOverride = 1f;
                 // Set 3 m to the side of the test spot.
-                var easy = WorldTest.Place("piece_chest_wood", spot + right * 3f, Quaternion.identity);
+                var woodChest = WorldTest.Place("piece_chest_wood", spot + right * 3f, Quaternion.identity);
                 Loot.ChestChanceOverride = null;
-                placed.Add(easy);
-                var own = easy && easy.GetComponent<Container>() ? easy.GetComponent<Container>().GetInventory() : null;
+                placed.Add(woodChest);
+                var own = woodChest && woodChest.GetComponent<Container>() ? woodChest.GetComponent<Container>().GetInventory() : null;
                 var built = own?.NrOfItems() ?? -1;
                 // No chest buildable with the Hammer may have a loot rule.
                 var craftable = WorldTest.TablePieces("Hammer").Where(p => p && p.GetComponent<Container>()).Select(p => p.name).ToList();
@@ -451,7 +451,7 @@ namespace Elvatec.Dev
             var produce = pickable.m_itemPrefab.name;
             // The expected yield, computed the same way the pickable computes its drop: either the
             // raw amount or the scaled amount with the scaled minimum.
-            var seated = pickable.m_dontScale ? pickable.m_amount : Mathf.Max(pickable.m_minAmountScaled, Game.instance.ScaleDrops(pickable.m_itemPrefab, pickable.m_amount));
+            var expected = pickable.m_dontScale ? pickable.m_amount : Mathf.Max(pickable.m_minAmountScaled, Game.instance.ScaleDrops(pickable.m_itemPrefab, pickable.m_amount));
             var where = pickable.transform.position;
             var before = DropsNear(where);
             // Picking twice checks that a second interaction neither drops the produce again nor
@@ -465,9 +465,9 @@ namespace Elvatec.Dev
             var own = dropped.Where(d => d.name.StartsWith(produce)).Sum(d => d.m_itemData.m_stack);
             var found = dropped.Where(d => !d.name.StartsWith(produce))
                 .Select(d => (d.name.Replace("(Clone)", "").Trim(), d.m_itemData.m_stack)).ToList();
-            var halted = pickable.GetPicked() ? null : $"{Utils.GetPrefabName(pickable.gameObject)} gilt nach dem Pflücken nicht als gepflückt";
+            var error = pickable.GetPicked() ? null : $"{Utils.GetPrefabName(pickable.gameObject)} gilt nach dem Pflücken nicht als gepflückt";
             Destroy(dropped.Select(d => d.gameObject));
-            return (own, seated, found, halted);
+            return (own, expected, found, error);
         }
 
         private static System.Collections.IEnumerator CheckLuckyFinds(Player player)
@@ -517,7 +517,7 @@ namespace Elvatec.Dev
                     // A keepsake leaves the yield unchanged and adds exactly one item from the
                     // tier's keepsake table, within its stack range.
                     if (keepsake.Item1 != keepsake.Item2 || keepsake.Item3.Count != 1
-                        || !keepsakes.TryGetValue(keepsake.Item3[0].Item1, out var spent) || keepsake.Item3[0].Item2 < spent.Min || keepsake.Item3[0].Item2 > spent.Max)
+                        || !keepsakes.TryGetValue(keepsake.Item3[0].Item1, out var entry) || keepsake.Item3[0].Item2 < entry.Min || keepsake.Item3[0].Item2 > entry.Max)
                         problems.Add($"Andenken ({tier}): Ertrag {keepsake.Item1}/{keepsake.Item2}, Stücke: " +
                             string.Join(", ", keepsake.Item3.Select(o => $"{o.Item2}× {o.Item1}")));
                     if (plain.Item1 != plain.Item2 || plain.Item3.Count > 0)
@@ -530,9 +530,9 @@ namespace Elvatec.Dev
                 if (problems.Count > 0) WorldTest.Fail($"{Prefix}: Glücksfunde: {string.Join(" | ", problems)}");
                 else
                 {
-                    var catch_ = keepsake.Item3[0];
+                    var keepsakeItem = keepsake.Item3[0];
                     WorldTest.Ok($"{Prefix}: Glücksfunde an {plant.Id}: reicher Fund {bounty.Item1} statt {bounty.Item2} (genau einmal trotz " +
-                        $"zweimal Pflücken), Andenken {catch_.Item2}× {catch_.Item1} ({tier}), gepflanzte und Vanilla-Pflanzen ohne Zuschlag");
+                        $"zweimal Pflücken), Andenken {keepsakeItem.Item2}× {keepsakeItem.Item1} ({tier}), gepflanzte und Vanilla-Pflanzen ohne Zuschlag");
                 }
                 if (Translated("$km_lucky_bounty") == null || Translated("$km_lucky_keepsake") == null)
                     WorldTest.Fail($"{Prefix}: Glücksfunde: Chancen {Loot.BountyChance:P0}/{Loot.KeepsakeChance:P0} oder Meldungen nicht übersetzt");
@@ -580,9 +580,9 @@ namespace Elvatec.Dev
                 {
                     var stats = new[] { data.m_food, data.m_foodStamina, data.m_foodEitr };
                     var limit = Values(cap);
-                    var slow = row.Item == "KM_IdunsApple";
+                    var exempt = row.Item == "KM_IdunsApple";
                     // KM_IdunsApple is exempt from the cap of its own tier.
-                    if (!slow && Enumerable.Range(0, 3).Any(i => stats[i] > limit[i]))
+                    if (!exempt && Enumerable.Range(0, 3).Any(i => stats[i] > limit[i]))
                         problems.Add($"{row.Item}: {Stats(stats)} über der Grenze {row.Tier} ({Stats(limit)})");
                     // The main stat is the largest of health, stamina and eitr. It must exceed the
                     // cap of the highest lower tier at the same position.
@@ -742,13 +742,13 @@ namespace Elvatec.Dev
 
                 var prefab = ZNetScene.instance.GetPrefab("KM_MagpieNest");
                 if (!prefab || !tree) { WorldTest.Fail($"{Prefix}: Nest oder Baum für das Foto fehlt"); yield break; }
-                var base_ = tree.transform.position;
-                var point = base_ - forward * 0.4f + Vector3.up * 3f;
+                var foot = tree.transform.position;
+                var point = foot - forward * 0.4f + Vector3.up * 3f;
                 var normal = -forward;
                 var have = false;
                 // Casts from 4 m in front of the tree toward the trunk at 3 m height. Only side
                 // hits on the trunk count, with |normal.y| < 0.6.
-                foreach (var hit in Physics.RaycastAll(base_ - forward * 4f + Vector3.up * 3f, forward, 4f))
+                foreach (var hit in Physics.RaycastAll(foot - forward * 4f + Vector3.up * 3f, forward, 4f))
                     if (!hit.collider.isTrigger && hit.collider.GetComponentInParent<TreeBase>() && Mathf.Abs(hit.normal.y) < 0.6f)
                     {
                         // Sets the nest 2 cm into the bark, facing outward along the flattened
@@ -761,10 +761,10 @@ namespace Elvatec.Dev
                 spawned.Add(nest);
                 var at = nest.transform.position;
                 WorldTest.Photo("fund_elsternest", at - forward * 2.6f + right * 0.8f + Vector3.up * 0.2f, at, 45f);
-                WorldTest.Photo("fund_elsternest_baum", base_ - forward * 7f + Vector3.up * 1.7f, base_ + Vector3.up * 2.2f, 55f);
+                WorldTest.Photo("fund_elsternest_baum", foot - forward * 7f + Vector3.up * 1.7f, foot + Vector3.up * 2.2f, 55f);
                 // Distance from the eye of a player standing 1.5 m from the trunk. It must be at
                 // least 1 m inside interaction reach.
-                var distance = Vector3.Distance(base_ - forward * 1.5f + Vector3.up * (player.m_eye.position.y - player.transform.position.y), at);
+                var distance = Vector3.Distance(foot - forward * 1.5f + Vector3.up * (player.m_eye.position.y - player.transform.position.y), at);
                 var pickable = nest.GetComponent<Pickable>();
                 var hover = pickable && pickable.m_nview && pickable.m_nview.IsValid() ? pickable.GetHoverText() : null;
 
