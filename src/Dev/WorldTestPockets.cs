@@ -141,18 +141,18 @@ namespace Elvatec.Dev
         {
             TraderOfferDef[] own = Pockets.Set.Offers;
             Trader haldor = ZNetScene.instance.GetPrefab("Haldor")?.GetComponent<Trader>();
-            List<Trader.TradeItem> bunden = haldor ? haldor.m_items.Where(t => t != null && t.m_incrementKey == "invrows").ToList() : new List<Trader.TradeItem>();
+            List<Trader.TradeItem> haldorRows = haldor ? haldor.m_items.Where(t => t != null && t.m_incrementKey == "invrows").ToList() : new List<Trader.TradeItem>();
             // Pairs each offer with the next one. The prices must rise strictly, so equal
             // neighbouring prices fail.
             bool ascending = own.Zip(own.Skip(1), (a, b) => a.Price < b.Price).All(x => x);
             bool unique = own.Select(o => o.BuyKey).Distinct().Count() == own.Length && own.All(o => o.AddRows == 1 && o.Trader == "Haldor");
-            string haldorKeys = string.Join(",", bunden.Select(t => t.m_buyKey).OrderBy(k => k, StringComparer.Ordinal));
+            string haldorKeys = string.Join(",", haldorRows.Select(t => t.m_buyKey).OrderBy(k => k, StringComparer.Ordinal));
             if (own.Length == 3 && ascending && unique
                 && haldorKeys == string.Join(",", VanillaBuyKeys)
-                && 4 + own.Length + bunden.Count == 9)
+                && 4 + own.Length + haldorRows.Count == 9)
             {
-                WorldTest.Ok($"{Prefix}: 4 + {own.Length} (Mod) + {bunden.Count} (Haldor) = 9 Reihen, "
-                    + "Preise " + string.Join("/", own.Select(o => o.Price)) + " und Haldors " + string.Join("/", bunden.Select(t => t.m_price)));
+                WorldTest.Ok($"{Prefix}: 4 + {own.Length} (Mod) + {haldorRows.Count} (Haldor) = 9 Reihen, "
+                    + "Preise " + string.Join("/", own.Select(o => o.Price)) + " und Haldors " + string.Join("/", haldorRows.Select(t => t.m_price)));
             }
             else
             {
