@@ -183,7 +183,7 @@ namespace Elvatec.Dev
                 WorldTest.Ok(Refining.VanillaMode
                     ? $"{Prefix}: Vanilla-Modus lässt {idolRecipes} Rezepte mit Idol unverändert (Chance, " +
                       "Kosten und Bruchregeln)"
-                    : $"{Prefix}: {idolRecipes} Rezepte mit Idol – jedes Idol gelingt zu {1f:P0}, je Versuch " +
+                    : $"{Prefix}: {idolRecipes} Rezepte mit Idol – jedes Idol gelingt zu {Refining.Chance:P0}, je Versuch " +
                       "über der Höchststufe " + string.Join(", ", Ladder) +
                       " … Idole, bis dahin und bei allen anderen Zutaten Vanilla; ein zweiter Durchlauf " +
                       "ändert nichts");
@@ -372,7 +372,7 @@ namespace Elvatec.Dev
                     with[0] == iron && cost == Refining.IdolPrice(2))
                 {
                     WorldTest.Ok($"{Prefix}: Haldor führt alle {offers.Count} Idole " +
-                                 $"({string.Join(", ", Enumerable.Range(0, 8).Select(Refining.IdolPrice))} " +
+                                 $"({string.Join(", ", Enumerable.Range(0, Refining.IdolTiers).Select(Refining.IdolPrice))} " +
                                  $"Münzen je Stufe), zeigt aber nur gefundene – ohne keins, mit {iron} genau " +
                                  $"das für {cost}");
                     yield break;
