@@ -508,8 +508,8 @@ namespace Elvatec.Dev
             var start = recipe.m_item.m_itemData.m_shared.m_maxQuality;
             var cost = requirement.GetAmount(start + 1);
             var twoMore = requirement.GetAmount(start + 2);
-            var noRoll = true;
-            var broken = false;
+            var untouched = true;
+            var shortAllowed = false;
             var rates = new List<int>();
             var off = new List<string>();
             var message = string.Empty;
@@ -531,9 +531,9 @@ namespace Elvatec.Dev
                     player.m_currentStation = station;
                     // Sets the station again because HaveRequirements looks at the current
                     // station. This must report false with one idol short.
-                    broken = player.HaveRequirements(recipe, false, quality + 1);
+                    shortAllowed = player.HaveRequirements(recipe, false, quality + 1);
                     Refine(item);
-                    noRoll = Only(player, name) == item && item.m_quality == quality &&
+                    untouched = Only(player, name) == item && item.m_quality == quality &&
                              Idols() == amount - 1;
                     Give(player, idol.name, 1);
                 }
@@ -563,7 +563,7 @@ namespace Elvatec.Dev
             var visible = Hud.IsUserHidden() || message == expected;
             // The first two rungs must cost 1 and 2 idols. This holds for a base amount of 1,
             // matching the ladder comparison.
-            if (cost == 1 && twoMore == 2 && noRoll && !broken && off.Count == 0 && visible &&
+            if (cost == 1 && twoMore == 2 && untouched && !shortAllowed && off.Count == 0 && visible &&
                 Enumerable.SequenceEqual(rates, Ladder.Take(Steps)))
             {
                 WorldTest.Ok($"{Prefix}: {name} an der Schmiede des Potenzials von Stufe " +
@@ -574,7 +574,7 @@ namespace Elvatec.Dev
             else
             {
                 WorldTest.Fail($"{Prefix}: {name} – Idole je Versuch {string.Join(", ", rates)}; mit einem " +
-                               $"zu wenig möglich {broken}, unberührt {noRoll}; Meldung „{message}“ " +
+                               $"zu wenig möglich {shortAllowed}, unberührt {untouched}; Meldung „{message}“ " +
                                $"(erwartet „{expected}“); " +
                                $"Abweichungen: {string.Join("; ", off.Take(6))}");
             }
