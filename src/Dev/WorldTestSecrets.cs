@@ -566,10 +566,10 @@ internal static class WorldTestSecrets
     {
         // The forward direction is flattened so the chests stand level. They are placed 12 m
         // behind the player, and the second one 3 m to the side.
-        var ahead = ((Component)player).transform.forward;
+        var ahead = player.transform.forward;
         ahead.y = 0f;
         ahead.Normalize();
-        var spot = ((Component)player).transform.position - ahead * 12f;
+        var spot = player.transform.position - ahead * 12f;
         GameObject crypt = null;
         GameObject starter = null;
         try
@@ -645,7 +645,7 @@ internal static class WorldTestSecrets
         yield return new WaitForSeconds(0.5f);
 
         // Eine echte Hildir, dreißig Meter neben dem Spieler.
-        var go = WorldTest.Place("Hildir", ((Component)player).transform.position - ((Component)player).transform.right * 30f, Quaternion.identity);
+        var go = WorldTest.Place("Hildir", player.transform.position - player.transform.right * 30f, Quaternion.identity);
         if (go == null)
         {
             yield break;
