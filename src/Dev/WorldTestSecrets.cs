@@ -302,8 +302,8 @@ internal static class WorldTestSecrets
         {
             foreach (var def in Biomes.Secrets.ChestLoot)
             {
-                var name = ZNetScene.instance.GetPrefab(def.Chest);
-                if (!name || !name.GetComponentInChildren<Container>(true) || !ReferenceEquals(SecretRecipes.ChestRule(def.Chest), def))
+                var prefab = ZNetScene.instance.GetPrefab(def.Chest);
+                if (!prefab || !prefab.GetComponentInChildren<Container>(true) || !ReferenceEquals(SecretRecipes.ChestRule(def.Chest), def))
                 {
                     problems.Add($"{def.Chest}: Truhe fehlt oder Regel nicht eingetragen");
                     continue;
@@ -466,7 +466,7 @@ internal static class WorldTestSecrets
         var unknown = ItemDrop.ItemData.GetTooltip(copy, 1, false, 0f, -1, false);
         // This is taken before reading. An unread scroll must not be among the valuable items
         // offered to a trader.
-        var blocked = Sellable(inventory, copy);
+        var unreadSellable = Sellable(inventory, copy);
         player.UseItem(inventory, copy, true);
         var known = player.IsRecipeKnown(marker) && SecretRecipes.Knows(player, poetry);
         var key = player.HaveUniqueKey(poetry.UniqueKey);
@@ -501,13 +501,13 @@ internal static class WorldTestSecrets
         {
             WorldTest.Fail($"{Prefix}: Tooltip: vorher '{Tail(unknown)}', nachher '{Tail(knownTip)}'");
         }
-        if (!blocked && sellable)
+        if (!unreadSellable && sellable)
         {
             WorldTest.Ok($"{Prefix}: ungelesene Rolle ist vor dem Verkaufen-Knopf geschützt, die bekannte ist verkäuflich");
         }
         else
         {
-            WorldTest.Fail($"{Prefix}: Verkaufen: ungelesene Rolle verkäuflich {blocked}, bekannte verkäuflich {sellable}");
+            WorldTest.Fail($"{Prefix}: Verkaufen: ungelesene Rolle verkäuflich {unreadSellable}, bekannte verkäuflich {sellable}");
         }
         // Removing the marker simulates a forgotten recipe. The next UpdateKnownRecipesList must
         // add it back from the read scroll.
@@ -533,15 +533,15 @@ internal static class WorldTestSecrets
         // press.
         player.m_hovering = null;
         player.UseItem(null, copy, false);
-        var pan = SecretRecipes.Knows(player, fugu);
-        var panLeft = Count(player, fugu.Id);
-        if (pan && panLeft == 0)
+        var fuguKnown = SecretRecipes.Knows(player, fugu);
+        var fuguLeft = Count(player, fugu.Id);
+        if (fuguKnown && fuguLeft == 0)
         {
             WorldTest.Ok($"{Prefix}: Rolle per Schnellleisten-Taste gelesen → {string.Join(", ", fugu.Teaches)} bekannt, Rolle verbraucht");
         }
         else
         {
-            WorldTest.Fail($"{Prefix}: Schnellleiste: {fugu.Id} gelernt {pan}, Rollen übrig {panLeft}");
+            WorldTest.Fail($"{Prefix}: Schnellleiste: {fugu.Id} gelernt {fuguKnown}, Rollen übrig {fuguLeft}");
         }
     }
 
@@ -590,19 +590,19 @@ internal static class WorldTestSecrets
             var rolled = Scrolls(cryptInventory);
             var rule = SecretRecipes.ChestRule("TreasureChest_forestcrypt");
             var pool = rule?.Pool.Select(p => p.Item).ToList() ?? new List<string>();
-            var forest = rolled.Select(i => SecretRecipes.TryGetScroll(i, out var scroll) ? scroll.Id : "?").ToList();
+            var rolledIds = rolled.Select(i => SecretRecipes.TryGetScroll(i, out var scroll) ? scroll.Id : "?").ToList();
             var starterInventory = starter.GetComponent<Container>().GetInventory();
             var starterRolls = Scrolls(starterInventory).Count;
             // The crypt chest must hold exactly one single scroll from its own pool next to at
             // least one vanilla item. The meadows chest has no rule and must hold none.
-            if (rolled.Count == 1 && rolled[0].m_stack == 1 && pool.Contains(forest[0]) &&
+            if (rolled.Count == 1 && rolled[0].m_stack == 1 && pool.Contains(rolledIds[0]) &&
                 cryptInventory.NrOfItems() > 1 && starterRolls == 0)
             {
-                WorldTest.Ok($"{Prefix}: Grabkammer-Truhe enthält neben {cryptInventory.NrOfItems() - 1} Vanilla-Funden genau eine Rolle ({forest[0]}), die Startertruhe keine");
+                WorldTest.Ok($"{Prefix}: Grabkammer-Truhe enthält neben {cryptInventory.NrOfItems() - 1} Vanilla-Funden genau eine Rolle ({rolledIds[0]}), die Startertruhe keine");
             }
             else
             {
-                WorldTest.Fail($"{Prefix}: Truhe: {rolled.Count} Rollen ({string.Join(", ", forest)}) bei {cryptInventory.NrOfItems()} Items, Startertruhe {starterRolls} Rollen");
+                WorldTest.Fail($"{Prefix}: Truhe: {rolled.Count} Rollen ({string.Join(", ", rolledIds)}) bei {cryptInventory.NrOfItems()} Items, Startertruhe {starterRolls} Rollen");
             }
         }
         finally
