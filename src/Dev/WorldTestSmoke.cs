@@ -386,7 +386,7 @@ namespace Elvatec.Dev
                 && Smokehouse.Set.Items.All(d => Smokehouse.YieldOf(d.Id) == 1);
             if (old.Count == 0 && oldWays > 0 && smokehouseYield)
                 WorldTest.Ok("Alte Wege bleiben: " + oldWays + " Umwandlungen an Bratspieß, Eisenspieß, Lehmofen und Steinofen unverändert da; "
-                    + "das Räucherhaus gibt für sie " + 2 + " Stück, für Neues " + 1);
+                    + "das Räucherhaus gibt für sie " + Smokehouse.OldWayYield + " Stück, für Neues " + 1);
             else WorldTest.Fail("Alte Wege: " + string.Join("; ", old) + "; behalten " + oldWays + "; Ertrags-Tabelle stimmt " + smokehouseYield);
 
             // jede Zutat und jedes Ergebnis der Kochstellen braucht einen Aufhängepunkt 'attach'
@@ -522,7 +522,7 @@ namespace Elvatec.Dev
             // 3.5 s at 90 s per log burns about 0.039 of a log, so the fuel must end between 2.9
             // and 3.
             if (idle && anyBacon && herring && smoked && burned < 3f && burned > 2.9f && station.m_haveFireObject.activeSelf)
-                WorldTest.Ok("Räucherhaus-Uhr: ohne Holz steht alles; mit Holz wird der Bauch nach " + 180
+                WorldTest.Ok("Räucherhaus-Uhr: ohne Holz steht alles; mit Holz wird der Bauch nach " + Smokehouse.SmokeSeconds
                     + " s zu Bacon, der Hering daneben bleibt roh, Würste nach " + 18 * 60 + " s sind Rökt korv und keine Kohle (Holz " + burned.ToString("0.000") + " von 3)");
             else WorldTest.Fail("Räucherhaus-Uhr: ohne Holz still " + idle + "; Haken 1 '" + Item(zdo, 0) + "'/" + Status(zdo, 0)
                 + " sichtbar '" + Shown(station, 0) + "', Haken 2 '" + Item(zdo, 1) + "'/" + Status(zdo, 1) + ", Haken 3 '" + Item(zdo, 2) + "'/" + Status(zdo, 2)
@@ -549,8 +549,8 @@ namespace Elvatec.Dev
             if (resting && counts.SequenceEqual(new[] { 2, 2, 1 }) && empty && Dropped(Coal, here) == 0)
                 WorldTest.Ok("Räucherhaus-Ertrag: " + counts[0] + " Bacon aus einem Bauch, " + counts[1] + " Böckling aus einem Hering, " + counts[2]
                     + " Rökt korv aus einer Wurst; fertig behangen brennt kein Holz mehr");
-            else WorldTest.Fail("Räucherhaus-Ertrag: Bacon/Böckling/Wurst " + string.Join("/", counts) + " (erwartet " + 2 + "/"
-                + 2 + "/" + 1 + "), Haken leer " + empty + ", Kohle " + Dropped(Coal, here) + ", Holz im Leerlauf " + fuelBefore.ToString("0.0000") + "→" + fuelAfter2.ToString("0.0000") + ", Feuer aus " + !station.m_haveFireObject.activeSelf);
+            else WorldTest.Fail("Räucherhaus-Ertrag: Bacon/Böckling/Wurst " + string.Join("/", counts) + " (erwartet " + Smokehouse.OldWayYield + "/"
+                + Smokehouse.OldWayYield + "/" + 1 + "), Haken leer " + empty + ", Kohle " + Dropped(Coal, here) + ", Holz im Leerlauf " + fuelBefore.ToString("0.0000") + "→" + fuelAfter2.ToString("0.0000") + ", Feuer aus " + !station.m_haveFireObject.activeSelf);
 
             // Abwesenheit über den Login-Sprung: ein Bauch, dazu reichlich Holz
             SetSlot(zdo, 0, "KM_BoarBelly", 0f);
@@ -579,7 +579,7 @@ namespace Elvatec.Dev
                 WorldTest.Ok("Räucherhaus nach " + 10 + " min Abwesenheit: Bauch fertig, von 5 Scheiten bleiben " + awayFuel.ToString("0.00")
                     + " (nur die Räucherzeit brennt); mit einem Scheit kommt der Bauch " + partiallyCooked.ToString("0") + " s weit und das Feuer ist aus");
             else WorldTest.Fail("Räucherhaus nach Abwesenheit: '" + awayItem + "', Holz " + awayFuel.ToString("0.00") + " (erwartet " + expectedFuel.ToString("0.00")
-                + "); mit einem Scheit '" + partiallyItem + "' nach " + partiallyCooked.ToString("0") + " s (erwartet " + 90 + "), Holz " + partiallyFuel.ToString("0.00"));
+                + "); mit einem Scheit '" + partiallyItem + "' nach " + partiallyCooked.ToString("0") + " s (erwartet " + Smokehouse.SecondsPerWood + "), Holz " + partiallyFuel.ToString("0.00"));
             // The hook is emptied so the later photo setup starts clean.
             SetSlot(zdo, 0, string.Empty, 0f);
         }
