@@ -57,7 +57,7 @@ namespace Elvatec.Dev
                 yield return new WaitForSeconds(2f);
                 // Comfort is measured before anything is placed, so CheckComfort judges only the
                 // difference the two stations add.
-                int raised = SE_Rested.CalculateComfortLevel(true, at + Vector3.up);
+                int baseline = SE_Rested.CalculateComfortLevel(true, at + Vector3.up);
                 GameObject house = WorldTest.Place("KM_piece_Smokehouse", at, Quaternion.LookRotation(-forward));
                 // The rack stands Apart (4.2 m) to the right of the house; Spot samples the ground
                 // at the same offset, so the pair lands on the flat area it scored.
@@ -67,7 +67,7 @@ namespace Elvatec.Dev
                 yield return new WaitForSeconds(1.5f);
                 // Both stations share one comfort group, so together they must add exactly +1 and
                 // not +2.
-                CheckComfort(at + Vector3.up, raised);
+                CheckComfort(at + Vector3.up, baseline);
 
                 // The house and rack checks run only when the placed object exists and carries a
                 // CookingStation; otherwise one failure is logged and the rest of the run
@@ -298,9 +298,9 @@ namespace Elvatec.Dev
                     missing.Add("Teil ohne Material");
                 // The comfort group is compared by its integer value.
                 if (piece.m_comfort != 1 || (int)piece.m_comfortGroup != 19277 || !piece.m_icon) missing.Add("Komfort " + piece.m_comfort + "/" + (int)piece.m_comfortGroup + " oder Icon fehlt");
-                string name = Localized(station.m_name), how = Localized(piece.m_description);
+                string name = Localized(station.m_name), description = Localized(piece.m_description);
                 // A "$" or "[" left in a text means the localization key was not resolved.
-                if (name.Contains("$") || name.Contains("[") || how.Contains("$") || how.Contains("[km_") || Localized(station.m_addItemTooltip).Contains("[")) missing.Add("Texte unübersetzt");
+                if (name.Contains("$") || name.Contains("[") || description.Contains("$") || description.Contains("[km_") || Localized(station.m_addItemTooltip).Contains("[")) missing.Add("Texte unübersetzt");
                 if (missing.Count == 0)
                     WorldTest.Ok(id + " '" + name + "': " + hooks + " Haken, verkohlt nichts, " + visible
                         + " sichtbare Teile aus Vanilla-Meshes, " + colliding + " Kollider, Komfort +" + piece.m_comfort
@@ -516,12 +516,12 @@ namespace Elvatec.Dev
             SetSlot(zdo, 2, "Sausages", 18f * 60);
             yield return new WaitForSeconds(3.5f);
             float burned = zdo.GetFloat(ZDOVars.s_fuel, 0f);
-            bool anyBacon = Item(zdo, 0) == "KM_Bacon" && Status(zdo, 0) == 1 && Shown(station, 0) == "KM_Bacon";
+            bool bacon = Item(zdo, 0) == "KM_Bacon" && Status(zdo, 0) == 1 && Shown(station, 0) == "KM_Bacon";
             bool herring = Item(zdo, 1) == "KM_SaltedHerring" && Status(zdo, 1) == 0;
             bool smoked = Item(zdo, 2) == "KM_SmokedSausage" && Status(zdo, 2) == 1;
             // 3.5 s at 90 s per log burns about 0.039 of a log, so the fuel must end between 2.9
             // and 3.
-            if (idle && anyBacon && herring && smoked && burned < 3f && burned > 2.9f && station.m_haveFireObject.activeSelf)
+            if (idle && bacon && herring && smoked && burned < 3f && burned > 2.9f && station.m_haveFireObject.activeSelf)
                 WorldTest.Ok("Räucherhaus-Uhr: ohne Holz steht alles; mit Holz wird der Bauch nach " + Smokehouse.SmokeSeconds
                     + " s zu Bacon, der Hering daneben bleibt roh, Würste nach " + 18 * 60 + " s sind Rökt korv und keine Kohle (Holz " + burned.ToString("0.000") + " von 3)");
             else WorldTest.Fail("Räucherhaus-Uhr: ohne Holz still " + idle + "; Haken 1 '" + Item(zdo, 0) + "'/" + Status(zdo, 0)
@@ -533,8 +533,8 @@ namespace Elvatec.Dev
             yield return new WaitForSeconds(1.2f);
             float fuelBefore = zdo.GetFloat(ZDOVars.s_fuel, 0f);
             yield return new WaitForSeconds(3f);
-            float fuelAfter2 = zdo.GetFloat(ZDOVars.s_fuel, 0f);
-            bool resting = Mathf.Approximately(fuelBefore, fuelAfter2) && !station.m_haveFireObject.activeSelf;
+            float fuelLater = zdo.GetFloat(ZDOVars.s_fuel, 0f);
+            bool resting = Mathf.Approximately(fuelBefore, fuelLater) && !station.m_haveFireObject.activeSelf;
             var counts = new List<int>();
             foreach (string product in new[] { "KM_Bacon", "KM_Bockling", "KM_SmokedSausage" })
             {
@@ -550,7 +550,7 @@ namespace Elvatec.Dev
                 WorldTest.Ok("Räucherhaus-Ertrag: " + counts[0] + " Bacon aus einem Bauch, " + counts[1] + " Böckling aus einem Hering, " + counts[2]
                     + " Rökt korv aus einer Wurst; fertig behangen brennt kein Holz mehr");
             else WorldTest.Fail("Räucherhaus-Ertrag: Bacon/Böckling/Wurst " + string.Join("/", counts) + " (erwartet " + Smokehouse.OldWayYield + "/"
-                + Smokehouse.OldWayYield + "/" + 1 + "), Haken leer " + empty + ", Kohle " + Dropped(Coal, here) + ", Holz im Leerlauf " + fuelBefore.ToString("0.0000") + "→" + fuelAfter2.ToString("0.0000") + ", Feuer aus " + !station.m_haveFireObject.activeSelf);
+                + Smokehouse.OldWayYield + "/" + 1 + "), Haken leer " + empty + ", Kohle " + Dropped(Coal, here) + ", Holz im Leerlauf " + fuelBefore.ToString("0.0000") + "→" + fuelLater.ToString("0.0000") + ", Feuer aus " + !station.m_haveFireObject.activeSelf);
 
             // Abwesenheit über den Login-Sprung: ein Bauch, dazu reichlich Holz
             SetSlot(zdo, 0, "KM_BoarBelly", 0f);
@@ -609,12 +609,12 @@ namespace Elvatec.Dev
             SetSlot(zdo, 2, "KM_CrabApple", 0f);
             SetSlot(zdo, 3, "Barley", 0f);
             yield return new WaitForSeconds(3.5f); // Timer-Takt
-            bool anyAtFish = Item(zdo, 0) == "KM_Stockfish" && Status(zdo, 0) == 1 && Shown(station, 0) == "KM_Stockfish";
-            bool anyAtCeps = Item(zdo, 1) == "KM_DriedCeps" && Status(zdo, 1) == 1;
+            bool stockfish = Item(zdo, 0) == "KM_Stockfish" && Status(zdo, 0) == 1 && Shown(station, 0) == "KM_Stockfish";
+            bool driedCeps = Item(zdo, 1) == "KM_DriedCeps" && Status(zdo, 1) == 1;
             // Barley on hook 4 must be visible, which depends on its 'attach' point.
             bool freshFruit = Item(zdo, 2) == "KM_CrabApple" && Status(zdo, 2) == 0
                 && Shown(station, 3) == "Barley";
-            if (dry && byHand && anyAtFish && anyAtCeps && freshFruit) WorldTest.Ok("Trockengestell bei klarem Wetter: Fisch von Hand aufgehängt ('"
+            if (dry && byHand && stockfish && driedCeps && freshFruit) WorldTest.Ok("Trockengestell bei klarem Wetter: Fisch von Hand aufgehängt ('"
                 + hover.Replace("\n", " / ") + "'), nach " + 10 * 60 + " s Stockfisch; "
                 + "Steinpilze nach " + 48 * 60 + " s gedörrt und keine Kohle; Apfel und Gerste hängen sichtbar und noch frisch");
             else WorldTest.Fail("Trockengestell: trocken " + dry + ", von Hand " + byHand + " (Hover '" + hover + "'), Haken 1 '" + Item(zdo, 0) + "'/" + Status(zdo, 0)
