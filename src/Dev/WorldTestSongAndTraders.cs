@@ -78,7 +78,7 @@ internal static class WorldTestSong
         if (playing && spatial && !unknown)
             WorldTest.Ok(string.Format(
                 "Skalden-Gesang: Wiegenlied mit Frauenstimme spielt räumlich (bis {0:0} m, Lautstärke {1:0.00}); unbekanntes Lied bleibt stumm",
-                28f, source.volume));
+                GuestSong.HearRange, source.volume));
         else
             WorldTest.Fail(string.Format(
                 "Skalden-Gesang abspielen: spielt {0}, räumlich {1}, unbekanntes Lied spielt {2}",
