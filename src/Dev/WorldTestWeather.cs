@@ -78,7 +78,7 @@ namespace Elvatec.Dev
             // The offsets are tried in order, and the first one whose ground lies more than 0.6 m
             // above water level is used. If none qualifies, the first offset is kept even over
             // water.
-            Vector3[] offsets = { right * TestAge + forward * 4f, right * 12f - forward * 6f,
+            Vector3[] offsets = { right * 14f + forward * 4f, right * 12f - forward * 6f,
                                   -right * 12f - forward * 8f, -forward * 16f };
 
             Vector3 spot = origin + offsets[0];
