@@ -244,10 +244,10 @@ namespace Elvatec.Dev
             float catRain = FactorIn("KM_Pickable_Cattail", "SwampRain"), catClear = FactorIn("KM_Pickable_Cattail", "Clear");
             // Distinct collapses the four readings. Exactly one value of 1 means mussels ignore
             // the weather.
-            List<float> muscels = new[] { "Rain", "Clear", "Snow", "Misty" }
+            List<float> mussels = new[] { "Rain", "Clear", "Snow", "Misty" }
                 .Select(env => FactorIn("KM_Pickable_Mussels", env)).Distinct().ToList();
-            if (catRain != 1f || !(catClear < 1f) || muscels.Count != 1 || muscels[0] != 1f)
-                bad.Add($"Sumpf/Muscheln: Rohrkolben im Sumpfregen {catRain}, in der Sonne {catClear}, Muscheln {string.Join("/", muscels)}");
+            if (catRain != 1f || !(catClear < 1f) || mussels.Count != 1 || mussels[0] != 1f)
+                bad.Add($"Sumpf/Muscheln: Rohrkolben im Sumpfregen {catRain}, in der Sonne {catClear}, Muscheln {string.Join("/", mussels)}");
 
             // Nacht-Grenzen: Tag von 0,25 bis 0,75, mit Kulanz zur Nacht hin.
             if (Weather.IsNightAt(0.255f, 0f) || !Weather.IsNightAt(0.255f, 0.01f) ||
@@ -444,7 +444,7 @@ namespace Elvatec.Dev
 
             // Only drops that appeared after the snapshot count. Loot already lying within 5 m is
             // excluded.
-            List<ItemDrop> hidden = DropsNear(spot).Except(before).ToList();
+            List<ItemDrop> noonDrops = DropsNear(spot).Except(before).ToList();
             WorldTest.Photo("wetter_nachtfunde_tag", viewPoint, spot + Vector3.up * 0.15f);
             if (flicker)
                 results.Add("Nachtfund blitzt beim Entstehen am Tag auf");
@@ -458,9 +458,9 @@ namespace Elvatec.Dev
                     results.Add($"{nightPickables[i].name} am Mittag: sichtbar {ds.visible}, Hover-Platz {ds.hint}, " +
                         $"erntbar {ds.pick}, anvisierbar {ds.hover}, Hover '{Flat(dayHovers[i])}'");
             }
-            if (hidden.Count > 0 || nightPickables.Any(f => f.GetPicked()))
-                results.Add($"am Mittag gepflückt: {hidden.Count} Stücke, gepflückt {string.Join("/", nightPickables.Select(f => f.GetPicked()))}");
-            foreach (ItemDrop d in hidden) ZNetScene.instance.Destroy(d.gameObject);
+            if (noonDrops.Count > 0 || nightPickables.Any(f => f.GetPicked()))
+                results.Add($"am Mittag gepflückt: {noonDrops.Count} Stücke, gepflückt {string.Join("/", nightPickables.Select(f => f.GetPicked()))}");
+            foreach (ItemDrop d in noonDrops) ZNetScene.instance.Destroy(d.gameObject);
 
             // 0.95 is night and 0.5 is noon, by the 0.25 to 0.75 day window checked in
             // CheckFactors.
