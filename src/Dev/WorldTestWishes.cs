@@ -293,10 +293,10 @@ namespace Elvatec.Dev
             }
             if (small.Count > 0) problems.Add("zu klein: " + string.Join(", ", small));
             // First throws if the hazel bush is not among the plants.
-            Vector3 hazel = Models.Size(Models.EnsurePickupFootprint(ContentLoader.Plants.First(p => p.Id == "KM_HazelBush").FruitModel, 0.25f));
+            Vector3 hazel = Models.Size(Models.EnsurePickupFootprint(ContentLoader.Plants.First(p => p.Id == "KM_HazelBush").FruitModel, Models.MinimumFruitFootprint));
             if (Mathf.Max(hazel.x, hazel.z) > 0.3f) problems.Add($"Haselnüsse am Strauch {Mathf.Max(hazel.x, hazel.z):0.00} m");
             Collider mustard = ZNetScene.instance.GetPrefab("KM_Pickable_Mustard")?.GetComponentInChildren<Collider>(true);
-            Check("Klickbereich und Größen", problems, $"alle Wildpflanzen mit Modell mindestens {0.35:0.00} m breit (Senf {mustard?.bounds.size.x:0.00} m), Haselnüsse am Strauch {Mathf.Max(hazel.x, hazel.z):0.00} m");
+            Check("Klickbereich und Größen", problems, $"alle Wildpflanzen mit Modell mindestens {Models.MinimumPlantCollider:0.00} m breit (Senf {mustard?.bounds.size.x:0.00} m), Haselnüsse am Strauch {Mathf.Max(hazel.x, hazel.z):0.00} m");
         }
 
         static void OrchardLogs()
@@ -314,7 +314,7 @@ namespace Elvatec.Dev
                     problems.Add(log.name + ": keine durchgehende Kollision");
                 if (!tree.m_stubPrefab || !tree.m_stubPrefab.transform.Find("km_stump_hit")) problems.Add(wood.Tree + ": Stumpf ohne Trefferbereich");
             }
-            Check("Kleine Obstbäume", problems, $"{Orchard.Woods.Length} Arten: Stämme mit durchgehender Kollision (mind. {0.25f:0.00} der Birke), " + $"Stümpfe mit Trefferbereich ab {0.35f:0.00} m Radius");
+            Check("Kleine Obstbäume", problems, $"{Orchard.Woods.Length} Arten: Stämme mit durchgehender Kollision (mind. {Orchard.MinLogFactor:0.00} der Birke), " + $"Stümpfe mit Trefferbereich ab {Orchard.StumpHitRadius:0.00} m Radius");
         }
 
         static IEnumerator Penguin(Player player)
@@ -359,7 +359,7 @@ namespace Elvatec.Dev
             // photos have been taken.
             int visible = colony[0] ? colony[0].GetComponentsInChildren<MeshRenderer>(true).Count(r => r.name.StartsWith("km_costume", StringComparison.Ordinal) && r.isVisible) : 0;
             foreach (GameObject g in colony.Where(g => g)) ZNetScene.instance.Destroy(g);
-            Check("Pingvin", problems, $"{parts} Kostümteile an {string.Join(", ", Fauna.CostumeBones.Where(p => p.Key == "hip" || p.Key == "wings" || p.Key == "feet").Select(p => p.Value))}, " + $"Hühnerkörper unsichtbar, {(float)60:0} Leben, Beute {string.Join("/", drops)}, sichtbar im Bild {visible} Teile – Fotos pingvin_vorn/_seite/_laufen");
+            Check("Pingvin", problems, $"{parts} Kostümteile an {string.Join(", ", Fauna.CostumeBones.Where(p => p.Key == "hip" || p.Key == "wings" || p.Key == "feet").Select(p => p.Value))}, " + $"Hühnerkörper unsichtbar, {Fauna.PenguinHealth:0} Leben, Beute {string.Join("/", drops)}, sichtbar im Bild {visible} Teile – Fotos pingvin_vorn/_seite/_laufen");
         }
 
         internal static string Costume(Character c)
