@@ -107,8 +107,8 @@ namespace Elvatec.Dev
             if (!system || seaSerpent == null || serpent == null)
             { problems.Add($"Spawner {(bool)system}, Seeschlange {seaSerpent != null}, Beispiel {serpent != null}"); Check("Spawn-Mets", problems, string.Empty); return; }
             Vector3 at = player.transform.position, where = system.transform.position;
-            // The spawn system stands at the player's position during scaling and is moved back at
-            // 123.
+            // The spawn system stands at the player's position during scaling and is moved back
+            // afterwards.
             system.transform.position = at;
             var results = new List<string>();
             foreach ((string met, float faktor) in new[] { ("KM_SE_MeadWildHunt", 2f), ("KM_SE_MeadPeace", 0.25f) })
@@ -117,8 +117,8 @@ namespace Elvatec.Dev
                 float near = HuntMeads.FactorNear(at);
                 List<SpawnSystem.SpawnData> affected = new List<SpawnSystem.SpawnData> { serpent, seaSerpent };
                 var before = affected.Select(d => (spawnInterval: d.m_spawnInterval, maxSpawned: d.m_maxSpawned)).ToArray();
-                // A false last argument scales the normal spawns; at 105, true is the event
-                // variant, which must leave every value as it was.
+                // A false last argument scales the normal spawns; true is the event variant,
+                // which must leave every value as it was.
                 scale.Invoke(null, new object[] { system, affected, false });
                 var during = affected.Select(d => (spawnInterval: d.m_spawnInterval, maxSpawned: d.m_maxSpawned)).ToArray();
                 // Values are restored between the two scaling calls so the event pass starts from
@@ -157,7 +157,7 @@ namespace Elvatec.Dev
             ZoneSystem zones = ZoneSystem.instance;
             string[] bosses = new[] { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader" };
             // Boss keys already present are remembered so that only keys this test added are
-            // removed again at 137.
+            // removed again afterwards.
             List<string> had = bosses.Where(zones.GetGlobalKey).ToList();
             foreach (string k in bosses) zones.RemoveGlobalKey(k);
             List<LootTier> tiers = new List<LootTier> { Loot.ProgressTier() };
