@@ -103,9 +103,9 @@ namespace Elvatec.Dev
                 .Where(d => d.m_prefab).Distinct().ToList();
             var seaSerpent = sorten.FirstOrDefault(d => d.m_prefab.name == "Serpent");
             // Any other spawner with a nonzero cap serves as the second example.
-            var serpent = sorten.FirstOrDefault(d => d.m_prefab.name != "Serpent" && d.m_maxSpawned > 0);
-            if (!system || seaSerpent == null || serpent == null)
-            { problems.Add($"Spawner {(bool)system}, Seeschlange {seaSerpent != null}, Beispiel {serpent != null}"); Check("Spawn-Mets", problems, string.Empty); return; }
+            var example = sorten.FirstOrDefault(d => d.m_prefab.name != "Serpent" && d.m_maxSpawned > 0);
+            if (!system || seaSerpent == null || example == null)
+            { problems.Add($"Spawner {(bool)system}, Seeschlange {seaSerpent != null}, Beispiel {example != null}"); Check("Spawn-Mets", problems, string.Empty); return; }
             Vector3 at = player.transform.position, where = system.transform.position;
             // The spawn system stands at the player's position during scaling and is moved back
             // afterwards.
@@ -115,7 +115,7 @@ namespace Elvatec.Dev
             {
                 seMan.AddStatusEffect(met.GetStableHashCode(), true);
                 float near = HuntMeads.FactorNear(at);
-                List<SpawnSystem.SpawnData> affected = new List<SpawnSystem.SpawnData> { serpent, seaSerpent };
+                List<SpawnSystem.SpawnData> affected = new List<SpawnSystem.SpawnData> { example, seaSerpent };
                 var before = affected.Select(d => (spawnInterval: d.m_spawnInterval, maxSpawned: d.m_maxSpawned)).ToArray();
                 // A false last argument scales the normal spawns; true is the event variant,
                 // which must leave every value as it was.
@@ -249,14 +249,14 @@ namespace Elvatec.Dev
                 // Texture rows count up from the bottom, so the first row of icons goes at the
                 // top. With 3 rows, icon 12 lands in row 1, giving left = 128 and up = 64.
                 int left = (k % 10) * 64, up = (rows - 1 - k / 10) * 64;
-                Color32[] cixels = cell.GetPixels32();
-                for (int n = 0; n < cixels.Length; n++)
+                Color32[] cellPixels = cell.GetPixels32();
+                for (int n = 0; n < cellPixels.Length; n++)
                 {
                     // Each icon is blended by its own alpha over the background, so transparent
                     // corners keep the sheet colour.
                     Color under = sheet.GetPixel(left + n % 64, up + n / 64);
-                    float alpha = cixels[n].a / 255f;
-                    sheet.SetPixel(left + n % 64, up + n / 64, Color.Lerp(under, cixels[n], alpha));
+                    float alpha = cellPixels[n].a / 255f;
+                    sheet.SetPixel(left + n % 64, up + n / 64, Color.Lerp(under, cellPixels[n], alpha));
                 }
                 UnityEngine.Object.Destroy(cell);
                 RenderTexture.ReleaseTemporary(target);
