@@ -218,7 +218,7 @@ namespace Elvatec.Dev
                 }
             }
             Report("Tryffelsvin", problems,
-                $"Wildschwein-Variante ×{1.12f}, geschecktes Fell auch am Ferkel und Kadaver, friedlich bis zum Treffer, " +
+                $"Wildschwein-Variante ×{Fauna.HogScale}, geschecktes Fell auch am Ferkel und Kadaver, friedlich bis zum Treffer, " +
                 "Ferkel wachsen zu Tryffelsvin heran");
 
             problems = new List<string>();
@@ -275,7 +275,7 @@ namespace Elvatec.Dev
                 }
             }
             Report("Tjäder", problems,
-                $"Hennen-Variante ×{1.2f}, dunkles Gefieder in allen Farbvarianten, wehrlos und scheu, wild geboren, " +
+                $"Hennen-Variante ×{Fauna.CaperScale}, dunkles Gefieder in allen Farbvarianten, wehrlos und scheu, wild geboren, " +
                 "Paare bekommen Küken, die zu Tjädern heranwachsen");
 
             problems = new List<string>();
@@ -305,7 +305,7 @@ namespace Elvatec.Dev
                 }
             }
             Report("Snöhare", problems,
-                $"Hasen-Variante ×{0.9f}, weißes Fell auch am Kadaver, Fluchttier mit Tempo {10f} " +
+                $"Hasen-Variante ×{Fauna.SnowHareScale}, weißes Fell auch am Kadaver, Fluchttier mit Tempo {Fauna.SnowHareRunSpeed} " +
                 "(Misthase 7)");
         }
 
@@ -563,7 +563,7 @@ namespace Elvatec.Dev
                 problems.Add($"mit Umhang: kalt {cold}, frierend {freezing}; ohne: kalt {coldAfter}");
 
             Report("Snöhare-Umhang", problems,
-                $"Werkbank, {6} Felle; hält 'Cold' ab, 'Freezing' nicht; Rüstung {cape.m_armor:0}, nicht aufwertbar");
+                $"Werkbank, {Fauna.CapePelts} Felle; hält 'Cold' ab, 'Freezing' nicht; Rüstung {cape.m_armor:0}, nicht aufwertbar");
         }
 
         private static void CheckNest()
@@ -610,7 +610,7 @@ namespace Elvatec.Dev
             // Example: 900 minutes is reported as 15 h. With a day length of 1800 s, that is 900 ×
             // 60 / 1800 = 30 game days.
             Report("Tjäder-Nest", problems,
-                $"{2} Eier, neues Gelege nach {pickable.m_respawnTimeMinutes / 60f:0.#} h Spielzeit " +
+                $"{Fauna.NestEggs} Eier, neues Gelege nach {pickable.m_respawnTimeMinutes / 60f:0.#} h Spielzeit " +
                 $"({pickable.m_respawnTimeMinutes * 60f / (float)Guest.DayLength:0.#} Spieltage), in {20f:0} % " +
                 "der Schwarzwald-Gebiete am Fuß von Fichten und Kiefern");
         }
@@ -646,7 +646,7 @@ namespace Elvatec.Dev
             if (eggs == 2 && hidden && nest)
                 WorldTest.Ok($"{Prefix}: Nest geplündert: {eggs} Eier, {feathers} Federn, das Gelege ist weg und das Nest bleibt für das nächste");
             else
-                WorldTest.Fail($"{Prefix}: Nest geplündert: {eggs} Eier (erwartet {2}), ausgeblendet {hidden}, Nest noch da {(bool)nest}");
+                WorldTest.Fail($"{Prefix}: Nest geplündert: {eggs} Eier (erwartet {Fauna.NestEggs}), ausgeblendet {hidden}, Nest noch da {(bool)nest}");
         }
 
         //  Destroys what the scene spawned, the truffles, eggs and feathers left around it and
