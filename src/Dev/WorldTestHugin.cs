@@ -49,7 +49,7 @@ internal static class WorldTestHugin
         Raven.m_staticTexts.RemoveAll(t => !Elvatec.Content.Hugin.IsOwnKey(t.m_key));
         Raven.m_tempTexts.Clear();
         Raven.m_tutorialsEnabled = true;
-        // Testing keeps Hugin silent while a trigger is checked. It is switched off once before
+        // Testing lets Hugin speak in the test world. It is switched off once before
         // cleanup and again in finally, because the try block may never reach its end.
         Elvatec.Content.Hugin.Testing = true;
         try
@@ -358,7 +358,7 @@ internal static class WorldTestHugin
             if (!said.Contains(chance) || !said.Contains($"{Mathf.RoundToInt(5f)} times"))
             {
                 bad.Add($"Fellir: Knollen-Chance {0.05f}, " +
-                        $"Erfahrung +{4f} stehen anders im Tipp");
+                        $"Erfahrung +{Lumber.SkillGain} stehen anders im Tipp");
             }
         }
 
@@ -482,8 +482,7 @@ internal static class WorldTestHugin
         {
             // Testing is dropped only while this oven is placed, then set back at once even if
             // Place throws. The check is that the perch stays disabled and unregistered, because
-            // it was placed while he was to stay silent. The comment above states the opposite
-            // condition.
+            // it was placed while he was to stay silent.
             Elvatec.Content.Hugin.Testing = false;
             GameObject? mute;
             try
@@ -746,7 +745,7 @@ internal static class WorldTestHugin
                 // confirms the "not below 10" half was really tested.
                 var withoutSkill = player.GetSkills().GetSkillLevel(Skills.SkillType.Cooking) < 10f;
                 Elvatec.Content.Hugin.Check(player);
-                var before2 = withoutSkill && Elvatec.Content.Hugin.IsQueued("km_chefhat");
+                var queuedWithoutSkill = withoutSkill && Elvatec.Content.Hugin.IsQueued("km_chefhat");
 
                 // Raised to at least 10 without lowering a higher real level.
                 skill.m_level = Mathf.Max(before, 10f);
@@ -763,7 +762,7 @@ internal static class WorldTestHugin
                 player.m_knownMaterial.Add(token);
                 Elvatec.Content.Hugin.Check(player);
                 var whenOwned = Elvatec.Content.Hugin.IsQueued("km_chefhat");
-                if (!before2 && offered && trouble == null && !again && !whenOwned)
+                if (!queuedWithoutSkill && offered && trouble == null && !again && !whenOwned)
                 {
                     Ok($"Hugin {"km_chefhat"}: kommt, sobald Haldor die Mütze anbietet " +
                        "(Kochkunst 10" +
@@ -772,7 +771,7 @@ internal static class WorldTestHugin
                 }
                 else
                 {
-                    Fail($"Hugin {"km_chefhat"}: ohne Kochkunst eingereiht {before2}, mit Angebot einmal eingereiht " +
+                    Fail($"Hugin {"km_chefhat"}: ohne Kochkunst eingereiht {queuedWithoutSkill}, mit Angebot einmal eingereiht " +
                          $"{offered}, nach dem Erzählen {trouble ?? "gemerkt"}, danach wieder {again}, " +
                          $"für Besitzer {whenOwned}");
                 }

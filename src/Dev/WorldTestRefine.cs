@@ -183,7 +183,7 @@ namespace Elvatec.Dev
                 WorldTest.Ok(Refining.VanillaMode
                     ? $"{Prefix}: Vanilla-Modus lässt {idolRecipes} Rezepte mit Idol unverändert (Chance, " +
                       "Kosten und Bruchregeln)"
-                    : $"{Prefix}: {idolRecipes} Rezepte mit Idol – jedes Idol gelingt zu {1f:P0}, je Versuch " +
+                    : $"{Prefix}: {idolRecipes} Rezepte mit Idol – jedes Idol gelingt zu {Refining.Chance:P0}, je Versuch " +
                       "über der Höchststufe " + string.Join(", ", Ladder) +
                       " … Idole, bis dahin und bei allen anderen Zutaten Vanilla; ein zweiter Durchlauf " +
                       "ändert nichts");
@@ -372,7 +372,7 @@ namespace Elvatec.Dev
                     with[0] == iron && cost == Refining.IdolPrice(2))
                 {
                     WorldTest.Ok($"{Prefix}: Haldor führt alle {offers.Count} Idole " +
-                                 $"({string.Join(", ", Enumerable.Range(0, 8).Select(Refining.IdolPrice))} " +
+                                 $"({string.Join(", ", Enumerable.Range(0, Refining.IdolTiers).Select(Refining.IdolPrice))} " +
                                  $"Münzen je Stufe), zeigt aber nur gefundene – ohne keins, mit {iron} genau " +
                                  $"das für {cost}");
                     yield break;
@@ -508,8 +508,8 @@ namespace Elvatec.Dev
             var start = recipe.m_item.m_itemData.m_shared.m_maxQuality;
             var cost = requirement.GetAmount(start + 1);
             var twoMore = requirement.GetAmount(start + 2);
-            var noRoll = true;
-            var broken = false;
+            var untouched = true;
+            var shortAllowed = false;
             var rates = new List<int>();
             var off = new List<string>();
             var message = string.Empty;
@@ -531,9 +531,9 @@ namespace Elvatec.Dev
                     player.m_currentStation = station;
                     // Sets the station again because HaveRequirements looks at the current
                     // station. This must report false with one idol short.
-                    broken = player.HaveRequirements(recipe, false, quality + 1);
+                    shortAllowed = player.HaveRequirements(recipe, false, quality + 1);
                     Refine(item);
-                    noRoll = Only(player, name) == item && item.m_quality == quality &&
+                    untouched = Only(player, name) == item && item.m_quality == quality &&
                              Idols() == amount - 1;
                     Give(player, idol.name, 1);
                 }
@@ -563,7 +563,7 @@ namespace Elvatec.Dev
             var visible = Hud.IsUserHidden() || message == expected;
             // The first two rungs must cost 1 and 2 idols. This holds for a base amount of 1,
             // matching the ladder comparison.
-            if (cost == 1 && twoMore == 2 && noRoll && !broken && off.Count == 0 && visible &&
+            if (cost == 1 && twoMore == 2 && untouched && !shortAllowed && off.Count == 0 && visible &&
                 Enumerable.SequenceEqual(rates, Ladder.Take(Steps)))
             {
                 WorldTest.Ok($"{Prefix}: {name} an der Schmiede des Potenzials von Stufe " +
@@ -574,7 +574,7 @@ namespace Elvatec.Dev
             else
             {
                 WorldTest.Fail($"{Prefix}: {name} – Idole je Versuch {string.Join(", ", rates)}; mit einem " +
-                               $"zu wenig möglich {broken}, unberührt {noRoll}; Meldung „{message}“ " +
+                               $"zu wenig möglich {shortAllowed}, unberührt {untouched}; Meldung „{message}“ " +
                                $"(erwartet „{expected}“); " +
                                $"Abweichungen: {string.Join("; ", off.Take(6))}");
             }

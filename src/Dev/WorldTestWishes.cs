@@ -103,22 +103,22 @@ namespace Elvatec.Dev
                 .Where(d => d.m_prefab).Distinct().ToList();
             var seaSerpent = sorten.FirstOrDefault(d => d.m_prefab.name == "Serpent");
             // Any other spawner with a nonzero cap serves as the second example.
-            var serpent = sorten.FirstOrDefault(d => d.m_prefab.name != "Serpent" && d.m_maxSpawned > 0);
-            if (!system || seaSerpent == null || serpent == null)
-            { problems.Add($"Spawner {(bool)system}, Seeschlange {seaSerpent != null}, Beispiel {serpent != null}"); Check("Spawn-Mets", problems, string.Empty); return; }
+            var example = sorten.FirstOrDefault(d => d.m_prefab.name != "Serpent" && d.m_maxSpawned > 0);
+            if (!system || seaSerpent == null || example == null)
+            { problems.Add($"Spawner {(bool)system}, Seeschlange {seaSerpent != null}, Beispiel {example != null}"); Check("Spawn-Mets", problems, string.Empty); return; }
             Vector3 at = player.transform.position, where = system.transform.position;
-            // The spawn system stands at the player's position during scaling and is moved back at
-            // 123.
+            // The spawn system stands at the player's position during scaling and is moved back
+            // afterwards.
             system.transform.position = at;
             var results = new List<string>();
             foreach ((string met, float faktor) in new[] { ("KM_SE_MeadWildHunt", 2f), ("KM_SE_MeadPeace", 0.25f) })
             {
                 seMan.AddStatusEffect(met.GetStableHashCode(), true);
                 float near = HuntMeads.FactorNear(at);
-                List<SpawnSystem.SpawnData> affected = new List<SpawnSystem.SpawnData> { serpent, seaSerpent };
+                List<SpawnSystem.SpawnData> affected = new List<SpawnSystem.SpawnData> { example, seaSerpent };
                 var before = affected.Select(d => (spawnInterval: d.m_spawnInterval, maxSpawned: d.m_maxSpawned)).ToArray();
-                // A false last argument scales the normal spawns; at 105, true is the event
-                // variant, which must leave every value as it was.
+                // A false last argument scales the normal spawns; true is the event variant,
+                // which must leave every value as it was.
                 scale.Invoke(null, new object[] { system, affected, false });
                 var during = affected.Select(d => (spawnInterval: d.m_spawnInterval, maxSpawned: d.m_maxSpawned)).ToArray();
                 // Values are restored between the two scaling calls so the event pass starts from
@@ -157,7 +157,7 @@ namespace Elvatec.Dev
             ZoneSystem zones = ZoneSystem.instance;
             string[] bosses = new[] { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking", "defeated_queen", "defeated_fader" };
             // Boss keys already present are remembered so that only keys this test added are
-            // removed again at 137.
+            // removed again afterwards.
             List<string> had = bosses.Where(zones.GetGlobalKey).ToList();
             foreach (string k in bosses) zones.RemoveGlobalKey(k);
             List<LootTier> tiers = new List<LootTier> { Loot.ProgressTier() };
@@ -249,14 +249,14 @@ namespace Elvatec.Dev
                 // Texture rows count up from the bottom, so the first row of icons goes at the
                 // top. With 3 rows, icon 12 lands in row 1, giving left = 128 and up = 64.
                 int left = (k % 10) * 64, up = (rows - 1 - k / 10) * 64;
-                Color32[] cixels = cell.GetPixels32();
-                for (int n = 0; n < cixels.Length; n++)
+                Color32[] cellPixels = cell.GetPixels32();
+                for (int n = 0; n < cellPixels.Length; n++)
                 {
                     // Each icon is blended by its own alpha over the background, so transparent
                     // corners keep the sheet colour.
                     Color under = sheet.GetPixel(left + n % 64, up + n / 64);
-                    float alpha = cixels[n].a / 255f;
-                    sheet.SetPixel(left + n % 64, up + n / 64, Color.Lerp(under, cixels[n], alpha));
+                    float alpha = cellPixels[n].a / 255f;
+                    sheet.SetPixel(left + n % 64, up + n / 64, Color.Lerp(under, cellPixels[n], alpha));
                 }
                 UnityEngine.Object.Destroy(cell);
                 RenderTexture.ReleaseTemporary(target);
@@ -293,10 +293,10 @@ namespace Elvatec.Dev
             }
             if (small.Count > 0) problems.Add("zu klein: " + string.Join(", ", small));
             // First throws if the hazel bush is not among the plants.
-            Vector3 hazel = Models.Size(Models.EnsurePickupFootprint(ContentLoader.Plants.First(p => p.Id == "KM_HazelBush").FruitModel, 0.25f));
+            Vector3 hazel = Models.Size(Models.EnsurePickupFootprint(ContentLoader.Plants.First(p => p.Id == "KM_HazelBush").FruitModel, Models.MinimumFruitFootprint));
             if (Mathf.Max(hazel.x, hazel.z) > 0.3f) problems.Add($"Haselnüsse am Strauch {Mathf.Max(hazel.x, hazel.z):0.00} m");
             Collider mustard = ZNetScene.instance.GetPrefab("KM_Pickable_Mustard")?.GetComponentInChildren<Collider>(true);
-            Check("Klickbereich und Größen", problems, $"alle Wildpflanzen mit Modell mindestens {0.35:0.00} m breit (Senf {mustard?.bounds.size.x:0.00} m), Haselnüsse am Strauch {Mathf.Max(hazel.x, hazel.z):0.00} m");
+            Check("Klickbereich und Größen", problems, $"alle Wildpflanzen mit Modell mindestens {Models.MinimumPlantCollider:0.00} m breit (Senf {mustard?.bounds.size.x:0.00} m), Haselnüsse am Strauch {Mathf.Max(hazel.x, hazel.z):0.00} m");
         }
 
         static void OrchardLogs()
@@ -314,7 +314,7 @@ namespace Elvatec.Dev
                     problems.Add(log.name + ": keine durchgehende Kollision");
                 if (!tree.m_stubPrefab || !tree.m_stubPrefab.transform.Find("km_stump_hit")) problems.Add(wood.Tree + ": Stumpf ohne Trefferbereich");
             }
-            Check("Kleine Obstbäume", problems, $"{Orchard.Woods.Length} Arten: Stämme mit durchgehender Kollision (mind. {0.25f:0.00} der Birke), " + $"Stümpfe mit Trefferbereich ab {0.35f:0.00} m Radius");
+            Check("Kleine Obstbäume", problems, $"{Orchard.Woods.Length} Arten: Stämme mit durchgehender Kollision (mind. {Orchard.MinLogFactor:0.00} der Birke), " + $"Stümpfe mit Trefferbereich ab {Orchard.StumpHitRadius:0.00} m Radius");
         }
 
         static IEnumerator Penguin(Player player)
@@ -359,7 +359,7 @@ namespace Elvatec.Dev
             // photos have been taken.
             int visible = colony[0] ? colony[0].GetComponentsInChildren<MeshRenderer>(true).Count(r => r.name.StartsWith("km_costume", StringComparison.Ordinal) && r.isVisible) : 0;
             foreach (GameObject g in colony.Where(g => g)) ZNetScene.instance.Destroy(g);
-            Check("Pingvin", problems, $"{parts} Kostümteile an {string.Join(", ", Fauna.CostumeBones.Where(p => p.Key == "hip" || p.Key == "wings" || p.Key == "feet").Select(p => p.Value))}, " + $"Hühnerkörper unsichtbar, {(float)60:0} Leben, Beute {string.Join("/", drops)}, sichtbar im Bild {visible} Teile – Fotos pingvin_vorn/_seite/_laufen");
+            Check("Pingvin", problems, $"{parts} Kostümteile an {string.Join(", ", Fauna.CostumeBones.Where(p => p.Key == "hip" || p.Key == "wings" || p.Key == "feet").Select(p => p.Value))}, " + $"Hühnerkörper unsichtbar, {Fauna.PenguinHealth:0} Leben, Beute {string.Join("/", drops)}, sichtbar im Bild {visible} Teile – Fotos pingvin_vorn/_seite/_laufen");
         }
 
         internal static string Costume(Character c)
