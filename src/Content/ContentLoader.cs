@@ -363,7 +363,7 @@ namespace Elvatec.Content
             if (def.Model != null)
             {
                 var attach = item.ItemPrefab.transform.Find("attach") ?? item.ItemPrefab.transform;
-                var model = Models.EnsurePickupFootprint(def.Model, 0.6f);
+                var model = Models.EnsurePickupFootprint(def.Model, Models.MinimumPickupFootprint);
                 if (Models.Attach(attach, model, Vector3.zero, Quaternion.identity, 1f, false))
                     Models.RemoveOriginal(item.ItemPrefab);
             }
@@ -475,7 +475,7 @@ namespace Elvatec.Content
             if (def.Model != null)
             {
                 var carrier = pickable.m_hideWhenPicked ? pickable.m_hideWhenPicked.transform : prefab.transform;
-                var model = Models.EnsurePickupFootprint(def.Model, 0.6f);
+                var model = Models.EnsurePickupFootprint(def.Model, Models.MinimumPickupFootprint);
                 if (Models.Attach(carrier, model, Vector3.zero, Quaternion.Euler(0f, 37f, 0f), 1f, true))
                     Models.RemoveOriginal(prefab);
             }

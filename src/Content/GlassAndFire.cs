@@ -582,7 +582,7 @@ namespace Elvatec.Content
             config.AddRequirement(dye, 1, true);
 
             CustomPiece piece = new CustomPiece(prefab, false, config);
-            piece.Piece.m_usage = (Piece.UsageTagFlags)(1 << 24);
+            piece.Piece.m_usage = OrchardBuild.OwnTabOnly;
 
             // The stock icon is replaced only when rendering one succeeded.
             Sprite icon = Visuals.RenderIcon(prefab);

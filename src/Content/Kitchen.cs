@@ -305,7 +305,7 @@ static class Kitchen
         effect.m_name = "$km_se_chefhat";
         effect.m_tooltip = "$km_se_chefhat_tooltip";
         effect.m_skillLevel = Skills.SkillType.Cooking;
-        effect.m_skillLevelModifier = 20;
+        effect.m_skillLevelModifier = Hugin.HatBonus;
         ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(effect, false));
 
         var config = new ItemConfig
