@@ -237,7 +237,6 @@ namespace Elvatec.Content
         public const float HouseWall = 1.75f;
         public const float RoofHeight = 0.72f;
         private const float HouseRail = 1.5f;
-        private const float HouseHang = 0.12f;
         public const float HouseGoodsLength = 0.3f;
 
         public const float RackWidth = 2.6f;
