@@ -163,8 +163,9 @@ namespace Elvatec.Tests
             SEMan seman = Me.GetSEMan();
             bool Cold() => seman.HaveStatusEffect("Cold");
 
-            // On the Deep North's shore the night's cold comes; a sip takes it away.
-            Seconds(2f * EnvMan.instance.m_dayLengthSec, Cold);
+            // On the Deep North's shore the cold comes on a clear night (a snowy one freezes instead, so
+            // it may take some nights); a sip takes it away.
+            Seconds(10f * EnvMan.instance.m_dayLengthSec, Cold);
             Assert.True(Cold(), "no Cold in the Deep North's nights");
             ItemDrop.ItemData liqueur = Give(stage, "KM_CloudberryLiqueur");
             var warmth = (SE_Stats)liqueur.m_shared.m_consumeStatusEffect;
@@ -184,7 +185,7 @@ namespace Elvatec.Tests
             }
             Assert.False(cold, "cold came while warmed by hjortron");
             Assert.InRange(warmed, warmth.m_ttl - 10f, warmth.m_ttl);
-            Seconds(2f * EnvMan.instance.m_dayLengthSec, Cold);
+            Seconds(10f * EnvMan.instance.m_dayLengthSec, Cold);
             Assert.True(Cold(), "the cold came back once the warmth ended");
         }
     }
